@@ -1,0 +1,93 @@
+using System;
+using Continua.BuildLogMigrator.Logging;
+
+namespace Continua.BuildLogMigrator
+{
+    /// <summary>
+    /// Parses arguments of the form "path", "-r" or "--recursive", and "-lf value" or "--logfile
+    /// value".
+    /// </summary>
+    public class CommandLineArguments
+    {
+        private readonly string[] _args;
+
+        public CommandLineArguments(string[] args)
+        {
+            _args = args;
+        }
+
+        public string Path { get; set; }
+        public string LogFile { get; set; }
+        public bool Recursive { get; set; }
+
+        public bool Valid
+        {
+            get
+            {
+                return !string.IsNullOrWhiteSpace(Path);
+            }
+        }
+
+        public bool Parse(ILogger logger)
+        {
+            try
+            {
+                var i = 0;
+                // A bare argument sets the path, and a later one replaces an earlier one.
+                while (i < _args.Length)
+                {
+                    var key = _args[i++];
+                    logger.Debug("Command line parser", $"Arg: '{key}'");
+
+                    if (!string.IsNullOrWhiteSpace(key))
+                    {
+                        if (!key.StartsWith("-"))
+                        {
+                            Path = key;
+                        }
+                        else
+                        {
+                            // One or two leading dashes are stripped, so "-r" and "--r" are
+                            // treated the same.
+                            var argNameStart = key.StartsWith("--") ? 2 : 1;
+                            var name = key.Substring(argNameStart).ToLower();
+                            logger.Debug("Command line parser", $"name = '{name}'");
+
+                            if (name.Equals("recursive", StringComparison.OrdinalIgnoreCase) ||
+                                name.Equals("r", StringComparison.OrdinalIgnoreCase))
+                            {
+                                Recursive = true;
+                            }
+
+                            // Every flag except the last consumes the next argument as its value,
+                            // even the recursive flag, so "-r path" takes "path" as a value and
+                            // does not set Path.
+                            if (i >= _args.Length)
+                            {
+                                break;
+                            }
+
+                            var value = _args[i++];
+                            logger.Debug("Command line parser", $"value = '{value}'");
+                            if (name.Equals("logfile", StringComparison.OrdinalIgnoreCase) ||
+                                name.Equals("lf", StringComparison.OrdinalIgnoreCase))
+                            {
+                                LogFile = value;
+                            }
+                        }
+                    }
+                }
+
+            }
+            catch (Exception ex)
+            {
+                // Any exception makes Parse return false, which stops the program without
+                // migrating.
+                logger.Error("Command line parser", "An exception occurred: " + ex.Message);
+                return false;
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Windows.Media;
+
+namespace PluginSmartButton
+{
+    public class PipeServer
+    {
+        private readonly NamedPipeServerStream _serverStream;
+        private readonly StreamReader _streamReader;
+        private readonly StreamWriter _streamWriter;
+
+        public event EventHandler<Color> ColorSet;
+        public event EventHandler Connected;
+        public event EventHandler Disconnected;
+
+        public PipeServer()
+        {
+            var pipeSecurity = new PipeSecurity();
+
+            // Anyone can connect to the pipe.
+            var luxaforClientSID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+
+            // Administrators should have full control over the pipe
+            var administratorsSID = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+
+            // System operators should have full control over the pipe.
+            var usersSID = new SecurityIdentifier(WellKnownSidType.BuiltinSystemOperatorsSid, null);
+
+            // The user the app is running under.
+            var developmentSID = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+
+            pipeSecurity.AddAccessRule(new PipeAccessRule(luxaforClientSID, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(administratorsSID, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(developmentSID, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(usersSID, PipeAccessRights.FullControl, AccessControlType.Allow));
+
+            // Only one server instance is allowed, so a second client cannot connect while one is
+            // connected. Commands are newline-terminated text lines read through the StreamReader.
+            _serverStream = NamedPipeServerStreamConstructors.New("SmartToLuxaforPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
+            _streamReader = new StreamReader(_serverStream);
+            _streamWriter = new StreamWriter(_serverStream);
+
+            // The loop runs on the thread pool, so every event is raised off the UI thread and the
+            // constructor returns before any client connects.
+            _ = Task.Run(async () => await RunServer());
+        }
+
+        private async Task RunServer()
+        {
+            for (;;)
+            {
+                await _serverStream.WaitForConnectionAsync();
+                Connected?.Invoke(this, EventArgs.Empty);
+
+                await ReceiveData();
+
+                // Disconnect frees the single instance so the next WaitForConnectionAsync can
+                // accept a new client.
+                _serverStream.Disconnect();
+                Disconnected?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        private async Task ReceiveData()
+        {
+            do
+            {
+                var data = await _streamReader.ReadLineAsync();
+
+                // Null means end of stream. The loop then exits once IsConnected reports false.
+                if (data == null)
+                {
+                    continue;
+                }
+
+                await ProcessData(data);
+            } while (_serverStream.IsConnected);
+        }
+
+        private Task ProcessData(string command)
+        {
+            // The command code is the leading run of word characters and hyphens. Any code other
+            // than COLOR is ignored.
+            var commandCode = Regex.Match(command, "^([\\w\\-]+)").Value;
+
+            if (commandCode == "COLOR")
+            {
+                // For example, "COLOR 255 128 0" gives orange. Text after the third number is
+                // ignored because the pattern has no end anchor.
+                var data = Regex.Match(command, "^COLOR ([0-9]+) ([0-9]+) ([0-9]+)");
+
+                if (!data.Success)
+                {
+                    return Task.CompletedTask;
+                }
+
+                var groups = data.Groups;
+
+                // The regex accepts any digit count, so a value such as "300" fails TryParse and
+                // the whole command is dropped.
+                if (Byte.TryParse(groups[1].Value, out var red) &&
+                    Byte.TryParse(groups[2].Value, out var green) &&
+                    Byte.TryParse(groups[3].Value, out var blue))
+                {
+                    ColorSet?.Invoke(this, Color.FromRgb(red, green, blue));
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+    }
+}

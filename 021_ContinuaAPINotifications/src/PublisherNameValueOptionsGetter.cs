@@ -1,0 +1,9 @@
+namespace Continua.API.Notifications
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class PublisherNameValueOptionsGetter
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Continua.Modules.Builds.API.EventHandlers.GetterTypes
+{
+    /// <summary>
+    /// Constant to be used in PropertyValueOptions attribute
+    /// </summary>
+    public class BuildEventsPropertyValueOptionsGetterType
+    {       
+    }
+}

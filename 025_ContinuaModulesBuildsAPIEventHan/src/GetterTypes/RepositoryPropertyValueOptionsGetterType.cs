@@ -1,0 +1,9 @@
+namespace Continua.Modules.Builds.API.EventHandlers.GetterTypes
+{
+    /// <summary>
+    /// Constant that can be inserted in a PropertyValueOptions attribute.
+    /// </summary>
+    public class RepositoryPropertyValueOptionsGetterType
+    {           
+    }
+}

@@ -1,0 +1,8 @@
+namespace Continua.Modules.Builds.EventHandlers.PlugIns.OctopusDeploy;
+
+public enum Actions
+{
+    Create,
+    Deploy,
+    Promote
+}

@@ -1,0 +1,360 @@
+using System;
+using System.ServiceModel;
+using System.Web.Mvc;
+using Continua.Common.Enums;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Enums;
+using Continua.Web.Routing;
+using Continua.Shared.Extensions;
+using Continua.Shared.WCF.Client;
+using Continua.Modules.Builds.Common.Services;
+
+namespace Continua.Web.Builds
+{
+    /// <summary>
+    /// Module for the CI area: project, configuration and build pages plus the CI administration
+    /// screens.
+    /// </summary>
+    public class BuildsWebModule : WebModule
+    {
+        public BuildsWebModule()
+        {
+            // Runs serializer setup in the constructor so it is in place before any route or
+            // service call of this module.
+            ProtoConfigure.ConfigureProtoBuf(100);
+
+            // The top menu is built here, but the administration and preference menus are built
+            // only during route registration, so they stay null until RegisterArea has run.
+            Menu = new Menu(Name, GetDefaultUrl);
+            Menu.Color = "#490";
+            Menu.Weight = 50;
+        }
+
+        private void DefineAdministrationMenus()
+        {
+            // Project-scoped admin links need a slug; the Configuration_Admin route rejects values
+            // that fail SlugRouteConstraint.
+            ProjectAdministrationMenu = new Menu(Name, (url, slug) => url.RouteUrl("Configuration_Admin", new
+            {
+                action = "index",
+                slug
+            }));
+            ProjectAdministrationMenu.Items.Add(
+                new Menu("Configurations", (url, slug) =>
+                    url.RouteUrl("Configuration_Admin", new
+                    {
+                        action = "index",
+                        slug = slug
+                    }))
+                );
+            ProjectAdministrationMenu.Items.Add(
+                new Menu("Source Repositories", (url, slug) =>
+                    url.RouteUrl("Repositories_Admin", new
+                    {
+                        action = "index",
+                        slug = slug
+                    }))
+                );
+            ProjectAdministrationMenu.Items.Add(
+                new Menu("Issue Connectors", (url, slug) =>
+                    url.RouteUrl("IssueConnectors_Admin_Default", new
+                    {
+                        action = "index",
+                        slug = slug
+                    }))
+                );
+            // Global admin links ignore the slug, since their routes have no slug segment.
+            AdministrationMenu = new Menu(Name, (url, slug) => url.RouteUrl("Agents_Admin_Default", new
+            {
+                action = "viewall",
+            }));
+            AdministrationMenu.Items.Add(
+                new Menu("Agents", (url, slug) =>
+                    url.RouteUrl("Agents_Admin_Default", new
+                    {
+                        action = "viewall",
+                    }))
+                );
+            AdministrationMenu.Items.Add(
+                new Menu("Agent Property Collectors", (url, slug) =>
+                    url.RouteUrl("Collectors_Admin_Default", new
+                    {
+                        action = "index",
+                    }))
+                );
+            AdministrationMenu.Items.Add(
+                new Menu("Repositories", (url, slug) =>
+                    url.RouteUrl("Repositories_Admin_Default", new
+                    {
+                        action = "index",
+                    }))
+                );
+            AdministrationMenu.Items.Add(
+                new Menu("Issue Connectors", (url, slug) =>
+                    url.RouteUrl("IssueConnectors_Admin_Default", new
+                    {
+                        action = "index",
+                    }))
+                );
+            UserPreferencesMenu = new Menu("Repository User Mappings", (url, slug) => url.RouteUrl("Repositories_UserPreferences", new
+            {
+                action = "mappings",
+            }));
+        }
+
+        /// <summary>
+        /// With a slug, links to the project under the slugged CI route; without one, to the
+        /// project list under CI_Default.
+        /// </summary>
+        public override string GetDefaultUrl(UrlHelper url, string slug)
+        {
+            if (!string.IsNullOrEmpty(slug))
+            {
+                return url.RouteUrl("CI", new
+                {
+                    controller = "projects",
+                    action = "index",
+                    slug
+                });
+            }
+            
+            else
+            {
+                return url.RouteUrl("CI_Default", new
+                {
+                    controller = "projects",
+                    action = "index",
+                });
+            }
+        }
+
+        /// <summary>
+        /// Also the area name and registry key, so changing it changes URLs generated by area and
+        /// the module lookup.
+        /// </summary>
+        public override string Name
+        {
+            get { return "CI"; }
+        }
+
+        protected override void RegisterAPIRoutes(AreaRegistrationContext context)
+        {
+        }
+
+        protected override void RegisterRoutes(AreaRegistrationContext context)
+        {
+            // Routes are matched in registration order, so the fixed administration and account
+            // paths must stay ahead of the generic CI patterns that could otherwise capture them.
+            context.MapRoute(
+                "Import_Export_Admin_Default",
+                "administration/ci/importexport/{action}/{id}",
+                new { controller = "_importexport", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Cleanup_Admin_Default",
+                "administration/ci/cleanup/{action}/{id}",
+                new { controller = "_cleanup", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Agents_Admin_Default",
+                "administration/ci/agents/{action}/{id}",
+                new { controller = "_agents", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Collectors_Admin_Default",
+                "administration/ci/collectors/{action}/{id}",
+                new { controller = "_collectors", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "SharedResources_Admin_Default",
+                "administration/ci/sharedresources/{action}/{id}",
+                new { controller = "_sharedresources", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Variables_Admin_Default",
+                "administration/ci/variables/{action}/{id}",
+                new { controller = "_variables", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            // The slugged form is registered before its plain twin so a URL with a leading slug
+            // segment binds to the project-scoped route.
+            context.MapRoute(
+                "Configuration_Admin",
+                "{slug}/administration/ci/configurations/{action}/{id}",
+                new { controller = "_configurations", action = "index", id = UrlParameter.Optional },
+                new { slugConstraint = new SlugRouteConstraint() },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Configuration_Admin_Default",
+                "administration/ci/configurations/{action}/{id}",
+                new { controller = "_configurations", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Repositories_Admin",
+                "{slug}/administration/ci/repositories/{action}/{id}",
+                new { controller = "_repositories", action = "index", id = UrlParameter.Optional },
+                new { slugConstraint = new SlugRouteConstraint() },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Repositories_Admin_Default",
+                "administration/ci/repositories/{action}/{id}",
+                new { controller = "_repositories", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Repositories_UserPreferences",
+                "account/repositories/{action}/{id}",
+                new { controller = "_repositories", action = "mappings", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Repositories_RepositoryPolling",
+                "ci/repositories/poll/{ciRepositoryId}",
+                new { controller = "repositories", action = "poll"},
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Repositories_Changesets",
+                "account/changesets",
+                new { controller = "repositories", action = "changesets" },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "IssueConnectors_Admin_Default",
+                "administration/ci/issueconnectors/{action}/{id}",
+                new { controller = "_issues", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "ConfigWizard",
+                "{slug}/ci/configwizard/{action}/{id}",
+                new { controller = "configwizard", action = "start", id = UrlParameter.Optional },
+                new { slugConstraint = new SlugRouteConstraint() },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "ProjectWizard",
+                "{slug}/ci/projectwizard/{action}/{id}",
+                new { controller = "projectwizard", action = "start", id = UrlParameter.Optional },
+                new { slugConstraint = new SlugRouteConstraint() },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            // Fixed path registered before ProjectWizard_Default so URL generation by this name
+            // yields exactly ci/projectwizard/start.
+            context.MapRoute(
+                "ProjectWizard_Create",
+                "ci/projectwizard/start",
+                new { controller = "projectwizard", action = "start" },
+                new[] { "Continua.Web.Builds.Controllers" }
+            );
+
+            context.MapRoute(
+                "ProjectWizard_Default",
+                "ci/projectwizard/{action}/{id}",
+                new { controller = "projectwizard", action = "start", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "Workflow_Admin",
+                "{slug}/administration/ci/workflow/{action}/{id}",
+                new { controller = "_workflow", action = "index", id = UrlParameter.Optional },
+                new { slugConstraint = new SlugRouteConstraint() },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            // Catch-all slugged route; any more specific slugged route must be registered above
+            // it.
+            context.MapRoute(
+                "CI",
+                "{slug}/ci/{controller}/{action}/{id}",
+                new { controller = "projects", action = "index", id = UrlParameter.Optional },
+                new { slugConstraint = new SlugRouteConstraint() },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            context.MapRoute(
+                "CI_Default",
+                "ci/{controller}/{action}/{id}",
+                new { controller = "projects", action = "index", id = UrlParameter.Optional },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            // Registered after CI, so an incoming report URL only reaches it when CI does not
+            // match; page takes the rest of the path, slashes included.
+            context.MapRoute(
+                "CI_Build_Reports",
+                "{slug}/ci/builds/reports/{id}/{reportName}/{*page}",
+                new { controller = "builds", action = "reportpage" },
+                new { slugConstraint = new SlugRouteConstraint() },
+                new[] { "Continua.Web.Builds.Controllers" }
+                );
+
+            // Built here rather than in the constructor, so these menus exist only after route
+            // registration.
+            DefineAdministrationMenus();
+        }
+
+        public override bool CanRouteEntity(int entityTypeId)
+        {
+            // Must list exactly the types RouteEntity handles; any other type makes RouteEntity
+            // return null.
+            return entityTypeId.In((int)EntityTypes.Agent, (int)EntityTypes.Build, (int)EntityTypes.Configuration, (int)EntityTypes.GlobalRepository);
+        }
+
+        public override ActionResult RouteEntity(ControllerContext context, int entityTypeId, string id)
+        {
+            switch ((EntityTypes)entityTypeId)
+            {
+                case EntityTypes.Build:
+                    // Redirect uses the literal slug "ci" rather than a project slug.
+                    return RedirectToAction(context, "view", "builds", new { slug = "ci", id });
+
+                case EntityTypes.Configuration:
+                    ConfigurationDTO configuration = null;
+                    Guid idGuid;
+                    // A non-GUID id returns null instead of calling the service.
+                    if (!Guid.TryParse(id, out idGuid))
+                        return null;
+                    With<IConfigurationService>(context, x => configuration = x.GetConfigurationById(idGuid, false, false, false));
+                    // Relies on the service having set configuration, since the lambda runs
+                    // synchronously inside With.
+                    return RedirectToAction(context, "view", "configurations", new { slug = "ci", slugProject = configuration.Project.Slug, name = configuration.Name });
+
+                case EntityTypes.GlobalRepository:
+                    // The entity id is passed as the slug value, which this route has no segment
+                    // for.
+                    return RedirectToRoute(context, "Repositories_Admin_Default", "index", "_repositories", new { slug = id });
+
+                case EntityTypes.Agent:
+                    return RedirectToRoute(context, "Agents_Admin_Default", "view", "_agents", new { slug = id });
+            }
+            return null;
+        }
+    }
+}
