@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 using Continua.BuildLogMigrator.Logging;
 using Continua.BuildLogMigrator.SQLite;
 using Continua.BuildLogMigrator.SqlCe;

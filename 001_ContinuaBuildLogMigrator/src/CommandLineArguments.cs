@@ -57,11 +57,10 @@ namespace Continua.BuildLogMigrator
                                 name.Equals("r", StringComparison.OrdinalIgnoreCase))
                             {
                                 Recursive = true;
+                                continue;
                             }
 
-                            // Every flag except the last consumes the next argument as its value,
-                            // even the recursive flag, so "-r path" takes "path" as a value and
-                            // does not set Path.
+                            // Every other flag consumes the next argument as its value.
                             if (i >= _args.Length)
                             {
                                 break;

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 using Continua.BuildLogMigrator.Extensions;
 using Continua.BuildLogMigrator.Logging;
 
@@ -60,7 +60,7 @@ namespace Continua.BuildLogMigrator
                     // file at a time.
                     foreach (var file in files)
                     {
-                        var fileSize = File.GetSize(file);
+                        var fileSize = new FileInfo(file).Length;
                         totalFileSize += fileSize;
                         if (fileSize > maxFileSize)
                         {

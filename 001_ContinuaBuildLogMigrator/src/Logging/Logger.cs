@@ -4,8 +4,6 @@ using System.Text;
 
 using System.IO;
 
-using Alphaleonis.Win32.Filesystem;
-
 namespace Continua.BuildLogMigrator.Logging
 {
 	/// <summary>
@@ -38,18 +36,18 @@ namespace Continua.BuildLogMigrator.Logging
 
 			try
 			{
-				string dirName = Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(logFile);
+				string dirName = Path.GetDirectoryName(logFile);
 				if (!string.IsNullOrWhiteSpace(dirName))
 				{
 #pragma warning disable CA1416
-					Alphaleonis.Win32.Filesystem.Directory.CreateDirectory(dirName);
+					Directory.CreateDirectory(dirName);
 #pragma warning restore CA1416 
 				}
 
 #pragma warning disable CA1416
 				// FileMode.Create truncates an existing file, and FileShare.Read lets other
 				// processes read the log while it is being written.
-				_fileStream = Alphaleonis.Win32.Filesystem.File.Open(logFile, FileMode.Create, FileAccess.Write, FileShare.Read);
+				_fileStream = File.Open(logFile, FileMode.Create, FileAccess.Write, FileShare.Read);
 #pragma warning restore CA1416 
 				_writer = new StreamWriter(_fileStream, Encoding.UTF8);
 			}

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SQLite;
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 using Continua.BuildLogMigrator.Exceptions;
 using Continua.BuildLogMigrator.Extensions;
 using Continua.BuildLogMigrator.Logging;

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Linq;
-using Ixdarel.BuildLogMigrator.Entities;
-using Ixdarel.BuildLogMigrator.Extensions;
-using Ixdarel.BuildLogMigrator.Logging;
+using Continua.BuildLogMigrator.Entities;
+using Continua.BuildLogMigrator.Extensions;
+using Continua.BuildLogMigrator.Logging;
 
-namespace Ixdarel.BuildLogMigrator.SQLite
+namespace Continua.BuildLogMigrator.SQLite
 {
 	/// <summary>
 	/// Copies a build's log records into a new local SQLite log, with one method for each table.
@@ -356,9 +356,7 @@ namespace Ixdarel.BuildLogMigrator.SQLite
 								foreach (var metric in currentBatch)
 								{
 									CreateCommandParameter(command, "$id", DbType.Int32).Value = metric.Id;
-									// $stageId is given metric.ExecutionId, the same value that is
-									// bound to $executionId on the next line.
-									CreateCommandParameter(command, "$stageId", DbType.Guid).Value = metric.ExecutionId;
+									CreateCommandParameter(command, "$stageId", DbType.Guid).Value = metric.StageId;
 									CreateCommandParameter(command, "$executionId", DbType.Guid).Value = metric.ExecutionId;
 									CreateCommandParameter(command, "$category", DbType.String).Value = metric.Category;
 									CreateCommandParameter(command, "$name", DbType.String).Value = metric.Name;
