@@ -1,7 +1,6 @@
 using System.Net.NetworkInformation;
 
 using Microsoft.TeamFoundation.VersionControl.Client;
-using Microsoft.TeamFoundation.Framework.Client;
 using Microsoft.TeamFoundation.Client;
 
 using Continua.Modules.Builds.TeamFoundation;

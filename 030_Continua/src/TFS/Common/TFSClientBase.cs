@@ -11,18 +11,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 
-using Alphaleonis.Win32.Filesystem;
-
 using Continua.Modules.Builds.TeamFoundation;
 
 using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.VersionControl.Client;
-
-using Path = Alphaleonis.Win32.Filesystem.Path;
-using File = Alphaleonis.Win32.Filesystem.File;
-using Directory = Alphaleonis.Win32.Filesystem.Directory;
-using FileInfo = Alphaleonis.Win32.Filesystem.FileInfo;
-using DirectoryInfo = Alphaleonis.Win32.Filesystem.DirectoryInfo;
 
 namespace Continua.TFS.Common
 {
@@ -485,7 +477,7 @@ namespace Continua.TFS.Common
 
             VersionSpec version = changesetId == -1 ? VersionSpec.Latest : new ChangesetVersionSpec(changesetId);
 
-            string basePath = String.IsNullOrWhiteSpace(repositoryPath) ? repositoryPath.Trim() : repositoryPath.Trim().TrimEnd('/') + "/" + relativeFolder.Trim().TrimStart('/');
+            string basePath = String.IsNullOrWhiteSpace(repositoryPath) ? repositoryPath.Trim() : repositoryPath.Trim().TrimEnd('/') + "/" + (relativeFolder ?? string.Empty).Trim().TrimStart('/');
             string queryPath = String.IsNullOrWhiteSpace(branch) ? basePath : basePath.TrimEnd('/') + "/" + branch.Trim().TrimStart('/');
             // clientPath is the server path that maps to the working directory root; choosing a
             // shorter prefix keeps the branch or relative folder as subfolders on disk.
@@ -723,10 +715,10 @@ namespace Continua.TFS.Common
 
             foreach (var fileHashKey in fileHashes.Keys)
             {
-                // Hash keys are stored relative to the working directory with backslashes, so this
+                // Hash keys are stored relative to the working directory with the OS separator, so this
                 // rebuilds the absolute path to match the download keys. Entries for files no
                 // longer tracked are dropped so the saved dictionary does not grow without bound.
-                string filePath = workingDirectory.TrimEnd('\\') + "\\" + fileHashKey;
+                string filePath = workingDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + fileHashKey;
                 if (!sourceFilePaths.Contains(filePath))
                 {
                     byte[] value;
@@ -747,7 +739,7 @@ namespace Continua.TFS.Common
                 // and saved to the dictionary file.
                 if (workingDirectory.Length > 0 && key.StartsWith(workingDirectory))
                 {
-                    key = key.Substring(workingDirectory.Length).TrimStart('\\');
+                    key = key.Substring(workingDirectory.Length).TrimStart(Path.DirectorySeparatorChar);
                 }
 
                 try

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 using Microsoft.TeamFoundation.VersionControl.Client;
 
-using Alphaleonis.Win32;
-
 namespace Continua.TFS.Common
 {
     /// <summary>
@@ -72,8 +70,8 @@ namespace Continua.TFS.Common
     public class Utils
     {
         /// <summary>
-        /// Gives fullPath relative to basePath with backslash separators. For example, base "$/P"
-        /// and full "$/P/src/a.cs" give "src\a.cs". Only the length of basePath is cut off; the
+        /// Gives fullPath relative to basePath with OS separators. For example, base "$/P"
+        /// and full "$/P/src/a.cs" give "src/a.cs" on Linux. Only the length of basePath is cut off; the
         /// prefix is never compared, so a fullPath under a different root still loses that many
         /// characters.
         /// </summary>
@@ -102,7 +100,7 @@ namespace Continua.TFS.Common
                 if (!string.IsNullOrEmpty(ret) && ret[0] == '/')
                     ret = ret.Substring(1);
 
-                ret = ret.Replace('/', '\\');
+                ret = ret.Replace('/', Path.DirectorySeparatorChar);
 
                 return ret;
             }
@@ -169,7 +167,7 @@ namespace Continua.TFS.Common
         {
             try
             {
-                using (FileStream stream = Alphaleonis.Win32.Filesystem.File.Open(filePath, FileMode.Create, FileAccess.Write))
+                using (FileStream stream = File.Open(filePath, FileMode.Create, FileAccess.Write))
                 {
                     using (StreamWriter writer = new StreamWriter(stream, Encoding.UTF8))
                     {
@@ -200,12 +198,12 @@ namespace Continua.TFS.Common
             var dictionary = new Dictionary<string, byte[]>();
             
             // Always return an instance, never null
-            if (!Alphaleonis.Win32.Filesystem.File.Exists(filePath))
+            if (!File.Exists(filePath))
                 return dictionary;
 
             try
             {
-                using (FileStream stream = Alphaleonis.Win32.Filesystem.File.OpenRead(filePath))
+                using (FileStream stream = File.OpenRead(filePath))
                 {
                     using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
                     {

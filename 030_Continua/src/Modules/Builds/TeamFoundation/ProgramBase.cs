@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 
-using Alphaleonis.Win32;
-
 using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.VersionControl.Client;
 
