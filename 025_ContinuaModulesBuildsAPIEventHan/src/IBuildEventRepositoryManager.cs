@@ -68,7 +68,7 @@ namespace Continua.Modules.Builds.API.EventHandlers
             TaggingChangesetType changesetToTag,
             Boolean allowTaggingExistingTagChangeset,
             Boolean logBuildMessages,
-            out Result tagUpdated);
+            ref Result tagUpdated);
 
         /// <summary>
         /// Deletes the tag in the repository from the current build.
@@ -82,7 +82,7 @@ namespace Continua.Modules.Builds.API.EventHandlers
         /// <param name="tagDeleted">Whether the tag has been deleted or not</param>
         /// <returns>The changeset the tag was removed from</returns>
         IChangeset DeleteTag(Guid repositoryId, Int32 buildId, string tagName, string tagComment, Boolean logBuildMessages,
-            Boolean name, out Result tagDeleted);
+            Boolean name, ref Result tagDeleted);
 
         /// <summary>
         /// Force update of the repository
@@ -93,6 +93,6 @@ namespace Continua.Modules.Builds.API.EventHandlers
         /// <summary>
         /// Get the test or live Git commit of the repository in Git Commitish (hash @ {timestamp}) format
         /// </summary>
-        string GetGitCommitish(Guid repositoryId, Int32 buildId, ReleaseCommitType commitType, bool logBuildMessages, out Result result);
+        string GetGitCommitish(Guid repositoryId, Int32 buildId, ReleaseCommitType commitType, bool logBuildMessages, ref Result result);
     }
 }

@@ -134,7 +134,7 @@ namespace Continua.Modules.Builds.API.Triggers
         /// Changeset association option.
         /// </summary>
         [PlugInProperty("Trigger", "Associate Changesets",
-            Order = 10, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+            Order = 10, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Associate only the latest changeset from all repositories, or associate all changesets from all repositories that have been committed since the last successful build.",
             IsRequired = true, Default = nameof(BuildChangesetAssociationOptions.Latest))]
         public virtual BuildChangesetAssociationOptions ChangesetAssociation { get; set; }

@@ -10,7 +10,7 @@ using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Utils;
 using JetBrains.Annotations;
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 
 namespace Continua.Modules.Builds.API.Repositories
 {
@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.API.Repositories
                         Order = 999,
                         Description = "Use the executable found by this property collector.",
                         ValueOptionsGetterType = typeof(RepositoryCollectorPropertyValueOptionsGetterType),
-                        Type = PlugInPropertyType.String
+                        Type = PlugInPropertyType.GeneralTextBox
             )]
         public virtual string PropertyNamespace { get; set; }
 

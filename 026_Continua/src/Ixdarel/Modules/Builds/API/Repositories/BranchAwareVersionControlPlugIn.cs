@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Ixdarel.API.PlugIns;
-using Ixdarel.Modules.Builds.API.Repositories;
-using Ixdarel.Shared.Exceptions;
-using Ixdarel.Shared.Extensions;
-using Ixdarel.Shared.Logging;
-using Ixdarel.Modules.Builds.API.Common;
-using Ixdarel.Modules.Builds.Info;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Repositories;
+using Continua.Shared.Exceptions;
+using Continua.Shared.Extensions;
+using Continua.Shared.Logging;
+using Continua.Modules.Builds.API.Common;
+using Continua.Modules.Builds.Info;
 
-namespace Ixdarel.Modules.Builds.API.Repositories
+namespace Continua.Modules.Builds.API.Repositories
 {
     [Serializable]
     public abstract class BranchAwareVersionControlPlugIn : VersionControlPlugIn
@@ -24,7 +24,7 @@ namespace Ixdarel.Modules.Builds.API.Repositories
             "Branches to Monitor",
             Default = "AllBranches",
             Group = "Branches",
-            Type = PlugInPropertyType.YesPromptRestart,
+            Type = PlugInPropertyType.DropdownList,
             RequiresReset = true,
             Protected = "Changing this setting will cause a repository cache reset.",
             Order = 800,
@@ -67,7 +67,7 @@ namespace Ixdarel.Modules.Builds.API.Repositories
         [PlugInProperty("Branches",
             "Use case-sensitive branch matching",
             Default = "False",
-            Type = PlugInPropertyType.BooleanBox,
+            Type = PlugInPropertyType.Boolean,
             RequiresReset = true,
             Group = "Branches",
             Order = 811)]

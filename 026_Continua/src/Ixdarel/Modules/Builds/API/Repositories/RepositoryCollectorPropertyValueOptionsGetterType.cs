@@ -1,8 +1,8 @@
-using Ixdarel.Modules.Builds.API.Repositories;
-using Ixdarel.Modules.Builds.Enums;
-using Ixdarel.Shared.PropertyCollectors;
+using Continua.Modules.Builds.API.Repositories;
+using Continua.Modules.Builds.Enums;
+using Continua.Shared.PropertyCollectors;
 
-namespace Ixdarel.Modules.Builds.API.Repositories
+namespace Continua.Modules.Builds.API.Repositories
 {
     public class RepositoryCollectorPropertyValueOptionsGetterType
     {

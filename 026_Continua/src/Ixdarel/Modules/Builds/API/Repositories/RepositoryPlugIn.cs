@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Xml.Linq;
-using Ixdarel.API.PlugIns;
-using Ixdarel.Shared.Exceptions;
-using Ixdarel.Shared.Extensions;
-using Ixdarel.Shared.PropertyCollectors;
-using Ixdarel.Modules.Builds.API.Common;
+using Continua.API.PlugIns;
+using Continua.Shared.Exceptions;
+using Continua.Shared.Extensions;
+using Continua.Shared.PropertyCollectors;
+using Continua.Modules.Builds.API.Common;
 
-namespace Ixdarel.Modules.Builds.API.Repositories
+namespace Continua.Modules.Builds.API.Repositories
 {
     [Serializable]
     public abstract class RepositoryPlugIn : IPlugIn

@@ -1,12 +1,12 @@
 using System;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
-using Ixdarel.Shared.Exceptions;
+using Continua.Shared.Exceptions;
 
-namespace Ixdarel.Modules.Builds.API.Repositories
+namespace Continua.Modules.Builds.API.Repositories
 {
     [Serializable]
-    public class RepositoryPlugInExecutionException : IxdarelException
+    public class RepositoryPlugInExecutionException : ContinuaException
     {
         public RepositoryPlugInExecutionException() { }
 

@@ -2,15 +2,15 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Ixdarel.Modules.Builds.API.Repositories;
-using Ixdarel.Shared.Exceptions;
+using Continua.Modules.Builds.API.Repositories;
+using Continua.Shared.Exceptions;
 using Microsoft.Win32;
 using Rebex.Net;
-using Ixdarel.Shared.SSH;
-using Ixdarel.Shared.Extensions;
+using Continua.Shared.SSH;
+using Continua.Shared.Extensions;
 using System.Security.Cryptography;
 
-namespace Ixdarel.Modules.Builds.API.Repositories
+namespace Continua.Modules.Builds.API.Repositories
 {
     public sealed class SSHThumbprintAcceptor : IDisposable
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 
-namespace Ixdarel.Modules.Builds.API.Repositories
+namespace Continua.Modules.Builds.API.Repositories
 {
     public class SpecialPlugInProperty
     {

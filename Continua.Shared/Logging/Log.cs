@@ -1,0 +1,40 @@
+using System;
+using System.Diagnostics;
+
+namespace Continua.Shared.Logging
+{
+    /// <summary>
+    /// The program's log. Log.Write is the logger every part writes to.
+    /// </summary>
+    public static class Log
+    {
+        public static Logger Write { get; } = new Logger();
+    }
+
+    /// <summary>
+    /// Writes categorised, formatted lines to the trace listeners the program has set up.
+    /// </summary>
+    public class Logger
+    {
+        public void Debug(string category, string format, params object[] args)
+        {
+            WriteLine("DEBUG", category, format, args);
+        }
+
+        public void Warning(string category, string format, params object[] args)
+        {
+            WriteLine("WARN", category, format, args);
+        }
+
+        public void Error(string category, string format, params object[] args)
+        {
+            WriteLine("ERROR", category, format, args);
+        }
+
+        private static void WriteLine(string level, string category, string format, object[] args)
+        {
+            var message = args == null || args.Length == 0 ? format : string.Format(format, args);
+            Trace.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} [{category}] {message}");
+        }
+    }
+}
