@@ -20,7 +20,7 @@ using Microsoft.IO;
 using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using PluginContracts;
+using QuaveBex.PluginContracts;
 using Serilog;
 using Serilog.Extensions.Logging;
 using Websocket.Client;

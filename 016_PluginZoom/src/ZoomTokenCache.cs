@@ -27,11 +27,12 @@ public class ZoomTokenCache
 {
     private const string CacheFileName = "ZoomAuthCache";
 
-    private const string ServerBaseUrl = "https://services.vendor.example";
+    // The vendor server's address; a setting of the host (or a test) may point it elsewhere.
+    public static string ServerBaseUrl = "https://services.vendor.example";
 
-    private const string TokenEndpoint = "https://services.vendor.example/zoom/oauth/token";
-    private const string RedirectEndpoint = "https://services.vendor.example/zoom/oauth/redirect";
-    private const string UserInfoEndpoint = "https://services.vendor.example/zoom/oauth/me";
+    private static string TokenEndpoint => ServerBaseUrl + "/zoom/oauth/token";
+    private static string RedirectEndpoint => ServerBaseUrl + "/zoom/oauth/redirect";
+    private static string UserInfoEndpoint => ServerBaseUrl + "/zoom/oauth/me";
 
     private const string ZoomClientId = "YOUR_ZOOM_CLIENT_ID";
     private const string ZoomAuthorizeEndpoint = "https://zoom.us/oauth/authorize";

@@ -21,7 +21,8 @@ namespace PluginSmartButton
 
         public PipeServer()
         {
-            var pipeSecurity = new PipeSecurity();
+            // Pipe access rules exist only on Windows; elsewhere the pipe keeps the system's default access.
+            var pipeSecurity = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
 
             // Anyone can connect to the pipe.
             var luxaforClientSID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -35,14 +36,14 @@ namespace PluginSmartButton
             // The user the app is running under.
             var developmentSID = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
 
-            pipeSecurity.AddAccessRule(new PipeAccessRule(luxaforClientSID, PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            pipeSecurity.AddAccessRule(new PipeAccessRule(administratorsSID, PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSecurity.AddAccessRule(new PipeAccessRule(developmentSID, PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSecurity.AddAccessRule(new PipeAccessRule(usersSID, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(luxaforClientSID, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(administratorsSID, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(developmentSID, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(usersSID, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             // Only one server instance is allowed, so a second client cannot connect while one is
             // connected. Commands are newline-terminated text lines read through the StreamReader.
-            _serverStream = NamedPipeServerStreamConstructors.New("SmartToLuxaforPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
+            _serverStream = new NamedPipeServerStream("SmartToLuxaforPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
             _streamReader = new StreamReader(_serverStream);
             _streamWriter = new StreamWriter(_serverStream);
 
@@ -73,10 +74,10 @@ namespace PluginSmartButton
             {
                 var data = await _streamReader.ReadLineAsync();
 
-                // Null means end of stream. The loop then exits once IsConnected reports false.
+                // Null means end of stream, so reading stops.
                 if (data == null)
                 {
-                    continue;
+                    break;
                 }
 
                 await ProcessData(data);

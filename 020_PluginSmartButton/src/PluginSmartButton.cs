@@ -76,7 +76,7 @@ namespace PluginSmartButton
 
         private void OnPipeServerDisconnected(object sender, EventArgs e)
         {
-            AnalyticsClient.Instance.FireAndForgetSendEvent("/general/smart-button", "smart-button-app-connected");
+            AnalyticsClient.Instance.FireAndForgetSendEvent("/general/smart-button", "smart-button-app-disconnected");
 
             if (_panel != null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuaveBex.Devices.SignalBridge.Models;
-using QuaveBex.Extensions;
 
 namespace QuaveBex.Devices.SignalBridge.Helpers;
 

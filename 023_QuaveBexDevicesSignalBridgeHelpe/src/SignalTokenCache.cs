@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using Luxafor.Security.Storage;
-using QuaveBex.Extensions;
 using Newtonsoft.Json;
 
 namespace QuaveBex.Devices.SignalBridge.Helpers;

@@ -25,6 +25,8 @@ namespace PluginWebhook
         private static string lastApiActionId = "";
         private static string lastDeviceId = "";
         private static string lastGeneratedId = "";
+        // The service's address; a setting of the host (or a test) may point it elsewhere.
+        public static string ApiUrl = "https://api.status-light.example";
         private WebhookPanel panel;
         private Color LastSolidColor;
 
@@ -104,7 +106,7 @@ namespace PluginWebhook
             {
                 try
                 {
-                    var response = await httpClient.GetAsync("https://api.status-light.example/webhook/v1/register_user");
+                    var response = await httpClient.GetAsync(ApiUrl + "/webhook/v1/register_user");
                     if ((int)response.StatusCode == 200)
                     {
                         var responseString = await response.Content.ReadAsStringAsync();
@@ -355,7 +357,7 @@ namespace PluginWebhook
                 try
                 {
                     string serial_s = serial.ToString();
-                    var response = await httpClient.GetAsync("https://api.status-light.example/get_status/" + serial_s);
+                    var response = await httpClient.GetAsync(ApiUrl + "/get_status/" + serial_s);
                     // A 404 means the server does not know this id, so the panel shows it as not
                     // connected. A 200 marks it as connected. Any other status leaves
                     // deviceInWebhook null, which the panel receives unchanged. Exceptions are
@@ -389,7 +391,7 @@ namespace PluginWebhook
                             // The timestamp is parsed as UTC with a fixed format. If parsing
                             // fails, the action keeps success = true and is played regardless of
                             // its age.
-                            if (DateTime.TryParseExact(statusJson["created"],
+                            if (DateTime.TryParseExact((string)statusJson["created"],
                                         "yyyy-MM-dd HH:mm:ss",
                                         CultureInfo.InvariantCulture,
                                         DateTimeStyles.AssumeUniversal,

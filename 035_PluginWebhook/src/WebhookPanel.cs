@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using QuaveBex.analytics;
 using QRCoder;
-using QRCoder.Xaml;
 using Newtonsoft.Json;
 
 namespace PluginWebhook

@@ -8,7 +8,6 @@ using System.Net.Http;
 using Newtonsoft.Json;
 using QuaveBex.utils;
 using System.Windows;
-using QuaveBex.Extensions;
 using QuaveBex.analytics;
 using QuaveBex.insights;
 
@@ -23,6 +22,8 @@ namespace PluginZapier
         private static string lastApiActionId = "";
         private static string lastDeviceId = "";
         private static string lastGeneratedId = "";
+        // The service's address; a setting of the host (or a test) may point it elsewhere.
+        public static string ApiUrl = "https://api.statuslight.example";
         private ZapierPanel panel;
         #region Events
         public event EventHandler LightChanged;
@@ -114,7 +115,7 @@ namespace PluginZapier
             {
                 try
                 {
-                    var response = await httpClient.GetAsync(@"https://api.statuslight.example/generate_id");
+                    var response = await httpClient.GetAsync(ApiUrl + "/generate_id");
                     if ((int)response.StatusCode == 200)
                     {
                         var generatedCachedSerial = await response.Content.ReadAsStringAsync();
@@ -371,7 +372,7 @@ namespace PluginZapier
                 try
                 {
                     var serial_s = serial.ToString();
-                    var response = await httpClient.GetAsync($@"https://api.statuslight.example/get_status/{serial_s}");
+                    var response = await httpClient.GetAsync($@"{ApiUrl}/get_status/{serial_s}");
                     // A 404 means the service doesn't know this device. Any status other than 404
                     // or 200 leaves the state unknown (null). In both cases success stays false,
                     // so nothing plays.
@@ -406,7 +407,7 @@ namespace PluginZapier
                             // missing or doesn't parse, the action still plays.
                             if (
                                 DateTime.TryParseExact(
-                                    jObject["created"],
+                                    (string)jObject["created"],
                                     "yyyy-MM-dd HH:mm:ss",
                                     System.Globalization.CultureInfo.InvariantCulture,
                                     System.Globalization.DateTimeStyles.AssumeUniversal,
