@@ -222,8 +222,8 @@ namespace Continua.Shared.DirectoryServices
         }
 
         /// <summary>
-        /// Reads the binary SID layout: byte 0 is the revision, bytes 1 to 6 are the authority,
-        /// byte 7 is the sub-authority count, and each sub-authority is 4 bytes from offset 8. With
+        /// Reads the binary SID layout: byte 0 is the revision, byte 1 is the sub-authority count,
+        /// bytes 2 to 7 are the authority (big-endian), and each sub-authority is 4 bytes from offset 8. With
         /// a count of 2, the sub-authorities are read at offsets 8 and 12. An array shorter than
         /// the count implies throws, which is logged, and the method returns null.
         /// </summary>
@@ -238,21 +238,21 @@ namespace Continua.Shared.DirectoryServices
                 strSid.Append(sidBytes[0].ToString());
                 // Next six bytes are SID authority value.
             
-                if (sidBytes[6] != 0 || sidBytes[5] != 0)
+                if (sidBytes[2] != 0 || sidBytes[3] != 0)
                 {
-                    string temp = string.Format("0x{0:2x}{1:2x}{2:2x}{3:2x}{4:2x}{5:2x}", (Int16)sidBytes[1], (Int16)sidBytes[2], (Int16)sidBytes[3], (Int16)sidBytes[4], (Int16)sidBytes[5], (Int16)sidBytes[6]);
+                    string temp = string.Format("0x{0:x2}{1:x2}{2:x2}{3:x2}{4:x2}{5:x2}", (Int16)sidBytes[2], (Int16)sidBytes[3], (Int16)sidBytes[4], (Int16)sidBytes[5], (Int16)sidBytes[6], (Int16)sidBytes[7]);
                     strSid.Append("-");
                     strSid.Append(temp);
                 }
                 else
                 {
-                    Int64 iVal = (Int32)(sidBytes[1]) + (Int32)(sidBytes[2] << 8) + (Int32)(sidBytes[3] << 16) + (Int32)(sidBytes[4] << 24);
+                    Int64 iVal = (Int64)(sidBytes[7]) + (Int64)(sidBytes[6] << 8) + (Int64)(sidBytes[5] << 16) + ((Int64)sidBytes[4] << 24);
                     strSid.Append("-");
                     strSid.Append(iVal.ToString());
                 }
 
                 // Get sub authority count...
-                int subAuthorityCount = Convert.ToInt32(sidBytes[7]);
+                int subAuthorityCount = Convert.ToInt32(sidBytes[1]);
                 // Loop through Sub Authorities.
                 for (int i = 0; i < subAuthorityCount; i++)
                 {
