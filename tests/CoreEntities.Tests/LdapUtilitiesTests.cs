@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -6,12 +7,31 @@ using Xunit;
 
 namespace CoreEntities.Tests
 {
-    // On Mono, System.DirectoryServices cannot carry LdapUtilities' sign-in and SID look-up (DirectoryEntry.NativeObject
-    // is not implemented, values come back as strings, and only Active Directory takes a "DOMAIN\user" bind name),
-    // so these follow the paths that do run: a directory that cannot be reached gives false or null, never an
-    // exception.
+    // Against Debian's slapd on 127.0.0.1, started by .ci/run with ldap/start-slapd.sh (port LDAP_TEST_PORT, default
+    // 10389) from ldap/test-tree.ldif; System.DirectoryServices is the stand-in in stubs/DirectoryServices. The
+    // domain doubles as the server part of the LDAP path, so the tests' domain is "127.0.0.1:port".
     public class LdapUtilitiesTests
     {
+        private static readonly string Directory = "127.0.0.1:" + (Environment.GetEnvironmentVariable("LDAP_TEST_PORT") ?? "10389");
+
+        [Theory]
+        [InlineData("alice", "Secret-123", true)]
+        [InlineData("alice", "Secret-12", false)]
+        [InlineData("alice", "", false)]
+        public void SigningInTakesOnlyTheAccountsOwnPassword(string userName, string password, bool expected)
+        {
+            Assert.Equal(expected, LdapUtilities.Authenticate(new NetworkCredential(userName, password, Directory)));
+        }
+
+        [Theory]
+        [InlineData("alice", "S-1-5-21-1004336348-1177238915-682003330-1105")]
+        [InlineData("al*", null)]
+        public void TheSidComesForTheAccountNamedAndNoOther(string samAccountName, string expected)
+        {
+            // "al*" must be looked up as that literal name, not as a pattern matching alice.
+            Assert.Equal(expected, LdapUtilities.GetUserSid(Directory + "\\" + samAccountName));
+        }
+
         private static string UnusedLoopbackAddress()
         {
             // A port that was free a moment ago: nothing listens there, so the connection is refused.

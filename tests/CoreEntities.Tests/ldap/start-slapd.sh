@@ -3,13 +3,14 @@
 # Installs slapd and ldap-utils when missing. Port: LDAP_TEST_PORT (default 10389); the server's files go in
 # LDAP_TEST_DIR (default /tmp/continua-slapd); a slapd this script started before is stopped first.
 set -euo pipefail
+export PATH="$PATH:/usr/sbin:/sbin"
 here="$(cd "$(dirname "$0")" && pwd)"
 port="${LDAP_TEST_PORT:-10389}"
 dir="${LDAP_TEST_DIR:-/tmp/continua-slapd}"
 
 missing=()
 for package in slapd ldap-utils; do
-  dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
+  dpkg-query -W -f='${Status}' "$package" 2>/dev/null | grep -q "install ok installed" || missing+=("$package")
 done
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
@@ -32,8 +33,6 @@ pidfile $dir/slapd.pid
 argsfile $dir/slapd.args
 modulepath /usr/lib/ldap
 moduleload back_mdb
-# LDAP://host paths carry no base DN: searches with an empty base start at the test domain.
-defaultsearchbase "dc=continua,dc=test"
 
 database mdb
 suffix "dc=continua,dc=test"
