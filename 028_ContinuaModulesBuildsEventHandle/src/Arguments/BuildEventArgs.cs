@@ -12,8 +12,8 @@ namespace Continua.Modules.Builds.EventHandlers.Arguments
     {
         public BuildEventArgs()
         {
-            // Every event reports Pass unless a constructor is given an explicit result.
-            CurrentResult = Enums.Result.Pass;
+            // Every event reports Success unless a constructor is given an explicit result.
+            CurrentResult = Enums.Result.Success;
         }
 
         public BuildEventArgs(int buildId) : this()

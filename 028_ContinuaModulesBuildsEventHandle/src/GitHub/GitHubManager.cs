@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 using Continua.Modules.Builds.API.EventHandlers.Context;
 using Continua.Stepping.Common;
 using Continua.Modules.Builds.Enums;
@@ -106,7 +106,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
             // an earlier release in place for later uploads or asset listing.
             _releaseId = string.Empty;
 
-            if (operation != GitHubReleaseOperationType.CreateRelease)
+            if (operation != GitHubReleaseOperationType.CreateNewRelease)
             {
                 // Every operation except create has to address an existing release, so its id is
                 // looked up by tag first. Null (not found or error) and empty are both treated as
@@ -120,7 +120,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                     // A missing release counts as success when warnOnlyForMissingReleaseErrors is
                     // set, so a delete or update of a release that does not exist need not fail
                     // the build.
-                    return warnOnlyForMissingReleaseErrors ? Result.Success : Result.Failed;
+                    return warnOnlyForMissingReleaseErrors ? Result.Success : Result.Failure;
                 }
             }
 
@@ -133,7 +133,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
 
             switch (operation)
             {
-                case GitHubReleaseOperationType.CreateRelease:
+                case GitHubReleaseOperationType.CreateNewRelease:
                     resource = "/repos/" + _owner + "/" + _repositoryName + "/releases";
                     method = Method.POST;
                     operationBegin = "Creating release";
@@ -141,7 +141,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                     expectedCreationCode = HttpStatusCode.Created;
                     break;
 
-                case GitHubReleaseOperationType.UpdateRelease:
+                case GitHubReleaseOperationType.EditExistingRelease:
                     resource = "/repos/" + _owner + "/" + _repositoryName + "/releases/" + _releaseId;
                     method = Method.PATCH;
                     operationBegin = "Updating release " + _releaseId;
@@ -149,7 +149,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                     expectedCreationCode = HttpStatusCode.OK;
                     break;
 
-                case GitHubReleaseOperationType.DeleteRelease:
+                case GitHubReleaseOperationType.DeleteExistingRelease:
                     resource = "/repos/" + _owner + "/" + _repositoryName + "/releases/" + _releaseId;
                     method = Method.DELETE;
                     operationBegin = "Deleting release " + _releaseId;
@@ -168,12 +168,12 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 SendLogMessage(new Message(MessageStatusType.Information, "Repository : " + _repositoryName, true));
                 SendLogMessage(new Message(MessageStatusType.Information, "TagName : " + tagName, true));
 
-                if (operation != GitHubReleaseOperationType.CreateRelease)
+                if (operation != GitHubReleaseOperationType.CreateNewRelease)
                 {
                     SendLogMessage(new Message(MessageStatusType.Information, "Id : " + _releaseId, true));
                 }
 
-                if (operation != GitHubReleaseOperationType.DeleteRelease)
+                if (operation != GitHubReleaseOperationType.DeleteExistingRelease)
                 {
                     SendLogMessage(new Message(MessageStatusType.Information, "Commit : " + commit, true));
                     SendLogMessage(new Message(MessageStatusType.Information, "Name : " + releaseName, true));
@@ -197,11 +197,11 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 request.RequestFormat = DataFormat.Json;
                 request.Method = method;
 
-                if (operation != GitHubReleaseOperationType.DeleteRelease)
+                if (operation != GitHubReleaseOperationType.DeleteExistingRelease)
                 {
                     // The property names follow the JSON field names the releases endpoint
                     // expects, so renaming them changes the request body.
-                    var body = new { tag_name = tagName, commitish = commit, name = releaseName, body = description, draft = isDraft, prerelease = isPrerelease };
+                    var body = new { tag_name = tagName, target_commitish = commit, name = releaseName, body = description, draft = isDraft, prerelease = isPrerelease };
                     request.AddJsonBody(body);
                 }
 
@@ -230,13 +230,13 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                     SendLogMessage(new Message(MessageStatusType.Error, msg, true));
                     Log.Write.Debug("GitHub Release", "Error: " + msg);
 
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 // Delete returns 204 with no body, so parsing is skipped. For create and update,
                 // the response's upload_url and id replace the stored values that the later asset
                 // calls use.
-                if (operation != GitHubReleaseOperationType.DeleteRelease)
+                if (operation != GitHubReleaseOperationType.DeleteExistingRelease)
                 {
                     // JObject.Parse throws on an empty or non-object body. The catch below then
                     // reports the operation as failed even though the server has already accepted
@@ -272,15 +272,15 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 string msg = string.Empty;
 
                 switch (operation) {
-                    case GitHubReleaseOperationType.CreateRelease:
+                    case GitHubReleaseOperationType.CreateNewRelease:
                         msg = "Error creating new release using GitHub API at " + _gitHubUrl + ". Message: " + ex.Message;
                         break;
 
-                    case GitHubReleaseOperationType.UpdateRelease:
+                    case GitHubReleaseOperationType.EditExistingRelease:
                         msg = "Error updating release using GitHub API at " + _gitHubUrl + ". Message: " + ex.Message;
                         break;
 
-                    case GitHubReleaseOperationType.DeleteRelease:
+                    case GitHubReleaseOperationType.DeleteExistingRelease:
                         msg = "Error deleting release using GitHub API at " + _gitHubUrl + ". Message: " + ex.Message;
                         break;
                 }
@@ -295,7 +295,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 SendLogMessage(new MessageGroup(MessageGroupType.Finish, success ? MessageStatusType.Success : MessageStatusType.Error));
             }
 
-            return Result.Failed;
+            return Result.Failure;
         }
 
         /// <summary>
@@ -431,13 +431,13 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 if (string.IsNullOrEmpty(_releaseId))
                 {
                     SendLogMessage(new Message(MessageStatusType.Error, "No release id was found in the response from GitHub", true));
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 if (string.IsNullOrWhiteSpace(_gitHubUploadUrl))
                 {
                     SendLogMessage(new Message(MessageStatusType.Error, "No upload url was found in the response from GitHub", true));
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 Uri uploadUri;
@@ -446,7 +446,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 {
                     string msg = "The GitHub upload url " + _gitHubUploadUrl + " is not a valid url!";
                     SendLogMessage(new Message(MessageStatusType.Error, msg, true));
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 string baseUploadURL = uploadUri.GetLeftPart(UriPartial.Authority);
@@ -456,7 +456,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 {
                     string msg = "The GitHub upload url " + _gitHubUploadUrl + " is not a valid url!";
                     SendLogMessage(new Message(MessageStatusType.Error, msg, true));
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 // This changes the shared client for good. Any call made after an upload (deleting
@@ -537,7 +537,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
 
                     SendLogMessage(new Message(MessageStatusType.Error, msg, true));
                     Log.Write.Debug("GitHub Release", "Error: " + msg);
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 // The later arguments appear to be format arguments for the message text, unlike
@@ -560,7 +560,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 SendLogMessage(new MessageGroup(MessageGroupType.Finish, success ? MessageStatusType.Success : MessageStatusType.Error));
             }
 
-            return Result.Failed;
+            return Result.Failure;
         }
 
         /// <summary>
@@ -611,7 +611,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
 
                     SendLogMessage(new Message(MessageStatusType.Error, msg, true));
                     Log.Write.Debug("GitHub Release", "Error: " + msg);
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 SendLogMessage(new Message(MessageStatusType.Success, "Tag {0} deleted.", tagName));
@@ -632,7 +632,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 SendLogMessage(new MessageGroup(MessageGroupType.Finish, success ? MessageStatusType.Success : MessageStatusType.Error));
             }
 
-            return Result.Failed;
+            return Result.Failure;
         }
 
         /// <summary>
@@ -657,7 +657,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
 
                 // The extension is lower-cased so the MIME lookup does not depend on case.
                 string mimeType = MimeType.GetByExtension(FileUtilities.GetExtension(artifactFile).ToLower());
-                long fileSize = File.GetSize(artifactFile);
+                long fileSize = new FileInfo(artifactFile).Length;
                 // The whole file is read into memory, so very large artifacts need memory of the
                 // same size.
                 byte[] objUploadFile = File.ReadAllBytes(artifactFile);

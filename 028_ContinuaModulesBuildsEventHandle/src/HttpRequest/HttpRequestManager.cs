@@ -6,7 +6,7 @@ using System.Net;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 using Continua.Modules.Builds.API.EventHandlers.Context;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.EventHandlers.PlugIns;
@@ -122,7 +122,7 @@ namespace Continua.Modules.Builds.EventHandlers.HttpRequest
             // must be set just before the successful return.
             var success = false;
 
-            SendLogMessage(new MessageGroup(MessageGroupType.Running, MessageStatusType.Information, "Making HTTP request"));
+            SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Information, "Making HTTP request"));
 
             try
             {
@@ -303,7 +303,7 @@ namespace Continua.Modules.Builds.EventHandlers.HttpRequest
             {
                 // Closes the "Making HTTP request" group on every path, including early returns
                 // and exceptions, so the log grouping always stays balanced.
-                SendLogMessage(new MessageGroup(MessageGroupType.Ended, success ? MessageStatusType.Success : MessageStatusType.Error, string.Empty));
+                SendLogMessage(new MessageGroup(MessageGroupType.Finish, success ? MessageStatusType.Success : MessageStatusType.Error, string.Empty));
             }
 
             return Result.Error;

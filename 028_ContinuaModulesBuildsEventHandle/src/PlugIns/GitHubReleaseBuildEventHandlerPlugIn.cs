@@ -39,7 +39,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             // the last changeset of the build.
             Commit = ReleaseCommitType.LastChangesetInBuild;
             Operation = GitHubReleaseOperationType.CreateNewRelease;
-            BuildStatus = BuildEventStatusType.All;
+            BuildStatus = BuildEventStatusType.Any;
             Enabled = false;
         }
 
@@ -118,7 +118,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 !BuildEvent.HasStatus ? "Any build status" :
                 BuildStatus switch
                 {
-                    BuildEventStatusType.All     => "Any build status",
+                    BuildEventStatusType.Any     => "Any build status",
                     BuildEventStatusType.Failure => "Runs when build status indicates failure",
                     _ => "Runs when build status indicates success"
                 };
@@ -133,11 +133,11 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         #region Build Event Handler Methods
 
         /// <inhertidoc/>
-        [PlugInProperty("When To Run", "Build Event", "When To Run", Type = PlugInPropertyType.ListValue, Default = "11", ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
+        [PlugInProperty("When To Run", "Build Event", "When To Run", Type = PlugInPropertyType.DropdownList, Default = "11", ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
         public override BuildEventType BuildEvent { get; set; }
 
         /// <inhertidoc/>
-        [PlugInProperty("When To Run", "Build Status", "When To Run", Type = PlugInPropertyType.ListValue, Default = "Successful", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("When To Run", "Build Status", "When To Run", Type = PlugInPropertyType.DropdownList, Default = "Successful", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.Contains, nameof(BuildEventType.HasStatus), UseTag = true)]
         public override BuildEventStatusType BuildStatus { get; set; }
 
@@ -146,21 +146,21 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// Leave default unless using GitHub enterprise
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("GitHub", "GitHub API URL", Type = PlugInPropertyType.String, Expandable = true, Validation = PluginValidationType.Required, Description = "GitHub API URL, leave default unless using GitHub Enterprise.", Default = "https://api.github.com", PlaceHolderText = "https://api.github.com")]
+        [PlugInProperty("GitHub", "GitHub API URL", Type = PlugInPropertyType.GeneralTextBox, Expandable = true, Validation = PluginValidationType.Required, Description = "GitHub API URL, leave default unless using GitHub Enterprise.", Default = "https://api.github.com", PlaceHolderText = "https://api.github.com")]
         public string GitHubUrl { get; set; }
 
         /// <summary>
         /// Gets or sets the GitHub username
         /// </summary>
         [DataMember(Order = 2)]
-        [PlugInProperty("GitHub", "GitHub Username", Type = PlugInPropertyType.String, IsUserNameField = true, Expandable = true)]
+        [PlugInProperty("GitHub", "GitHub Username", Type = PlugInPropertyType.GeneralTextBox, IsUserNameField = true, Expandable = true)]
         public string UserName { get; set; }
 
         /// <summary>
         /// Gets or sets the GitHub password
         /// </summary>
         [DataMember(Order = 3)]
-        [PlugInProperty("GitHub", "GitHub Password", Type = PlugInPropertyType.Protected, Expandable = true, HasAssociatedUserNameField = true, Description = "Specify username/password or access token.")]
+        [PlugInProperty("GitHub", "GitHub Password", Type = PlugInPropertyType.Password, Expandable = true, HasAssociatedUserNameField = true, Description = "Specify username/password or access token.")]
         public string Password { get; set; }
 
         /// <summary>
@@ -168,14 +168,14 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// https://github.com/settings/tokens
         /// </summary>
         [DataMember(Order = 4)]
-        [PlugInProperty("GitHub", "GitHub Access Token", Type = PlugInPropertyType.Protected, HasAssociatedUserNameField = true, Expandable = true)]
+        [PlugInProperty("GitHub", "GitHub Access Token", Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true, Expandable = true)]
         public string AccessToken { get; set; }
 
         /// <summary>
         /// Gets or sets the repository id to respond to for triggering the event handler
         /// </summary>
         [DataMember(Order = 5)]
-        [PlugInProperty("Release", "Repository", Type = PlugInPropertyType.ListValue, IsRequired = true, 
+        [PlugInProperty("Release", "Repository", Type = PlugInPropertyType.DropdownList, IsRequired = true, 
             ValueOptionsGetterType = typeof(RepositoryPropertyValueOptionsGetterType), 
             ValueOptionsGetterTagFilter = "RemoteGit", ValueOptionsGetterBlankSelectionText = "")]
         public virtual Guid RepositoryId { get; set; }
@@ -184,14 +184,14 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// Gets or sets the release operation to perform
         /// </summary>
         [DataMember(Order = 6)]
-        [PlugInProperty("Release", "Operation", Type = PlugInPropertyType.ListValue, Default = "CreateNewRelease", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Release", "Operation", Type = PlugInPropertyType.DropdownList, Default = "CreateNewRelease", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public virtual GitHubReleaseOperationType Operation { get; set; }
 
         /// <summary>
         /// Gets or sets the tag name to use on the release
         /// </summary>
         [DataMember(Order = 7)]
-        [PlugInProperty("Release", "Tag Name", Type = PlugInPropertyType.String, PlaceHolderText = "$Build.Version$", IsRequired = true, Expandable = true, 
+        [PlugInProperty("Release", "Tag Name", Type = PlugInPropertyType.GeneralTextBox, PlaceHolderText = "$Build.Version$", IsRequired = true, Expandable = true, 
             Group = "Release Details", MaxLength = 256)]
         public virtual string TagName { get; set; }
 
@@ -201,7 +201,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [DataMember(Order = 8)]
         [PlugInProperty("Release", "Delete Release Tag", Type = PlugInPropertyType.Boolean, PlaceHolderText = "$Build.Version$", Expandable = true,
                Group = "Release Details", MaxLength = 256)]
-        [VisibilityRule("Operation", PlugInRuleOperator.EqualTo, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.Equal, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
         public virtual bool DeleteTag { get; set; }
         
         /// <summary>
@@ -211,37 +211,37 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// or on a specific branch or changeset commit hash
         /// </summary>
         [DataMember(Order = 9)]
-        [PlugInProperty("Release", "Target Commit", Type = PlugInPropertyType.ListValue, Description = "The new release can be applied to the first or last changeset, or head of the branch, associated with the build. You can also specify the branch name or commit hash.", 
+        [PlugInProperty("Release", "Target Commit", Type = PlugInPropertyType.DropdownList, Description = "The new release can be applied to the first or last changeset, or head of the branch, associated with the build. You can also specify the branch name or commit hash.", 
             Default = nameof(ReleaseCommitType.BranchAssociatedWithBuild), Group = "Release Details",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Operation", PlugInRuleOperator.EqualTo, nameof(GitHubReleaseOperationType.CreateNewRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.Equal, nameof(GitHubReleaseOperationType.CreateNewRelease))]
         public virtual ReleaseCommitType Commit { get; set; }
 
         /// <summary>
         /// Gets or sets the specific commit hash or branch name to use when Commit = SpecificBranchOrCommit
         /// </summary>
         [DataMember(Order = 10)]
-        [PlugInProperty("Release", "Specific Commit Hash or Branch Name", Type = PlugInPropertyType.String, Expandable = true, Group = "Release Details",
+        [PlugInProperty("Release", "Specific Commit Hash or Branch Name", Type = PlugInPropertyType.GeneralTextBox, Expandable = true, Group = "Release Details",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Operation", PlugInRuleOperator.EqualTo, nameof(GitHubReleaseOperationType.CreateNewRelease))]
-        [VisibilityRule("Commit", PlugInRuleOperator.EqualTo, nameof(ReleaseCommitType.SpecificBranchOrCommit))]
+        [VisibilityRule("Operation", PlugInRuleOperator.Equal, nameof(GitHubReleaseOperationType.CreateNewRelease))]
+        [VisibilityRule("Commit", PlugInRuleOperator.Equal, nameof(ReleaseCommitType.SpecificBranchOrCommit))]
         public virtual string SpecificCommit { get; set; }
 
         /// <summary>
         /// Gets or sets the release name
         /// </summary>
         [DataMember(Order = 11)]
-        [PlugInProperty("Release", "Release Name", Type = PlugInPropertyType.String, PlaceHolderText = "$Build.Version$", Expandable = true, Group = "Release Details",
+        [PlugInProperty("Release", "Release Name", Type = PlugInPropertyType.GeneralTextBox, PlaceHolderText = "$Build.Version$", Expandable = true, Group = "Release Details",
             MaxLength = 256)]
-        [VisibilityRule("Operation", PlugInRuleOperator.NotEqualTo, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.NotEqual, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
         public virtual string ReleaseName { get; set; }
         
         /// <summary>
         /// Gets or sets the release description
         /// </summary>
         [DataMember(Order = 12)]
-        [PlugInProperty("Release", "Description", Type = PlugInPropertyType.MultiLineString, IsRequired = false, Expandable = true, Group = "Release Details", MaxLength = 10240)]
-        [VisibilityRule("Operation", PlugInRuleOperator.NotEqualTo, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
+        [PlugInProperty("Release", "Description", Type = PlugInPropertyType.TextArea, IsRequired = false, Expandable = true, Group = "Release Details", MaxLength = 10240)]
+        [VisibilityRule("Operation", PlugInRuleOperator.NotEqual, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
         public virtual string[] Description { get; set; }
         
         /// <summary>
@@ -249,7 +249,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// </summary>
         [DataMember(Order = 13)]
         [PlugInProperty("Release", "Draft", Type = PlugInPropertyType.Boolean, Group = "Release Details")]
-        [VisibilityRule("Operation", PlugInRuleOperator.NotEqualTo, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.NotEqual, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
         public virtual bool IsDraft { get; set; }
 
         /// <summary>
@@ -257,17 +257,17 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// </summary>
         [DataMember(Order = 14)]
         [PlugInProperty("Release", "Pre-release", Type = PlugInPropertyType.Boolean, Group = "Release Details")]
-        [VisibilityRule("Operation", PlugInRuleOperator.NotEqualTo, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.NotEqual, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
         public virtual bool IsPrerelease { get; set; }
 
         /// <summary>
         /// Gets or sets the files to upload similar to the way NuGet artifact patters work to specify files from the source paths directory
         /// </summary>
         [DataMember(Order = 15)]
-        [PlugInProperty("Release", "Artifacts To Upload", Type = PlugInPropertyType.MultiLineString, IsRequired = false, Expandable = true, Patternable = true, Group = "Assets", 
+        [PlugInProperty("Release", "Artifacts To Upload", Type = PlugInPropertyType.TextArea, IsRequired = false, Expandable = true, Patternable = true, Group = "Assets", 
             Size = 8, Description = "A list of build artifacts files to upload as release assets.", 
             MaxLength = 10240)]
-        [VisibilityRule("Operation", PlugInRuleOperator.NotEqualTo, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.NotEqual, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
         public virtual string[] ArtifactsToUpload { get; set; }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// </summary>
         [DataMember(Order = 16)]
         [PlugInProperty("Release", "Delete and replace any existing release assets with the same name", Group = "Assets", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("Operation", PlugInRuleOperator.EqualTo, nameof(GitHubReleaseOperationType.EditExistingRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.Equal, nameof(GitHubReleaseOperationType.EditExistingRelease))]
         public bool OverwriteExistingAssets { get; set; }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// </summary>
         [DataMember(Order = 18)]
         [PlugInProperty("Behaviour", "Ignore errors uploading artifacts. Log warning only", "Options", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("Operation", PlugInRuleOperator.NotEqualTo, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.NotEqual, nameof(GitHubReleaseOperationType.DeleteExistingRelease))]
         public bool WarnOnlyForUploadErrors { get; set; }
         
         /// <summary>
@@ -300,7 +300,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// </summary>
         [DataMember(Order = 19)]
         [PlugInProperty("Behaviour", "Ignore errors if existing release is not found when deleting or updating. Log warning only", "Options", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("Operation", PlugInRuleOperator.NotEqualTo, nameof(GitHubReleaseOperationType.CreateNewRelease))]
+        [VisibilityRule("Operation", PlugInRuleOperator.NotEqual, nameof(GitHubReleaseOperationType.CreateNewRelease))]
         public bool WarnOnlyForMissingReleaseErrors { get; set; }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// (requires that WaitForResult=true)
         /// </summary>
         [DataMember(Order = 20)]
-        [VisibilityRule("WaitForResult", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equal, "true")]
         [PlugInProperty("Behaviour", "Fail build on error", "Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         public override bool FailBuildOnError { get; set; }
 
@@ -317,7 +317,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// the subscribers do not do their own logging. Requires WaitForResult = true
         /// </summary>
         [DataMember(Order = 21)]
-        [VisibilityRule("WaitForResult", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equal, "true")]
         [PlugInProperty("Behaviour", "Log messages", "Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         public override bool LogBuildMessages { get; set; }
 
@@ -510,7 +510,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                             // GetGitCommitish reports failure through the ref result; a failure
                             // here ends the run and only fails the build when FailBuildOnError is
                             // set.
-                            if(result == Result.Failed)
+                            if(result == Result.Failure)
                             {
                                 return FailBuildOnError ? Result.SetBuildStatusToFail : Result.Success;
                             }
@@ -541,7 +541,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                         context.SendLogMessage(new Message(MessageStatusType.Error, $"The GitHub API Url '{GitHubUrl}' is invalid", true));
                     }
 
-                    return Result.Failed;
+                    return Result.Failure;
                 }
 
                 // WarnOnlyForMissingReleaseErrors lets edit and delete treat a missing release as
@@ -552,7 +552,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     return Result.StopRequested;
                 }
 
-                if (result == Result.Failed)
+                if (result == Result.Failure)
                 {
                     return FailBuildOnError ? Result.SetBuildStatusToFail : Result.Success;
                 }
@@ -580,7 +580,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     return Result.StopRequested;
                 }
 
-                if (result == Result.Failed)
+                if (result == Result.Failure)
                 {
                     return FailBuildOnError ? Result.SetBuildStatusToFail : Result.Success;
                 }

@@ -146,7 +146,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 if (stageEventArgs == null)
                 {
                     if (LogBuildMessages)
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, "No stage arguments were provided when running a GitHub status event handler for a stage event"));
+                        context.SendLogMessage(new Message(MessageStatusType.Failure, "No stage arguments were provided when running a GitHub status event handler for a stage event"));
                     return Result.Failure;
                 }
 
@@ -184,7 +184,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 if (buildEventType == BuildEventType.OnStageCompleted && stageEventArgs == null)
                 {
                     if (LogBuildMessages)
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, "No stage arguments were provided when running a GitHub status event handler for a stage event"));
+                        context.SendLogMessage(new Message(MessageStatusType.Failure, "No stage arguments were provided when running a GitHub status event handler for a stage event"));
                     return Result.Failure;
                 }
 
@@ -222,7 +222,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             else
             {
                 if (LogBuildMessages)
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, "The current build event '{0}' is not supported by the Update GitHub Status handler", ((IEnumeration)buildEventType).DisplayName));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, "The current build event '{0}' is not supported by the Update GitHub Status handler", ((IEnumeration)buildEventType).DisplayName));
                 return Result.Failure;
             }
 
@@ -252,8 +252,8 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                             MessageStatusType.Warning,
                             "Skipping posting a status of '{0}' in the '{1}' event as status was not previously set to Pending", StringEnum.GetStringValue(status),
                             ((IEnumeration)buildEventType).Name));
-                    return Result.Success;
                 }
+                return Result.Success;
             }
 
             if (Execute(context, commentLines, status, buildEventArgs.BuildId))
@@ -294,7 +294,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 {
                     message = "You must provide both a username and password, or an access token to post status information to GitHub";
                     if (LogBuildMessages)
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, message));
+                        context.SendLogMessage(new Message(MessageStatusType.Failure, message));
                     Log.Write.Debug("GitHub Status", $"Error: {message}");
                     return false;
                 }
@@ -311,7 +311,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 message = $"Error expanding Repositories field '{Repositories}'. Message: {ex.Message}";
                 if (LogBuildMessages)
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, message));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, message));
                 Log.Write.Debug("GitHub Status", $"Error: {message}");
                 return false;
             }
@@ -320,7 +320,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 message = "No repositories were specified";
                 if (LogBuildMessages)
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, message));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, message));
                 Log.Write.Debug("GitHub Status", $"Error: {message}");
                 return false;
             }
@@ -352,7 +352,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 message = "No enabled GitHub repositories were found associated with this build";
                 if (LogBuildMessages)
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, message));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, message));
                 Log.Write.Debug("GitHub Status", $"Error: {message}");
                 return false;
             }
@@ -482,7 +482,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 {
                     errorMessage = $"The repository url '{repoUrl}' for repository '{repo.Name}' is not a valid GitHub url";
                     if (LogBuildMessages)
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, errorMessage));
+                        context.SendLogMessage(new Message(MessageStatusType.Failure, errorMessage));
                     Log.Write.Debug("GitHub Status", $"Error: {errorMessage}");
                     return false;
                 }
@@ -494,7 +494,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 errorMessage = $"Error in repository url, possibly not GitHub? Details: {ex.Message}";
                 if (LogBuildMessages)
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, errorMessage));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, errorMessage));
                 Log.Write.Debug("GitHub Status", $"Error: {errorMessage}");
                 return false;
             }
@@ -524,7 +524,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     {
                         errorMessage = $"An error occurred while getting the revision for a pull request: {getCommitMessage}";
                         if (LogBuildMessages)
-                            context.SendLogMessage(new Message(MessageStatusType.Failed, errorMessage));
+                            context.SendLogMessage(new Message(MessageStatusType.Failure, errorMessage));
                         Log.Write.Debug("GitHub Status", $"Error: {errorMessage}");
                         return false;
                     }
@@ -605,7 +605,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             if (string.IsNullOrWhiteSpace(GitHubUrl) || !Uri.TryCreate(GitHubUrl.Trim(), UriKind.Absolute, out Uri apiBaseUri))
             {
                 if (LogBuildMessages)
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, $"The GitHub API Url '{GitHubUrl}' is invalid"));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, $"The GitHub API Url '{GitHubUrl}' is invalid"));
                 return false;
             }
 
@@ -623,7 +623,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
             apiRequest.Resource = $"/repos/{owner}/{repo}/statuses/{commit}";
 
-            var statusGroup = new MessageGroup(MessageGroupType.Open, MessageStatusType.Log, "Updating status");
+            var statusGroup = new MessageGroup(MessageGroupType.Start, MessageStatusType.Log, "Updating status");
             var statusGroupSucceeded = false;
 
             // The group is always opened, but it is closed in the finally block only when logging
@@ -674,21 +674,21 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                             errorMessage += " This may be because your server allows weak cryptographic standards. You can restrict cryptographic standards by setting the Continua.Service.SecurityProtocolType app setting in the server configuration file to Tls|Tls11|Tls12";
                         }
                     }
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, errorMessage));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, errorMessage));
                     Log.Write.Debug("GitHub Status", $"Error: {errorMessage}");
                     return false;
                 }
                 else
                 {
                     if (LogBuildMessages)
-                        context.SendLogMessage(new Message(MessageStatusType.Passed, "Status updated OK."));
+                        context.SendLogMessage(new Message(MessageStatusType.Success, "Status updated OK."));
                     statusGroupSucceeded = true;
                 }
             }
             catch (Exception ex)
             {
                 var errorMessage = $"Error posting status update to GitHub API at {GitHubUrl}. Message: {ex.Message}";
-                context.SendLogMessage(new Message(MessageStatusType.Failed, errorMessage));
+                context.SendLogMessage(new Message(MessageStatusType.Failure, errorMessage));
                 Log.Write.Debug("GitHub Status", $"Error: {errorMessage}");
                 return false;
             }
@@ -696,7 +696,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 // The group is shown as passed only if the post returned 201.
                 if (LogBuildMessages)
-                    context.SendLogMessage(new MessageGroup(MessageGroupType.Close, statusGroupSucceeded ? MessageStatusType.Passed : MessageStatusType.Failed, string.Empty));
+                    context.SendLogMessage(new MessageGroup(MessageGroupType.Finish, statusGroupSucceeded ? MessageStatusType.Success : MessageStatusType.Failure, string.Empty));
             }
 
             return true;
@@ -709,7 +709,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "GitHub",
             "GitHub API URL",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.GeneralTextBox,
             Expandable = true,
             Validation = PluginValidationType.Url,
             Description = "GitHub API URL, leave default unless using GitHub Enterprise.",
@@ -721,7 +721,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "GitHub",
             "Username",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.GeneralTextBox,
             Expandable = true,
             IsUserNameField = true,
             Description = "GitHub Username")]
@@ -731,7 +731,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "GitHub",
             "Password",
-            Type = PlugInPropertyType.EncryptedString,
+            Type = PlugInPropertyType.Password,
             HasAssociatedUserNameField = true,
             Expandable = true,
             Description = "GitHub Password - specify username/password or Access Token.")]
@@ -741,7 +741,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "GitHub",
             "Access Token",
-            Type = PlugInPropertyType.EncryptedString,
+            Type = PlugInPropertyType.Password,
             Expandable = true,
             HasAssociatedUserNameField = true,
             Description = "GitHub API access token.")]
@@ -752,7 +752,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "GitHub",
             "Pending Comment",
             "Comments",
-            Type = PlugInPropertyType.MultiLineString,
+            Type = PlugInPropertyType.TextArea,
             Expandable = true,
             IsRequired = true,
             Description = "Note, Max 140 characters will be used.",
@@ -764,7 +764,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "GitHub",
             "Failure Comment",
             "Comments",
-            Type = PlugInPropertyType.MultiLineString,
+            Type = PlugInPropertyType.TextArea,
             Expandable = true,
             IsRequired = true,
             Description = "Note, Max 140 characters will be used.",
@@ -776,7 +776,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "GitHub",
             "Success Comment",
             "Comments",
-            Type = PlugInPropertyType.MultiLineString,
+            Type = PlugInPropertyType.TextArea,
             Expandable = true,
             IsRequired = true,
             Description = "Note, Max 140 characters will be used.",
@@ -787,7 +787,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "GitHub",
             "Repositories",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.GeneralTextBox,
             Expandable = true,
             IsRequired = true,
             Description = "The Continua Repository names to apply this status to (separated by commas).")]
@@ -797,7 +797,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "Behaviour",
             "Context",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.GeneralTextBox,
             IsRequired = false,
             Expandable = true,
             PlaceHolderText = "$Configuration.Name$",
@@ -810,29 +810,29 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "GitHub",
             "Wait for results",
             "Options",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "True"
             )]
         public override bool WaitForResult { get; set; }
 
         [DataMember(Order = 14)]
-        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equal, "true")]
         [PlugInProperty(
             "Behaviour",
             "Fail build on error",
             "Options" ,
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "False"
             )]
         public override bool FailBuildOnError { get; set; }
 
         [DataMember(Order = 15)]
-        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equal, "true")]
         [PlugInProperty(
             "Behaviour",
             "Log build messages",
             "Options",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "True"
             )]
         public override bool LogBuildMessages { get; set; }
@@ -842,7 +842,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "Start Stage",
             "When To Run",
             Description = "Post Pending status at the start of this stage.",
-            Type = PlugInPropertyType.StringWithValueOptions,
+            Type = PlugInPropertyType.DropdownList,
             ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType),
             ValueOptionsGetterBlankSelectionText = "(first stage)"
             )]
@@ -853,7 +853,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "End Stage",
             "When To Run",
             Description = "Post Success or Failure status at the end of this stage.",
-            Type = PlugInPropertyType.StringWithValueOptions,
+            Type = PlugInPropertyType.DropdownList,
             ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType),
             ValueOptionsGetterBlankSelectionText = "(last stage)"
             )]
@@ -864,7 +864,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "Complete on waiting promotion",
             "When To Run",
             Description = "Post Success or Failure status if any stage is waiting promotion.",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "True"
             )]
         public virtual bool CompleteOnWaitingPromotion { get; set; }

@@ -9,6 +9,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
     using API.EventHandlers.Context;
     using Continua.API.PlugIns;
     using Enums;
+    using Continua.Modules.Builds.Enums;
     using HttpRequest;
     using RestSharp;
     using RestSharp.Authenticators;
@@ -117,15 +118,15 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual string Resource { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("HTTP", "Method", Type = PlugInPropertyType.DropDown, Order = 3, IsRequired = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("HTTP", "Method", Type = PlugInPropertyType.DropdownList, Order = 3, IsRequired = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public virtual SupportedHttpMethods Method { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("HTTP", "Data Format", Type = PlugInPropertyType.DropDown, Order = 4, IsRequired = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("HTTP", "Data Format", Type = PlugInPropertyType.DropdownList, Order = 4, IsRequired = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public virtual DataFormat DataFormat { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Authentication", "Authentication Type", Default = "None", Order = 5, Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Authentication", "Authentication Type", Default = "None", Order = 5, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public HttpAuthenticationType AuthenticationType { get; set; }
 
         [DataMember(Order = 6)]
@@ -134,7 +135,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public bool UseDefaultCredentials { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty("Authentication", "Authentication Parameters Type", Default = "Header", Group = "Authentication", Order = 10, Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Authentication", "Authentication Parameters Type", Default = "Header", Group = "Authentication", Order = 10, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("AuthenticationType", PlugInRuleOperator.IsContained, "AccessTokenAsParameter,CredentialsAsParameters")]
         public AuthenticationParameterTypes AuthenticationParametersType { get; set; }
 
@@ -171,7 +172,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public string AccessToken { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Request", "Request Body", Group = "Body", Type = PlugInPropertyType.MultiLineText, Order = 20, IsRequired = false, Expandable = true, Size = 20, FullWidth = true, MaxLength = 10 * 1024)]
+        [PlugInProperty("Request", "Request Body", Group = "Body", Type = PlugInPropertyType.TextArea, Order = 20, IsRequired = false, Expandable = true, Size = 20, FullWidth = true, MaxLength = 10 * 1024)]
         [VisibilityRule("Method", PlugInRuleOperator.NotEqual, "DELETE")]
         public virtual string[] RequestBody { get; set; }
 
@@ -181,7 +182,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual bool EscapeBodyExpressions { get; set; }
 
         [DataMember(Order = 25)]
-        [PlugInProperty("Request", "File(s) To Upload", Description = "Enter one file per line in the format <b>FilePath</b>[<b>|ParameterName|ContentType</b>]. As indicated by the square brackets, <i>ParameterName</i> and <i>ContentType</i> are optional. These values can be used to override the Parameter Name and Content Type fields on a per file basis.", Group = "Files", PlaceHolderText = "$Workspace\\Output\\MyInstaller.exe|Installer\n$Workspace\\Output\\FastRunner.exe\n$Workspace\\Reports\\TestsReport.xml|ReportFile|text/xml\n", Type = PlugInPropertyType.MultiLineText, Order = 25, IsRequired = false, Expandable = true, Size = 6, FullWidth = true, MaxLength = 10 * 1024)]
+        [PlugInProperty("Request", "File(s) To Upload", Description = "Enter one file per line in the format <b>FilePath</b>[<b>|ParameterName|ContentType</b>]. As indicated by the square brackets, <i>ParameterName</i> and <i>ContentType</i> are optional. These values can be used to override the Parameter Name and Content Type fields on a per file basis.", Group = "Files", PlaceHolderText = "$Workspace\\Output\\MyInstaller.exe|Installer\n$Workspace\\Output\\FastRunner.exe\n$Workspace\\Reports\\TestsReport.xml|ReportFile|text/xml\n", Type = PlugInPropertyType.TextArea, Order = 25, IsRequired = false, Expandable = true, Size = 6, FullWidth = true, MaxLength = 10 * 1024)]
         [VisibilityRule("Method", PlugInRuleOperator.IsContained, "POST,PUT")]
         public virtual string[] RequestFiles { get; set; }
 
@@ -201,16 +202,16 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual bool AlwaysMultipartFormData { get; set; }
 
         [DataMember(Order = 30)]
-        [PlugInProperty("Request", "Querystring Parameters", Group = "Parameters", Order = 30, Size = 3, Type = PlugInPropertyType.MultiLineText, Expandable = true, FullWidth = true, MaxLength = 10 * 1024)]
+        [PlugInProperty("Request", "Querystring Parameters", Group = "Parameters", Order = 30, Size = 3, Type = PlugInPropertyType.TextArea, Expandable = true, FullWidth = true, MaxLength = 10 * 1024)]
         public virtual string[] RequestQueryStringParameters { get; set; }
 
         [DataMember(Order = 31)]
-        [PlugInProperty("Request", "POST Parameters", Group = "Parameters", Size = 3, Order = 31, Type = PlugInPropertyType.MultiLineText, Expandable = true, FullWidth = true, MaxLength = 10 * 1024)]
+        [PlugInProperty("Request", "POST Parameters", Group = "Parameters", Size = 3, Order = 31, Type = PlugInPropertyType.TextArea, Expandable = true, FullWidth = true, MaxLength = 10 * 1024)]
         [VisibilityRule("Method", PlugInRuleOperator.IsContained, "POST,PUT")]
         public virtual string[] RequestPostParameters { get; set; }
 
         [DataMember(Order = 32)]
-        [PlugInProperty("Request", "Cookies", Group = "Parameters", Size = 3, Order = 32, Type = PlugInPropertyType.MultiLineText, Expandable = true, FullWidth = true, MaxLength = 10 * 1024)]
+        [PlugInProperty("Request", "Cookies", Group = "Parameters", Size = 3, Order = 32, Type = PlugInPropertyType.TextArea, Expandable = true, FullWidth = true, MaxLength = 10 * 1024)]
         public virtual string[] RequestCookies { get; set; }
 
         /// <summary>
@@ -218,20 +219,20 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// order between the two falls back to the serializer's tie-break.
         /// </summary>
         [DataMember(Order = 30)]
-        [PlugInProperty("Request", "Headers", Group = "Parameters", Type = PlugInPropertyType.MultiLineText, Order = 31, Expandable = true, Size = 3, Description = "Add any parameters which you need to send with your request. e.g. accept=application/json", FullWidth = true, MaxLength = 10 * 1024)]
+        [PlugInProperty("Request", "Headers", Group = "Parameters", Type = PlugInPropertyType.TextArea, Order = 31, Expandable = true, Size = 3, Description = "Add any parameters which you need to send with your request. e.g. accept=application/json", FullWidth = true, MaxLength = 10 * 1024)]
         public virtual string[] RequestHeaders { get; set; }
 
         [DataMember(Order = 40)]
-        [PlugInProperty("Response", "Response Variables", Group = "Response", Type = PlugInPropertyType.MapList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a variable", PlaceHolderText = "Enter JSONPath or XPath", Order = 40, Size = 5, IsRequired = false)]
+        [PlugInProperty("Response", "Response Variables", Group = "Response", Type = PlugInPropertyType.NameValuePairList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a variable", PlaceHolderText = "Enter JSONPath or XPath", Order = 40, Size = 5, IsRequired = false)]
         public virtual string ResponseVariables { get; set; }
 
         [DataMember(Order = 41)]
-        [PlugInProperty("Response", "XML Namespaces", Group = "Response", Size = 3, Order = 41, Type = PlugInPropertyType.MultiLineText, Expandable = true, FullWidth = true, Description = "Add any namespaces in the response XML which you are using in you XPath selectors. e.g. x=http://schemas.mycompany.org/default/", MaxLength = 10 * 1024)]
+        [PlugInProperty("Response", "XML Namespaces", Group = "Response", Size = 3, Order = 41, Type = PlugInPropertyType.TextArea, Expandable = true, FullWidth = true, Description = "Add any namespaces in the response XML which you are using in you XPath selectors. e.g. x=http://schemas.mycompany.org/default/", MaxLength = 10 * 1024)]
         [VisibilityRule("DataFormat", PlugInRuleOperator.Equal, "Xml")]
         public virtual string[] XmlNamespaces { get; set; }
 
         [DataMember(Order = 42)]
-        [PlugInProperty("Response", "Successful Response Statuses", Group = "Response", Default = "OK", Order = 42, Type = PlugInPropertyType.DropDownList, IsRequired = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Response", "Successful Response Statuses", Group = "Response", Default = "OK", Order = 42, Type = PlugInPropertyType.DropdownList, IsRequired = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public virtual SuccessHttpStatusCode[] SuccessfulResponseStatus { get; set; }
 
         [DataMember(Order = 43)]
@@ -239,11 +240,11 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual bool LogRawResponse { get; set; }
 
         [DataMember(Order = 50)]
-        [PlugInProperty("When To Run", "Build Event", "When To Run", Type = PlugInPropertyType.DropDown, Order = 50, Default = "11", ValueOptionsGetterType = typeof(Continua.Modules.Builds.API.EventHandlers.GetterTypes.BuildEventsPropertyValueOptionsGetterType))]
+        [PlugInProperty("When To Run", "Build Event", "When To Run", Type = PlugInPropertyType.DropdownList, Order = 50, Default = "11", ValueOptionsGetterType = typeof(Continua.Modules.Builds.API.EventHandlers.GetterTypes.BuildEventsPropertyValueOptionsGetterType))]
         public override BuildEventType BuildEvent { get; set; }
 
         [DataMember(Order = 51)]
-        [PlugInProperty("When To Run", "Build Status", "When To Run", Default = "Successful", Order = 51, Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("When To Run", "Build Status", "When To Run", Default = "Successful", Order = 51, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.PropertyBool, "HasStatus", UseTag = true)]
         public override BuildEventStatusType BuildStatus { get; set; }
 

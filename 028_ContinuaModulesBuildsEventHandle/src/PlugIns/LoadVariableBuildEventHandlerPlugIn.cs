@@ -20,21 +20,21 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         #region Properties
 
         // - The name of the variable to load
-        [PlugInProperty("Variables", "Variable Name", IsRequired = true, Type = PlugInPropertyType.Specific, Description = "Select the build variable to load. Note that Expression variables are read-only and are excluded from this list.", ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a build variable")]
+        [PlugInProperty("Variables", "Variable Name", IsRequired = true, Type = PlugInPropertyType.DropdownList, Description = "Select the build variable to load. Note that Expression variables are read-only and are excluded from this list.", ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a build variable")]
         public virtual string VariableName { get; set; }
 
         // - The Build Event after which the variable value will be loaded (the "Load Event")
-        [PlugInProperty("Variables", "Load On Build Event", Type = PlugInPropertyType.Specific, Description = "When to load the Build variable. The current value of the Configuration, Project or Application variable is loaded as the new value of the Build variable..", ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), ValueOptionsGetterExcludeDisplayNames = "On Build Completed")]
+        [PlugInProperty("Variables", "Load On Build Event", Type = PlugInPropertyType.DropdownList, Description = "When to load the Build variable. The current value of the Configuration, Project or Application variable is loaded as the new value of the Build variable..", ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), ValueOptionsGetterExcludeDisplayNames = "On Build Completed")]
         public override BuildEventType BuildEvent { get; set; }
 
         // - The Stage after which the variable value will be loaded (the "Load Stage")
-        [PlugInProperty("Variables", "Stage", Type = PlugInPropertyType.Specific, IsRequired = true, ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "(all stages)")]
-        [VisibilityRule("BuildEvent", PlugInRuleOperator.Tag, "StageEvent", UseTag = true)]
+        [PlugInProperty("Variables", "Stage", Type = PlugInPropertyType.DropdownList, IsRequired = true, ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "(all stages)")]
+        [VisibilityRule("BuildEvent", PlugInRuleOperator.ContainsTag, "StageEvent", UseTag = true)]
         public override Guid StageDefinitionId { get; set; }
 
         // - The Build Status for the load
-        [PlugInProperty("Variables", "Build Status", Type = PlugInPropertyType.Specific, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Any")]
-        [VisibilityRule("BuildEvent", PlugInRuleOperator.Tag, "HasStatus", UseTag = true)]
+        [PlugInProperty("Variables", "Build Status", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Any")]
+        [VisibilityRule("BuildEvent", PlugInRuleOperator.ContainsTag, "HasStatus", UseTag = true)]
         public override BuildEventStatusType BuildStatus { get; set; }
 
         // - Optional check for modification since another build event occurred, if we are loading onto a different build event to the
@@ -44,22 +44,22 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual bool IgnoreIfModified { get; set; }
 
         // - The Modified Check Build Event for modified since check (the "Check Event")
-        [PlugInProperty("Variables", "Since Build Event", Type = PlugInPropertyType.Specific, Description = "When to store the current Build variable value for checking for modification.", Group = "Options", ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), ValueOptionsGetterTagFilter = "ModifiedSince")]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("Variables", "Since Build Event", Type = PlugInPropertyType.DropdownList, Description = "When to store the current Build variable value for checking for modification.", Group = "Options", ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), ValueOptionsGetterTagFilter = "ModifiedSince")]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
         public virtual BuildEventType ModifiedSinceBuildEvent { get; set; }
 
         // - The Modified Check Stage for modified since check (the "Check Stage")
-        [PlugInProperty("Variables", "Stage", Type = PlugInPropertyType.Specific, IsRequired = true, Group = "Options", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "(all stages)", VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.CacheAndRecheckBeforeGettingValueOptions)]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
-        [VisibilityRule("ModifiedSinceBuildEvent", PlugInRuleOperator.Tag, "StageEvent", UseTag = true)]
+        [PlugInProperty("Variables", "Stage", Type = PlugInPropertyType.DropdownList, IsRequired = true, Group = "Options", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "(all stages)", VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.CacheAndRecheckBeforeGettingValueOptions)]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("ModifiedSinceBuildEvent", PlugInRuleOperator.ContainsTag, "StageEvent", UseTag = true)]
         public virtual Guid ModifiedSinceStageDefinitionId { get; set; }
 
         [PlugInProperty("Variables", "Log warning if not loaded", Type = PlugInPropertyType.Boolean, Group = "Options", Default = "True")]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
         public virtual bool LogWarning { get; set; }
 
         [PlugInProperty("Variables", "Fail build if not loaded", Type = PlugInPropertyType.Boolean, Group = "Options", Default = "False")]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
         public virtual bool FailBuild { get; set; }
 
         public virtual bool Enabled { get; set; }

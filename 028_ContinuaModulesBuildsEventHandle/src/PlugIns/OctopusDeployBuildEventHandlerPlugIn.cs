@@ -55,7 +55,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Octopus Deploy", "Octopus Deploy URL", Type = PlugInPropertyType.String,
+        [PlugInProperty("Octopus Deploy", "Octopus Deploy URL", Type = PlugInPropertyType.GeneralTextBox,
                     Expandable = true, Validation = PluginValidationType.Required,
                     Description = "Octopus Deploy API URL.", PlaceHolderText = @"https://octopusserver/api")]
         public string OctopusDeployUrl { get; set; }
@@ -67,25 +67,25 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public string ApiKey { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Octopus Deploy", "Project Name", Type = PlugInPropertyType.String,
+        [PlugInProperty("Octopus Deploy", "Project Name", Type = PlugInPropertyType.GeneralTextBox,
                         Validation = PluginValidationType.Required,
                         Expandable = true, Description = "Name of the deployment project.")]
         public string ProjectName { get; set; }
 
 		[DataMember(Order = 4)]
-		[PlugInProperty("Octopus Deploy", "Space Name", Validation = PluginValidationType.SafeName, Type = PlugInPropertyType.String,
+		[PlugInProperty("Octopus Deploy", "Space Name", Validation = PluginValidationType.SafeName, Type = PlugInPropertyType.GeneralTextBox,
 						IsRequired = false, Expandable = true, Description = "Name of the Octopus Deploy space. Leave blank to use the default space")]
 		public string SpaceName { get; set; }
 
 		[DataMember(Order = 5)]
-        [PlugInProperty("Octopus Deploy", "Actions", Type  = PlugInPropertyType.MultiSelectList,
+        [PlugInProperty("Octopus Deploy", "Actions", Type  = PlugInPropertyType.MultipleSelection,
             Validation = PluginValidationType.Required, IsRequired = true,
             Description = "Actions to carry out when this event handler runs.",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public Actions[] Actions { get; set; }
 
 		[DataMember(Order = 6)]
-		[PlugInProperty("Octopus Deploy", "Channel", Type = PlugInPropertyType.String, IsRequired = false,
+		[PlugInProperty("Octopus Deploy", "Channel", Type = PlugInPropertyType.GeneralTextBox, IsRequired = false,
 						Expandable = true, Description = "Name of channel for this release.",
 						VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Any)]
 		[VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
@@ -94,20 +94,20 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
         // Create
         [DataMember(Order = 10)]
-        [PlugInProperty("Create", "Release Version", "Create", Type = PlugInPropertyType.String, IsRequired = false,
+        [PlugInProperty("Create", "Release Version", "Create", Type = PlugInPropertyType.GeneralTextBox, IsRequired = false,
                         Expandable = true, Description = "Version number to use for the new release. Leave this blank to automatically create a number based on the highest package version.")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
         public string CreateReleaseVersionNumber { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("Create", "Default Package Version", "Create", Type = PlugInPropertyType.String, IsRequired = false,
+        [PlugInProperty("Create", "Default Package Version", "Create", Type = PlugInPropertyType.GeneralTextBox, IsRequired = false,
                         Expandable = true, Description = "Default version number of all packages to use for this release.")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
         public string DefaultPackageVersion { get; set; }
 
         [DataMember(Order = 12)]
         [PlugInProperty("Create", "Step Package Versions", "Create",
-                        Type = PlugInPropertyType.StringList, IsRequired = false,
+                        Type = PlugInPropertyType.TextArea, IsRequired = false,
                         Expandable = true, Description = "Package version number to use for each deployment step. e.g. \"Step 1\"=\"1.2.0.1\"")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
         public string[] PackageVersions { get; set; }
@@ -119,14 +119,14 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
 		[DataMember(Order = 14)]
         [PlugInProperty("Create", "Release Notes", "Create",
-                        Type = PlugInPropertyType.StringList, IsRequired = false,
+                        Type = PlugInPropertyType.TextArea, IsRequired = false,
                         Expandable = true, Description = "Release notes for the new release.")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
         public string[] ReleaseNotes { get; set; }
 
 		[DataMember(Order = 15)]
         [PlugInProperty("Create", "Build Event", "Create Options", Validation = PluginValidationType.Required,
-            Type = PlugInPropertyType.Combo, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
+            Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
         public virtual BuildEventType CreateReleaseBuildEvent { get; set; }
 
@@ -135,7 +135,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         /// treats it as matching any stage.
         /// </summary>
         [DataMember(Order = 16)]
-        [PlugInProperty("Create", "Stage", "Create Options", Type = PlugInPropertyType.Combo,
+        [PlugInProperty("Create", "Stage", "Create Options", Type = PlugInPropertyType.DropdownList,
             IsRequired = true, ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType),
             ValueOptionsGetterBlankSelectionText = "(all stages)")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]        
@@ -143,7 +143,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual Guid CreateReleaseStageDefinitionId { get; set; }
 
         [DataMember(Order = 17)]
-        [PlugInProperty("Create", "Build Status", "Create Options", Default = "Any", IsRequired = true, Type = PlugInPropertyType.Combo, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Create", "Build Status", "Create Options", Default = "Any", IsRequired = true, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
         [VisibilityRule("CreateReleaseBuildEvent", PlugInRuleOperator.ContainsKey, "HasStatus", UseTag = true)]
         public virtual BuildEventStatusType CreateReleaseBuildStatus { get; set; }
@@ -158,21 +158,21 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 		/// empty entries dropped at run time.
 		/// </summary>
 		[DataMember(Order = 19)]
-		[PlugInProperty("Create Behaviour", "Package Ids", "Create Options", Type = PlugInPropertyType.String,
+		[PlugInProperty("Create Behaviour", "Package Ids", "Create Options", Type = PlugInPropertyType.GeneralTextBox,
                         IsRequired = true, Expandable = true,
                         Description = "A comma-delimited list of package ids to associate build information with.")]
-		[VisibilityRule("IncludeBuildInformation", PlugInRuleOperator.Is, "True")]
+		[VisibilityRule("IncludeBuildInformation", PlugInRuleOperator.Equal, "True")]
         public string PackageIds { get; set; }
 
 		/// <summary>
 		/// Shares Order 19 with PackageIds. Changing either order changes how they are serialised.
 		/// </summary>
 		[DataMember(Order = 19)]
-		[PlugInProperty("Create Behaviour", "Overwrite Mode", "Create Options", Type = PlugInPropertyType.Combo,
+		[PlugInProperty("Create Behaviour", "Overwrite Mode", "Create Options", Type = PlugInPropertyType.DropdownList,
             Default = "FailIfExists",
             Description = "Specify the behaviour if the build information already exists on the server for the specified package(s).",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-		[VisibilityRule("IncludeBuildInformation", PlugInRuleOperator.Is, "True")]
+		[VisibilityRule("IncludeBuildInformation", PlugInRuleOperator.Equal, "True")]
         public OctopusDeployOverwriteMode OverwriteMode { get; set; }
 
         [DataMember(Order = 20)]
@@ -183,32 +183,32 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [DataMember(Order = 21)]
         [PlugInProperty("Create Behaviour", "Fail Build on Error", "Create Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
-        [VisibilityRule("WaitForCreateReleaseResult", PlugInRuleOperator.Is, "true")]
+        [VisibilityRule("WaitForCreateReleaseResult", PlugInRuleOperator.Equal, "true")]
         public virtual bool FailBuildOnCreateReleaseError { get; set; }
 
         [DataMember(Order = 22)]
         [PlugInProperty("Create Behaviour", "Log Build Messages", "Create Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Create")]
-        [VisibilityRule("WaitForCreateReleaseResult", PlugInRuleOperator.Is, "true")]
+        [VisibilityRule("WaitForCreateReleaseResult", PlugInRuleOperator.Equal, "true")]
         public virtual bool LogCreateReleaseBuildMessages { get; set; }
 
         // Deploy
         [DataMember(Order = 30)]
-        [PlugInProperty("Deploy", "Deploy To", "Deploy", Type = PlugInPropertyType.StringList, IsRequired = true, Expandable = true,
+        [PlugInProperty("Deploy", "Deploy To", "Deploy", Type = PlugInPropertyType.TextArea, IsRequired = true, Expandable = true,
             Description = "Names of environments to deploy to, e.g., Production")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
         public string[] DeployTo { get; set; }
 
 		[DataMember(Order = 31)]
-		[PlugInProperty("Deploy", "Release Version to Deploy", "Deploy", Validation = PluginValidationType.Required, Type = PlugInPropertyType.Combo, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Deploy", "Release Version to Deploy", "Deploy", Validation = PluginValidationType.Required, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
         public ReleaseToDeployOptions ReleaseToDeploy { get; set; }
 
         [DataMember(Order = 32)]
-        [PlugInProperty("Deploy", "Release Version", "Deploy", Type = PlugInPropertyType.String, IsRequired = true,
+        [PlugInProperty("Deploy", "Release Version", "Deploy", Type = PlugInPropertyType.GeneralTextBox, IsRequired = true,
             Expandable = true, Description = "Release version number to deploy.")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
-        [VisibilityRule("ReleaseToDeploy", PlugInRuleOperator.Is, "SpecificReleaseVersion")]
+        [VisibilityRule("ReleaseToDeploy", PlugInRuleOperator.Equal, "SpecificReleaseVersion")]
         public string DeployReleaseVersionNumber { get; set; }
 
         [DataMember(Order = 33)]
@@ -222,7 +222,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual bool DeployReleaseForcePackageRedeployment { get; set; }
 
 		[DataMember(Order = 35)]
-        [PlugInProperty("Deploy", "Specific Machines", "Deploy", Type = PlugInPropertyType.StringList, Expandable = true,
+        [PlugInProperty("Deploy", "Specific Machines", "Deploy", Type = PlugInPropertyType.TextArea, Expandable = true,
             Description = "A list of machine names to target in the deployed environment. If not specified all machines in the environment will be considered.")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
         public virtual string[] DeployReleaseSpecificMachines { get; set; }
@@ -237,12 +237,12 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
         [DataMember(Order = 40)]
         [PlugInProperty("Deploy", "Build Event", "Deploy Options", Validation = PluginValidationType.Required,
-            Type = PlugInPropertyType.Combo, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
+            Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
         public virtual BuildEventType DeployReleaseBuildEvent { get; set; }
 
         [DataMember(Order = 41)]
-        [PlugInProperty("Deploy", "Stage", "Deploy Options", Type = PlugInPropertyType.Combo, 
+        [PlugInProperty("Deploy", "Stage", "Deploy Options", Type = PlugInPropertyType.DropdownList, 
             IsRequired = true, ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType),
             ValueOptionsGetterBlankSelectionText = "(all stages)")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]        
@@ -251,7 +251,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
         [DataMember(Order = 42)]
         [PlugInProperty("Deploy", "Build Status", "Deploy Options", Default = "Any", Validation = PluginValidationType.Required,
-            Type = PlugInPropertyType.Combo, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+            Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
         [VisibilityRule("DeployReleaseBuildEvent", PlugInRuleOperator.ContainsKey, "HasStatus", UseTag = true)]
         public virtual BuildEventStatusType DeployReleaseBuildStatus { get; set; }
@@ -264,13 +264,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [DataMember(Order = 44)]
         [PlugInProperty("Deploy Behaviour", "Fail Build on Error", "Deploy Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
-        [VisibilityRule("WaitForDeployReleaseResult", PlugInRuleOperator.Is, "true")]
+        [VisibilityRule("WaitForDeployReleaseResult", PlugInRuleOperator.Equal, "true")]
         public virtual bool FailBuildOnDeployReleaseError { get; set; }
 
         [DataMember(Order = 45)]
         [PlugInProperty("Deploy Behaviour", "Log Build Messages", "Deploy Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Deploy")]
-        [VisibilityRule("WaitForDeployReleaseResult", PlugInRuleOperator.Is, "true")]
+        [VisibilityRule("WaitForDeployReleaseResult", PlugInRuleOperator.Equal, "true")]
         public virtual bool LogDeployReleaseBuildMessages { get; set; }
 
         /// <summary>
@@ -286,13 +286,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
 		// Promote
 		[DataMember(Order = 50)]
-		[PlugInProperty("Promote", "Promote From", "Promote", Type = PlugInPropertyType.String, IsRequired = true,
+		[PlugInProperty("Promote", "Promote From", "Promote", Type = PlugInPropertyType.GeneralTextBox, IsRequired = true,
 			Expandable = true, Description = "The environment that the release is currently deployed to, e.g. Development")]
 		[VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]
 		public string PromoteFrom { get; set; }
 
 		[DataMember(Order = 51)]
-		[PlugInProperty("Promote", "Promote To", "Promote", Type = PlugInPropertyType.StringList, IsRequired = true,
+		[PlugInProperty("Promote", "Promote To", "Promote", Type = PlugInPropertyType.TextArea, IsRequired = true,
 			Expandable = true, Description = "Names of environments to promote to, e.g. Production")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]
         public string[] PromoteTo { get; set; }
@@ -308,7 +308,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 		public virtual bool PromoteReleaseForcePackageRedeployment { get; set; }
 
 		[DataMember(Order = 54)]
-		[PlugInProperty("Promote", "Specific Machines", "Promote", Type = PlugInPropertyType.StringList, Expandable = true,
+		[PlugInProperty("Promote", "Specific Machines", "Promote", Type = PlugInPropertyType.TextArea, Expandable = true,
 			Description = "A list of machine names to target in the deployed environment. If not specified all machines in the environment will be considered.")]
 		[VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]
 		public virtual string[] PromoteReleaseSpecificMachines { get; set; }
@@ -318,12 +318,12 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual string[] PromoteReleaseNotes { get; set; }
 
         [DataMember(Order = 60)]
-		[PlugInProperty("Promote", "Build Event", "Promote Options", Type = PlugInPropertyType.Combo, Validation = PluginValidationType.Required, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
+		[PlugInProperty("Promote", "Build Event", "Promote Options", Type = PlugInPropertyType.DropdownList, Validation = PluginValidationType.Required, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
 		[VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]
 		public virtual BuildEventType PromoteReleaseBuildEvent { get; set; }
 
         [DataMember(Order = 61)]
-        [PlugInProperty("Promote", "Stage", "Promote Options", Type = PlugInPropertyType.Combo, 
+        [PlugInProperty("Promote", "Stage", "Promote Options", Type = PlugInPropertyType.DropdownList, 
             IsRequired = true, ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType),
             ValueOptionsGetterBlankSelectionText = "(all stages)")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]        
@@ -331,7 +331,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         public virtual Guid PromoteReleaseStageDefinitionId { get; set; }
 
 		[DataMember(Order = 62)]
-		[PlugInProperty("Promote", "Build Status", "Promote Options", Validation = PluginValidationType.Required, Default = "Any", Type = PlugInPropertyType.Combo, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Promote", "Build Status", "Promote Options", Validation = PluginValidationType.Required, Default = "Any", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		[VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]
 		[VisibilityRule("PromoteReleaseBuildEvent", PlugInRuleOperator.ContainsKey, "HasStatus", UseTag = true)]
 		public virtual BuildEventStatusType PromoteReleaseBuildStatus { get; set; }
@@ -344,19 +344,19 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [DataMember(Order = 64)]
         [PlugInProperty("Promote Behaviour", "Fail Build on Error", "Promote Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         [VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]
-        [VisibilityRule("WaitForPromoteReleaseResult", PlugInRuleOperator.Is, "true")]
+        [VisibilityRule("WaitForPromoteReleaseResult", PlugInRuleOperator.Equal, "true")]
         public virtual bool FailBuildOnPromoteReleaseError { get; set; }
 
 		[DataMember(Order = 65)]
 		[PlugInProperty("Promote Behaviour", "Log Build Messages", "Promote Options", Type = PlugInPropertyType.Boolean, Default = "True")]
 		[VisibilityRule("Actions", PlugInRuleOperator.ContainsKey, "Promote")]
-		[VisibilityRule("WaitForPromoteReleaseResult", PlugInRuleOperator.Is, "true")]
+		[VisibilityRule("WaitForPromoteReleaseResult", PlugInRuleOperator.Equal, "true")]
 		public virtual bool LogPromoteReleaseBuildMessages { get; set; }
 
 		// Variables
 		[DataMember(Order = 70)]
 		[PlugInProperty("Project Variables", "Variables", FullWidth = true, Description = "Specify one name & value pair per line. These project variables will be set on the Octopus Deploy server before each action is run.", 
-                        PlaceHolderText = ("variable_name" + "=" + "variable_value"), Expandable = true, MaxLength = 10240, Size = 12, Type = PlugInPropertyType.StringList, Group = "Variables")]
+                        PlaceHolderText = ("variable_name" + "=" + "variable_value"), Expandable = true, MaxLength = 10240, Size = 12, Type = PlugInPropertyType.TextArea, Group = "Variables")]
 		public string[] ProjectVariables { get; set; }
 
 		/// <summary>
@@ -428,7 +428,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 			// choice, matching what CreateRelease does at run time.
 			var releaseVersionNumber = string.IsNullOrWhiteSpace(CreateReleaseVersionNumber) ? "based on the highest package version" : CreateReleaseVersionNumber;
 			var releaseNumberToDeploy = ReleaseToDeploy == ReleaseToDeployOptions.HighestReleaseVersionForProject ? "latest release version" :
-			ReleaseToDeploy == ReleaseToDeployOptions.ReleaseCreated ? "release created" : (string.IsNullOrWhiteSpace(DeployReleaseVersionNumber) ? "latest release version" : ("release version " + DeployReleaseVersionNumber));
+			ReleaseToDeploy == ReleaseToDeployOptions.ReleaseCreatedByThisEventHandler ? "release created" : (string.IsNullOrWhiteSpace(DeployReleaseVersionNumber) ? "latest release version" : ("release version " + DeployReleaseVersionNumber));
 			var environmentsToDeployTo = string.Empty; ;
 	        // Assumes DeployTo and PromoteTo are non-null. The text shows quoted, comma-joined
 	        // names when there are several, and a single name otherwise.
@@ -1097,7 +1097,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             // Retrieve release depending on release to deploy
             switch (ReleaseToDeploy)
             {
-                case ReleaseToDeployOptions.ReleaseCreated: // Use the release created by this event handler in this build
+                case ReleaseToDeployOptions.ReleaseCreatedByThisEventHandler: // Use the release created by this event handler in this build
                     // Reads the id that CreateRelease saved through SetBuildEventState. It is
                     // empty when no release was created, including the case where creation was
                     // skipped because the version already existed.
@@ -1378,13 +1378,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                         }
                         else if (isComplete) // Check State
                         {
-                            // Only Success maps to Success and Cancelled to Cancelled. Every other
+                            // Only Success maps to Success and Cancelled to Aborted. Every other
                             // final state counts as Error. Tasks are checked in turn, so the
                             // result of the last task to finish is what remains, unless an Error
                             // stopped the loop first.
                             switch (deploymentTaskStatusDetails.State)
                             {
-                                case TaskState.Cancelled: result = Result.Cancelled; break;
+                                case TaskState.Cancelled: result = Result.Aborted; break;
                                 case TaskState.Success: result = Result.Success; break;
                                 default: result = Result.Error; break;
                             }
@@ -1608,7 +1608,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
                 // ReleaseCreated needs a create action in this same handler, because only that
                 // action saves the release id this option reads.
-                if (ReleaseToDeploy == ReleaseToDeployOptions.ReleaseCreated && !Creating)
+                if (ReleaseToDeploy == ReleaseToDeployOptions.ReleaseCreatedByThisEventHandler && !Creating)
                     throw new ValidationException("You must choose option to Create a release before choosing the option to deploy the Release Created By This Event Handler");
 
                 if (ReleaseToDeploy == ReleaseToDeployOptions.SpecificReleaseVersion && string.IsNullOrWhiteSpace(DeployReleaseVersionNumber))

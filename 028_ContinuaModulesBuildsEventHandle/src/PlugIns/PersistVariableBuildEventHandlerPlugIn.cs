@@ -92,7 +92,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 case BuildEventStatusType.Any:
                     return "Persists on any build status";
-                case BuildEventStatusType.Failed:
+                case BuildEventStatusType.Failure:
                     return "Persists when build status indicates failure";
                 default:
                     return "Persists when build status indicates success";
@@ -161,66 +161,66 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
         #region Plug-In Properties
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Variable Name", IsRequired = true, Type = PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a build variable", Description = "Select the build variable to persist. Note that Expression variables are read-only and are excluded from this list.")]
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Variable Name", IsRequired = true, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a build variable", Description = "Select the build variable to persist. Note that Expression variables are read-only and are excluded from this list.")]
         public virtual string VariableName { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Persist On Build Event", Type = PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), Description = "When to persist the Build variable. The current value of the Build variable is persisted as the value of the Configuration, Project or Application variable. It is then used as the initial value of the Build variable for subsequent builds.")]
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Persist On Build Event", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), Description = "When to persist the Build variable. The current value of the Build variable is persisted as the value of the Configuration, Project or Application variable. It is then used as the initial value of the Build variable for subsequent builds.")]
         public override BuildEventType BuildEvent { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Stage", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), IsRequired = true, ValueOptionsGetterBlankSelectionText = "(all stages)", Type = PlugInPropertyType.Dropdown)]
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Stage", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), IsRequired = true, ValueOptionsGetterBlankSelectionText = "(all stages)", Type = PlugInPropertyType.DropdownList)]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.ContainsTag, "StageEvent", UseTag = true)]
         public override Guid StageDefinitionId { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Build Status", Type = PlugInPropertyType.Dropdown, Default = "Any", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Build Status", Type = PlugInPropertyType.DropdownList, Default = "Any", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.ContainsTag, "HasStatus", UseTag = true)]
         public override BuildEventStatusType BuildStatus { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Do not persist if modified", Type = PlugInPropertyType.Checkbox, Default = "False", Description = "Tick this to ensure that we don't overwrite Configuration, Project or Application variable values set by other concurrent builds or by users since the build or stage started.",
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Do not persist if modified", Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick this to ensure that we don't overwrite Configuration, Project or Application variable values set by other concurrent builds or by users since the build or stage started.",
             Group = "Options")]
         public virtual bool IgnoreIfModified { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Since Build Event", Type = PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), ValueOptionsGetterTagFilter = "ModifiedSince", Description = "When to store the Configuration, Project or Application variable value for checking for modification.",
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Since Build Event", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType), ValueOptionsGetterTagFilter = "ModifiedSince", Description = "When to store the Configuration, Project or Application variable value for checking for modification.",
             Group = "Options")]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
         public virtual BuildEventType ModifiedSinceBuildEvent { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Stage", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), IsRequired = true, ValueOptionsGetterBlankSelectionText = "(all stages)", Type = PlugInPropertyType.Dropdown,
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Stage", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), IsRequired = true, ValueOptionsGetterBlankSelectionText = "(all stages)", Type = PlugInPropertyType.DropdownList,
             Group = "Options", VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.All)]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("ModifiedSinceBuildEvent", PlugInRuleOperator.ContainsTag, "StageEvent", UseTag = true)]
         public virtual Guid ModifiedSinceStageDefinitionId { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Log warning if not persisted", Type = PlugInPropertyType.Checkbox, Default = "True",
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Log warning if not persisted", Type = PlugInPropertyType.Boolean, Default = "True",
             Group = "Options")]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
         public virtual bool LogWarning { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Fail build if not persisted", Type = PlugInPropertyType.Checkbox, Default = "False",
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Fail build if not persisted", Type = PlugInPropertyType.Boolean, Default = "False",
             Group = "Options")]
-        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("IgnoreIfModified", PlugInRuleOperator.Equal, "true")]
         public virtual bool FailBuild { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Update build variable before persisting", Type = PlugInPropertyType.Checkbox, Default = "False",
+        [PlugInProperty(propertyGroupHeaderText: "Variables", text: "Update build variable before persisting", Type = PlugInPropertyType.Boolean, Default = "False",
             Group = "Options")]
         public virtual bool UpdateBuildVariable { get; set; }
 
         // Only show this operation option when UpdateBuildVariable is enabled
-        [PlugInProperty(propertyGroupHeaderText: "Variables", Type = PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Update Value", Description = "Replace value or increase/append the value. Note that DateTime/Date/Time variables can only be replaced.")]
-        [VisibilityRule("UpdateBuildVariable", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty(propertyGroupHeaderText: "Variables", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Update Value", Description = "Replace value or increase/append the value. Note that DateTime/Date/Time variables can only be replaced.")]
+        [VisibilityRule("UpdateBuildVariable", PlugInRuleOperator.Equal, "true")]
         public SetVariableOperation Operation { get; set; }
 
         // Only show Variable Value - when UpdateBuildVariable is enabled
         [PlugInProperty(propertyGroupHeaderText: "Variables", text: "New Value", Expandable = true, Group = "Update Value", Description = "The new value of the variable. Note that any date time variable values should be entered as UTC. Full date time format is yyyy-MM-dd'T'HH:mm:ss'Z' e.g. 2099-12-31T23:59:59Z")]
-        [VisibilityRule("UpdateBuildVariable", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("UpdateBuildVariable", PlugInRuleOperator.Equal, "true")]
         public string Value { get; set; }
 
         // Only show ExpandVariableReferences - when UpdateBuildVariable is enabled
-        [PlugInProperty(propertyGroupHeaderText: "Variable", text: "Expand variable references in new value", Type = PlugInPropertyType.Checkbox, 
+        [PlugInProperty(propertyGroupHeaderText: "Variable", text: "Expand variable references in new value", Type = PlugInPropertyType.Boolean, 
             Group = "Update Value", Description = "Specify whether New Value should be expanded. eg. When checked, $Server.HostName$ = &lt;server_hostname&gt;")]
-        [VisibilityRule("UpdateBuildVariable", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("UpdateBuildVariable", PlugInRuleOperator.Equal, "true")]
         public bool ExpandVariableReferences { get; set; }
 
-        [PlugInProperty(propertyGroupHeaderText: "Variable", text: "Lock Timeout", Type = PlugInPropertyType.Timespan, Default = "1.00:00:00",
+        [PlugInProperty(propertyGroupHeaderText: "Variable", text: "Lock Timeout", Type = PlugInPropertyType.TimeSpan, Default = "1.00:00:00",
             Group = "Options", UseSmallInputBox = true, TimeSpanUnits = "Seconds,Minutes,Hours", Description = "Maximum time to wait for a locked server variable to become available for writing. Default is 24 hours.")]
         public TimeSpan Timeout { get; set; }
 

@@ -1,14 +1,11 @@
-using Continua.Modules.Builds.API.Common.DataContracts;
 using Continua.Modules.Builds.API.EventHandlers;
 using Continua.Modules.Builds.API.EventHandlers.Context;
-using Continua.Modules.Builds.API.EventHandlers.DataContracts;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.EventHandlers.HttpRequest;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
 using Continua.Stepping;
 using Continua.Stepping.Common;
-using Continua.Variables.Common.DataContracts;
 using Newtonsoft.Json;
 using NuGet.Versioning;
 using RestSharp;

@@ -27,14 +27,14 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
         #region Plug-In Properties
 
-        [PlugInProperty("When To Run", "Build Event", "When To Run", Type = PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
+        [PlugInProperty("When To Run", "Build Event", "When To Run", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
         public virtual BuildEventType BuildEvent { get; set; }
 
-        [PlugInProperty("When To Run", "Stage", "When To Run", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), IsRequired = true, ValueOptionsGetterBlankSelectionText = "(all stages)", Type = PlugInPropertyType.Dropdown)]
+        [PlugInProperty("When To Run", "Stage", "When To Run", ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), IsRequired = true, ValueOptionsGetterBlankSelectionText = "(all stages)", Type = PlugInPropertyType.DropdownList)]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.ContainsTag, "StageEvent", UseTag = true)]
         public virtual Guid StageDefinitionId { get; set; }
 
-        [PlugInProperty("When To Run", "Build Status", "When To Run", Type = PlugInPropertyType.Dropdown, Default = "Any", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("When To Run", "Build Status", "When To Run", Type = PlugInPropertyType.DropdownList, Default = "Any", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.ContainsTag, "HasStatus", UseTag = true)]
         public virtual BuildEventStatusType BuildStatus { get; set; }
 

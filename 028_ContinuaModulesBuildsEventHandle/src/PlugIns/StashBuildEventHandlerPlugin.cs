@@ -4,6 +4,7 @@ using Continua.Modules.Builds.API.Common;
 using Continua.Modules.Builds.API.EventHandlers;
 using Continua.Modules.Builds.API.EventHandlers.Arguments;
 using Continua.Modules.Builds.API.EventHandlers.Context;
+using GetterTypes = Continua.Modules.Builds.API.EventHandlers.GetterTypes;
 using Continua.Modules.Builds.EventHandlers.Enums;
 using Continua.API.PlugIns;
 using Continua.Shared.Exceptions;
@@ -38,13 +39,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         private BitbucketServerKeyTypes? _keyType;
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Bitbucket Server", "Bitbucket Server URL", Type = PlugInPropertyType.String, Expandable = true, Validation = PluginValidationType.Url,
+        [PlugInProperty("Bitbucket Server", "Bitbucket Server URL", Type = PlugInPropertyType.GeneralTextBox, Expandable = true, Validation = PluginValidationType.Url,
             Description = "URL of the Bitbucket server e.g. http://bbserver:7990",
             PlaceHolderText = "http://<stash-base-url>:7990")]
         public string StashUrl { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Bitbucket Server", "Username", Type = PlugInPropertyType.String, Expandable = true, IsUserNameField = true, IsRequired = true)]
+        [PlugInProperty("Bitbucket Server", "Username", Type = PlugInPropertyType.GeneralTextBox, Expandable = true, IsUserNameField = true, IsRequired = true)]
         public string UserName { get; set; }
 
         [DataMember(Order = 3)]
@@ -55,34 +56,34 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty("Bitbucket Server", "Allow insecure certificates",
             Description = "Allow insecure (such as self-signed) SSL certificates.",
             Default = "False",
-            Type = PlugInPropertyType.Bool)]
+            Type = PlugInPropertyType.Boolean)]
         public bool AllowInsecureCertificates { get; set; }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("Bitbucket Server", "In Progress Comment", "Comments", Type = PlugInPropertyType.Lines, Expandable = true, IsRequired = true,
+        [PlugInProperty("Bitbucket Server", "In Progress Comment", "Comments", Type = PlugInPropertyType.TextArea, Expandable = true, IsRequired = true,
             Description = "Note: a maximum of 255 characters will be used.",
             Default = "Continua CI Build $Project.Name$::$Configuration.Name$ - $Build.Version$ is Building.")]
         public string[] PendingComment { get; set; }
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Bitbucket Server", "Failure Comment", "Comments", Type = PlugInPropertyType.Lines, Expandable = true, IsRequired = true,
+        [PlugInProperty("Bitbucket Server", "Failure Comment", "Comments", Type = PlugInPropertyType.TextArea, Expandable = true, IsRequired = true,
             Description = "Note: a maximum of 255 characters will be used.",
             Default = "Continua CI Build $Project.Name$::$Configuration.Name$ - $Build.Version$ Failed.")]
         public string[] FailureComment { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty("Bitbucket Server", "Success Comment", "Comments", Type = PlugInPropertyType.Lines, Expandable = true, IsRequired = true,
+        [PlugInProperty("Bitbucket Server", "Success Comment", "Comments", Type = PlugInPropertyType.TextArea, Expandable = true, IsRequired = true,
             Description = "Note: a maximum of 255 characters will be used.",
             Default = "Continua CI Build $Project.Name$::$Configuration.Name$ - $Build.Version$ Successful.")]
         public string[] SuccessComment { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("Bitbucket Server", "Repositories", Type = PlugInPropertyType.String, Expandable = true, IsRequired = true,
+        [PlugInProperty("Bitbucket Server", "Repositories", Type = PlugInPropertyType.GeneralTextBox, Expandable = true, IsRequired = true,
             Description = "The Continua CI repository names to apply this status to (separated by commas).")]
         public string Repositories { get; set; }
 
         [DataMember(Order = 12)]
-        [PlugInProperty("Bitbucket Server", "Status Name", Type = PlugInPropertyType.String,
+        [PlugInProperty("Bitbucket Server", "Status Name", Type = PlugInPropertyType.GeneralTextBox,
             Description = "An optional name to be shown with the build status.",
             Default = "$Configuration.Name$ $Build.Version$",
             Expandable = true, IsRequired = false)]
@@ -93,7 +94,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Bitbucket Server", "Key Type", Type = PlugInPropertyType.ValueList,
+        [PlugInProperty("Bitbucket Server", "Key Type", Type = PlugInPropertyType.DropdownList,
             Description =
                 "A key unique to the build will allow multiple Bitbucket Server builds to be created on one commit - one for each build." +
                 " Use a key unique to the configuration (or project) to ensure each build in " +
@@ -110,8 +111,8 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         private string customKey;
 
         [DataMember(Order = 14)]
-        [PlugInProperty("Bitbucket Server", "Custom Key", Type = PlugInPropertyType.String, Expandable = true, IsRequired = false)]
-        [VisibilityRule("KeyType", PlugInRuleOperator.Equals, "Custom")]
+        [PlugInProperty("Bitbucket Server", "Custom Key", Type = PlugInPropertyType.GeneralTextBox, Expandable = true, IsRequired = false)]
+        [VisibilityRule("KeyType", PlugInRuleOperator.Equal, "Custom")]
         public string CustomKey
         {
             get { return customKey ?? "$Build.Version$"; }
@@ -119,35 +120,35 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         }
 
         [DataMember(Order = 15)]
-        [PlugInProperty("Behaviour", "Wait for results", "Options", Type = PlugInPropertyType.Bool, Default = "True")]
+        [PlugInProperty("Behaviour", "Wait for results", "Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         public override bool WaitForResult { get; set; }
 
         [DataMember(Order = 16)]
-        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equals, "true")]
-        [PlugInProperty("Behaviour", "Fail build on error", "Options", Type = PlugInPropertyType.Bool, Default = "False")]
+        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Behaviour", "Fail build on error", "Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         public override bool FailBuildOnError { get; set; }
 
         [DataMember(Order = 17)]
-        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equals, "true")]
-        [PlugInProperty("Behaviour", "Log build messages", "Options", Type = PlugInPropertyType.Bool, Default = "True")]
+        [VisibilityRule("WaitForResult", PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Behaviour", "Log build messages", "Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         public override bool LogBuildMessages { get; set; }
 
         [DataMember(Order = 18)]
-        [PlugInProperty("When To Run", "Start Stage", "When To Run", Type = PlugInPropertyType.ValueList,
+        [PlugInProperty("When To Run", "Start Stage", "When To Run", Type = PlugInPropertyType.DropdownList,
             ValueOptionsGetterType = typeof(GetterTypes.StagePropertyValueOptionsGetterType),
             ValueOptionsGetterBlankSelectionText = "(first stage)",
             Description = "Post Pending status at the start of this stage.")]
         public virtual Guid StartStageDefinitionId { get; set; }
 
         [DataMember(Order = 19)]
-        [PlugInProperty("When To Run", "End Stage", "When To Run", Type = PlugInPropertyType.ValueList,
+        [PlugInProperty("When To Run", "End Stage", "When To Run", Type = PlugInPropertyType.DropdownList,
             ValueOptionsGetterType = typeof(GetterTypes.StagePropertyValueOptionsGetterType),
             ValueOptionsGetterBlankSelectionText = "(last stage)",
             Description = "Post Success or Failure status at the end of this stage.")]
         public virtual Guid EndStageDefinitionId { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("When To Run", "Complete on waiting promotion", "When To Run", Type = PlugInPropertyType.Bool,
+        [PlugInProperty("When To Run", "Complete on waiting promotion", "When To Run", Type = PlugInPropertyType.Boolean,
             Default = "True",
             Description = "Post Success or Failure status if any stage is waiting promotion.")]
         public virtual bool CompleteOnWaitingPromotion { get; set; }
@@ -312,7 +313,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 switch (buildEventArgs.CurrentResult)
                 {
                     case Builds.Enums.Result.Success:
-                    case Builds.Enums.Result.PendingPromotion:
+                    case Builds.Enums.Result.SuccessButPendingPromotion:
                     case Builds.Enums.Result.WaitingForUser:
                         {
                             status = BitbucketServerBuildStatus.Successful;
@@ -613,7 +614,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         {
             if (LogBuildMessages)
             {
-                context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Info,
+                context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Information,
                     "Processing Continua repository '{0}' ",
                     repo.Name));
             }
@@ -659,19 +660,19 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             string returnErrorMessage;
 
             context.SendLogMessage(new Stepping.Common.MessageGroup(Stepping.Common.MessageGroupType.NotGrouping,
-                Stepping.Common.MessageStatusType.Info, "Updating status"));
+                Stepping.Common.MessageStatusType.Information, "Updating status"));
 
             try
             {
                 if (LogBuildMessages)
                 {
-                    context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Info,
+                    context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Information,
                         "Commit : " + commit, true));
 
-                    context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Info,
+                    context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Information,
                         "Comment : " + comment, true));
 
-                    context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Info,
+                    context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Information,
                         "Link : " + linkUrl, true));
                 }
 
@@ -755,7 +756,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 if (LogBuildMessages)
                 {
-                    context.SendLogMessage(new Stepping.Common.MessageGroup(Stepping.Common.MessageGroupType.EndGroup,
+                    context.SendLogMessage(new Stepping.Common.MessageGroup(Stepping.Common.MessageGroupType.Finish,
                         returnResult
                             ? Stepping.Common.MessageStatusType.Success
                             : Stepping.Common.MessageStatusType.Failure,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Common;
+using Continua.Modules.Builds.API.EventHandlers;
 using Continua.Modules.Builds.API.EventHandlers.Arguments;
 using Continua.Modules.Builds.API.EventHandlers.Context;
 using Continua.Modules.Builds.API.EventHandlers.GetterTypes;
@@ -106,7 +107,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     case BuildEventStatusType.Any:
                         description = "Any build status";
                         break;
-                    case BuildEventStatusType.Failed:
+                    case BuildEventStatusType.Failure:
                         description = "Runs when build status indicates failure";
                         break;
                     // Every status other than Any and Failed is described as success.
@@ -127,25 +128,25 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
         #region Plug-In Properties
 
-        [PlugInProperty("Tagging", "Tag Name", Type = PlugInPropertyType.String, IsRequired = true, Expandable = true, MaxLength = 256)]
+        [PlugInProperty("Tagging", "Tag Name", Type = PlugInPropertyType.GeneralTextBox, IsRequired = true, Expandable = true, MaxLength = 256)]
         public virtual string TagName { get; set; }
 
         /// <summary>
         /// Multi-line comment kept as lines; Execute joins them with Environment.NewLine. Limit is
         /// 10 * 1048576 = 10485760 characters.
         /// </summary>
-        [PlugInProperty("Tagging", "Tag Comment", Type = PlugInPropertyType.StringMultiLine, IsRequired = false, Expandable = true, MaxLength = 10 * (1024 * 1024))]
+        [PlugInProperty("Tagging", "Tag Comment", Type = PlugInPropertyType.TextArea, IsRequired = false, Expandable = true, MaxLength = 10 * (1024 * 1024))]
         public virtual string[] TagComment { get; set; }
 
-        [PlugInProperty("Tagging", "Tagging Action", Default = "CreateNewTag", Type = PlugInPropertyType.PlugInPropertyValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Tagging", "Tagging Action", Default = "CreateNewTag", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public virtual TaggingActionType Action { get; set; }
 
-        [PlugInProperty("Tagging", "Repository", Type = PlugInPropertyType.PlugInPropertyValueOptions, IsRequired = true, ValueOptionsGetterType = typeof(RepositoryPropertyValueOptionsGetterType), ValueOptionsGetterTagFilter = "Tagable", ValueOptionsGetterBlankSelectionText = "")]
+        [PlugInProperty("Tagging", "Repository", Type = PlugInPropertyType.DropdownList, IsRequired = true, ValueOptionsGetterType = typeof(RepositoryPropertyValueOptionsGetterType), ValueOptionsGetterTagFilter = "Tagable", ValueOptionsGetterBlankSelectionText = "")]
         public virtual Guid RepositoryId { get; set; }
 
         [PlugInProperty("Tagging", "Changeset To Tag", Description = "The tag operation can be applied to the first or last changeset associated with the build.",
             Default = "LastChangesetAssociatedWithBuild",
-            Type = PlugInPropertyType.PlugInPropertyValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+            Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Action", PlugInRuleOperator.NotEqual, "DeleteExistingTag")]
         public virtual TaggingChangesetType ChangesetToTag { get; set; }
 
@@ -252,7 +253,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             // changeset or forces a poll.
             if (ctx.IsStopRequested)
             {
-                return Result.Failed;
+                return Result.Failure;
             }
 
             if (Action == TaggingActionType.DeleteExistingTag)
@@ -270,12 +271,12 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
             if (ctx.IsStopRequested)
             {
-                return Result.Failed;
+                return Result.Failure;
             }
 
             // A failed tag operation only fails the build when FailBuildOnError is set; otherwise
             // it is reported as Completed, and no changeset is added nor poll forced.
-            if (result == Result.Failed)
+            if (result == Result.Failure)
             {
                 if (!FailBuildOnError)
                 {
@@ -304,7 +305,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
                     Log.Write.Error("Tag Repository", "{0}. Message: {1}", e, ex.Message);
 
-                    return FailBuildOnError ? Result.Failed : Result.Completed;
+                    return FailBuildOnError ? Result.Failure : Result.Completed;
                 }
             }
 

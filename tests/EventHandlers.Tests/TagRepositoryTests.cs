@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using Continua.Modules.Builds.Enums;
+using Continua.Modules.Builds.EventHandlers;
+using Continua.Modules.Builds.EventHandlers.PlugIns;
+using Xunit;
+
+namespace Continua.EventHandlers.Tests
+{
+    public class TagRepositoryTests
+    {
+        private static TagRepositoryBuildEventHandlerPlugIn AddTag(TestServer server)
+        {
+            var tag = server.AddHandler<TagRepositoryBuildEventHandlerPlugIn>("Tag Repository Changeset");
+            tag.BuildEvent = BuildEventType.OnBuildCompleted;
+            tag.BuildStatus = BuildEventStatusType.Success;
+            tag.RepositoryId = server.Repository.Id;
+            tag.TagName = "build-$Build.Version$";
+            tag.TagComment = new[] { "Built by $Configuration.Name$" };
+            tag.Action = TaggingActionType.CreateNewTag;
+            tag.ChangesetToTag = TaggingChangesetType.LastChangesetAssociatedWithBuild;
+            return tag;
+        }
+
+        [Fact]
+        public void Tag_is_set_on_the_last_changeset_of_a_successful_build_and_the_repository_polled()
+        {
+            using (var server = new TestServer())
+            {
+                AddTag(server);
+                var build = server.NewBuild();
+
+                server.Host.RunBuild(build);
+
+                Assert.Equal(new[] { "build-1.0.1" }, server.Repository.Changesets.Single(c => c.Id == TestServer.LastCommit).Tags);
+                Assert.Empty(server.Repository.Changesets.Single(c => c.Id == TestServer.FirstCommit).Tags);
+                Assert.Equal(1, server.Repository.ForcedPolls);
+
+                server.Configuration.Stages[1].Outcome = Result.Failure;
+                var failed = server.NewBuild();
+                server.Host.RunBuild(failed);
+
+                Assert.DoesNotContain(failed.EventHandlerRuns, r => r.HandlerName == "Tag Repository Changeset");
+                Assert.Equal(1, server.Repository.ForcedPolls);
+            }
+        }
+
+        [Fact]
+        public void Missing_repository_is_reported_and_fails_the_build_only_when_set_to()
+        {
+            using (var server = new TestServer())
+            {
+                AddTag(server).RepositoryId = Guid.NewGuid();
+                var build = server.NewBuild();
+
+                server.Host.RunBuild(build);
+
+                var run = build.EventHandlerRuns.Single();
+                Assert.Equal(Result.Error, run.Result);
+                Assert.Contains("Repository was not found", server.Log(build));
+                Assert.Equal(Result.Success, build.Result);
+
+                server.Configuration.EventHandlers.Single().PlugIn.FailBuildOnError = true;
+                var failing = server.NewBuild();
+                server.Host.RunBuild(failing);
+
+                Assert.Equal(Result.Failure, failing.Result);
+            }
+        }
+    }
+}
