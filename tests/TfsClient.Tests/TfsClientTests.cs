@@ -65,8 +65,8 @@ namespace TfsClient.Tests
                 ("Branch", "$/Proj/Dev/a.cs", "a"));
             tfs.Changeset("Proj", 2, "bob", "2024-05-02T09:00:00Z", "Both",
                 ("Edit", "$/Proj/Main/a.cs", "main"),
-                ("Add", "$/Proj/Main/b.cs", "b"),
-                ("Edit", "$/Proj/Dev/a.cs", "dev"));
+                ("Edit", "$/Proj/Dev/a.cs", "dev"),
+                ("Add", "$/Proj/Main/b.cs", "b"));
             tfs.Branches("Proj", "$/Proj/Main", "$/Proj/Dev");
 
             var exitCode = tfs.Run(out var output, "-repositorypath", "$/Proj", "-action", "check", "-revision", "1", "-loglevel", "Normal");

@@ -203,20 +203,19 @@ namespace Continua.TFS.Common
                 {
                     LogDebugMessage("Current branch attribute '" + nameAttrib.Value + "' is not equal file branch '" + fileBranch + "'");
 
-                    // To reuse an existing branch element, the branch name is stored on the root
-                    // element and the XPath compares against it, which avoids quoting the path
-                    // inside the expression; the caller removes this helper attribute once all
-                    // changesets are done.
+                    // To reuse an existing branch element, the branch name is stored on the
+                    // branches element and the XPath compares against it, which avoids quoting the
+                    // path inside the expression; that element itself is never written out.
                     branchElement = null;
 
                     if (xmlDocument.DocumentElement != null)
                     {
-                        xmlDocument.DocumentElement.SetAttribute("branchSearchName", fileBranch);
+                        branchesElement.SetAttribute("branchSearchName", fileBranch);
                     }
 
                     // The name comparison in XPath is case-sensitive, while the check above
                     // ignores case, so names differing only in case get separate branch elements.
-                    XmlNodeList matchingBranches = branchesElement.SelectNodes("branch[@name=/*/@branchSearchName]");
+                    XmlNodeList matchingBranches = branchesElement.SelectNodes("branch[@name=../@branchSearchName]");
                     if (matchingBranches != null && matchingBranches.Count > 0)
                     {
                         branchElement = matchingBranches[0] as XmlElement;
