@@ -8,9 +8,7 @@ namespace Continua.Notifications.Slack
     public static class SlackMessages
     {
         /// <summary>
-        /// Lookups match keys exactly. A few keys here end with a trailing space, for example
-        /// "is_archived" and "channel_is_archived ", and such keys will not match a code returned
-        /// without that space. Callers should handle codes that are absent, since not every
+        /// Lookups match keys exactly. Callers should handle codes that are absent, since not every
         /// possible code is listed.
         /// </summary>
         public static Dictionary<string, string> FullResponseMessages = new Dictionary<string, string>()
@@ -18,7 +16,7 @@ namespace Continua.Notifications.Slack
             { "channel_not_found", "Value passed for channel was invalid." },
             { "not_in_channel", "Cannot post user messages to a channel they are not in." },
             { "is_archived", "Channel has been archived." },
-            { "channel_is_archived ", "Channel has been archived." },
+            { "channel_is_archived", "Channel has been archived." },
             { "msg_too_long", "Message text is too long" },
             { "no_text", "No message text provided" },
             { "too_many_attachments", "Too many attachments were provided with this message. A maximum of 100 attachments are allowed on a message." },
@@ -34,9 +32,9 @@ namespace Continua.Notifications.Slack
             { "missing_post_type", "The method was called via a POST request and included a data payload, but the request did not include a Content-Type header." },
             { "team_added_to_org", "The workspace associated with your request is currently undergoing migration to an Enterprise Organization. Web API and other platform operations will be intermittently unavailable until the transition is complete." },
             { "request_timeout", "The method was called via a POST request, but the POST data was either missing or truncated." },
-            { "invalid_payload ", "The data sent in your request cannot be understood as presented; verify your content body matches your content type and is structurally valid." },
-            { "user_not_found ", "The user used in your request does not actually exist." },
-            { "action_prohibited ", "The team associated with your request has some kind of restriction on the webhook posting in this context." },
+            { "invalid_payload", "The data sent in your request cannot be understood as presented; verify your content body matches your content type and is structurally valid." },
+            { "user_not_found", "The user used in your request does not actually exist." },
+            { "action_prohibited", "The team associated with your request has some kind of restriction on the webhook posting in this context." },
             { "rollup_error", "The something strange and unusual happened that was likely not your fault at all."},
             { "posting_to_general_channel_denied", "The team associated with your request has some kind of restriction on the webhook posting to this channel."}
         };

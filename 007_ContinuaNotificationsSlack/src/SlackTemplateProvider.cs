@@ -40,45 +40,45 @@ namespace Continua.Notifications.Slack
 			switch (eventType) {
 				// Every build status change shares one text template, and {{Name}} carries the
 				// status. Only the attachment form gives each status its own colour.
-				case NotificationEventType.BuildAborted:
-				case NotificationEventType.BuildCanNotRetry:
-				case NotificationEventType.BuildCleared:
+				case NotificationEventType.BuildBroken:
+				case NotificationEventType.BuildDiscarded:
+				case NotificationEventType.BuildError:
 				case NotificationEventType.BuildFailed:
-				case NotificationEventType.BuildCompleted:
-				case NotificationEventType.BuildCompletedWithWarnings:
-				case NotificationEventType.BuildRemoved:
-				case NotificationEventType.BuildResumed:
-				case NotificationEventType.BuildRetried:
+				case NotificationEventType.BuildFixed:
+				case NotificationEventType.BuildInit:
+				case NotificationEventType.BuildQueued:
 				case NotificationEventType.BuildStarted:
-				case NotificationEventType.BuildStopping:
+				case NotificationEventType.BuildStopped:
 				case NotificationEventType.BuildSuccess:
-				case NotificationEventType.BuildSuspended:
-				case NotificationEventType.BuildUnderInvestigation:
+				case NotificationEventType.BuildAwaitingPromotion:
+				case NotificationEventType.BuildPromoted:
+				case NotificationEventType.BuildPromotionCancelled:
+				case NotificationEventType.BuildStageRequeued:
 					return "Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}";
-				case NotificationEventType.BuildConfigurationChanged:
+				case NotificationEventType.ConfigurationUpdated:
 					// Description is checked for both null and empty string, so an empty
 					// description adds no label. The newline before the if is always emitted,
 					// though.
 					return "Configuration '{{Project.Name}}:{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Configuration Description: {{Description}}{% endif %}";
-				case NotificationEventType.BuildGroupChanged:
+				case NotificationEventType.GroupUpdated:
 					// Here each newline sits inside its if, so a missing description or zero
 					// members leaves no blank line. The member list is shown only when MemberCount
 					// is above zero.
 					return "Group '{{DisplayName}}' has been {{ChangeType | downcase}}.{% if Description != null and Description != \"\" %}\nGroup Description: {{Description}}.{% endif %}\nNumber of Members: {{MemberCount}}{% if MemberCount > 0 %}\nMembers: {{MemberList}}{% endif %}";
-				case NotificationEventType.BuildLogChanged:
+				case NotificationEventType.NewEventLogMessage:
 					return "A new event has been added to the event log: {{Detail}}";
-				case NotificationEventType.BuildProjectChanged:
+				case NotificationEventType.ProjectUpdated:
 					return "Project '{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Project Description: {{Description}}{% endif %}";
-				case NotificationEventType.BuildRolesChanged:
+				case NotificationEventType.RoleUpdated:
 					return "Role '{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Role Description: {{Description}}{% endif %}";
-				case NotificationEventType.BuildUsersChanged:
+				case NotificationEventType.UserUpdated:
 					return "User {{UserName}} has been {{ChangeType | downcase}}.\nFirst Name: {{FirstName}}\nLast Name: {{LastName}}\nEmail: {{Email}}";
-				case NotificationEventType.BuildCleanupStarted:
+				case NotificationEventType.CleanupStarted:
 					// Aborted flips the wording from "started" to "was not started" and appends
 					// the reason. The same flag is tested twice, so both parts appear together or
 					// not at all.
 					return "Cleanup {{ScopeDescription}} {% if Aborted %}was not {% endif %}started at {{Started | date: \"G\"}}{% if Aborted %} because another cleanup process is current running{% endif %}";
-				case NotificationEventType.BuildCleanupCompleted:
+				case NotificationEventType.CleanupCompleted:
 					// Lines are joined with \r\n. The whole error block renders only when
 					// Metrics.ErrorsOccurred is true, and inside it each count line appears only
 					// when that count is above zero. The metrics summary after the block always
@@ -99,7 +99,7 @@ namespace Continua.Notifications.Slack
 		private string GetAttachmentsTemplate(NotificationEventType eventType)
 		{
 			switch (eventType) {
-				case NotificationEventType.BuildAborted:
+				case NotificationEventType.BuildBroken:
 					// ###themeColor### is replaced before the string is returned, so each status
 					// has a fixed colour. For example, this case and BuildFailed give #bc2626, and
 					// BuildCompleted gives #5cb85c. The JSON body is identical across all build
@@ -131,7 +131,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }".Replace("###themeColor###", "#bc2626");
-				case NotificationEventType.BuildCanNotRetry:
+				case NotificationEventType.BuildDiscarded:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -159,7 +159,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }".Replace("###themeColor###", "#cccccc");
-				case NotificationEventType.BuildCleared:
+				case NotificationEventType.BuildError:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -215,7 +215,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }".Replace("###themeColor###", "#bc2626");
-				case NotificationEventType.BuildCompleted:
+				case NotificationEventType.BuildFixed:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -243,7 +243,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }".Replace("###themeColor###", "#5cb85c");
-				case NotificationEventType.BuildCompletedWithWarnings:
+				case NotificationEventType.BuildInit:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -271,7 +271,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }".Replace("###themeColor###", "#a069c3");
-				case NotificationEventType.BuildRemoved:
+				case NotificationEventType.BuildQueued:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -299,62 +299,6 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }".Replace("###themeColor###", "#548dd4");
-				case NotificationEventType.BuildResumed:
-					return @"{
-""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
-""Attachments"": 
-[
-	{
-		""fallback"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
-		""color"": ""###themeColor###"",
-		""title"": ""{{Version}}"",
-		""title_link"": ""{{BuildUrl}}"",
-		""text"": ""has changed status"",
-		""fields"": [
-			{
-				""title"": ""Started by"",
-				""value"": ""{{StartedBy}}"",
-				""short"": true
-			},
-			{
-				""title"": ""Status"",
-				""value"": ""{{Name}}"",
-				""short"": true
-			}
-		],
-		""footer"": ""Continua CI"",
-		""footer_icon"": ""https://cdn.ci-vendor.example/i/ci-c-3232.png""
-	}
-]
-}".Replace("###themeColor###", "#548dd4");
-				case NotificationEventType.BuildRetried:
-					return @"{
-""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
-""Attachments"": 
-[
-	{
-		""fallback"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
-		""color"": ""###themeColor###"",
-		""title"": ""{{Version}}"",
-		""title_link"": ""{{BuildUrl}}"",
-		""text"": ""has changed status"",
-		""fields"": [
-			{
-				""title"": ""Started by"",
-				""value"": ""{{StartedBy}}"",
-				""short"": true
-			},
-			{
-				""title"": ""Status"",
-				""value"": ""{{Name}}"",
-				""short"": true
-			}
-		],
-		""footer"": ""Continua CI"",
-		""footer_icon"": ""https://cdn.ci-vendor.example/i/ci-c-3232.png""
-	}
-]
-}".Replace("###themeColor###", "#333333");
 				case NotificationEventType.BuildStarted:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
@@ -382,8 +326,8 @@ namespace Continua.Notifications.Slack
 		""footer_icon"": ""https://cdn.ci-vendor.example/i/ci-c-3232.png""
 	}
 ]
-}".Replace("###themeColor###", "#5cb85c");
-				case NotificationEventType.BuildStopping:
+}".Replace("###themeColor###", "#548dd4");
+				case NotificationEventType.BuildStopped:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -410,7 +354,7 @@ namespace Continua.Notifications.Slack
 		""footer_icon"": ""https://cdn.ci-vendor.example/i/ci-c-3232.png""
 	}
 ]
-}".Replace("###themeColor###", "#548dd4");
+}".Replace("###themeColor###", "#333333");
 				case NotificationEventType.BuildSuccess:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
@@ -438,8 +382,64 @@ namespace Continua.Notifications.Slack
 		""footer_icon"": ""https://cdn.ci-vendor.example/i/ci-c-3232.png""
 	}
 ]
+}".Replace("###themeColor###", "#5cb85c");
+				case NotificationEventType.BuildAwaitingPromotion:
+					return @"{
+""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
+""Attachments"": 
+[
+	{
+		""fallback"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
+		""color"": ""###themeColor###"",
+		""title"": ""{{Version}}"",
+		""title_link"": ""{{BuildUrl}}"",
+		""text"": ""has changed status"",
+		""fields"": [
+			{
+				""title"": ""Started by"",
+				""value"": ""{{StartedBy}}"",
+				""short"": true
+			},
+			{
+				""title"": ""Status"",
+				""value"": ""{{Name}}"",
+				""short"": true
+			}
+		],
+		""footer"": ""Continua CI"",
+		""footer_icon"": ""https://cdn.ci-vendor.example/i/ci-c-3232.png""
+	}
+]
+}".Replace("###themeColor###", "#548dd4");
+				case NotificationEventType.BuildPromoted:
+					return @"{
+""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
+""Attachments"": 
+[
+	{
+		""fallback"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
+		""color"": ""###themeColor###"",
+		""title"": ""{{Version}}"",
+		""title_link"": ""{{BuildUrl}}"",
+		""text"": ""has changed status"",
+		""fields"": [
+			{
+				""title"": ""Started by"",
+				""value"": ""{{StartedBy}}"",
+				""short"": true
+			},
+			{
+				""title"": ""Status"",
+				""value"": ""{{Name}}"",
+				""short"": true
+			}
+		],
+		""footer"": ""Continua CI"",
+		""footer_icon"": ""https://cdn.ci-vendor.example/i/ci-c-3232.png""
+	}
+]
 }".Replace("###themeColor###", "#a069c3");
-				case NotificationEventType.BuildSuspended:
+				case NotificationEventType.BuildPromotionCancelled:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -467,7 +467,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }".Replace("###themeColor###", "#cccccc");
-				case NotificationEventType.BuildUnderInvestigation:
+				case NotificationEventType.BuildStageRequeued:
 					return @"{
 ""Text"": ""Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}"",
 ""Attachments"": 
@@ -497,7 +497,7 @@ namespace Continua.Notifications.Slack
 }".Replace("###themeColor###", "#a069c3");
 				// Non-build events use one fixed colour, #0071C5, written inline with no
 				// placeholder.
-				case NotificationEventType.BuildConfigurationChanged:
+				case NotificationEventType.ConfigurationUpdated:
 					// The comma before the Description field sits inside the if. That keeps the
 					// fields array valid JSON whether or not the field is emitted.
 					return @"{
@@ -537,7 +537,7 @@ namespace Continua.Notifications.Slack
 				// each sit inside their own if. That keeps the array valid for every combination
 				// of an empty description and zero members. Unlike the text form, the fallback
 				// always lists members.
-				case NotificationEventType.BuildGroupChanged:
+				case NotificationEventType.GroupUpdated:
 					return @"{
 ""Text"": ""A group has been {{ChangeType | downcase}}"",
 ""Attachments"": 
@@ -573,7 +573,7 @@ namespace Continua.Notifications.Slack
 }";
 				// Category is the only possible field and so needs no comma. When Category is null
 				// or empty, fields renders as an empty array.
-				case NotificationEventType.BuildLogChanged:
+				case NotificationEventType.NewEventLogMessage:
 					return @"{
 ""Text"": ""A new event as been added to the event log."",
 ""Attachments"": 
@@ -598,7 +598,7 @@ namespace Continua.Notifications.Slack
 }";
 				// Description is the only possible field here, so no comma handling is needed. An
 				// empty description leaves an empty fields array.
-				case NotificationEventType.BuildProjectChanged:
+				case NotificationEventType.ProjectUpdated:
 					return @"{
 ""Text"": ""A project has been {{ChangeType | downcase}}"",
 ""Attachments"": 
@@ -622,7 +622,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }";
-				case NotificationEventType.BuildRolesChanged:
+				case NotificationEventType.RoleUpdated:
 					return @"{
 ""Text"": ""A role has been {{ChangeType | downcase}}"",
 ""Attachments"": 
@@ -645,7 +645,7 @@ namespace Continua.Notifications.Slack
 	}
 ]
 }";
-				case NotificationEventType.BuildUsersChanged:
+				case NotificationEventType.UserUpdated:
 					return @"{
 ""Text"": ""A user has been {{ChangeType | downcase}}"",
 ""Attachments"": 
@@ -680,7 +680,7 @@ namespace Continua.Notifications.Slack
 				// This template has no top-level Text, only Attachments. In a verbatim string,
 				// \\"" becomes \" around G in the template text, unlike the plain quotes in the
 				// text template.
-				case NotificationEventType.BuildCleanupStarted:
+				case NotificationEventType.CleanupStarted:
 					return @"{
 ""Attachments"": 
 [
@@ -702,7 +702,7 @@ namespace Continua.Notifications.Slack
 }";
 				// The colour is chosen at render time. Aborted takes #bc2626 ahead of errors,
 				// errors without an abort take #f8a326, and anything else takes #0071C5.
-				case NotificationEventType.BuildCleanupCompleted:
+				case NotificationEventType.CleanupCompleted:
 					// Each optional field's leading comma sits inside its if, so the array stays
 					// valid when a field is absent. Within the Errors and Metrics values, the
 					// literal line breaks of this verbatim string come right after each tag or

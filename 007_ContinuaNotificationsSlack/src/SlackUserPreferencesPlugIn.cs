@@ -24,12 +24,12 @@ namespace Continua.Notifications.Slack
             Description = "Tick to enable reception of Slack messages.")]
         public override bool Enabled { get; set; }
 
-        [PlugInProperty("Slack", "Channels", Type = PlugInPropertyType.List,
+        [PlugInProperty("Slack", "Channels", Type = PlugInPropertyType.NameValuePairList,
             ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter), ValueOptionsGetterTagFilter = "Slack", IsRequired = true,Order=2,
             Description = "The channel that each Slack publisher will send your messages to. We recommend that you use a personal direct message channel by entering your member Id for each publisher.",
             UseTextBoxForSingleValueOption = true, NameForSingleValueOptionTextBox = "Channel",
             DescriptionForSingleValueOptionTextBox = "The channel that the Slack publisher will send your messages to. We recommend that you use a personal direct message channel by entering your member Id here.")]
-        [DisabledRule("Enabled", PlugInRuleOperator.Equals, "False")]
+        [DisabledRule("Enabled", PlugInRuleOperator.Equal, "False")]
         public string Channels
         {
             get => _channels;

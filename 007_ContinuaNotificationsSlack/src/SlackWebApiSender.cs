@@ -196,7 +196,7 @@ namespace Continua.Notifications.Slack
         {
             try
             {
-                const string baseUrl = @"https://slack.com/api";
+                var baseUrl = Environment.GetEnvironmentVariable("CONTINUA_SLACK_API_URL") ?? @"https://slack.com/api";
 
                 _client = new RestClient();
 

@@ -74,7 +74,7 @@ namespace Continua.Notifications.Email
         ///     Gets or sets the <see cref="SSLMode"/> that specifies which security protocol to use in SMTP session.
         /// </summary>
         [PlugInProperty("Email", "Secure Sockets Mode", 
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.DropdownList,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Automatic", 
             HoverInformation = "<ul>\r\n\t\t\t\t\t\t\t\t<li><strong>No SSL or TLS</strong>: Do not attempt to secure connection.</li>\r\n\t\t\t\t\t\t\t\t<li><strong>Automatic</strong>: The SSL or TLS options will be decided based on the port.</li>\r\n\t\t\t\t\t\t\t\t <li><strong>SSL On Connect</strong>: The connection should use SSL or TLS encryption immediately.</li>\r\n\t\t\t\t\t\t\t\t <li><strong>Start TLS</strong>: The connection will use TLS encryption immediately after reading the greeting and capabilities of the server. If the server does not support TLS then the connection will fail.</li>\r\n\t\t\t\t\t\t\t\t<li><strong>Start TLS When Available</strong>: The connection will use TLS encryption immediately after reading the greeting and capabilities of the server, but only if the server supports the STARTTLS extension.</li></ul>")]
@@ -88,12 +88,12 @@ namespace Continua.Notifications.Email
                 {
                     if (UseSSL.Value)
                     {
-                        // SSL with no TLS mode means SSL on connect; any TLS mode means STARTTLS
+                        // Implicit TLS means SSL on connect; explicit TLS means STARTTLS
                         // when the server offers it.
-                        if (TLSMode == TLSMode.None)
-                            _secureSocketsMode = SSLMode.SSLOnConnect;
+                        if (TLSMode == TLSMode.Implicit)
+                            _secureSocketsMode = SSLMode.SslOnConnect;
                         else
-                            _secureSocketsMode = SSLMode.StartTLSCapable;
+                            _secureSocketsMode = SSLMode.StartTlsWhenAvailable;
                     }
                     else
                     {
@@ -131,7 +131,7 @@ namespace Continua.Notifications.Email
 		/// <summary>
 		///     Gets or sets the password if SMTP AUTH is required.
 		/// </summary>
-		[PlugInProperty("Email", "Password", Type = PlugInPropertyType.Encrypted)]
+		[PlugInProperty("Email", "Password", Type = PlugInPropertyType.Password)]
 		public string Password { get; set; }
 
 

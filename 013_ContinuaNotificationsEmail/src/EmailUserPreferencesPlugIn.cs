@@ -28,7 +28,7 @@ namespace Continua.Notifications.Email
         /// <summary>
         /// Whether to send email in HTML format or not
         /// </summary>
-        [PlugInProperty("", "Receive email in HTML format", Type = PlugInPropertyType.YesNo, Order = 2)]
+        [PlugInProperty("", "Receive email in HTML format", Type = PlugInPropertyType.Boolean, Order = 2)]
         public bool UseHtmlFormat { get; set; }
 
         public override string GetPluginName()

@@ -211,7 +211,7 @@ namespace Continua.Notifications.Email
 
                         if (ex is AuthenticationException )
                         {
-                            return new EmailerResult(false, "Invalid user name or password " + action + ". " + reply, SmtpErrorSeverity.FromStatusCode, MailKit.Net.Smtp.SmtpStatusCode.AuthenticationFailed);
+                            return new EmailerResult(false, "Invalid user name or password " + action + ". " + reply, SmtpErrorSeverity.FromStatusCode, MailKit.Net.Smtp.SmtpStatusCode.AuthenticationInvalidCredentials);
                         }
                         else if (ex is SmtpCommandException commandEx)
                         {

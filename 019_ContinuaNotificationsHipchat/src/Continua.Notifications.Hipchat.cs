@@ -47,7 +47,7 @@ namespace Continua.Notifications.Hipchat
     public class HipChatUserPreferencesPlugIn : NotificationUserPreferencesPlugIn
     {
         [PlugInProperty("HipChat", "Enabled",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Order = 1,
             Description = "Tick to enable reception of HipChat messages.")]
@@ -55,7 +55,7 @@ namespace Continua.Notifications.Hipchat
 
         private string _userNames = null;
         [PlugInProperty("HipChat", "Usernames",
-            Type = PlugInPropertyType.ValueOptionList,
+            Type = PlugInPropertyType.NameValuePairList,
             ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter),
             ValueOptionsGetterTagFilter = "HipChat",
             IsRequired = true,
@@ -64,7 +64,7 @@ namespace Continua.Notifications.Hipchat
             UseTextBoxForSingleValueOption = true,
             NameForSingleValueOptionTextBox = "Username",
             DescriptionForSingleValueOptionTextBox = "The username (or user Id) that the HipChat publisher will send your messages to.")]
-        [DisabledRule("Enabled", PlugInRuleOperator.IsEqualTo, "False")]
+        [DisabledRule("Enabled", PlugInRuleOperator.Equal, "False")]
         public string UserNames
         {
             get { return _userNames; }
@@ -76,10 +76,10 @@ namespace Continua.Notifications.Hipchat
         [PlugInProperty("HipChat", "Message Format",
             IsRequired = true,
             Order = 3,
-            Type = PlugInPropertyType.Select,
+            Type = PlugInPropertyType.DropdownList,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
             )]
-        [DisabledRule("Enabled", PlugInRuleOperator.IsEqualTo, "False")]
+        [DisabledRule("Enabled", PlugInRuleOperator.Equal, "False")]
         public HipChatMessageFormat MessageFormat { get; set; }
 
         public override string GetPluginName()

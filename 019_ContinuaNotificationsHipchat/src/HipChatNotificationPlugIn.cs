@@ -22,7 +22,7 @@ namespace Continua.Notifications.Hipchat
   [PlugInCategoryDescription("Options", "All Notification Types")]
   public class HipChatNotificationPlugIn : NotificationPlugIn
   {
-    [PlugInProperty("HipChat", "API URL", IsRequired = true, Order = 1, Type = PlugInPropertyType.String,
+    [PlugInProperty("HipChat", "API URL", IsRequired = true, Order = 1, Type = PlugInPropertyType.GeneralTextBox,
       Description = "The base URL of the HipChat service.", PlaceHolderText = "https://xxxxx.hipchat.com")]
     public string ApiUrl { get; set; }
 
@@ -33,12 +33,12 @@ namespace Continua.Notifications.Hipchat
       IsRequired = true)]
     public string ApiToken { get; set; }
 
-    [PlugInProperty("HipChat", "Subscription Types", Type = PlugInPropertyType.MultipleSelect, Order = 3, IsRequired = true,
+    [PlugInProperty("HipChat", "Subscription Types", Type = PlugInPropertyType.MultipleSelection, Order = 3, IsRequired = true,
       Default = "UsersAndGroups,Rooms", Description = "Specify whether subscriptions can be sent only to users and groups, only to rooms, or to both.",
       ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
     public HipChatSubscriptionTypes[] SubscriptionTypesEnabled { get; set; }
 
-    [PlugInProperty("HipChat", "Default Room", IsRequired = true, Order = 5, Type = PlugInPropertyType.String,
+    [PlugInProperty("HipChat", "Default Room", IsRequired = true, Order = 5, Type = PlugInPropertyType.GeneralTextBox,
       Description =
         "Specify the default room name (or room Id) for this publisher. This can be overridden when creating a subscription or in user preferences.")]
     [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.Contains, "Rooms")]
@@ -47,23 +47,23 @@ namespace Continua.Notifications.Hipchat
     /// <summary>
     /// Only visible when no subscription type is selected, yet read on every send and validation.
     /// </summary>
-    [PlugInProperty("Options", "HTML message format by default", IsRequired = true, Group = "Options", Order = 7, Type = PlugInPropertyType.YesNo,
+    [PlugInProperty("Options", "HTML message format by default", IsRequired = true, Group = "Options", Order = 7, Type = PlugInPropertyType.Boolean,
      Description = "Specify if the default message format for this publisher should be HTML rather than text. This can be overridden in user preferences.",
       ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
     [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.IsEmpty, "")]
     public bool HTMLMessageFormatByDefault { get; set; }
 
-    [PlugInProperty("Options", "Notify", Type = PlugInPropertyType.YesNo, Group = "Options",
+    [PlugInProperty("Options", "Notify", Type = PlugInPropertyType.Boolean, Group = "Options",
       Order = 8, Description = "Whether messages should trigger a notification (change the tab color, play a sound, notify mobile phones, etc). Note that each recipient's notification preferences are taken into account.")]
     [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.IsEmpty, "")]
     public bool Notify { get; set; }
 
-    [PlugInProperty("Room", "From Label", Group = "Options", Order = 9, Default = "Continua CI", Type = PlugInPropertyType.String,
+    [PlugInProperty("Room", "From Label", Group = "Options", Order = 9, Default = "Continua CI", Type = PlugInPropertyType.GeneralTextBox,
       Description = "A label to show after the sender account name.")]
     [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.Contains, "Rooms")]
     public string FromLabel { get; set; }
 
-    [PlugInProperty("Room", "Send as card", Group = "Options", Order = 11, Type = PlugInPropertyType.YesNo,
+    [PlugInProperty("Room", "Send as card", Group = "Options", Order = 11, Type = PlugInPropertyType.Boolean,
       Description = "Specify whether room notifications should be sent as a card using the card message template.")]
     [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.Contains, "Rooms")]
     public bool SendCard { get; set; }

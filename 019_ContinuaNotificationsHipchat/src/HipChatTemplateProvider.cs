@@ -41,30 +41,30 @@ namespace Continua.Notifications.Hipchat
             {
                 // All fourteen build events share one sentence. The status differs only through
                 // {{Name}}, which is filled in from the event.
-                case NotificationEventType.ConfigurationStarted:
-                case NotificationEventType.ConfigurationCompleted:
-                case NotificationEventType.ConfigurationCompletedWithErrors:
-                case NotificationEventType.ConfigurationAborted:
-                case NotificationEventType.ConfigurationCanceled:
-                case NotificationEventType.ConfigurationComparisonCompleted:
-				case NotificationEventType.ConfigurationComparisonCompletedWithErrors:
-                case NotificationEventType.ConfigurationComparisonAborted:
-                case NotificationEventType.ConfigurationComparisonCanceled:
-                case NotificationEventType.ConfigurationDeploymentStarted:
-                case NotificationEventType.ConfigurationDeploymentCompleted:
-                case NotificationEventType.ConfigurationDeploymentCompletedWithErrors:
-                case NotificationEventType.ConfigurationDeploymentAborted:
-                case NotificationEventType.ConfigurationDeploymentCanceled:
+                case NotificationEventType.BuildBroken:
+                case NotificationEventType.BuildDiscarded:
+                case NotificationEventType.BuildError:
+                case NotificationEventType.BuildFailed:
+                case NotificationEventType.BuildFixed:
+                case NotificationEventType.BuildInit:
+				case NotificationEventType.BuildQueued:
+                case NotificationEventType.BuildStarted:
+                case NotificationEventType.BuildStopped:
+                case NotificationEventType.BuildSuccess:
+                case NotificationEventType.BuildAwaitingPromotion:
+                case NotificationEventType.BuildPromoted:
+                case NotificationEventType.BuildPromotionCancelled:
+                case NotificationEventType.BuildStageRequeued:
                     return @"Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}";
 
-                case NotificationEventType.Configuration:
+                case NotificationEventType.ConfigurationUpdated:
                     // The doubled quotes in the verbatim string produce an empty-string literal,
                     // so the description line is left out when Description is either null or
                     // empty.
                     return @"Configuration '{{Project.Name}}:{{DisplayName}}' has been {{ChangeType | downcase}}.
 {% if Description != null and Description != """" %}Configuration Description: {{Description}}{% endif %}";
 
-                case NotificationEventType.Group:
+                case NotificationEventType.GroupUpdated:
                     // The member list is shown only when MemberCount is above zero. A group with
                     // no members still reports "Number of Members: 0".
                     return @"Group '{{DisplayName}}' has been {{ChangeType | downcase}}.{% if Description != null and Description != """" %}
@@ -72,18 +72,18 @@ Group Description: {{Description}}.{% endif %}
 Number of Members: {{MemberCount}}{% if MemberCount > 0 %}
 Members: {{MemberList}}{% endif %}";
 
-                case NotificationEventType.EventLog:
+                case NotificationEventType.NewEventLogMessage:
                     return @"A new event has been added to the event log: {{Detail}}";
 
-                case NotificationEventType.Project:
+                case NotificationEventType.ProjectUpdated:
                     return @"Project '{{DisplayName}}' has been {{ChangeType | downcase}}.
 {% if Description != null and Description != """" %}Project Description: {{Description}}{% endif %}";
 
-                case NotificationEventType.Role:
+                case NotificationEventType.RoleUpdated:
                     return @"Role '{{DisplayName}}' has been {{ChangeType | downcase}}.
 {% if Description != null and Description != """" %}Role Description: {{Description}}{% endif %}";
 
-                case NotificationEventType.User:
+                case NotificationEventType.UserUpdated:
                     return @"User {{UserName}} has been {{ChangeType | downcase}}.
 First Name: {{FirstName}}
 Last Name: {{LastName}}
@@ -96,7 +96,7 @@ Email: {{Email}}";
                     return
 @"Cleanup {{ScopeDescription}} {% if Aborted %}was not {% endif %}started at {{Started | date: ""G""}}{% if Aborted %} because another cleanup process is current running{% endif %}.";
 
-                case NotificationEventType.CleanupFinished:
+                case NotificationEventType.CleanupCompleted:
                     // The error message is printed only when the run was aborted and ErrorMessage
                     // has a value. The per-area error lines are printed only when
                     // Metrics.ErrorsOccurred is true, and each one also needs its own count above
@@ -149,20 +149,20 @@ Orphaned variable cleanup was successful.{% endif %}";
         {
             switch (eventType)
             {
-                case NotificationEventType.ConfigurationStarted:
-                case NotificationEventType.ConfigurationCompleted:
-                case NotificationEventType.ConfigurationCompletedWithErrors:
-                case NotificationEventType.ConfigurationAborted:
-                case NotificationEventType.ConfigurationCanceled:
-                case NotificationEventType.ConfigurationComparisonCompleted:
-				case NotificationEventType.ConfigurationComparisonCompletedWithErrors:
-                case NotificationEventType.ConfigurationComparisonAborted:
-                case NotificationEventType.ConfigurationComparisonCanceled:
-                case NotificationEventType.ConfigurationDeploymentStarted:
-                case NotificationEventType.ConfigurationDeploymentCompleted:
-                case NotificationEventType.ConfigurationDeploymentCompletedWithErrors:
-                case NotificationEventType.ConfigurationDeploymentAborted:
-                case NotificationEventType.ConfigurationDeploymentCanceled:
+                case NotificationEventType.BuildBroken:
+                case NotificationEventType.BuildDiscarded:
+                case NotificationEventType.BuildError:
+                case NotificationEventType.BuildFailed:
+                case NotificationEventType.BuildFixed:
+                case NotificationEventType.BuildInit:
+				case NotificationEventType.BuildQueued:
+                case NotificationEventType.BuildStarted:
+                case NotificationEventType.BuildStopped:
+                case NotificationEventType.BuildSuccess:
+                case NotificationEventType.BuildAwaitingPromotion:
+                case NotificationEventType.BuildPromoted:
+                case NotificationEventType.BuildPromotionCancelled:
+                case NotificationEventType.BuildStageRequeued:
                     // The first line repeats the plain-text sentence, and the details table
                     // follows it. The start comment row appears only when StartComment is neither
                     // null nor empty.
@@ -230,7 +230,7 @@ Orphaned variable cleanup was successful.{% endif %}";
                 // Same layout as the project, role and group cases: the change type in lower case,
                 // then a name/description table. The description row is omitted when Description
                 // is null or empty.
-                case NotificationEventType.Configuration:
+                case NotificationEventType.ConfigurationUpdated:
                     return
 @"A configuration has been <span style=""color:#0071C5"">{{ChangeType | downcase}}</span>.
 <table>
@@ -251,7 +251,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 	{% endif %}
 </tbody>
 </table>";
-                case NotificationEventType.Group:
+                case NotificationEventType.GroupUpdated:
                     return
 @"A group has been <span style=""color:#0071C5"">{{ChangeType | downcase}}</span>.
 <table>
@@ -280,10 +280,10 @@ Orphaned variable cleanup was successful.{% endif %}";
 </table>";
                 // The "<br />" replaces the space used in the text version, so Detail starts on a
                 // new line.
-                case NotificationEventType.EventLog:
+                case NotificationEventType.NewEventLogMessage:
                     return @"A new event has been added to the event log:<br />{{Detail}}";
 
-                case NotificationEventType.Project:
+                case NotificationEventType.ProjectUpdated:
 		    return
 @"A project has been <span style=""color:#0071C5"">{{ChangeType | downcase}}</span>.
 <table>
@@ -300,7 +300,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 	{% endif %}
 </tbody>
 </table>";
-                case NotificationEventType.Role:
+                case NotificationEventType.RoleUpdated:
                     return
 @"A role has been <span style=""color:#0071C5"">{{ChangeType | downcase}}</span>.
 <table>
@@ -317,7 +317,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 	{% endif %}
 </tbody>
 </table>";
-                case NotificationEventType.User:
+                case NotificationEventType.UserUpdated:
                     return
 @"A user has been <span style=""color:#0071C5"">{{ChangeType | downcase}}</span>.
 <table>
@@ -348,7 +348,7 @@ Orphaned variable cleanup was successful.{% endif %}";
                     return
 @"Cleanup {{ScopeDescription}} {% if Aborted %}was not {% endif %}started at <b>{{Started | date: ""G""}}</b>{% if Aborted %} because another cleanup process is current running{% endif %}.";
 
-                case NotificationEventType.CleanupFinished:
+                case NotificationEventType.CleanupCompleted:
                     // Mirrors the text cleanup template, with "<br />" marking each line break. If
                     // a line is added or removed, its condition must stay inside the same {% if %}
                     // block as in the text version so that both formats report the same facts.
@@ -402,7 +402,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 
 			switch(eventType)
 			{
-				case NotificationEventType.ConfigurationStarted:
+				case NotificationEventType.BuildBroken:
 					// The ###lozengecolor### and ###backgroundcolor### tokens are replaced once,
 					// while the string is built and before any Liquid rendering. The background
 					// takes the enum member's name, for example "Red". The colour chosen here
@@ -448,7 +448,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.ConfigurationCompleted:
+				case NotificationEventType.BuildDiscarded:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -490,7 +490,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.ConfigurationCompletedWithErrors:
+				case NotificationEventType.BuildError:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -532,7 +532,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.ConfigurationAborted:
+				case NotificationEventType.BuildFailed:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -574,7 +574,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.ConfigurationCanceled:
+				case NotificationEventType.BuildFixed:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -616,7 +616,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.ConfigurationDeploymentStarted:
+				case NotificationEventType.BuildSuccess:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -660,8 +660,8 @@ Orphaned variable cleanup was successful.{% endif %}";
 
 				// Comparison and deployment completions share the green card with the
 				// "lozenge-success" status style.
-				case NotificationEventType.ConfigurationComparisonCompleted:
-				case NotificationEventType.ConfigurationDeploymentCompleted:
+				case NotificationEventType.BuildInit:
+				case NotificationEventType.BuildAwaitingPromotion:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -705,8 +705,8 @@ Orphaned variable cleanup was successful.{% endif %}";
 
 				// Completions with errors for comparison and deployment share the yellow card with
 				// the "lozenge-moved" style.
-				case NotificationEventType.ConfigurationComparisonCompletedWithErrors:
-				case NotificationEventType.ConfigurationDeploymentCompletedWithErrors:
+				case NotificationEventType.BuildQueued:
+				case NotificationEventType.BuildPromoted:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -751,9 +751,9 @@ Orphaned variable cleanup was successful.{% endif %}";
 				// Aborted and cancelled comparisons, and aborted deployments, share the gray card
 				// with the "lozenge-complete" style. Cancelled deployments have their own case
 				// below.
-				case NotificationEventType.ConfigurationComparisonAborted:
-				case NotificationEventType.ConfigurationComparisonCanceled:
-				case NotificationEventType.ConfigurationDeploymentAborted:
+				case NotificationEventType.BuildStarted:
+				case NotificationEventType.BuildStopped:
+				case NotificationEventType.BuildPromotionCancelled:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -795,7 +795,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.ConfigurationDeploymentCanceled:
+				case NotificationEventType.BuildStageRequeued:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -837,7 +837,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.Configuration:
+				case NotificationEventType.ConfigurationUpdated:
 					// Non-build cards write the background name directly instead of using the
 					// token replacement.
 					sourceTemplates = new string[]
@@ -889,7 +889,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.Group:
+				case NotificationEventType.GroupUpdated:
 					// In this card the optional Description element puts its comma after itself,
 					// and the optional Members element puts its comma before itself. With either
 					// one absent, the attribute array still has no stray or missing comma.
@@ -950,7 +950,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.EventLog:
+				case NotificationEventType.NewEventLogMessage:
 					// This card has no attributes array. It links to {{BuildUrl}} even though it
 					// describes an event-log entry.
 					sourceTemplates = new string[]
@@ -976,7 +976,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.Project:
+				case NotificationEventType.ProjectUpdated:
 					// The Description attribute, when present, begins with its own comma because
 					// it follows the Project attribute. With no description the array ends after
 					// Project.
@@ -1021,7 +1021,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.Role:
+				case NotificationEventType.RoleUpdated:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -1061,7 +1061,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.User:
+				case NotificationEventType.UserUpdated:
 					sourceTemplates = new string[]
 					{
 @"{
@@ -1133,7 +1133,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 					};
 					break;
 
-				case NotificationEventType.CleanupFinished:
+				case NotificationEventType.CleanupCompleted:
 					// The description value spans many lines and holds the same Liquid logic as
 					// the HTML cleanup template. Any wording change should be made in all three
 					// cleanup templates.
@@ -1237,23 +1237,23 @@ Orphaned variable cleanup was successful.{% endif %}"",
 		{
 			switch (eventType)
 			{
-                case NotificationEventType.ConfigurationStarted:
-                case NotificationEventType.ConfigurationCompletedWithErrors:
-                case NotificationEventType.ConfigurationAborted:
+                case NotificationEventType.BuildBroken:
+                case NotificationEventType.BuildError:
+                case NotificationEventType.BuildFailed:
                     return HipChatNotificationColour.Red;
-                case NotificationEventType.ConfigurationComparisonCompleted:
-				case NotificationEventType.ConfigurationDeploymentCompleted:
+                case NotificationEventType.BuildInit:
+				case NotificationEventType.BuildAwaitingPromotion:
                     return HipChatNotificationColour.Green;
-                case NotificationEventType.ConfigurationCanceled:
-                case NotificationEventType.ConfigurationComparisonCompletedWithErrors:
-				case NotificationEventType.ConfigurationDeploymentCompletedWithErrors:
+                case NotificationEventType.BuildFixed:
+                case NotificationEventType.BuildQueued:
+				case NotificationEventType.BuildPromoted:
                     return HipChatNotificationColour.Yellow;
-                case NotificationEventType.ConfigurationCompleted:
-                case NotificationEventType.ConfigurationComparisonAborted:
-				case NotificationEventType.ConfigurationDeploymentStarted:
-                case NotificationEventType.ConfigurationDeploymentAborted:
-                case NotificationEventType.ConfigurationDeploymentCanceled:
-                case NotificationEventType.ConfigurationComparisonCanceled:
+                case NotificationEventType.BuildDiscarded:
+                case NotificationEventType.BuildStarted:
+				case NotificationEventType.BuildSuccess:
+                case NotificationEventType.BuildPromotionCancelled:
+                case NotificationEventType.BuildStageRequeued:
+                case NotificationEventType.BuildStopped:
                     return HipChatNotificationColour.Gray;
 			}
 			// Reached by all non-build events, such as user, group, project and cleanup events.

@@ -57,24 +57,24 @@ namespace Continua.Notifications.Xmpp
         [PlugInProperty("XMPP", "Server", IsRequired = true, Order = 2)]
         public string Server { get; set; }
 
-        [PlugInProperty("XMPP", "Password", Order = 3, Type = PlugInPropertyType.ProtectedString)]
+        [PlugInProperty("XMPP", "Password", Order = 3, Type = PlugInPropertyType.Password)]
         public string Password { get; set; }
 
         [PlugInProperty("XMPP", "Port", Order = 4, Default = "5222", CustomValidationRegex = "^[1-9][0-9]*$", CustomValidationMessage = " must be a positive integer.", IsRequired = true)]
         public int Port { get; set; }
 
-        [PlugInProperty("XMPP", "Subscription Types", Type=PlugInPropertyType.MultiValueSelect, Order=5, IsRequired = true,
+        [PlugInProperty("XMPP", "Subscription Types", Type=PlugInPropertyType.MultipleSelection, Order=5, IsRequired = true,
             Default = "UsersAndGroups,Rooms",
             Description = "Specify whether subscriptions can be sent only to users and groups, only to rooms, or to both.",
             ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter))]
         public XmppSubscriptionTypes[] SubscriptionTypesEnabled { get; set; }
 
-        [PlugInProperty("Rooms", "Chat Service Name", Group = "Rooms", Order = 6, Default ="conference", Type=PlugInPropertyType.String, Description="Name of the group chat service.")]
-        [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.CONTAINS, "Rooms")]
+        [PlugInProperty("Rooms", "Chat Service Name", Group = "Rooms", Order = 6, Default ="conference", Type=PlugInPropertyType.GeneralTextBox, Description="Name of the group chat service.")]
+        [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.Contains, "Rooms")]
         public string GroupChatServiceName { get; set; }
 
-        [PlugInProperty("Rooms", "Default Room", Group="Rooms", Order=7, Type = PlugInPropertyType.String, Description = "Specify the default room name (or room id) for this publisher. This can be overridden when creating a subscription or in user preferences.")]
-        [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.CONTAINS, "Rooms")]
+        [PlugInProperty("Rooms", "Default Room", Group="Rooms", Order=7, Type = PlugInPropertyType.GeneralTextBox, Description = "Specify the default room name (or room id) for this publisher. This can be overridden when creating a subscription or in user preferences.")]
+        [VisibilityRule("SubscriptionTypesEnabled", PlugInRuleOperator.Contains, "Rooms")]
         public string DefaultRoom { get; set; }
 
         [PlugInProperty("Options", "Network Host", Group = "Options", Order = 8, Description = "This may be different to the server name with some XMPP services. Leave blank to use server name.")]
@@ -86,7 +86,7 @@ namespace Continua.Notifications.Xmpp
         public bool AutoStartTLS { get; set; }
 
         private XmppEncryptionMode? _encryptionMode;
-        [PlugInProperty("Options", "Encryption Mode", Group = "Options", Order = 10, Default = "Auto_Start_TLS", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Encryption Mode", Group = "Options", Order = 10, Default = "Auto_Start_TLS", Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public XmppEncryptionMode EncryptionMode
         {
             // With no stored mode, the result falls back to AutoStartTLS: true gives

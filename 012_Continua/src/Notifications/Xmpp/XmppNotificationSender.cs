@@ -57,7 +57,7 @@ namespace Continua.Notifications.Xmpp
             }
 
             _xmppSender = new XmppSender(context.Log);
-            _xmppSender.CreateClient(_xmppId, _server, _password.Decrypt(), _port, _networkHost, _encryptionMode, _autoStartCompression, _allowUntrustedCertificates, _plainTextAuth, _resourceName);
+            _xmppSender.CreateClient(_xmppId, _server, _password.Decrypt(), _port, _networkHost, _encryptionMode, _allowUntrustedCertificates, _autoStartCompression, _plainTextAuth, _resourceName);
             return true;
         }
 

@@ -21,13 +21,13 @@ namespace Continua.Notifications.Xmpp
         /// Holds either one id used for all publishers, or a JSON list of publisher-id and XMPP-id
         /// pairs.
         /// </summary>
-        [PlugInProperty("XMPP", "XMPP Ids", Type = PlugInPropertyType.StringKeyValueCollection, ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter),
+        [PlugInProperty("XMPP", "XMPP Ids", Type = PlugInPropertyType.NameValuePairList, ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter),
             ValueOptionsGetterTagFilter = "XMPP", IsRequired = true, Order = 4, 
             MaxLength = 3071, CustomValidationRegex = "^([^@/<>'\"]+)@([^@/<>'\"]+)$",
             CustomValidationMessage = " is invalid. Ensure that it includes both the username and server but not a resource name. e.g. username@server",
             Description = "The user and server that each XMPP publisher will send your messages to - in the format username@server",
             UseTextBoxForSingleValueOption = true, NameForSingleValueOptionTextBox = "XMPP Id", DescriptionForSingleValueOptionTextBox = "The  user and server that the XMPP publisher will send your messages to.")]
-        [DisabledRule("Enabled", PlugInRuleOperator.EQUALS, "False")]
+        [DisabledRule("Enabled", PlugInRuleOperator.Equal, "False")]
         public string XmppIds
         {
             get { return _xmppIds; }

@@ -43,39 +43,39 @@ namespace Continua.Notifications.Stride
         {
             switch (eventType)
             {
-                case NotificationEventType.BuildBlocked:
-                case NotificationEventType.BuildCanceled:
+                case NotificationEventType.BuildBroken:
+                case NotificationEventType.BuildDiscarded:
                 case NotificationEventType.BuildError:
                 case NotificationEventType.BuildFailed:
-                case NotificationEventType.BuildRunning:
+                case NotificationEventType.BuildFixed:
+                case NotificationEventType.BuildInit:
+                case NotificationEventType.BuildQueued:
                 case NotificationEventType.BuildStarted:
-                case NotificationEventType.BuildSucceeded:
-                case NotificationEventType.BuildTimeOut:
                 case NotificationEventType.BuildStopped:
-                case NotificationEventType.BuildCompleted:
+                case NotificationEventType.BuildSuccess:
+                case NotificationEventType.BuildAwaitingPromotion:
                 case NotificationEventType.BuildPromoted:
-                case NotificationEventType.BuildCanceling:
-                case NotificationEventType.BuildOnHold:
-                case NotificationEventType.BuildPending:
+                case NotificationEventType.BuildPromotionCancelled:
+                case NotificationEventType.BuildStageRequeued:
                     // This one string serves all fourteen build events, so editing it changes
                     // every build notification at once.
                     return "Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}";
-                case NotificationEventType.ConfigurationChanged:
+                case NotificationEventType.ConfigurationUpdated:
                     // The Description check tests for both null and the empty string, so a blank
                     // description prints no "Configuration Description:" label. The "\n" before
                     // the block is outside the condition, so it is always emitted.
                     return "Configuration '{{Project.Name}}:{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Configuration Description: {{Description}}{% endif %}";
-                case NotificationEventType.GroupChanged:
+                case NotificationEventType.GroupUpdated:
                     // The member list is shown only when MemberCount is above zero. For example, a
                     // group with 0 members prints "Number of Members: 0" and no "Members:" line.
                     return "Group '{{DisplayName}}' has been {{ChangeType | downcase}}.{% if Description != null and Description != \"\" %}\nGroup Description: {{Description}}.{% endif %}\nNumber of Members: {{MemberCount}}{% if MemberCount > 0 %}\nMembers: {{MemberList}}{% endif %}";
-                case NotificationEventType.EventLog:
+                case NotificationEventType.NewEventLogMessage:
                     return "A new event has been added to the event log: {{Detail}}";
-                case NotificationEventType.ProjectChanged:
+                case NotificationEventType.ProjectUpdated:
                     return "Project '{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Project Description: {{Description}}{% endif %}";
-                case NotificationEventType.RoleChanged:
+                case NotificationEventType.RoleUpdated:
                     return "Role '{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Role Description: {{Description}}{% endif %}";
-                case NotificationEventType.UserChanged:
+                case NotificationEventType.UserUpdated:
                     // ChangeType is lower-cased with downcase so it reads inside the sentence. For
                     // example, "Deleted" renders as "has been deleted".
                     return "User '{{UserName}}' has been {{ChangeType | downcase}}.\nFirst Name: {{FirstName}}\nLast Name: {{LastName}}\nEmail: {{Email}}";
@@ -107,32 +107,32 @@ namespace Continua.Notifications.Stride
         {
             switch (eventType)
             {
-                case NotificationEventType.BuildBlocked:
-                case NotificationEventType.BuildCanceled:
+                case NotificationEventType.BuildBroken:
+                case NotificationEventType.BuildDiscarded:
                 case NotificationEventType.BuildError:
                 case NotificationEventType.BuildFailed:
-                case NotificationEventType.BuildRunning:
+                case NotificationEventType.BuildFixed:
+                case NotificationEventType.BuildInit:
+                case NotificationEventType.BuildQueued:
                 case NotificationEventType.BuildStarted:
-                case NotificationEventType.BuildSucceeded:
-                case NotificationEventType.BuildTimeOut:
                 case NotificationEventType.BuildStopped:
-                case NotificationEventType.BuildCompleted:
+                case NotificationEventType.BuildSuccess:
+                case NotificationEventType.BuildAwaitingPromotion:
                 case NotificationEventType.BuildPromoted:
-                case NotificationEventType.BuildCanceling:
-                case NotificationEventType.BuildOnHold:
-                case NotificationEventType.BuildPending:
+                case NotificationEventType.BuildPromotionCancelled:
+                case NotificationEventType.BuildStageRequeued:
                     return "Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}";
-                case NotificationEventType.ConfigurationChanged:
+                case NotificationEventType.ConfigurationUpdated:
                     return "Configuration '{{Project.Name}}:{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Configuration Description: {{Description}}{% endif %}";
-                case NotificationEventType.GroupChanged:
+                case NotificationEventType.GroupUpdated:
                     return "Group '{{DisplayName}}' has been {{ChangeType | downcase}}.{% if Description != null and Description != \"\" %}\nGroup Description: {{Description}}.{% endif %}\nNumber of Members: {{MemberCount}}{% if MemberCount > 0 %}\nMembers: {{MemberList}}{% endif %}";
-                case NotificationEventType.EventLog:
+                case NotificationEventType.NewEventLogMessage:
                     return "A new event has been added to the event log: {{Detail}}";
-                case NotificationEventType.ProjectChanged:
+                case NotificationEventType.ProjectUpdated:
                     return "Project '{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Project Description: {{Description}}{% endif %}";
-                case NotificationEventType.RoleChanged:
+                case NotificationEventType.RoleUpdated:
                     return "Role '{{DisplayName}}' has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Role Description: {{Description}}{% endif %}";
-                case NotificationEventType.UserChanged:
+                case NotificationEventType.UserUpdated:
                     return "User '{{UserName}}' has been {{ChangeType | downcase}}.\nFirst Name: {{FirstName}}\nLast Name: {{LastName}}\nEmail: {{Email}}";
                 case NotificationEventType.CleanupStarted:
                     return "Cleanup {{ScopeDescription}} {% if Aborted %}was not {% endif %}started at {{Started | date: \"G\"}}{% if Aborted %} because another cleanup process is current running{% endif %}.";
@@ -159,7 +159,7 @@ namespace Continua.Notifications.Stride
                 // Canceling and Pending use "inprogress". The Replace call at the end of each case
                 // sets this value, so a marker left unreplaced would reach the chat service as a
                 // literal appearance value.
-                case NotificationEventType.BuildBlocked:
+                case NotificationEventType.BuildBroken:
                     return
 @"{
   ""version"": 1,
@@ -217,7 +217,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "removed");
                 // Same card as BuildBlocked, except that the lozenge appearance is "default".
-                case NotificationEventType.BuildCanceled:
+                case NotificationEventType.BuildDiscarded:
                     return
 @"{
   ""version"": 1,
@@ -391,7 +391,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "removed");
                 // Same card as BuildBlocked, with the lozenge appearance "success".
-                case NotificationEventType.BuildRunning:
+                case NotificationEventType.BuildFixed:
                     return
 @"{
   ""version"": 1,
@@ -449,7 +449,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "success");
                 // Same card as BuildBlocked, with the lozenge appearance "new".
-                case NotificationEventType.BuildStarted:
+                case NotificationEventType.BuildInit:
                     return
 @"{
   ""version"": 1,
@@ -507,7 +507,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "new");
                 // Same card as BuildBlocked, with the lozenge appearance "inprogress".
-                case NotificationEventType.BuildSucceeded:
+                case NotificationEventType.BuildQueued:
                     return
 @"{
   ""version"": 1,
@@ -565,7 +565,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "inprogress");
                 // Same card as BuildBlocked, with the lozenge appearance "inprogress".
-                case NotificationEventType.BuildTimeOut:
+                case NotificationEventType.BuildStarted:
                     return
 @"{
   ""version"": 1,
@@ -681,7 +681,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "default");
                 // Same card as BuildBlocked, with the lozenge appearance "success".
-                case NotificationEventType.BuildCompleted:
+                case NotificationEventType.BuildSuccess:
                     return
 @"{
   ""version"": 1,
@@ -739,7 +739,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "success");
                 // Same card as BuildBlocked, with the lozenge appearance "moved".
-                case NotificationEventType.BuildPromoted:
+                case NotificationEventType.BuildAwaitingPromotion:
                     return
 @"{
   ""version"": 1,
@@ -797,7 +797,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "moved");
                 // Same card as BuildBlocked, with the lozenge appearance "inprogress".
-                case NotificationEventType.BuildCanceling:
+                case NotificationEventType.BuildPromoted:
                     return
 @"{
   ""version"": 1,
@@ -855,7 +855,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "inprogress");
                 // Same card as BuildBlocked, with the lozenge appearance "default".
-                case NotificationEventType.BuildOnHold:
+                case NotificationEventType.BuildPromotionCancelled:
                     return
 @"{
   ""version"": 1,
@@ -913,7 +913,7 @@ namespace Continua.Notifications.Stride
   ]
 }".Replace("###lozengeappearance###", "default");
                 // Same card as BuildBlocked, with the lozenge appearance "inprogress".
-                case NotificationEventType.BuildPending:
+                case NotificationEventType.BuildStageRequeued:
                     return
 @"{
   ""version"": 1,
@@ -975,7 +975,7 @@ namespace Continua.Notifications.Stride
                 // or not the entry is rendered. Detail text uses truncate: 30, and in Liquid the
                 // "..." counts toward the limit. For example, a 40-character description shows as
                 // its first 27 characters followed by "...".
-                case NotificationEventType.ConfigurationChanged:
+                case NotificationEventType.ConfigurationUpdated:
                     return
 @"{
   ""version"": 1,
@@ -1026,7 +1026,7 @@ namespace Continua.Notifications.Stride
                 // own if block, so either one, both or neither can be dropped while the array
                 // stays well-formed. The Members entry appears only when MemberCount is above
                 // zero.
-                case NotificationEventType.GroupChanged:
+                case NotificationEventType.GroupUpdated:
                     return
 @"{
   ""version"": 1,
@@ -1081,7 +1081,7 @@ namespace Continua.Notifications.Stride
 }";
                 // Event log card. The full Detail goes only into the card's main text, while the
                 // visible details row shows Summary.
-                case NotificationEventType.EventLog:
+                case NotificationEventType.NewEventLogMessage:
                     return
 @"{
   ""version"": 1,
@@ -1124,7 +1124,7 @@ namespace Continua.Notifications.Stride
                 // Project card. The card has no link block. The Description detail is emitted only
                 // when Description is neither null nor empty, and its comma is inside the same
                 // condition.
-                case NotificationEventType.ProjectChanged:
+                case NotificationEventType.ProjectUpdated:
                     return
 @"{
   ""version"": 1,
@@ -1170,7 +1170,7 @@ namespace Continua.Notifications.Stride
 }";
                 // Role card. It follows the project card layout: the optional Description detail
                 // is added only for a non-blank Description, with its comma inside the condition.
-                case NotificationEventType.RoleChanged:
+                case NotificationEventType.RoleUpdated:
                     return
 @"{
   ""version"": 1,
@@ -1216,7 +1216,7 @@ namespace Continua.Notifications.Stride
 }";
                 // User card. All four details are always present, and the name and email fields
                 // are each cut to 30 characters including the "...".
-                case NotificationEventType.UserChanged:
+                case NotificationEventType.UserUpdated:
                     return
 @"{
   ""version"": 1,
@@ -1412,7 +1412,7 @@ Orphaned variable cleanup was successful.{% endif %}""
                 // use "error". Canceled, Stopped and OnHold use "warning". Running and Completed
                 // use "success". Started and Promoted use "note". Succeeded, TimeOut, Canceling
                 // and Pending use "info".
-                case NotificationEventType.BuildBlocked:
+                case NotificationEventType.BuildBroken:
                     return
 @"{
   ""version"": 1,
@@ -1488,7 +1488,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "error");
                 // Same panel as BuildBlocked, with the panel type "warning".
-                case NotificationEventType.BuildCanceled:
+                case NotificationEventType.BuildDiscarded:
                     return
 @"{
   ""version"": 1,
@@ -1716,7 +1716,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "error");
                 // Same panel as BuildBlocked, with the panel type "success".
-                case NotificationEventType.BuildRunning:
+                case NotificationEventType.BuildFixed:
                     return
 @"{
   ""version"": 1,
@@ -1792,7 +1792,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "success");
                 // Same panel as BuildBlocked, with the panel type "note".
-                case NotificationEventType.BuildStarted:
+                case NotificationEventType.BuildInit:
                     return
 @"{
   ""version"": 1,
@@ -1868,7 +1868,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "note");
                 // Same panel as BuildBlocked, with the panel type "info".
-                case NotificationEventType.BuildSucceeded:
+                case NotificationEventType.BuildQueued:
                     return
 @"{
   ""version"": 1,
@@ -1944,7 +1944,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "info");
                 // Same panel as BuildBlocked, with the panel type "info".
-                case NotificationEventType.BuildTimeOut:
+                case NotificationEventType.BuildStarted:
                     return
 @"{
   ""version"": 1,
@@ -2096,7 +2096,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "warning");
                 // Same panel as BuildBlocked, with the panel type "success".
-                case NotificationEventType.BuildCompleted:
+                case NotificationEventType.BuildSuccess:
                     return
 @"{
   ""version"": 1,
@@ -2172,7 +2172,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "success");
                 // Same panel as BuildBlocked, with the panel type "note".
-                case NotificationEventType.BuildPromoted:
+                case NotificationEventType.BuildAwaitingPromotion:
                     return
 @"{
   ""version"": 1,
@@ -2248,7 +2248,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "note");
                 // Same panel as BuildBlocked, with the panel type "info".
-                case NotificationEventType.BuildCanceling:
+                case NotificationEventType.BuildPromoted:
                     return
 @"{
   ""version"": 1,
@@ -2324,7 +2324,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "info");
                 // Same panel as BuildBlocked, with the panel type "warning".
-                case NotificationEventType.BuildOnHold:
+                case NotificationEventType.BuildPromotionCancelled:
                     return
 @"{
   ""version"": 1,
@@ -2400,7 +2400,7 @@ Orphaned variable cleanup was successful.{% endif %}""
   ]
 }".Replace("###paneltype###", "warning");
                 // Same panel as BuildBlocked, with the panel type "info".
-                case NotificationEventType.BuildPending:
+                case NotificationEventType.BuildStageRequeued:
                     return
 @"{
   ""version"": 1,
@@ -2478,7 +2478,7 @@ Orphaned variable cleanup was successful.{% endif %}""
                 // Configuration panel. The optional line is a hardBreak node followed by a text
                 // node, and its leading comma is inside the if block, so the paragraph's content
                 // array stays valid when Description is blank.
-                case NotificationEventType.ConfigurationChanged:
+                case NotificationEventType.ConfigurationUpdated:
                     return
 @"{
   ""version"": 1,
@@ -2547,7 +2547,7 @@ Orphaned variable cleanup was successful.{% endif %}""
                 // Group panel. Each optional line, Members and Description, adds a hardBreak node
                 // and a text node together, each group with its leading comma inside its own
                 // condition. Members appear only when MemberCount is above zero.
-                case NotificationEventType.GroupChanged:
+                case NotificationEventType.GroupUpdated:
                     return
 @"{
   ""version"": 1,
@@ -2597,7 +2597,7 @@ Orphaned variable cleanup was successful.{% endif %}""
 }";
                 // Event log panel. It always shows Detail, on a second line after a hardBreak
                 // node.
-                case NotificationEventType.EventLog:
+                case NotificationEventType.NewEventLogMessage:
                     return
 @"{
   ""version"": 1,
@@ -2631,7 +2631,7 @@ Orphaned variable cleanup was successful.{% endif %}""
 }";
                 // Project panel. The Description line and its break are added only for a non-blank
                 // Description.
-                case NotificationEventType.ProjectChanged:
+                case NotificationEventType.ProjectUpdated:
                     return
 @"{
   ""version"": 1,
@@ -2666,7 +2666,7 @@ Orphaned variable cleanup was successful.{% endif %}""
 }";
                 // Role panel. The Description line and its break are added only for a non-blank
                 // Description.
-                case NotificationEventType.RoleChanged:
+                case NotificationEventType.RoleUpdated:
                     return
 @"{
   ""version"": 1,
@@ -2701,7 +2701,7 @@ Orphaned variable cleanup was successful.{% endif %}""
 }";
                 // User panel. Its four lines are fixed, and each line after the first is separated
                 // by a hardBreak node.
-                case NotificationEventType.UserChanged:
+                case NotificationEventType.UserUpdated:
                     return
 @"{
   ""version"": 1,

@@ -1,5 +1,4 @@
 using Continua.API;
-using Continua.API.Entities;
 using Continua.API.Notifications;
 using Continua.API.PlugIns;
 using Continua.Shared.Extensions;
@@ -19,10 +18,10 @@ namespace Continua.Notifications.Stride {
         /// </summary>
         private Dictionary<string, string> _userNameDictionary = null;
 
-        [PlugInProperty("Stride", "Enabled", Type = PlugInPropertyType.Bool, Order = 1, Default = "False", Description = "Tick to enable reception of Stride messages.")]
+        [PlugInProperty("Stride", "Enabled", Type = PlugInPropertyType.Boolean, Order = 1, Default = "False", Description = "Tick to enable reception of Stride messages.")]
         public override bool Enabled { get; set; }
 
-        [PlugInProperty("Stride", "Usernames", Type = PlugInPropertyType.String, ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter), ValueOptionsGetterTagFilter = "Stride", IsRequired = true, Order = 2,
+        [PlugInProperty("Stride", "Usernames", Type = PlugInPropertyType.GeneralTextBox, ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter), ValueOptionsGetterTagFilter = "Stride", IsRequired = true, Order = 2,
             Description = "The usernames (or user Ids) that each Stride publisher will send your messages to.",
             UseTextBoxForSingleValueOption = true,
             NameForSingleValueOptionTextBox = "Username",
@@ -40,7 +39,7 @@ namespace Continua.Notifications.Stride {
             }
         }
 
-        [PlugInProperty("Stride", "Message Format", IsRequired = true, Order = 3, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Stride", "Message Format", IsRequired = true, Order = 3, Type = PlugInPropertyType.DropdownList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [DisabledRule("Enabled", PlugInRuleOperator.Equal, "False")]
         public StrideMessageFormat MessageFormat { get; set; }
 

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 
-using Ixdarel.API.PlugIns;
+using Continua.API.PlugIns;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 using RestSharp;
 
-namespace Ixdarel.Notifications.Stride
+namespace Continua.Notifications.Stride
 {
 	public sealed class StrideSender
 	{
@@ -30,7 +30,7 @@ namespace Ixdarel.Notifications.Stride
 		string _defaultConversation;
 		StrideMessageFormat _defaultMessageFormat;
 		string _clientId;
-		const string _atlassianApiBaseUrl = "https://api.atlassian.com";
+		static readonly string _atlassianApiBaseUrl = Environment.GetEnvironmentVariable("CONTINUA_STRIDE_API_URL") ?? "https://api.atlassian.com";
 
 		/// <summary>
 		/// Constructor

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Continua.API.Exceptions;
+using ValidationException = Continua.API.Exceptions.ValidationException;
 using Continua.API.Extensions;
 using Continua.API.Notifications;
 using Continua.API.PlugIns;
@@ -30,20 +30,20 @@ namespace Continua.Notifications.Mattermost
         {
         }
 
-        [PlugInProperty("Mattermost", "Server URL", IsRequired = true, Order = 1, Type = PlugInPropertyType.String, Description = "The base URL of the Mattermost service.", PlaceHolderText = "https://mattermostserver:8065")]
+        [PlugInProperty("Mattermost", "Server URL", IsRequired = true, Order = 1, Type = PlugInPropertyType.GeneralTextBox, Description = "The base URL of the Mattermost service.", PlaceHolderText = "https://mattermostserver:8065")]
         public string ServerUrl { get; set; }
 
-        [PlugInProperty("Mattermost", "Personal Access Token", Order = 3, Type = PlugInPropertyType.ProtectedString, PlaceHolderText = "9xsatzqaxhrk7klsju10tw397g", Description = "A personal access token associated with a Mattermost account or bot. See <a href=\"https://docs.mattermost.com/developer/personal-access-tokens.html\" target =\"_blank\">Personal Access Tokens</a>.", IsRequired = true)]
+        [PlugInProperty("Mattermost", "Personal Access Token", Order = 3, Type = PlugInPropertyType.Password, PlaceHolderText = "9xsatzqaxhrk7klsju10tw397g", Description = "A personal access token associated with a Mattermost account or bot. See <a href=\"https://docs.mattermost.com/developer/personal-access-tokens.html\" target =\"_blank\">Personal Access Tokens</a>.", IsRequired = true)]
         public string PersonalAccessToken { get; set; }
 
-        [PlugInProperty("Mattermost", "Subscription Types", Order = 4, Type = PlugInPropertyType.Enumeration, Default = nameof(MattermostSubscriptionTypes.UsersAndGroups) + "," + nameof(MattermostSubscriptionTypes.Channels), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]        
+        [PlugInProperty("Mattermost", "Subscription Types", Order = 4, Type = PlugInPropertyType.MultipleSelection, Default = nameof(MattermostSubscriptionTypes.UsersAndGroups) + "," + nameof(MattermostSubscriptionTypes.Channels), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]        
         public MattermostSubscriptionTypes[] SubscriptionTypesEnabled { get; set; }
 
-        [PlugInProperty("Mattermost", "Team Name", Order = 5, Type = PlugInPropertyType.String, IsRequired = true, Description = "Specify the name of a team containing channels that this publisher can send messages to.")]
+        [PlugInProperty("Mattermost", "Team Name", Order = 5, Type = PlugInPropertyType.GeneralTextBox, IsRequired = true, Description = "Specify the name of a team containing channels that this publisher can send messages to.")]
         [VisibilityRule(nameof(SubscriptionTypesEnabled), PlugInRuleOperator.Contains, "")]
         public string TeamName { get; set; }
 
-        [PlugInProperty("Mattermost", "Default Channel", Order = 6, Type = PlugInPropertyType.String, IsRequired = true, Description = "Specify the default channel for this publisher e.g. town-square, or a member id to direct all messages to a Mattermost user e.g. @matt_most. This can be overridden when creating a subscription.")]
+        [PlugInProperty("Mattermost", "Default Channel", Order = 6, Type = PlugInPropertyType.GeneralTextBox, IsRequired = true, Description = "Specify the default channel for this publisher e.g. town-square, or a member id to direct all messages to a Mattermost user e.g. @matt_most. This can be overridden when creating a subscription.")]
         [VisibilityRule(nameof(SubscriptionTypesEnabled), PlugInRuleOperator.NotContains, nameof(MattermostSubscriptionTypes.Channels))]
         public string DefaultChannel { get; set; }
 

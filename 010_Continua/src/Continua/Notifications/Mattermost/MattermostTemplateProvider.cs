@@ -52,25 +52,25 @@ namespace Continua.Notifications.Mattermost
 			{
 				// Every build state shares one sentence. The state appears only through {{Name}},
 				// so a new build state added to this list needs no text of its own.
-				case NotificationEventType.BuildChanged:
-				case NotificationEventType.BuildChangedBuildNotRun:
-				case NotificationEventType.BuildChangedBuildRunNotSuccessful:
-				case NotificationEventType.BuildChangedFailed:
-				case NotificationEventType.BuildChangedBuildRunSuccessfully:
-				case NotificationEventType.BuildChangedUnknownResults:
-				case NotificationEventType.BuildChangedNotYetCompleted:
-				case NotificationEventType.BuildChangedPartiallyComplete:
-				case NotificationEventType.BuildChangedPendingBuildRunToComplete:
-				case NotificationEventType.BuildChangedCompleted:
-				case NotificationEventType.BuildChangedPendingDependencies:
-				case NotificationEventType.BuildChangedPendingTestAreaReady:
-				case NotificationEventType.BuildChangedPendingWorkspaceReady:
-				case NotificationEventType.BuildChangedRunningState:
+				case NotificationEventType.BuildBroken:
+				case NotificationEventType.BuildDiscarded:
+				case NotificationEventType.BuildError:
+				case NotificationEventType.BuildFailed:
+				case NotificationEventType.BuildFixed:
+				case NotificationEventType.BuildInit:
+				case NotificationEventType.BuildQueued:
+				case NotificationEventType.BuildStarted:
+				case NotificationEventType.BuildStopped:
+				case NotificationEventType.BuildSuccess:
+				case NotificationEventType.BuildAwaitingPromotion:
+				case NotificationEventType.BuildPromoted:
+				case NotificationEventType.BuildPromotionCancelled:
+				case NotificationEventType.BuildStageRequeued:
 				{
 					return "Build [{{Version}}]({{BuildUrl}}) of configuration [{{Project.Name}}]({{ProjectUrl}}):[{{ConfigName}}]({{ConfigurationUrl}}) which was started by **{{StartedBy}}** has a status of **{{Name}}**";
 				}
 
-				case NotificationEventType.ConfigurationChanged:
+				case NotificationEventType.ConfigurationUpdated:
 				{	
 					// The description line is printed only when Description is neither null nor
 					// empty. An empty description therefore leaves just the headline and a
@@ -78,29 +78,29 @@ namespace Continua.Notifications.Mattermost
 					return "Configuration **{{Project.Name}}:{{DisplayName}}** has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Configuration Description: {{Description}}{% endif %}";
 				}
 
-				case NotificationEventType.GroupChanged:
+				case NotificationEventType.GroupUpdated:
 				{
 					// The member list is shown only when MemberCount is above zero. A group with 0
 					// members prints "Number of Members: 0" and no Members line.
 					return "Group **{{DisplayName}}** has been {{ChangeType | downcase}}.{% if Description != null and Description != \"\" %}\nGroup Description: {{Description}}.{% endif %}\nNumber of Members: {{MemberCount}}{% if MemberCount > 0 %}\nMembers: {{MemberList}}{% endif %}";
 				}
 				
-				case NotificationEventType.NewEvent:
+				case NotificationEventType.NewEventLogMessage:
 				{
 					return "A new event has been added to the event log: {{Detail}}";
 				}
 				
-				case NotificationEventType.ProjectChanged:
+				case NotificationEventType.ProjectUpdated:
 				{
 					return "Project **{{DisplayName}}** has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Project Description: {{Description}}{% endif %}";
 				}
 
-				case NotificationEventType.RoleChanged:
+				case NotificationEventType.RoleUpdated:
 				{
 					return "Role **{{DisplayName}}** has been {{ChangeType | downcase}}.\n{% if Description != null and Description != \"\" %}Role Description: {{Description}}{% endif %}";
 				}
 				
-				case NotificationEventType.UserChanged:
+				case NotificationEventType.UserUpdated:
 				{
 					return "User **{{UserName}}** has been {{ChangeType | downcase}}.\nFirst Name: {{FirstName}}\nLast Name: {{LastName}}\nEmail: {{Email}}";
 				}
@@ -154,7 +154,7 @@ namespace Continua.Notifications.Mattermost
 		{
 			switch(eventType)
 			{
-				case NotificationEventType.BuildChanged:
+				case NotificationEventType.BuildBroken:
 				{
 					// The color is written as a placeholder and substituted after the string is
 					// built. This keeps the attachment layout identical across build states, and
@@ -190,7 +190,7 @@ namespace Continua.Notifications.Mattermost
 
 				// Grey (#cccccc) is used for a build that was not run. The layout is the same as
 				// the other build states.
-				case NotificationEventType.BuildChangedBuildNotRun:
+				case NotificationEventType.BuildDiscarded:
 				{
 					return (
 						"{\r\n" +
@@ -220,7 +220,7 @@ namespace Continua.Notifications.Mattermost
 					).Replace("###themeColor###", "#cccccc");
 				}
 
-				case NotificationEventType.BuildChangedBuildRunNotSuccessful:
+				case NotificationEventType.BuildError:
 				{
 					return (
 						"{\r\n" +
@@ -250,7 +250,7 @@ namespace Continua.Notifications.Mattermost
 					).Replace("###themeColor###", "#bc2626");
 				}
 
-				case NotificationEventType.BuildChangedFailed:
+				case NotificationEventType.BuildFailed:
 				{
 					return (
 						"{\r\n" +
@@ -281,7 +281,7 @@ namespace Continua.Notifications.Mattermost
 				}
 
 				// Successful runs use green #5cb85c, the same colour as BuildChangedCompleted.
-				case NotificationEventType.BuildChangedBuildRunSuccessfully:
+				case NotificationEventType.BuildFixed:
 				{
 					return (
 						"{\r\n" +
@@ -313,7 +313,7 @@ namespace Continua.Notifications.Mattermost
 				
 				// Purple #a069c3 is shared by unknown results, pending test area and running
 				// state.
-				case NotificationEventType.BuildChangedUnknownResults:
+				case NotificationEventType.BuildInit:
 				{
 					return (
 						"{\r\n" +
@@ -345,7 +345,7 @@ namespace Continua.Notifications.Mattermost
 
 				// Blue #548dd4 is shared by not-yet-completed, partially complete and
 				// pending-dependencies states.
-				case NotificationEventType.BuildChangedNotYetCompleted:
+				case NotificationEventType.BuildQueued:
 				{
 					return (
 						"{\r\n" +
@@ -375,7 +375,7 @@ namespace Continua.Notifications.Mattermost
 						).Replace("###themeColor###", "#548dd4");
 				}
 
-				case NotificationEventType.BuildChangedPartiallyComplete :
+				case NotificationEventType.BuildStarted :
 				{
 					return (
 						"{\r\n" +
@@ -406,7 +406,7 @@ namespace Continua.Notifications.Mattermost
 				}
 
 				// Dark grey #333333 is used only for this pending state.
-				case  NotificationEventType.BuildChangedPendingBuildRunToComplete:
+				case  NotificationEventType.BuildStopped:
 				{
 					return (
 						"{\r\n" +
@@ -436,7 +436,7 @@ namespace Continua.Notifications.Mattermost
 						).Replace("###themeColor###", "#333333");
 				}
 
-				case NotificationEventType.BuildChangedCompleted:
+				case NotificationEventType.BuildSuccess:
 				{
 					return (
 						"{\r\n" +
@@ -466,7 +466,7 @@ namespace Continua.Notifications.Mattermost
 						).Replace("###themeColor###", "#5cb85c");
 				}
 
-				case  NotificationEventType.BuildChangedPendingDependencies:
+				case  NotificationEventType.BuildAwaitingPromotion:
 				{
 					return (
 						"{\r\n" +
@@ -496,7 +496,7 @@ namespace Continua.Notifications.Mattermost
 						).Replace("###themeColor###", "#548dd4");
 				}
 
-				case NotificationEventType.BuildChangedPendingTestAreaReady:
+				case NotificationEventType.BuildPromoted:
 				{
 					return (
 						"{\r\n" +
@@ -526,7 +526,7 @@ namespace Continua.Notifications.Mattermost
 						).Replace("###themeColor###", "#a069c3");
 				}
 
-				case NotificationEventType.BuildChangedPendingWorkspaceReady:
+				case NotificationEventType.BuildPromotionCancelled:
 				{
 					return (
 						"{\r\n" +
@@ -556,7 +556,7 @@ namespace Continua.Notifications.Mattermost
 						).Replace("###themeColor###", "#cccccc");
 				}
 
-				case NotificationEventType.BuildChangedRunningState:
+				case NotificationEventType.BuildStageRequeued:
 				{
 					return (
 						"{\r\n" +
@@ -589,7 +589,7 @@ namespace Continua.Notifications.Mattermost
 				// The color is a fixed literal, so no Replace step follows. The comma before the
 				// Description field sits inside the if block. When Description is empty, the
 				// Project field stays last in the array and the JSON keeps no trailing comma.
-				case NotificationEventType.ConfigurationChanged:
+				case NotificationEventType.ConfigurationUpdated:
 				{
 					return (
 						"{\r\n" +
@@ -630,7 +630,7 @@ namespace Continua.Notifications.Mattermost
 				// description and 0 members, only "Number of Members" remains, with no stray
 				// commas. Moving either comma outside its if block breaks the JSON for one of
 				// those cases.
-				case NotificationEventType.GroupChanged:
+				case NotificationEventType.GroupUpdated:
 				{
 					return (
 						"{\r\n" +
@@ -670,7 +670,7 @@ namespace Continua.Notifications.Mattermost
 				// Detail is truncated to 800 characters in the fallback and 3000 in the text,
 				// which bounds the message size for long log entries. The text wraps Detail in a
 				// markdown code fence.
-				case NotificationEventType.NewEvent:
+				case NotificationEventType.NewEventLogMessage:
 				{
 					// When Category is empty the fields array renders as [], which is still valid
 					// JSON.
@@ -699,7 +699,7 @@ namespace Continua.Notifications.Mattermost
 				}
 				// The title links to the project page. The lone Description field is omitted
 				// entirely when Description is empty, leaving an empty fields array.
-				case NotificationEventType.ProjectChanged: 
+				case NotificationEventType.ProjectUpdated: 
 				{
 					return (
 						"{\r\n" +
@@ -727,7 +727,7 @@ namespace Continua.Notifications.Mattermost
 				}
 
 				// No title_link is set, so the title renders as plain text.
-				case NotificationEventType.RoleChanged:
+				case NotificationEventType.RoleUpdated:
 				{
 					return (
 						"{\r\n" +
@@ -755,7 +755,7 @@ namespace Continua.Notifications.Mattermost
 
 				// All three user fields are always present, so this array needs no conditional
 				// commas.
-				case NotificationEventType.UserChanged :
+				case NotificationEventType.UserUpdated :
 				{
 					return (
 						"{\r\n" +

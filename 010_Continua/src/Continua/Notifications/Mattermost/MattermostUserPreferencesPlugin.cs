@@ -17,12 +17,12 @@ namespace Continua.Notifications.Mattermost
     [PlugIn("Notification User Preferences", "Mattermost")]
     public class MattermostUserPreferencesPlugIn : NotificationUserPreferencesPlugIn
     {
-        [PlugInProperty("Mattermost", "Enabled", Type = PlugInPropertyType.Bool, Default = "False", Order = 1, Description = "Tick to enable reception of Mattermost messages.")]
+        [PlugInProperty("Mattermost", "Enabled", Type = PlugInPropertyType.Boolean, Default = "False", Order = 1, Description = "Tick to enable reception of Mattermost messages.")]
         public override bool Enabled { get; set; }
 
         private string _channels;
-        [PlugInProperty("Mattermost", "Channels", Type = PlugInPropertyType.Xml, ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter), ValueOptionsGetterTagFilter = "Mattermost", IsRequired = true, Order = 2, Description = "The channel that each Mattermost publisher will send your messages to. We recommend that you use a personal direct message channel by entering your username for each publisher. Usernames should be prefixed with @.", UseTextBoxForSingleValueOption = true, NameForSingleValueOptionTextBox = "Channel", DescriptionForSingleValueOptionTextBox = "The channel that the Mattermost publisher will send your messages to. We recommend that you use a personal direct message channel by entering your username here prefixed with @.")]
-        [DisabledRule("Enabled", PlugInRuleOperator.Equals, "False")]
+        [PlugInProperty("Mattermost", "Channels", Type = PlugInPropertyType.NameValuePairList, ValueOptionsGetterType = typeof(PublisherNameValueOptionsGetter), ValueOptionsGetterTagFilter = "Mattermost", IsRequired = true, Order = 2, Description = "The channel that each Mattermost publisher will send your messages to. We recommend that you use a personal direct message channel by entering your username for each publisher. Usernames should be prefixed with @.", UseTextBoxForSingleValueOption = true, NameForSingleValueOptionTextBox = "Channel", DescriptionForSingleValueOptionTextBox = "The channel that the Mattermost publisher will send your messages to. We recommend that you use a personal direct message channel by entering your username here prefixed with @.")]
+        [DisabledRule("Enabled", PlugInRuleOperator.Equal, "False")]
         public string Channels
         {
             get

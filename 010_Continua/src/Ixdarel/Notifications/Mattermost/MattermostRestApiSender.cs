@@ -8,10 +8,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using Ixdarel.API.PlugIns;
-using Ixdarel.Shared.Extensions;
+using Continua.API.PlugIns;
+using Continua.Shared.Extensions;
 
-namespace Ixdarel.Notifications.Mattermost
+namespace Continua.Notifications.Mattermost
 {
     public sealed class MattermostRestApiSender : IMattermostSender, IDisposable
     {

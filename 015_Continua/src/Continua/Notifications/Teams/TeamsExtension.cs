@@ -3,7 +3,6 @@ using Continua.API.Extensions;
 using Continua.API.Notifications;
 using Continua.API.PlugIns;
 using Continua.API.Server;
-using Continua.Shared.Utils.String;
 using RestSharp;
 using System.CodeDom;
 using System.Security.Policy;

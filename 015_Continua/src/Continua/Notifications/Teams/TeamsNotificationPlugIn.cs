@@ -19,14 +19,14 @@ namespace Continua.Notifications.Teams
         /// <summary>
         /// Kept encrypted in this property. Callers decrypt it before use, as Validate does.
         /// </summary>
-        [PlugInProperty("Teams", "Webhook URL", IsRequired = true, Order = 1, Type = PlugInPropertyType.Hyperlink, Description = "The web hook URL for your Continua CI connector for Microsoft Teams.", PlaceHolderText = "https://outlook.office.com/webhook/ab12c34d-e567-8fa9-b012-c3456d...")]
+        [PlugInProperty("Teams", "Webhook URL", IsRequired = true, Order = 1, Type = PlugInPropertyType.GeneralTextBox, Description = "The web hook URL for your Continua CI connector for Microsoft Teams.", PlaceHolderText = "https://outlook.office.com/webhook/ab12c34d-e567-8fa9-b012-c3456d...")]
 		public string WebhookUrl { get; set; }
 
 		/// <summary>
 		/// This is only the publisher default, and user preferences can override it. The "Default"
 		/// display option is excluded from the choices offered.
 		/// </summary>
-		[PlugInProperty("Teams", "Message Format", Type = PlugInPropertyType.Enum, Order = 8, IsRequired = true, Default = "MessageCard", Description = "Specify the default message format for this publisher. This can be overridden in user preferences", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "Default")]
+		[PlugInProperty("Teams", "Message Format", Type = PlugInPropertyType.DropdownList, Order = 8, IsRequired = true, Default = "MessageCard", Description = "Specify the default message format for this publisher. This can be overridden in user preferences", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "Default")]
 		public TeamsMessageFormat MessageFormat { get; set; }
 
         public override string GetPluginName()

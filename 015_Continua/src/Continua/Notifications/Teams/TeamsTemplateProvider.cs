@@ -33,26 +33,26 @@ namespace Continua.Notifications.Teams
 			{
 				// All build-status events share one sentence. The status word comes from {{Name}},
 				// so no per-status wording is needed here.
+				case NotificationEventType.BuildBroken:
+				case NotificationEventType.BuildDiscarded:
 				case NotificationEventType.BuildError:
 				case NotificationEventType.BuildFailed:
-				case NotificationEventType.BuildUnknown:
-				case NotificationEventType.BuildSkipped:
-				case NotificationEventType.BuildSuccessful:
-				case NotificationEventType.BuildUnstable:
-				case NotificationEventType.BuildTimeout:
-				case NotificationEventType.BuildCanceled:
-				case NotificationEventType.BuildRunning:
+				case NotificationEventType.BuildFixed:
+				case NotificationEventType.BuildInit:
 				case NotificationEventType.BuildQueued:
-				case NotificationEventType.CustomBuildError:
-				case NotificationEventType.CustomBuildSuccess:
-				case NotificationEventType.HandleFailedBuild:
-				case NotificationEventType.HandlePendingBuild:
+				case NotificationEventType.BuildStarted:
+				case NotificationEventType.BuildStopped:
+				case NotificationEventType.BuildSuccess:
+				case NotificationEventType.BuildAwaitingPromotion:
+				case NotificationEventType.BuildPromoted:
+				case NotificationEventType.BuildPromotionCancelled:
+				case NotificationEventType.BuildStageRequeued:
 					// {{Version}}, {{Project.Name}}, {{ConfigName}}, {{StartedBy}} and {{Name}}
 					// must exist on the build event's data, or they render empty.
 					return "Build **{{Version}}** of configuration **{{Project.Name}}:{{ConfigName}}** which was started by **{{StartedBy}}** has a status of **{{Name}}**";
 				// A change event. {{ChangeType | downcase}} lowercases the change kind inside the
 				// sentence.
-				case NotificationEventType.Configuration:
+				case NotificationEventType.ConfigurationUpdated:
 					// The description line appears only when Description is neither null nor the
 					// empty string. Both checks are needed because either can occur.
 					return "Configuration **{{Project.Name}}:{{DisplayName}}** has been **{{ChangeType | downcase}}**.\n" +
@@ -60,23 +60,23 @@ namespace Continua.Notifications.Teams
 				// For groups the description comes before the member count, and the member list is
 				// added only when MemberCount is above zero. A group with 0 members shows "Number
 				// of Members: 0" and no list line.
-				case NotificationEventType.Group:
+				case NotificationEventType.GroupUpdated:
 					return "Group **{{DisplayName}}** has been **{{ChangeType | downcase}}**." +
 						"{% if Description != null and Description != \"\" %}\nGroup Description: {{Description}}.{% endif %}" +
 						"\nNumber of Members: {{MemberCount}}" +
 						"{% if MemberCount > 0 %}\nMembers: {{MemberList}}{% endif %}";
 				// The whole event detail is inserted as it stands, with no truncation.
-				case NotificationEventType.LogEntry:
+				case NotificationEventType.NewEventLogMessage:
 					return "A new event has been added to the event log: {{Detail}}";
-				case NotificationEventType.Project:
+				case NotificationEventType.ProjectUpdated:
 					return "Project **{{DisplayName}}** has been **{{ChangeType | downcase}}**.\n" +
 						"{% if Description != null and Description != \"\" %}Project Description: {{Description}}{% endif %}";
-				case NotificationEventType.Role:
+				case NotificationEventType.RoleUpdated:
 					return "Role **{{DisplayName}}** has been **{{ChangeType | downcase}}**.\n" +
 						"{% if Description != null and Description != \"\" %}Role Description: {{Description}}{% endif %}";
 				// The user template has no conditional parts. Empty first name, last name or email
 				// still produce their labelled lines.
-				case NotificationEventType.User:
+				case NotificationEventType.UserUpdated:
 					return "User **{{UserName}}** has been **{{ChangeType | downcase}}**.\nFirst Name: {{FirstName}}\nLast Name: {{LastName}}\nEmail: {{Email}}";
 				// Aborted switches the sentence between "started" and "was not started ...
 				// because". Started is formatted with the date filter using the "G" pattern.
@@ -84,7 +84,7 @@ namespace Continua.Notifications.Teams
 					return "Cleanup {{ScopeDescription}} {% if Aborted %}was not {% endif %}started at {{Started | date: \"G\"}}{% if Aborted %} because another cleanup process is current running{% endif %}";
 				// Aborted takes priority over the error state. Only a non-aborted run says
 				// "completed with errors" or "completed successfully".
-				case NotificationEventType.CleanupComplete:
+				case NotificationEventType.CleanupCompleted:
 					// The error block is shown only when Metrics.ErrorsOccurred is true. Each line
 					// inside it is further gated by its own count being above 0 or its flag being
 					// true.
@@ -144,7 +144,7 @@ namespace Continua.Notifications.Teams
 				// is replaced with a literal value before the template is returned. The marker
 				// does not look like a {{ }} placeholder, so the template engine does not touch
 				// it.
-				case NotificationEventType.BuildError:
+				case NotificationEventType.BuildBroken:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -188,7 +188,7 @@ namespace Continua.Notifications.Teams
 					// template engine to fill later.
 					return template.Replace("###themeColor###", "#bc2626");
 
-				case NotificationEventType.BuildFailed:
+				case NotificationEventType.BuildDiscarded:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -231,7 +231,7 @@ namespace Continua.Notifications.Teams
 					// Same card as BuildError, with its own colour value.
 					return template.Replace("###themeColor###", "#cccccc");
 
-				case NotificationEventType.BuildUnknown:
+				case NotificationEventType.BuildError:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -273,7 +273,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card, and the same colour value as BuildError.
 					return template.Replace("###themeColor###", "#bc2626");
-				case NotificationEventType.BuildSkipped:
+				case NotificationEventType.BuildFailed:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -315,7 +315,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card, and the same colour value as BuildError.
 					return template.Replace("###themeColor###", "#bc2626");
-				case NotificationEventType.BuildSuccessful:
+				case NotificationEventType.BuildFixed:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -357,7 +357,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card. This colour value is shared with BuildQueued.
 					return template.Replace("###themeColor###", "#5cb85c");
-				case NotificationEventType.BuildUnstable:
+				case NotificationEventType.BuildInit:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -400,7 +400,7 @@ namespace Continua.Notifications.Teams
 					// Same card. This colour value is shared with CustomBuildSuccess and
 					// HandlePendingBuild.
 					return template.Replace("###themeColor###", "#a069c3");
-				case NotificationEventType.BuildTimeout:
+				case NotificationEventType.BuildQueued:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -443,7 +443,7 @@ namespace Continua.Notifications.Teams
 					// Same card. This colour value is shared with BuildCanceled and
 					// CustomBuildError.
 					return template.Replace("###themeColor###", "#548dd4");
-				case NotificationEventType.BuildCanceled:
+				case NotificationEventType.BuildStarted:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -486,7 +486,7 @@ namespace Continua.Notifications.Teams
 					// Same card. This colour value is shared with BuildTimeout.
 					return template.Replace("###themeColor###", "#548dd4");
 
-				case NotificationEventType.BuildRunning:
+				case NotificationEventType.BuildStopped:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -528,7 +528,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card, with a colour value used only here.
 					return template.Replace("###themeColor###", "#333333");
-				case NotificationEventType.BuildQueued:
+				case NotificationEventType.BuildSuccess:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -570,7 +570,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card. This colour value is shared with BuildSuccessful.
 					return template.Replace("###themeColor###", "#5cb85c");
-				case NotificationEventType.CustomBuildError:
+				case NotificationEventType.BuildAwaitingPromotion:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -612,7 +612,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card. This colour value is shared with BuildTimeout and BuildCanceled.
 					return template.Replace("###themeColor###", "#548dd4");
-				case NotificationEventType.CustomBuildSuccess:
+				case NotificationEventType.BuildPromoted:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -654,7 +654,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card. This colour value is shared with BuildUnstable.
 					return template.Replace("###themeColor###", "#a069c3");
-				case NotificationEventType.HandleFailedBuild:
+				case NotificationEventType.BuildPromotionCancelled:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -696,7 +696,7 @@ namespace Continua.Notifications.Teams
 					"}";
 					// Same card. This colour value is shared with BuildFailed.
 					return template.Replace("###themeColor###", "#cccccc");
-				case NotificationEventType.HandlePendingBuild:
+				case NotificationEventType.BuildStageRequeued:
 					template =
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -741,7 +741,7 @@ namespace Continua.Notifications.Teams
 				// Non-build cards write their colour straight into the JSON, so there is no marker
 				// replacement. Names in the summary and title are passed through truncate with 30,
 				// which keeps long names from growing the header.
-				case NotificationEventType.Configuration:
+				case NotificationEventType.ConfigurationUpdated:
 					// The facts array always has the "Change" entry. Description is appended with
 					// a leading comma only when it is non-null and non-empty, so the array stays
 					// valid JSON either way.
@@ -785,7 +785,7 @@ namespace Continua.Notifications.Teams
 				// The group card has no potentialAction links. Members are listed only when
 				// MemberCount is above 0. Description, if present, comes after members, and each
 				// optional fact carries its own leading comma.
-				case NotificationEventType.Group:
+				case NotificationEventType.GroupUpdated:
 					return
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -816,7 +816,7 @@ namespace Continua.Notifications.Teams
 					"}";
 				// The event log card has no facts array. The detail is placed in activityText
 				// unchanged, so its characters end up inside a JSON string.
-				case NotificationEventType.LogEntry:
+				case NotificationEventType.NewEventLogMessage:
 					return
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -831,7 +831,7 @@ namespace Continua.Notifications.Teams
 					"	}]\r\n" +
 					"}";
 				// Same shape as the configuration card, but with only a "View Project" action.
-				case NotificationEventType.Project:
+				case NotificationEventType.ProjectUpdated:
 					return
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -861,7 +861,7 @@ namespace Continua.Notifications.Teams
 					"	}]\r\n" +
 					"}";
 				// Same shape as the project card, without any actions.
-				case NotificationEventType.Role:
+				case NotificationEventType.RoleUpdated:
 					return
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -884,7 +884,7 @@ namespace Continua.Notifications.Teams
 					"	}]\r\n" +
 					"}";
 				// All four facts are always present. None of the values pass through a filter.
-				case NotificationEventType.User:
+				case NotificationEventType.UserUpdated:
 					return
 					"{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
@@ -931,7 +931,7 @@ namespace Continua.Notifications.Teams
 					"}";
 				// The summary follows the same Aborted/ErrorsOccurred branching as the text
 				// template. The title always says "completed".
-				case NotificationEventType.CleanupComplete:
+				case NotificationEventType.CleanupCompleted:
 					return "{\r\n" +
 					"	\"@type\": \"MessageCard\",\r\n" +
 					"	\"@context\": \"http://schema.org/extensions\",\r\n" +

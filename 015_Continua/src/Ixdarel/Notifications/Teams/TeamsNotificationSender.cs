@@ -1,12 +1,12 @@
 using System;
 
-using Ixdarel.API.Exceptions;
-using Ixdarel.API.Extensions;
-using Ixdarel.API.Notifications;
-using Ixdarel.API.PlugIns;
-using Ixdarel.Shared.Utils;
+using Continua.API.Exceptions;
+using Continua.API.Extensions;
+using Continua.API.Notifications;
+using Continua.API.PlugIns;
+using Continua.Shared.Utils;
 
-namespace Ixdarel.Notifications.Teams
+namespace Continua.Notifications.Teams
 {
 	public class TeamsNotificationSender : NotificationSender
 	{

@@ -3,7 +3,7 @@ using System.Net;
 
 using RestSharp;
 
-namespace Ixdarel.Notifications.Teams
+namespace Continua.Notifications.Teams
 {
 	/// <summary>
 	/// A default OK status goes with a failure Result when the client was never configured. Callers

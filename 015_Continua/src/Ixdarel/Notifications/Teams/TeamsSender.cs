@@ -5,13 +5,13 @@ using System.Linq;
 using System.Net;
 using System.Text;
 
-using Ixdarel.API.Exceptions;
-using Ixdarel.API.PlugIns;
+using Continua.API.Exceptions;
+using Continua.API.PlugIns;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 
-namespace Ixdarel.Notifications.Teams
+namespace Continua.Notifications.Teams
 {
 	public sealed class TeamsSender
 	{
