@@ -54,7 +54,7 @@ namespace Continua.Server.Service
 			try
 			{
 				// Check that we have any tables
-				if (!CheckSqlValue(connectionString, $"SELECT count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = '{QuoteLiteral(databaseName)}'", "0"))
+				if (!CheckSqlValue(connectionString, $"SELECT count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_CATALOG = '{QuoteLiteral(databaseName)}'", "0"))
 				{
 					// There is at least one table, so this is not a first install, just an upgrade. Let the rest of the code figure this out
 					// and decide whether to migrate or not

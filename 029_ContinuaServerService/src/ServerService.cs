@@ -19,6 +19,7 @@ namespace Continua.Server.Service
     using Status;
     using Common.Status;
     using Continua.Service.Common;
+    using Mono.Options;
 
     public class ServerService : ApplicationServiceBase
     {

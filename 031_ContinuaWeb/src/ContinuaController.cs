@@ -404,7 +404,7 @@ namespace Continua.Web {
 							return null;
 						}
 
-						if (userPrincipal?.User?.Enabled == true) {
+						if (userPrincipal?.User?.Enabled != true) {
 							var reason = userPrincipal?.User == null ? "Guest user is missing" : "Guest user is not enabled";
 							Log.Debug("Sending user to unauthorisedLDAPAccess. " + reason);
 							filterContext.Result = RedirectToAction("unauthorisedldapaccess", "account", new { returnUrl = string.Empty, sid = userSid });
@@ -1075,7 +1075,7 @@ namespace Continua.Web {
 
 		protected static bool DoLogIn(AuthenticationResponse response, bool remember) {
 			// Make sure authentication was successful
-			if (response.Result != AuthenticationResult.Success) return false;
+			if (response.Result != AuthenticationResult.Successful) return false;
 
 			// Redirect user to correct landing page
 			if (remember)
@@ -1134,10 +1134,8 @@ namespace Continua.Web {
 			if (string.IsNullOrWhiteSpace(encryptedTicket))
 				return;
 			var ticket = FormsAuthentication.Decrypt(encryptedTicket);
-			// The left side is true when the ticket is null, so ticket.Name is then read from a
-			// null reference; a non-null ticket is renewed only when expired and issued to the
-			// same user Windows reported.
-			if ((ticket?.Expired ?? true) && ticket.Name == userName) {
+			// A ticket is renewed only when expired and issued to the same user Windows reported.
+			if ((ticket?.Expired ?? true) && ticket?.Name == userName) {
 				var renewedTicket = FormsAuthentication.RenewTicketIfOld(ticket);
 				aspNetCookie.Value = FormsAuthentication.Encrypt(renewedTicket);
 				filterContext.HttpContext.Response.Cookies.Set(aspNetCookie);
@@ -1168,7 +1166,7 @@ namespace Continua.Web {
 			};
 			if (ticket.IsPersistent)
 				aspNetCookie.Expires = ticket.Expiration;
-			aspNetCookie.SameSite = SameSiteMode.Strict;
+			aspNetCookie.SameSiteStrict();
 			var httpContext = System.Web.HttpContext.Current;
 			// Read from the current HttpContext even when filterContext is given, so this needs a
 			// live ASP.NET request.
@@ -1459,9 +1457,8 @@ namespace Continua.Web {
 		public static bool IsWindowsAuthenticationEnabled(HttpContextBase context) {
 			var cookie = context.Request.Cookies["Continua-winmode"];
 			// Windows authentication counts as enabled unless the cookie value is exactly
-			// "disabled"; request cookies normally report no expiry, so the date check does not
-			// disable it.
-			return cookie == null || cookie.Expires < DateTime.Now || cookie.Value != "disabled";
+			// "disabled".
+			return cookie == null || cookie.Value != "disabled";
 		}
 
 		private CacheItemPolicy RepositoryPollUrlCachePolicy() {

@@ -6,10 +6,7 @@ using System.Web.Hosting;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Continua.Common.Enums;
-using Continua.Common.Faults;
 using Continua.Common.Services.Contracts;
-using Continua.Configuration;
-using Continua.DTO;
 using Continua.Plugins.DTO;
 using Continua.Shared.Configuration;
 using Continua.Shared.WCF.Client;
@@ -17,7 +14,6 @@ using Continua.Shared.Constants;
 using Continua.Web.Controllers;
 using Continua.Web.PlugIn;
 using Continua.Web.Routing;
-using Continua.Common.Constants;
 using System.Security.Permissions;
 using System.Security.Claims;
 

@@ -92,7 +92,7 @@ namespace Continua.Web
         {
             if (helper.ViewData.ContainsKey("Project"))
             {
-                var project = (EntityDTO)helper.ViewData["Slug"];
+                var project = (EntityDTO)helper.ViewData["Project"];
                 return project == null ? string.Empty : project.Name;
             }
             return string.Empty;

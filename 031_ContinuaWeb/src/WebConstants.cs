@@ -1,4 +1,3 @@
-using Continua.Configuration;
 
 namespace Continua.Web
 {

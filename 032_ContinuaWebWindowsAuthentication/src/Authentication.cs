@@ -48,7 +48,7 @@ namespace Continua.Web.WindowsAuthentication
 			if (string.IsNullOrEmpty(url) || url.Any(char.IsControl) || char.IsWhiteSpace(url[0]))
 				return false;
 
-			if (Uri.TryCreate(url, UriKind.Absolute, out var absolute))
+			if (url[0] != '/' && Uri.TryCreate(url, UriKind.Absolute, out var absolute))
 				return (absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps)
 					&& string.Equals(absolute.Host, requestUrl.Host, StringComparison.OrdinalIgnoreCase);
 

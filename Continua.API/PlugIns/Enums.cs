@@ -61,11 +61,13 @@ namespace Continua.API.PlugIns
     public enum PluginValidationType
     {
         None,
+        Standard = None,
         Required,
         NonEmptyOrRequired,
         Integer,
         PositiveInteger,
         Url,
-        SafeName
+        SafeName,
+        Pretty
     }
 }

@@ -75,6 +75,10 @@ namespace Continua.API.PlugIns
 
         public string DeprecatedDescription { get; set; }
 
+        public bool NonEditable { get; set; }
+
+        public string DefaultTabName { get; set; }
+
         public List<PlugInPropertyDescription> Properties { get; set; } = new List<PlugInPropertyDescription>();
 
         public List<PlugInGroupOrder> GroupOrder { get; set; } = new List<PlugInGroupOrder>();
@@ -110,6 +114,24 @@ namespace Continua.API.PlugIns
     [Serializable]
     public class PlugInPropertyDescription
     {
+        public PlugInPropertyDescription(string name, string description, string groupName, string toolTip, string defaultValue,
+            PlugInPropertyType type, int order, string category, bool readOnly, int? precision, decimal? step,
+            List<PlugInPropertyValueOption> valueOptions, int maxLength, PluginValidationType customValidationType, int textareaRows)
+        {
+            PropertyName = name;
+            Name = name;
+            Description = description;
+            Group = groupName;
+            HoverInformation = toolTip;
+            Default = defaultValue;
+            Type = type;
+            Order = order;
+            Category = category;
+            ValueOptions = valueOptions;
+            MaxLength = maxLength;
+            Validation = customValidationType;
+        }
+
         public PlugInPropertyDescription(string propertyName, PlugInPropertyAttribute attribute,
             List<VisibilityRuleAttribute> visibilityRules, List<DisabledRuleAttribute> disabledRules)
         {
@@ -225,5 +247,15 @@ namespace Continua.API.PlugIns
         public List<VisibilityRuleAttribute> VisibilityRules { get; set; }
 
         public List<DisabledRuleAttribute> DisabledRules { get; set; }
+
+        public List<ConditionalValueRuleAttribute> ConditionalValueRules { get; set; }
+
+        public List<ConditionalDefaultRuleAttribute> ConditionalDefaultRules { get; set; }
+
+        public List<PlugInPropertyValueOption> ValueOptions { get; set; }
+
+        public bool UseFileSpecs { get; set; }
+
+        public string FileSpecs { get; set; }
     }
 }

@@ -12,13 +12,32 @@ namespace Continua.Shared.Logging
     }
 
     /// <summary>
+    /// The logger a program resolves from its container.
+    /// </summary>
+    public interface ILogger
+    {
+        void Debug(string category, string format, params object[] args);
+
+        void Information(string category, string format, params object[] args);
+
+        void Warning(string category, string format, params object[] args);
+
+        void Error(string category, string format, params object[] args);
+    }
+
+    /// <summary>
     /// Writes categorised, formatted lines to the trace listeners the program has set up.
     /// </summary>
-    public class Logger
+    public class Logger : ILogger
     {
         public void Debug(string category, string format, params object[] args)
         {
             WriteLine("DEBUG", category, format, args);
+        }
+
+        public void Information(string category, string format, params object[] args)
+        {
+            WriteLine("INFO", category, format, args);
         }
 
         public void Warning(string category, string format, params object[] args)

@@ -25,7 +25,6 @@ using Continua.Shared.Constants;
 using Continua.Shared.Extensions;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Shared.Utils;
-using Continua.Web.Authentication;
 using Continua.Web.Models;
 using Continua.Web.PlugIn;
 using Continua.Web.Tools;
@@ -33,7 +32,7 @@ using EntityDTO = Continua.Common.Services.DataTransferObjects.EntityDTO;
 using Exceptions = Continua.Shared.Exceptions;
 using FaultExceptions = Continua.Common.Services.Faults;
 using Log = Continua.Web.Utils.Log;
-using Resources = Continua.Web.Properties.Resources;
+using Resources = Continua.Web.Resources;
 
 namespace Continua.Web.Controllers
 {
@@ -152,7 +151,7 @@ namespace Continua.Web.Controllers
         public ActionResult LogIn(string id)
         {
             var returnUrl = Helpers.ReturnUrl(Url);
-            if (string.IsNullOrEmpty(id) && CurrentAuthenticationMode == AuthenticationMode.Ldap)
+            if (string.IsNullOrEmpty(id) && CurrentAuthenticationMode == AuthenticationMode.Windows)
             {
                 return new RedirectResult(GetWindowsAuthenticationAreaUrl(returnUrl));
             }
@@ -187,12 +186,12 @@ namespace Continua.Web.Controllers
         {
             AuthenticationResponse authenticationResponse = null;
 
-            if (CurrentAuthenticationMode == AuthenticationMode.Ldap)
+            if (CurrentAuthenticationMode == AuthenticationMode.Windows)
             {
                 return new RedirectResult(GetWindowsAuthenticationAreaUrl(returnURL));
             }
 
-            if (CurrentAuthenticationMode == AuthenticationMode.ContinuaOrLdap)
+            if (CurrentAuthenticationMode == AuthenticationMode.Mixed)
             {
                 ToggleWindowsAuthentication(HttpContext, false);
             }
@@ -233,7 +232,7 @@ namespace Continua.Web.Controllers
                 {
                     // If we are in ContinuaOrLdap mode and the authentication result is that we have succesfully logged in, but we
                     // need to synchronise our information (display name and email) with LDAP first, then we'll do that here.
-                    if (CurrentAuthenticationMode == AuthenticationMode.ContinuaOrLdap && authenticationResponse.Result == AuthenticationResult.SyncRequired)
+                    if (CurrentAuthenticationMode == AuthenticationMode.Mixed && authenticationResponse.Result == AuthenticationResult.SyncRequired)
                     {
                         // we've got the username from the response to ensure we're seting the LDAP properties from the correct account (regardless of case or spacing)
                         userName = authenticationResponse.MatchedUserName.Trim();
@@ -514,7 +513,7 @@ namespace Continua.Web.Controllers
         [HttpGet]
         public ActionResult LogOff()
         {
-            if (CurrentAuthenticationMode == AuthenticationMode.ContinuaOrLdap)
+            if (CurrentAuthenticationMode == AuthenticationMode.Mixed)
             {
                 ToggleWindowsAuthentication(HttpContext, false);
             }
@@ -785,7 +784,7 @@ namespace Continua.Web.Controllers
                     }
 
                     // We need to serialise our key value pairs for the plugin
-                    var jsonKeyValuePairs = nameValuePairs.ToJson();
+                    var jsonKeyValuePairs = nameValuePairs.ToJson().ToString();
                     values = new[] { jsonKeyValuePairs };
                 }
             }

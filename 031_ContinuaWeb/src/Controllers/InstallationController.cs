@@ -253,7 +253,7 @@ namespace Continua.Web.Controllers
                 return RedirectToAction("configuration");
             }
             return RedirectToRoute("ProjectWizard_Default",
-                new { area = "projectwizard", controller = "firstinstall" });
+                new { controller = "projectwizard", action = "firstinstall" });
         }
 
         [AcceptVerbs(HttpVerbs.Get)]

@@ -78,7 +78,7 @@ namespace Continua.Web.Providers
             var request = httpContext.Request;
             var response = httpContext.Response;
 
-            if (response.HeadersWritten)
+            if (response.AreHeadersWritten())
             {
                 return;
             }
@@ -93,9 +93,8 @@ namespace Continua.Web.Providers
                     HttpOnly = true,
                     Path = request.ApplicationPath,
                     Secure = request.IsSecureConnection,
-                    SameSite = SameSiteMode.Strict
                 };
-                response.Cookies.Add(cookie);
+                response.Cookies.Add(cookie.SameSiteStrict());
             }
 
             if (hasTempData)

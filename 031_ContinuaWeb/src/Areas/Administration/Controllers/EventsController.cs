@@ -57,7 +57,7 @@ namespace Continua.Web.Areas.Administration.Controllers
             bool hasEntity = eventDto.Entity != null;
 
             string entityUrl = hasEntity
-                ? Url.RouteUrl("GenericView", new { typeId = eventDto.Entity.TypeId, idString = eventDto.Entity.Id })
+                ? Url.RouteUrl("GenericView", new { type = eventDto.Entity.TypeId, id = eventDto.Entity.Id })
                 : null;
 
             string entityName = hasEntity
@@ -68,7 +68,7 @@ namespace Continua.Web.Areas.Administration.Controllers
                                    .Replace("\n", "<br />")
                                    .ReplaceLinks((t, i, n) =>
                                                    {
-                                                       string resolvedUrl = Url.RouteUrl("genericview", new { typeId = t, idString = i });
+                                                       string resolvedUrl = Url.RouteUrl("genericview", new { type = t, id = i });
                                                        return "<a href=\"" + resolvedUrl + "\">" + n + "</a>";
                                                    });
 
@@ -270,7 +270,7 @@ namespace Continua.Web.Areas.Administration.Controllers
                     diagnosticsReport = x.GenerateDiagnosticsReport(userId);
                 });
 
-                var isInProgress = diagnosticsReport != null && diagnosticsReport.Status == ReportFileStatus.InProgress;
+                var isInProgress = diagnosticsReport != null && diagnosticsReport.Status == ReportFileStatus.Generating;
                 return Json(isInProgress, JsonRequestBehavior.AllowGet);
             }
             catch (Exception ex)
@@ -301,7 +301,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 
                 string latestReportCreated = null;
                 string latestReportCreatedBy = null;
-                var status = ReportFileStatus.NotStarted;
+                var status = ReportFileStatus.Unknown;
                 string failedMessage = null;
                 string failedFileMessage = null;
 
@@ -309,7 +309,7 @@ namespace Continua.Web.Areas.Administration.Controllers
                 {
                     foreach (var diagnosticsReport in diagnosticsReportList)
                     {
-                        if (diagnosticsReport.Status == ReportFileStatus.Canceled || diagnosticsReport.Status == ReportFileStatus.Completed)
+                        if (diagnosticsReport.Status == ReportFileStatus.Exists)
                         {
                             latestReportCreated = Helpers.ToHumanizedSummary(diagnosticsReport.Created, TimeZoneOffsetInfo, true);
                             try
@@ -329,7 +329,7 @@ namespace Continua.Web.Areas.Administration.Controllers
                         else
                         {
                             status = diagnosticsReport.Status;
-                            if (diagnosticsReport.Status == ReportFileStatus.Failed)
+                            if (diagnosticsReport.Status == ReportFileStatus.GenerationErrored)
                             {
                                 var action = string.IsNullOrWhiteSpace(diagnosticsReport.CurrentAction) ? string.Empty : " while " + diagnosticsReport.CurrentAction;
                                 failedMessage = "An error occurred " + action + " when generating diagnostics report " + diagnosticsReport.FileName;

@@ -4,8 +4,6 @@ using Continua.Common.Services.DataTransferObjects;
 using Continua.Shared;
 using Continua.Web.Areas.Administration.Models;
 using Continua.Web.Controllers;
-using Continua.Web.Extensions;
-using Continua.Web.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,7 +44,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 
 					viewModel.GroupsForDialog = entities.Where(e => e.TypeId == 1002).ToList();
 					viewModel.UsersForDialog = entities.Where(e => e.TypeId == 1001).ToList();
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -72,7 +70,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IMembershipService>(s =>
 				{
 					groups = s.GetGroupsPaged(paging);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				return Json(new
 				{
@@ -96,7 +94,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					group = s.CreateGroup(group);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				PrincipleCache.Default.Clear();
 			}
@@ -124,7 +122,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					group = s.GetGroupById(id);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
             catch (Exception ex)
             {
@@ -144,7 +142,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					group = s.UpdateGroup(group);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 
 
@@ -173,7 +171,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					group = s.GetGroupById(id);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				PrincipleCache.Default.Clear();
 			}
@@ -195,7 +193,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					group = s.DeleteGroup(group.Id, deleteSubscriptions);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				PrincipleCache.Default.Clear();
 			}
@@ -228,7 +226,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					matchingGroups.AddRange(s.GetLdapGroupNameMatches(query));
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				int totalCount = matchingGroups.Count;
 				int skipCount = (page.Value - 1) * numberPerPage.Value;
@@ -270,7 +268,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					ladpGroupName = s.GetLdapGroupName(ldapGroupSid);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				return Json(ladpGroupName);
 			}
@@ -293,7 +291,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					membersForDialog = s.GetGroupMembers(groupId, ldapGroupSid);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				return Json(membersForDialog);
 			}

@@ -29,7 +29,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 			{
 				RequirePermission("Administration.Administrator");
 
-				With<ICoreService>(x => { dtos = x.GetLicenses(); }, mode: TransferMode.Buffered);
+				With<ICoreService>(x => { dtos = x.GetLicenses(); }, transferMode: TransferMode.Buffered);
 
 				foreach (var dto in dtos)
 				{
@@ -88,7 +88,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 
 					file.InputStream.Read(fileBytes, 0, (int)file.InputStream.Length);
 
-					With<ICoreService>(x => x.AddLicense(System.Text.Encoding.UTF8.GetString(fileBytes)), mode: TransferMode.Buffered);
+					With<ICoreService>(x => x.AddLicense(System.Text.Encoding.UTF8.GetString(fileBytes)), transferMode: TransferMode.Buffered);
 				}
 				else
 				{
@@ -112,7 +112,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<ICoreService>(x =>
 				{
 					x.DeleteLicense(id);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
             }
             catch (Exception ex)
             {
@@ -129,7 +129,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 
 			try
 			{
-				With<ICoreService>(x => { result = x.AddLicense(dto.RawData); }, mode: TransferMode.Buffered);
+				With<ICoreService>(x => { result = x.AddLicense(dto.RawData); }, transferMode: TransferMode.Buffered);
 
 				return Json(new
 				{

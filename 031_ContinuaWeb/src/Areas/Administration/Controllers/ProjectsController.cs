@@ -8,9 +8,7 @@ using Continua.Shared;
 using Continua.Shared.Extensions;
 using Continua.Variables.Common.DataTransferObjects;
 using Continua.Web.Controllers;
-using Continua.Web.Extensions;
 using Continua.Web.Models;
-using Continua.Web.Services;
 
 namespace Continua.Web.Areas.Administration.Controllers
 {
@@ -34,7 +32,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IProjectService>(x =>
                 {
                     projects = x.GetProjectsPaged(paging);
-                }, mode: TransferMode.Buffered);
+                }, transferMode: TransferMode.Buffered);
             }
             catch (Exception ex)
             {
@@ -59,7 +57,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				{
 					projects = s.GetProjectsPaged(paging);
 
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -101,7 +99,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IProjectService>(r =>
 				{
 					project = r.GetProjectBySlug(slug);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -121,7 +119,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IProjectService>(r =>
 				{
 					project = r.GetProjectBySlug(slug);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -140,7 +138,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IProjectService>(r =>
 				{
 					project = r.AddProject(projectDTO);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -160,7 +158,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IProjectService>(x =>
 				{
 					project = x.UpdateProject(projectDTO);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -182,7 +180,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 					project = r.GetProjectById(id);
 
 					r.DeleteProject(project.Id);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -214,7 +212,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IVariablesService>(x =>
 				{
 					variableDTO = x.AddVariable(variableDTO, CurrentProjectId);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				return Json(ConvertVariableDTOToModel(variableDTO));
 			}
@@ -229,7 +227,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 		{
 			try
 			{
-				With<IVariablesService>(x => x.DeleteVariable(id, CurrentProjectId), mode: TransferMode.Buffered);
+				With<IVariablesService>(x => x.DeleteVariable(id, CurrentProjectId), transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
 			{
@@ -246,7 +244,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 				With<IVariablesService>(x =>
 				{
 					variableDTO = x.UpdateVariable(variableDTO, CurrentProjectId);
-				}, mode: TransferMode.Buffered);
+				}, transferMode: TransferMode.Buffered);
 
 				return Json(ConvertVariableDTOToModel(variableDTO));
 			}

@@ -6,11 +6,9 @@ using System.Web;
 using System.Web.Mvc;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Security;
 using Continua.Shared;
 using Continua.Web.Areas.Administration.Models;
 using System.Linq.Expressions;
-using Continua.Extensions;
 using System.Security.Principal;
 
 namespace Continua.Web.Areas.Administration.Controllers

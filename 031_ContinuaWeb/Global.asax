@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Continua.Web.MvcApplication" Language="C#" %>

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Continua.Web.WindowsAuthentication.MvcApplication" Language="C#" %>

@@ -1,0 +1,679 @@
+// Stand-in for the server core: the membership service, answering from users, groups, roles and access control
+// lists kept in memory. Only the server's own accounts exist: there is no directory (LDAP) behind it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using Continua.Common.Enums;
+using Continua.Common.Membership;
+using Continua.Common.Status;
+using Continua.Common.Services.Contracts;
+using Continua.Common.Services.DataTransferObjects;
+using Continua.Common.Services.Faults;
+using Continua.Core.Entities;
+using Continua.Plugins.DTO;
+using Continua.Shared;
+using Continua.Shared.Constants;
+using Continua.Shared.Data;
+
+namespace Continua.Server.Services
+{
+	public class MembershipService : IMembershipService
+	{
+		public const string AdministratorPermission = "Administration.Administrator";
+
+		private static readonly PermissionDTO[] _permissions =
+		{
+			new PermissionDTO(AdministratorPermission, "Administration", true),
+			new PermissionDTO("Administration.ManageCIServer", "Administration"),
+			new PermissionDTO("Administration.ManageCIAgents", "Administration"),
+			new PermissionDTO("Administration.ViewLicenses", "Administration"),
+			new PermissionDTO("Projects.View", "Projects"),
+			new PermissionDTO("Projects.Create", "Projects"),
+			new PermissionDTO("Projects.Edit", "Projects"),
+			new PermissionDTO("Projects.Delete", "Projects"),
+			new PermissionDTO("Configurations.View", "Configurations"),
+			new PermissionDTO("Configurations.Create", "Configurations"),
+			new PermissionDTO("Configurations.Edit", "Configurations"),
+			new PermissionDTO("Configurations.Delete", "Configurations")
+		};
+
+		private readonly UserStore _users;
+		private readonly Table<GroupDTO> _groups;
+		private readonly Table<RoleDTO> _roles;
+		private readonly Table<AccessControlListEntryDTO> _acl;
+		private readonly Table<NotificationPreferences> _preferences;
+		private readonly ActivityLog _activity;
+
+		public MembershipService(IDatabaseFactory databaseFactory)
+		{
+			var store = databaseFactory.Store;
+			_users = new UserStore(store);
+			_groups = store.Table<GroupDTO>();
+			_roles = store.Table<RoleDTO>();
+			_acl = store.Table<AccessControlListEntryDTO>();
+			_preferences = store.Table<NotificationPreferences>();
+			_activity = new ActivityLog(store);
+
+			AddBuiltInRole(WellKnownID.Role.SystemAdministrator, "System Administrator", AdministratorPermission);
+			AddBuiltInRole(WellKnownID.Role.User, "User", "Projects.View", "Configurations.View");
+			AddBuiltInRole(WellKnownID.Role.Guest, "Guest", "Projects.View");
+			AddBuiltInGroup(WellKnownID.Group.SystemAdministrators, "Administrators", WellKnownID.Role.SystemAdministrator);
+			AddBuiltInGroup(WellKnownID.Group.RegisteredUsers, "Registered Users", WellKnownID.Role.User);
+		}
+
+		#region Configuration and authentication
+
+		public AuthConfigurationState GetAuthenticationConfigurationState()
+		{
+			return HasAdminUsers() ? AuthConfigurationState.AdministratorsFound : AuthConfigurationState.MethodValid;
+		}
+
+		public AuthenticationMode GetAuthMode()
+		{
+			return AuthenticationMode.Continua;
+		}
+
+		public void ThrowIfNotConfigured()
+		{
+			if (!IsConfigured())
+			{
+				throw new FaultException<NotConfiguredFault>(new NotConfiguredFault(), "The server has no administrator yet.");
+			}
+		}
+
+		public bool IsConfigured()
+		{
+			return HasAdminUsers();
+		}
+
+		public bool AnyLdapUserExists()
+		{
+			return _users.All().Any(u => u.IsLdapUser);
+		}
+
+		public bool HasAdminUsers()
+		{
+			return GetAdministrators().Any(u => u.Enabled);
+		}
+
+		public bool IsEmailConfigured()
+		{
+			return false;
+		}
+
+		public AuthenticationResponse Authenticate(string userName, string password)
+		{
+			var user = _users.FindByName(userName);
+			if (user == null || !_users.Authenticate(user, password))
+			{
+				return new AuthenticationResponse(AuthenticationResult.Failed, userName);
+			}
+			if (!user.Enabled)
+			{
+				return new AuthenticationResponse(AuthenticationResult.Disabled, userName);
+			}
+			return new AuthenticationResponse(AuthenticationResult.Successful, userName, user.UserName);
+		}
+
+		public bool AuthenticateWithLDAP(string userName, string password)
+		{
+			throw NoDirectory();
+		}
+
+		public AuthenticationResponse AuthenticateAsGuest()
+		{
+			var guest = _users.Get(WellKnownID.User.Guest);
+			return guest.Enabled && _users.Authenticate(guest, string.Empty)
+				? new AuthenticationResponse(AuthenticationResult.Successful, guest.UserName)
+				: new AuthenticationResponse(guest.Enabled ? AuthenticationResult.Failed : AuthenticationResult.Disabled, guest.UserName);
+		}
+
+		#endregion
+
+		#region Users
+
+		public UserPrincipalDTO GetUserPrincipalByUserName(string userName)
+		{
+			var user = _users.FindByName(userName);
+			return user == null ? UserPrincipalDTO.Empty : ToPrincipal(user);
+		}
+
+		public UserPrincipalDTO GetUserPrincipalBySid(string sid)
+		{
+			var user = _users.FindBySid(sid);
+			return user == null ? UserPrincipalDTO.Empty : ToPrincipal(user);
+		}
+
+		public UserPrincipalDTO GetGuestUserPrincipal()
+		{
+			return ToPrincipal(_users.Get(WellKnownID.User.Guest));
+		}
+
+		public bool IsUserEnabled(Guid userId)
+		{
+			return GetUser(userId).Enabled;
+		}
+
+		public IEnumerable<UserDTO> GetUsers()
+		{
+			return _users.All().Select(UserStore.ToDTO).OrderBy(u => u.UserName, StringComparer.OrdinalIgnoreCase).ToList();
+		}
+
+		public UserDTO GetUserByUserName(string userName)
+		{
+			return UserStore.ToDTO(ServiceHelpers.Require(_users.FindByName(userName), "user", userName));
+		}
+
+		public UserDTO GetUserById(Guid id)
+		{
+			return UserStore.ToDTO(GetUser(id));
+		}
+
+		public string GetUserFullName(Guid id)
+		{
+			return GetUserById(id).FullName;
+		}
+
+		public PageableEnumeration<UserDTO> GetUsersPaged(Paging paging)
+		{
+			return ServiceHelpers.Page(_users.All().Select(UserStore.ToDTO), paging, u => u.UserName);
+		}
+
+		/// <summary>
+		/// The first user created while the server has no administrator becomes its administrator.
+		/// </summary>
+		public UserDTO CreateUser(UserDTO user)
+		{
+			var firstAdministrator = !HasAdminUsers();
+			var record = _users.Save(user, true);
+			if (firstAdministrator)
+			{
+				var administrators = _groups.Get(WellKnownID.Group.SystemAdministrators);
+				administrators.Members.Add(ToEntity(record));
+			}
+			_activity.Add(ToEntity(record), $"User {record.UserName} was created.");
+			return UserStore.ToDTO(record);
+		}
+
+		public UserDTO UpdateUser(UserDTO user, string modifiedBy = null)
+		{
+			var record = _users.Save(user, false);
+			foreach (var group in _groups.All())
+			{
+				foreach (var member in group.Members.Where(m => m.Id == record.Id))
+				{
+					member.Name = record.UserName;
+				}
+			}
+			_activity.Add(ToEntity(record), $"User {record.UserName} was changed by {modifiedBy ?? ServiceHelpers.CallerName ?? "the server"}.");
+			return UserStore.ToDTO(record);
+		}
+
+		public void UpdateUserProperty(string name, string value)
+		{
+			var user = ServiceHelpers.Require(_users.FindByName(ServiceHelpers.CallerName), "user", ServiceHelpers.CallerName);
+			UserStore.SetProperty(user, name, value);
+		}
+
+		public UserDTO DeleteUser(Guid id)
+		{
+			var user = GetUser(id);
+			if (user.IsSystemDefined)
+			{
+				throw new FaultException<InvalidContextFault>(new InvalidContextFault(), $"The user '{user.UserName}' is built in and can't be deleted.");
+			}
+			if (user.Enabled && GetAdministrators().Count(u => u.Enabled) == 1 && GetAdministrators().Any(u => u.Id == id))
+			{
+				throw new FaultException<InvalidContextFault>(new InvalidContextFault(), "The last administrator can't be deleted.");
+			}
+			_users.Remove(id);
+			foreach (var group in _groups.All())
+			{
+				RemoveMember(group.Members, id);
+			}
+			foreach (var entry in _acl.Where(e => e.SecurityEntity != null && e.SecurityEntity.Id == id))
+			{
+				_acl.Remove(entry.Id);
+			}
+			_activity.Add(ToEntity(user), $"User {user.UserName} was deleted.");
+			return UserStore.ToDTO(user);
+		}
+
+		public void ValidateCurrentPassword(UserDTO user, string currentPassword)
+		{
+			if (!_users.Authenticate(GetUser(user.Id), currentPassword))
+			{
+				throw ServiceHelpers.Invalid("The current password is not correct.");
+			}
+		}
+
+		#endregion
+
+		#region LDAP
+
+		public UserDTO GetLdapUser(string sidOrUserName, bool isSid)
+		{
+			var user = isSid ? _users.FindBySid(sidOrUserName) : _users.FindByName(sidOrUserName);
+			return user == null || !user.IsLdapUser ? null : UserStore.ToDTO(user);
+		}
+
+		public string GetListOfLinkedLdapGroups()
+		{
+			return string.Join(", ", _groups.Where(g => !string.IsNullOrEmpty(g.LdapGroupSid)).Select(g => g.Name));
+		}
+
+		public void RefreshLdap()
+		{
+			throw NoDirectory();
+		}
+
+		public UserDTO RegisterLdapUser(string sid, UserDTO user, bool isAdministrator)
+		{
+			throw NoDirectory();
+		}
+
+		public IEnumerable<KeyValuePair<string, string>> GetLdapUserNameMatches(string query)
+		{
+			throw NoDirectory();
+		}
+
+		public string GetLdapUserDisplayNameAndUserName(string sid)
+		{
+			throw NoDirectory();
+		}
+
+		public List<string> GetUserGroupMembership(string userNameOrSid, bool isSid)
+		{
+			var user = ServiceHelpers.Require(isSid ? _users.FindBySid(userNameOrSid) : _users.FindByName(userNameOrSid), "user", userNameOrSid);
+			return GetGroupsOf(user).Select(g => g.Name).ToList();
+		}
+
+		public IEnumerable<KeyValuePair<string, string>> GetLdapGroupNameMatches(string query)
+		{
+			throw NoDirectory();
+		}
+
+		public string GetLdapGroupName(string sid)
+		{
+			throw NoDirectory();
+		}
+
+		#endregion
+
+		#region Password reset
+
+		public void SendTemporaryPassword(string userName, string hostUrl)
+		{
+			throw new FaultException<InvalidContextFault>(new InvalidContextFault(), "No email server is configured, so no temporary password can be sent.");
+		}
+
+		public bool CheckPasswordResetLinkToken(Guid token)
+		{
+			return false;
+		}
+
+		public bool ResetPassword(string userName, string temporaryPassword, string newPassword, Guid token)
+		{
+			return false;
+		}
+
+		#endregion
+
+		#region Notification preferences
+
+		public List<PlugInDTO> GetUserNotificationPreferences(string userName)
+		{
+			var user = ServiceHelpers.Require(_users.FindByName(userName), "user", userName);
+			var preferences = _preferences.Get(user.Id);
+			return preferences == null ? new List<PlugInDTO>() : preferences.PlugIns.Select(p => new PlugInDTO(p.Key, p.Value.ToArray())).ToList();
+		}
+
+		public void UpdateUserNotificationPreferences(Guid userId, Dictionary<string, List<PlugInPropertyDTO>> preferences)
+		{
+			GetUser(userId);
+			_preferences.Save(userId, new NotificationPreferences { PlugIns = preferences ?? new Dictionary<string, List<PlugInPropertyDTO>>() });
+		}
+
+		public PlugInDTO GetUserNotificationPlugInPreferences(Guid userId, string plugInName)
+		{
+			GetUser(userId);
+			var preferences = _preferences.Get(userId);
+			List<PlugInPropertyDTO> properties = null;
+			return preferences != null && preferences.PlugIns.TryGetValue(plugInName, out properties) ? new PlugInDTO(plugInName, properties.ToArray()) : new PlugInDTO(plugInName, new PlugInPropertyDTO[0]);
+		}
+
+		#endregion
+
+		#region Groups
+
+		public PageableEnumeration<GroupDTO> GetGroupsPaged(Paging paging)
+		{
+			return ServiceHelpers.Page(_groups.All(), paging, g => g.Name);
+		}
+
+		public IEnumerable<GroupDTO> GetGroups()
+		{
+			return _groups.All().OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase).ToList();
+		}
+
+		public GroupDTO CreateGroup(GroupDTO group)
+		{
+			ValidateGroup(group);
+			group.Id = Guid.NewGuid();
+			_groups.Save(group.Id, group);
+			_activity.Add(new EntityDTO(group.Id, group.Name, WellKnownID.EntityKind.Group), $"Group {group.Name} was created.");
+			return group;
+		}
+
+		public GroupDTO GetGroupById(Guid id)
+		{
+			return ServiceHelpers.Require(_groups.Get(id), "group", id);
+		}
+
+		public GroupDTO UpdateGroup(GroupDTO group)
+		{
+			GetGroupById(group.Id);
+			ValidateGroup(group);
+			_groups.Save(group.Id, group);
+			return group;
+		}
+
+		public GroupDTO DeleteGroup(Guid id, bool deleteSubscriptions)
+		{
+			var group = GetGroupById(id);
+			if (id == WellKnownID.Group.SystemAdministrators || id == WellKnownID.Group.RegisteredUsers)
+			{
+				throw new FaultException<InvalidContextFault>(new InvalidContextFault(), $"The group '{group.Name}' is built in and can't be deleted.");
+			}
+			_groups.Remove(id);
+			return group;
+		}
+
+		public GroupMembersDTO GetGroupMembers(string groupId, string ldapGroupSid)
+		{
+			Guid id;
+			if (!Guid.TryParse(groupId, out id))
+			{
+				throw ServiceHelpers.Missing("group", groupId);
+			}
+			var group = GetGroupById(id);
+			return new GroupMembersDTO { GroupId = id, Members = GetMembers(group).Select(ToEntity).ToList() };
+		}
+
+		public IEnumerable<EntityDTO> GetSecurityEntities(bool includeUsers, bool includeGroups, bool includeBuiltin)
+		{
+			var entities = new List<EntityDTO>();
+			if (includeUsers)
+			{
+				entities.AddRange(_users.All().Where(u => includeBuiltin || !u.IsSystemDefined).Select(ToEntity));
+			}
+			if (includeGroups)
+			{
+				entities.AddRange(_groups.All().Where(g => includeBuiltin || !IsBuiltIn(g.Id)).Select(g => new EntityDTO(g.Id, g.Name, WellKnownID.EntityKind.Group)));
+			}
+			return entities.OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
+		}
+
+		#endregion
+
+		#region Roles and permissions
+
+		public PageableEnumeration<RoleDTO> GetRolesPaged(Paging paging)
+		{
+			return ServiceHelpers.Page(_roles.All(), paging, r => r.Name);
+		}
+
+		public IEnumerable<RoleDTO> GetRoles()
+		{
+			return _roles.All().OrderBy(r => r.Name, StringComparer.OrdinalIgnoreCase).ToList();
+		}
+
+		public IEnumerable<PermissionDTO> GetPermissions()
+		{
+			return _permissions;
+		}
+
+		public IEnumerable<PermissionDTO> GetPermissionsForProjects()
+		{
+			return _permissions.Where(p => p.Category == "Projects" || p.Category == "Configurations").ToList();
+		}
+
+		public RoleDTO CreateRole(RoleDTO role)
+		{
+			ValidateRole(role);
+			role.Id = Guid.NewGuid();
+			role.IsBuiltIn = false;
+			_roles.Save(role.Id, role);
+			return role;
+		}
+
+		public RoleDTO GetRoleById(Guid id)
+		{
+			return ServiceHelpers.Require(_roles.Get(id), "role", id);
+		}
+
+		public void UpdateRole(RoleDTO role)
+		{
+			var existing = GetRoleById(role.Id);
+			ValidateRole(role);
+			role.IsBuiltIn = existing.IsBuiltIn;
+			_roles.Save(role.Id, role);
+		}
+
+		public RoleDTO DeleteRole(Guid id)
+		{
+			var role = GetRoleById(id);
+			if (role.IsBuiltIn)
+			{
+				throw new FaultException<InvalidContextFault>(new InvalidContextFault(), $"The role '{role.Name}' is built in and can't be deleted.");
+			}
+			_roles.Remove(id);
+			foreach (var group in _groups.All())
+			{
+				group.Roles = group.Roles.Where(r => r.Id != id).ToList();
+			}
+			foreach (var entry in _acl.All())
+			{
+				RemoveMember(entry.Roles, id);
+			}
+			return role;
+		}
+
+		public IEnumerable<EntityDTO> GetRolesAsEntities()
+		{
+			return GetRoles().Select(r => new EntityDTO(r.Id, r.Name, WellKnownID.EntityKind.Role)).ToList();
+		}
+
+		#endregion
+
+		#region Access control lists
+
+		public IEnumerable<AccessControlListEntryDTO> GetAclEntriesForSecurable(Guid securableId)
+		{
+			return _acl.Where(e => e.SecurableId == securableId);
+		}
+
+		public AccessControlListEntryDTO CreateAclEntry(Guid securableId, AccessControlListEntryDTO entry)
+		{
+			ValidateAclEntry(entry);
+			entry.Id = Guid.NewGuid();
+			entry.SecurableId = securableId;
+			_acl.Save(entry.Id, entry);
+			return entry;
+		}
+
+		public AccessControlListEntryDTO GetAclEntryById(Guid id)
+		{
+			return ServiceHelpers.Require(_acl.Get(id), "access control entry", id);
+		}
+
+		public AccessControlListEntryDTO UpdateAclEntry(Guid securableId, AccessControlListEntryDTO entry)
+		{
+			GetAclEntryById(entry.Id);
+			ValidateAclEntry(entry);
+			entry.SecurableId = securableId;
+			_acl.Save(entry.Id, entry);
+			return entry;
+		}
+
+		public AccessControlListEntryDTO DeleteAclEntry(Guid securableId, Guid id)
+		{
+			var entry = GetAclEntryById(id);
+			_acl.Remove(id);
+			return entry;
+		}
+
+		#endregion
+
+		/// <summary>
+		/// The user entity with the name, for the services that hand users to plug-ins.
+		/// </summary>
+		internal User GetUserEntity(string userName)
+		{
+			return ServiceHelpers.Require(_users.FindByName(userName), "user", userName);
+		}
+
+		private User GetUser(Guid id)
+		{
+			return ServiceHelpers.Require(_users.Get(id), "user", id);
+		}
+
+		private IEnumerable<User> GetAdministrators()
+		{
+			return GetMembers(_groups.Get(WellKnownID.Group.SystemAdministrators));
+		}
+
+		/// <summary>
+		/// Every registered user is in Registered Users; other groups hold the members they list.
+		/// </summary>
+		private IEnumerable<User> GetMembers(GroupDTO group)
+		{
+			if (group.Id == WellKnownID.Group.RegisteredUsers)
+			{
+				return _users.All().Where(u => u.Id != WellKnownID.User.Guest).ToList();
+			}
+			return group.Members.Select(m => _users.Get(m.Id)).Where(u => u != null).ToList();
+		}
+
+		private IEnumerable<GroupDTO> GetGroupsOf(User user)
+		{
+			return _groups.All().Where(g => GetMembers(g).Any(u => u.Id == user.Id)).ToList();
+		}
+
+		private UserPrincipalDTO ToPrincipal(User user)
+		{
+			var roleIds = GetGroupsOf(user).SelectMany(g => g.Roles.Select(r => r.Id)).ToList();
+			if (user.Id == WellKnownID.User.Guest)
+			{
+				roleIds.Add(WellKnownID.Role.Guest);
+			}
+			var permissionNames = roleIds.Distinct().Select(id => _roles.Get(id)).Where(r => r != null).SelectMany(r => r.Permissions).Distinct(StringComparer.OrdinalIgnoreCase);
+			return new UserPrincipalDTO
+			{
+				User = new PrincipalUserDTO
+				{
+					Id = user.Id,
+					UserName = user.UserName,
+					FullName = user.FullName,
+					Email = user.Email,
+					Enabled = user.Enabled,
+					IsGuest = user.Id == WellKnownID.User.Guest,
+					IsLdapUser = user.IsLdapUser,
+					UserProperties = user.UserProperties.Select(p => new UserPropertyDTO(p.PropertyName, p.PropertyValue)).ToList()
+				},
+				Permissions = permissionNames.Select(name => _permissions.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? new PermissionDTO(name, name.Split('.')[0])).ToList()
+			};
+		}
+
+		private static EntityDTO ToEntity(User user)
+		{
+			return new EntityDTO(user.Id, user.UserName, WellKnownID.EntityKind.User);
+		}
+
+		private static void RemoveMember(IList<EntityDTO> members, Guid id)
+		{
+			foreach (var member in members.Where(m => m.Id == id).ToList())
+			{
+				members.Remove(member);
+			}
+		}
+
+		private static bool IsBuiltIn(Guid groupId)
+		{
+			return groupId == WellKnownID.Group.SystemAdministrators || groupId == WellKnownID.Group.RegisteredUsers;
+		}
+
+		private void ValidateGroup(GroupDTO group)
+		{
+			ServiceHelpers.RequireText(group.Name, "The group name");
+			if (_groups.Find(g => g.Id != group.Id && string.Equals(g.Name, group.Name, StringComparison.OrdinalIgnoreCase)) != null)
+			{
+				throw ServiceHelpers.Invalid($"A group named '{group.Name}' already exists.");
+			}
+			group.Members = group.Members ?? new List<EntityDTO>();
+			group.Roles = (group.Roles ?? new List<RoleDTO>()).Select(r => GetRoleById(r.Id)).ToList();
+			foreach (var member in group.Members)
+			{
+				member.Name = GetUser(member.Id).UserName;
+				member.TypeId = WellKnownID.EntityKind.User;
+			}
+		}
+
+		private void ValidateRole(RoleDTO role)
+		{
+			ServiceHelpers.RequireText(role.Name, "The role name");
+			if (_roles.Find(r => r.Id != role.Id && string.Equals(r.Name, role.Name, StringComparison.OrdinalIgnoreCase)) != null)
+			{
+				throw ServiceHelpers.Invalid($"A role named '{role.Name}' already exists.");
+			}
+			role.Permissions = role.Permissions ?? new List<string>();
+			var unknown = role.Permissions.FirstOrDefault(name => !_permissions.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)));
+			if (unknown != null)
+			{
+				throw ServiceHelpers.Invalid($"There is no permission named '{unknown}'.");
+			}
+		}
+
+		private void ValidateAclEntry(AccessControlListEntryDTO entry)
+		{
+			if (entry.SecurityEntity == null)
+			{
+				throw ServiceHelpers.Invalid("A user or group is required.");
+			}
+			var isUser = _users.Get(entry.SecurityEntity.Id) != null;
+			if (!isUser && _groups.Get(entry.SecurityEntity.Id) == null)
+			{
+				throw ServiceHelpers.Missing("user or group", entry.SecurityEntity.Id);
+			}
+			entry.SecurityEntity.TypeId = isUser ? WellKnownID.EntityKind.User : WellKnownID.EntityKind.Group;
+			entry.Roles = (entry.Roles ?? new List<EntityDTO>()).Select(r => new EntityDTO(r.Id, GetRoleById(r.Id).Name, WellKnownID.EntityKind.Role)).ToList();
+		}
+
+		private void AddBuiltInRole(Guid id, string name, params string[] permissions)
+		{
+			if (_roles.Get(id) == null)
+			{
+				_roles.Save(id, new RoleDTO { Id = id, Name = name, IsBuiltIn = true, Permissions = permissions.ToList() });
+			}
+		}
+
+		private void AddBuiltInGroup(Guid id, string name, Guid roleId)
+		{
+			if (_groups.Get(id) == null)
+			{
+				_groups.Save(id, new GroupDTO { Id = id, Name = name, Roles = new List<RoleDTO> { _roles.Get(roleId) } });
+			}
+		}
+
+		private static FaultException<LdapFault> NoDirectory()
+		{
+			return new FaultException<LdapFault>(new LdapFault(), "No directory (LDAP) is configured on this server.");
+		}
+
+		private class NotificationPreferences
+		{
+			public Dictionary<string, List<PlugInPropertyDTO>> PlugIns { get; set; }
+		}
+	}
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// The server started in a console (-c) for the tests of a class; Enter stops it.
+    /// </summary>
+    public sealed class ConsoleServer : IDisposable
+    {
+        private readonly ServerProgram _program = new ServerProgram();
+        private readonly Process _process;
+
+        public ConsoleServer()
+        {
+            _process = _program.Start("-c");
+            var started = Task.Run(() =>
+            {
+                string line;
+                while ((line = _process.StandardOutput.ReadLine()) != null)
+                {
+                    if (line.Contains("is running"))
+                        return true;
+                }
+                return false;
+            });
+            if (!started.Wait(TimeSpan.FromMinutes(1)) || !started.Result)
+            {
+                if (!_process.HasExited)
+                    _process.Kill();
+                Assert.Fail("The server did not start: " + _process.StandardError.ReadToEnd());
+            }
+            _process.StandardOutput.BaseStream.CopyToAsync(System.IO.Stream.Null);
+        }
+
+        public void Dispose()
+        {
+            _process.StandardInput.WriteLine();
+            if (!_process.WaitForExit(30000))
+                _process.Kill();
+            _process.Dispose();
+            _program.Dispose();
+        }
+    }
+}
