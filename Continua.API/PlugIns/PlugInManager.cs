@@ -112,7 +112,7 @@ namespace Continua.API.PlugIns
     /// A plug-in property, as the forms show it.
     /// </summary>
     [Serializable]
-    public class PlugInPropertyDescription
+    public partial class PlugInPropertyDescription
     {
         public PlugInPropertyDescription(string name, string description, string groupName, string toolTip, string defaultValue,
             PlugInPropertyType type, int order, string category, bool readOnly, int? precision, decimal? step,

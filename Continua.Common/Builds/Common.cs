@@ -617,6 +617,12 @@ namespace Continua.Variables.Common.DataTransferObjects
 		[DataMember]
 		public int DisplayOrder { get; set; }
 
+		/// <summary>
+		/// Whether the variable was added, updated or removed since the configuration was saved.
+		/// </summary>
+		[DataMember]
+		public VariableElementType VariableElementType { get; set; }
+
 		[DataMember]
 		public bool Required { get; set; }
 

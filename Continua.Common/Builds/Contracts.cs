@@ -109,6 +109,12 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
 		[OperationContract]
 		bool BuildHasNewFailedUnitTests(int id);
 
+		/// <summary>
+		/// The configuration with the name (or id) in the project with the slug; with SummaryFetchType.History also a page of its builds, newest first.
+		/// </summary>
+		[OperationContract]
+		GlobalSummaryDTO GetConfigurationSummary(string projectSlug, string configuration, SummaryFetchType fetchType, Paging paging = null);
+
 		[OperationContract]
 		string GetExpandedReportFilePath(int buildId, string reportName);
 

@@ -574,6 +574,9 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 	{
 		[DataMember]
 		public ConfigurationSummaryDTO Configuration { get; set; }
+
+		[DataMember]
+		public PageableEnumeration<BuildDTO> HistoryBuilds { get; set; }
 	}
 
 	[DataContract]
@@ -1544,7 +1547,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 		public AgentAuthorizationDTO Authorization { get; set; }
 
 		[DataMember]
-		public DateTime? LastActive { get; set; }
+		public DateTime LastActive { get; set; }
 
 		[DataMember]
 		public AgentStatus Status { get; set; }
@@ -2000,7 +2003,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 		public bool ImportSuccess { get; set; }
 
 		[DataMember]
-		public DateTime? ImportTime { get; set; }
+		public string ImportTime { get; set; }
 
 		[DataMember]
 		public string ExistingProjectSlug { get; set; }

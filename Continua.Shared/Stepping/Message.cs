@@ -6,7 +6,7 @@ namespace Continua.Stepping.Common
     /// A message for the build log.
     /// </summary>
     [Serializable]
-    public class Message
+    public partial class Message
     {
         public Message()
         {

@@ -5,7 +5,7 @@ namespace Continua.Shared.Utils
     /// <summary>
     /// Path helpers that accept both '\' and '/' as separators.
     /// </summary>
-    public static class PathUtilities
+    public static partial class PathUtilities
     {
         public static string Combine(string path1, string path2)
         {

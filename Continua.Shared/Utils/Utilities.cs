@@ -5,7 +5,7 @@ using System.Web;
 
 namespace Continua.Shared.Utils
 {
-    public static class Constants
+    public static partial class Constants
     {
         /// <summary>
         /// The smallest date, as a local time.
@@ -24,7 +24,7 @@ namespace Continua.Shared.Utils
         }
     }
 
-    public static class FileUtilities
+    public static partial class FileUtilities
     {
         /// <summary>
         /// The extension of the file name, with its dot.
@@ -35,7 +35,7 @@ namespace Continua.Shared.Utils
         }
     }
 
-    public static class MimeType
+    public static partial class MimeType
     {
         /// <summary>
         /// The MIME type of files with the extension (such as ".zip").

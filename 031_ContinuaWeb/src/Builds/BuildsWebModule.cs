@@ -344,15 +344,13 @@ namespace Continua.Web.Builds
                     With<IConfigurationService>(context, x => configuration = x.GetConfigurationById(idGuid, false, false, false));
                     // Relies on the service having set configuration, since the lambda runs
                     // synchronously inside With.
-                    return RedirectToAction(context, "view", "configurations", new { slug = "ci", slugProject = configuration.Project.Slug, name = configuration.Name });
+                    return RedirectToAction(context, "view", "configurations", new { slug = configuration.Project.Slug, id = configuration.Name });
 
                 case EntityTypes.GlobalRepository:
-                    // The entity id is passed as the slug value, which this route has no segment
-                    // for.
-                    return RedirectToRoute(context, "Repositories_Admin_Default", "index", "_repositories", new { slug = id });
+                    return RedirectToRoute(context, "Repositories_Admin_Default", "index", "_repositories", new { id });
 
                 case EntityTypes.Agent:
-                    return RedirectToRoute(context, "Agents_Admin_Default", "view", "_agents", new { slug = id });
+                    return RedirectToRoute(context, "Agents_Admin_Default", "view", "_agents", new { id });
             }
             return null;
         }

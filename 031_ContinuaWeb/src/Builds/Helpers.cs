@@ -11,12 +11,12 @@ using Continua.Web;
 using System.Linq;
 using System.Text;
 using System.Web.Mvc;
+using System.Web.Mvc.Html;
 using Continua.Web.Models;
 using System.Collections.Generic;
 using Web = Continua.Web;
 using Continua.Web.Utils;
 using Continua.API.PlugIns;
-using Continua.Common.Services.Client;
 using Continua.Common.Enums;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
@@ -220,7 +220,7 @@ namespace Continua.Web.Builds
                         statusMessageInSpecifiedTimeZone = statusMessageInSpecifiedTimeZone.SafeSubstring("#HTML:".Length);
                     }
 
-                    firstLineStatusMessageInSpecifiedTimeZone = statusMessageInSpecifiedTimeZone.FirstLine();
+                    firstLineStatusMessageInSpecifiedTimeZone = statusMessageInSpecifiedTimeZone.GetFirstLine();
                 }
                 if (build.RunningActionId.HasValue)
                 {
@@ -242,7 +242,7 @@ namespace Continua.Web.Builds
                         {
                             actionStatusMessageInSpecifiedTimeZone = actionStatusMessageInSpecifiedTimeZone.SafeSubstring("#HTML:".Length);
                         }
-                        var firstLineactionStatusMessageInSpecifiedTimeZone = actionStatusMessageInSpecifiedTimeZone.FirstLine();
+                        var firstLineactionStatusMessageInSpecifiedTimeZone = actionStatusMessageInSpecifiedTimeZone.GetFirstLine();
                         result += "<br /><span class='actionStatusMessage'>" + firstLineactionStatusMessageInSpecifiedTimeZone + "</span>";
                         GenerateExtraLines(ref extraLines, ref result, actionStatusMessageInSpecifiedTimeZone);
                     }
@@ -265,7 +265,7 @@ namespace Continua.Web.Builds
                     var failedStage = build.Stages.LastOrDefault(x => x.State == BuildState.Failed);
                     if (failedStage != null)
                     {
-                        var viewFullLogLink = helper.ActionLink("Failed Stage: " + failedStage.Name, "log", "builds", new { buildId = build.Id, stageId = failedStage.Id }, null);
+                        var viewFullLogLink = helper.ActionLink("Failed Stage: " + failedStage.Name, "log", "builds", new { id = build.Id, stageId = failedStage.Id }, null);
                         result += string.Format(" {0}", viewFullLogLink);
                     }
                 }
@@ -305,16 +305,16 @@ namespace Continua.Web.Builds
         public static HtmlString ConfigTooltip(ConfigurationSummaryDTO config, UrlHelper url)
         {
             return new HtmlString("<div class=\"tooltip\">" +
-            string.Format("<a href=\"{0}\">{1}</a>", url.Action("start", "configwizard", new { name = config.Name, projectSlug = config.Project.Slug }), "Edit") +
+            string.Format("<a href=\"{0}\">{1}</a>", url.Action("start", "configwizard", new { id = config.Name, slug = config.Project.Slug }), "Edit") +
             " | " +
-            string.Format("<a href=\"{0}\" class=\"queue\">{1}</a>", url.Action("queue", "configurations", new { name = config.Name, projectSlug = config.Project.Slug }), "Queue") +
+            string.Format("<a href=\"{0}\" class=\"queue\">{1}</a>", url.Action("queue", "configurations", new { id = config.Name, slug = config.Project.Slug }), "Queue") +
             "</div>");
         }
 
         public static string RenderVariablePrompt(TimeZoneOffsetInfo timeZoneOffsetInfo, IEnumerable<ConfigurationVariableDTO> variables, bool forPromotion = false)
         {
             var sb = new StringBuilder();
-            var pv = variables.Where(v => (v.PromptType != null) && v.ElementType != VariableElementType.Added).OrderBy(v => v.DisplayOrder).ThenBy(v => v.Name, new NaturalComparer());
+            var pv = variables.Where(v => (v.PromptType != null) && v.VariableElementType != VariableElementType.Added).OrderBy(v => v.DisplayOrder).ThenBy(v => v.Name, new NaturalComparer());
             foreach (var variable in pv)
             {
                 var prop = ConvertVariablePromptToPluginProperty(variable);
@@ -324,7 +324,7 @@ namespace Continua.Web.Builds
                     isEnabled = false;
                 }
                 var renderer = new PropertyRenderer(timeZoneOffsetInfo);
-                if (prop.Type == PlugInPropertyType.HiddenString)
+                if (prop.Type == PlugInPropertyType.HiddenValue)
                 {
                     sb.Append("<span class=\"hidden\">");
                     renderer.Render(sb, RenderStyle.Table, prop, HttpUtility.HtmlAttributeEncode(variable.Name), variable.Value, prop.Default, false, isEnabled, null, null);
@@ -341,7 +341,7 @@ namespace Continua.Web.Builds
 
         private static PlugInPropertyDescription ConvertVariablePromptToPluginProperty(ConfigurationVariableDTO variable)
         {
-            var validation = variable.Required ? PluginValidationType.Mandatory : PluginValidationType.None;
+            var validation = variable.Required ? PluginValidationType.Required : PluginValidationType.None;
             return new PlugInPropertyDescription(variable.Name, variable.Name, variable.Description, variable.Value,
                 variable.PromptType.Value, validation, variable.OptionListLabels, variable.OptionListValues);
         }
@@ -361,7 +361,7 @@ namespace Continua.Web.Builds
 
             var variableConfig = config.Variables.FirstOrDefault(v => v.Name == variableName);
             var variablePromptType = variableConfig != null ? variableConfig.PromptType : null;
-            if (variablePromptType == PlugInPropertyType.Datatable)
+            if (variablePromptType == PlugInPropertyType.MultipleSelection)
             {
                 variables[variableName] = string.Join(",", values.Select(x => '"' + x.Replace("\"", "\"\"") + '"'));
                 return;

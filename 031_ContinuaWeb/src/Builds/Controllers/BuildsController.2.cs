@@ -1,6 +1,4 @@
 using Continua.Common.SharedResources;
-using Continua.Web.Attributes;
-using Continua.Web.Models.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,7 +58,7 @@ namespace Continua.Web.Builds.Controllers
                 SetCurrentConfiguration(build);
                 SetBreadcrumbData(
                     new BreadcrumbData("view", new { slug = slug, id = id }, new[] { model.Build.Version }),
-                    new BreadcrumbData("configuration", new { slug = slug, configName = model?.Build.Configuration.Name }, new[] { model?.Build.Configuration.Name })
+                    new BreadcrumbData("configuration", new { slug = slug, id = model?.Build.Configuration.Name }, new[] { model?.Build.Configuration.Name })
                 );
             }
             catch (Exception ex)
@@ -103,7 +101,7 @@ namespace Continua.Web.Builds.Controllers
                 SetCurrentConfiguration(build);
                 SetBreadcrumbData(
                     new BreadcrumbData("view", new { slug = slug, id = id }, new[] { build.Version }),
-                    new BreadcrumbData("configuration", new { slug = slug, configName = build.Configuration.Name }, new[] { build.Configuration.Name })
+                    new BreadcrumbData("configuration", new { slug = slug, id = build.Configuration.Name }, new[] { build.Configuration.Name })
                 );
             }
             catch (Exception ex)
@@ -253,7 +251,7 @@ namespace Continua.Web.Builds.Controllers
                 SetCurrentConfiguration(build);
                 SetBreadcrumbData(
                     new BreadcrumbData("view", new { slug = slug, id = id }, new[] { model.Build.Version }),
-                    new BreadcrumbData("configuration", new { slug = slug, configName = model?.Build.Configuration.Name }, new[] { model?.Build.Configuration.Name })
+                    new BreadcrumbData("configuration", new { slug = slug, id = model?.Build.Configuration.Name }, new[] { model?.Build.Configuration.Name })
                 );
             }
             catch (Exception ex)

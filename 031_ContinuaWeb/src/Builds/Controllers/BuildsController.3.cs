@@ -1,8 +1,6 @@
 using System.Security;
 using System.Collections.Generic;
-using Continua.Common.API;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Common.Utils.Extensions;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -11,9 +9,6 @@ using Continua.Shared;
 using Continua.Shared.Utils;
 using Continua.Web.Builds.FileViewers;
 using Continua.Web.Builds.Models;
-using Continua.Web.Builds.Models.Enums;
-using Continua.Web.Extensions;
-using Continua.Web.Modules.Builds.Common;
 using System;
 using System.IO;
 using System.Linq;
@@ -29,14 +24,14 @@ using Helpers = Continua.Web.Helpers;
 
 namespace Continua.Web.Builds.Controllers
 {
-	public class BuildsController : BuildsModuleController
+	public partial class BuildsController : BuildsModuleController
 	{
 		[HttpPost]
 		public ActionResult Timeline(int id)
 		{
 			try
 			{
-				var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.Timeline };
+				var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.TimeLine };
 				var build = new BuildDTO();
 				With<IBuildUIService>(x => build = x.GetBuildSummaryById(id, fetchOptions));
 				var model = new BuildSectionModel(TimeZoneOffsetInfo, build) {ShowStageWarnings = ShowStageWarnings};
@@ -51,7 +46,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true));
+				return Json(HandleAjaxException(ex, true));
 			}
 		}
 
@@ -76,7 +71,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true));
+				return Json(HandleAjaxException(ex, true));
 			}
 		}
 
@@ -113,7 +108,7 @@ namespace Continua.Web.Builds.Controllers
 			if (build != null)
 			{
 				commentCount = build.CommentCount;
-				if (HasPermission(build, "Configurations.Administrators") || Helpers.GetUserId(User.Identity) == commentDto.User.Id)
+				if (HasPermission(build, "Configurations.Administrator") || Continua.Web.Helpers.GetUserId(User.Identity) == commentDto.User.Id)
 				{
 					canEdit = true;
 				}
@@ -149,7 +144,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true));
+				return Json(HandleAjaxException(ex, true));
 			}
 		}
 
@@ -175,7 +170,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true));
+				return Json(HandleAjaxException(ex, true));
 			}
 		}
 
@@ -183,13 +178,13 @@ namespace Continua.Web.Builds.Controllers
 		{
 			try
 			{
-				return Alphaleonis.Win32.Filesystem.File.Open(artifact.LocalFullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+				return System.IO.File.Open(artifact.LocalFullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 			}
 			catch (IOException e)
 			{
 				if (e is DirectoryNotFoundException || e is FileNotFoundException)
 				{
-					Log.Debug(string.Format("The artifact '{0}' could not be found at the following location: '{1}'. The following error occurred: {2}", artifact.FileName, artifact.UncFullPath, e));
+					Web.Utils.Log.Debug(string.Format("The artifact '{0}' could not be found at the following location: '{1}'. The following error occurred: {2}", artifact.FileName, artifact.UncFullPath, e));
 					throw new FaultException(
 						string.Format(
 							@"The artifact '{0}' could not be found at the following location: '{1}'.
@@ -211,7 +206,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
 			{
-				Log.Debug(string.Format("An error occurred loading the artifact '{0}': {1}", artifact.FileName, ex));
+				Web.Utils.Log.Debug(string.Format("An error occurred loading the artifact '{0}': {1}", artifact.FileName, ex));
 
 				throw new FaultException(string.Format("An error occurred loading the artifact '{0}'. exception: {1}", artifact.FileName, ex));
 			}
@@ -311,7 +306,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, returnJsonException: true));
+                return Json(HandleAjaxException(ex, true));
             }
             finally
             {
@@ -365,7 +360,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, returnJsonException: true));
+                return Json(HandleAjaxException(ex, true));
             }
         }
 
@@ -382,7 +377,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, returnJsonException: true));
+                return Json(HandleAjaxException(ex, true));
             }
         }
 
@@ -398,7 +393,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, returnJsonException: true));
+                return Json(HandleAjaxException(ex, true));
             }
         }
 
@@ -411,7 +406,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true));
+				return Json(HandleAjaxException(ex, true));
 			}
 
 			return RedirectToAction("view", new { id });
@@ -444,7 +439,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true));
+				return Json(HandleAjaxException(ex, true));
 			}
 		}
 
@@ -460,7 +455,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true), JsonRequestBehavior.AllowGet);
+				return Json(HandleAjaxException(ex, true), JsonRequestBehavior.AllowGet);
 			}
 
 			return Json(new { Success = true, NumberOfBuildsStopped = numberOfBuildsStopped }, JsonRequestBehavior.AllowGet);
@@ -538,7 +533,7 @@ namespace Continua.Web.Builds.Controllers
 			}
 			catch (Exception ex)
 			{
-				return Json(HandleAjaxException(ex, returnJsonException: true), JsonRequestBehavior.AllowGet);
+				return Json(HandleAjaxException(ex, true), JsonRequestBehavior.AllowGet);
 			}
 
 			return Json(new { BuildId = build.Id, BuildNumber = build.BuildNumber, BuildVersion = build.Version, Configuration = build.Configuration });
@@ -551,7 +546,7 @@ namespace Continua.Web.Builds.Controllers
 			if (!int.TryParse(id, out buildId))
 			{
 				Flash(FlashType.Error, "Could not queue as the build id (" + id + ") is invalid.", true);
-				return Redirect(Helpers.ReturnUrl(Url));
+				return Redirect(Continua.Web.Helpers.ReturnUrl(Url));
 			}
 
 			try

@@ -6,10 +6,8 @@ using System.Web.Mvc;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common;
-using Continua.Shared.Renderer;
 using Continua.Shared.Constants;
 using Continua.Variables.Common.DataTransferObjects;
-using Continua.Shared.Web.Constants;
 using Continua.Web.Builds.Models;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Common.Services.Faults;
@@ -389,7 +387,7 @@ namespace Continua.Web.Builds.Controllers
                 // Also allows us to avoid wiping out the list of stages for builds with a very large number of changesets
                 var fetchOptions = new BuildSummaryFetchOptions
                 {
-                    FetchType = viewPage ? BuildSummaryFetchType.BuildSummary | BuildSummaryFetchType.Config | BuildSummaryFetchType.Changesets : BuildSummaryFetchType.BuildSummary | BuildSummaryFetchType.Config,
+                    FetchType = viewPage ? BuildSummaryFetchType.Summary | BuildSummaryFetchType.Config | BuildSummaryFetchType.ChangeSet : BuildSummaryFetchType.Summary | BuildSummaryFetchType.Config,
                 };
 
                 // Only request comments if we're viewing details page or displaying a card with a comments section

@@ -12,11 +12,9 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared;
 using Continua.Shared.Extensions;
-using Continua.Shared.FilterFormatting;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
 using Continua.Web.Builds.Models;
-using Continua.Web.Settings;
 using System.Text.RegularExpressions;
 using Continua.Common.Services.Faults;
 using System.ServiceModel;
@@ -25,8 +23,6 @@ namespace Continua.Web.Builds.Controllers
 {
     public partial class BuildsController : BuildsModuleController
     {
-        private static readonly Regex _breadcrumbRegEx = new Regex(@"(ðŸž)");
-
         [HttpPost]
         public ActionResult Log(int id, Guid? stageId)
         {
@@ -57,7 +53,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex) 
             {
-                return Json(HandleAjaxException(ex, isPost: false, loadNotifications: true));
+                return Json(HandleAjaxException(ex, false, true));
             }
         }
 
@@ -99,7 +95,7 @@ namespace Continua.Web.Builds.Controllers
                     SetCurrentConfiguration(build); //done here because the model is the same type used both in this controller's partial action and here, so we want them to use the same data
                     this.SetBreadcrumbData(
                         new BreadcrumbData("view", new { slug, id }, buildSectionModel.Build.Version),
-                        new BreadcrumbData("configuration", new { slug, name = buildSectionModel.Build.Configuration.Name }, buildSectionModel.Build.Configuration.Name));
+                        new BreadcrumbData("configuration", new { slug, id = buildSectionModel.Build.Configuration.Name }, buildSectionModel.Build.Configuration.Name));
                 }
             }
             catch (Exception ex)
@@ -120,8 +116,8 @@ namespace Continua.Web.Builds.Controllers
             {
                 Id = stageDTO.Id,
                 Name = stageDTO.Name,
-                Started = Helpers.ToShortTimeString(stageDTO.Started, TimeZoneOffsetInfo),
-                Finished = Helpers.ToShortTimeString(stageDTO.Finished, TimeZoneOffsetInfo),
+                Started = Continua.Web.Helpers.ToShortTimeString(stageDTO.Started, TimeZoneOffsetInfo),
+                Finished = Continua.Web.Helpers.ToShortTimeString(stageDTO.Finished, TimeZoneOffsetInfo),
                 Elapsed = stageDTO.Elapsed.ToHumanizedSummary(),
                 IsSpecial = stageDTO.IsSpecial,
                 LastState = state,
@@ -138,8 +134,8 @@ namespace Continua.Web.Builds.Controllers
                 NameEx = actionDTO.NameEx,
                 TypeName = actionDTO.TypeName,
                 HasChildren = actionDTO.HasChildren,
-                FirstStarted = Helpers.ToShortTimeString(actionDTO.Executions.OrderBy(e => e.Started).Select(e => e.Started).FirstOrDefault(), TimeZoneOffsetInfo),
-                LastFinished = actionDTO.Executions.Any(e => !e.Finished.HasValue) ? string.Empty : Helpers.ToShortTimeString(actionDTO.Executions.OrderByDescending(e => e.Finished).Select(e => e.Finished).FirstOrDefault(), TimeZoneOffsetInfo), // If any are still running, we will give no finished time for the whole action
+                FirstStarted = Continua.Web.Helpers.ToShortTimeString(actionDTO.Executions.OrderBy(e => e.Started).Select(e => e.Started).FirstOrDefault(), TimeZoneOffsetInfo),
+                LastFinished = actionDTO.Executions.Any(e => !e.Finished.HasValue) ? string.Empty : Continua.Web.Helpers.ToShortTimeString(actionDTO.Executions.OrderByDescending(e => e.Finished).Select(e => e.Finished).FirstOrDefault(), TimeZoneOffsetInfo), // If any are still running, we will give no finished time for the whole action
                 TotalElapsed = actionDTO.Executions.Count == 0 ? string.Empty : new TimeSpan(actionDTO.Executions.Sum(e => e.Elapsed.Ticks)).ToHumanizedSummary(),
                 Result = actionDTO.Executions.Count == 0 ? "Skipped" : actionDTO.Executions.OrderByDescending(e => e.Iteration).Select(e => Enum.GetName(typeof(SteppingActionResult), e.Result)).FirstOrDefault() ?? string.Empty,
                 Executions = actionDTO.Executions.Select(e => ConvertExecutionForJson(e)).ToArray(),
@@ -165,8 +161,8 @@ namespace Continua.Web.Builds.Controllers
                 Id = executionDTO.Id,
                 Iteration = executionDTO.Iteration,
                 IterationText = executionDTO.IterationText,
-                Started = Helpers.ToShortTimeString(executionDTO.Started, TimeZoneOffsetInfo),
-                Finished = Helpers.ToShortTimeString(executionDTO.Finished, TimeZoneOffsetInfo),
+                Started = Continua.Web.Helpers.ToShortTimeString(executionDTO.Started, TimeZoneOffsetInfo),
+                Finished = Continua.Web.Helpers.ToShortTimeString(executionDTO.Finished, TimeZoneOffsetInfo),
                 Elapsed = executionDTO.Elapsed.ToHumanizedSummary(),
                 HasMessages = executionDTO.HasMessages,
                 Result = Enum.GetName(typeof(SteppingActionResult), executionDTO.Result),
@@ -257,7 +253,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                var ajaxException = HandleAjaxException(ex, isPost: false, loadNotifications: true);
+                var ajaxException = HandleAjaxException(ex, false, true);
                 if (ex is FaultException<ResourceMissingFault>)
                 {
                     ajaxException.IsError = true;
@@ -286,7 +282,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                var ajaxException = HandleAjaxException(ex, isPost: false, loadNotifications: true);
+                var ajaxException = HandleAjaxException(ex, false, true);
                 if (ex is FaultException<ResourceMissingFault>)
                 {
                     ajaxException.IsError = true;
@@ -316,7 +312,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, isPost: false, loadNotifications: true), JsonRequestBehavior.AllowGet);
+                return Json(HandleAjaxException(ex, false, true), JsonRequestBehavior.AllowGet);
             }
         }
     }

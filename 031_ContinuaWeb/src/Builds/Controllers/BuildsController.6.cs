@@ -1,7 +1,6 @@
 using Continua.Common;
 using Continua.Common.Enums;
 using Continua.Common.Expressions;
-using Continua.Common.Faults;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.SharedResources;
 using Continua.Modules.Builds.Common;
@@ -9,10 +8,8 @@ using Continua.Modules.Builds.Common.Enums;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.PropertyCollectors;
 using Continua.Shared;
 using Continua.Shared.DiagnosticsReport;
-using Continua.Shared.Environment;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Utils;
@@ -20,11 +17,7 @@ using Continua.Stepping.Common;
 using Continua.Variables.Common;
 using Continua.Variables.Common.DataTransferObjects;
 using Continua.Web.Builds.Models;
-using Continua.Web.Common.Enums;
-using Continua.Web.Common.Models;
 using Continua.Web.Controllers;
-using Continua.Web.CustomAttributes;
-using Continua.Web.Helpers;
 using Continua.Web.Utils;
 using System;
 using System.Collections.Generic;
@@ -111,7 +104,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 // Errors are still returned as JSON with AllowGet, so the client always gets a
                 // JSON body, even for a failing GET.
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true), JsonRequestBehavior.AllowGet);
+                return Json(HandleAjaxException(ex, false, true, true), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -205,7 +198,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 // Any failure other than a communication error is returned as an error payload
                 // instead of empty update sets.
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true), JsonRequestBehavior.AllowGet);
+                return Json(HandleAjaxException(ex, false, true, true), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -220,7 +213,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -235,7 +228,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -258,7 +251,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -281,7 +274,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -320,7 +313,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -340,7 +333,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -370,7 +363,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -388,7 +381,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -407,7 +400,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -429,7 +422,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -449,15 +442,14 @@ namespace Continua.Web.Builds.Controllers
                 // instead.
                 if (!hasMoreShelvedTests && testType == "Shelved")
                 {
-                    // The route value here is named buildId, not id, unlike the URL built above.
-                    redirectUrl = Url.Action("unittests", new {buildId});
+                    redirectUrl = Url.Action("unittests", new {id = buildId});
                 }
 
                 return Json(redirectUrl);
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -513,7 +505,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -566,7 +558,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, empty: false, customMessage: true, logMessage: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
         #endregion Unit Test Responses

@@ -5,14 +5,11 @@ using System.Linq;
 using System.Net.Mime;
 using System.Web.Mvc;
 using System.Security;
-using Alphaleonis.Win32.Filesystem;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Controllers;
 using Continua.Modules.Builds.Enums;
-using Continua.Google.Analytics.EventTracking;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using Continua.Shared.Exceptions;
@@ -20,15 +17,13 @@ using Continua.Shared;
 using Continua.Shared.Configuration;
 using Continua.Web.Builds.Enums;
 using Continua.Web.Builds.Models;
-using Continua.Web.Builds.Helpers;
 using Continua.Shared.WCF.Client;
 using Continua.Shared.Constants;
 using Continua.Common.Expressions;
-using Continua.Common.Expressions.Instructions;
 
 namespace Continua.Web.Builds.Controllers
 {
-	public class BuildsController : BuildsModuleController
+	public partial class BuildsController : BuildsModuleController
 	{
 		private const int _maxLogMessageBatchSize = 100;
 		private const string _reportCouldNotBeFoundHtmlFormat = @"<html><body>The report '{0}' could not be found at the following location: '{1}'.
@@ -36,8 +31,6 @@ namespace Continua.Web.Builds.Controllers
 																<ul><li>The filename or pathname is incorrect.</li>
 																<li>The build is currently running and the report has yet to be generated. If this is the case, refresh the report once the build has completed.</li>
 																<li>The report was not copied from the Agent to the Server. If this is the case, please review the workspace rules in the Stage editor on this configuration.</li></ul></body></html>";
-
-		readonly Paging _changesetSummaryPaging = new Paging(pageSize: 5);
 
 		[HttpGet, Breadcrumb("{0}")]
 		public ActionResult Configuration(string slug, string id)
@@ -81,7 +74,7 @@ namespace Continua.Web.Builds.Controllers
 						{
 							_currentConfiguration = configuration;
 							SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, "Build View Error"),
-								new BreadcrumbData("configuration", new { slug, name = configuration.Name }, configuration.Name));
+								new BreadcrumbData("configuration", new { slug, id = configuration.Name }, configuration.Name));
 						}
 					}
 					return View(m);
@@ -96,7 +89,7 @@ namespace Continua.Web.Builds.Controllers
 
 				SetCurrentConfiguration(build);
 				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, name = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
@@ -122,7 +115,7 @@ namespace Continua.Web.Builds.Controllers
 
 				SetCurrentConfiguration(build);
 				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, name = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
@@ -149,7 +142,7 @@ namespace Continua.Web.Builds.Controllers
 				ViewBag.TestType = testType;
 
 				var fetchOptions = new BuildSummaryFetchOptions();
-				fetchOptions.FetchType = BuildSummaryFetchType.UnitTest;
+				fetchOptions.FetchType = BuildSummaryFetchType.UnitTests;
 				fetchOptions.UnitTestViewType = testType.Value;
 
 				BuildDTO build = null;
@@ -164,7 +157,7 @@ namespace Continua.Web.Builds.Controllers
 
 				SetCurrentConfiguration(build);
 				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, name = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
 
 			}
 			catch (Exception e)
@@ -196,7 +189,7 @@ namespace Continua.Web.Builds.Controllers
 
 				SetCurrentConfiguration(build);
 				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, name = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
@@ -223,7 +216,7 @@ namespace Continua.Web.Builds.Controllers
 
 				SetCurrentConfiguration(build);
 				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, name = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
@@ -240,7 +233,7 @@ namespace Continua.Web.Builds.Controllers
 			try
 			{
 				BuildDTO build = new BuildDTO(); // get default build in case the call below fails.
-				var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.Report };
+				var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.Reports };
 				With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions); });
 
 				m = new BuildSectionModel(TimeZoneOffsetInfo, build);
@@ -250,7 +243,7 @@ namespace Continua.Web.Builds.Controllers
 
 				SetCurrentConfiguration(build);
 				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, name = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
@@ -270,7 +263,7 @@ namespace Continua.Web.Builds.Controllers
 
 				if (String.IsNullOrWhiteSpace(reportFilePath))
 				{
-					Utils.Log.Debug("An error occurred loading the report '" + reportName + "': reportFilePath: '" + (reportFilePath ?? "(null)") + "'");
+					Web.Utils.Log.Debug("An error occurred loading the report '" + reportName + "': reportFilePath: '" + (reportFilePath ?? "(null)") + "'");
 					var content = GenerateReportErrorHeader();
 					content += "<body>An error occurred loading the report '" + reportName + "'.</body></html>";
 
@@ -279,10 +272,10 @@ namespace Continua.Web.Builds.Controllers
 				try
 				{
 					var directoryLocation = page == null ? reportFilePath : GetReportPagePath(reportFilePath, page);
-					var fileStream = Alphaleonis.Win32.Filesystem.File.Open(directoryLocation, FileMode.Open, FileAccess.Read, FileShare.Read);
+					var fileStream = System.IO.File.Open(directoryLocation, FileMode.Open, FileAccess.Read, FileShare.Read);
 
 					var displayFilename = string.Empty;
-					reportFilePath.SplitOnLastMatch(@"\", ref displayFilename);
+					reportFilePath.SplitOnLastMatch(System.IO.Path.DirectorySeparatorChar.ToString(), ref displayFilename);
 					string contentType = MimeType.GetByFilename(displayFilename);
 
 					var contentDisposition = new ContentDisposition { FileName = displayFilename, Inline = true };
@@ -294,7 +287,7 @@ namespace Continua.Web.Builds.Controllers
 				{
 					if (ex is DirectoryNotFoundException || ex is FileNotFoundException)
 					{
-						Utils.Log.Debug(string.Format(
+						Web.Utils.Log.Debug(string.Format(
 							"The report '{0}' could not be found at the following location: '{1}'. The following error occurred: {2}",
 							reportName, reportFilePath, ex));
 
@@ -316,7 +309,7 @@ namespace Continua.Web.Builds.Controllers
 						return Content(HandleReportSecurityException(ex, reportName, reportFilePath), "text/html");
 					}
 				}
-				Utils.Log.Debug(string.Format("An error occurred loading the report '{0}': {1}", reportName, ex));
+				Web.Utils.Log.Debug(string.Format("An error occurred loading the report '{0}': {1}", reportName, ex));
 				var content = GenerateReportErrorHeader();
 				content += "<body><div style=\"color: red\">An error occurred loading the report '" + reportName + "'. exception: " + ex.Message + "</div></body></html>";
 
@@ -326,11 +319,11 @@ namespace Continua.Web.Builds.Controllers
 
 		private static string GetReportPagePath(string reportFilePath, string page)
 		{
-			var reportDirectory = Alphaleonis.Win32.Filesystem.Path.GetFullPath(Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(reportFilePath));
-			if (!reportDirectory.EndsWith("\\"))
-				reportDirectory += "\\";
+			var reportDirectory = System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(reportFilePath));
+			if (!reportDirectory.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+				reportDirectory += System.IO.Path.DirectorySeparatorChar;
 
-			var pagePath = Alphaleonis.Win32.Filesystem.Path.GetFullPath(reportDirectory + page);
+			var pagePath = System.IO.Path.GetFullPath(reportDirectory + page);
 			if (!pagePath.StartsWith(reportDirectory, StringComparison.OrdinalIgnoreCase))
 				throw new FileNotFoundException("The report page could not be found.", page);
 
@@ -339,7 +332,7 @@ namespace Continua.Web.Builds.Controllers
 
 		private static string HandleArtifactSecurityException(Exception ex, string artifactName, string artifactLocation)
 		{
-			Utils.Log.Debug(string.Format(
+			Web.Utils.Log.Debug(string.Format(
 				"The current anonymous user does not have access to the artifact '{0}' located at: '{1}'. The following error occurred: {2}",
 				artifactName, artifactLocation, ex));
 
@@ -354,7 +347,7 @@ namespace Continua.Web.Builds.Controllers
 
 		private static string HandleReportSecurityException(Exception ex, string reportName, string reportLocation)
 		{
-			Utils.Log.Debug(string.Format(
+			Web.Utils.Log.Debug(string.Format(
 				"The current anonymous user does not have access to the report '{0}' located at: '{1}'. The following error occurred: {2}",
 				reportName, reportLocation, ex));
 
@@ -409,7 +402,7 @@ namespace Continua.Web.Builds.Controllers
 
 				SetCurrentConfiguration(build);
 				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, name = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{

@@ -9,7 +9,6 @@ using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Plugins;
-using Continua.Plugins.PropertyCollectors;
 using Continua.Shared.WCF.Client;
 using System.Text;
 using System.Web.Routing;
@@ -32,7 +31,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 userInfo = service.Proxy.GetGuestUserPrincipal();
             }
-            var userPrincipal = new ContinuaPrincipal(new ContinuaIdentity(userInfo.User), userInfo.Permissions);
+            var userPrincipal = new ContinuaPrincipal(new ContinuaIdentity(userInfo.User, false), userInfo.Permissions);
             userPrincipal.UICulture = CultureInfo.CurrentUICulture;
             filterContext.HttpContext.User = userPrincipal;
         }

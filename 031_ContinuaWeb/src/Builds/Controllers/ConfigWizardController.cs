@@ -10,11 +10,9 @@ using Continua.Common;
 using Continua.Common.Enums;
 using Continua.Common.Expressions;
 using Continua.Common.Expressions.DataTransferObjects;
-using Continua.Common.Faults;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
-using Continua.DTO;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;
 using Continua.Modules.Builds.Common.Services;
@@ -733,16 +731,16 @@ namespace Continua.Web.Builds.Controllers
 
                 allVariables.Add(
                     new VariablesModel(
-                        groupName: "Configuration", 
-                        projectLevel: false,
+                        @namespace: "Configuration", 
+                        readOnly: false,
                         variables: ConvertVariableDTOsToModels(configVars, configuration.Id) 
                     )
                 );
 
                 allVariables.Add(
                     new VariablesModel(
-                        groupName:  "Project", 
-                        projectLevel: true,
+                        @namespace:  "Project", 
+                        readOnly: true,
                         variables: ConvertVariableDTOsToModels(
                                 project.Variables.OrderBy(x => x.Name, naturalComparer).ToList()
                         )
@@ -751,8 +749,8 @@ namespace Continua.Web.Builds.Controllers
 
                 allVariables.Add(
                     new VariablesModel(
-                        groupName: "Application",
-                        projectLevel: true,
+                        @namespace: "Application",
+                        readOnly: true,
                         variables: ConvertVariableDTOsToModels(
                             applicationVariables.OrderBy(x => x.Name, naturalComparer).ToList()
                         )
@@ -761,8 +759,8 @@ namespace Continua.Web.Builds.Controllers
 
                 allVariables.Add(
                     new VariablesModel(
-                        groupName:  "Environment", 
-                        projectLevel: true,
+                        @namespace:  "Environment", 
+                        readOnly: true,
                         variables: ConvertVariableDTOsToModels(
                             environmentVariables.OrderBy(x => x.Name, naturalComparer).ToList()
                         )
@@ -844,7 +842,7 @@ namespace Continua.Web.Builds.Controllers
 
         private static void UpdateValuesForMultipleOptionPrompts(ConfigurationVariableDTO configVar)
         {
-            if (!(configVar.PromptType.In(Continua.API.PlugIns.PlugInPropertyType.MultiSelect, Continua.API.PlugIns.PlugInPropertyType.Radio)))
+            if (!(configVar.PromptType.In(Continua.API.PlugIns.PlugInPropertyType.MultipleSelection, Continua.API.PlugIns.PlugInPropertyType.RadioButtons)))
             {
                 configVar.OptionListLabels = null;
                 configVar.OptionListValues = null;
@@ -877,7 +875,7 @@ namespace Continua.Web.Builds.Controllers
 
                 //One empty selection is added to the front of the list if in any radio, multi- select or combo-box
                 //type and selection is not required.
-                if (configVar.PromptType == Continua.API.PlugIns.PlugInPropertyType.Radio  && !configVar.Required  )
+                if (configVar.PromptType == Continua.API.PlugIns.PlugInPropertyType.RadioButtons  && !configVar.Required  )
                 {
                     labels.Insert(0, string.Empty);
                 }
@@ -909,7 +907,7 @@ namespace Continua.Web.Builds.Controllers
 
                 //One empty selection is added to the front of the list if in any radio, multi- select or combo-box
                 //type and selection is not required.
-                if (configVar.PromptType == Continua.API.PlugIns.PlugInPropertyType.Radio  && !configVar.Required )
+                if (configVar.PromptType == Continua.API.PlugIns.PlugInPropertyType.RadioButtons  && !configVar.Required )
                 {
                     values.Insert(0, string.Empty);
                 }
@@ -927,7 +925,7 @@ namespace Continua.Web.Builds.Controllers
             }
 
             //multiple select needs to format the values correctly
-            if (configVar.PromptType == Continua.API.PlugIns.PlugInPropertyType.MultiSelect && !string.IsNullOrEmpty(configVar.Value))
+            if (configVar.PromptType == Continua.API.PlugIns.PlugInPropertyType.MultipleSelection && !string.IsNullOrEmpty(configVar.Value))
             {
                 var values = configVar.Value.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
                 configVar.Value = string.Join(",", values.Select(x => string.Format(@"""{0}""", x.Replace(@"""", @""""""))));
@@ -1513,10 +1511,10 @@ namespace Continua.Web.Builds.Controllers
             return Json(new
             {
                 condition.Id,
-                Behaviour = Enum.GetName(typeof(ConfigurationConditionBehaviour), condition.Behaviour).DeCamelCase(CaseChangeType.FirstCharacter),
-                AppliedTo = Enum.GetName(typeof(ConfigurationConditionAppliedTo), condition.AppliedTo).DeCamelCase(CaseChangeType.FirstCharacter),
-                Type = Enum.GetName(typeof(ConfigurationQueueConditionType), condition.Type).DeCamelCase(CaseChangeType.FirstCharacter),
-                ExpressionLogic = condition.Type == ConfigurationQueueConditionType.QueueIfAnyItemInCollectionMatches ? "All" : Enum.GetName(typeof(ConditionExpressionLogic), condition.ExpressionLogic).DeCamelCase(CaseChangeType.FirstCharacter),
+                Behaviour = Enum.GetName(typeof(ConfigurationConditionBehaviour), condition.Behaviour).DeCamelCase(CaseChangeType.SentenceCase),
+                AppliedTo = Enum.GetName(typeof(ConfigurationConditionAppliedTo), condition.AppliedTo).DeCamelCase(CaseChangeType.SentenceCase),
+                Type = Enum.GetName(typeof(ConfigurationQueueConditionType), condition.Type).DeCamelCase(CaseChangeType.SentenceCase),
+                ExpressionLogic = condition.Type == ConfigurationQueueConditionType.QueueIfAnyItemInCollectionMatches ? "All" : Enum.GetName(typeof(ConditionExpressionLogic), condition.ExpressionLogic).DeCamelCase(CaseChangeType.SentenceCase),
                 Expressions = condition.Expressions.Select(x => x.ToString()).ToArray(),
                 SharedResourceLocks = condition.SharedResourceLocks.Select(x => x.ToString()).ToArray(),
                 condition.Enabled

@@ -36,7 +36,7 @@ namespace Continua.Web.Builds.Controllers
         /// </summary>
         private string FormatPJAXErrorMessage(Exception ex)
         {
-            var ae = HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true);
+            var ae = HandleAjaxException(ex, false, true, true);
             return "<div class=\"error\">" + ae.ErrorMessage + "</div>";
         }
 
@@ -430,7 +430,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -462,7 +462,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -695,7 +695,7 @@ namespace Continua.Web.Builds.Controllers
 
                 // After a failure, the user goes to the return URL if one is given. Otherwise the
                 // normal redirects below run, using the unstarted build's default id.
-                string returnUrl = Helpers.ReturnUrl(Url);
+                string returnUrl = Continua.Web.Helpers.ReturnUrl(Url);
                 if (!string.IsNullOrWhiteSpace(returnUrl))
                     return Redirect(returnUrl);
             }
@@ -703,7 +703,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 HandleException(ex);
 
-                string returnUrl = Helpers.ReturnUrl(Url);
+                string returnUrl = Continua.Web.Helpers.ReturnUrl(Url);
                 if (!string.IsNullOrWhiteSpace(returnUrl))
                     return Redirect(returnUrl);
             }
@@ -753,7 +753,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             // The first value is true to mark success. Error paths return the AjaxError JSON
@@ -776,7 +776,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
             eg<bool, ConfigurationStatisticsDTO> retValue = new eg<bool, ConfigurationStatisticsDTO>(true, configInfo);
             return Json(retValue);
@@ -805,7 +805,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             eg<bool, string> retValue = new eg<bool, string>(true, RenderPartialViewToString("Partial/_TabActivity", model));
@@ -831,7 +831,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             // Dates are turned into client time only after a successful fetch.
@@ -857,7 +857,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             foreach (var item in items)
@@ -884,7 +884,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             foreach (var item in items)
@@ -907,7 +907,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             // Comment links are added only when there are items. The Select below still uses
@@ -973,7 +973,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             return Json(new
@@ -1000,7 +1000,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -1020,7 +1020,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             var retValue = new { Html = RenderPartialViewToString("Partial/_History", sectionModel), TotalCount = sectionModel.HistoryBuilds.TotalCount };
@@ -1062,7 +1062,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true), JsonRequestBehavior.AllowGet);
+                return Json(HandleAjaxException(ex, false, true, true), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -1195,7 +1195,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
 
@@ -1210,7 +1210,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             var retValue = new
@@ -1247,7 +1247,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             return Json(tags);
@@ -1266,7 +1266,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
 
             var retValue = new
@@ -1340,7 +1340,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, retriableOperation: false, logException: true, displayFlash: true));
+                return Json(HandleAjaxException(ex, false, true, true));
             }
         }
     }

@@ -85,7 +85,7 @@ namespace Continua.Web.Builds.Controllers
         }
 
         [Authorize]
-        [Breadcrumb(Title = "Project Wizard")]
+        [Breadcrumb("Project Wizard")]
         public ActionResult Start(string slug)
         {
             List<EntityDTO> overridingConfigurations;
@@ -151,7 +151,7 @@ namespace Continua.Web.Builds.Controllers
         #region Repository Methods
 
         [Authorize]
-        [Breadcrumb(Title = "Repositories", ParentKey = "Start")]
+        [Breadcrumb("Repositories", "Start")]
         public ActionResult Repositories(string slug)
         {
             if (string.IsNullOrEmpty(slug))
@@ -295,7 +295,7 @@ namespace Continua.Web.Builds.Controllers
         #region Security Methods
 
         [Authorize]
-        [Breadcrumb(Title = "Security", ParentKey = "Start")]
+        [Breadcrumb("Security", "Start")]
         public ActionResult Security(string slug)
         {
             ProjectDTO project = null;
@@ -358,13 +358,13 @@ namespace Continua.Web.Builds.Controllers
                 Guid? newProjectId = null;
                 Guid? newConfigId = null;
 
-                if (scopeChangeType != ScopeChangeType.ProjectToGlobal)
+                if (scopeChangeType != ScopeChangeType.Global)
                     newProjectId = projectId;
 
                 With<IRepositoryService>(x => { repositoryDto = x.UpdateRepositoryScope(id, newProjectId, newConfigId); });
 
-                bool hasGlobalEditPerms = (scopeChangeType == ScopeChangeType.ProjectToGlobal ? HasPermission("Administration.ManageCIServer") : true);
-                bool hasCheckRepoPerms = (hasGlobalEditPerms || scopeChangeType == ScopeChangeType.ProjectToGlobal ? HasPermission("Builds.CheckRepositories") : true);
+                bool hasGlobalEditPerms = (scopeChangeType == ScopeChangeType.Global ? HasPermission("Administration.ManageCIServer") : true);
+                bool hasCheckRepoPerms = (hasGlobalEditPerms || scopeChangeType == ScopeChangeType.Global ? HasPermission("Builds.CheckRepositories") : true);
 
                 var model = GenerateRepositoryModel(repositoryDto, hasGlobalEditPerms, hasCheckRepoPerms);
                 return Json(model);
@@ -379,7 +379,7 @@ namespace Continua.Web.Builds.Controllers
 
         #region Project Cleanup Methods
         [Authorize]
-        [Breadcrumb(Title = "Cleanup", ParentKey = "Start")]
+        [Breadcrumb("Cleanup", "Start")]
         public ActionResult Cleanup(string slug)
         {
             var model = new ProjectCleanupModel();
@@ -450,7 +450,7 @@ namespace Continua.Web.Builds.Controllers
 
         #region Configuration Manipulation
         [Authorize]
-        [Breadcrumb(Title = "Manage", ParentKey = "Start")]
+        [Breadcrumb("Manage", "Start")]
         public ActionResult Manage(string slug)
         {
             if (string.IsNullOrEmpty(slug))
@@ -482,7 +482,7 @@ namespace Continua.Web.Builds.Controllers
 
         #region Variable Methods
         [Authorize]
-        [Breadcrumb(Title = "Variables", ParentKey = "Start")]
+        [Breadcrumb("Variables", "Start")]
         public ActionResult Variables(string slug)
         {
             var projectDTO = new ProjectDTO();

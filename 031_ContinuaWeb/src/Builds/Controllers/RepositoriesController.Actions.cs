@@ -9,10 +9,7 @@ using System.Web.Security;
 using System.ServiceModel;
 using System.Xml.Serialization;
 using Continua.Common;
-using Continua.Common.DataTransferObjects;
 using Continua.Common.Enums;
-using Continua.Common.Exceptions;
-using Continua.Configuration.Builds;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -22,13 +19,8 @@ using Continua.Shared.Configuration;
 using Continua.Shared.Constants;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
-using Continua.Web.Builds.Services;
 using Continua.Web.Builds.Utils;
-using Continua.Web.Membership.Utils;
-using Continua.Web.ViewModels.Builds;
-using Continua.Web.ViewModels.Builds.Repository;
 using Continua.Shared.DiagnosticsReport;
-using Continua.Shared.DiagnosticsReport.ModuleReportProviders;
 namespace Continua.Web.Builds.Controllers
 {
 	public class RepositoriesController : ContinuaController
@@ -143,7 +135,7 @@ namespace Continua.Web.Builds.Controllers
                       errorclass = String.IsNullOrEmpty(x.ErrorMessage) ? String.Empty : "error",
                       files = x.FileCount + " file".Pluralise( x.FileCount, "s" ),
                       canListFiles = x.SupportsListingAllChangesetFiles,
-                      sortCreated = Helpers.ToClientTime(x.Created, this.TimeZoneOffsetInfo).ToString(),
+                      sortCreated = Continua.Web.Helpers.ToClientTime(x.Created, this.TimeZoneOffsetInfo).ToString(),
                       created = x.Created.ToHumanizedSummary( TimeZoneOffsetInfo ),
                       isTag = x.IsTagChange,
                       tag =  x.ChangedTagName,

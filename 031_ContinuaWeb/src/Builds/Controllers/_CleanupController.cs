@@ -6,7 +6,6 @@ using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Extensions;
-using Continua.Web.Builds.Helpers;
 using Continua.Web.Builds.Models;
 
 namespace Continua.Web.Builds.Controllers

@@ -6,8 +6,6 @@ using System.Web.Mvc;
 using Continua.Common.Services.Contracts;
 using Continua.Shared;
 using Continua.Shared.PropertyCollectors.DTO;
-using Continua.Web.Extensions;
-using Continua.Web.Helpers;
 using Continua.Web.Models;
 using Continua.Web.PlugIn;
 
@@ -23,7 +21,7 @@ namespace Continua.Web.Builds.Controllers
         /// Default action of the _Collectors controller
         /// </summary>
         [HttpGet]
-        [Web.Helpers.Breadcrumb("Property Collectors", "*Administration")]
+        [Breadcrumb("Property Collectors", "*Administration")]
         public ActionResult Index()
         {
             RequireAnyPermissions("Administration.ManageCIServer", "Administration.Administrator");
@@ -186,7 +184,7 @@ namespace Continua.Web.Builds.Controllers
 
 
         [HttpGet]
-        [Web.Helpers.Breadcrumb("Properties", "*Administration")]
+        [Breadcrumb("Properties", "*Administration")]
         public ActionResult Properties(bool? reCollect)
         {
             RequireAnyPermissions("Administration.ManageCIServer", "Administration.Administrator");

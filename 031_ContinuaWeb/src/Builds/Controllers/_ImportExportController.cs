@@ -1,6 +1,4 @@
-using Continua.API.PlugIns.SharedResources;
 using Continua.Common.Expressions;
-using Continua.Common.Expressions.Validators;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
 using Continua.Common.SharedResources;
@@ -10,17 +8,12 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Configuration;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Expressions.Tokens;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
 using Continua.Variables.Common;
-using Continua.Variables.Common.Collections;
-using Continua.Variables.Common.Enums;
 using Continua.Web.Builds.Enums;
 using Continua.Web.Builds.Models;
-using Continua.Web.PropertyCollectors;
-using Continua.Web.Security;
 using Continua.Web.Utils;
 using Newtonsoft.Json;
 using System;
@@ -44,7 +37,7 @@ namespace Continua.Web.Builds.Controllers
         [Breadcrumb("Import / Export", "*Administration")]
         public ActionResult Index(string id, string step)
         {
-            Guid? userId = Helpers.GetUserId(User.Identity);
+            Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
             if (userId.IsNullOrEmpty())
             {
                 return new HttpUnauthorizedResult();
@@ -67,7 +60,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 // Worked out once for both branches. Import needs project edit rights, while
                 // export also accepts configuration edit rights alone.
-                bool canEditAnyProject = AnyProjectHasAnyPermission(checkCIServerAdminRights: true, "Projects.Edit");
+                bool canEditAnyProject = AnyProjectHasAnyPermission(includeGlobal: true, "Projects.Edit");
 
                 if (id == "import")
                 {
@@ -218,7 +211,7 @@ namespace Continua.Web.Builds.Controllers
         {
             if (projectId.IsNullOrEmpty())
             {
-                Guid? userId = Helpers.GetUserId(User.Identity);
+                Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
                 if (userId.IsNullOrEmpty())
                 {
                     throw new UnauthorizedAccessException("No user is logged in");
@@ -275,7 +268,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                Guid? userId = Helpers.GetUserId(User.Identity);
+                Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
                 if (userId.IsNullOrEmpty())
                 {
                     throw new UnauthorizedAccessException("No user is logged in");
@@ -451,7 +444,7 @@ namespace Continua.Web.Builds.Controllers
             Guid userId;
             try
             {
-                Guid? userIdN = Helpers.GetUserId(User.Identity);
+                Guid? userIdN = Continua.Web.Helpers.GetUserId(User.Identity);
                 if (userIdN.IsNullOrEmpty())
                 {
                     throw new UnauthorizedAccessException("No user is logged in");
@@ -599,7 +592,7 @@ namespace Continua.Web.Builds.Controllers
 
             bool resultsReturned = false;
 
-            Guid? userId = Helpers.GetUserId(User.Identity);
+            Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
             if (userId.IsNullOrEmpty())
             {
                 throw new UnauthorizedAccessException("No user is logged in");
@@ -742,7 +735,7 @@ namespace Continua.Web.Builds.Controllers
 
             bool resultsReturned = false;
             
-            Guid? userId = Helpers.GetUserId(User.Identity);
+            Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
             if (userId.IsNullOrEmpty())
             {
                 throw new UnauthorizedAccessException("No user is logged in");
@@ -847,7 +840,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                Guid? userId = Helpers.GetUserId(User.Identity);
+                Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
                 if (userId.IsNullOrEmpty())
                 {
                     throw new UnauthorizedAccessException("No user is logged in");
@@ -925,7 +918,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                Guid? userIdN = Helpers.GetUserId(User.Identity);
+                Guid? userIdN = Continua.Web.Helpers.GetUserId(User.Identity);
                 if (userIdN.IsNullOrEmpty())
                 {
                     throw new UnauthorizedAccessException("No user is logged in");
@@ -974,7 +967,7 @@ namespace Continua.Web.Builds.Controllers
                 }
 
                 // The time is shown in the client's time zone, not the server's.
-                details.ImportTime = Helpers.ToClientTime(DateTime.UtcNow, TimeZoneOffsetInfo).ToShortTimeString();
+                details.ImportTime = Continua.Web.Helpers.ToClientTime(DateTime.UtcNow, TimeZoneOffsetInfo).ToShortTimeString();
             }
             catch (Exception ex)
             {
@@ -1045,7 +1038,7 @@ namespace Continua.Web.Builds.Controllers
         [HttpPost]
         public ActionResult GetImportStatusMessages(string previousTimestamp)
         {
-            Guid? userId = Helpers.GetUserId(User.Identity);
+            Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
             if (userId.IsNullOrEmpty())
             {
                 throw new UnauthorizedAccessException("No user is logged in");
@@ -1076,7 +1069,7 @@ namespace Continua.Web.Builds.Controllers
 		[HttpPost]
 		public ActionResult GetExportStatusMessages(string previousTimestamp)
 		{
-			Guid? userId = Helpers.GetUserId(User.Identity);
+			Guid? userId = Continua.Web.Helpers.GetUserId(User.Identity);
 			if (userId.IsNullOrEmpty())
 			{
 				throw new UnauthorizedAccessException("No user is logged in");

@@ -7,8 +7,6 @@ using System.Web.Mvc;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using System.Linq;
 using Continua.Shared;
-using Continua.Web.Infrastructure;
-using Continua.Web.Infrastructure.Controllers;
 
 namespace Continua.Web.Builds.Controllers
 {
@@ -24,7 +22,7 @@ namespace Continua.Web.Builds.Controllers
             var iCons = PageableEnumeration<IssueConnectorDTO>.Empty;
             try
             {
-                With<IIssueService>(x => iCons = x.GetIssueConnectorsPaged(Paging.Default), TransferMode.Buffered);
+                With<IIssueService>(x => iCons = x.GetIssueConnectorsPaged(Paging.Default), transferMode: TransferMode.Buffered);
             }
             catch (Exception e)
             {
@@ -43,11 +41,11 @@ namespace Continua.Web.Builds.Controllers
             var iCons = PageableEnumeration<IssueConnectorDTO>.Empty;
             try
             {
-                With<IIssueService>(x => iCons = x.GetIssueConnectorsPaged(paging), TransferMode.Buffered);
+                With<IIssueService>(x => iCons = x.GetIssueConnectorsPaged(paging), transferMode: TransferMode.Buffered);
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, showToUser:false, sendEmail:true,logErrors:true));
+                return Json(HandleAjaxException(e, false, true, true));
             }
 
             return Json(new { items = iCons, totalCount = iCons.TotalCount });
@@ -60,11 +58,11 @@ namespace Continua.Web.Builds.Controllers
             IssueConnectorDTO issue = null;
             try
             {
-                With<IIssueService>(x => issue = x.CreateIssueConnector(iConnectorDTO), TransferMode.Buffered);                
+                With<IIssueService>(x => issue = x.CreateIssueConnector(iConnectorDTO), transferMode: TransferMode.Buffered);                
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, showToUser: false, sendEmail: true, logErrors: true));
+                return Json(HandleAjaxException(e, false, true, true));
             }
 
             return Json(issue);
@@ -78,11 +76,11 @@ namespace Continua.Web.Builds.Controllers
             IssueConnectorDTO issue = null;
             try
             {
-                With<IIssueService>(x => issue = x.GetIssueConnector(id), TransferMode.Buffered);                
+                With<IIssueService>(x => issue = x.GetIssueConnector(id), transferMode: TransferMode.Buffered);                
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, showToUser: false, sendEmail: true, logErrors: true));
+                return Json(HandleAjaxException(e, false, true, true));
             }
 
             return Json(issue);
@@ -95,11 +93,11 @@ namespace Continua.Web.Builds.Controllers
             IssueConnectorDTO issue = null;
             try
             {
-                With<IIssueService>(x => issue = x.UpdateIssueConnector(iConnectorDTO), TransferMode.Buffered);                
+                With<IIssueService>(x => issue = x.UpdateIssueConnector(iConnectorDTO), transferMode: TransferMode.Buffered);                
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, showToUser: false, sendEmail: true, logErrors: true));
+                return Json(HandleAjaxException(e, false, true, true));
             }
 
             return Json(issue);
@@ -110,11 +108,11 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                With<IIssueService>(x => x.DeleteIssueConnector(id), TransferMode.Buffered);                
+                With<IIssueService>(x => x.DeleteIssueConnector(id), transferMode: TransferMode.Buffered);                
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, showToUser: false, sendEmail: true, logErrors: true));
+                return Json(HandleAjaxException(e, false, true, true));
             }
 
             return Json(true);

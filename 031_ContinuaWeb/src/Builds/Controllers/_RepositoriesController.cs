@@ -3,16 +3,10 @@ using Continua.Common.Expressions;
 using Continua.Common.Services;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Common.SharedResources.Resources;
-using Continua.DTO;
-using Continua.Enums;
-using Continua.Faults;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Web.Utils;
 using Continua.Plugins.DTO;
-using Continua.Services.WCF.Client;
 using Continua.Shared;
 using Continua.Shared.Constants;
 using Continua.Shared.DiagnosticsReport;
@@ -22,7 +16,6 @@ using Continua.Shared.Utils;
 using Continua.Stepping.Common;
 using Continua.Variables.Common;
 using Continua.Web;
-using Continua.Web.API.PlugIn;
 using Continua.Web.Builds.Utils;
 using Continua.Web.Controllers;
 using Continua.Web.Models;
@@ -39,14 +32,11 @@ using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using System.Runtime.Caching;
 
-using Continua.Services.WCF.Client.Services;
-using Continua.Shared.CreateCIPs;
 using Continua.Shared.Configuration;
 using System.Xml.Serialization;
 using Continua.Shared.Extensions;
 using Continua.Web.Builds.Models;
 using Continua.API.PlugIns;
-using Continua.Web.Builds.Helpers;
 
 namespace Continua.Web.Builds.Controllers
 {
@@ -138,9 +128,9 @@ namespace Continua.Web.Builds.Controllers
                         {
                             r.Id,
                             r.Name,
-                            UsedBy = Builds.Helpers.Helpers.UsedBy(r, Url).ToHtmlString(),
+                            UsedBy = Builds.Helpers.UsedBy(r, Url).ToHtmlString(),
                             r.IssueTrackerName,
-                            RepoOwner = Builds.Helpers.Helpers.RepoOwner(r, Url).ToHtmlString(),
+                            RepoOwner = Builds.Helpers.RepoOwner(r, Url).ToHtmlString(),
                             r.PlugIn,
                             r.IsErrored,
                             r.IsInitialized,
@@ -278,8 +268,8 @@ namespace Continua.Web.Builds.Controllers
                 repository.Id,
                 repository.OldId,
                 repository.Name,
-                UsedBy = Builds.Helpers.Helpers.UsedBy(repository, Url).ToHtmlString(),
-                RepoOwner = Builds.Helpers.Helpers.RepoOwner(repository, Url).ToHtmlString(),
+                UsedBy = Builds.Helpers.UsedBy(repository, Url).ToHtmlString(),
+                RepoOwner = Builds.Helpers.RepoOwner(repository, Url).ToHtmlString(),
                 repository.PlugIn,
                 repository.IsErrored,
                 repository.IsInitialized,

@@ -25,7 +25,7 @@ namespace Continua.Web.Builds.Controllers
                 sharedResource.Key,
                 sharedResource.Namespace,
                 sharedResource.Name,
-                Type = Enum.GetName(typeof(SharedResourceType), sharedResource.Type).DeCamelCase(CaseChangeType.PascalCase),
+                Type = Enum.GetName(typeof(SharedResourceType), sharedResource.Type).DeCamelCase(CaseChangeType.Unchanged),
                 sharedResource.AllowAutomaticLabelCreation,
                 sharedResource.AllowBuildCompletedTriggersToExceededQuota,
                 Usage = new { },

@@ -1,4 +1,3 @@
-using Continua.Common.Faults;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Stepping.Common;

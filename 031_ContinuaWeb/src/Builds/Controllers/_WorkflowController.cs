@@ -126,7 +126,7 @@ namespace Continua.Web.Builds.Controllers
                 return (isUpdated: false, message: string.Empty);
             }
 
-            var currentUserFullName = Helpers.GetFullName(User.Identity);
+            var currentUserFullName = Continua.Web.Helpers.GetFullName(User.Identity);
 
             // A save by the same user still warns, worded as coming from another browser session.
             var updatedBy = details.LastUpdatedBy == currentUserFullName
@@ -138,8 +138,8 @@ namespace Continua.Web.Builds.Controllers
             var message = string.Format(
                 "The workflow for this configuration was updated by <span id=\"updatedByText\">{0}</span> <span title=\"{1}\">{2}</span>.",
                 updatedBy,
-                Helpers.ToClientTime(details.LastUpdated, TimeZoneOffsetInfo),
-                Helpers.ToHumanizedSummary(details.LastUpdated, TimeZoneOffsetInfo, true));
+                Continua.Web.Helpers.ToClientTime(details.LastUpdated, TimeZoneOffsetInfo),
+                Continua.Web.Helpers.ToHumanizedSummary(details.LastUpdated, TimeZoneOffsetInfo, true));
 
             return (isUpdated: true, message: message);
         }
@@ -185,7 +185,7 @@ namespace Continua.Web.Builds.Controllers
                     savedAt = DateTime.UtcNow;
                     With<IConfigurationService>(x => { updateMessage = x.UpdateStagesForConfig(id, stages); });
 
-                    var currentUserFullName = Helpers.GetFullName(User.Identity);
+                    var currentUserFullName = Continua.Web.Helpers.GetFullName(User.Identity);
                     var newUpdateDetails = new LastUpdateDetails(savedAt, currentUserFullName);
                     // Recorded only after UpdateStagesForConfig returns; if the service throws,
                     // the previous entry stays.

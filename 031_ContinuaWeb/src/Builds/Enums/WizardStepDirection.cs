@@ -5,7 +5,7 @@ namespace Continua.Web.Builds.Enums
         /// <summary>
         /// Direction of wizard navigation; None means staying on the current step.
         /// </summary>
-        Prev,
+        Previous,
         Next,
         None
     }

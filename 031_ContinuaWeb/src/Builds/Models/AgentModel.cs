@@ -52,7 +52,7 @@ namespace Continua.Web.Builds.Models
 		/// <summary>
 		/// Unauthorised is shown only for agents that are also Online.
 		/// </summary>
-		public bool IsUnauthorised { get { return Status.HasFlag(AgentStatus.Online) && Status.HasFlag(AgentStatus.Unauthorised); } }
+		public bool IsUnauthorised { get { return Status.HasFlag(AgentStatus.Online) && Status.HasFlag(AgentStatus.NotAuthorised); } }
 		public bool Incompatible { get { return Status.HasFlag(AgentStatus.Incompatible); } }
 		public bool NoAccessToServer { get { return Status.HasFlag(AgentStatus.NoReverseAccess); } }
 		public bool VersionDifferent { get { return Status.HasFlag(AgentStatus.MixedVersion); } }

@@ -121,7 +121,7 @@ namespace Continua.Web.Builds.Models
 
 			// With no flags set the list is empty, and the sentence is built from whatever the
 			// helper returns for an empty list.
-			var tmp = description.ToCommaDelimitedEnglishSentance();
+			var tmp = description.ToCommaDelimitedEnglishSentance(false);
 
 			// Example: 30 Days, minimum 5, maximum 100 gives "...older than 30 days, skipping a
 			// minimum of 5 latest builds, and over a maximum of 100 latest builds."

@@ -13,8 +13,8 @@ namespace Continua.Web.Builds.Utils
                 return;
             foreach ( var disabledTime in repository.DisabledTimes )
             {
-                disabledTime.FromTime = Helpers.ToClientTime( disabledTime.FromTime, offsetInfo );
-                disabledTime.ToTime = Helpers.ToClientTime( disabledTime.ToTime, offsetInfo );
+                disabledTime.FromTime = Continua.Web.Helpers.ToClientTime( disabledTime.FromTime, offsetInfo );
+                disabledTime.ToTime = Continua.Web.Helpers.ToClientTime( disabledTime.ToTime, offsetInfo );
             }
         }
 
@@ -25,8 +25,8 @@ namespace Continua.Web.Builds.Utils
                 return;
             foreach ( var disabledTime in repository.DisabledTimes )
             {
-                disabledTime.FromTime = Helpers.ToUTCTime( disabledTime.FromTime, offsetInfo );
-                disabledTime.ToTime = Helpers.ToUTCTime( disabledTime.ToTime, offsetInfo );
+                disabledTime.FromTime = Continua.Web.Helpers.ToUTCTime( disabledTime.FromTime, offsetInfo );
+                disabledTime.ToTime = Continua.Web.Helpers.ToUTCTime( disabledTime.ToTime, offsetInfo );
             }
         }
 
