@@ -141,6 +141,7 @@ namespace Continua.API.PlugIns
     /// <summary>
     /// Shows a property only while the watched property's value matches.
     /// </summary>
+    [Serializable]
     [AttributeUsage(AttributeTargets.Property, AllowMultiple = true)]
     public class VisibilityRuleAttribute : Attribute
     {
@@ -166,6 +167,7 @@ namespace Continua.API.PlugIns
     /// <summary>
     /// Disables a property while the watched property's value matches.
     /// </summary>
+    [Serializable]
     [AttributeUsage(AttributeTargets.Property, AllowMultiple = true)]
     public class DisabledRuleAttribute : Attribute
     {

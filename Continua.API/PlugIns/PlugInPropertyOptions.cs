@@ -29,6 +29,7 @@ namespace Continua.API.PlugIns
     /// Sets a property's value (or another field's) while the watched property's value matches, and another
     /// value while it does not.
     /// </summary>
+    [Serializable]
     [AttributeUsage(AttributeTargets.Property, AllowMultiple = true)]
     public class ConditionalValueRuleAttribute : Attribute
     {
@@ -64,6 +65,7 @@ namespace Continua.API.PlugIns
     /// <summary>
     /// Gives a property the default value that stands beside the watched property's matching value.
     /// </summary>
+    [Serializable]
     [AttributeUsage(AttributeTargets.Property, AllowMultiple = true)]
     public class ConditionalDefaultRuleAttribute : Attribute
     {

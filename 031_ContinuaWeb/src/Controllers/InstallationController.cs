@@ -37,9 +37,9 @@ namespace Continua.Web.Controllers
         [AcceptVerbs(HttpVerbs.Get)]
         public ActionResult Index()
         {
-            // The setup form is only offered while the server reports Online; other states go to
-            // the unavailable page.
-            if (ContinuaServerStatusDetails.Status != ServerStatus.Online)
+            // The setup form is only offered while the server reports Online (ConfigurationPending once
+            // authorization found no administrator); other states go to the unavailable page.
+            if (ContinuaServerStatusDetails.Status != ServerStatus.Online && ContinuaServerStatusDetails.Status != ServerStatus.ConfigurationPending)
             {
                 return RedirectToAction("serviceunavailable");
             }
@@ -203,8 +203,8 @@ namespace Continua.Web.Controllers
         [AcceptVerbs(HttpVerbs.Post)]
         public ActionResult Index(UserDTO userDTO, string submit, string passwordConfirm)
         {
-            // Creating the first administrator is refused unless the server is Online.
-            if (ContinuaServerStatusDetails.Status != ServerStatus.Online)
+            // Creating the first administrator is refused unless the server is Online or pending configuration.
+            if (ContinuaServerStatusDetails.Status != ServerStatus.Online && ContinuaServerStatusDetails.Status != ServerStatus.ConfigurationPending)
             {
                 return RedirectToAction("serviceunavailable");
             }

@@ -7,9 +7,10 @@ namespace Continua.Web.Routing
     {
         public bool Match(HttpContextBase httpContext, Route route, string parameterName, RouteValueDictionary values, RouteDirection routeDirection)
         {
-            // Rejects values starting with "api" in any case, keeping slugs from hiding API
-            // routes; a missing value throws.
-            return !values[parameterName].ToString().ToLower().StartsWith("api");
+            // Rejects slugs starting with "api" in any case, keeping slugs from hiding API
+            // routes. The routes register it under their own keys (slugExists, slugConstraint), so
+            // the slug value is read by its name.
+            return !values["slug"].ToString().ToLower().StartsWith("api");
         }
     }
 }

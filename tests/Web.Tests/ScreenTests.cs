@@ -1,0 +1,114 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Web.Tests
+{
+    /// <summary>
+    /// The core screens through the running application: pages fetched and forms posted as a browser and the pages'
+    /// script do.
+    /// </summary>
+    [Collection("Web")]
+    public class ScreenTests
+    {
+        private readonly RunningWeb _web;
+
+        public ScreenTests(RunningWeb web)
+        {
+            _web = web;
+        }
+
+        [Fact]
+        public void APageBehindTheLogInIsShownAfterLoggingIn()
+        {
+            using (var client = _web.NewClient())
+            {
+                var page = client.GetAsync(_web.BaseUrl + "/administration/users").Result;
+                Assert.EndsWith("/account/login?ReturnUrl=%2fadministration%2fusers", page.RequestMessage.RequestUri.ToString());
+                Assert.Contains("name=\"password\"", page.Content.ReadAsStringAsync().Result);
+
+                var users = client.PostAsync(_web.BaseUrl + "/account/login", RunningWeb.Form(
+                    "userName", RunningWeb.AdminUserName, "password", RunningWeb.AdminPassword, "returnURL", "/administration/users")).Result;
+                Assert.EndsWith("/administration/users", users.RequestMessage.RequestUri.ToString());
+                var html = users.Content.ReadAsStringAsync().Result;
+                Assert.Contains("<td class=\"user-name\">admin</td>", html);
+                Assert.Contains("Ada Admin", html);
+
+                client.GetAsync(_web.BaseUrl + "/account/logoff").Wait();
+                Assert.Contains("/account/login", client.GetAsync(_web.BaseUrl + "/administration/users").Result.RequestMessage.RequestUri.ToString());
+            }
+        }
+
+        [Fact]
+        public void ACreatedUserIsFoundInTheList()
+        {
+            using (var client = _web.LoggedIn())
+            {
+                var created = JObject.Parse(_web.Ajax(client, "/administration/users/new", "UserName", "grace", "FirstName", "Grace", "LastName", "Hopper",
+                    "Email", "grace@ci.test", "Password", "cobol", "confirmPassword", "cobol", "Enabled", "true", "Enabled", "false"));
+                Assert.Equal("grace", (string)created["UserName"]);
+
+                var list = client.GetStringAsync(_web.BaseUrl + "/administration/users?filter=grace").Result;
+                Assert.Contains("<td class=\"user-name\">grace</td>", list);
+                Assert.Contains("Grace Hopper", list);
+            }
+        }
+
+        [Fact]
+        public void AWrongPasswordAndAnEmptyRequiredFieldComeBackWithTheirMessages()
+        {
+            using (var client = _web.NewClient())
+            {
+                var refused = client.PostAsync(_web.BaseUrl + "/account/login", RunningWeb.Form(
+                    "userName", RunningWeb.AdminUserName, "password", "wrong", "returnURL", "/administration/users")).Result;
+                Assert.EndsWith("/account/login", refused.RequestMessage.RequestUri.ToString());
+                Assert.Contains("The user name or password is incorrect.", refused.Content.ReadAsStringAsync().Result);
+
+                var noName = client.PostAsync(_web.BaseUrl + "/account/login", RunningWeb.Form("userName", "", "password", "x", "returnURL", "/")).Result;
+                Assert.Contains("The username has not been provided. Please try again.", noName.Content.ReadAsStringAsync().Result);
+            }
+            using (var client = _web.LoggedIn())
+            {
+                var error = JObject.Parse(_web.Ajax(client, "/administration/users/new", "UserName", "", "FirstName", "No", "LastName", "Name",
+                    "Email", "no@ci.test", "Password", "x", "confirmPassword", "x"));
+                Assert.True((bool)error["IsError"]);
+                Assert.Equal("The UserName field is required.", (string)error["ErrorMessage"]);
+
+                var mismatch = JObject.Parse(_web.Ajax(client, "/administration/users/new", "UserName", "ned", "Password", "x", "confirmPassword", "y"));
+                Assert.Equal("Passwords did not match", (string)mismatch["ErrorMessage"]);
+            }
+        }
+
+        [Fact]
+        public void APublisherWithTheSlackPlugInIsAddedAndSendsItsTestMessage()
+        {
+            using (var client = _web.LoggedIn())
+            using (var services = new HttpClient())
+            {
+                services.PostAsync(_web.ServicesUrl + "/_store/slack/channels", new StringContent("{\"id\":\"C0BUILDS\",\"name\":\"builds\"}")).Wait();
+                Assert.Contains("<option value=\"Slack\"", client.GetStringAsync(_web.BaseUrl + "/administration/notification/publishers").Result);
+                Assert.Contains("name=\"plugIn_AccessToken\"", _web.Ajax(client, "/administration/notification/viewplugin", "name", "Slack"));
+
+                var publisher = new[]
+                {
+                    "Id", Guid.Empty.ToString(), "Name", "Team Slack", "Enabled", "true", "Enabled", "false", "plugIn", "Slack",
+                    "plugIn_AccessToken", "xoxb-web", "plugIn_DefaultChannel", "#builds", "plugIn_UserName", "Continua CI"
+                };
+                var saved = JObject.Parse(_web.Ajax(client, "/administration/notification/savepublisher", publisher));
+                Assert.Equal("Slack", (string)saved["PlugInName"]);
+                Assert.Contains("<td class=\"publisher-name\">Team Slack</td>", client.GetStringAsync(_web.BaseUrl + "/administration/notification/publishers").Result);
+
+                var before = JArray.Parse(services.GetStringAsync(_web.ServicesUrl + "/_store/slack/messages").Result).Count;
+                Assert.Equal("true", _web.Ajax(client, "/administration/notification/validate", publisher));
+                var messages = JArray.Parse(services.GetStringAsync(_web.ServicesUrl + "/_store/slack/messages").Result);
+                Assert.Equal(before + 1, messages.Count);
+                var message = messages.Last();
+                Assert.Equal("C0BUILDS", (string)message["channel"]);
+                Assert.Contains("validation for publisher *Team Slack* was successful", (string)message["message"]["text"]);
+                Assert.Equal("Continua CI", (string)message["message"]["username"]);
+            }
+        }
+    }
+}
