@@ -106,6 +106,15 @@ namespace WebHost
 		{
 			try
 			{
+				var unused = context.Request.RemoteEndPoint;
+			}
+			catch (NullReferenceException)
+			{
+				// Mono's listener answered the request itself (411 for a POST with no length) and closed it
+				return;
+			}
+			try
+			{
 				Send(context.Response, Process(context.Request));
 			}
 			catch (Exception e) when (e is HttpListenerException || e is IOException || e is ObjectDisposedException)
