@@ -6,8 +6,12 @@ using System.Linq;
 using System.Threading;
 using Continua.Modules.Builds.API.Common;
 using Continua.Modules.Builds.API.EventHandlers;
+using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Enums;
+using Continua.Plugins.DTO;
 using Continua.Stepping.Common;
+using Continua.Variables.Common.DataTransferObjects;
 
 namespace Continua.ServerCore.EventHandlers
 {
@@ -84,6 +88,24 @@ namespace Continua.ServerCore.EventHandlers
 				return Builds.FirstOrDefault(b => b.Id == buildId);
 		}
 
+		public bool RemoveBuild(Build build)
+		{
+			lock (this)
+				return Builds.Remove(build);
+		}
+
+		public Project GetProject(Guid projectId)
+		{
+			lock (this)
+				return Projects.FirstOrDefault(p => p.Id == projectId);
+		}
+
+		public Configuration GetConfiguration(Guid configurationId)
+		{
+			lock (this)
+				return Projects.SelectMany(p => p.Configurations).FirstOrDefault(c => c.Id == configurationId);
+		}
+
 		public Repository GetRepository(Guid repositoryId)
 		{
 			lock (this)
@@ -122,6 +144,10 @@ namespace Continua.ServerCore.EventHandlers
 
 		public string Slug { get; set; }
 
+		public string Description { get; set; }
+
+		public string VersionFormat { get; set; }
+
 		public List<Configuration> Configurations { get; } = new List<Configuration>();
 
 		public List<ServerVariable> Variables { get; } = new List<ServerVariable>();
@@ -152,6 +178,19 @@ namespace Continua.ServerCore.EventHandlers
 
 		public string Slug { get; set; }
 
+		public string Description { get; set; }
+
+		public bool Enabled { get; set; } = true;
+
+		public string VersionFormat { get; set; }
+
+		/// <summary>
+		/// The number the next build of the configuration gets.
+		/// </summary>
+		public int NextBuildNumber { get; set; } = 1;
+
+		public List<TriggerDTO> Triggers { get; } = new List<TriggerDTO>();
+
 		/// <summary>
 		/// The stages, in the order they run.
 		/// </summary>
@@ -177,8 +216,13 @@ namespace Continua.ServerCore.EventHandlers
 	public class StageDefinition
 	{
 		public StageDefinition(string name)
+			: this(Guid.NewGuid(), name)
 		{
-			EditId = Guid.NewGuid();
+		}
+
+		public StageDefinition(Guid editId, string name)
+		{
+			EditId = editId;
 			Name = name;
 		}
 
@@ -188,6 +232,13 @@ namespace Continua.ServerCore.EventHandlers
 		public Guid EditId { get; }
 
 		public string Name { get; set; }
+
+		public bool Enabled { get; set; } = true;
+
+		/// <summary>
+		/// The stage's actions as the workflow editor saves them.
+		/// </summary>
+		public string Actions { get; set; }
 
 		/// <summary>
 		/// What the stage's actions come to when the stage runs (the stand-in runs no actions of its own).
@@ -212,6 +263,15 @@ namespace Continua.ServerCore.EventHandlers
 		public BuildEventHandlerPlugIn PlugIn { get; }
 
 		public string Name { get; }
+
+		public string Description { get; set; }
+
+		public bool Enabled { get; set; } = true;
+
+		/// <summary>
+		/// The property values the handler was saved with, as the form sent them.
+		/// </summary>
+		public PlugInDTO Settings { get; set; }
 	}
 
 	/// <summary>
@@ -221,16 +281,24 @@ namespace Continua.ServerCore.EventHandlers
 	{
 		public ServerVariable(string name, string value, bool isSecure = false)
 		{
+			Id = Guid.NewGuid();
 			Name = name;
 			Value = value;
 			IsSecure = isSecure;
 		}
 
-		public string Name { get; }
+		public Guid Id { get; }
+
+		public string Name { get; set; }
 
 		public string Value { get; set; }
 
 		public bool IsSecure { get; set; }
+
+		/// <summary>
+		/// How the variable is described and prompted for, as it was saved (its name and value are the ones above).
+		/// </summary>
+		public ConfigurationVariableDTO Details { get; set; }
 
 		/// <summary>
 		/// The build that holds the variable's write lock, if any.
@@ -315,6 +383,45 @@ namespace Continua.ServerCore.EventHandlers
 		public bool IsStopRequested => _stop.IsCancellationRequested;
 
 		public CancellationToken CancellationToken => _stop.Token;
+
+		public BuildState State { get; set; } = BuildState.Pending;
+
+		public DateTime Created { get; } = DateTime.UtcNow;
+
+		public DateTime? Started { get; set; }
+
+		public DateTime? Finished { get; set; }
+
+		public BuildPriority Priority { get; set; }
+
+		public string StartComment { get; set; }
+
+		public string StartedBy { get; set; }
+
+		public string StartedFromIPAddress { get; set; }
+
+		/// <summary>
+		/// Each state the build reached, in order.
+		/// </summary>
+		public List<BuildStatusDTO> StatusHistory { get; } = new List<BuildStatusDTO>();
+
+		/// <summary>
+		/// The stages the build ran or is running, in order.
+		/// </summary>
+		public List<StageDTO> Stages { get; } = new List<StageDTO>();
+
+		public List<CommentDTO> Comments { get; } = new List<CommentDTO>();
+
+		public List<string> Tags { get; } = new List<string>();
+
+		public DateTime? Pinned { get; set; }
+
+		public string PinComment { get; set; }
+
+		public void Stop()
+		{
+			_stop.Cancel();
+		}
 	}
 
 	/// <summary>
@@ -333,7 +440,7 @@ namespace Continua.ServerCore.EventHandlers
 			}
 		}
 
-		internal void Add(Message message)
+		public void Add(Message message)
 		{
 			lock (_messages)
 				_messages.Add(message);
@@ -380,9 +487,27 @@ namespace Continua.ServerCore.EventHandlers
 
 		public string Name { get; set; }
 
+		public string Description { get; set; }
+
 		public bool Enabled { get; set; }
 
 		public string RepositoryType { get; }
+
+		/// <summary>
+		/// The repository plug-in's property values, as the form sent them.
+		/// </summary>
+		public PlugInDTO Settings { get; set; }
+
+		public int Interval { get; set; }
+
+		public string ChangesetExcludePatterns { get; set; }
+
+		/// <summary>
+		/// The project the repository is kept for, or none for every project; a configuration's own repository has both.
+		/// </summary>
+		public Guid? ProjectId { get; set; }
+
+		public Guid? ConfigurationId { get; set; }
 
 		public string RepositoryUrl { get; set; }
 

@@ -32,6 +32,11 @@ namespace Continua.ServerCore.EventHandlers
 		}
 
 		/// <summary>
+		/// Raised as each build event comes, before the handlers are called for it.
+		/// </summary>
+		public event Action<Build, BuildEventType, BuildEventArgs> RaisingEvent;
+
+		/// <summary>
 		/// The build event handler plug-ins the modules registered.
 		/// </summary>
 		public IList<Type> PlugInTypes
@@ -56,19 +61,23 @@ namespace Continua.ServerCore.EventHandlers
 		}
 
 		/// <summary>
-		/// Raises the build's events in their order: created, queued, started, then for each stage before start, sending
-		/// to agent and completed, and last completed. A stage that fails, or a handler that fails the build, ends the
-		/// stages. Returns once the handlers not waited for have finished too.
+		/// Raises the build's events in their order: created, queued, started (unless a stop came first), then for each
+		/// enabled stage before start, sending to agent and completed, then stopping if a stop was asked for, and last
+		/// completed. A stage that fails, a handler that fails the build, or a stop ends the stages. Returns once the
+		/// handlers not waited for have finished too.
 		/// </summary>
 		public void RunBuild(Build build)
 		{
 			RaiseEvent(build, BuildEventType.OnBuildCreated, new BuildCreatedEventArgs(build.Id));
 			RaiseEvent(build, BuildEventType.OnBeforeBuildQueued, new BeforeBuildQueuedEventArgs(build.Id));
-			RaiseEvent(build, BuildEventType.OnBeforeBuildStart, new BeforeBuildStartEventArgs(build.Id));
-			RaiseEvent(build, BuildEventType.OnAfterBuildStarted, new BuildStartedEventArgs(build.Id));
+			if (!build.IsStopRequested)
+			{
+				RaiseEvent(build, BuildEventType.OnBeforeBuildStart, new BeforeBuildStartEventArgs(build.Id));
+				RaiseEvent(build, BuildEventType.OnAfterBuildStarted, new BuildStartedEventArgs(build.Id));
+			}
 
-			var stages = build.Configuration.Stages;
-			for (var i = 0; i < stages.Count && !IsFailed(build.Result); i++)
+			var stages = build.Configuration.Stages.Where(s => s.Enabled).ToList();
+			for (var i = 0; i < stages.Count && !IsFailed(build.Result) && !build.IsStopRequested; i++)
 			{
 				var stage = stages[i];
 				bool isFirst = i == 0, isLast = i == stages.Count - 1;
@@ -84,6 +93,8 @@ namespace Continua.ServerCore.EventHandlers
 				RaiseEvent(build, BuildEventType.OnStageCompleted, new StageCompletedEventArgs(build.Id, stage.EditId, isFirst, isLast, Environment.MachineName, build.Result) { RelatedStageName = stage.Name });
 			}
 
+			if (build.IsStopRequested)
+				RaiseEvent(build, BuildEventType.OnBuildStopping, new BuildStoppingEventArgs(build.Id));
 			RaiseEvent(build, BuildEventType.OnBuildCompleted, new BuildCompletedEventArgs(build.Id, build.Result));
 			Task.WaitAll(build.EventHandlerRuns.Where(r => r.Task != null).Select(r => r.Task).ToArray());
 		}
@@ -98,6 +109,7 @@ namespace Continua.ServerCore.EventHandlers
 		public IList<EventHandlerRun> RaiseEvent(Build build, BuildEventType buildEventType, BuildEventArgs buildEventArgs)
 		{
 			buildEventArgs.CurrentResult = build.Result;
+			RaisingEvent?.Invoke(build, buildEventType, buildEventArgs);
 			var runs = new List<EventHandlerRun>();
 			List<ConfiguredEventHandler> handlers;
 			lock (build.Configuration.EventHandlers)
@@ -106,7 +118,7 @@ namespace Continua.ServerCore.EventHandlers
 			foreach (var handler in handlers)
 			{
 				var plugIn = handler.PlugIn;
-				if (!plugIn.HandlesEvent(buildEventType, buildEventArgs))
+				if (!handler.Enabled || !plugIn.HandlesEvent(buildEventType, buildEventArgs))
 					continue;
 				if (!plugIn.HandlesResult(buildEventType, buildEventArgs) && !BuildStatusMatches(plugIn, buildEventType, buildEventArgs.CurrentResult))
 					continue;

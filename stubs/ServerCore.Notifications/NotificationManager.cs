@@ -11,6 +11,7 @@ using Continua.API;
 using Continua.API.Exceptions;
 using Continua.API.Notifications;
 using Continua.API.PlugIns;
+using Continua.Shared.Utils;
 
 namespace Continua.Server.Notifications
 {
@@ -62,7 +63,7 @@ namespace Continua.Server.Notifications
 		/// Sets each value as the form saves it: a protected property through SetProtectedPropertyValue (the plug-in
 		/// encrypts it), any other from its text, with its property's defaults for the ones not given.
 		/// </summary>
-		public void SetProperties(IPlugIn plugIn, IDictionary<string, string> properties)
+		public static void SetProperties(IPlugIn plugIn, IDictionary<string, string> properties)
 		{
 			var values = new Dictionary<string, string>(properties, StringComparer.OrdinalIgnoreCase);
 			foreach (var property in plugIn.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
@@ -87,13 +88,18 @@ namespace Continua.Server.Notifications
 				return value;
 			if (type.IsArray)
 			{
-				var items = (value ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => FromText(type.GetElementType(), v.Trim())).ToArray();
+				// A text area's lines are its items; a multiple selection's items are separated by commas.
+				var separators = type.GetElementType() == typeof(string) ? new[] { "\r\n", "\n" } : new[] { ",", "\r\n", "\n" };
+				var items = (value ?? string.Empty).Split(separators, StringSplitOptions.RemoveEmptyEntries).Select(v => FromText(type.GetElementType(), v.Trim())).ToArray();
 				var array = Array.CreateInstance(type.GetElementType(), items.Length);
 				Array.Copy(items, array, items.Length);
 				return array;
 			}
 			if (type.IsEnum)
 				return Enum.Parse(type, value, true);
+			if (typeof(Enumeration).IsAssignableFrom(type))
+				return type.GetFields(BindingFlags.Public | BindingFlags.Static).Select(f => f.GetValue(null)).OfType<Enumeration>()
+					.First(e => e.Value.ToString() == value || string.Equals(e.Name, value, StringComparison.OrdinalIgnoreCase));
 			return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(value);
 		}
 

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Continua.ServerCore.EventHandlers;
 
 namespace Continua.Shared.Data
 {
@@ -36,6 +37,11 @@ namespace Continua.Shared.Data
 	public class DataStore
 	{
 		private readonly Dictionary<Type, object> _tables = new Dictionary<Type, object>();
+
+		/// <summary>
+		/// The builds module's projects, configurations, repositories and builds, as its build event handlers see them.
+		/// </summary>
+		public BuildServerData Builds { get; } = new BuildServerData();
 
 		public Table<T> Table<T>() where T : class
 		{

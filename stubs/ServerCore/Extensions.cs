@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Continua.API.Server;
+using Continua.Server.Notifications;
 using Continua.Shared.Logging;
 
 namespace Continua.Server.Extensions
@@ -19,16 +20,20 @@ namespace Continua.Server.Extensions
 
 	/// <summary>
 	/// The extensions found in the extensions folder (the app setting Continua.Extensions.Folder, by default
-	/// "Extensions" beside the program) and the plug-in types each registered, by the base type it registered them under.
+	/// "Extensions" beside the program); the plug-in types each registered are kept by the notification side's registry.
 	/// </summary>
-	public class ExtensionRegistry : IServerExtensionLoadContext
+	public class ExtensionRegistry
 	{
 		public const string FolderSettingKey = "Continua.Extensions.Folder";
 
 		private readonly List<LoadedExtension> _extensions = new List<LoadedExtension>();
-		private readonly List<(Type baseType, Type plugInType, string oldTypeName)> _plugInTypes = new List<(Type, Type, string)>();
 
 		public static ExtensionRegistry Current { get; } = new ExtensionRegistry();
+
+		/// <summary>
+		/// The plug-in types the loaded extensions registered.
+		/// </summary>
+		public PlugInTypeRegistry PlugIns { get; } = new PlugInTypeRegistry();
 
 		public IList<LoadedExtension> Extensions
 		{
@@ -59,7 +64,7 @@ namespace Continua.Server.Extensions
 					foreach (var type in assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(IServerExtension).IsAssignableFrom(t)))
 					{
 						var extension = (IServerExtension)Activator.CreateInstance(type);
-						extension.Register(this);
+						extension.Register(PlugIns);
 						lock (_extensions)
 						{
 							_extensions.Add(new LoadedExtension { Extension = extension, Assembly = assembly });
@@ -71,39 +76,6 @@ namespace Continua.Server.Extensions
 				{
 					log.Error("Extensions", "The extension assembly {0} could not be loaded: {1}", file, e.Message);
 				}
-			}
-		}
-
-		/// <summary>
-		/// The plug-in types registered under the base type with the given full name.
-		/// </summary>
-		public IList<Type> GetPlugInTypes(string baseTypeName)
-		{
-			lock (_plugInTypes)
-			{
-				return _plugInTypes.Where(t => t.baseType.FullName == baseTypeName && t.oldTypeName == null).Select(t => t.plugInType).ToList();
-			}
-		}
-
-		public void RegisterPlugInType<TBase>(Type plugInType)
-		{
-			Register<TBase>(plugInType, null);
-		}
-
-		public void RegisterPlugInTypeRename<TBase>(Type plugInType, string oldTypeName)
-		{
-			Register<TBase>(plugInType, oldTypeName);
-		}
-
-		private void Register<TBase>(Type plugInType, string oldTypeName)
-		{
-			if (!typeof(TBase).IsAssignableFrom(plugInType))
-			{
-				throw new ArgumentException($"The plug-in type {plugInType.FullName} does not derive from {typeof(TBase).FullName}.");
-			}
-			lock (_plugInTypes)
-			{
-				_plugInTypes.Add((typeof(TBase), plugInType, oldTypeName));
 			}
 		}
 	}

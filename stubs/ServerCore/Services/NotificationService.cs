@@ -1,10 +1,9 @@
 // Stand-in for the server core: the notification service, answering from publishers, subscriptions and templates
-// kept in memory; the publisher plug-ins are the NotificationPlugIn types that the loaded extensions registered.
+// kept in memory; the publisher plug-ins are the NotificationPlugIn types that the loaded extensions registered, made
+// and validated by the notification manager (stubs/ServerCore.Notifications).
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Reflection;
 using Continua.API;
 using Continua.API.Notifications;
 using Continua.API.PlugIns;
@@ -14,6 +13,7 @@ using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Plugins.DTO;
 using Continua.Server.Extensions;
+using Continua.Server.Notifications;
 using Continua.Shared;
 using Continua.Shared.Constants;
 using Continua.Shared.Data;
@@ -27,7 +27,7 @@ namespace Continua.Server.Services
 		private readonly Table<SubscriptionDTO> _subscriptions;
 		private readonly Table<NotificationTemplateDTO> _templates;
 		private readonly MembershipService _membership;
-		private readonly ILogger _log;
+		private readonly NotificationManager _manager;
 
 		public NotificationService(IDatabaseFactory databaseFactory, MembershipService membership, ILogger log)
 		{
@@ -36,7 +36,7 @@ namespace Continua.Server.Services
 			_subscriptions = store.Table<SubscriptionDTO>();
 			_templates = store.Table<NotificationTemplateDTO>();
 			_membership = membership;
-			_log = log;
+			_manager = new NotificationManager(ExtensionRegistry.Current.PlugIns, new PlugInLog(log));
 		}
 
 		#region Publishers
@@ -113,23 +113,18 @@ namespace Continua.Server.Services
 		{
 			ServiceHelpers.RequireText(publisher.Name, "The publisher name");
 			var plugIn = CreatePlugIn(publisher.PlugIn);
-			string errorMessage;
-			if (!plugIn.IsValid(out errorMessage))
-			{
-				throw ServiceHelpers.Invalid(errorMessage);
-			}
-
-			var context = new ValidationContext { Log = new PlugInLog(_log) };
+			IUser caller = null;
+			INotificationUserPreferencesPlugIn preferences = null;
 			var callerName = ServiceHelpers.CallerName;
 			if (callerName != null)
 			{
-				var caller = _membership.GetUserEntity(callerName);
-				context.User = caller;
-				context.UserPreferencesPlugIn = CreatePreferencesPlugIn(_membership.GetUserNotificationPlugInPreferences(caller.Id, plugIn.GetPluginName()));
+				var user = _membership.GetUserEntity(callerName);
+				caller = user;
+				preferences = CreatePreferencesPlugIn(_membership.GetUserNotificationPlugInPreferences(user.Id, plugIn.GetPluginName()));
 			}
 			try
 			{
-				return plugIn.Validate(context, publisher.Id, publisher.Name);
+				return _manager.Validate(plugIn, publisher.Id, publisher.Name, caller, preferences);
 			}
 			catch (Exception e)
 			{
@@ -248,7 +243,7 @@ namespace Continua.Server.Services
 		public IList<PlugInDescription> GetNotificationPreferencePlugIns()
 		{
 			var manager = new PlugInManager<NotificationUserPreferencesPlugIn>();
-			return ExtensionRegistry.Current.GetPlugInTypes(typeof(NotificationUserPreferencesPlugIn).FullName)
+			return ExtensionRegistry.Current.PlugIns.GetPlugInTypes<NotificationUserPreferencesPlugIn>()
 				.Select(t => manager.GetPlugInDescriptionFromInstance((NotificationUserPreferencesPlugIn)Activator.CreateInstance(t)))
 				.ToList();
 		}
@@ -315,7 +310,7 @@ namespace Continua.Server.Services
 
 		private static IEnumerable<NotificationPlugIn> GetPlugIns()
 		{
-			return ExtensionRegistry.Current.GetPlugInTypes(typeof(NotificationPlugIn).FullName).Select(t => (NotificationPlugIn)Activator.CreateInstance(t));
+			return ExtensionRegistry.Current.PlugIns.GetPlugInTypes<NotificationPlugIn>().Select(t => (NotificationPlugIn)Activator.CreateInstance(t));
 		}
 
 		private static NotificationPlugIn FindPlugIn(string name)
@@ -326,50 +321,38 @@ namespace Continua.Server.Services
 		/// <summary>
 		/// A new instance of the named plug-in with the publisher's property values set.
 		/// </summary>
-		private static NotificationPlugIn CreatePlugIn(PlugInDTO plugInDTO)
+		private NotificationPlugIn CreatePlugIn(PlugInDTO plugInDTO)
 		{
-			var plugIn = FindPlugIn(plugInDTO?.Name);
-			if (plugIn == null)
+			if (FindPlugIn(plugInDTO?.Name) == null)
 			{
 				throw ServiceHelpers.Invalid($"There is no publisher plug-in named '{plugInDTO?.Name}'.");
 			}
-			SetProperties(plugIn, plugInDTO.Properties, plugIn.SetProtectedPropertyValue);
-			plugIn.Loaded(false);
-			return plugIn;
+			return _manager.CreatePublisher(plugInDTO.Name, ToDictionary(plugInDTO.Properties));
 		}
 
 		/// <summary>
 		/// A new instance of the user preferences plug-in of the same name with the user's values set, or null.
 		/// </summary>
-		private static NotificationUserPreferencesPlugIn CreatePreferencesPlugIn(PlugInDTO preferences)
+		private NotificationUserPreferencesPlugIn CreatePreferencesPlugIn(PlugInDTO preferences)
 		{
-			var plugIn = ExtensionRegistry.Current.GetPlugInTypes(typeof(NotificationUserPreferencesPlugIn).FullName)
-				.Select(t => (NotificationUserPreferencesPlugIn)Activator.CreateInstance(t))
-				.FirstOrDefault(p => string.Equals(p.GetPluginName(), preferences.Name, StringComparison.OrdinalIgnoreCase));
-			if (plugIn != null)
+			try
 			{
-				SetProperties(plugIn, preferences.Properties, plugIn.SetProtectedPropertyValue);
-				plugIn.Loaded(false);
+				return _manager.CreateUserPreferences(preferences.Name, ToDictionary(preferences.Properties));
 			}
-			return plugIn;
+			catch (ArgumentException)
+			{
+				return null;
+			}
 		}
 
-		private static void SetProperties(object plugIn, IEnumerable<PlugInPropertyDTO> values, Func<string, string, bool> setProtectedPropertyValue)
+		internal static IDictionary<string, string> ToDictionary(IEnumerable<PlugInPropertyDTO> values)
 		{
+			var properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			foreach (var value in values ?? new List<PlugInPropertyDTO>())
 			{
-				if (setProtectedPropertyValue(value.Name, value.Value))
-				{
-					continue;
-				}
-				var property = plugIn.GetType().GetProperty(value.Name, BindingFlags.Public | BindingFlags.Instance);
-				if (property == null || !property.CanWrite)
-				{
-					continue;
-				}
-				var converter = TypeDescriptor.GetConverter(property.PropertyType);
-				property.SetValue(plugIn, value.Value == null ? null : converter.ConvertFromInvariantString(value.Value));
+				properties[value.Name] = value.Value;
 			}
+			return properties;
 		}
 
 		private void ValidateSubscription(SubscriptionDTO subscription)
@@ -407,15 +390,6 @@ namespace Continua.Server.Services
 			subscription.PublisherStatus = publisher == null ? PublisherStatus.Missing : publisher.Enabled ? PublisherStatus.Ok : PublisherStatus.Disabled;
 			subscription.ChannelFieldName = publisher == null ? null : GetChannelFieldNameByPublisherId(publisher.Id);
 			return subscription;
-		}
-
-		private class ValidationContext : INotificationPlugInValidationContext
-		{
-			public INotificationUserPreferencesPlugIn UserPreferencesPlugIn { get; set; }
-
-			public IUser User { get; set; }
-
-			public ISimpleLogger Log { get; set; }
 		}
 
 		private class PlugInLog : ISimpleLogger

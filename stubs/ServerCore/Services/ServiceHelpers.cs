@@ -21,6 +21,14 @@ namespace Continua.Server.Services
 			return new FaultException<ValidationFault>(new ValidationFault(), message);
 		}
 
+		/// <summary>
+		/// The fault of an operation that this server does not answer yet.
+		/// </summary>
+		public static FaultException<ServerErrorFault> NotAnswered(string operation)
+		{
+			return new FaultException<ServerErrorFault>(new ServerErrorFault(), $"The operation {operation} is not implemented by this server.");
+		}
+
 		public static T Require<T>(T value, string kind, object key) where T : class
 		{
 			if (value == null)

@@ -1,0 +1,231 @@
+// Stand-in for the server core: how the builds services read the builds module's data (stubs/ServerCore.EventHandlers'
+// projects, configurations, repositories and builds, held by the data store) and hand it out as the contracts' DTOs.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Plugins.DTO;
+using Continua.ServerCore.EventHandlers;
+using Continua.Shared.Data;
+using Continua.Stepping.Common;
+using Continua.Variables.Common.DataTransferObjects;
+
+namespace Continua.Server.Services
+{
+	internal static class BuildsData
+	{
+		/// <summary>
+		/// Letters, digits, spaces, '-', '_' and '.': a name that goes into the web front end's addresses as it is.
+		/// </summary>
+		public static void RequireName(string name, string kind)
+		{
+			ServiceHelpers.RequireText(name, $"The {kind} name");
+			if (name.Length > 128 || !name.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '-' || c == '_' || c == '.'))
+			{
+				throw ServiceHelpers.Invalid($"The {kind} name '{name}' may only have letters, digits, spaces, '-', '_' and '.' (at most 128).");
+			}
+		}
+
+		public static Project Project(this BuildServerData data, Guid id)
+		{
+			return ServiceHelpers.Require(data.GetProject(id), "project", id);
+		}
+
+		public static Project ProjectBySlug(this BuildServerData data, string slug)
+		{
+			lock (data)
+			{
+				return ServiceHelpers.Require(data.Projects.FirstOrDefault(p => string.Equals(p.Slug, slug, StringComparison.OrdinalIgnoreCase)), "project", slug);
+			}
+		}
+
+		public static Configuration Configuration(this BuildServerData data, Guid id)
+		{
+			return ServiceHelpers.Require(data.GetConfiguration(id), "configuration", id);
+		}
+
+		public static Configuration ConfigurationByName(this BuildServerData data, Guid projectId, string name)
+		{
+			var project = data.Project(projectId);
+			lock (project.Configurations)
+			{
+				return ServiceHelpers.Require(project.Configurations.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)), "configuration", name);
+			}
+		}
+
+		public static Repository Repository(this BuildServerData data, Guid id)
+		{
+			return ServiceHelpers.Require(data.GetRepository(id), "repository", id);
+		}
+
+		public static Build Build(this BuildServerData data, int id)
+		{
+			return ServiceHelpers.Require(data.GetBuild(id), "build", id);
+		}
+
+		public static SecurableEntityDTO ToEntity(this Project project)
+		{
+			return new SecurableEntityDTO(project.Id, project.Name, project.Slug);
+		}
+
+		public static ProjectDTO ToDTO(this Project project)
+		{
+			return new ProjectDTO(project.Name, project.Description)
+			{
+				Id = project.Id,
+				Slug = project.Slug,
+				VersionFormat = project.VersionFormat
+			};
+		}
+
+		public static ConfigurationDTO ToDTO(this Configuration configuration, bool includeStages, bool includeBuildEventHandlers)
+		{
+			var dto = new ConfigurationDTO(configuration.Name, configuration.Description)
+			{
+				Id = configuration.Id,
+				Enabled = configuration.Enabled,
+				Project = configuration.Project.ToEntity(),
+				VersionFormat = configuration.VersionFormat,
+				ProjectVersionFormat = configuration.Project.VersionFormat,
+				Variables = configuration.Variables.Select(ToDTO).ToList(),
+				Repositories = configuration.Repositories.Select(r => new EntityDTO(r.Id, r.Name, EntityTypes.Repository)).ToList(),
+				Triggers = configuration.Triggers.ToList()
+			};
+			if (includeStages)
+			{
+				dto.Stages = configuration.Stages.Select((s, i) => new StageDefinitionDTO { Id = s.EditId, Name = s.Name, Order = i, Enabled = s.Enabled, Actions = s.Actions }).ToList();
+			}
+			if (includeBuildEventHandlers)
+			{
+				dto.BuildEventHandlers = configuration.EventHandlers.Select((h, i) => h.ToDTO(i)).ToList();
+			}
+			return dto;
+		}
+
+		public static BuildEventHandlerDTO ToDTO(this ConfiguredEventHandler handler, int runOrder)
+		{
+			return new BuildEventHandlerDTO
+			{
+				Id = handler.Id,
+				CloneId = handler.Id,
+				Name = handler.Name,
+				Description = handler.Description,
+				Enabled = handler.Enabled,
+				RunOrder = runOrder,
+				PlugIn = handler.Settings
+			};
+		}
+
+		public static ConfigurationVariableDTO ToDTO(this ServerVariable variable)
+		{
+			var details = variable.Details ?? new ConfigurationVariableDTO();
+			details.Id = variable.Id;
+			details.Name = variable.Name;
+			details.Value = variable.Value;
+			details.MaskValue = variable.IsSecure;
+			details.Persisted = true;
+			return details;
+		}
+
+		public static RepositoryDTO ToDTO(this Repository repository, BuildServerData data)
+		{
+			var project = repository.ProjectId.HasValue ? data.GetProject(repository.ProjectId.Value) : null;
+			var configuration = repository.ConfigurationId.HasValue ? data.GetConfiguration(repository.ConfigurationId.Value) : null;
+			return new RepositoryDTO
+			{
+				Id = repository.Id,
+				Name = repository.Name,
+				Description = repository.Description,
+				PlugIn = repository.Settings ?? new PlugInDTO { Name = repository.RepositoryType },
+				Enabled = repository.Enabled,
+				Interval = repository.Interval,
+				ChangesetExcludePatterns = repository.ChangesetExcludePatterns,
+				IsInitialized = true,
+				Project = project?.ToEntity(),
+				Configuration = configuration == null ? null : new EntityDTO(configuration.Id, configuration.Name, EntityTypes.Configuration),
+				Configurations = ConfigurationsUsing(data, repository).Select(c => new ConfigurationDTO(c.Name, c.Description) { Id = c.Id, Project = c.Project.ToEntity() }).ToList()
+			};
+		}
+
+		public static IEnumerable<Configuration> ConfigurationsUsing(BuildServerData data, Repository repository)
+		{
+			lock (data)
+			{
+				return data.Projects.SelectMany(p => p.Configurations).Where(c => c.Repositories.Contains(repository)).ToList();
+			}
+		}
+
+		public static BuildDTO ToDTO(this Build build)
+		{
+			var dto = new BuildDTO
+			{
+				Id = build.Id,
+				BuildNumber = build.BuildNumber,
+				Version = build.Version,
+				State = build.State,
+				SummaryState = SummaryOf(build.State),
+				Priority = build.Priority,
+				Created = build.Created,
+				Started = build.Started,
+				Finished = build.Finished,
+				StartComment = build.StartComment,
+				StartedBy = build.StartedBy == null ? null : new UserDTO { UserName = build.StartedBy },
+				StartedFromIPAddress = build.StartedFromIPAddress,
+				StatusMessage = build.StatusLines.LastOrDefault(),
+				Pinned = build.Pinned,
+				PinComment = build.PinComment,
+				Configuration = new ConfigurationSummaryDTO { Id = build.Configuration.Id, Name = build.Configuration.Name, Project = build.Configuration.Project.ToEntity() }
+			};
+			lock (build.Stages)
+			{
+				dto.Stages = build.Stages.ToList();
+				dto.StatusHistory = build.StatusHistory.ToList();
+				dto.Comments = build.Comments.ToList();
+			}
+			dto.Tags = build.Tags.Select(t => new BuildTagDTO { Name = t }).ToList();
+			dto.Changesets = build.Changesets.Select(c => new ChangesetDTO
+			{
+				RepositoryId = c.RepositoryId,
+				RepositoryChangeId = c.RepositoryChangeId,
+				Branch = c.Branch,
+				Comment = c.Changeset.Comment,
+				Created = c.Created,
+				OrderNumber = c.OrderNumber
+			}).ToList();
+			dto.Variables = build.Variables.Values.Select(v => new VariableDTO { Name = v.Name, Value = v.IsSecure ? null : v.Value, MaskValue = v.IsSecure }).ToList();
+			dto.ChangesetCount = dto.Changesets.Count;
+			dto.CommentCount = dto.Comments.Count;
+			dto.TagCount = dto.Tags.Count;
+			dto.VariableCount = dto.Variables.Count;
+			return dto;
+		}
+
+		public static BuildSummaryState SummaryOf(BuildState state)
+		{
+			if (state.IsFinished())
+			{
+				return BuildSummaryState.Finished;
+			}
+			switch (state)
+			{
+				case BuildState.Pending:
+				case BuildState.Queued:
+					return BuildSummaryState.Pending;
+				case BuildState.Initialising:
+					return BuildSummaryState.Initialising;
+				default:
+					return BuildSummaryState.Active;
+			}
+		}
+
+		/// <summary>
+		/// A log message as it crosses to the caller: its type and text.
+		/// </summary>
+		public static Message ToDTO(this Message message)
+		{
+			return new Message(message.MessageType, message.Text ?? string.Empty);
+		}
+	}
+}

@@ -1,0 +1,292 @@
+// Stand-in for the server core: the operations of the builds contracts that this server does not answer yet. Each
+// ends in a fault that names it, so that a caller fails at once rather than waiting.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Continua.API.PlugIns;
+using Continua.Common.Enums;
+using Continua.Common.Expressions.DataTransferObjects;
+using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Common.Agents;
+using Continua.Modules.Builds.Common.Services;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Enums;
+using Continua.Plugins.DTO;
+using Continua.Shared;
+using Continua.Shared.PropertyCollectors.DTO;
+using Continua.Stepping.Common;
+using Continua.Variables.Common.DataTransferObjects;
+
+namespace Continua.Server.Services
+{
+	public partial class BuildExpirationPolicyService
+	{
+		public BuildCleanupPolicyRuleDTO RemoveRuleOverrideById(Guid id)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildExpirationPolicyService.RemoveRuleOverrideById");
+		}
+	}
+
+	public partial class BuildLogService
+	{
+		public IEnumerable<ActionDTO> GetActionsFromLogFile(int buildId, Guid stageId, Guid? parentActionId, Guid? parentExecutionId)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildLogService.GetActionsFromLogFile");
+		}
+
+		public IEnumerable<NewExecutionDTO> GetUpdatedOrNewExecutionsForBuild(int buildId, DateTime? lastExecution, Guid[] executionsInProgress)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildLogService.GetUpdatedOrNewExecutionsForBuild");
+		}
+
+		public IEnumerable<NewActionDTO> GetUpdatedOrNewActionsForBuild(int buildId, DateTime? lastAction, Guid[] actionsInProgress)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildLogService.GetUpdatedOrNewActionsForBuild");
+		}
+	}
+
+	public partial class BuildService
+	{
+		public string GetQueueOptionsTabSequence(Guid configurationId)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildService.GetQueueOptionsTabSequence");
+		}
+
+		public QueueConfigurationDetailsDTO GetQueueConfigurationDetailsByName(Guid projectId, string configurationName, Guid? repositoryId, string revision)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildService.GetQueueConfigurationDetailsByName");
+		}
+
+		public BuildDTO PromoteStage(Guid stageId, Dictionary<string, string> variables)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildService.PromoteStage");
+		}
+
+		public (bool success, string status) RequeueStage(Guid stageId, int configurationVersion)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildService.RequeueStage");
+		}
+
+		public void EndQuietPeriod(int buildId)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildService.EndQuietPeriod");
+		}
+
+		public void SkipQueueConditions(int buildId)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildService.SkipQueueConditions");
+		}
+	}
+
+	public partial class BuildUIService
+	{
+		public string GetExpandedReportFilePath(int buildId, string reportName)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildUIService.GetExpandedReportFilePath");
+		}
+
+		public StageRequeueDetailsDTO GetStageRequeueDetails(Guid stageId)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildUIService.GetStageRequeueDetails");
+		}
+
+		public int GetPageSizeFromServerProperty(string propertyName)
+		{
+			throw ServiceHelpers.NotAnswered("IBuildUIService.GetPageSizeFromServerProperty");
+		}
+	}
+
+	public partial class ConfigurationService
+	{
+		public ConfigurationConditionDTO SaveConfigurationCondition(Guid projectId, Guid configurationId, ConfigurationConditionDTO condition)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.SaveConfigurationCondition");
+		}
+
+		public ConfigurationConditionDTO DeleteConfigurationCondition(Guid projectId, Guid configurationId, Guid id)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.DeleteConfigurationCondition");
+		}
+
+		public BuildReportDefinitionDTO SaveReportDefinition(BuildReportDefinitionDTO report, ConfigurationDTO configuration)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.SaveReportDefinition");
+		}
+
+		public bool DeleteReportDefinition(Guid id)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.DeleteReportDefinition");
+		}
+
+		public List<TaggingActionType> GetSupportedTaggingActionTypes(Guid configurationId)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetSupportedTaggingActionTypes");
+		}
+
+		public bool CanTagExistingTagChanges(Guid configurationId)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.CanTagExistingTagChanges");
+		}
+
+		public IEnumerable<Suggestion> GetQuerySuggestions(Guid? projectId, Guid? configurationId, QuerySuggestionFor suggestionsFor, string current)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetQuerySuggestions");
+		}
+
+		public IEnumerable<string> GetRepoFileList(Guid repositoryId, string path)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetRepoFileList");
+		}
+
+		public ConfigurationRepositoryBranchMappingsDTO GetRepositoryBranchDefaultsAndMappings(Guid configurationId, Guid repositoryId)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetRepositoryBranchDefaultsAndMappings");
+		}
+
+		public ConfigurationRepositoryBranchMappingsDTO SaveRepositoryBranchMappings(ConfigurationRepositoryBranchMappingsDTO mappings)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.SaveRepositoryBranchMappings");
+		}
+
+		public List<RepositoryBranchDTO> GetRepositoryBranchMappingsForBranch(Guid configurationId, Guid repositoryId, string branch)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetRepositoryBranchMappingsForBranch");
+		}
+
+		public List<string> GetMappedRepositoryBranches(Guid configurationId, Guid repositoryId, List<string> branches)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetMappedRepositoryBranches");
+		}
+
+		public IEnumerable<BuildDTO> GetAllBuildsForChangeset(Guid changesetId, Paging paging)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetAllBuildsForChangeset");
+		}
+
+		public IEnumerable<BuildDTO> GetConfigurationBuildsForChangeset(Guid configurationId, Guid changesetId, Paging paging, bool includeRunning)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetConfigurationBuildsForChangeset");
+		}
+
+		public PlugInDescription GetActionByName(Guid configurationId, string name)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetActionByName");
+		}
+
+		public IList<PlugInDescriptionSlim> GetActionDescriptionsSlim(Guid configurationId)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.GetActionDescriptionsSlim");
+		}
+
+		public void ValidateAction(PlugInDTO action, Guid configurationId)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.ValidateAction");
+		}
+
+		public IEnumerable<WorkspaceRuleDTO> ValidateWorkspaceRules(Guid configurationId, string rules)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.ValidateWorkspaceRules");
+		}
+
+		public IEnumerable<WorkspaceRuleDTO> ValidateWorkspaceRepositoryRules(Guid configurationId, string rules)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.ValidateWorkspaceRepositoryRules");
+		}
+
+		public IEnumerable<ArtifactRuleDTO> ValidateArtifactRules(Guid configurationId, string rules)
+		{
+			throw ServiceHelpers.NotAnswered("IConfigurationService.ValidateArtifactRules");
+		}
+	}
+
+	public partial class RepositoryService
+	{
+		public IEnumerable<Suggestion> GetQuerySuggestions(Guid? repositoryId, Guid? configurationId, Guid? projectId, string current)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetQuerySuggestions");
+		}
+
+		public IEnumerable<RepositoryDTO> GetBranchAwareReposForConfig(Guid configurationId)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetBranchAwareReposForConfig");
+		}
+
+		public IList<BranchAwareRepositoryDetailsDTO> GetListOfBranchAwareRepositoryDetails(IList<Guid> repositoryIds)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetListOfBranchAwareRepositoryDetails");
+		}
+
+		public ChangesetDTO GetChangesetById(Guid id, bool includeFiles = false)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetById");
+		}
+
+		public ChangesetDTO GetChangesetByVcsRevision(string revision)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetByVcsRevision");
+		}
+
+		public PageableEnumeration<ChangesetDTO> GetChangesetsForConfiguration(Guid configurationId, Paging paging)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetsForConfiguration");
+		}
+
+		public PageableEnumeration<ChangesetDTO> GetChangesetsForUserPaged(Guid userId, Paging paging, Guid? repositoryId = null)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetsForUserPaged");
+		}
+
+		public PageableEnumeration<SourceFileDTO> GetFilesForChangeset(Guid changesetId, Paging paging)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetFilesForChangeset");
+		}
+
+		public IEnumerable<ChangesetTagDTO> GetTagsForChangeset(Guid changesetId)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.GetTagsForChangeset");
+		}
+
+		public string ResolveChangesetError(Guid changesetId)
+		{
+			throw ServiceHelpers.NotAnswered("IRepositoryService.ResolveChangesetError");
+		}
+	}
+
+	public partial class FileStreamingService : IFileStreamingService
+	{
+		public Stream GetLogFileStream(int buildId, string path)
+		{
+			throw ServiceHelpers.NotAnswered("IFileStreamingService.GetLogFileStream");
+		}
+	}
+
+	public partial class UnitTestService : IUnitTestService
+	{
+		public void ShelveUnitTest(ShelveUnitTestDTO shelveDetails)
+		{
+			throw ServiceHelpers.NotAnswered("IUnitTestService.ShelveUnitTest");
+		}
+
+		public bool UnShelveUnitTest(Guid? configurationId, string assembly, string testNamespace, string fixture, int buildId)
+		{
+			throw ServiceHelpers.NotAnswered("IUnitTestService.UnShelveUnitTest");
+		}
+
+		public ShelveFor UnitTestShelvedFor(Guid? configurationId, string assembly, string testNamespace, string fixture, int buildId)
+		{
+			throw ServiceHelpers.NotAnswered("IUnitTestService.UnitTestShelvedFor");
+		}
+
+		public UnitTestShelveDTO GetShelveInfo(Guid? configurationId, string assembly, string testNamespace, string fixture, int buildId)
+		{
+			throw ServiceHelpers.NotAnswered("IUnitTestService.GetShelveInfo");
+		}
+
+		public UnitTestMessageDTO GetErrorMessageForUnitTest(Guid unitTestId)
+		{
+			throw ServiceHelpers.NotAnswered("IUnitTestService.GetErrorMessageForUnitTest");
+		}
+	}
+}
