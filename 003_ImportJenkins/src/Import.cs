@@ -61,8 +61,8 @@ namespace ImportJenkins
 
                 // Log and report always go under the common application data folder. No argument
                 // changes these paths.
-                string logPath = Alphaleonis.Win32.Filesystem.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RentaRel", @"Continua\Import\JenkinsImportLog.txt"); 
-                string htmlPath = Alphaleonis.Win32.Filesystem.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RentaRel", @"Continua\Import\JenkinsImportReport.html"); 
+                string logPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RentaRel", "Continua", "Import", "JenkinsImportLog.txt"); 
+                string htmlPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RentaRel", "Continua", "Import", "JenkinsImportReport.html"); 
 
                 //start import
                 ImportHelper ih = new ImportHelper(logPath, htmlPath);
@@ -71,7 +71,7 @@ namespace ImportJenkins
                 if (ih.ValidateFolder(jenkinsFolder, "jenkinsFolder"))
                 {
                     System.Net.NetworkCredential cred = null;
-                    if(ih.CreateNetworkCredential(userName, password, ref cred))
+                    if(ih.CreateNetworkCredential(userName, password, out cred))
                     {
                         ContinuaConnection cc = new ContinuaConnection(logPath, cred);
                         if (cc.Connect())

@@ -1,4 +1,4 @@
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Import;
 using Continua.Modules.Builds.API.Actions;
@@ -146,7 +146,7 @@ namespace ImportJenkins
                 ImportVariables(config);
 
                 //Add repository to config
-                var reps = _importRepositories.ImportRepositoriesFromXml(XmlDoc, config);
+                var reps = _importRepositories.ImportRepositoriesFromXml(XmlDoc, config) ?? new List<RepositoryDTO>();
                 foreach (var repo in reps)
                 {
                     if (repo != null)
@@ -213,11 +213,11 @@ namespace ImportJenkins
             {
                 case "hudson.model.BooleanParameterDefinition":
                     configVar.ElementType = Continua.Common.Expressions.ElementType.SVALUE;
-                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.YesNoList;
+                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.Boolean;
                     break;
                 case "hudson.model.ChoiceParameterDefinition":
                     configVar.ElementType = Continua.Common.Expressions.ElementType.LVALUE;
-                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.ListBoxList;
+                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.DropdownList;
                     var choicesIterator = xml.SelectSingleNode("choices").SelectSingleNode("a").SelectChildren(XPathNodeType.All);
                     string lbls = string.Empty;
                     while (choicesIterator.MoveNext())
@@ -238,7 +238,7 @@ namespace ImportJenkins
                     return null;
                 case "hudson.model.PasswordParameterDefinition":
                     configVar.ElementType = Continua.Common.Expressions.ElementType.LVALUE;
-                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.PasswordBox;
+                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.Password;
                     // Password defaults from the job are replaced with the default password.
                     configVar.Value = _defaultPassword;
                     break;
@@ -248,7 +248,7 @@ namespace ImportJenkins
                 case "hudson.model.StringParameterDefinition":
                 case "hudson.model.TextParameterDefinition":
                     configVar.ElementType = Continua.Common.Expressions.ElementType.LVALUE;
-                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.TextBox;
+                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.Text;
                     break;
                 default:
                     return null;

@@ -69,7 +69,7 @@ namespace ImportJenkins
 					var trigger = new TriggerDTO
 					{
 						Name = "Daily Trigger",
-						Priority = BuildPriority.Medium,
+						Priority = BuildPriority.Normal,
 						Enabled = true,
 						ForceRepositoryCheck = true
 					};
@@ -120,7 +120,7 @@ namespace ImportJenkins
 						var trigger = new TriggerDTO
 						{
 							Name = $"Trigger for '{repo.Name}'",
-							Priority = BuildPriority.Medium,
+							Priority = BuildPriority.Normal,
 							Enabled = true,
 							ForceRepositoryCheck = true
 						};

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Xml.XPath;
-using Alphaleonis.Win32.Filesystem;
+using System.IO;
 using Continua.Import;
 
 namespace ImportJenkins

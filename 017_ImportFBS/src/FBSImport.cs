@@ -2,7 +2,7 @@ namespace ImportFBS
 {
     using System;
     using System.Linq;
-    using Alphaleonis.Win32.Filesystem;
+    using System.IO;
     using Continua.Import;
     using System.Xml.XPath;
 

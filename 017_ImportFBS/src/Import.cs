@@ -3,7 +3,7 @@ namespace ImportFBS
     using System;
     using Continua.Import;
     using System.Net;
-    using Alphaleonis.Win32.Filesystem;
+    using System.IO;
     using System.Text;
 
     /// <summary>
@@ -92,7 +92,7 @@ namespace ImportFBS
                                 {
                                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                     "RentaRel",
-                                    "Continua\\Import\\FBSImportLog.txt"
+                                    "Continua", "Import", "FBSImportLog.txt"
                                 });
 
                 var htmlPath = Path.Combine(
@@ -100,7 +100,7 @@ namespace ImportFBS
                                 {
                                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                     "RentaRel",
-                                    "Continua\\Import\\FBSImportReport.html"
+                                    "Continua", "Import", "FBSImportReport.html"
                                 });
 
                 var helper = new ImportHelper(logPath, htmlPath);

@@ -166,7 +166,7 @@ namespace ImportFBS
 						// A trigger already marked with ParentConfigId still needs its target
 						// configuration resolved, so it is held for the delayed pass instead of
 						// being treated as saved.
-						if (!trigger.PlugIn.Properties.Any(x => x.Name == "ParentConfigId"))
+						if (trigger.PlugIn.Properties.Any(x => x.Name == "ParentConfigId"))
 						{
 							_triggersDelayedImport.Add(trigger);
 						}

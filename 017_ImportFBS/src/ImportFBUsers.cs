@@ -79,7 +79,7 @@ namespace ImportFBS
 				// password notice is written only then.
 				bool standardPwdChanged = false;
 
-				AuthenticationMode authMode = AuthenticationMode.Forms;
+				AuthenticationMode authMode = AuthenticationMode.Continua;
 				this.With<IMembershipService>(x =>
 				{
 					authMode = x.GetAuthMode();
@@ -89,7 +89,7 @@ namespace ImportFBS
 				{
 					// Standard users are created only when the server accepts Forms logins (Forms
 					// or Mixed). In Ldap mode they are skipped and reported below.
-					if (authMode == AuthenticationMode.Forms || authMode == AuthenticationMode.Mixed)
+					if (authMode == AuthenticationMode.Continua || authMode == AuthenticationMode.Mixed)
 					{
 						// FBS only supports Forms other Continua to import Standard users into Continua
 						// then we don't import standard users and will create LDAP users at a later step
@@ -117,7 +117,7 @@ namespace ImportFBS
 						bool isLDAP = true;
 						// In Forms mode a directory user becomes a standard account with the
 						// default password, so that it can still log in.
-						if (authMode == AuthenticationMode.Forms)
+						if (authMode == AuthenticationMode.Continua)
 						{
 							// If Continua is only set to support Forms auth then better create the LDAP user as a
 							// Forms user, that way the admin can, at least, login to get more details.
@@ -143,11 +143,11 @@ namespace ImportFBS
 					this.HtmlWriter.WriteLine("<p>Passwords cannot be ported from FinalBuilder Server to Continua. All standard users' passwords that were created have been set to the default password: '{0}'. These passwords will need to be updated within Continua.</p>", defaultPassword);
 				}
 
-				if (authMode == AuthenticationMode.Forms)
+				if (authMode == AuthenticationMode.Continua)
 				{
 					this.HtmlWriter.WriteLine("<p>Your Continua environment is currently setup to use Forms authentication which does not support Active Directory. This means that any Active Directory users that were setup in FinalBuilder Server have been created in Continua as Standard login users.</p>");
 				}
-				else if (authMode == AuthenticationMode.Ldap)
+				else if (authMode == AuthenticationMode.Windows)
 				{
 					this.HtmlWriter.WriteLine("<p>Your Continua environment is currently setup to use LDAP authentication which does not support standard login users. These users have not been imported into Continua as all users must be linked to an Active Directory account while Continua is set to use LDAP authentication.</p>");
 				}

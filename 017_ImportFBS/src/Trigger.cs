@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.XPath;
 using System.Collections.Generic;
-using Continua.Modules.Builds.API.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Plugins.DTO;
 

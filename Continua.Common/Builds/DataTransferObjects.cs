@@ -165,7 +165,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 		public PageableEnumeration<UnitTestDTO> UnitTests { get; set; }
 
 		[DataMember]
-		public IList<MetricTotalDTO> Metrics { get; set; }
+		public List<MetricTotalDTO> Metrics { get; set; }
 
 		[DataMember]
 		public IList<BuildReportDefinitionDTO> Reports { get; set; }
@@ -516,7 +516,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 		public IList<ConfigurationConditionDTO> Conditions { get; set; }
 
 		[DataMember]
-		public IList<EntityDTO> Repositories { get; set; }
+		public List<EntityDTO> Repositories { get; set; }
 
 		[DataMember]
 		public IList<StageDefinitionDTO> Stages { get; set; }

@@ -32,12 +32,12 @@ namespace ImportFBS.Repositories
             var branch = xml.SelectSingleNode("RemoteBranch");
             if ((branch == null) || branch.Value == string.Empty)
             {
-                props.Add(new PlugInPropertyDTO("Branch", "AllBranches"));
+                props.Add(new PlugInPropertyDTO("BranchMonitorType", "AllBranches"));
                 props.Add(new PlugInPropertyDTO("DefaultBranch", "main"));
             }
             else
             {
-                props.Add(new PlugInPropertyDTO("Branch", "SingleBranch"));
+                props.Add(new PlugInPropertyDTO("BranchMonitorType", "SingleBranch"));
                 props.Add(new PlugInPropertyDTO("DefaultBranch", branch.Value));
             }
             // The same default password is applied to every imported repository, so credentials
@@ -58,7 +58,7 @@ namespace ImportFBS.Repositories
             if (repos == null) return null;
             var urlProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "RepositoryURL");
             var url = urlProp == null ? string.Empty : urlProp.Value;
-            var branchProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "Branch");
+            var branchProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "BranchMonitorType");
             var branch = branchProp == null ? string.Empty : branchProp.Value;
             var defaultBranchProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "DefaultBranch");
             var defaultBranch = defaultBranchProp == null ? string.Empty : defaultBranchProp.Value;
@@ -70,7 +70,7 @@ namespace ImportFBS.Repositories
                 // An absent URL on this side compares as empty, so it only matches a candidate
                 // whose URL is also empty.
                 if (xUrlProp == null || xUrlProp.Value.ToLower() != url.ToLower()) return false;
-                var xBranchProp = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Branch");
+                var xBranchProp = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "BranchMonitorType");
                 if (xBranchProp == null || xBranchProp.Value.ToLower() != branch.ToLower()) return false;
                 var xDefaultBranchProp = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch");
                 if (xDefaultBranchProp == null || xDefaultBranchProp.Value.ToLower() != defaultBranch.ToLower()) return false;

@@ -42,7 +42,7 @@ namespace ImportFBS.Repositories
         }
 
         /// <summary>
-        /// Copies the fields onto a plain RepositoryDTO. Enabled is not copied.
+        /// Copies the fields onto a plain RepositoryDTO.
         /// </summary>
         public RepositoryDTO ConvertToRepositoryDTO()
         {
@@ -53,7 +53,8 @@ namespace ImportFBS.Repositories
                 Description = Description,
                 Interval = Interval,
                 ChangesetExcludePatterns = ChangesetExcludePatterns,
-                SkipValidation = SkipValidation
+                SkipValidation = SkipValidation,
+                Enabled = Enabled
             };
         }
 

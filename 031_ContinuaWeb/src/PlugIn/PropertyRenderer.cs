@@ -66,6 +66,7 @@ namespace Continua.Web.PlugIn
             switch (property.Type)
             {
                 case PlugInPropertyType.GeneralTextBox:
+                case PlugInPropertyType.Text:
                 case PlugInPropertyType.Password:
                 case PlugInPropertyType.Integer:
                 case PlugInPropertyType.DateTime:

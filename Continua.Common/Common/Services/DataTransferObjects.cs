@@ -357,10 +357,10 @@ namespace Continua.Common.Services.DataTransferObjects
 		public string LdapGroupSid { get; set; }
 
 		[DataMember]
-		public IList<EntityDTO> Members { get; set; }
+		public List<EntityDTO> Members { get; set; }
 
 		[DataMember]
-		public IList<RoleDTO> Roles { get; set; }
+		public List<RoleDTO> Roles { get; set; }
 	}
 
 	[DataContract]
@@ -375,7 +375,7 @@ namespace Continua.Common.Services.DataTransferObjects
 		public Guid GroupId { get; set; }
 
 		[DataMember]
-		public IList<EntityDTO> Members { get; set; }
+		public List<EntityDTO> Members { get; set; }
 	}
 
 	[DataContract]
@@ -423,7 +423,7 @@ namespace Continua.Common.Services.DataTransferObjects
 		public EntityDTO SecurityEntity { get; set; }
 
 		[DataMember]
-		public IList<EntityDTO> Roles { get; set; }
+		public List<EntityDTO> Roles { get; set; }
 	}
 
 	[DataContract]

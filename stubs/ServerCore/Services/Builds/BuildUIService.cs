@@ -202,6 +202,7 @@ namespace Continua.Server.Services
 		{
 			var builds = BuildsOf(configuration);
 			view.Id = configuration.Id;
+			view.Updated = true;
 			view.Name = configuration.Name;
 			view.Enabled = configuration.Enabled;
 			view.CanEdit = true;

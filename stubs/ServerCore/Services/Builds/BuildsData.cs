@@ -65,9 +65,14 @@ namespace Continua.Server.Services
 			return ServiceHelpers.Require(data.GetBuild(id), "build", id);
 		}
 
+		/// <summary>
+		/// This server keeps no project permissions: every caller may do everything, as its permission checks answer.
+		/// </summary>
+		private static readonly PermissionDTO[] AllPermissions = { new PermissionDTO("Administrator", "Administration", true) };
+
 		public static SecurableEntityDTO ToEntity(this Project project)
 		{
-			return new SecurableEntityDTO(project.Id, project.Name, project.Slug);
+			return new SecurableEntityDTO(project.Id, project.Name, project.Slug) { Permissions = AllPermissions };
 		}
 
 		public static ProjectDTO ToDTO(this Project project)
@@ -76,7 +81,8 @@ namespace Continua.Server.Services
 			{
 				Id = project.Id,
 				Slug = project.Slug,
-				VersionFormat = project.VersionFormat
+				VersionFormat = project.VersionFormat,
+				Permissions = AllPermissions
 			};
 		}
 
@@ -86,6 +92,7 @@ namespace Continua.Server.Services
 			{
 				Id = configuration.Id,
 				Enabled = configuration.Enabled,
+				Permissions = AllPermissions,
 				Project = configuration.Project.ToEntity(),
 				VersionFormat = configuration.VersionFormat,
 				ProjectVersionFormat = configuration.Project.VersionFormat,
