@@ -83,7 +83,6 @@ namespace Continua.Server.Services
 				repository.Configurations = new List<ConfigurationDTO>();
 			}
 			user.ExportContent = JsonConvert.SerializeObject(document, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = selections.OmitDefaults ? NullValueHandling.Ignore : NullValueHandling.Include });
-			user.ExportProjectId = project.Id;
 			user.ExportMessages.Add(new ExportStatusMessage { Time = DateTime.UtcNow, Message = $"Exported project '{project.Name}' with {document.Configurations.Count} configuration(s)." });
 		}
 
@@ -94,7 +93,7 @@ namespace Continua.Server.Services
 
 		public Guid GetExportProjectId(Guid userId)
 		{
-			return User(userId).ExportProjectId;
+			return User(userId).ExportSelections?.ProjectId ?? Guid.Empty;
 		}
 
 		public ExportFormat GetDefaultExportFormat()
@@ -469,8 +468,6 @@ namespace Continua.Server.Services
 			public ImportSelectionDTO ImportSelections { get; set; }
 
 			public string ExportContent { get; set; }
-
-			public Guid ExportProjectId { get; set; }
 
 			public ExportDocument Imported { get; set; }
 
