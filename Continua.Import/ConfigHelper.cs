@@ -51,6 +51,7 @@ namespace Continua.Import
 					var name = x.AddConfigurationDetails(details);
 					created = x.GetConfigurationByName(config.Project.Id, name);
 				});
+				created.Stages = null;
 
 				Log.WriteLine("Created new configuration '{0}' in project '{1}'.", created.Name, config.Project.Name);
 				HtmlWriter.WriteLine("<h2>{0} - Configuration Created</h2>", created.Name);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml;
 
 namespace Importers.Tests
 {
@@ -27,15 +28,21 @@ namespace Importers.Tests
         /// </summary>
         public static string[] RunWithoutServer(string program, params string[] args)
         {
+            return RunOnPort(FreePort(), program, args);
+        }
+
+        /// <summary>
+        /// Runs a copy of the program whose configuration points it at the given port on 127.0.0.1.
+        /// </summary>
+        public static string[] RunOnPort(int port, string program, params string[] args)
+        {
             var source = Path.GetDirectoryName(Path.Combine(RepositoryFolder(), program));
             var copy = Path.Combine(Path.GetTempPath(), "importer-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(copy);
             foreach (var file in Directory.GetFiles(source))
                 File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
 
-            var config = Path.Combine(copy, Path.GetFileName(program) + ".config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("<configuration>",
-                $"<configuration><appSettings><add key=\"Continua.Endpoints.Port\" value=\"{FreePort()}\" /></appSettings>"));
+            SetPort(Path.Combine(copy, Path.GetFileName(program) + ".config"), port);
 
             try
             {
@@ -47,11 +54,29 @@ namespace Importers.Tests
             }
         }
 
-        private static string[] Start(string exe, string[] args)
+        public static void SetPort(string config, int port)
+        {
+            var document = new XmlDocument();
+            document.Load(config);
+            var settings = document.DocumentElement["appSettings"] ?? (XmlElement)document.DocumentElement.AppendChild(document.CreateElement("appSettings"));
+            var setting = (XmlElement)settings.SelectSingleNode("add[@key='Continua.Endpoints.Port']") ?? (XmlElement)settings.AppendChild(document.CreateElement("add"));
+            setting.SetAttribute("key", "Continua.Endpoints.Port");
+            setting.SetAttribute("value", port.ToString());
+            document.Save(config);
+        }
+
+        public static string Output(string project)
+        {
+            var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Name;
+            return Path.Combine(RepositoryFolder(), project, "bin", configuration);
+        }
+
+        public static string[] Start(string exe, string[] args)
         {
             var startInfo = new ProcessStartInfo("mono")
             {
                 UseShellExecute = false,
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 WorkingDirectory = Path.GetTempPath(),
@@ -59,6 +84,7 @@ namespace Importers.Tests
             };
             using (var process = Process.Start(startInfo))
             {
+                process.StandardInput.Close();
                 var error = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEnd() + error.Result;
                 process.WaitForExit();

@@ -72,7 +72,7 @@ namespace ImportFBS.Repositories
 
         public override string GetHtmlInstructions()
         {
-            return string.Format(@"<h2>{0} - Bazaar Subversion Created</h2>
+            return string.Format(@"<h2>{0} - Subversion Repository Created</h2>
                 <p>Continua has used FinalBuilder Server's Subversion 'Select by SVN URI' property when setting Continua's 'Repository URL'. If you were previously connecting with 'Select by Working Folder' then please update the 'Repository URL' property in Continua.</p>
                 <p>The 'Get Latest Automatically' property was ignored as Continua automatically manages your repositories and any changesets that are detected.</p>
                 {1}

@@ -35,7 +35,9 @@ namespace Continua.Server.Services
 			new PermissionDTO("Configurations.View", "Configurations"),
 			new PermissionDTO("Configurations.Create", "Configurations"),
 			new PermissionDTO("Configurations.Edit", "Configurations"),
-			new PermissionDTO("Configurations.Delete", "Configurations")
+			new PermissionDTO("Configurations.Delete", "Configurations"),
+			new PermissionDTO("Builds.CheckRepositories", "Builds"),
+			new PermissionDTO("Builds.SkipConditions", "Builds")
 		};
 
 		private readonly UserStore _users;
@@ -628,7 +630,8 @@ namespace Continua.Server.Services
 				throw ServiceHelpers.Invalid($"A role named '{role.Name}' already exists.");
 			}
 			role.Permissions = role.Permissions ?? new List<string>();
-			var unknown = role.Permissions.FirstOrDefault(name => !_permissions.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)));
+			// A name ending in ".*" grants every permission of its category, as PermissionDTO.Matches reads it.
+			var unknown = role.Permissions.FirstOrDefault(name => !_permissions.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase) || new PermissionDTO(name, null).Matches(p.Name)));
 			if (unknown != null)
 			{
 				throw ServiceHelpers.Invalid($"There is no permission named '{unknown}'.");

@@ -365,7 +365,10 @@ namespace Continua.Server.Services
 			}
 			if (subscription.User != null)
 			{
-				subscription.User.Name = _membership.GetUserById(subscription.User.Id).UserName;
+				// the user's own subscriptions name the user only
+				var user = subscription.User.Id == Guid.Empty ? _membership.GetUserByUserName(subscription.User.Name) : _membership.GetUserById(subscription.User.Id);
+				subscription.User.Id = user.Id;
+				subscription.User.Name = user.UserName;
 			}
 			if (subscription.Group != null)
 			{
