@@ -108,6 +108,11 @@ namespace Web.Tests
                 Assert.Equal("C0BUILDS", (string)message["channel"]);
                 Assert.Contains("validation for publisher *Team Slack* was successful", (string)message["message"]["text"]);
                 Assert.Equal("Continua CI", (string)message["message"]["username"]);
+
+                var subscribed = JObject.Parse(_web.Ajax(client, "/account/updatenotification", "Id", Guid.Empty.ToString(), "Name", "My builds",
+                    "PublisherId", (string)saved["Id"], "Source.Id", Guid.Empty.ToString()));
+                Assert.Equal("Team Slack", (string)subscribed["PublisherName"]);
+                Assert.Contains("My builds", client.GetStringAsync(_web.BaseUrl + "/account/notifications").Result);
             }
         }
     }
