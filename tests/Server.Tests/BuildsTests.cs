@@ -170,5 +170,28 @@ namespace Server.Tests
             Assert.Equal(repository.Id, Assert.Single(copy.Repositories).Id);
             Assert.Equal("Release", Assert.Single(copy.Variables).Value);
         }
+
+        [Fact]
+        public void AClonedProjectOrConfigurationCopiesTheStagesAndVariables()
+        {
+            var project = AddProject("Originals");
+            var configuration = AddConfiguration(project, "Main");
+            Call<string, IConfigurationService>(x =>
+            {
+                x.AddConfigurationVariable(new Continua.Variables.Common.DataTransferObjects.ConfigurationVariableDTO { Name = "Target", Value = "Release" }, configuration.Id, "Main");
+                return x.UpdateStagesForConfig(configuration.Id, new[] { new StageDefinitionDTO { Name = "Build", Order = 0, Enabled = true, Actions = "[]" } });
+            });
+
+            var clone = Call<ProjectDTO, IProjectService>(x => x.CloneProject(project.Id, "Copies", null, false));
+            var copy = Call<ConfigurationDTO, IConfigurationService>(x => x.GetConfigurationByName(clone.Id, "Main", includeStages: true));
+            Assert.Equal("copies", copy.Project.Slug);
+            Assert.Equal("Build", Assert.Single(copy.Stages).Name);
+            Assert.Equal("Release", Assert.Single(copy.Variables).Value);
+
+            Assert.Throws<FaultException<ValidationFault>>(() => Call<ConfigurationDTO, IConfigurationService>(x => x.CloneConfiguration(project.Slug, "Main", "main", clone.Id, null, false)));
+            var nightly = Call<ConfigurationDTO, IConfigurationService>(x => x.CloneConfiguration(project.Slug, "Main", "Nightly", project.Id, null, false));
+            Assert.Equal("Build", Assert.Single(nightly.Stages).Name);
+            Assert.Equal(2, Call<IList<ConfigurationDTO>, IConfigurationService>(x => x.GetConfigurationsForProject(project.Id, true)).Count);
+        }
     }
 }

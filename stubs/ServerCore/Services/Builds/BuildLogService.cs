@@ -89,6 +89,28 @@ namespace Continua.Server.Services
 			return _data.Build(buildId).Log.Messages.Skip((int)Math.Max(lastMessage, 0)).Take(maximumCount).Select(m => m.ToDTO()).ToList();
 		}
 
+		/// <summary>
+		/// The stages this server runs carry out no actions of their own, so a build's log records no actions or
+		/// action executions.
+		/// </summary>
+		public IEnumerable<ActionDTO> GetActionsFromLogFile(int buildId, Guid stageId, Guid? parentActionId, Guid? parentExecutionId)
+		{
+			_data.Build(buildId);
+			return new List<ActionDTO>();
+		}
+
+		public IEnumerable<NewExecutionDTO> GetUpdatedOrNewExecutionsForBuild(int buildId, DateTime? lastExecution, Guid[] executionsInProgress)
+		{
+			_data.Build(buildId);
+			return new List<NewExecutionDTO>();
+		}
+
+		public IEnumerable<NewActionDTO> GetUpdatedOrNewActionsForBuild(int buildId, DateTime? lastAction, Guid[] actionsInProgress)
+		{
+			_data.Build(buildId);
+			return new List<NewActionDTO>();
+		}
+
 		public BuildDTO GetBuildById(int buildId)
 		{
 			return _data.Build(buildId).ToDTO();

@@ -167,6 +167,38 @@ namespace Continua.Server.Services
 					.Select((label, i) => new KeyValuePair<string, string>(label, v.Details.OptionListValues != null && i < v.Details.OptionListValues.Length ? v.Details.OptionListValues[i] : null)).ToList());
 		}
 
+		/// <summary>
+		/// What the queue dialog offers for the configuration: its variables, and the branches and tags of each of its
+		/// repositories from their recorded changesets. This server keeps no queue conditions.
+		/// </summary>
+		public QueueConfigurationDetailsDTO GetQueueConfigurationDetailsByName(Guid projectId, string configurationName, Guid? repositoryId, string revision)
+		{
+			var configuration = _data.ConfigurationByName(projectId, configurationName);
+			List<Repository> repositories;
+			lock (configuration.Repositories)
+			{
+				repositories = configuration.Repositories.ToList();
+			}
+			return new QueueConfigurationDetailsDTO
+			{
+				Configuration = configuration.ToDTO(true, false),
+				ExpandedVariables = configuration.Variables.ToList().Select(v => v.ToDTO()).ToList(),
+				RepositoryBranchesAndTags = repositories.Select(r =>
+				{
+					lock (r.Changesets)
+					{
+						return new RepositoryBranchesAndTagsDTO
+						{
+							RepositoryId = r.Id,
+							RepositoryName = r.Name,
+							Branches = r.Changesets.Select(c => c.Branch.Path).Distinct().ToList(),
+							Tags = r.Changesets.SelectMany(c => c.Tags).Distinct().ToList()
+						};
+					}
+				}).ToList()
+			};
+		}
+
 		public string[] TagBuild(int buildId, string[] tags, bool replace)
 		{
 			var build = _data.Build(buildId);

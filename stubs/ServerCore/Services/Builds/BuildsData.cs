@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -63,6 +65,47 @@ namespace Continua.Server.Services
 		public static Build Build(this BuildServerData data, int id)
 		{
 			return ServiceHelpers.Require(data.GetBuild(id), "build", id);
+		}
+
+		/// <summary>
+		/// Copies the configuration into the project under the new name: its stages (keeping their ids, which the handlers
+		/// select them by), variables, triggers and event handlers; the copy uses the same repositories and starts its
+		/// build numbers where the source is.
+		/// </summary>
+		public static Configuration CloneInto(this Configuration source, Project project, string name)
+		{
+			var clone = new Configuration(project, name)
+			{
+				Description = source.Description,
+				Enabled = source.Enabled,
+				VersionFormat = source.VersionFormat,
+				NextBuildNumber = source.NextBuildNumber
+			};
+			clone.Stages.AddRange(source.Stages.Select(s => new StageDefinition(s.EditId, s.Name) { Enabled = s.Enabled, Actions = s.Actions, Outcome = s.Outcome }));
+			clone.Repositories.AddRange(source.Repositories);
+			clone.Variables.AddRange(source.Variables.Select(Copy));
+			clone.Triggers.AddRange(source.Triggers.Select(t => new TriggerDTO
+			{
+				Id = Guid.NewGuid(),
+				Name = t.Name,
+				Description = t.Description,
+				Enabled = t.Enabled,
+				Priority = t.Priority,
+				ForceRepositoryCheck = t.ForceRepositoryCheck,
+				PlugIn = t.PlugIn,
+				OverriddenVariables = new Dictionary<string, string>(t.OverriddenVariables)
+			}));
+			clone.EventHandlers.AddRange(source.EventHandlers.Select(h => new ConfiguredEventHandler(h.PlugIn, h.Name) { Description = h.Description, Enabled = h.Enabled, Settings = h.Settings }));
+			lock (project.Configurations)
+			{
+				project.Configurations.Add(clone);
+			}
+			return clone;
+		}
+
+		public static ServerVariable Copy(this ServerVariable variable)
+		{
+			return new ServerVariable(variable.Name, variable.Value, variable.IsSecure) { Details = variable.Details };
 		}
 
 		/// <summary>
@@ -194,6 +237,7 @@ namespace Continua.Server.Services
 			dto.Tags = build.Tags.Select(t => new BuildTagDTO { Name = t }).ToList();
 			dto.Changesets = build.Changesets.Select(c => new ChangesetDTO
 			{
+				Id = ChangesetId(c.RepositoryId, c.RepositoryChangeId),
 				RepositoryId = c.RepositoryId,
 				RepositoryChangeId = c.RepositoryChangeId,
 				Branch = c.Branch,
@@ -207,6 +251,39 @@ namespace Continua.Server.Services
 			dto.TagCount = dto.Tags.Count;
 			dto.VariableCount = dto.Variables.Count;
 			return dto;
+		}
+
+		/// <summary>
+		/// The repositories keep their changesets by revision only, so a changeset's id is made from its repository's id
+		/// and its revision: the same changeset has the same id on every call.
+		/// </summary>
+		public static Guid ChangesetId(Guid repositoryId, string revision)
+		{
+			using (var md5 = MD5.Create())
+			{
+				return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(repositoryId + "/" + revision)));
+			}
+		}
+
+		public static ChangesetDTO ToDTO(this Changeset changeset, Repository repository)
+		{
+			List<ChangesetTagDTO> tags;
+			lock (repository.Changesets)
+			{
+				tags = changeset.Tags.Select(t => new ChangesetTagDTO { Name = t }).ToList();
+			}
+			return new ChangesetDTO
+			{
+				Id = ChangesetId(repository.Id, changeset.Id),
+				RepositoryId = repository.Id,
+				RepositoryName = repository.Name,
+				RepositoryChangeId = changeset.Id,
+				Branch = changeset.Branch.Path,
+				BranchDisplayName = changeset.Branch.Path,
+				Comment = changeset.Comment,
+				Created = changeset.Created,
+				Tags = tags
+			};
 		}
 
 		public static BuildSummaryState SummaryOf(BuildState state)

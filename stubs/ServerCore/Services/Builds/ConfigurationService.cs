@@ -147,7 +147,10 @@ namespace Continua.Server.Services
 
 		public ConfigurationDTO CloneConfiguration(string projectSlug, string name, string newConfigurationName, Guid projectId, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions)
 		{
-			throw ServiceHelpers.NotAnswered("IConfigurationService.CloneConfiguration");
+			var source = _data.ConfigurationByName(_data.ProjectBySlug(projectSlug).Id, name);
+			var project = _data.Project(projectId);
+			Validate(project, Guid.Empty, newConfigurationName);
+			return source.CloneInto(project, newConfigurationName.Trim()).ToDTO(true, true);
 		}
 
 		/// <summary>

@@ -29,34 +29,11 @@ namespace Continua.Server.Services
 		}
 	}
 
-	public partial class BuildLogService
-	{
-		public IEnumerable<ActionDTO> GetActionsFromLogFile(int buildId, Guid stageId, Guid? parentActionId, Guid? parentExecutionId)
-		{
-			throw ServiceHelpers.NotAnswered("IBuildLogService.GetActionsFromLogFile");
-		}
-
-		public IEnumerable<NewExecutionDTO> GetUpdatedOrNewExecutionsForBuild(int buildId, DateTime? lastExecution, Guid[] executionsInProgress)
-		{
-			throw ServiceHelpers.NotAnswered("IBuildLogService.GetUpdatedOrNewExecutionsForBuild");
-		}
-
-		public IEnumerable<NewActionDTO> GetUpdatedOrNewActionsForBuild(int buildId, DateTime? lastAction, Guid[] actionsInProgress)
-		{
-			throw ServiceHelpers.NotAnswered("IBuildLogService.GetUpdatedOrNewActionsForBuild");
-		}
-	}
-
 	public partial class BuildService
 	{
 		public string GetQueueOptionsTabSequence(Guid configurationId)
 		{
 			throw ServiceHelpers.NotAnswered("IBuildService.GetQueueOptionsTabSequence");
-		}
-
-		public QueueConfigurationDetailsDTO GetQueueConfigurationDetailsByName(Guid projectId, string configurationName, Guid? repositoryId, string revision)
-		{
-			throw ServiceHelpers.NotAnswered("IBuildService.GetQueueConfigurationDetailsByName");
 		}
 
 		public BuildDTO PromoteStage(Guid stageId, Dictionary<string, string> variables)
@@ -218,34 +195,9 @@ namespace Continua.Server.Services
 			throw ServiceHelpers.NotAnswered("IRepositoryService.GetListOfBranchAwareRepositoryDetails");
 		}
 
-		public ChangesetDTO GetChangesetById(Guid id, bool includeFiles = false)
-		{
-			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetById");
-		}
-
-		public ChangesetDTO GetChangesetByVcsRevision(string revision)
-		{
-			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetByVcsRevision");
-		}
-
-		public PageableEnumeration<ChangesetDTO> GetChangesetsForConfiguration(Guid configurationId, Paging paging)
-		{
-			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetsForConfiguration");
-		}
-
 		public PageableEnumeration<ChangesetDTO> GetChangesetsForUserPaged(Guid userId, Paging paging, Guid? repositoryId = null)
 		{
 			throw ServiceHelpers.NotAnswered("IRepositoryService.GetChangesetsForUserPaged");
-		}
-
-		public PageableEnumeration<SourceFileDTO> GetFilesForChangeset(Guid changesetId, Paging paging)
-		{
-			throw ServiceHelpers.NotAnswered("IRepositoryService.GetFilesForChangeset");
-		}
-
-		public IEnumerable<ChangesetTagDTO> GetTagsForChangeset(Guid changesetId)
-		{
-			throw ServiceHelpers.NotAnswered("IRepositoryService.GetTagsForChangeset");
 		}
 
 		public string ResolveChangesetError(Guid changesetId)
@@ -259,34 +211,6 @@ namespace Continua.Server.Services
 		public Stream GetLogFileStream(int buildId, string path)
 		{
 			throw ServiceHelpers.NotAnswered("IFileStreamingService.GetLogFileStream");
-		}
-	}
-
-	public partial class UnitTestService : IUnitTestService
-	{
-		public void ShelveUnitTest(ShelveUnitTestDTO shelveDetails)
-		{
-			throw ServiceHelpers.NotAnswered("IUnitTestService.ShelveUnitTest");
-		}
-
-		public bool UnShelveUnitTest(Guid? configurationId, string assembly, string testNamespace, string fixture, int buildId)
-		{
-			throw ServiceHelpers.NotAnswered("IUnitTestService.UnShelveUnitTest");
-		}
-
-		public ShelveFor UnitTestShelvedFor(Guid? configurationId, string assembly, string testNamespace, string fixture, int buildId)
-		{
-			throw ServiceHelpers.NotAnswered("IUnitTestService.UnitTestShelvedFor");
-		}
-
-		public UnitTestShelveDTO GetShelveInfo(Guid? configurationId, string assembly, string testNamespace, string fixture, int buildId)
-		{
-			throw ServiceHelpers.NotAnswered("IUnitTestService.GetShelveInfo");
-		}
-
-		public UnitTestMessageDTO GetErrorMessageForUnitTest(Guid unitTestId)
-		{
-			throw ServiceHelpers.NotAnswered("IUnitTestService.GetErrorMessageForUnitTest");
 		}
 	}
 }

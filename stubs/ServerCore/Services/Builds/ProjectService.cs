@@ -125,7 +125,22 @@ namespace Continua.Server.Services
 
 		public ProjectDTO CloneProject(Guid projectId, string newProjectName, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions)
 		{
-			throw ServiceHelpers.NotAnswered("IProjectService.CloneProject");
+			var source = _data.Project(projectId);
+			Validate(new ProjectDTO(newProjectName, null));
+			var clone = _data.AddProject(newProjectName.Trim());
+			Update(clone, source.ToDTO());
+			lock (source.Variables)
+			{
+				clone.Variables.AddRange(source.Variables.Select(v => v.Copy()));
+			}
+			lock (source.Configurations)
+			{
+				foreach (var configuration in source.Configurations.ToList())
+				{
+					configuration.CloneInto(clone, configuration.Name);
+				}
+			}
+			return clone.ToDTO();
 		}
 
 		public void DeleteProject(Guid id)

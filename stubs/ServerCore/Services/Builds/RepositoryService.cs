@@ -214,6 +214,49 @@ namespace Continua.Server.Services
 				.Reverse().Select(c => new ChangesetQueryInfoDTO { Revision = c.Id, Comment = c.Comment }).ToList();
 		}
 
+		public ChangesetDTO GetChangesetById(Guid id, bool includeFiles = false)
+		{
+			return ServiceHelpers.Require(RecordedChangesets(Repositories(null)).FirstOrDefault(c => c.Id == id), "changeset", id);
+		}
+
+		public ChangesetDTO GetChangesetByVcsRevision(string revision)
+		{
+			return ServiceHelpers.Require(RecordedChangesets(Repositories(null)).FirstOrDefault(c => c.RepositoryChangeId == revision), "changeset", revision);
+		}
+
+		/// <summary>
+		/// The repositories record no files of their changesets.
+		/// </summary>
+		public PageableEnumeration<SourceFileDTO> GetFilesForChangeset(Guid changesetId, Paging paging)
+		{
+			GetChangesetById(changesetId);
+			return new PageableEnumeration<SourceFileDTO>(new List<SourceFileDTO>(), 0, paging ?? Paging.Default);
+		}
+
+		public IEnumerable<ChangesetTagDTO> GetTagsForChangeset(Guid changesetId)
+		{
+			return GetChangesetById(changesetId).Tags;
+		}
+
+		/// <summary>
+		/// The changesets of the configuration's repositories, newest first.
+		/// </summary>
+		public PageableEnumeration<ChangesetDTO> GetChangesetsForConfiguration(Guid configurationId, Paging paging)
+		{
+			var configuration = _data.Configuration(configurationId);
+			List<Repository> repositories;
+			lock (configuration.Repositories)
+			{
+				repositories = configuration.Repositories.ToList();
+			}
+			paging = paging ?? Paging.Default;
+			var changesets = RecordedChangesets(repositories)
+				.Where(c => string.IsNullOrEmpty(paging.Filter) || (c.Comment ?? string.Empty).IndexOf(paging.Filter, StringComparison.OrdinalIgnoreCase) >= 0)
+				.OrderByDescending(c => c.Created).ToList();
+			var page = paging.IsPaged ? changesets.Skip(paging.SkipCount).Take(paging.PageSize) : changesets;
+			return new PageableEnumeration<ChangesetDTO>(page, changesets.Count, paging);
+		}
+
 		public string GetRepositoryBranchDisplayName(Guid repositoryId, string branch)
 		{
 			_data.Repository(repositoryId);
@@ -296,6 +339,11 @@ namespace Continua.Server.Services
 				default:
 					return repositories;
 			}
+		}
+
+		private static IEnumerable<ChangesetDTO> RecordedChangesets(IEnumerable<Repository> repositories)
+		{
+			return repositories.SelectMany(r => ChangesetsOf(r).Select(c => c.ToDTO(r)));
 		}
 
 		private static List<Changeset> ChangesetsOf(Repository repository)
