@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
+using static Web.Tests.Hosting;
 
 namespace Web.Tests
 {
@@ -215,69 +216,6 @@ namespace Web.Tests
             var process = Process.Start(startInfo);
             _processes.Add(process);
             return process;
-        }
-
-        private static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (var file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (var folder in Directory.GetDirectories(from))
-                Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
-        }
-
-        private static void SetAppSetting(string configFile, string key, string value)
-        {
-            var document = new XmlDocument();
-            document.Load(configFile);
-            var setting = (XmlElement)document.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']");
-            setting.SetAttribute("value", value);
-            document.Save(configFile);
-        }
-
-        /// <summary>
-        /// The first of count free ports in a row on 127.0.0.1.
-        /// </summary>
-        private static int FreePorts(int count)
-        {
-            var random = new Random();
-            while (true)
-            {
-                var first = random.Next(20000, 60000 - count);
-                if (Enumerable.Range(first, count).All(IsFree))
-                    return first;
-            }
-        }
-
-        private static bool IsFree(int port)
-        {
-            try
-            {
-                var listener = new TcpListener(IPAddress.Loopback, port);
-                listener.Start();
-                listener.Stop();
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
-        private static void WaitForPort(int port)
-        {
-            for (var attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port))
-                        return;
-                }
-                catch (SocketException) when (attempt < 300)
-                {
-                    Thread.Sleep(100);
-                }
-            }
         }
     }
 
