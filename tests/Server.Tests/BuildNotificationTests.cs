@@ -136,7 +136,13 @@ namespace Server.Tests
                 Assert.Equal(BuildState.Successful, build.State);
             }
 
+            // the subscribers are sent the build's notification once it has finished
             var posts = ((JArray)_server.Http("/_store/mattermost/posts")).Select(p => (string)p["message"]).ToList();
+            for (var i = 0; i < 100 && posts.Count < 2; i++)
+            {
+                Thread.Sleep(100);
+                posts = ((JArray)_server.Http("/_store/mattermost/posts")).Select(p => (string)p["message"]).ToList();
+            }
             Assert.Equal(2, posts.Count);
             Assert.Contains("validation for publisher **Team chat** was successful", posts[0]);
             Assert.StartsWith("Build [1.0.1]() of configuration [Notified]()", posts[1]);
