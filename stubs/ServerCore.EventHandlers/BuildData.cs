@@ -18,7 +18,7 @@ namespace Continua.ServerCore.EventHandlers
 	/// <summary>
 	/// Everything the builds module holds: projects with their configurations, repositories, server variables and builds.
 	/// </summary>
-	public class BuildServerData
+	public partial class BuildServerData
 	{
 		private int _lastBuildId;
 
@@ -129,7 +129,7 @@ namespace Continua.ServerCore.EventHandlers
 		}
 	}
 
-	public class Project : IProjectInfo
+	public partial class Project : IProjectInfo
 	{
 		public Project(string name)
 		{
@@ -160,7 +160,7 @@ namespace Continua.ServerCore.EventHandlers
 		}
 	}
 
-	public class Configuration : IConfigurationInfo
+	public partial class Configuration : IConfigurationInfo
 	{
 		public Configuration(Project project, string name)
 		{
@@ -213,7 +213,7 @@ namespace Continua.ServerCore.EventHandlers
 		}
 	}
 
-	public class StageDefinition
+	public partial class StageDefinition
 	{
 		public StageDefinition(string name)
 			: this(Guid.NewGuid(), name)
@@ -322,7 +322,7 @@ namespace Continua.ServerCore.EventHandlers
 		public bool IsSecure { get; }
 	}
 
-	public class Build : IBuildInfo
+	public partial class Build : IBuildInfo
 	{
 		private readonly CancellationTokenSource _stop = new CancellationTokenSource();
 
@@ -472,7 +472,7 @@ namespace Continua.ServerCore.EventHandlers
 		public string Branch => Changeset.Branch.Path;
 	}
 
-	public class Repository : IRepositoryInfo, IRepository
+	public partial class Repository : IRepositoryInfo, IRepository
 	{
 		public Repository(string name, string repositoryType, string url)
 		{
@@ -568,7 +568,7 @@ namespace Continua.ServerCore.EventHandlers
 		}
 	}
 
-	public class Changeset : IChangeset
+	public partial class Changeset : IChangeset
 	{
 		public Changeset(string id, string branch, string comment, DateTime created)
 		{
