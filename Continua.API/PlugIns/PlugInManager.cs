@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Continua.Shared.Utils;
 
 namespace Continua.API.PlugIns
 {
@@ -40,11 +41,36 @@ namespace Continua.API.PlugIns
 
                 description.Properties.Add(new PlugInPropertyDescription(property.Name, propertyAttribute,
                     property.GetCustomAttributes<VisibilityRuleAttribute>(true).ToList(),
-                    property.GetCustomAttributes<DisabledRuleAttribute>(true).ToList()));
+                    property.GetCustomAttributes<DisabledRuleAttribute>(true).ToList())
+                {
+                    ValueOptions = propertyAttribute.ValueOptionsGetterType == null ? null : GetMemberValueOptions(property.PropertyType, propertyAttribute)
+                });
             }
 
             description.Properties.Sort((a, b) => a.Order.CompareTo(b.Order));
             return description;
+        }
+
+        /// <summary>
+        /// The choices of a property whose type lists them: an enum's names (or their descriptions), or the members of
+        /// an Enumeration by value, without those whose display names the attribute excludes. Null for any other type,
+        /// whose choices the server gives.
+        /// </summary>
+        private static List<PlugInPropertyValueOption> GetMemberValueOptions(Type propertyType, PlugInPropertyAttribute attribute)
+        {
+            var type = propertyType.IsArray ? propertyType.GetElementType() : propertyType;
+            IEnumerable<PlugInPropertyValueOption> options;
+            if (type.IsEnum)
+                options = type.GetFields(BindingFlags.Public | BindingFlags.Static).Select(f =>
+                    new PlugInPropertyValueOption(f.Name, f.GetCustomAttribute<System.ComponentModel.DescriptionAttribute>()?.Description ?? f.Name));
+            else if (typeof(Enumeration).IsAssignableFrom(type))
+                options = type.GetFields(BindingFlags.Public | BindingFlags.Static).Select(f => f.GetValue(null)).OfType<Enumeration>()
+                    .Select(e => new PlugInPropertyValueOption(e.Value.ToString(), e.DisplayName ?? e.Name));
+            else
+                return null;
+
+            var excluded = (attribute.ValueOptionsGetterExcludeDisplayNames ?? string.Empty).Split(',').Select(n => n.Trim());
+            return options.Where(o => !excluded.Contains(o.DisplayName, StringComparer.OrdinalIgnoreCase)).ToList();
         }
 
         /// <summary>

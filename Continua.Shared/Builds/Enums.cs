@@ -54,7 +54,7 @@ namespace Continua.Modules.Builds.Enums
     public enum BuildEventStatusType
     {
         Any,
-        Success,
+        Successful,
         Failure
     }
 

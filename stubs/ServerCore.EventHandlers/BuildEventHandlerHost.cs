@@ -182,7 +182,7 @@ namespace Continua.ServerCore.EventHandlers
 				return true;
 			switch ((BuildEventStatusType)_plugInManager.GetInstancePropertyValue(plugIn, description))
 			{
-				case BuildEventStatusType.Success:
+				case BuildEventStatusType.Successful:
 					return currentResult == Result.Success;
 				case BuildEventStatusType.Failure:
 					return IsFailed(currentResult);

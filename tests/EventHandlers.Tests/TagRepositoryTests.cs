@@ -13,7 +13,7 @@ namespace Continua.EventHandlers.Tests
         {
             var tag = server.AddHandler<TagRepositoryBuildEventHandlerPlugIn>("Tag Repository Changeset");
             tag.BuildEvent = BuildEventType.OnBuildCompleted;
-            tag.BuildStatus = BuildEventStatusType.Success;
+            tag.BuildStatus = BuildEventStatusType.Successful;
             tag.RepositoryId = server.Repository.Id;
             tag.TagName = "build-$Build.Version$";
             tag.TagComment = new[] { "Built by $Configuration.Name$" };

@@ -7,8 +7,9 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Xml;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Web.Tests.Hosting;
 
@@ -17,7 +18,8 @@ namespace WebBuilds.Tests
     /// <summary>
     /// The web with its CI screens as the README starts it: a copy of the server (`mono Continua.Server.Service.exe -c`,
     /// its keys written by the AppConfigUpdater), then a copy of the web under the IIS stand-in, each a process on free
-    /// ports of 127.0.0.1. The first administrator is made through the installation page, as on a fresh server.
+    /// ports of 127.0.0.1, and the HTTP stand-in that event handlers call. The first administrator is made through the
+    /// installation page, as on a fresh server.
     /// </summary>
     public sealed class RunningCI : IDisposable
     {
@@ -42,6 +44,8 @@ namespace WebBuilds.Tests
 
         public string BaseUrl { get; private set; }
 
+        public string ServicesUrl { get; private set; }
+
         private static string Repository
         {
             get
@@ -61,6 +65,13 @@ namespace WebBuilds.Tests
 
         private void Start()
         {
+            var servicesPort = FreePorts(1);
+            ServicesUrl = "http://127.0.0.1:" + servicesPort;
+            var services = StartProcess(Path.Combine(Output("stubs/HttpServices"), "HttpServices.exe"), "--port=" + servicesPort, null);
+            services.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            services.StandardError.BaseStream.CopyToAsync(Stream.Null);
+            WaitForPort(servicesPort);
+
             var server = Path.Combine(_folder, "server");
             Copy(Output("029_ContinuaServerService"), server);
             var serverExe = Path.Combine(server, "Continua.Server.Service.exe");
@@ -152,10 +163,125 @@ namespace WebBuilds.Tests
         /// </summary>
         public string Ajax(HttpClient client, string path, params string[] namesAndValues)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + path) { Content = Form(namesAndValues) };
+            return Ajax(client, path, Form(namesAndValues));
+        }
+
+        public string Ajax(HttpClient client, string path, IEnumerable<KeyValuePair<string, string>> fields)
+        {
+            return Ajax(client, path, new FormUrlEncodedContent(fields));
+        }
+
+        public string Ajax(HttpClient client, string path, HttpContent content)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + path) { Content = content };
             request.Headers.Add("X-Requested-With", "XMLHttpRequest");
             using (var response = client.SendAsync(request).Result)
                 return response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>
+        /// The form with that id in the page.
+        /// </summary>
+        public static string FormOf(string html, string id)
+        {
+            var form = Regex.Match(html, "<form id=\"" + id + "\".*?</form>", RegexOptions.Singleline);
+            Assert.True(form.Success, "No form " + id + " in " + html);
+            return form.Value;
+        }
+
+        /// <summary>
+        /// The fields of the form's HTML as a browser sends them: checked boxes only, a text area's text, a selection's
+        /// chosen option (or its first); nothing for a disabled field.
+        /// </summary>
+        public static List<KeyValuePair<string, string>> Fields(string html)
+        {
+            var fields = new List<KeyValuePair<string, string>>();
+            foreach (Match field in Regex.Matches(html, "<input\\b([^>]*)>|<(select|textarea)\\b([^>]*)>(.*?)</\\2>", RegexOptions.Singleline))
+            {
+                var attributes = Attributes(field.Groups[1].Success ? field.Groups[1].Value : field.Groups[3].Value);
+                if (!attributes.TryGetValue("name", out var name) || attributes.ContainsKey("disabled"))
+                    continue;
+                string value;
+                if (field.Groups[1].Success)
+                {
+                    var type = attributes.TryGetValue("type", out var t) ? t : "text";
+                    if ((type == "checkbox" || type == "radio") && !attributes.ContainsKey("checked") || type == "file" || type == "submit" || type == "button")
+                        continue;
+                    value = attributes.TryGetValue("value", out var v) ? v : type == "checkbox" || type == "radio" ? "on" : "";
+                }
+                else if (field.Groups[2].Value == "textarea")
+                {
+                    value = WebUtility.HtmlDecode(Regex.Replace(field.Groups[4].Value, "^\\r?\\n", ""));
+                }
+                else
+                {
+                    var options = Regex.Matches(field.Groups[4].Value, "<option\\b([^>]*)>").Cast<Match>().Select(o => Attributes(o.Groups[1].Value)).ToList();
+                    var chosen = options.FirstOrDefault(o => o.ContainsKey("selected")) ?? options.FirstOrDefault();
+                    if (chosen == null)
+                        continue;
+                    value = chosen.TryGetValue("value", out var v) ? v : "";
+                }
+                fields.Add(new KeyValuePair<string, string>(name, value));
+            }
+            return fields;
+        }
+
+        private static Dictionary<string, string> Attributes(string tag)
+        {
+            return Regex.Matches(tag, "([\\w.:-]+)(?:\\s*=\\s*\"([^\"]*)\")?").Cast<Match>()
+                .GroupBy(a => a.Groups[1].Value).ToDictionary(a => a.Key, a => WebUtility.HtmlDecode(a.First().Groups[2].Value));
+        }
+
+        /// <summary>
+        /// Makes a project through the project wizard's first page and gives its slug.
+        /// </summary>
+        public string CreateProject(HttpClient client, string name)
+        {
+            var form = Page(client, "/ci/projectwizard/start");
+            Assert.Contains("name=\"Slug\"", form);
+            var created = JObject.Parse(Ajax(client, "/ci/projectwizard/start", "Id", Guid.Empty.ToString(), "Name", name, "Slug", name.ToLowerInvariant(),
+                "Description", "", "VersionFormat", "1.0.$Build.Number$", "Version", "1", "DailyBuildNumberResetNumber", "0", "DecrementBuildNumberOnDiscard", "false"));
+            Assert.Equal("/" + name.ToLowerInvariant() + "/ci/projectwizard/repositories", (string)created["success"]);
+            return name.ToLowerInvariant();
+        }
+
+        public void CreateConfiguration(HttpClient client, string slug, string name)
+        {
+            Assert.Contains("id=\"configuration-details\"", Page(client, "/" + slug + "/ci/configwizard/start"));
+            var created = JObject.Parse(Ajax(client, "/" + slug + "/ci/configwizard/start", "id", Guid.Empty.ToString(), "Name", name, "Description", "",
+                "Enabled", "true", "Enabled", "false"));
+            Assert.Equal("/" + slug + "/ci/configwizard/repositories/" + name, (string)created["RedirectURL"]);
+        }
+
+        /// <summary>
+        /// Saves one stage, Build, as the stage editor of the Stages page does.
+        /// </summary>
+        public void SaveStage(HttpClient client, string slug, string configuration)
+        {
+            var stages = Page(client, "/" + slug + "/ci/configwizard/stages/" + configuration);
+            var load = Regex.Match(stages, "data-load=\"(/" + slug + "/administration/ci/workflow/load/[^\"]+)\"").Groups[1].Value;
+            var workflow = JObject.Parse(Ajax(client, load));
+            Assert.Empty(workflow["stages"]);
+            var saved = JObject.Parse(Ajax(client, load.Replace("/load/", "/save/"), "loadDateTimeTicks", (string)workflow["timestamp"],
+                "stagesJson", "[{\"Name\":\"Build\",\"Order\":0,\"Enabled\":true,\"Actions\":\"[]\"}]"));
+            Assert.True((bool)saved["success"]);
+        }
+
+        /// <summary>
+        /// Queues a build from the configuration page's form and gives its page once it shows the build finished.
+        /// </summary>
+        public string QueueAndWait(HttpClient client, string slug, string configuration, string comment, out int id)
+        {
+            Assert.Contains("id=\"queue-build\"", Page(client, "/" + slug + "/ci/configurations/view/" + configuration));
+            var build = JObject.Parse(Ajax(client, "/" + slug + "/ci/configurations/queueconfiguration/" + configuration, "Priority", "Normal", "ChangesetAssociation", "Latest",
+                "ForceRepositoryCheck", "false", "DefaultAccumulateChanges", "true", "SkipQueueConditions", "false", "Comment", comment));
+            id = (int)build["Id"];
+            var page = "/" + slug + "/ci/builds/view/" + id;
+            var watch = Stopwatch.StartNew();
+            string html;
+            while (!(html = Page(client, page)).Contains("(Finished)") && watch.Elapsed < TimeSpan.FromMinutes(1))
+                Thread.Sleep(500);
+            return html;
         }
 
         /// <summary>

@@ -566,7 +566,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 		{
 			if (!BuildEventMatches(buildEvent, buildEventArgs, comparisonBuildEvent, comparisonStageDefinitionId)) return false;
 			if(!buildEvent.HasStatus || comparisonStatus == BuildEventStatusType.Any) return true;
-			if (eventStatus == Result.Success && comparisonStatus == BuildEventStatusType.Success) return true;
+			if (eventStatus == Result.Success && comparisonStatus == BuildEventStatusType.Successful) return true;
 			if ((eventStatus == Result.Error || eventStatus == Result.Failure) && comparisonStatus == BuildEventStatusType.Failure) return true;
 			return false;
 		}

@@ -375,6 +375,21 @@ namespace Continua.Server.Services
 			return ServiceHelpers.Require(_policies.All().SelectMany(p => p.Rules).FirstOrDefault(r => r.Id == id), "cleanup policy rule", id);
 		}
 
+		/// <summary>
+		/// Deletes the rule that overrides a rule of the project or global policy, so that rule applies again; gives it.
+		/// </summary>
+		public BuildCleanupPolicyRuleDTO RemoveRuleOverrideById(Guid id)
+		{
+			var rule = GetPolicyRuleById(id);
+			if (!rule.OverridesPolicyRuleId.HasValue)
+			{
+				throw ServiceHelpers.Invalid("The cleanup policy rule overrides no other rule.");
+			}
+			var overridden = GetPolicyRuleById(rule.OverridesPolicyRuleId.Value);
+			DeletePolicyRuleById(id);
+			return overridden;
+		}
+
 		public (Guid id, bool created) CreateOrUpdatePolicyRule(BuildCleanupPolicyRuleDTO rule)
 		{
 			var policy = _policies.Find(p => p.ProjectId == rule.ProjectId && p.ConfigurationId == rule.ConfigurationId);

@@ -1,5 +1,6 @@
 // Stand-in for the server core: the build log service, answering from the log each build records in memory (its
-// state changes, stages and what its build event handlers wrote). A log file is written from it when one is asked for.
+// state changes, stages and what its build event handlers wrote). A log file is written from it when one is asked for,
+// and streamed to the caller by the file streaming service.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -116,9 +117,35 @@ namespace Continua.Server.Services
 			return _data.Build(buildId).ToDTO();
 		}
 
-		private static string LogFilePath(Build build)
+		internal static string LogFilePath(Build build)
 		{
 			return Path.Combine(Path.GetDirectoryName(build.ArtifactsPath), "Logs", $"{build.Configuration.Project.Slug}-{build.Configuration.Slug}-{build.Version}.log");
+		}
+	}
+
+	/// <summary>
+	/// Streams a build's log file, as GenerateLogFile wrote it, to the caller.
+	/// </summary>
+	public partial class FileStreamingService : IFileStreamingService
+	{
+		private readonly BuildServerData _data;
+
+		public FileStreamingService(IDatabaseFactory databaseFactory)
+		{
+			_data = databaseFactory.Store.Builds;
+		}
+
+		/// <summary>
+		/// Only the build's own log file is given, and only once it has been written.
+		/// </summary>
+		public Stream GetLogFileStream(int buildId, string path)
+		{
+			var logFile = BuildLogService.LogFilePath(_data.Build(buildId));
+			if (!string.Equals(Path.GetFullPath(path ?? string.Empty), Path.GetFullPath(logFile), StringComparison.Ordinal) || !File.Exists(logFile))
+			{
+				throw ServiceHelpers.Missing("log file", path);
+			}
+			return new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		}
 	}
 }

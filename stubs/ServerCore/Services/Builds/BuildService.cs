@@ -1,5 +1,7 @@
 // Stand-in for the server core: the build service, which queues builds of the configurations (run by BuildLifecycle,
-// with no agent), stops and deletes them, and answers from the builds kept in memory.
+// with no agent), lets them skip their queue conditions, stops, deletes and requeues them or their stages, and answers
+// from the builds kept in memory. The configurations here have no triggers or stage gates: no build waits in a quiet
+// period or for promotion.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,11 +20,13 @@ namespace Continua.Server.Services
 	{
 		private readonly BuildServerData _data;
 		private readonly BuildLifecycle _lifecycle;
+		private readonly RepositoryService _repositories;
 
 		public BuildService(IDatabaseFactory databaseFactory, MembershipService membership, ILogger log)
 		{
 			_data = databaseFactory.Store.Builds;
 			_lifecycle = new BuildLifecycle(databaseFactory.Store, membership, log);
+			_repositories = new RepositoryService(databaseFactory, membership);
 		}
 
 		public BuildDTO GetBuildById(int id)
@@ -132,12 +136,20 @@ namespace Continua.Server.Services
 			{
 				values[variable.Key] = variable.Value;
 			}
-			return Queue(build.Configuration, priority, comment ?? build.StartComment, values, clientIpAddress);
+			return Queue(build.Configuration, priority, comment ?? build.StartComment, values, clientIpAddress, skipQueueConditions);
 		}
 
+		/// <summary>
+		/// Queues a build of the configuration on the newest changesets of its repositories, checked first when asked.
+		/// </summary>
 		public BuildDTO Start(Guid configurationId, BuildPriority priority, BuildChangesetAssociationOptions changesetAssociation, bool forceRepositoryCheck, bool accumulateChanges, bool skipQueueConditions, string comment, Dictionary<string, string> variables, Dictionary<Guid, ChangesetIdentifier> changesets, string clientIpAddress)
 		{
-			return Queue(_data.Configuration(configurationId), priority, comment, variables, clientIpAddress);
+			var configuration = _data.Configuration(configurationId);
+			if (forceRepositoryCheck)
+			{
+				configuration.Repositories.ToList().Where(r => _data.GetRepository(r.Id) != null).ToList().ForEach(r => _repositories.PollRepository(r.Id));
+			}
+			return Queue(configuration, priority, comment, variables, clientIpAddress, skipQueueConditions);
 		}
 
 		/// <summary>
@@ -168,8 +180,8 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// What the queue dialog offers for the configuration: its variables, and the branches and tags of each of its
-		/// repositories from their recorded changesets. This server keeps no queue conditions.
+		/// What the queue dialog offers for the configuration: its variables, whether it has queue conditions, and the
+		/// branches and tags of each of its repositories from their recorded changesets, with the tabs to pick a revision by.
 		/// </summary>
 		public QueueConfigurationDetailsDTO GetQueueConfigurationDetailsByName(Guid projectId, string configurationName, Guid? repositoryId, string revision)
 		{
@@ -183,6 +195,7 @@ namespace Continua.Server.Services
 			{
 				Configuration = configuration.ToDTO(true, false),
 				ExpandedVariables = configuration.Variables.ToList().Select(v => v.ToDTO()).ToList(),
+				HasQueueConditions = HasQueueConditions(configuration),
 				RepositoryBranchesAndTags = repositories.Select(r =>
 				{
 					lock (r.Changesets)
@@ -195,8 +208,95 @@ namespace Continua.Server.Services
 							Tags = r.Changesets.SelectMany(c => c.Tags).Distinct().ToList()
 						};
 					}
-				}).ToList()
+				}).ToList(),
+				TabSequence = TabSequence(repositories)
 			};
+		}
+
+		public string GetQueueOptionsTabSequence(Guid configurationId)
+		{
+			var configuration = _data.Configuration(configurationId);
+			lock (configuration.Repositories)
+			{
+				return TabSequence(configuration.Repositories.ToList());
+			}
+		}
+
+		/// <summary>
+		/// Runs a stage of a finished build again, and the stages after it, with the configuration as the build had it or
+		/// as it is now, as the version given says.
+		/// </summary>
+		public (bool success, string status) RequeueStage(Guid stageId, int configurationVersion)
+		{
+			var found = BuildLifecycle.FindStage(_data, stageId);
+			Build build = found.Item1;
+			var stage = found.Item2;
+			lock (build)
+			{
+				if (!build.State.IsFinished())
+				{
+					return (false, $"Build {build.Version} has not finished.");
+				}
+				if (build.IsStopRequested)
+				{
+					return (false, $"Build {build.Version} was stopped: queue it again instead.");
+				}
+				var latest = build.Configuration.CurrentVersion();
+				List<StageDefinition> definitions;
+				if (configurationVersion == build.ConfigurationVersion)
+				{
+					definitions = build.StageDefinitions;
+				}
+				else if (configurationVersion == latest)
+				{
+					definitions = BuildLifecycle.StagesOf(build.Configuration);
+				}
+				else
+				{
+					return (false, $"Version {configurationVersion} of the configuration is neither the build's ({build.ConfigurationVersion}) nor the latest ({latest}).");
+				}
+				if (!definitions.Any(d => d.Enabled && d.EditId == stage.DefinitionId))
+				{
+					return (false, $"Stage '{stage.Name}' is not an enabled stage of version {configurationVersion} of the configuration.");
+				}
+				_lifecycle.RequeueStage(build, stage, definitions, configurationVersion);
+				return (true, $"Stage '{stage.Name}' of build {build.Version} was requeued.");
+			}
+		}
+
+		/// <summary>
+		/// No stage definition here has a gate, so no stage ever waits for promotion.
+		/// </summary>
+		public BuildDTO PromoteStage(Guid stageId, Dictionary<string, string> variables)
+		{
+			var found = BuildLifecycle.FindStage(_data, stageId);
+			throw ServiceHelpers.Invalid($"Stage '{found.Item2.Name}' of build {found.Item1.Version} is {found.Item2.State}, not waiting for promotion.");
+		}
+
+		/// <summary>
+		/// No trigger here starts a build with a quiet period.
+		/// </summary>
+		public void EndQuietPeriod(int buildId)
+		{
+			var build = _data.Build(buildId);
+			throw ServiceHelpers.Invalid($"Build {build.Version} is {build.State}, not in a quiet period.");
+		}
+
+		/// <summary>
+		/// Lets a build waiting for its queue conditions go on, unless one it does not meet must pass.
+		/// </summary>
+		public void SkipQueueConditions(int buildId)
+		{
+			var build = _data.Build(buildId);
+			if (build.State != BuildState.WaitingForConditions)
+			{
+				throw ServiceHelpers.Invalid($"Build {build.Version} is {build.State}, not waiting for its queue conditions.");
+			}
+			if (BuildLifecycle.UnmetQueueConditions(build).Any(c => c.Behaviour == ConfigurationConditionBehaviour.MustPass))
+			{
+				throw ServiceHelpers.Invalid($"Build {build.Version} waits for a queue condition that must pass and cannot be skipped.");
+			}
+			build.SkipConditions = true;
 		}
 
 		public string[] TagBuild(int buildId, string[] tags, bool replace)
@@ -232,7 +332,7 @@ namespace Continua.Server.Services
 			build.PinComment = null;
 		}
 
-		private BuildDTO Queue(Configuration configuration, BuildPriority priority, string comment, IDictionary<string, string> variables, string clientIpAddress)
+		private BuildDTO Queue(Configuration configuration, BuildPriority priority, string comment, IDictionary<string, string> variables, string clientIpAddress, bool skipQueueConditions)
 		{
 			if (!configuration.Enabled)
 			{
@@ -243,7 +343,44 @@ namespace Continua.Server.Services
 			{
 				throw ServiceHelpers.Invalid($"The configuration '{configuration.Name}' uses repositories that no longer exist: {string.Join(", ", missing)}.");
 			}
-			return _lifecycle.Queue(configuration, priority, comment, variables, ServiceHelpers.CallerName, clientIpAddress).ToDTO();
+			return _lifecycle.Queue(configuration, priority, comment, variables, ServiceHelpers.CallerName, clientIpAddress, skipQueueConditions).ToDTO();
+		}
+
+		private static bool HasQueueConditions(Configuration configuration)
+		{
+			lock (configuration.Conditions)
+			{
+				return configuration.Conditions.Any(c => c.Enabled && c.AppliedTo == ConfigurationConditionAppliedTo.Queue);
+			}
+		}
+
+		/// <summary>
+		/// The tabs the queue dialog picks a revision of the repositories by, the first selected: by branch and by tag
+		/// where their recorded changesets have any, and by revision where they have changesets at all.
+		/// </summary>
+		private static string TabSequence(List<Repository> repositories)
+		{
+			var changesets = repositories.SelectMany(r =>
+			{
+				lock (r.Changesets)
+				{
+					return r.Changesets.ToList();
+				}
+			}).ToList();
+			var tabs = new List<ChangesetIdentifierType>();
+			if (changesets.Any(c => !string.IsNullOrEmpty(c.Branch.Path)))
+			{
+				tabs.Add(ChangesetIdentifierType.Branch);
+			}
+			if (changesets.Any(c => c.Tags.Any()))
+			{
+				tabs.Add(ChangesetIdentifierType.Tag);
+			}
+			if (changesets.Any())
+			{
+				tabs.Add(ChangesetIdentifierType.Revision);
+			}
+			return string.Join(",", tabs);
 		}
 
 		private static CommentDTO Comment(Build build, string commentHash)

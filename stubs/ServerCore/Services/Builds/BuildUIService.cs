@@ -2,6 +2,7 @@
 // module's projects, configurations and builds kept in memory. This server records no unit tests for its builds.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
@@ -9,16 +10,19 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared;
 using Continua.Shared.Data;
+using Continua.Shared.PropertyCollectors.DTO;
 
 namespace Continua.Server.Services
 {
 	public partial class BuildUIService : IBuildUIService
 	{
 		private readonly BuildServerData _data;
+		private readonly Table<PropertyDTO> _properties;
 
 		public BuildUIService(IDatabaseFactory databaseFactory)
 		{
 			_data = databaseFactory.Store.Builds;
+			_properties = databaseFactory.Store.Table<PropertyDTO>();
 		}
 
 		public BuildDTO GetBuildSummaryById(int id, BuildSummaryFetchOptions fetchOptions, Paging changesetPaging = null)
@@ -53,7 +57,7 @@ namespace Continua.Server.Services
 			var builds = BuildsOf(found);
 			var summary = new GlobalSummaryDTO
 			{
-				Configuration = new ConfigurationSummaryDTO { Id = found.Id, Name = found.Name, Project = project.ToEntity() }
+				Configuration = new ConfigurationSummaryDTO { Id = found.Id, Name = found.Name, Project = project.ToEntity(), Permissions = BuildsData.AllPermissions }
 			};
 			if ((fetchType & SummaryFetchType.History) != 0)
 			{
@@ -62,6 +66,48 @@ namespace Continua.Server.Services
 				summary.HistoryBuilds = new PageableEnumeration<BuildDTO>(page.Select(b => b.ToDTO()).ToList(), builds.Count, paging);
 			}
 			return summary;
+		}
+
+		/// <summary>
+		/// Where the build's report of that name is: the file name its configuration's report definition gives, expanded
+		/// for the build, in the build's workspace unless it is a full path.
+		/// </summary>
+		public string GetExpandedReportFilePath(int buildId, string reportName)
+		{
+			var build = _data.Build(buildId);
+			BuildReportDefinitionDTO report;
+			lock (build.Configuration.Reports)
+			{
+				report = build.Configuration.Reports.FirstOrDefault(r => r.Enabled && string.Equals(r.Name, reportName, StringComparison.OrdinalIgnoreCase));
+			}
+			ServiceHelpers.Require(report, "report", reportName);
+			return Path.Combine(build.WorkspacePath, build.Expand(report.Filename).Replace('\\', Path.DirectorySeparatorChar));
+		}
+
+		/// <summary>
+		/// What requeueing the stage would use: the version of the configuration the build ran with and the latest.
+		/// This server's cleanup deletes whole builds, never some of a build's files.
+		/// </summary>
+		public StageRequeueDetailsDTO GetStageRequeueDetails(Guid stageId)
+		{
+			var found = BuildLifecycle.FindStage(_data, stageId);
+			return new StageRequeueDetailsDTO
+			{
+				StageName = found.Item2.Name,
+				BuildNumber = found.Item1.BuildNumber,
+				BuildVersion = found.Item1.Version,
+				ConfigurationVersion = found.Item1.ConfigurationVersion,
+				LatestConfigurationVersion = found.Item1.Configuration.CurrentVersion()
+			};
+		}
+
+		/// <summary>
+		/// The page size the server property of that key (namespace and name) sets, when it is a positive number; else the default.
+		/// </summary>
+		public int GetPageSizeFromServerProperty(string propertyName)
+		{
+			var property = _properties.Find(p => string.Equals(p.Key, propertyName, StringComparison.OrdinalIgnoreCase));
+			return int.TryParse(property?.Value, out var pageSize) && pageSize > 0 ? pageSize : Paging.DefaultPageSize;
 		}
 
 		public PageableEnumeration<UnitTestDTO> GetUnitTestsForBuild(int buildId, UnitTestSearchCriteria criteria, Paging paging)

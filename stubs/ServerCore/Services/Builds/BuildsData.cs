@@ -69,8 +69,8 @@ namespace Continua.Server.Services
 
 		/// <summary>
 		/// Copies the configuration into the project under the new name: its stages (keeping their ids, which the handlers
-		/// select them by), variables, triggers and event handlers; the copy uses the same repositories and starts its
-		/// build numbers where the source is.
+		/// select them by), variables, triggers, event handlers, conditions and reports; the copy uses the same
+		/// repositories, mapped to one another as they are, and starts its build numbers where the source is.
 		/// </summary>
 		public static Configuration CloneInto(this Configuration source, Project project, string name)
 		{
@@ -96,6 +96,28 @@ namespace Continua.Server.Services
 				OverriddenVariables = new Dictionary<string, string>(t.OverriddenVariables)
 			}));
 			clone.EventHandlers.AddRange(source.EventHandlers.Select(h => new ConfiguredEventHandler(h.PlugIn, h.Name) { Description = h.Description, Enabled = h.Enabled, Settings = h.Settings }));
+			clone.Conditions.AddRange(source.Conditions.Select(c => new ConfigurationConditionDTO
+			{
+				Id = Guid.NewGuid(),
+				Enabled = c.Enabled,
+				Type = c.Type,
+				Behaviour = c.Behaviour,
+				AppliedTo = c.AppliedTo,
+				ExpressionLogic = c.ExpressionLogic,
+				Expressions = c.Expressions.ToList(),
+				SharedResourceLocks = c.SharedResourceLocks.ToList()
+			}));
+			clone.Reports.AddRange(source.Reports.Select(r => new BuildReportDefinitionDTO
+			{
+				Id = Guid.NewGuid(),
+				Name = r.Name,
+				Description = r.Description,
+				Enabled = r.Enabled,
+				Filename = r.Filename,
+				IncludeFiles = r.IncludeFiles,
+				RunOrder = r.RunOrder
+			}));
+			clone.BranchMappings.AddRange(source.BranchMappings);
 			lock (project.Configurations)
 			{
 				project.Configurations.Add(clone);
@@ -111,7 +133,7 @@ namespace Continua.Server.Services
 		/// <summary>
 		/// This server keeps no project permissions: every caller may do everything, as its permission checks answer.
 		/// </summary>
-		private static readonly PermissionDTO[] AllPermissions = { new PermissionDTO("Administrator", "Administration", true) };
+		internal static readonly PermissionDTO[] AllPermissions = { new PermissionDTO("Administrator", "Administration", true) };
 
 		public static SecurableEntityDTO ToEntity(this Project project)
 		{
@@ -141,7 +163,9 @@ namespace Continua.Server.Services
 				ProjectVersionFormat = configuration.Project.VersionFormat,
 				Variables = configuration.Variables.Select(ToDTO).ToList(),
 				Repositories = configuration.Repositories.Select(r => new EntityDTO(r.Id, r.Name, EntityTypes.Repository)).ToList(),
-				Triggers = configuration.Triggers.ToList()
+				Triggers = configuration.Triggers.ToList(),
+				Conditions = configuration.Conditions.ToList(),
+				Reports = configuration.Reports.ToList()
 			};
 			if (includeStages)
 			{
@@ -149,13 +173,14 @@ namespace Continua.Server.Services
 			}
 			if (includeBuildEventHandlers)
 			{
-				dto.BuildEventHandlers = configuration.EventHandlers.Select((h, i) => h.ToDTO(i)).ToList();
+				dto.BuildEventHandlers = configuration.EventHandlers.ToList().Select(h => h.ToDTO(configuration)).ToList();
 			}
 			return dto;
 		}
 
-		public static BuildEventHandlerDTO ToDTO(this ConfiguredEventHandler handler, int runOrder)
+		public static BuildEventHandlerDTO ToDTO(this ConfiguredEventHandler handler, Configuration configuration)
 		{
+			var context = new BuildEventHandlerDescriptionContext(configuration);
 			return new BuildEventHandlerDTO
 			{
 				Id = handler.Id,
@@ -163,7 +188,9 @@ namespace Continua.Server.Services
 				Name = handler.Name,
 				Description = handler.Description,
 				Enabled = handler.Enabled,
-				RunOrder = runOrder,
+				RunOrder = configuration.EventHandlers.IndexOf(handler),
+				BuildEventDescription = handler.PlugIn.GetBuildEventDescription(context),
+				BuildStatusDescription = handler.PlugIn.GetBuildStatusDescription(context),
 				PlugIn = handler.Settings
 			};
 		}
@@ -226,7 +253,7 @@ namespace Continua.Server.Services
 				StatusMessage = build.StatusLines.LastOrDefault(),
 				Pinned = build.Pinned,
 				PinComment = build.PinComment,
-				Configuration = new ConfigurationSummaryDTO { Id = build.Configuration.Id, Name = build.Configuration.Name, Project = build.Configuration.Project.ToEntity() }
+				Configuration = new ConfigurationSummaryDTO { Id = build.Configuration.Id, Name = build.Configuration.Name, Project = build.Configuration.Project.ToEntity(), Permissions = AllPermissions }
 			};
 			lock (build.Stages)
 			{

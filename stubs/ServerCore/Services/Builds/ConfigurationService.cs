@@ -1,14 +1,17 @@
 // Stand-in for the server core: the configuration service, answering from the builds module's configurations kept in
-// memory with their stages, repositories, variables, triggers and build event handlers (the handlers are 028's
-// plug-ins, set up through the event handler host of stubs/ServerCore.EventHandlers).
+// memory with their stages, repositories and branch mappings, variables, triggers, build event handlers (the handlers
+// are 028's plug-ins, set up through the event handler host of stubs/ServerCore.EventHandlers), conditions and reports.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Continua.API.PlugIns;
+using Continua.Common.Expressions.DataTransferObjects;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Enums;
 using Continua.Plugins.DTO;
 using Continua.Server.Notifications;
 using Continua.ServerCore.EventHandlers;
@@ -164,6 +167,7 @@ namespace Continua.Server.Services
 			{
 				configuration.Repositories.Clear();
 				configuration.Repositories.AddRange(assigned);
+				ForgetBranchMappings(configuration);
 			}
 			return configuration.ToDTO(false, false);
 		}
@@ -179,6 +183,7 @@ namespace Continua.Server.Services
 				{
 					configuration.Repositories.Add(repository);
 				}
+				ForgetBranchMappings(configuration);
 			}
 		}
 
@@ -189,7 +194,7 @@ namespace Continua.Server.Services
 
 		public IEnumerable<SecurableEntityDTO> GetSecurableConfigurationEntitiesForProject(Guid projectId, bool includeDisabled)
 		{
-			return GetConfigurationsForProject(projectId, includeDisabled).Select(c => new SecurableEntityDTO(c.Id, c.Name, c.Name)).ToList();
+			return GetConfigurationsForProject(projectId, includeDisabled).Select(c => new SecurableEntityDTO(c.Id, c.Name, c.Name, c.Permissions)).ToList();
 		}
 
 		/// <summary>
@@ -301,7 +306,7 @@ namespace Continua.Server.Services
 		{
 			var configuration = _data.Configuration(configurationId);
 			var handler = EventHandler(configuration, cloneId);
-			return handler.ToDTO(configuration.EventHandlers.IndexOf(handler));
+			return handler.ToDTO(configuration);
 		}
 
 		/// <summary>
@@ -343,14 +348,14 @@ namespace Continua.Server.Services
 			saved.Description = handler.Description;
 			saved.Enabled = handler.Enabled;
 			saved.Settings = handler.PlugIn;
-			return saved.ToDTO(configuration.EventHandlers.IndexOf(saved));
+			return saved.ToDTO(configuration);
 		}
 
 		public BuildEventHandlerDTO DeleteBuildEventHandler(Guid id, Guid configurationId)
 		{
 			var configuration = _data.Configuration(configurationId);
 			var handler = EventHandler(configuration, id);
-			var deleted = handler.ToDTO(configuration.EventHandlers.IndexOf(handler));
+			var deleted = handler.ToDTO(configuration);
 			lock (configuration.EventHandlers)
 			{
 				configuration.EventHandlers.Remove(handler);
@@ -366,6 +371,133 @@ namespace Continua.Server.Services
 				return _data.Builds.Where(b => b.Configuration == configuration).SelectMany(b => b.Tags.ToList())
 					.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(t => t, StringComparer.OrdinalIgnoreCase).Select(t => new BuildTagDTO { Name = t }).ToList();
 			}
+		}
+
+		/// <summary>
+		/// Adds the condition to the configuration, or changes the one with its id. A condition compares expressions or
+		/// locks shared resources; each lock names a shared resource of this server.
+		/// </summary>
+		public ConfigurationConditionDTO SaveConfigurationCondition(Guid projectId, Guid configurationId, ConfigurationConditionDTO condition)
+		{
+			var configuration = ConfigurationOf(projectId, configurationId);
+			condition.Expressions = condition.Expressions ?? new List<ExpressionDTO>();
+			condition.SharedResourceLocks = condition.SharedResourceLocks ?? new List<SharedResourceLockDTO>();
+			if (condition.Expressions.Count == 0 && condition.SharedResourceLocks.Count == 0)
+			{
+				throw ServiceHelpers.Invalid("A condition needs an expression or a shared resource lock.");
+			}
+			if (condition.Expressions.Any(e => string.IsNullOrWhiteSpace(e.Left)))
+			{
+				throw ServiceHelpers.Invalid("Each expression of a condition needs a left side.");
+			}
+			foreach (var resourceLock in condition.SharedResourceLocks)
+			{
+				resourceLock.Name = ServiceHelpers.Require(_sharedResources.Get(resourceLock.SharedResourceId), "shared resource", resourceLock.SharedResourceId).Name;
+				if (resourceLock.Quota < 1)
+				{
+					throw ServiceHelpers.Invalid($"The lock on the shared resource '{resourceLock.Name}' needs a quota of at least 1.");
+				}
+			}
+			lock (configuration.Conditions)
+			{
+				var index = configuration.Conditions.FindIndex(c => c.Id == condition.Id);
+				if (condition.Id == Guid.Empty)
+				{
+					condition.Id = Guid.NewGuid();
+					configuration.Conditions.Add(condition);
+				}
+				else if (index < 0)
+				{
+					throw ServiceHelpers.Missing("condition", condition.Id);
+				}
+				else
+				{
+					configuration.Conditions[index] = condition;
+				}
+			}
+			return condition;
+		}
+
+		public ConfigurationConditionDTO DeleteConfigurationCondition(Guid projectId, Guid configurationId, Guid id)
+		{
+			var configuration = ConfigurationOf(projectId, configurationId);
+			lock (configuration.Conditions)
+			{
+				var condition = ServiceHelpers.Require(configuration.Conditions.FirstOrDefault(c => c.Id == id), "condition", id);
+				configuration.Conditions.Remove(condition);
+				return condition;
+			}
+		}
+
+		/// <summary>
+		/// Adds the report to the end of the configuration's reports, or changes the one with its id; the run order is
+		/// the report's place among them.
+		/// </summary>
+		public BuildReportDefinitionDTO SaveReportDefinition(BuildReportDefinitionDTO report, ConfigurationDTO configuration)
+		{
+			var saved = _data.Configuration(configuration.Id);
+			ServiceHelpers.RequireText(report.Name, "The report name");
+			ServiceHelpers.RequireText(report.Filename, "The report file");
+			report.Name = report.Name.Trim();
+			lock (saved.Reports)
+			{
+				if (saved.Reports.Any(r => r.Id != report.Id && string.Equals(r.Name, report.Name, StringComparison.OrdinalIgnoreCase)))
+				{
+					throw ServiceHelpers.Invalid($"The configuration already has a report named '{report.Name}'.");
+				}
+				var index = saved.Reports.FindIndex(r => r.Id == report.Id);
+				if (report.Id == Guid.Empty)
+				{
+					report.Id = Guid.NewGuid();
+					index = saved.Reports.Count;
+					saved.Reports.Add(report);
+				}
+				else if (index < 0)
+				{
+					throw ServiceHelpers.Missing("report", report.Id);
+				}
+				else
+				{
+					saved.Reports[index] = report;
+				}
+				report.RunOrder = index;
+			}
+			return report;
+		}
+
+		/// <summary>
+		/// Deletes the report of whichever configuration has it; false when none has.
+		/// </summary>
+		public bool DeleteReportDefinition(Guid id)
+		{
+			foreach (var configuration in Configurations())
+			{
+				lock (configuration.Reports)
+				{
+					if (configuration.Reports.RemoveAll(r => r.Id == id) > 0)
+					{
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// The tag manager of this server creates, moves and deletes tags on any tag-aware repository, so a configuration
+		/// with one may do each; one without may do none.
+		/// </summary>
+		public List<TaggingActionType> GetSupportedTaggingActionTypes(Guid configurationId)
+		{
+			return HasTagAwareRepository(configurationId) ? Enum.GetValues(typeof(TaggingActionType)).Cast<TaggingActionType>().ToList() : new List<TaggingActionType>();
+		}
+
+		/// <summary>
+		/// The tag manager tags a changeset that has tags already when asked to, on any tag-aware repository.
+		/// </summary>
+		public bool CanTagExistingTagChanges(Guid configurationId)
+		{
+			return HasTagAwareRepository(configurationId);
 		}
 
 		#endregion
@@ -416,6 +548,111 @@ namespace Continua.Server.Services
 			return _variables.GetProjectVariables(_data.Project(projectId.Value).Id).Select(v => new VariableDescriptionDTO { Id = v.Id, Name = v.Name }).ToList();
 		}
 
+		/// <summary>
+		/// A suggestion carries nothing a caller could show, so none is offered; the entities named must exist.
+		/// </summary>
+		public IEnumerable<Suggestion> GetQuerySuggestions(Guid? projectId, Guid? configurationId, QuerySuggestionFor suggestionsFor, string current)
+		{
+			if (projectId.HasValue && projectId != Guid.Empty)
+			{
+				_data.Project(projectId.Value);
+			}
+			if (configurationId.HasValue)
+			{
+				_data.Configuration(configurationId.Value);
+			}
+			return new List<Suggestion>();
+		}
+
+		/// <summary>
+		/// The branches of the repository that are mapped, and for each other repository of the configuration its
+		/// default branch (that of its first changeset) and its branches.
+		/// </summary>
+		public ConfigurationRepositoryBranchMappingsDTO GetRepositoryBranchDefaultsAndMappings(Guid configurationId, Guid repositoryId)
+		{
+			var configuration = _data.Configuration(configurationId);
+			var repository = RepositoryOf(configuration, repositoryId);
+			return new ConfigurationRepositoryBranchMappingsDTO
+			{
+				ConfigurationId = configuration.Id,
+				RepositoryId = repository.Id,
+				BranchAwareRepositoryDetails = configuration.Repositories.ToList().Where(r => r != repository).Select(r =>
+				{
+					var branches = BranchesOf(r);
+					return new BranchAwareRepositoryDetailsDTO { RepositoryId = r.Id, RepositoryName = r.Name, DefaultBranch = branches.FirstOrDefault(), Branches = branches };
+				}).ToList(),
+				Mappings = MappingsOf(configuration, repository.Id).Select(m => m.Branch).Distinct()
+					.Select(b => new RepositoryBranchDTO { Path = b, DisplayName = b, LastCommitDate = LastCommitDate(repository, b) }).ToList()
+			};
+		}
+
+		/// <summary>
+		/// Maps each of the repository's branches in Mappings to the branch in DefaultBranch of each other repository in
+		/// BranchAwareRepositoryDetails, in place of the branches they were mapped to; one with no branch there keeps none.
+		/// </summary>
+		public ConfigurationRepositoryBranchMappingsDTO SaveRepositoryBranchMappings(ConfigurationRepositoryBranchMappingsDTO mappings)
+		{
+			var configuration = _data.Configuration(mappings.ConfigurationId);
+			var repository = RepositoryOf(configuration, mappings.RepositoryId);
+			var targets = (mappings.BranchAwareRepositoryDetails ?? new List<BranchAwareRepositoryDetailsDTO>())
+				.Where(d => d.RepositoryId != repository.Id && !string.IsNullOrWhiteSpace(d.DefaultBranch))
+				.Select(d => Tuple.Create(RepositoryOf(configuration, d.RepositoryId), d.DefaultBranch.Trim())).ToList();
+			var branches = (mappings.Mappings ?? new List<RepositoryBranchDTO>()).Select(b => b.Path?.Trim()).ToList();
+			if (branches.Any(string.IsNullOrEmpty))
+			{
+				throw ServiceHelpers.Invalid("A mapped branch needs its path.");
+			}
+			lock (configuration.BranchMappings)
+			{
+				foreach (var branch in branches)
+				{
+					configuration.BranchMappings.RemoveAll(m => m.RepositoryId == repository.Id && m.Branch == branch);
+					configuration.BranchMappings.AddRange(targets.Select(t => new BranchMapping(repository.Id, branch, t.Item1.Id, t.Item2)));
+				}
+			}
+			return GetRepositoryBranchDefaultsAndMappings(configuration.Id, repository.Id);
+		}
+
+		/// <summary>
+		/// The branches of the other repositories that the branch is mapped to, in the order of the configuration's
+		/// repositories, each shown with its repository's name.
+		/// </summary>
+		public List<RepositoryBranchDTO> GetRepositoryBranchMappingsForBranch(Guid configurationId, Guid repositoryId, string branch)
+		{
+			var configuration = _data.Configuration(configurationId);
+			var repository = RepositoryOf(configuration, repositoryId);
+			var mappings = MappingsOf(configuration, repository.Id).Where(m => m.Branch == branch).ToList();
+			return configuration.Repositories.ToList().SelectMany(r => mappings.Where(m => m.MappedRepositoryId == r.Id)
+				.Select(m => new RepositoryBranchDTO { Path = m.MappedBranch, DisplayName = r.Name + ": " + m.MappedBranch, LastCommitDate = LastCommitDate(r, m.MappedBranch) })).ToList();
+		}
+
+		/// <summary>
+		/// Those of the repository's branches that are mapped.
+		/// </summary>
+		public List<string> GetMappedRepositoryBranches(Guid configurationId, Guid repositoryId, List<string> branches)
+		{
+			var configuration = _data.Configuration(configurationId);
+			var mapped = new HashSet<string>(MappingsOf(configuration, RepositoryOf(configuration, repositoryId).Id).Select(m => m.Branch));
+			return (branches ?? new List<string>()).Where(mapped.Contains).ToList();
+		}
+
+		/// <summary>
+		/// The builds made of the changeset, newest first.
+		/// </summary>
+		public IEnumerable<BuildDTO> GetAllBuildsForChangeset(Guid changesetId, Paging paging)
+		{
+			return BuildsOfChangeset(changesetId, b => true, paging);
+		}
+
+		/// <summary>
+		/// The configuration's builds made of the changeset, newest first; those not finished only when asked for.
+		/// </summary>
+		public IEnumerable<BuildDTO> GetConfigurationBuildsForChangeset(Guid configurationId, Guid changesetId, Paging paging, bool includeRunning)
+		{
+			var configuration = _data.Configuration(configurationId);
+			return BuildsOfChangeset(changesetId, b => b.Configuration == configuration && (includeRunning || b.State.IsFinished()), paging);
+		}
+
 		#endregion
 
 		#region Workflow
@@ -448,6 +685,69 @@ namespace Continua.Server.Services
 			return configuration.Name;
 		}
 
+		/// <summary>
+		/// No build action plug-in is loaded by this server (its stages run no actions): it describes none.
+		/// </summary>
+		public PlugInDescription GetActionByName(Guid configurationId, string name)
+		{
+			_data.Configuration(configurationId);
+			throw ServiceHelpers.Missing("action", name);
+		}
+
+		public IList<PlugInDescriptionSlim> GetActionDescriptionsSlim(Guid configurationId)
+		{
+			_data.Configuration(configurationId);
+			return new List<PlugInDescriptionSlim>();
+		}
+
+		/// <summary>
+		/// An action needs a name, and its plug-in, which validates its settings: this server has none.
+		/// </summary>
+		public void ValidateAction(PlugInDTO action, Guid configurationId)
+		{
+			ServiceHelpers.RequireText(action?.Name, "The action name");
+			GetActionByName(configurationId, action.Name);
+		}
+
+		/// <summary>
+		/// Checks each line of the rules on its own. A workspace rule copies files one way between the build's
+		/// workspace, on its left, and the path on its right: "Source &lt; $Source.widgets$/src/**" brings files in,
+		/// "Output/**/*.zip &gt; Installers" sends them back to the server.
+		/// </summary>
+		public IEnumerable<WorkspaceRuleDTO> ValidateWorkspaceRules(Guid configurationId, string rules)
+		{
+			var configuration = _data.Configuration(configurationId);
+			return Lines(rules).Select(r => ToWorkspaceRule(r, CheckWorkspaceRule(configuration, r, false))).ToList();
+		}
+
+		/// <summary>
+		/// A repository rule is a workspace rule that brings in files of one of the configuration's repositories.
+		/// </summary>
+		public IEnumerable<WorkspaceRuleDTO> ValidateWorkspaceRepositoryRules(Guid configurationId, string rules)
+		{
+			var configuration = _data.Configuration(configurationId);
+			return Lines(rules).Select(r => ToWorkspaceRule(r, CheckWorkspaceRule(configuration, r, true))).ToList();
+		}
+
+		/// <summary>
+		/// An artifact rule is a pattern of workspace files, with the viewer they are shown in after a '|' when it is not
+		/// the raw one: "Reports/**/*.xml|nunit".
+		/// </summary>
+		public IEnumerable<ArtifactRuleDTO> ValidateArtifactRules(Guid configurationId, string rules)
+		{
+			var configuration = _data.Configuration(configurationId);
+			return Lines(rules).Select(r =>
+			{
+				var parts = r.Split('|');
+				var message = parts.Length > 2 ? "An artifact rule has a pattern and at most one viewer, after a '|'." : CheckPath(configuration, parts[0], true);
+				if (message == null && parts.Length == 2 && !ArtifactRuleMessage.ViewerTypes.Values.Contains(parts[1].Trim().ToLowerInvariant()))
+				{
+					message = $"'{parts[1].Trim()}' is not a viewer: it is one of {string.Join(", ", ArtifactRuleMessage.ViewerTypes.Values)}.";
+				}
+				return new ArtifactRuleDTO { Rule = r, IsValid = message == null, Message = message };
+			}).ToList();
+		}
+
 		#endregion
 
 		private List<Configuration> Configurations()
@@ -470,6 +770,178 @@ namespace Continua.Server.Services
 				configuration.BuildCount = _data.Builds.Count(b => b.Configuration.Id == configuration.Id);
 			}
 			return configuration;
+		}
+
+		private Configuration ConfigurationOf(Guid projectId, Guid configurationId)
+		{
+			var configuration = _data.Configuration(configurationId);
+			if (configuration.Project.Id != _data.Project(projectId).Id)
+			{
+				throw ServiceHelpers.Missing("configuration", configurationId);
+			}
+			return configuration;
+		}
+
+		private bool HasTagAwareRepository(Guid configurationId)
+		{
+			var configuration = _data.Configuration(configurationId);
+			lock (configuration.Repositories)
+			{
+				return configuration.Repositories.Any(r => r.TagAware);
+			}
+		}
+
+		private Repository RepositoryOf(Configuration configuration, Guid repositoryId)
+		{
+			var repository = _data.Repository(repositoryId);
+			lock (configuration.Repositories)
+			{
+				if (!configuration.Repositories.Contains(repository))
+				{
+					throw ServiceHelpers.Invalid($"The repository '{repository.Name}' is not one of the repositories of the configuration '{configuration.Name}'.");
+				}
+			}
+			return repository;
+		}
+
+		private static List<BranchMapping> MappingsOf(Configuration configuration, Guid repositoryId)
+		{
+			lock (configuration.BranchMappings)
+			{
+				return configuration.BranchMappings.Where(m => m.RepositoryId == repositoryId).ToList();
+			}
+		}
+
+		/// <summary>
+		/// The mappings of a repository the configuration no longer uses, or to one, go (the caller holds the lock on its repositories).
+		/// </summary>
+		private static void ForgetBranchMappings(Configuration configuration)
+		{
+			lock (configuration.BranchMappings)
+			{
+				configuration.BranchMappings.RemoveAll(m => !configuration.Repositories.Any(r => r.Id == m.RepositoryId) || !configuration.Repositories.Any(r => r.Id == m.MappedRepositoryId));
+			}
+		}
+
+		/// <summary>
+		/// The branches of the repository's changesets, in the order they first came.
+		/// </summary>
+		private static List<string> BranchesOf(Repository repository)
+		{
+			lock (repository.Changesets)
+			{
+				return repository.Changesets.Select(c => c.Branch.Path).Distinct().ToList();
+			}
+		}
+
+		private static DateTime? LastCommitDate(Repository repository, string branch)
+		{
+			lock (repository.Changesets)
+			{
+				return repository.Changesets.Where(c => c.Branch.Path == branch).Select(c => (DateTime?)c.Created).Max();
+			}
+		}
+
+		/// <summary>
+		/// The builds made of the changeset that are included, newest first, as the paging cuts them; a changeset of
+		/// no build must be one of a repository.
+		/// </summary>
+		private List<BuildDTO> BuildsOfChangeset(Guid changesetId, Func<Build, bool> include, Paging paging)
+		{
+			List<Build> builds;
+			List<Repository> repositories;
+			lock (_data)
+			{
+				builds = _data.Builds.Where(b => b.Changesets.Any(c => BuildsData.ChangesetId(c.RepositoryId, c.RepositoryChangeId) == changesetId)).ToList();
+				repositories = _data.Repositories.ToList();
+			}
+			if (builds.Count == 0 && !repositories.Any(r => ChangesetIdsOf(r).Contains(changesetId)))
+			{
+				throw ServiceHelpers.Missing("changeset", changesetId);
+			}
+			paging = paging ?? Paging.Default;
+			var included = builds.Where(include).OrderByDescending(b => b.Id);
+			return (paging.IsPaged ? included.Skip(paging.SkipCount).Take(paging.PageSize) : included).Select(b => b.ToDTO()).ToList();
+		}
+
+		private static List<Guid> ChangesetIdsOf(Repository repository)
+		{
+			lock (repository.Changesets)
+			{
+				return repository.Changesets.Select(c => BuildsData.ChangesetId(repository.Id, c.Id)).ToList();
+			}
+		}
+
+		private static IEnumerable<string> Lines(string rules)
+		{
+			return (rules ?? string.Empty).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0);
+		}
+
+		private static WorkspaceRuleDTO ToWorkspaceRule(string rule, string message)
+		{
+			return new WorkspaceRuleDTO { Rule = rule, IsValid = message == null, Message = message };
+		}
+
+		/// <summary>
+		/// Why the workspace rule is not valid, or null.
+		/// </summary>
+		private static string CheckWorkspaceRule(Configuration configuration, string rule, bool repositoryRule)
+		{
+			var at = rule.IndexOfAny(RuleOperators);
+			if (at < 0 || rule.IndexOfAny(RuleOperators, at + 1) >= 0)
+			{
+				return "A workspace rule copies files one way: it has one '<' or '>'.";
+			}
+			var workspacePath = rule.Substring(0, at).Trim();
+			var path = rule.Substring(at + 1).Trim();
+			if (workspacePath.Length == 0 || path.Length == 0)
+			{
+				return $"A workspace rule has a workspace path on the left of its '{rule[at]}' and a path on its right.";
+			}
+			if (repositoryRule && (rule[at] != '<' || !path.StartsWith("$Source.", StringComparison.OrdinalIgnoreCase)))
+			{
+				return "A repository rule brings in files of a repository: 'path < $Source.repository$/pattern'.";
+			}
+			return CheckPath(configuration, workspacePath, true) ?? CheckPath(configuration, path, false);
+		}
+
+		private static readonly char[] RuleOperators = { '<', '>' };
+
+		/// <summary>
+		/// Why the path of a rule is not valid, or null: its expressions are closed by a '$', a $Source.name$ one names
+		/// a repository of the configuration, and a path in the workspace stays in it.
+		/// </summary>
+		private static string CheckPath(Configuration configuration, string path, bool inWorkspace)
+		{
+			path = path.Trim();
+			if (path.Length == 0)
+			{
+				return "A rule needs a path.";
+			}
+			if (path.Any(c => c == '"' || char.IsControl(c)))
+			{
+				return $"The path '{path}' has a character no path may have.";
+			}
+			if (path.Count(c => c == '$') % 2 != 0)
+			{
+				return $"An expression in '{path}' is not closed by a '$'.";
+			}
+			foreach (Match expression in Regex.Matches(path, @"\$Source\.([^$]*)\$", RegexOptions.IgnoreCase))
+			{
+				var name = expression.Groups[1].Value;
+				lock (configuration.Repositories)
+				{
+					if (!configuration.Repositories.Any(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase)))
+					{
+						return $"'{name}' in '{path}' is not one of the configuration's repositories.";
+					}
+				}
+			}
+			if (inWorkspace && (Regex.IsMatch(path, @"^([A-Za-z]:|\\\\)") || path.Split('/', '\\').Contains("..")))
+			{
+				return $"The path '{path}' leaves the workspace.";
+			}
+			return null;
 		}
 
 		private static SecurableEntityWithProjectDTO ToSecurable(Configuration configuration)

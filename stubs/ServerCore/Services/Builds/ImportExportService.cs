@@ -142,6 +142,7 @@ namespace Continua.Server.Services
 			var existing = FindProject(document.Project.Name);
 			return new ImportProjectDetailsDTO
 			{
+				ImportSuccess = true,
 				ExistingProjectSlug = existing?.Slug,
 				NewProjectName = document.Project.Name,
 				ProjectImportSelection = existing == null ? ProjectImportOption.CreateNew : ProjectImportOption.Overwrite

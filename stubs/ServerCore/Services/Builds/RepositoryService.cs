@@ -1,21 +1,34 @@
 // Stand-in for the server core: the repository service, answering from the builds module's repositories kept in
-// memory. No repository plug-in is loaded by this server, so repositories are kept as their settings say and are
-// never polled: their changesets are the ones the server recorded.
+// memory. The server's repository plug-ins are not part of this code: a repository of the stand-in's own folder type
+// (FolderRepositoryPlugIn) is checked when it is polled; those of other types are kept as their settings say and
+// their changesets are the ones the server recorded.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Common;
+using Continua.Modules.Builds.API.Repositories;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Server.Notifications;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared;
 using Continua.Shared.Data;
+using Continua.Stepping.Common;
 
 namespace Continua.Server.Services
 {
 	public partial class RepositoryService : IRepositoryService
 	{
+		/// <summary>
+		/// The repository plug-ins this server has: its own folder type.
+		/// </summary>
+		internal static readonly Type[] PlugInTypes = { typeof(FolderRepositoryPlugIn) };
+
+		private static readonly PlugInManager<RepositoryPlugIn> PlugInManager = new PlugInManager<RepositoryPlugIn>();
+
 		private readonly BuildServerData _data;
 		private readonly Table<RepositoryUserMapDTO> _userMaps;
 		private readonly MembershipService _membership;
@@ -48,11 +61,18 @@ namespace Continua.Server.Services
 			return _data.Repository(id).ToDTO(_data);
 		}
 
+		/// <summary>
+		/// Adds the repository, kept for the configuration or project it names, if any, else for every project.
+		/// </summary>
 		public RepositoryDTO AddRepository(RepositoryDTO repository)
 		{
 			Validate(repository);
+			var project = repository.Project == null ? null : _data.Project(repository.Project.Id);
+			var configuration = repository.Configuration == null ? null : _data.Configuration(repository.Configuration.Id);
 			var added = _data.AddRepository(repository.Name.Trim(), repository.PlugIn.Name, UrlOf(repository));
 			Update(added, repository);
+			added.ConfigurationId = configuration?.Id;
+			added.ProjectId = configuration?.Project.Id ?? project?.Id;
 			return added.ToDTO(_data);
 		}
 
@@ -71,7 +91,8 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// A repository needs a name of letters, digits and dashes not used by another, and a type.
+		/// A repository needs a name of letters, digits and dashes not used by another, and a type; one of a type this
+		/// server has a plug-in for needs its required settings, with which the plug-in must find it.
 		/// </summary>
 		public bool Validate(RepositoryDTO repository)
 		{
@@ -86,6 +107,23 @@ namespace Continua.Server.Services
 				if (_data.Repositories.Any(r => r.Id != repository.Id && string.Equals(r.Name, repository.Name.Trim(), StringComparison.OrdinalIgnoreCase)))
 				{
 					throw ServiceHelpers.Invalid($"A repository named '{repository.Name}' already exists.");
+				}
+			}
+			var plugIn = PlugInOf(repository.PlugIn);
+			if (plugIn != null)
+			{
+				var missing = PlugInManager.GetPlugInDescriptionFromInstance(plugIn).Properties
+					.Where(p => p.IsRequired && string.IsNullOrWhiteSpace(PlugInManager.GetInstancePropertyValue(plugIn, p)?.ToString())).Select(p => p.Name).ToList();
+				if (missing.Any())
+				{
+					throw ServiceHelpers.Invalid($"The repository '{repository.Name}' needs {string.Join(", ", missing)}.");
+				}
+				using (var context = new RepositoryExecutionContext(new Repository(repository.Name, repository.PlugIn.Name, UrlOf(repository))))
+				{
+					if (!plugIn.Validate(context))
+					{
+						throw ServiceHelpers.Invalid($"The {plugIn.GetRepoTypeName()} repository '{plugIn.GetRepoUrl()}' cannot be found.");
+					}
 				}
 			}
 			return true;
@@ -105,9 +143,17 @@ namespace Continua.Server.Services
 			}
 		}
 
+		/// <summary>
+		/// Forgets what the repository's plug-in kept, so that its next check reads the repository anew, and its
+		/// changesets when asked to.
+		/// </summary>
 		public void ResetRepository(Guid id, bool deleteChangesets)
 		{
 			var repository = _data.Repository(id);
+			lock (repository.State)
+			{
+				repository.State.Clear();
+			}
 			if (deleteChangesets)
 			{
 				lock (repository.Changesets)
@@ -118,13 +164,46 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// Asks for the repository to be checked; with no repository plug-in loaded, the check finds nothing new.
+		/// Checks the repository now: its plug-in, where this server has one, gives the changesets made since the last
+		/// check, which are recorded with their users resolved. Gives the repository's name.
 		/// </summary>
 		public string PollRepository(Guid id)
 		{
 			var repository = _data.Repository(id);
 			repository.ForcedPolls++;
-			return $"Repository '{repository.Name}' has no new changesets.";
+			var plugIn = PlugInOf(repository.Settings);
+			if (plugIn == null || !repository.Enabled)
+			{
+				return repository.Name;
+			}
+			lock (repository.State)
+			{
+				List<IChangeset> changesets;
+				try
+				{
+					lock (repository.Changesets)
+					{
+						using (var context = new RepositoryExecutionContext(repository))
+						{
+							changesets = plugIn.GetNewChangesets(context, null).ToList();
+						}
+					}
+				}
+				catch (IOException e)
+				{
+					throw ServiceHelpers.Invalid($"The repository '{repository.Name}' could not be checked: {e.Message}");
+				}
+				repository.LastChecked = DateTime.UtcNow;
+				foreach (var changeset in changesets.Cast<Changeset>())
+				{
+					Resolve(repository, changeset);
+					lock (repository.Changesets)
+					{
+						repository.Changesets.Add(changeset);
+					}
+				}
+			}
+			return repository.Name;
 		}
 
 		/// <summary>
@@ -147,17 +226,35 @@ namespace Continua.Server.Services
 			return repository.ToDTO(_data);
 		}
 
-		/// <summary>
-		/// No repository plug-in is loaded by this server.
-		/// </summary>
 		public IEnumerable<PlugInDescription> GetPlugIns()
 		{
-			return new List<PlugInDescription>();
+			return PlugInTypes.Select(t => PlugInManager.GetPlugInDescriptionFromInstance((RepositoryPlugIn)Activator.CreateInstance(t))).ToList();
 		}
 
 		public PlugInDescription GetPlugInByName(string name)
 		{
-			throw ServiceHelpers.Missing("repository plug-in", name);
+			var type = ServiceHelpers.Require(PlugInTypes.FirstOrDefault(t => ConfigurationService.PlugInName(t) == name), "repository plug-in", name);
+			return PlugInManager.GetPlugInDescriptionFromInstance((RepositoryPlugIn)Activator.CreateInstance(type));
+		}
+
+		/// <summary>
+		/// A suggestion carries nothing a caller could show, so none is offered; the entities named must exist.
+		/// </summary>
+		public IEnumerable<Suggestion> GetQuerySuggestions(Guid? repositoryId, Guid? configurationId, Guid? projectId, string current)
+		{
+			if (repositoryId.HasValue)
+			{
+				_data.Repository(repositoryId.Value);
+			}
+			if (configurationId.HasValue)
+			{
+				_data.Configuration(configurationId.Value);
+			}
+			if (projectId.HasValue)
+			{
+				_data.Project(projectId.Value);
+			}
+			return new List<Suggestion>();
 		}
 
 		public ConfigurationRepositoriesDTO GetConfigurationRepositories(Guid configurationId)
@@ -183,7 +280,8 @@ namespace Continua.Server.Services
 				Id = r.Id,
 				Enabled = r.Enabled,
 				IsInitialized = true,
-				Status = r.Enabled ? "Idle" : "Disabled"
+				Status = r.Enabled ? "Idle" : "Disabled",
+				LastChecked = r.LastChecked
 			}).ToList();
 		}
 
@@ -216,7 +314,8 @@ namespace Continua.Server.Services
 
 		public ChangesetDTO GetChangesetById(Guid id, bool includeFiles = false)
 		{
-			return ServiceHelpers.Require(RecordedChangesets(Repositories(null)).FirstOrDefault(c => c.Id == id), "changeset", id);
+			var found = Changeset(id);
+			return Details(found.Item2.ToDTO(found.Item1), found.Item2, includeFiles);
 		}
 
 		public ChangesetDTO GetChangesetByVcsRevision(string revision)
@@ -224,13 +323,41 @@ namespace Continua.Server.Services
 			return ServiceHelpers.Require(RecordedChangesets(Repositories(null)).FirstOrDefault(c => c.RepositoryChangeId == revision), "changeset", revision);
 		}
 
-		/// <summary>
-		/// The repositories record no files of their changesets.
-		/// </summary>
 		public PageableEnumeration<SourceFileDTO> GetFilesForChangeset(Guid changesetId, Paging paging)
 		{
-			GetChangesetById(changesetId);
-			return new PageableEnumeration<SourceFileDTO>(new List<SourceFileDTO>(), 0, paging ?? Paging.Default);
+			var found = Changeset(changesetId);
+			List<SourceFileDTO> files;
+			lock (found.Item1.Changesets)
+			{
+				files = found.Item2.Files.ToList();
+			}
+			return ServiceHelpers.Page(files, paging, f => f.RelativePathAndFile);
+		}
+
+		/// <summary>
+		/// The changesets whose users were resolved to the user, of every repository or of one, newest first.
+		/// </summary>
+		public PageableEnumeration<ChangesetDTO> GetChangesetsForUserPaged(Guid userId, Paging paging, Guid? repositoryId = null)
+		{
+			_membership.GetUserById(userId);
+			paging = paging ?? Paging.Default;
+			var repositories = repositoryId.HasValue ? new List<Repository> { _data.Repository(repositoryId.Value) } : Repositories(null);
+			var changesets = repositories.SelectMany(r => ChangesetsOf(r).Where(c => c.UserId == userId).Select(c => Details(c.ToDTO(r), c, false)))
+				.Where(c => string.IsNullOrEmpty(paging.Filter) || (c.Comment ?? string.Empty).IndexOf(paging.Filter, StringComparison.OrdinalIgnoreCase) >= 0)
+				.OrderByDescending(c => c.Created).ToList();
+			var page = paging.IsPaged ? changesets.Skip(paging.SkipCount).Take(paging.PageSize) : changesets;
+			return new PageableEnumeration<ChangesetDTO>(page, changesets.Count, paging);
+		}
+
+		/// <summary>
+		/// Resolves the changeset's repository user again, with the user mappings as they are now; gives what is still
+		/// wrong, or nothing.
+		/// </summary>
+		public string ResolveChangesetError(Guid changesetId)
+		{
+			var found = Changeset(changesetId);
+			Resolve(found.Item1, found.Item2);
+			return found.Item2.ErrorMessage ?? string.Empty;
 		}
 
 		public IEnumerable<ChangesetTagDTO> GetTagsForChangeset(Guid changesetId)
@@ -261,6 +388,35 @@ namespace Continua.Server.Services
 		{
 			_data.Repository(repositoryId);
 			return branch;
+		}
+
+		/// <summary>
+		/// The configuration's repositories whose changesets are on more than one branch, which its builds can map.
+		/// </summary>
+		public IEnumerable<RepositoryDTO> GetBranchAwareReposForConfig(Guid configurationId)
+		{
+			var configuration = _data.Configuration(configurationId);
+			List<Repository> repositories;
+			lock (configuration.Repositories)
+			{
+				repositories = configuration.Repositories.ToList();
+			}
+			return repositories.Where(r => BranchesOf(r).Count > 1).Select(r =>
+			{
+				var dto = r.ToDTO(_data);
+				dto.IsBranchAware = true;
+				return dto;
+			}).ToList();
+		}
+
+		/// <summary>
+		/// The branches of those of the repositories that have several, the default one being the branch of their first changeset.
+		/// </summary>
+		public IList<BranchAwareRepositoryDetailsDTO> GetListOfBranchAwareRepositoryDetails(IList<Guid> repositoryIds)
+		{
+			return (repositoryIds ?? new List<Guid>()).Select(id => _data.Repository(id)).Select(r => new { Repository = r, Branches = BranchesOf(r) }).Where(r => r.Branches.Count > 1)
+				.Select(r => new BranchAwareRepositoryDetailsDTO { RepositoryId = r.Repository.Id, RepositoryName = r.Repository.Name, DefaultBranch = r.Branches[0], Branches = r.Branches.OrderBy(b => b, StringComparer.OrdinalIgnoreCase).ToList() })
+				.ToList();
 		}
 
 		#endregion
@@ -341,9 +497,83 @@ namespace Continua.Server.Services
 			}
 		}
 
-		private static IEnumerable<ChangesetDTO> RecordedChangesets(IEnumerable<Repository> repositories)
+		private IEnumerable<ChangesetDTO> RecordedChangesets(IEnumerable<Repository> repositories)
 		{
-			return repositories.SelectMany(r => ChangesetsOf(r).Select(c => c.ToDTO(r)));
+			return repositories.SelectMany(r => ChangesetsOf(r).Select(c => Details(c.ToDTO(r), c, false)));
+		}
+
+		private Tuple<Repository, Changeset> Changeset(Guid id)
+		{
+			return ServiceHelpers.Require(Repositories(null).SelectMany(r => ChangesetsOf(r).Select(c => Tuple.Create(r, c))).FirstOrDefault(c => BuildsData.ChangesetId(c.Item1.Id, c.Item2.Id) == id), "changeset", id);
+		}
+
+		/// <summary>
+		/// Adds to the changeset its files (their count, or all of them) and its user, or why the user is not known.
+		/// </summary>
+		private ChangesetDTO Details(ChangesetDTO dto, Changeset changeset, bool includeFiles)
+		{
+			dto.FileCount = changeset.Files.Count;
+			dto.HasFileCommits = dto.FileCount > 0;
+			dto.SupportsListingAllChangesetFiles = dto.HasFileCommits;
+			if (includeFiles)
+			{
+				dto.Files = changeset.Files.ToList();
+			}
+			dto.RepositoryUserName = changeset.RepositoryUserName;
+			dto.ErrorMessage = changeset.ErrorMessage;
+			if (changeset.UserId.HasValue)
+			{
+				var user = _membership.GetUsers().FirstOrDefault(u => u.Id == changeset.UserId.Value);
+				dto.UserId = user?.Id;
+				dto.UserName = user?.UserName;
+				dto.FirstName = user?.FirstName;
+				dto.LastName = user?.LastName;
+				dto.FullName = user?.FullName;
+			}
+			return dto;
+		}
+
+		/// <summary>
+		/// The user of this server the changeset's repository user is: the one a mapping for the repository names, else
+		/// one a mapping for its type names, else the user of that name. A changeset whose user cannot be resolved keeps
+		/// the reason as its error.
+		/// </summary>
+		private void Resolve(Repository repository, Changeset changeset)
+		{
+			var name = changeset.RepositoryUserName;
+			if (string.IsNullOrEmpty(name))
+			{
+				return;
+			}
+			var map = _userMaps.Find(m => m.User != null && m.Repository?.Id == repository.Id && string.Equals(m.Username, name, StringComparison.OrdinalIgnoreCase))
+					  ?? _userMaps.Find(m => m.User != null && m.Repository == null && string.Equals(m.RepositoryType, repository.RepositoryType, StringComparison.OrdinalIgnoreCase) && string.Equals(m.Username, name, StringComparison.OrdinalIgnoreCase));
+			var userId = map?.User.Id ?? _membership.GetUsers().FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase))?.Id;
+			changeset.UserId = userId;
+			changeset.ErrorMessage = userId.HasValue ? null : $"The repository user '{name}' could not be resolved to a user of this server: map it to one and resolve again.";
+		}
+
+		/// <summary>
+		/// The branches of the repository's changesets, in the order they first came.
+		/// </summary>
+		private static List<string> BranchesOf(Repository repository)
+		{
+			return ChangesetsOf(repository).Select(c => c.Branch.Path).Distinct().ToList();
+		}
+
+		/// <summary>
+		/// A new plug-in of the repository's type, if this server has one, with the repository's settings.
+		/// </summary>
+		internal static RepositoryPlugIn PlugInOf(Continua.Plugins.DTO.PlugInDTO settings)
+		{
+			var type = PlugInTypes.FirstOrDefault(t => string.Equals(ConfigurationService.PlugInName(t), settings?.Name, StringComparison.OrdinalIgnoreCase));
+			if (type == null)
+			{
+				return null;
+			}
+			var plugIn = (RepositoryPlugIn)Activator.CreateInstance(type);
+			NotificationManager.SetProperties(plugIn, NotificationService.ToDictionary(settings.Properties));
+			plugIn.Loaded(false);
+			return plugIn;
 		}
 
 		private static List<Changeset> ChangesetsOf(Repository repository)
@@ -372,6 +602,28 @@ namespace Continua.Server.Services
 			repository.Settings = dto.PlugIn;
 			repository.Interval = dto.Interval;
 			repository.ChangesetExcludePatterns = dto.ChangesetExcludePatterns;
+		}
+	}
+
+	public partial class ConfigurationService
+	{
+		/// <summary>
+		/// The entries under the path of the repository: of a folder repository its folder's, sub-folders ending in
+		/// "/"; of another, the files its recorded changesets changed there.
+		/// </summary>
+		public IEnumerable<string> GetRepoFileList(Guid repositoryId, string path)
+		{
+			var repository = _data.Repository(repositoryId);
+			if (RepositoryService.PlugInOf(repository.Settings) is FolderRepositoryPlugIn folder)
+			{
+				return folder.GetEntries(path);
+			}
+			var prefix = string.IsNullOrEmpty(path) ? string.Empty : path.Trim('/') + "/";
+			lock (repository.Changesets)
+			{
+				return repository.Changesets.SelectMany(c => c.Files).Select(f => f.RelativePathAndFile).Where(f => f.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+					.Distinct().OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
+			}
 		}
 	}
 }

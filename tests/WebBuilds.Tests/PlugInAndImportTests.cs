@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace WebBuilds.Tests
+{
+    /// <summary>
+    /// The configuration wizard's plug-in pages and the administration's import/export screen through the running
+    /// application: each page's form read as a browser shows it and posted as its script posts it.
+    /// </summary>
+    [Collection("CI")]
+    public class PlugInAndImportTests
+    {
+        private const string ImportExport = "/administration/ci/importexport/";
+
+        private readonly RunningCI _ci;
+
+        public PlugInAndImportTests(RunningCI ci)
+        {
+            _ci = ci;
+        }
+
+        /// <summary>
+        /// The form's fields as drawn (with the plug-in's properties the page loads into it), the user's entries in place
+        /// of the drawn values; each entry must be a field of the form.
+        /// </summary>
+        private static List<KeyValuePair<string, string>> Filled(string html, IDictionary<string, string> entries)
+        {
+            Assert.All(entries.Keys, name => Assert.Contains("name=\"" + name + "\"", html));
+            return RunningCI.Fields(html).Where(f => !entries.ContainsKey(f.Key)).Concat(entries).ToList();
+        }
+
+        private static string Action(string form)
+        {
+            return Regex.Match(form, "action=\"([^\"]+)\"").Groups[1].Value;
+        }
+
+        [Fact]
+        public void AQueuedBuildRunsTheHttpRequestHandlerAddedOnTheEventsPage()
+        {
+            using (var client = _ci.LoggedIn())
+            {
+                var slug = _ci.CreateProject(client, "Hooked");
+                _ci.CreateConfiguration(client, slug, "Notified");
+                _ci.SaveStage(client, slug, "Notified");
+
+                // Choosing the type loads the plug-in's properties, as PropertyRenderer draws them, into the form; the
+                // Build Status list keeps the option drawn selected.
+                var events = RunningCI.FormOf(_ci.Page(client, "/hooked/ci/configwizard/events/Notified"), "new-event-handler");
+                var load = Regex.Match(events, "continua.loadPlugIn\\('([^']+)', \\{ name: this.value, configId: '([^']+)' \\}");
+                var properties = _ci.Ajax(client, load.Groups[1].Value, "name", "HTTP Request", "configId", load.Groups[2].Value);
+                var saved = JObject.Parse(_ci.Ajax(client, Action(events), Filled(events + properties, new Dictionary<string, string>
+                {
+                    ["plugIn"] = "HTTP Request",
+                    ["plugIn_ServerUrl"] = _ci.ServicesUrl,
+                    ["plugIn_Resource"] = "/echo/hooks/$Configuration.Slug$",
+                    ["plugIn_Method"] = "POST",
+                    ["plugIn_DataFormat"] = "Json",
+                    ["plugIn_RequestBody"] = "{ \"version\": \"$Build.Version$\" }",
+                    ["plugIn_BuildEvent"] = "11"
+                })));
+                Assert.Equal("HTTP Request", (string)saved["PlugInName"]);
+                Assert.Contains("<td>HTTP Request</td>", _ci.Page(client, "/hooked/ci/configwizard/events/Notified"));
+
+                var html = _ci.QueueAndWait(client, slug, "Notified", "hooked", out _);
+                Assert.Contains("<span class=\"build-state\">Successful</span> (Finished)", html);
+                using (var web = new WebClient())
+                {
+                    var received = JArray.Parse(web.DownloadString(_ci.ServicesUrl + "/_received")).Single(r => (string)r["Path"] == "/echo/hooks/notified");
+                    Assert.Equal("POST", (string)received["Method"]);
+                    Assert.Equal("1.0.1", (string)JObject.Parse((string)received["Body"])["version"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void ARepositoryAddedOnTheRepositoriesPageIsUsedByTheConfiguration()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webbuilds-sources-" + Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                using (var client = _ci.LoggedIn())
+                {
+                    var slug = _ci.CreateProject(client, "Sourced");
+                    _ci.CreateConfiguration(client, slug, "Main");
+
+                    var form = RunningCI.FormOf(_ci.Page(client, "/sourced/ci/configwizard/repositories/Main"), "new-repository");
+                    var properties = _ci.Ajax(client, Regex.Match(form, "continua.loadPlugIn\\('([^']+)'").Groups[1].Value, "name", "Folder");
+                    var saved = JObject.Parse(_ci.Ajax(client, Action(form), Filled(form + properties,
+                        new Dictionary<string, string> { ["plugIn"] = "Folder", ["Name"] = "sources", ["plugIn_Path"] = folder })));
+                    Assert.True((bool)saved["IsSelected"], saved.ToString());
+
+                    var listed = _ci.Page(client, "/sourced/ci/configwizard/repositories/Main");
+                    Assert.Contains("<td class=\"repository-name\">sources</td>", listed);
+                    Assert.Contains("<td><a href=\"/sourced/ci\">Sourced</a>: <a href=\"/sourced/ci/configurations/view?name=Main\">Main</a></td>", listed);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// Posts the wizard's step and gives the step the server answers with.
+        /// </summary>
+        private int Step(HttpClient client, string action, IEnumerable<KeyValuePair<string, string>> fields)
+        {
+            var result = JObject.Parse(_ci.Ajax(client, ImportExport + action, fields));
+            Assert.Null((string)result["ErrorMessage"]);
+            Assert.Null((string)result["ValidationMessage"]);
+            return (int)result["CurrentStep"];
+        }
+
+        [Fact]
+        public void AnExportedProjectIsImportedBackAsANewProjectThroughTheImportExportScreen()
+        {
+            using (var client = _ci.LoggedIn())
+            {
+                var slug = _ci.CreateProject(client, "Shipped");
+                _ci.CreateConfiguration(client, slug, "Main");
+
+                // Choosing the project lists its configurations through the page's script; each answer names the next step.
+                var export = RunningCI.FormOf(_ci.Page(client, ImportExport + "export"), "export");
+                var project = Regex.Match(export, "<option value=\"([^\"]+)\"[^>]*>Shipped</option>").Groups[1].Value;
+                var configurations = JObject.Parse(_ci.Ajax(client, ImportExport + "projectconfigurations", "projectId", project))["Configurations"];
+                var step = Step(client, "exportstepdetails", Filled(export, new Dictionary<string, string> { ["selections.ProjectId"] = project, ["selections.ConfigurationsChanged"] = "true" })
+                    .Where(f => f.Key != "selections.ConfigurationIds")
+                    .Concat(configurations.Select(c => new KeyValuePair<string, string>("selections.ConfigurationIds", (string)c["Id"]))));
+                while (step < 6)
+                    step = Step(client, "exportstepdetails", RunningCI.Fields(RunningCI.FormOf(_ci.Page(client, ImportExport + "export/" + step), "export")));
+                byte[] file;
+                using (var download = client.GetAsync(_ci.BaseUrl + ImportExport + "downloadexport").Result)
+                {
+                    Assert.EndsWith(".json", download.Content.Headers.ContentDisposition.FileNameStar);
+                    file = download.Content.ReadAsByteArrayAsync().Result;
+                }
+
+                // The file is uploaded from the import page, then a new project is chosen and each step posted until the import.
+                var upload = RunningCI.FormOf(_ci.Page(client, ImportExport + "import"), "import-file");
+                var uploaded = JObject.Parse(_ci.Ajax(client, Action(upload), new MultipartFormDataContent { { new ByteArrayContent(file), "file", "shipped.json" } }));
+                Assert.Null((string)uploaded["error"]);
+                Assert.Equal("Shipped", (string)uploaded["project"]["NewProjectName"]);
+                var entries = new Dictionary<string, string> { ["selections.ProjectDetails.ProjectImportSelection"] = "CreateNew", ["selections.ProjectDetails.NewProjectName"] = "Unshipped" };
+                for (step = 1; step < 8; entries.Clear())
+                    step = Step(client, "importstepdetails", Filled(RunningCI.FormOf(_ci.Page(client, ImportExport + "import/" + step), "import"), entries));
+
+                Assert.Contains("<a href=\"/unshipped/ci/configurations/view/Main\">Main</a>", _ci.Page(client, "/ci"));
+            }
+        }
+    }
+}
