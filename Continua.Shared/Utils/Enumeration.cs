@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Continua.Shared.Extensions;
 
 namespace Continua.Shared.Utils
 {
@@ -32,7 +33,7 @@ namespace Continua.Shared.Utils
         {
             Value = value;
             Name = name;
-            DisplayName = displayName ?? name;
+            DisplayName = displayName ?? name.DeCamelCase();
         }
 
         public int Value { get; private set; }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Continua.API;
 using Continua.API.Notifications;
 using Continua.API.PlugIns;
@@ -244,8 +245,27 @@ namespace Continua.Server.Services
 		{
 			var manager = new PlugInManager<NotificationUserPreferencesPlugIn>();
 			return ExtensionRegistry.Current.PlugIns.GetPlugInTypes<NotificationUserPreferencesPlugIn>()
-				.Select(t => manager.GetPlugInDescriptionFromInstance((NotificationUserPreferencesPlugIn)Activator.CreateInstance(t)))
+				.Select(t => AddPublisherOptions(manager.GetPlugInDescriptionFromInstance((NotificationUserPreferencesPlugIn)Activator.CreateInstance(t)), t))
 				.ToList();
+		}
+
+		/// <summary>
+		/// Gives each property that names publishers the publishers of the plug-in its tag filter names, by id.
+		/// </summary>
+		private PlugInDescription AddPublisherOptions(PlugInDescription description, Type plugInType)
+		{
+			foreach (var property in description.Properties)
+			{
+				var attribute = plugInType.GetProperty(property.PropertyName, BindingFlags.Public | BindingFlags.Instance).GetCustomAttribute<PlugInPropertyAttribute>(true);
+				if (attribute.ValueOptionsGetterType == typeof(PublisherNameValueOptionsGetter))
+				{
+					property.ValueOptions = _publishers.Where(p => string.Equals(p.PlugIn?.Name, attribute.ValueOptionsGetterTagFilter, StringComparison.OrdinalIgnoreCase))
+						.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
+						.Select(p => new PlugInPropertyValueOption(p.Id.ToString(), p.Name, p.PlugIn.Name))
+						.ToList();
+				}
+			}
+			return description;
 		}
 
 		public IList<string> GetNotificationTemplateFormats(string plugInName)
