@@ -89,12 +89,97 @@ var continua = (function () {
     function loadPlugIn(url, data, target) {
         post(url, data, function (html) {
             target.innerHTML = typeof html === "string" ? html : "";
+            // Scripts set as HTML do not run: the form's own (its rules) run as fresh copies; templates stay as they are.
+            var scripts = target.querySelectorAll("script");
+            for (var i = 0; i < scripts.length; i++) {
+                if (scripts[i].type) continue;
+                var script = document.createElement("script");
+                script.text = scripts[i].text;
+                scripts[i].parentNode.replaceChild(script, scripts[i]);
+            }
         });
     }
 
     return { post: post, serialize: serialize, banner: banner, loadPlugIn: loadPlugIn, showResult: showResult };
 })();
 
-// PropertyRenderer calls this for each plug-in form it draws; the plain views need nothing more from it.
-function initPlugInFields() {
+// PropertyRenderer calls this for each plug-in form it draws: a property with rules (visibilityRulesAnd/Or: all or any
+// of them hold) shows, or is disabled, as the properties its rules watch are set, on load and whenever they change.
+// The rules' Operator and Type are the numbers of PlugInRuleOperator and RuleType.
+function initPlugInFields(rendererId, rules) {
+    var operators = ["Equal", "NotEqual", "Contains", "NotContains", "ContainsKey", "ContainsTag", "IsContained", "In", "IsEmpty", "PropertyBool"];
+    var form = document.currentScript ? document.currentScript.parentNode : document;
+
+    function named(name) {
+        return form.querySelectorAll("[name=\"" + name + "\"]");
+    }
+
+    // The watched property's chosen options, checked boxes or text (a lone check box: "true" or "false"), or their
+    // comma-separated tags.
+    function valuesOf(name, useTag) {
+        var fields = named(name), values = [];
+        for (var i = 0; i < fields.length; i++) {
+            var field = fields[i];
+            if (field.type === "hidden" && fields.length > 1) continue;
+            if (field.type === "checkbox" && fields.length === 1) {
+                values.push(String(field.checked));
+                continue;
+            }
+            var chosen = field.options ? field.selectedOptions : (field.type === "checkbox" || field.type === "radio") && !field.checked ? [] : [field];
+            for (var j = 0; j < chosen.length; j++) {
+                if (!useTag) values.push(chosen[j].value.toLowerCase());
+                else if (chosen[j].getAttribute("data-tag")) values = values.concat(chosen[j].getAttribute("data-tag").toLowerCase().split(","));
+            }
+        }
+        return values;
+    }
+
+    function holds(rule) {
+        var values = valuesOf(rule.OnChangeElement, rule.UseTag), text = values.join(","), value = (rule.Value || "").toLowerCase();
+        switch (operators[rule.Operator]) {
+            case "Equal": return text === value;
+            case "NotEqual": return text !== value;
+            case "Contains": return text.indexOf(value) >= 0;
+            case "NotContains": return text.indexOf(value) < 0;
+            case "IsContained":
+            case "In": return values.some(function (v) { return value.split(",").indexOf(v) >= 0; });
+            case "IsEmpty": return text === "";
+            default: return values.indexOf(value) >= 0; // ContainsKey, ContainsTag, PropertyBool: one of the values (or tags)
+        }
+    }
+
+    function apply() {
+        var results = {};
+        for (var i = 0; i < rules.length; i++) {
+            var key = rules[i].Type + " " + rules[i].Element;
+            (results[key] = results[key] || []).push(holds(rules[i]));
+        }
+        for (key in results) {
+            var type = key.split(" ")[0], container = form.querySelector("[id=\"" + key.substring(type.length + 1) + "\"]");
+            if (!container) continue;
+            var passed = results[key].filter(Boolean).length;
+            if (type === "0") {
+                container.style.display = (container.classList.contains("visibilityRulesOr") ? passed > 0 : passed === results[key].length) ? "" : "none";
+            } else if (type === "2") {
+                // Fields drawn disabled (no rights) stay so.
+                var fields = container.querySelectorAll("input, select, textarea");
+                for (var j = 0; j < fields.length; j++) {
+                    if (passed > 0 && !fields[j].disabled) {
+                        fields[j].disabled = true;
+                        fields[j].setAttribute("data-rule-disabled", "");
+                    } else if (passed === 0 && fields[j].hasAttribute("data-rule-disabled")) {
+                        fields[j].disabled = false;
+                        fields[j].removeAttribute("data-rule-disabled");
+                    }
+                }
+            }
+        }
+    }
+
+    for (var i = 0; i < rules.length; i++) {
+        var fields = named(rules[i].OnChangeElement);
+        for (var j = 0; j < fields.length; j++)
+            fields[j].addEventListener("change", apply);
+    }
+    apply();
 }
