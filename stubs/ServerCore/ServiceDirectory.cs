@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using System.Threading;
 using Autofac;
 using Continua.Common.Services.Faults;
 using Continua.Shared.Logging;
@@ -54,6 +55,10 @@ namespace Continua.Service.Common
 				}
 			});
 
+			// Each host's listener holds a pool thread while it waits for a connection; Mono's pool, slow to add threads
+			// beyond its minimum, then left accepted calls and started builds waiting for one.
+			ThreadPool.GetMinThreads(out var workers, out var completionPorts);
+			ThreadPool.SetMinThreads(Math.Max(workers, ServiceEndpoints.Contracts.Length * 4), completionPorts);
 			foreach (var serviceType in serviceTypes)
 			{
 				var host = new ServiceHost(_servicesScope.Resolve(serviceType));
