@@ -52,6 +52,10 @@ namespace WebHost
 			if (Applications.Count == 0 || Applications.Any(a => !Directory.Exists(a.PhysicalPath)))
 				return Usage();
 
+			// Requests are served on pool threads and wait there for the server's answers; Mono's pool, slow to add threads
+			// past its minimum, held some for minutes.
+			ThreadPool.GetMinThreads(out var workers, out var completionPorts);
+			ThreadPool.SetMinThreads(Math.Max(workers, 32), Math.Max(completionPorts, 32));
 			var listener = new HttpListener();
 			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			listener.Start();
