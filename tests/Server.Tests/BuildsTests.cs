@@ -16,6 +16,7 @@ using Continua.Plugins.DTO;
 using Continua.Shared.WCF.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Server.Tests.Services;
 
 namespace Server.Tests
 {
@@ -25,12 +26,6 @@ namespace Server.Tests
     /// </summary>
     public class BuildsTests : IClassFixture<ConsoleServer>
     {
-        private static T Call<T, TService>(Func<TService, T> call) where TService : class
-        {
-            using (var client = ServiceClientFactory<TService>.CreateClient())
-                return call(client.Proxy);
-        }
-
         private static ProjectDTO AddProject(string name)
         {
             return Call<ProjectDTO, IProjectService>(x => x.AddProject(new ProjectDTO(name, "Tested")));

@@ -17,6 +17,7 @@ using Continua.Plugins.DTO;
 using Continua.Shared;
 using Continua.Shared.WCF.Client;
 using Xunit;
+using static Server.Tests.Services;
 
 namespace Server.Tests
 {
@@ -28,14 +29,7 @@ namespace Server.Tests
     {
         private static T Call<T>(Func<IConfigurationService, T> call)
         {
-            using (var client = ServiceClientFactory<IConfigurationService>.CreateClient())
-                return call(client.Proxy);
-        }
-
-        private static T Call<T, TService>(Func<TService, T> call) where TService : class
-        {
-            using (var client = ServiceClientFactory<TService>.CreateClient())
-                return call(client.Proxy);
+            return Call<T, IConfigurationService>(call);
         }
 
         private static ConfigurationDTO AddConfiguration(string projectName, params RepositoryDTO[] repositories)

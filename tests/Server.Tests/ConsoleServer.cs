@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using Continua.Shared.WCF.Client;
 using Xunit;
 
 namespace Server.Tests
@@ -42,6 +43,18 @@ namespace Server.Tests
                 _process.Kill();
             _process.Dispose();
             _program.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// One call of a contract through a client of its own, as the web front end makes it.
+    /// </summary>
+    internal static class Services
+    {
+        public static T Call<T, TService>(Func<TService, T> call) where TService : class
+        {
+            using (var client = ServiceClientFactory<TService>.CreateClient())
+                return call(client.Proxy);
         }
     }
 }

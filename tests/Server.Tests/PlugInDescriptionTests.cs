@@ -10,6 +10,7 @@ using Continua.Plugins.DTO;
 using Continua.Shared.WCF.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Server.Tests.Services;
 
 namespace Server.Tests
 {
@@ -18,12 +19,6 @@ namespace Server.Tests
     /// </summary>
     public class PlugInDescriptionTests : IClassFixture<ConsoleServer>
     {
-        private static T Call<T, TService>(Func<TService, T> call) where TService : class
-        {
-            using (var client = ServiceClientFactory<TService>.CreateClient())
-                return call(client.Proxy);
-        }
-
         [Fact]
         public void AHandlersStageAndBuildEventChoicesComeFromTheConfigurationAndThePlugIn()
         {

@@ -17,6 +17,7 @@ using Continua.Plugins.DTO;
 using Continua.Shared;
 using Continua.Shared.WCF.Client;
 using Xunit;
+using static Server.Tests.Services;
 
 namespace Server.Tests
 {
@@ -37,12 +38,6 @@ namespace Server.Tests
         public void Dispose()
         {
             Directory.Delete(_folder, true);
-        }
-
-        private static T Call<T, TService>(Func<TService, T> call) where TService : class
-        {
-            using (var client = ServiceClientFactory<TService>.CreateClient())
-                return call(client.Proxy);
         }
 
         private RepositoryDTO AddFolderRepository(string name, string path)

@@ -13,6 +13,29 @@ namespace Web.Tests
     /// </summary>
     internal static class Hosting
     {
+        /// <summary>
+        /// The folder of Continua.sln above the tests' output.
+        /// </summary>
+        public static string Repository
+        {
+            get
+            {
+                var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!File.Exists(Path.Combine(folder.FullName, "Continua.sln")))
+                    folder = folder.Parent;
+                return folder.FullName;
+            }
+        }
+
+        /// <summary>
+        /// The output folder of the project, in the tests' configuration.
+        /// </summary>
+        public static string Output(string project)
+        {
+            var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Name;
+            return Path.Combine(Repository, project, "bin", configuration);
+        }
+
         public static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);

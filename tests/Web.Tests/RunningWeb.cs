@@ -47,23 +47,6 @@ namespace Web.Tests
 
         public string ServicesUrl { get; private set; }
 
-        private static string Repository
-        {
-            get
-            {
-                var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!File.Exists(Path.Combine(folder.FullName, "Continua.sln")))
-                    folder = folder.Parent;
-                return folder.FullName;
-            }
-        }
-
-        private static string Output(string project)
-        {
-            var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Name;
-            return Path.Combine(Repository, project, "bin", configuration);
-        }
-
         private void Start()
         {
             var servicesPort = FreePorts(1);
