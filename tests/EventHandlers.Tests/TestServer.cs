@@ -9,9 +9,6 @@ using Continua.Modules.Builds.API.EventHandlers;
 using Continua.ServerCore.EventHandlers;
 using Newtonsoft.Json.Linq;
 
-// Each test starts its own HTTP services process; Mono's test host crashed now and then while several started at once.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Continua.EventHandlers.Tests
 {
     /// <summary>
