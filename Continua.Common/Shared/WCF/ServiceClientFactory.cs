@@ -22,6 +22,8 @@ namespace Continua.Shared.WCF.Client
 	/// </summary>
 	public static class ServiceClientFactory<T> where T : class
 	{
+		private static readonly TimeSpan OpenTry = TimeSpan.FromSeconds(5);
+
 		public static IServiceClient<T> CreateClient(IIdentity identity = null, string host = "localhost", TimeSpan? operationTimeout = null, TransferMode transferMode = TransferMode.Buffered)
 		{
 			var binding = ServiceEndpoints.CreateBinding(transferMode);
@@ -39,10 +41,28 @@ namespace Continua.Shared.WCF.Client
 			}
 
 			// Opened at once: on Mono a channel made and not yet used holds its connection, and the
-			// service takes no other session until it is used.
-			var channel = factory.CreateChannel();
-			((ICommunicationObject)channel).Open();
-			return new ServiceClient<T>(factory, channel);
+			// service takes no other session until it is used. Mono's NetTcp listener now and then leaves an
+			// accepted connection unread until the next one reaches its port, while Open reads the answer to
+			// its preamble with no timeout: so each try waits a few seconds, and a connection left unread is
+			// aborted for a new one, which also wakes the listener.
+			var deadline = DateTime.UtcNow + binding.OpenTimeout;
+			while (true)
+			{
+				var channel = factory.CreateChannel();
+				var opening = ((ICommunicationObject)channel).BeginOpen(null, null);
+				if (opening.AsyncWaitHandle.WaitOne(OpenTry))
+				{
+					((ICommunicationObject)channel).EndOpen(opening);
+					return new ServiceClient<T>(factory, channel);
+				}
+
+				((ICommunicationObject)channel).Abort();
+				if (DateTime.UtcNow > deadline)
+				{
+					factory.Abort();
+					throw new TimeoutException(string.Format("The server did not open a session of {0} within {1}.", typeof(T).Name, binding.OpenTimeout));
+				}
+			}
 		}
 	}
 
