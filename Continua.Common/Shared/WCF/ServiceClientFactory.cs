@@ -33,21 +33,21 @@ namespace Continua.Shared.WCF.Client
 				binding.ReceiveTimeout = operationTimeout.Value;
 			}
 
-			var factory = new ChannelFactory<T>(binding, new EndpointAddress(ServiceEndpoints.GetAddress(typeof(T), host)));
-			ServiceFaults.Declare(factory.Endpoint);
-			if (identity != null && identity.IsAuthenticated)
-			{
-				factory.Endpoint.Behaviors.Add(new IdentityHeader(identity.Name));
-			}
-
 			// Opened at once: on Mono a channel made and not yet used holds its connection, and the
 			// service takes no other session until it is used. Mono's NetTcp listener now and then leaves an
 			// accepted connection unread until the next one reaches its port, while Open reads the answer to
 			// its preamble with no timeout: so each try waits a few seconds, and a connection left unread is
-			// aborted for a new one, which also wakes the listener.
+			// aborted (with its factory, which Mono's abort disposes) for a new one, which also wakes the listener.
 			var deadline = DateTime.UtcNow + binding.OpenTimeout;
 			while (true)
 			{
+				var factory = new ChannelFactory<T>(binding, new EndpointAddress(ServiceEndpoints.GetAddress(typeof(T), host)));
+				ServiceFaults.Declare(factory.Endpoint);
+				if (identity != null && identity.IsAuthenticated)
+				{
+					factory.Endpoint.Behaviors.Add(new IdentityHeader(identity.Name));
+				}
+
 				var channel = factory.CreateChannel();
 				var opening = ((ICommunicationObject)channel).BeginOpen(null, null);
 				if (opening.AsyncWaitHandle.WaitOne(OpenTry))
@@ -57,9 +57,9 @@ namespace Continua.Shared.WCF.Client
 				}
 
 				((ICommunicationObject)channel).Abort();
+				factory.Abort();
 				if (DateTime.UtcNow > deadline)
 				{
-					factory.Abort();
 					throw new TimeoutException(string.Format("The server did not open a session of {0} within {1}.", typeof(T).Name, binding.OpenTimeout));
 				}
 			}
