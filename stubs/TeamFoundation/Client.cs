@@ -54,5 +54,10 @@ namespace Microsoft.TeamFoundation.Client
         {
             return serviceType == typeof(VersionControlServer) ? new VersionControlServer(_uri.LocalPath) : null;
         }
+
+        public T GetService<T>()
+        {
+            return (T)GetService(typeof(T));
+        }
     }
 }

@@ -39,6 +39,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public string ContentFile;
         public long ContentLength;
         public byte[] HashValue = new byte[0];
+        public DateTime CheckinDate;
 
         public ItemVersion Next(int changesetId)
         {
@@ -188,6 +189,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                         Record(version);
                     }
 
+                    version.CheckinDate = changeset.CreationDate;
                     changeset.Changes.Add(new ChangeRecord { ChangeType = changeType, Version = version });
                 }
 

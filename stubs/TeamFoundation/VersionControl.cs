@@ -106,6 +106,22 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             Directory.CreateDirectory(Path.GetDirectoryName(localFileName));
             File.WriteAllBytes(localFileName, File.ReadAllBytes(_version.ContentFile));
         }
+
+        public Stream DownloadFile()
+        {
+            return File.OpenRead(_version.ContentFile);
+        }
+
+        public int ChangesetId { get { return _version.ChangesetId; } }
+
+        public DateTime CheckinDate { get { return _version.CheckinDate; } }
+    }
+
+    /// <summary>
+    /// The folder repository is read without workspaces, so none is ever mapped.
+    /// </summary>
+    public class Workspace
+    {
     }
 
     public class ItemSet
@@ -244,6 +260,36 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 .OrderBy(v => v.ServerItem, StringComparer.OrdinalIgnoreCase)
                 .Select(v => new Item(v))
                 .ToArray());
+        }
+
+        public ItemSet GetItems(string path, VersionSpec version, RecursionType recursion)
+        {
+            return GetItems(path, version, recursion, DeletedState.Any, ItemType.Any);
+        }
+
+        /// <summary>
+        /// The item at path as it stands now.
+        /// </summary>
+        public Item GetItem(string path)
+        {
+            Item item = GetItems(path, VersionSpec.Latest, RecursionType.Full).Items.FirstOrDefault(i => Repository.IsSamePath(i.ServerItem, Repository.Normalise(path)));
+
+            if (item == null)
+            {
+                throw new InvalidOperationException(string.Format("No item '{0}' exists.", path));
+            }
+
+            return item;
+        }
+
+        public Workspace TryGetWorkspace(string localPath)
+        {
+            return null;
+        }
+
+        public Workspace[] QueryWorkspaces(string workspaceName, string workspaceOwner, string computer)
+        {
+            return new Workspace[0];
         }
 
         /// <summary>

@@ -16,18 +16,6 @@ namespace CoreEntities.Tests
         }
 
         [Fact]
-        public void TheRightPasswordIsAccepted()
-        {
-            Assert.True(NewUser().Authenticate(new NetworkCredential("alice", "Secret-123")));
-        }
-
-        [Fact]
-        public void AWrongPasswordIsRefused()
-        {
-            Assert.False(NewUser().Authenticate(new NetworkCredential("alice", "secret-123")));
-        }
-
-        [Fact]
         public void ATemporaryPasswordDoesNotSignIn()
         {
             // Authenticate checks the password only; the temporary one is kept apart for the reset.

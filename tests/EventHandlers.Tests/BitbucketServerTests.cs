@@ -24,7 +24,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Build_status_is_posted_in_progress_then_successful_for_the_commit()
+        public void BuildStatusIsPostedInProgressThenSuccessfulForTheCommit()
         {
             using (var server = new TestServer())
             {
@@ -46,7 +46,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Build_status_refused_by_the_server_is_logged_and_fails_the_build_when_set_to()
+        public void BuildStatusRefusedByTheServerIsLoggedAndFailsTheBuildWhenSetTo()
         {
             using (var server = new TestServer())
             {

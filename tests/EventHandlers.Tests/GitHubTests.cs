@@ -25,7 +25,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Status_is_posted_pending_at_the_first_stage_and_success_when_the_last_completes()
+        public void StatusIsPostedPendingAtTheFirstStageAndSuccessWhenTheLastCompletes()
         {
             using (var server = new TestServer())
             {
@@ -48,7 +48,7 @@ namespace Continua.EventHandlers.Tests
         [Theory]
         [InlineData(422, false, Result.Success)]
         [InlineData(500, true, Result.Failure)]
-        public void Status_refused_by_the_service_is_logged_and_fails_the_build_only_when_set_to(int answer, bool failBuildOnError, Result buildResult)
+        public void StatusRefusedByTheServiceIsLoggedAndFailsTheBuildOnlyWhenSetTo(int answer, bool failBuildOnError, Result buildResult)
         {
             using (var server = new TestServer())
             {
@@ -82,7 +82,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Release_is_created_on_the_last_changeset_with_the_artifacts_and_its_tag_then_deleted()
+        public void ReleaseIsCreatedOnTheLastChangesetWithTheArtifactsAndItsTagThenDeleted()
         {
             using (var server = new TestServer())
             {
@@ -121,7 +121,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Release_for_a_repository_the_server_does_not_have_fails_the_build()
+        public void ReleaseForARepositoryTheServerDoesNotHaveFailsTheBuild()
         {
             using (var server = new TestServer())
             {

@@ -36,7 +36,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Request_is_sent_as_configured_and_the_response_sets_a_build_variable()
+        public void RequestIsSentAsConfiguredAndTheResponseSetsABuildVariable()
         {
             using (var server = new TestServer())
             {
@@ -60,7 +60,7 @@ namespace Continua.EventHandlers.Tests
         [Theory]
         [InlineData(404, false, Result.Success)]
         [InlineData(503, true, Result.Failure)]
-        public void Unexpected_status_is_logged_and_fails_the_build_only_when_set_to(int answer, bool failBuildOnError, Result buildResult)
+        public void UnexpectedStatusIsLoggedAndFailsTheBuildOnlyWhenSetTo(int answer, bool failBuildOnError, Result buildResult)
         {
             using (var server = new TestServer())
             {

@@ -48,7 +48,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Release_is_created_with_build_information_and_deployed_waiting_for_the_task()
+        public void ReleaseIsCreatedWithBuildInformationAndDeployedWaitingForTheTask()
         {
             using (var server = new TestServer())
             {
@@ -73,7 +73,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Failed_deployment_ends_the_wait_and_fails_the_build()
+        public void FailedDeploymentEndsTheWaitAndFailsTheBuild()
         {
             using (var server = new TestServer())
             {

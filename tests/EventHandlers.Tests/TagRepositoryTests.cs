@@ -23,7 +23,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Tag_is_set_on_the_last_changeset_of_a_successful_build_and_the_repository_polled()
+        public void TagIsSetOnTheLastChangesetOfASuccessfulBuildAndTheRepositoryPolled()
         {
             using (var server = new TestServer())
             {
@@ -46,7 +46,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Missing_repository_is_reported_and_fails_the_build_only_when_set_to()
+        public void MissingRepositoryIsReportedAndFailsTheBuildOnlyWhenSetTo()
         {
             using (var server = new TestServer())
             {

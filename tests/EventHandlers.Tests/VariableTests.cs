@@ -11,7 +11,7 @@ namespace Continua.EventHandlers.Tests
     public class VariableTests
     {
         [Fact]
-        public void Load_variable_takes_the_current_server_value_unless_the_build_changed_it_since_the_check()
+        public void LoadVariableTakesTheCurrentServerValueUnlessTheBuildChangedItSinceTheCheck()
         {
             using (var server = new TestServer())
             {
@@ -44,7 +44,7 @@ namespace Continua.EventHandlers.Tests
         }
 
         [Fact]
-        public void Persist_variable_writes_the_updated_build_value_unless_the_server_value_changed_since_the_check()
+        public void PersistVariableWritesTheUpdatedBuildValueUnlessTheServerValueChangedSinceTheCheck()
         {
             using (var server = new TestServer())
             {

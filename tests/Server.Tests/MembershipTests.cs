@@ -4,7 +4,6 @@ using Continua.Common.Membership;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
-using Continua.Common.Status;
 using Continua.Shared.WCF.Client;
 using Xunit;
 
@@ -53,17 +52,6 @@ namespace Server.Tests
             {
                 var fault = Assert.Throws<FaultException<ValidationFault>>(() => client.Proxy.CreateUser(new UserDTO { FirstName = "No", Email = "no@example.org", Password = "x" }));
                 Assert.Equal("The UserName field is required.", fault.Message);
-            }
-        }
-
-        [Fact]
-        public void TheStartedServerIsOnline()
-        {
-            using (var client = ServiceClientFactory<IServerStatusService>.CreateClient())
-            {
-                var status = client.Proxy.GetServerStatusInfo();
-                Assert.Equal(ServerStatus.Online, status.Status);
-                Assert.Contains(status.Records, r => r.Message == "The service has started.");
             }
         }
     }

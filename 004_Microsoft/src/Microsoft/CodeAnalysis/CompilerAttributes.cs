@@ -17,6 +17,8 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
     internal sealed partial class RefSafetyRulesAttribute : Attribute
     {
+        public readonly int Version;
+
         /// <summary>
         /// Keeps the version of the memory safety rules the module was compiled against, as the
         /// summary above says.

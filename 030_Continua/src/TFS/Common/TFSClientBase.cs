@@ -18,7 +18,7 @@ using Microsoft.TeamFoundation.VersionControl.Client;
 
 namespace Continua.TFS.Common
 {
-    public abstract class TFSClientBase : ITFSClient
+    public abstract partial class TFSClientBase : ITFSClient
     {
         public const string _fileHashDictionaryFileName = "._Continua_CI_file_hash_dictionary";
 
