@@ -40,7 +40,10 @@ namespace PluginTeams
 				.WithWindowsEmbeddedBrowserSupport()
 				.Build();
 
+			// On Linux MSAL needs a keyring's settings or leave to use a plain file: without either it
+			// makes no cache.
 			var storageProperties = new StorageCreationPropertiesBuilder("MsalCache", ApplicationDataPath)
+				.WithLinuxUnprotectedFile()
 				.Build();
 
 			// Blocks on the async cache setup because a constructor cannot await; the cache must

@@ -1,6 +1,6 @@
 // Stand-in for WPF's PresentationCore at test run time: WPF does not run on Mono, so the tests
-// load this in its place. It holds only System.Windows.Media.Color as the plug-ins' non-UI logic
-// uses it (FromRgb, the channels, comparison).
+// load this in its place. It holds System.Windows.Media.Color as the plug-ins' non-UI logic uses
+// it (FromRgb, the channels, comparison), and in Brushes.cs what the Zoom and Teams panels need.
 [assembly: System.Reflection.AssemblyVersion("4.0.0.0")]
 
 namespace System.Windows.Media

@@ -6,35 +6,16 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace VendorCloud
 {
-    public class StatusLightService : IDisposable
+    public class StatusLightService : LocalService
     {
-        private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, Dictionary<string, string>> _lastActions = new Dictionary<string, Dictionary<string, string>>();
         private readonly HashSet<string> _ids = new HashSet<string>();
         private readonly Random _random = new Random();
         private int _actionCount;
-
-        public StatusLightService()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            Url = "http://127.0.0.1:" + port;
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            Task.Run(Serve);
-        }
-
-        public string Url { get; }
 
         /// <summary>
         /// When not 0, every request is answered with this status, as the service does when it
@@ -60,58 +41,28 @@ namespace VendorCloud
             }
         }
 
-        private async Task Serve()
+        protected override (int status, string body, string contentType) Answer(HttpListenerRequest request)
         {
-            while (_listener.IsListening)
+            var path = request.Url.AbsolutePath;
+            lock (_lastActions)
             {
-                HttpListenerContext context;
-                try
+                if (FailureStatus != 0)
                 {
-                    context = await _listener.GetContextAsync();
+                    return (FailureStatus, null, null);
                 }
-                catch (Exception)
+                if (path == "/webhook/v1/register_user")
                 {
-                    return;
+                    return (200, JsonConvert.SerializeObject(new Dictionary<string, object> { ["userId"] = NewId() }), "application/json");
                 }
-
-                var path = context.Request.Url.AbsolutePath;
-                var status = 200;
-                string body = null;
-                var contentType = "application/json";
-                lock (_lastActions)
+                if (path == "/generate_id")
                 {
-                    if (FailureStatus != 0)
-                    {
-                        status = FailureStatus;
-                    }
-                    else if (path == "/webhook/v1/register_user")
-                    {
-                        body = JsonConvert.SerializeObject(new Dictionary<string, object> { ["userId"] = NewId() });
-                    }
-                    else if (path == "/generate_id")
-                    {
-                        body = NewId();
-                        contentType = "text/plain";
-                    }
-                    else if (path.StartsWith("/get_status/") && _lastActions.TryGetValue(path.Substring("/get_status/".Length), out var action))
-                    {
-                        body = JsonConvert.SerializeObject(action);
-                    }
-                    else
-                    {
-                        status = 404;
-                    }
+                    return (200, NewId(), "text/plain");
                 }
-
-                context.Response.StatusCode = status;
-                if (body != null)
+                if (path.StartsWith("/get_status/") && _lastActions.TryGetValue(path.Substring("/get_status/".Length), out var action))
                 {
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    context.Response.ContentType = contentType;
-                    context.Response.ContentLength64 = bytes.Length;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    return (200, JsonConvert.SerializeObject(action), "application/json");
                 }
-                context.Response.Close();
+                return (404, null, null);
             }
         }
 
@@ -123,11 +74,6 @@ namespace VendorCloud
                 id = _random.Next(0x100000, 0x7fffffff).ToString("x", CultureInfo.InvariantCulture);
             } while (!_ids.Add(id));
             return id;
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
         }
     }
 }

@@ -58,12 +58,15 @@ namespace BusyLight.Tests
             TestHome.ApplicationData("");
         }
 
-        private static void StoreToken(string refreshToken, TimeSpan age, TimeSpan lifeLeft)
+        /// <summary>
+        /// What a login leaves behind: the cache file with the tokens and the user's email.
+        /// </summary>
+        internal static void StoreToken(string refreshToken, TimeSpan age, TimeSpan lifeLeft, string accessToken = "access-1")
         {
             var now = DateTimeOffset.Now;
             var token = new
             {
-                accessToken = "access-1",
+                accessToken,
                 refreshToken,
                 issuedAt = now - age,
                 expiresAt = now + lifeLeft,
