@@ -316,7 +316,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
 		#region Configurations
 
 		[OperationContract]
-		ConfigurationDTO GetConfigurationById(Guid id, bool includeStages = false, bool includeBuildEventHandlers = false, bool markOverriddenVariables = false);
+		ConfigurationDTO GetConfigurationById(Guid id, bool includeStages = false, bool includeConfigDetails = false, bool includeBuildEventHandlers = false);
 
 		[OperationContract]
 		ConfigurationDTO GetConfigurationByName(Guid projectId, string name, bool includeStages = false, bool includeBuildEventHandlers = false, bool markOverriddenVariables = false, bool includeBuildCount = false, bool includeConfigDetails = false);
@@ -582,7 +582,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
 		IList<BranchAwareRepositoryDetailsDTO> GetListOfBranchAwareRepositoryDetails(IList<Guid> repositoryIds);
 
 		[OperationContract]
-		ChangesetDTO GetChangesetById(Guid id, bool includeFiles = false);
+		ChangesetDTO GetChangesetById(Guid id, bool includeFiles = true);
 
 		[OperationContract]
 		ChangesetDTO GetChangesetByVcsRevision(string revision);

@@ -46,6 +46,11 @@ namespace Continua.ServerCore.EventHandlers
 		public StageDTO RunningStage { get; set; }
 
 		/// <summary>
+		/// The build number, as the expression $Build.Number$ names it.
+		/// </summary>
+		public int Number => BuildNumber;
+
+		/// <summary>
 		/// Whether the queue conditions that may be skipped are skipped.
 		/// </summary>
 		public bool SkipConditions { get; set; }
@@ -81,6 +86,11 @@ namespace Continua.ServerCore.EventHandlers
 		/// when it could not be, why.
 		/// </summary>
 		public string RepositoryUserName { get; set; }
+
+		/// <summary>
+		/// The revisions the changeset follows, as the repository names them.
+		/// </summary>
+		public string Parents { get; set; }
 
 		public Guid? UserId { get; set; }
 

@@ -73,7 +73,7 @@ namespace Continua.ServerCore.EventHandlers
 				{
 					var changeset = repository.Changesets.LastOrDefault();
 					if (changeset != null)
-						build.Changesets.Add(new BuildChangeset(repository.Id, ++order, changeset));
+						build.Changesets.Add(new BuildChangeset(repository.Id, ++order, changeset) { Repository = repository });
 				}
 				foreach (var variable in ServerVariablesOf(configuration).Reverse())
 					build.Variables[variable.Name] = new BuildVariable(variable.Name, variable.Value, variable.IsSecure);
@@ -148,6 +148,15 @@ namespace Continua.ServerCore.EventHandlers
 
 		public string VersionFormat { get; set; }
 
+		/// <summary>
+		/// The number of the next build of a configuration that keeps to the project's versioning.
+		/// </summary>
+		public int NextBuildNumber { get; set; } = 1;
+
+		public bool DecrementBuildNumberOnDiscard { get; set; }
+
+		public int DailyBuildNumberResetNumber { get; set; }
+
 		public List<Configuration> Configurations { get; } = new List<Configuration>();
 
 		public List<ServerVariable> Variables { get; } = new List<ServerVariable>();
@@ -185,7 +194,8 @@ namespace Continua.ServerCore.EventHandlers
 		public string VersionFormat { get; set; }
 
 		/// <summary>
-		/// The number the next build of the configuration gets.
+		/// The number the next build of the configuration gets when it sets a version format of its own; else the
+		/// project's next number is taken.
 		/// </summary>
 		public int NextBuildNumber { get; set; } = 1;
 
@@ -262,7 +272,7 @@ namespace Continua.ServerCore.EventHandlers
 
 		public BuildEventHandlerPlugIn PlugIn { get; }
 
-		public string Name { get; }
+		public string Name { get; set; }
 
 		public string Description { get; set; }
 
@@ -460,6 +470,11 @@ namespace Continua.ServerCore.EventHandlers
 		}
 
 		public Guid RepositoryId { get; }
+
+		/// <summary>
+		/// The repository the changeset is of, when the build was made from it.
+		/// </summary>
+		public Repository Repository { get; set; }
 
 		public int OrderNumber { get; }
 

@@ -16,18 +16,27 @@ namespace Continua.ServerCore.EventHandlers
 	{
 		private readonly BuildServerData _data;
 		private readonly Build _build;
+		private readonly Configuration _configuration;
 		private readonly ConfiguredEventHandler _handler;
 		private bool _statusAdded;
 
 		public BuildEventHandlerExecutionContext(BuildServerData data, Build build, ConfiguredEventHandler handler, IBuildEventBuildManager buildManager)
+			: this(data, build.Configuration, handler, buildManager)
+		{
+			_build = build;
+			((BuildEventRepositoryManager)RepositoryManager).SetUpSteppingLog(build.Log);
+		}
+
+		/// <summary>
+		/// A context with no build, in which the handler's settings on its configuration are validated.
+		/// </summary>
+		public BuildEventHandlerExecutionContext(BuildServerData data, Configuration configuration, ConfiguredEventHandler handler, IBuildEventBuildManager buildManager)
 		{
 			_data = data;
-			_build = build;
+			_configuration = configuration;
 			_handler = handler;
 			BuildManager = buildManager;
-			var repositoryManager = new BuildEventRepositoryManager(data);
-			repositoryManager.SetUpSteppingLog(build.Log);
-			RepositoryManager = repositoryManager;
+			RepositoryManager = new BuildEventRepositoryManager(data);
 		}
 
 		public IBuildEventRepositoryManager RepositoryManager { get; }
@@ -40,7 +49,7 @@ namespace Continua.ServerCore.EventHandlers
 
 		public void ValidateServerVariable(string variableName)
 		{
-			if (_data.FindServerVariable(_build.Configuration, variableName) == null)
+			if (_data.FindServerVariable(_configuration, variableName) == null)
 				throw new ValidationException("The variable '" + variableName + "' is not a configuration, project or application variable.");
 		}
 
@@ -131,7 +140,7 @@ namespace Continua.ServerCore.EventHandlers
 
 		public string GetStageName(Guid stageDefinitionEditId)
 		{
-			return _build.Configuration.Stages.Find(s => s.EditId == stageDefinitionEditId)?.Name;
+			return _configuration.Stages.Find(s => s.EditId == stageDefinitionEditId)?.Name;
 		}
 
 		/// <summary>

@@ -61,6 +61,14 @@ namespace Continua.ServerCore.EventHandlers
 		}
 
 		/// <summary>
+		/// Has the handler's plug-in check its settings on the configuration; a ValidationException says what is wrong.
+		/// </summary>
+		public void Validate(Configuration configuration, ConfiguredEventHandler handler)
+		{
+			handler.PlugIn.Validate(new BuildEventHandlerExecutionContext(_data, configuration, handler, _buildManager));
+		}
+
+		/// <summary>
 		/// Raises the build's events in their order: created, queued, started (unless a stop came first), then for each
 		/// enabled stage before start, sending to agent and completed, then stopping if a stop was asked for, and last
 		/// completed. A stage that fails, a handler that fails the build, or a stop ends the stages. Returns once the

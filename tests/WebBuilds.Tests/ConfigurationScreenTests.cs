@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -65,6 +66,46 @@ namespace WebBuilds.Tests
                 form = RunningCI.FormOf(html, "delete-condition-" + id);
                 Assert.Equal(id, (string)JObject.Parse(_ci.Ajax(client, Action(form), RunningCI.Fields(form)))["Id"]);
                 Assert.DoesNotContain("class=\"condition-expression\"", _ci.Page(client, page));
+            }
+        }
+
+        [Fact]
+        public void APromptVariableShowsOnTheQueueFormAndTheValueGivenThereReachesTheBuild()
+        {
+            using (var client = _ci.LoggedIn())
+            {
+                var slug = _ci.CreateProject(client, "Prompted");
+                _ci.CreateConfiguration(client, slug, "Nightly");
+                var form = RunningCI.FormOf(_ci.Page(client, "/prompted/ci/configwizard/variables/Nightly"), "new-variable");
+                _ci.Ajax(client, Action(form), Filled(form, "configVar.Name", "Target", "configVar.Value", "Debug", "configVar.PromptType", "Text"));
+
+                // The queue form's script draws the prompts it loads into the form, each posted as Variables[name].
+                var page = _ci.Page(client, "/prompted/ci/configurations/view/Nightly");
+                var request = new HttpRequestMessage(HttpMethod.Get, _ci.BaseUrl + Regex.Match(page, "<div id=\"variable-prompts\" data-load=\"([^\"]+)\"").Groups[1].Value);
+                request.Headers.Add("X-Requested-With", "XMLHttpRequest");
+                Assert.Contains("name=\"Target\"", (string)JObject.Parse(client.SendAsync(request).Result.Content.ReadAsStringAsync().Result)["Variables"]);
+                var queue = RunningCI.FormOf(page, "queue-build");
+                var build = JObject.Parse(_ci.Ajax(client, Action(queue), RunningCI.Fields(queue).Append(new KeyValuePair<string, string>("Variables[Target]", "Release"))));
+                Assert.Contains("<tr><td>Target</td><td>Release</td></tr>", _ci.Page(client, "/prompted/ci/builds/variables/" + (int)build["Id"]));
+            }
+        }
+
+        [Fact]
+        public void TheCleanupPolicyKeepsItsRulesThroughSaveAndTakesANewRule()
+        {
+            using (var client = _ci.LoggedIn())
+            {
+                const string page = "/administration/ci/cleanup";
+                var rule = RunningCI.FormOf(_ci.Page(client, page), "new-rule");
+                _ci.Ajax(client, Action(rule), Filled(rule, "policyRule.ExpiryType", "Builds", "policyRule.ExpiryCount", "10"));
+                var policy = RunningCI.FormOf(_ci.Page(client, page), "cleanup-policy");
+                Assert.Equal("true", _ci.Ajax(client, Action(policy), RunningCI.Fields(policy)));
+                Assert.Contains("<td>Builds</td>", _ci.Page(client, page));
+
+                _ci.Ajax(client, Action(rule), Filled(rule, "policyRule.ExpiryType", "Days", "policyRule.ExpiryCount", "30"));
+                var html = _ci.Page(client, page);
+                Assert.Contains("<td>Builds</td>", html);
+                Assert.Contains("<td>Days</td>", html);
             }
         }
 

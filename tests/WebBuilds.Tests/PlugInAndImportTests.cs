@@ -42,11 +42,11 @@ namespace WebBuilds.Tests
         }
 
         [Fact]
-        public void AQueuedBuildRunsTheHttpRequestHandlerAddedOnTheEventsPage()
+        public void AQueuedBuildOfTheProjectsVersionRunsTheHttpRequestHandlerAddedOnTheEventsPage()
         {
             using (var client = _ci.LoggedIn())
             {
-                var slug = _ci.CreateProject(client, "Hooked");
+                var slug = _ci.CreateProject(client, "Hooked", "2.1.$Build.Number$", "5");
                 _ci.CreateConfiguration(client, slug, "Notified");
                 _ci.SaveStage(client, slug, "Notified");
 
@@ -55,32 +55,38 @@ namespace WebBuilds.Tests
                 var events = RunningCI.FormOf(_ci.Page(client, "/hooked/ci/configwizard/events/Notified"), "new-event-handler");
                 var load = Regex.Match(events, "continua.loadPlugIn\\('([^']+)', \\{ name: this.value, configId: '([^']+)' \\}");
                 var properties = _ci.Ajax(client, load.Groups[1].Value, "name", "HTTP Request", "configId", load.Groups[2].Value);
-                var saved = JObject.Parse(_ci.Ajax(client, Action(events), Filled(events + properties, new Dictionary<string, string>
+                var entries = new Dictionary<string, string>
                 {
                     ["plugIn"] = "HTTP Request",
-                    ["plugIn_ServerUrl"] = _ci.ServicesUrl,
-                    ["plugIn_Resource"] = "/echo/hooks/$Configuration.Slug$",
+                    ["Name"] = "Notify",
+                    ["plugIn_ServerUrl"] = "",
+                    ["plugIn_Resource"] = "/echo/hooks/$Configuration.Slug$/$Build.Number$",
                     ["plugIn_Method"] = "POST",
                     ["plugIn_DataFormat"] = "Json",
                     ["plugIn_RequestBody"] = "{ \"version\": \"$Build.Version$\" }",
                     ["plugIn_BuildEvent"] = "11"
-                })));
+                };
+                Assert.Equal("The Server URL is required.", (string)JObject.Parse(_ci.Ajax(client, Action(events), Filled(events + properties, entries)))["ErrorMessage"]);
+                entries["plugIn_ServerUrl"] = _ci.ServicesUrl;
+                var saved = JObject.Parse(_ci.Ajax(client, Action(events), Filled(events + properties, entries)));
                 Assert.Equal("HTTP Request", (string)saved["PlugInName"]);
-                Assert.Contains("<td>HTTP Request</td>", _ci.Page(client, "/hooked/ci/configwizard/events/Notified"));
+                Assert.Contains("<td class=\"event-handler-name\">Notify</td>", _ci.Page(client, "/hooked/ci/configwizard/events/Notified"));
+                var handlers = JObject.Parse(_ci.Ajax(client, "/hooked/ci/configwizard/buildeventhandlerlist/" + load.Groups[2].Value));
+                Assert.Equal("Notify", (string)Assert.Single(handlers["bevts"])["Name"]);
 
                 var html = _ci.QueueAndWait(client, slug, "Notified", "hooked", out _);
                 Assert.Contains("<span class=\"build-state\">Successful</span> (Finished)", html);
                 using (var web = new WebClient())
                 {
-                    var received = JArray.Parse(web.DownloadString(_ci.ServicesUrl + "/_received")).Single(r => (string)r["Path"] == "/echo/hooks/notified");
+                    var received = JArray.Parse(web.DownloadString(_ci.ServicesUrl + "/_received")).Single(r => (string)r["Path"] == "/echo/hooks/notified/5");
                     Assert.Equal("POST", (string)received["Method"]);
-                    Assert.Equal("1.0.1", (string)JObject.Parse((string)received["Body"])["version"]);
+                    Assert.Equal("2.1.5", (string)JObject.Parse((string)received["Body"])["version"]);
                 }
             }
         }
 
         [Fact]
-        public void ARepositoryAddedOnTheRepositoriesPageIsUsedByTheConfiguration()
+        public void ARepositoryAddedOnTheRepositoriesPageIsUsedByTheConfigurationAndItsChangeAndReportShowOnTheBuild()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webbuilds-sources-" + Guid.NewGuid().ToString("N"))).FullName;
             try
@@ -98,7 +104,24 @@ namespace WebBuilds.Tests
 
                     var listed = _ci.Page(client, "/sourced/ci/configwizard/repositories/Main");
                     Assert.Contains("<td class=\"repository-name\">sources</td>", listed);
-                    Assert.Contains("<td><a href=\"/sourced/ci\">Sourced</a>: <a href=\"/sourced/ci/configurations/view?name=Main\">Main</a></td>", listed);
+                    Assert.Contains("<td><a href=\"/sourced/ci\">Sourced</a>: <a href=\"/sourced/ci/configurations/view/Main\">Main</a></td>", listed);
+                    Assert.Contains("id=\"queue-build\"", _ci.Page(client, "/sourced/ci/configurations/view/Main"));
+
+                    // A file added to the folder is a change once the repository is checked; the build of it shows the change and the report.
+                    File.WriteAllText(Path.Combine(folder, "readme.txt"), "Sourced");
+                    var check = Regex.Match(_ci.Page(client, "/administration/ci/repositories"), "<td class=\"repository-name\">.*?>sources</a></td>.*?(<form class=\"inline\" method=\"post\" action=\"[^\"]*checknow.*?</form>)", RegexOptions.Singleline).Groups[1].Value;
+                    Assert.Equal("true", _ci.Ajax(client, Action(check), RunningCI.Fields(check)));
+                    var report = RunningCI.FormOf(_ci.Page(client, "/sourced/ci/configwizard/reports/Main"), "new-report");
+                    _ci.Ajax(client, Action(report), Filled(report, new Dictionary<string, string> { ["report.Name"] = "Coverage", ["report.Filename"] = "coverage/index.html" }));
+                    _ci.QueueAndWait(client, "sourced", "Main", "sourced", out var id);
+                    var changes = _ci.Page(client, "/sourced/ci/builds/changes/" + id);
+                    Assert.Contains("<td>sources</td>", changes);
+                    Assert.Contains("<td>" + Environment.UserName + "</td>", changes);
+                    var changeset = _ci.Page(client, WebUtility.HtmlDecode(Regex.Match(changes, "href=\"(/sourced/ci/repositories/changeset/[^\"]+)\"").Groups[1].Value));
+                    Assert.Contains("<li>Added readme.txt</li>", changeset);
+                    Assert.Contains(">Coverage</a>", _ci.Page(client, "/sourced/ci/builds/reports/" + id));
+                    var history = Regex.Match(_ci.Page(client, "/sourced/ci/configurations/history/Main"), "<a class=\"export-history\" href=\"([^\"]+)\"").Groups[1].Value;
+                    Assert.Contains("<repositoryName>sources</repositoryName>", _ci.Page(client, history));
                 }
             }
             finally
@@ -119,12 +142,17 @@ namespace WebBuilds.Tests
         }
 
         [Fact]
-        public void AnExportedProjectIsImportedBackAsANewProjectThroughTheImportExportScreen()
+        public void AnExportedProjectIsImportedBackAsANewProjectWithItsConditionAndReportThroughTheImportExportScreen()
         {
             using (var client = _ci.LoggedIn())
             {
                 var slug = _ci.CreateProject(client, "Shipped");
                 _ci.CreateConfiguration(client, slug, "Main");
+                var condition = RunningCI.FormOf(_ci.Page(client, "/shipped/ci/configwizard/conditions/Main"), "new-condition");
+                _ci.Ajax(client, Action(condition), Filled(condition, new Dictionary<string, string> { ["condition.Expressions[0].Left"] = "$Build.Comment$", ["condition.Expressions[0].Operator"] = "Contains", ["condition.Expressions[0].Right"] = "release" })
+                    .Where(f => !f.Key.StartsWith("condition.SharedResourceLocks")));
+                var report = RunningCI.FormOf(_ci.Page(client, "/shipped/ci/configwizard/reports/Main"), "new-report");
+                _ci.Ajax(client, Action(report), Filled(report, new Dictionary<string, string> { ["report.Name"] = "Coverage", ["report.Filename"] = "coverage/index.html" }));
 
                 // Choosing the project lists its configurations through the page's script; each answer names the next step.
                 var export = RunningCI.FormOf(_ci.Page(client, ImportExport + "export"), "export");
@@ -152,6 +180,8 @@ namespace WebBuilds.Tests
                     step = Step(client, "importstepdetails", Filled(RunningCI.FormOf(_ci.Page(client, ImportExport + "import/" + step), "import"), entries));
 
                 Assert.Contains("<a href=\"/unshipped/ci/configurations/view/Main\">Main</a>", _ci.Page(client, "/ci"));
+                Assert.Contains("<div class=\"condition-expression\">$Build.Comment$ Contains release</div>", _ci.Page(client, "/unshipped/ci/configwizard/conditions/Main"));
+                Assert.Contains("<td>Coverage</td>", _ci.Page(client, "/unshipped/ci/configwizard/reports/Main"));
             }
         }
     }

@@ -216,14 +216,15 @@ namespace WebBuilds.Tests
         }
 
         /// <summary>
-        /// Makes a project through the project wizard's first page and gives its slug.
+        /// Makes a project through the project wizard's first page, with its version format and next build number, and
+        /// gives its slug.
         /// </summary>
-        public string CreateProject(HttpClient client, string name)
+        public string CreateProject(HttpClient client, string name, string versionFormat = "1.0.$Build.Number$", string nextBuildNumber = "1")
         {
             var form = Page(client, "/ci/projectwizard/start");
             Assert.Contains("name=\"Slug\"", form);
             var created = JObject.Parse(Ajax(client, "/ci/projectwizard/start", "Id", Guid.Empty.ToString(), "Name", name, "Slug", name.ToLowerInvariant(),
-                "Description", "", "VersionFormat", "1.0.$Build.Number$", "Version", "1", "DailyBuildNumberResetNumber", "0", "DecrementBuildNumberOnDiscard", "false"));
+                "Description", "", "VersionFormat", versionFormat, "Version", nextBuildNumber, "DailyBuildNumberResetNumber", "0", "DecrementBuildNumberOnDiscard", "false"));
             Assert.Equal("/" + name.ToLowerInvariant() + "/ci/projectwizard/repositories", (string)created["success"]);
             return name.ToLowerInvariant();
         }

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -33,6 +37,37 @@ namespace WebBuilds.Tests
                 var project = _ci.Page(client, "/listed/ci");
                 Assert.Contains("<a href=\"/listed/ci/configurations/view/Nightly\">Nightly</a>", project);
                 Assert.Contains("<h1>Nightly</h1>", _ci.Page(client, "/listed/ci/configurations/view/Nightly"));
+                Assert.Contains("<li>Builds: Builds.CheckRepositories, Builds.SkipConditions</li>", _ci.Page(client, "/listed/ci/projectwizard/security"));
+
+                // CCTray's link to the configuration is on the web's own address.
+                var webUrl = Regex.Match(_ci.Page(client, "/ci/cctray"), "<Project name=\"Listed :: Nightly\"[^>]* webUrl=\"([^\"]+)\"").Groups[1].Value;
+                Assert.StartsWith(_ci.BaseUrl + "/", webUrl);
+                Assert.Contains("id=\"queue-build\"", _ci.Page(client, webUrl.Substring(_ci.BaseUrl.Length)));
+            }
+        }
+
+        [Fact]
+        public void AProjectAndAConfigurationClonedFromTheirPagesKeepTheirStagesAndVariables()
+        {
+            using (var client = _ci.LoggedIn())
+            {
+                var slug = _ci.CreateProject(client, "Cloned");
+                _ci.CreateConfiguration(client, slug, "Main");
+                _ci.SaveStage(client, slug, "Main");
+                var variable = RunningCI.FormOf(_ci.Page(client, "/cloned/ci/configwizard/variables/Main"), "new-variable");
+                _ci.Ajax(client, Regex.Match(variable, "action=\"([^\"]+)\"").Groups[1].Value,
+                    RunningCI.Fields(variable).Select(f => f.Key == "configVar.Name" ? new KeyValuePair<string, string>(f.Key, "Target") : f));
+
+                // Each Clone link's script asks for the new name, posts it to the link and opens the page it answers with.
+                var project = Regex.Match(_ci.Page(client, "/cloned/ci"), "<a href=\"([^\"]+)\" class=\"cloneProject\" >Clone Project</a>").Groups[1].Value;
+                Assert.Contains("value=\"Copied\"", _ci.Page(client, (string)JObject.Parse(_ci.Ajax(client, project, "newProjectName", "Copied"))["projectSlug"]));
+                var configuration = Regex.Match(_ci.Page(client, "/cloned/ci/configurations/view/Main"), "<a class=\"cloneConfiguration\" href=\"([^\"]+)\">").Groups[1].Value;
+                Assert.Contains("value=\"Nightly\"", _ci.Page(client, (string)JObject.Parse(_ci.Ajax(client, configuration, "newConfigurationName", "Nightly"))["configPageUrl"]));
+                foreach (var copy in new[] { "/copied/ci/configwizard/{0}/Main", "/cloned/ci/configwizard/{0}/Nightly" })
+                {
+                    Assert.Contains("\"Name\":\"Build\"", _ci.Ajax(client, Regex.Match(_ci.Page(client, string.Format(copy, "stages")), "data-load=\"([^\"]+)\"").Groups[1].Value));
+                    Assert.Contains("<td class=\"variable-name\">Target</td>", _ci.Page(client, string.Format(copy, "variables")));
+                }
             }
         }
 
@@ -69,6 +104,12 @@ namespace WebBuilds.Tests
                 Assert.Contains("<td>Build</td>\n                    <td class=\"stage-state\">Successful</td>", html);
                 Assert.Contains("Download the log", _ci.Page(client, "/queued/ci/builds/log/" + id));
                 Assert.Contains("<a href=\"" + page + "\">#1</a>", _ci.Page(client, "/queued/ci/configurations/history/Release"));
+                Assert.Contains("<a href=\"" + page + "\">#1</a>", _ci.Page(client, "/queued/ci/configurations/view/Release"));
+
+                // The dashboard's Queue build link queues a build with the defaults and opens its page.
+                var queue = Regex.Match(_ci.Page(client, "/ci"), "<a href=\"(/queued/ci/[^\"]+)\">Queue build</a>").Groups[1].Value;
+                using (var response = client.GetAsync(_ci.BaseUrl + WebUtility.HtmlDecode(queue)).Result)
+                    Assert.Contains("<h1>Release #2 (1.0.2)</h1>", response.Content.ReadAsStringAsync().Result);
             }
         }
     }

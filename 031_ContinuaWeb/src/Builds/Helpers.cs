@@ -49,7 +49,7 @@ namespace Continua.Web.Builds
                         sb.Append(", ");
                     }
                     g = false;
-                    sb.AppendFormat("<a href=\"{0}\">{1}</a>", url.Action("view", "configurations", new { slug = project.Key.Slug, name = config.Name }), HttpUtility.HtmlEncode(config.Name));
+                    sb.AppendFormat("<a href=\"{0}\">{1}</a>", url.Action("view", "configurations", new { slug = project.Key.Slug, id = config.Name }), HttpUtility.HtmlEncode(config.Name));
                 }
             }
             return new HtmlString(sb.ToString());
@@ -78,7 +78,7 @@ namespace Continua.Web.Builds
                             sb.Append(", ");
                         }
                         g = false;
-                        sb.AppendFormat("<a href=\"{0}\">{1}</a>", url.Action("view", "configurations", new { slug = project.Key.Slug, name = config.Name }), HttpUtility.HtmlEncode(config.Name));
+                        sb.AppendFormat("<a href=\"{0}\">{1}</a>", url.Action("view", "configurations", new { slug = project.Key.Slug, id = config.Name }), HttpUtility.HtmlEncode(config.Name));
                     }
                 }
             }

@@ -52,13 +52,8 @@ namespace Continua.Web.Builds.Controllers
                 data.Add("slug", p.ProjectSlug);
                 data.Add("id", p.ConfigSlug);
 
+                // The host goes without its port: Url.Action adds the request's port itself.
                 string host = Request.Url.Host;
-                // Port 80 is left out of the host so the link stays in its plain form; any other
-                // port must be kept or the link points elsewhere.
-                if (Request.Url.Port != 80)
-                {
-                    host = string.Format("{0}:{1}", host, Request.Url.Port);
-                }
 
                 string url = Url.Action("view", "configurations", data, Request.Url.Scheme, host);
 

@@ -615,7 +615,7 @@ namespace Continua.Web.Builds.Controllers
                 return Json(error);
             }
 
-            return Json(new { configPageUrl = Url.Action("start", "configwizard", new { slug = newConfig.Project.Slug, configSlug = newConfig.Name }) });
+            return Json(new { configPageUrl = Url.Action("start", "configwizard", new { slug = newConfig.Project.Slug, id = newConfig.Name }) });
         }
 
         #region Project Cloning

@@ -282,7 +282,9 @@ namespace Continua.Server.Services
 
 	/// <summary>
 	/// The global cleanup policy and the policies projects and configurations set over it. Running a policy deletes
-	/// the finished, unpinned builds its enabled rules let go: beyond the newest MaximumBuilds, keeping MinimumBuilds.
+	/// the finished, unpinned builds its enabled rules that clean up builds let go: beyond the newest MaximumBuilds
+	/// (when set), and those older than its expiry (a number of days, or of newest builds), always keeping the newest
+	/// MinimumBuilds.
 	/// </summary>
 	public partial class BuildExpirationPolicyService : IBuildExpirationPolicyService
 	{
@@ -322,9 +324,12 @@ namespace Continua.Server.Services
 			return Save(policy, runNow);
 		}
 
+		/// <summary>
+		/// Saves the policy's settings; its rules stay as the rule operations left them.
+		/// </summary>
 		public BuildCleanupPolicyDTO UpdatePolicy(BuildCleanupPolicyDTO policy, bool runNow)
 		{
-			ServiceHelpers.Require(_policies.Get(policy.Id), "cleanup policy", policy.Id);
+			policy.Rules = ServiceHelpers.Require(_policies.Get(policy.Id), "cleanup policy", policy.Id).Rules;
 			return Save(policy, runNow);
 		}
 
@@ -358,16 +363,29 @@ namespace Continua.Server.Services
 			}
 			foreach (var configuration in configurations)
 			{
-				foreach (var rule in GetEffectivePolicyForConfiguration(configuration.Id).Rules.Where(r => r.Enabled && r.MaximumBuilds > 0))
+				foreach (var rule in GetEffectivePolicyForConfiguration(configuration.Id).Rules.Where(r => r.Enabled && (r.CleanupOptions & (CleanupFlags.Builds | CleanupFlags.Stats)) != 0).ToList())
 				{
 					lock (_data)
 					{
 						var expired = _data.Builds.Where(b => b.Configuration == configuration && b.State.IsFinished()).OrderByDescending(b => b.Id)
-							.Skip(Math.Max(rule.MaximumBuilds, rule.MinimumBuilds)).Where(b => b.Pinned == null).ToList();
+							.Where((b, i) => i >= rule.MinimumBuilds && b.Pinned == null && (rule.MaximumBuilds > 0 && i >= rule.MaximumBuilds || Expired(rule, b, i))).ToList();
 						expired.ForEach(b => _data.RemoveBuild(b));
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// Whether the finished build, the newest but index, is past the rule's expiry; a rule with no expiry count
+		/// lets none expire.
+		/// </summary>
+		private static bool Expired(BuildCleanupPolicyRuleDTO rule, Build build, int index)
+		{
+			if (rule.ExpiryCount <= 0)
+			{
+				return false;
+			}
+			return rule.ExpiryType == BuildExpiryType.Builds ? index >= rule.ExpiryCount : build.Finished < DateTime.UtcNow.AddDays(-rule.ExpiryCount);
 		}
 
 		public BuildCleanupPolicyRuleDTO GetPolicyRuleById(Guid id)
@@ -430,6 +448,8 @@ namespace Continua.Server.Services
 
 		private BuildCleanupPolicyDTO Save(BuildCleanupPolicyDTO policy, bool runNow)
 		{
+			// rules come over the wire in a fixed-size list; rules are added to the saved one
+			policy.Rules = (policy.Rules ?? new List<BuildCleanupPolicyRuleDTO>()).ToList();
 			foreach (var rule in policy.Rules.Where(r => r.Id == Guid.Empty))
 			{
 				rule.Id = Guid.NewGuid();

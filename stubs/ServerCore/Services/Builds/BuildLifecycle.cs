@@ -31,6 +31,11 @@ namespace Continua.Server.Services
 {
 	internal class BuildLifecycle
 	{
+		/// <summary>
+		/// The version format of a project that sets none.
+		/// </summary>
+		private const string DefaultVersionFormat = "1.0.$Build.BuildNumber$";
+
 		private readonly BuildServerData _data;
 		private readonly BuildEventHandlerHost _host;
 		private readonly Table<PublisherDTO> _publishers;
@@ -58,13 +63,14 @@ namespace Continua.Server.Services
 		{
 			var folder = Path.Combine(Path.GetTempPath(), "Continua.Builds", Guid.NewGuid().ToString("N"));
 			var build = _data.CreateBuild(configuration, Path.Combine(folder, "Workspace"), Path.Combine(folder, "Artifacts"));
-			lock (configuration)
+			// a configuration with a version format of its own numbers its builds itself, the others share the project's numbers
+			var versionFormat = configuration.VersionFormat;
+			lock (configuration.Project)
 			{
-				build.BuildNumber = configuration.NextBuildNumber++;
+				build.BuildNumber = string.IsNullOrEmpty(versionFormat) ? configuration.Project.NextBuildNumber++ : configuration.NextBuildNumber++;
 			}
 			build.ConfigurationVersion = configuration.CurrentVersion();
 			build.StageDefinitions = StagesOf(configuration);
-			build.Version = "1.0." + build.BuildNumber;
 			build.Priority = priority;
 			build.StartComment = comment;
 			build.StartedBy = startedBy;
@@ -81,6 +87,8 @@ namespace Continua.Server.Services
 					build.Variables[variable.Key] = new BuildVariable(variable.Key, variable.Value);
 				}
 			}
+			var format = string.IsNullOrEmpty(versionFormat) ? configuration.Project.VersionFormat : versionFormat;
+			build.Version = build.Expand(string.IsNullOrEmpty(format) ? DefaultVersionFormat : format);
 			Task.Run(() => Run(build));
 			return build;
 		}

@@ -43,7 +43,7 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// The configuration (by name, or by id) and, for the history, a page of its builds, newest first.
+		/// The configuration (by name, slug or id) and, for the history and the dashboard, a page of its builds, newest first.
 		/// </summary>
 		public GlobalSummaryDTO GetConfigurationSummary(string projectSlug, string configuration, SummaryFetchType fetchType, Paging paging = null)
 		{
@@ -51,7 +51,7 @@ namespace Continua.Server.Services
 			Configuration found;
 			lock (project.Configurations)
 			{
-				found = project.Configurations.FirstOrDefault(c => string.Equals(c.Name, configuration, StringComparison.OrdinalIgnoreCase) || c.Id.ToString() == configuration);
+				found = project.Configurations.FirstOrDefault(c => string.Equals(c.Name, configuration, StringComparison.OrdinalIgnoreCase) || string.Equals(c.Slug, configuration, StringComparison.OrdinalIgnoreCase) || c.Id.ToString() == configuration);
 			}
 			ServiceHelpers.Require(found, "configuration", configuration);
 			var builds = BuildsOf(found);
@@ -59,7 +59,7 @@ namespace Continua.Server.Services
 			{
 				Configuration = new ConfigurationSummaryDTO { Id = found.Id, Name = found.Name, Project = project.ToEntity(), Permissions = BuildsData.AllPermissions }
 			};
-			if ((fetchType & SummaryFetchType.History) != 0)
+			if ((fetchType & (SummaryFetchType.History | SummaryFetchType.Dashboard)) != 0)
 			{
 				paging = paging ?? Paging.Default;
 				var page = paging.IsPaged ? builds.Skip(paging.SkipCount).Take(paging.PageSize) : builds;

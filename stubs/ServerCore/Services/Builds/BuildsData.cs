@@ -147,11 +147,17 @@ namespace Continua.Server.Services
 				Id = project.Id,
 				Slug = project.Slug,
 				VersionFormat = project.VersionFormat,
+				Version = project.NextBuildNumber,
+				DecrementBuildNumberOnDiscard = project.DecrementBuildNumberOnDiscard,
+				DailyBuildNumberResetNumber = project.DailyBuildNumberResetNumber,
 				Permissions = AllPermissions
 			};
 		}
 
-		public static ConfigurationDTO ToDTO(this Configuration configuration, bool includeStages, bool includeBuildEventHandlers)
+		/// <summary>
+		/// The configuration as it crosses to the caller; its stages, when included, with their actions unless left out.
+		/// </summary>
+		public static ConfigurationDTO ToDTO(this Configuration configuration, bool includeStages, bool includeBuildEventHandlers, bool includeStageActions = true)
 		{
 			var dto = new ConfigurationDTO(configuration.Name, configuration.Description)
 			{
@@ -160,6 +166,8 @@ namespace Continua.Server.Services
 				Permissions = AllPermissions,
 				Project = configuration.Project.ToEntity(),
 				VersionFormat = configuration.VersionFormat,
+				Version = string.IsNullOrEmpty(configuration.VersionFormat) ? configuration.Project.NextBuildNumber : configuration.NextBuildNumber,
+				ProjectVersion = configuration.Project.NextBuildNumber,
 				ProjectVersionFormat = configuration.Project.VersionFormat,
 				Variables = configuration.Variables.Select(ToDTO).ToList(),
 				Repositories = configuration.Repositories.Select(r => new EntityDTO(r.Id, r.Name, EntityTypes.Repository)).ToList(),
@@ -169,7 +177,7 @@ namespace Continua.Server.Services
 			};
 			if (includeStages)
 			{
-				dto.Stages = configuration.Stages.Select((s, i) => new StageDefinitionDTO { Id = s.EditId, Name = s.Name, Order = i, Enabled = s.Enabled, Actions = s.Actions }).ToList();
+				dto.Stages = configuration.Stages.Select((s, i) => new StageDefinitionDTO { Id = s.EditId, Name = s.Name, Order = i, Enabled = s.Enabled, Actions = includeStageActions ? s.Actions : null }).ToList();
 			}
 			if (includeBuildEventHandlers)
 			{
@@ -206,7 +214,7 @@ namespace Continua.Server.Services
 			return details;
 		}
 
-		public static RepositoryDTO ToDTO(this Repository repository, BuildServerData data)
+		public static RepositoryDTO ToDTO(this Repository repository, BuildServerData data, bool includeStatus = true)
 		{
 			var project = repository.ProjectId.HasValue ? data.GetProject(repository.ProjectId.Value) : null;
 			var configuration = repository.ConfigurationId.HasValue ? data.GetConfiguration(repository.ConfigurationId.Value) : null;
@@ -220,6 +228,8 @@ namespace Continua.Server.Services
 				Interval = repository.Interval,
 				ChangesetExcludePatterns = repository.ChangesetExcludePatterns,
 				IsInitialized = true,
+				Status = !includeStatus ? null : repository.Enabled ? "Idle" : "Disabled",
+				LastChecked = includeStatus ? repository.LastChecked : null,
 				Project = project?.ToEntity(),
 				Configuration = configuration == null ? null : new EntityDTO(configuration.Id, configuration.Name, EntityTypes.Configuration),
 				Configurations = ConfigurationsUsing(data, repository).Select(c => new ConfigurationDTO(c.Name, c.Description) { Id = c.Id, Project = c.Project.ToEntity() }).ToList()
@@ -262,15 +272,15 @@ namespace Continua.Server.Services
 				dto.Comments = build.Comments.ToList();
 			}
 			dto.Tags = build.Tags.Select(t => new BuildTagDTO { Name = t }).ToList();
-			dto.Changesets = build.Changesets.Select(c => new ChangesetDTO
+			lock (build.Configuration.Reports)
 			{
-				Id = ChangesetId(c.RepositoryId, c.RepositoryChangeId),
-				RepositoryId = c.RepositoryId,
-				RepositoryChangeId = c.RepositoryChangeId,
-				Branch = c.Branch,
-				Comment = c.Changeset.Comment,
-				Created = c.Created,
-				OrderNumber = c.OrderNumber
+				dto.Reports = build.Configuration.Reports.Where(r => r.Enabled).OrderBy(r => r.RunOrder).ToList();
+			}
+			dto.Changesets = build.Changesets.Select(c =>
+			{
+				var changeset = c.Changeset.ToDTO(c.Repository);
+				changeset.OrderNumber = c.OrderNumber;
+				return changeset;
 			}).ToList();
 			dto.Variables = build.Variables.Values.Select(v => new VariableDTO { Name = v.Name, Value = v.IsSecure ? null : v.Value, MaskValue = v.IsSecure }).ToList();
 			dto.ChangesetCount = dto.Changesets.Count;
@@ -309,6 +319,8 @@ namespace Continua.Server.Services
 				BranchDisplayName = changeset.Branch.Path,
 				Comment = changeset.Comment,
 				Created = changeset.Created,
+				RepositoryUserName = changeset.RepositoryUserName,
+				Parents = changeset.Parents ?? string.Empty,
 				Tags = tags
 			};
 		}

@@ -17,6 +17,7 @@ using Continua.Server.Notifications;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared;
 using Continua.Shared.Data;
+using Continua.Shared.Exceptions;
 using Continua.Stepping.Common;
 using Continua.Variables.Common.DataTransferObjects;
 
@@ -27,26 +28,32 @@ namespace Continua.Server.Services
 		private readonly BuildServerData _data;
 		private readonly BuildEventHandlerHost _eventHandlers;
 		private readonly VariablesService _variables;
+		private readonly MembershipService _membership;
 		private readonly Table<SharedResourceDTO> _sharedResources;
 
-		public ConfigurationService(IDatabaseFactory databaseFactory, VariablesService variables)
+		public ConfigurationService(IDatabaseFactory databaseFactory, VariablesService variables, MembershipService membership)
 		{
 			_data = databaseFactory.Store.Builds;
 			_eventHandlers = new BuildEventHandlerHost(_data);
 			_variables = variables;
+			_membership = membership;
 			_sharedResources = databaseFactory.Store.Table<SharedResourceDTO>();
 		}
 
 		#region Configurations
 
-		public ConfigurationDTO GetConfigurationById(Guid id, bool includeStages = false, bool includeBuildEventHandlers = false, bool markOverriddenVariables = false)
+		/// <summary>
+		/// The configuration with its stages (each with its actions when its details are asked for too) and handlers when
+		/// asked for.
+		/// </summary>
+		public ConfigurationDTO GetConfigurationById(Guid id, bool includeStages = false, bool includeConfigDetails = false, bool includeBuildEventHandlers = false)
 		{
-			return WithBuildCount(_data.Configuration(id).ToDTO(includeStages, includeBuildEventHandlers));
+			return WithBuildCount(_data.Configuration(id).ToDTO(includeStages, includeBuildEventHandlers, includeConfigDetails));
 		}
 
 		public ConfigurationDTO GetConfigurationByName(Guid projectId, string name, bool includeStages = false, bool includeBuildEventHandlers = false, bool markOverriddenVariables = false, bool includeBuildCount = false, bool includeConfigDetails = false)
 		{
-			return WithBuildCount(_data.ConfigurationByName(projectId, name).ToDTO(includeStages, includeBuildEventHandlers));
+			return WithBuildCount(_data.ConfigurationByName(projectId, name).ToDTO(includeStages, includeBuildEventHandlers, includeConfigDetails));
 		}
 
 		public IEnumerable<ConfigurationDTO> GetConfigurations()
@@ -187,9 +194,13 @@ namespace Continua.Server.Services
 			}
 		}
 
+		/// <summary>
+		/// The permissions an access control list of a configuration grants: those on configurations and their builds;
+		/// creating configurations only where the list is a project's.
+		/// </summary>
 		public IEnumerable<PermissionDTO> GetPermissionsForConfigurations(bool includeProject)
 		{
-			throw ServiceHelpers.NotAnswered("IConfigurationService.GetPermissionsForConfigurations");
+			return _membership.GetPermissions().Where(p => (p.Category == "Configurations" || p.Category == "Builds") && (includeProject || p.Name != PermissionConstants.ConfigurationsCreate)).ToList();
 		}
 
 		public IEnumerable<SecurableEntityDTO> GetSecurableConfigurationEntitiesForProject(Guid projectId, bool includeDisabled)
@@ -311,7 +322,8 @@ namespace Continua.Server.Services
 
 		/// <summary>
 		/// Adds a handler of the named plug-in to the end of the configuration's handlers, or changes the one with the
-		/// given id, setting the plug-in's properties as the form sent them.
+		/// given id, setting the plug-in's properties as the form sent them, once the plug-in finds them valid; the
+		/// handler takes the name given, else the plug-in's.
 		/// </summary>
 		public BuildEventHandlerDTO SaveBuildEventHandler(Guid projectId, string configurationName, BuildEventHandlerDTO handler)
 		{
@@ -333,8 +345,9 @@ namespace Continua.Server.Services
 			try
 			{
 				NotificationManager.SetProperties(saved.PlugIn, NotificationService.ToDictionary(handler.PlugIn.Properties));
+				_eventHandlers.Validate(configuration, saved);
 			}
-			catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException)
+			catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException || e is ValidationException)
 			{
 				if (handler.Id == Guid.Empty)
 				{
@@ -343,7 +356,15 @@ namespace Continua.Server.Services
 						configuration.EventHandlers.Remove(saved);
 					}
 				}
+				else
+				{
+					NotificationManager.SetProperties(saved.PlugIn, NotificationService.ToDictionary(saved.Settings.Properties));
+				}
 				throw ServiceHelpers.Invalid(e.Message);
+			}
+			if (!string.IsNullOrWhiteSpace(handler.Name))
+			{
+				saved.Name = handler.Name.Trim();
 			}
 			saved.Description = handler.Description;
 			saved.Enabled = handler.Enabled;

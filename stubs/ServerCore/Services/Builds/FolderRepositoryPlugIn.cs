@@ -83,7 +83,7 @@ namespace Continua.Server.Services
 			int.TryParse(context.LastChangeSetRevision, out var last);
 			var revision = (last + 1).ToString();
 			var changeset = context.ChangesetFactory.Create(context.BranchFactory.Create("default"), Environment.UserName, context.LastChecked, revision,
-				$"{added.Count} added, {modified.Count} modified, {deleted.Count} deleted");
+				$"{added.Count} added, {modified.Count} modified, {deleted.Count} deleted", context.LastChangeSetRevision);
 			foreach (var file in added.Select(f => Tuple.Create(f, RepositoryAction.Added)).Concat(modified.Select(f => Tuple.Create(f, RepositoryAction.Modified))).Concat(deleted.Select(f => Tuple.Create(f, RepositoryAction.Deleted))).OrderBy(f => f.Item1, StringComparer.Ordinal))
 			{
 				var slash = file.Item1.LastIndexOf('/');
@@ -257,7 +257,7 @@ namespace Continua.Server.Services
 
 		public IChangeset Create(IRepositoryBranch branch, string userName, DateTime created, string changesetReference, string comment = null, string parents = null, bool triggerBuild = true, int orderNumber = 0)
 		{
-			return new Changeset(changesetReference, branch.Path, comment, created) { RepositoryUserName = userName };
+			return new Changeset(changesetReference, branch.Path, comment, created) { RepositoryUserName = userName, Parents = parents };
 		}
 
 		public IChangesetFile CreateFile(IChangeset changeset, string repositoryPath, string relativePath, string name, DateTime date)
@@ -267,7 +267,8 @@ namespace Continua.Server.Services
 
 		public IChangesetFile CreateFile(IChangeset changeset, string repositoryPath, string relativePath, string name, DateTime date, RepositoryAction action, string actionName)
 		{
-			var file = new ChangesetFile { File = new SourceFileDTO { Action = actionName ?? action.ToString(), RelativePath = relativePath, RelativePathAndFile = string.IsNullOrEmpty(relativePath) ? name : relativePath + "/" + name } };
+			var path = string.IsNullOrEmpty(relativePath) ? name : relativePath + "/" + name;
+			var file = new ChangesetFile { File = new SourceFileDTO { Action = actionName ?? action.ToString(), RelativePath = path, RelativePathAndFile = path } };
 			((Changeset)changeset).Files.Add(file.File);
 			return file;
 		}

@@ -259,7 +259,7 @@ namespace Continua.Server.Services
 			var project = TargetProject(selections.ProjectDetails);
 			if (project == null)
 			{
-				project = _data.Project(_projects.AddProject(new ProjectDTO(selections.ProjectDetails.NewProjectName, document.Project.Description) { VersionFormat = document.Project.VersionFormat }).Id);
+				project = _data.Project(_projects.AddProject(new ProjectDTO(selections.ProjectDetails.NewProjectName, document.Project.Description) { VersionFormat = document.Project.VersionFormat, Version = document.Project.Version }).Id);
 			}
 			else if (selections.ProjectDetails.OverwriteProjectDetails)
 			{
@@ -363,6 +363,21 @@ namespace Continua.Server.Services
 			{
 				handler.Id = Guid.Empty;
 				_configurations.SaveBuildEventHandler(project.Id, name, handler);
+			}
+			foreach (var condition in configuration.Conditions)
+			{
+				// a lock names its shared resource as this server has it
+				foreach (var resourceLock in condition.SharedResourceLocks)
+				{
+					resourceLock.SharedResourceId = ServiceHelpers.Require(_sharedResources.GetServerSharedResources().FirstOrDefault(r => SameName(r.Name, resourceLock.Name)), "shared resource", resourceLock.Name).Id;
+				}
+				condition.Id = Guid.Empty;
+				_configurations.SaveConfigurationCondition(project.Id, imported.Id, condition);
+			}
+			foreach (var report in configuration.Reports.OrderBy(r => r.RunOrder))
+			{
+				report.Id = Guid.Empty;
+				_configurations.SaveReportDefinition(report, new ConfigurationDTO { Id = imported.Id });
 			}
 		}
 

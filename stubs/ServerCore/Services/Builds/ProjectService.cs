@@ -178,6 +178,12 @@ namespace Continua.Server.Services
 		{
 			project.Description = dto.Description;
 			project.VersionFormat = dto.VersionFormat;
+			if (dto.Version > 0)
+			{
+				project.NextBuildNumber = dto.Version;
+			}
+			project.DecrementBuildNumberOnDiscard = dto.DecrementBuildNumberOnDiscard;
+			project.DailyBuildNumberResetNumber = dto.DailyBuildNumberResetNumber;
 		}
 	}
 }

@@ -48,12 +48,12 @@ namespace Continua.Server.Services
 		/// </summary>
 		public IEnumerable<RepositoryDTO> GetRepositories(RepositoryFetchOptions fetchOptions, bool includeStatus = false)
 		{
-			return Repositories(fetchOptions).Select(r => r.ToDTO(_data)).OrderBy(r => r.Name, StringComparer.OrdinalIgnoreCase).ToList();
+			return Repositories(fetchOptions).Select(r => r.ToDTO(_data, includeStatus)).OrderBy(r => r.Name, StringComparer.OrdinalIgnoreCase).ToList();
 		}
 
 		public PageableEnumeration<RepositoryDTO> GetRepositoriesPaged(RepositoryFetchOptions fetchOptions, Paging paging, bool includeStatus)
 		{
-			return ServiceHelpers.Page(Repositories(fetchOptions).Select(r => r.ToDTO(_data)), paging, r => r.Name);
+			return ServiceHelpers.Page(Repositories(fetchOptions).Select(r => r.ToDTO(_data, includeStatus)), paging, r => r.Name);
 		}
 
 		public RepositoryDTO GetRepositoryById(Guid id, bool includeLabels = false)
@@ -263,7 +263,27 @@ namespace Continua.Server.Services
 			return new ConfigurationRepositoriesDTO
 			{
 				Configuration = new SecurableEntityWithProjectDTO { Id = configuration.Id, Name = configuration.Name, Slug = configuration.Slug, Project = configuration.Project.ToEntity() },
-				Repositories = configuration.Repositories.ToList().Select(r => r.ToDTO(_data)).ToList()
+				Repositories = configuration.Repositories.ToList().Select(r => r.ToDTO(_data)).ToList(),
+				RepositoryStats = configuration.Repositories.ToList().Select(StatsOf).ToList()
+			};
+		}
+
+		/// <summary>
+		/// How many changesets, branches and tags the repository has recorded, and its latest changeset.
+		/// </summary>
+		private static RepositoryStatsDTO StatsOf(Repository repository)
+		{
+			var changesets = ChangesetsOf(repository);
+			var latest = changesets.LastOrDefault();
+			return new RepositoryStatsDTO
+			{
+				RepositoryId = repository.Id,
+				ChangesetCount = changesets.Count,
+				BranchCount = changesets.Select(c => c.Branch.Path).Distinct().Count(),
+				TagCount = changesets.Sum(c => c.Tags.Count),
+				LatestChangesetCreated = latest?.Created,
+				LatestChangesetComment = latest?.Comment,
+				LatestBranchDisplayName = latest?.Branch.Path
 			};
 		}
 
@@ -312,7 +332,7 @@ namespace Continua.Server.Services
 				.Reverse().Select(c => new ChangesetQueryInfoDTO { Revision = c.Id, Comment = c.Comment }).ToList();
 		}
 
-		public ChangesetDTO GetChangesetById(Guid id, bool includeFiles = false)
+		public ChangesetDTO GetChangesetById(Guid id, bool includeFiles = true)
 		{
 			var found = Changeset(id);
 			return Details(found.Item2.ToDTO(found.Item1), found.Item2, includeFiles);
@@ -362,7 +382,7 @@ namespace Continua.Server.Services
 
 		public IEnumerable<ChangesetTagDTO> GetTagsForChangeset(Guid changesetId)
 		{
-			return GetChangesetById(changesetId).Tags;
+			return GetChangesetById(changesetId, false).Tags;
 		}
 
 		/// <summary>
