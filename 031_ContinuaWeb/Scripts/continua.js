@@ -50,8 +50,8 @@ var continua = (function () {
         box.textContent = text;
     }
 
-    // Forms marked data-ajax post their fields; an AjaxError is shown on the form, anything else reloads the page
-    // (or goes to data-redirect, or shows data-success).
+    // Forms marked data-ajax post their fields; an AjaxError or a validation error ({isValidationError, message}) is
+    // shown on the form, anything else reloads the page (or goes to data-redirect, or shows data-success).
     document.addEventListener("submit", function (e) {
         var form = e.target;
         if (!form.hasAttribute("data-ajax")) return;
@@ -60,8 +60,8 @@ var continua = (function () {
         // A button with formaction sends the form elsewhere (a test message, say) and may say data-success itself.
         var button = e.submitter && e.submitter.hasAttribute("formaction") ? e.submitter : form;
         post(button === form ? form.action : button.getAttribute("formaction"), serialize(form), function (result) {
-            if (result && result.IsError) {
-                showResult(form, result.ErrorMessage || "An error occurred.", true);
+            if (result && (result.IsError || result.isValidationError)) {
+                showResult(form, result.ErrorMessage || result.message || "An error occurred.", true);
             } else if (result === false) {
                 showResult(form, "The plug-in's settings are not valid.", true);
             } else if (button.hasAttribute("data-success")) {
@@ -72,6 +72,20 @@ var continua = (function () {
                 window.location.reload();
             }
         });
+    });
+
+    // A saved secret is drawn locked (disabled, showing its mask); its lock link lets it be changed. Posted as the
+    // mask, or left locked, it keeps the saved value.
+    document.addEventListener("click", function (e) {
+        var link = e.target.closest ? e.target.closest("a.fieldLocked") : null;
+        if (!link) return;
+        e.preventDefault();
+        var field = link.nextElementSibling;
+        while (field && !(field.tagName === "INPUT" && field.disabled)) field = field.nextElementSibling;
+        if (!field) return;
+        field.disabled = false;
+        field.focus();
+        link.style.display = "none";
     });
 
     function banner(url) {

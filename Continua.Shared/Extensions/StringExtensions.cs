@@ -216,11 +216,12 @@ namespace Continua.Shared.Extensions
         }
 
         /// <summary>
-        /// Splits a comma-delimited value, leaving commas inside double quotes alone; the quotes are kept.
+        /// Splits a value delimited by commas or new lines (a multiple selection's values as the form posts them),
+        /// leaving those inside double quotes alone; the quotes are kept.
         /// </summary>
         public static List<string> CommaDelimitedStringToList(this string value)
         {
-            return value.SplitWithQuotes(',', '"', StringSplitOptions.RemoveEmptyEntries, false).Select(x => x.Trim()).ToList();
+            return value.SplitWithQuotes(new[] { ',', '\n' }, '"', StringSplitOptions.RemoveEmptyEntries, false).Select(x => x.Trim()).ToList();
         }
 
         /// <summary>

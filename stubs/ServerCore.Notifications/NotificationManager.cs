@@ -127,18 +127,28 @@ namespace Continua.Server.Notifications
 				message.ChannelServiceName = channelServiceName;
 			}
 
+			message.Templates = GetDefaultTemplates(plugIn.GetPluginName(), model.NotificationType);
+			return message;
+		}
+
+		/// <summary>
+		/// The default templates of the event from the template provider of the plug-in of this name, by format.
+		/// </summary>
+		public IDictionary<string, string> GetDefaultTemplates(string plugInName, NotificationEventType eventType)
+		{
+			var templates = new Dictionary<string, string>();
 			foreach (var providerType in _registry.GetPlugInTypes<ITemplateProvider>())
 			{
 				var provider = (ITemplateProvider)Activator.CreateInstance(providerType);
-				if (!string.Equals(provider.GetPluginName(), plugIn.GetPluginName(), StringComparison.OrdinalIgnoreCase))
+				if (!string.Equals(provider.GetPluginName(), plugInName, StringComparison.OrdinalIgnoreCase))
 					continue;
 				foreach (var format in provider.GetTemplateFormats())
 				{
-					if (provider.GetDefaultTemplate(format, model.NotificationType, out var template))
-						message.Templates[format] = template;
+					if (provider.GetDefaultTemplate(format, eventType, out var template))
+						templates[format] = template;
 				}
 			}
-			return message;
+			return templates;
 		}
 
 		/// <summary>

@@ -5,8 +5,10 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Continua.API.Notifications;
 using Continua.API.Server;
 using Continua.Server.Notifications;
+using Continua.Server.Services;
 using Continua.Shared.Logging;
 
 namespace Continua.Server.Extensions
@@ -20,7 +22,8 @@ namespace Continua.Server.Extensions
 
 	/// <summary>
 	/// The extensions found in the extensions folder (the app setting Continua.Extensions.Folder, by default
-	/// "Extensions" beside the program); the plug-in types each registered are kept by the notification side's registry.
+	/// "Extensions" beside the program); the plug-in types each registered, and the server's own, are kept by the
+	/// notification side's registry.
 	/// </summary>
 	public class ExtensionRegistry
 	{
@@ -48,6 +51,11 @@ namespace Continua.Server.Extensions
 
 		public void Load(ILogger log)
 		{
+			// The server's own notification type
+			PlugIns.RegisterPlugInType<NotificationPlugIn>(typeof(PrivateMessageNotificationPlugIn));
+			PlugIns.RegisterPlugInType<ITemplateProvider>(typeof(PrivateMessageTemplateProvider));
+			PlugIns.RegisterPlugInType<NotificationUserPreferencesPlugIn>(typeof(PrivateMessageUserPreferencesPlugIn));
+
 			var folder = ConfigurationManager.AppSettings[FolderSettingKey];
 			folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.IsNullOrEmpty(folder) ? "Extensions" : folder);
 			if (!Directory.Exists(folder))

@@ -9,6 +9,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Continua.Common.Enums;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common;
@@ -16,26 +17,29 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Enums;
 using Continua.Plugins.DTO;
+using Continua.Shared;
 using Continua.Shared.WCF.Client;
 using Newtonsoft.Json.Linq;
+using Notifications.Tests;
 using Xunit;
 
 namespace Server.Tests
 {
     /// <summary>
-    /// The console server with the Mattermost notification plug-in in its extensions folder, and the HTTP services
-    /// stand-in that plays the Mattermost server.
+    /// The console server with the Mattermost and Email notification plug-ins in its extensions folder, the HTTP
+    /// services stand-in that plays the Mattermost server, and an SMTP server.
     /// </summary>
-    public sealed class ServerWithMattermost : IDisposable
+    public sealed class ServerWithNotificationPlugIns : IDisposable
     {
         private readonly ServerProgram _program = new ServerProgram();
         private readonly Process _server;
         private readonly Process _http;
 
-        public ServerWithMattermost()
+        public ServerWithNotificationPlugIns()
         {
             var extensions = Directory.CreateDirectory(Path.Combine(_program.Folder, "Extensions"));
-            File.Copy(Path.Combine(_program.Folder, "Continua.Notifications.Mattermost.dll"), Path.Combine(extensions.FullName, "Continua.Notifications.Mattermost.dll"));
+            foreach (var plugIn in new[] { "Continua.Notifications.Mattermost.dll", "Continua.Notifications.Email.dll" })
+                File.Copy(Path.Combine(_program.Folder, plugIn), Path.Combine(extensions.FullName, plugIn));
             _server = _program.Start("-c");
             var started = Task.Run(() =>
             {
@@ -60,6 +64,8 @@ namespace Server.Tests
 
         public string HttpUrl { get; }
 
+        public Mailbox Mailbox { get; } = new Mailbox();
+
         public JToken Http(string route, JObject item = null)
         {
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
@@ -78,20 +84,21 @@ namespace Server.Tests
             if (!_server.WaitForExit(30000))
                 _server.Kill();
             _program.Dispose();
+            Mailbox.Dispose();
         }
     }
 
-    public class BuildNotificationTests : IClassFixture<ServerWithMattermost>
+    public class BuildNotificationTests : IClassFixture<ServerWithNotificationPlugIns>
     {
-        private readonly ServerWithMattermost _server;
+        private readonly ServerWithNotificationPlugIns _server;
 
-        public BuildNotificationTests(ServerWithMattermost server)
+        public BuildNotificationTests(ServerWithNotificationPlugIns server)
         {
             _server = server;
         }
 
         [Fact]
-        public void AFinishedBuildIsPostedToTheSubscribedChannelThroughThePlugIn()
+        public void AFinishedBuildIsSentToTheSubscribedChannelAndUserThroughThePlugInsAndIntoTheUsersInbox()
         {
             var team = _server.Http("/_store/mattermost/teams", new JObject { ["name"] = "dev" });
             _server.Http("/_store/mattermost/channels", new JObject { ["team_id"] = team["id"], ["name"] = "builds" });
@@ -114,6 +121,16 @@ namespace Server.Tests
                     })
                 });
                 notifications.Proxy.CreateSubscription(new SubscriptionDTO { Name = "Successes", PublisherId = publisher.Id, ChannelOrRoom = "builds", NotificationTypes = new List<string> { "Build Success" } });
+
+                // the user's own subscriptions, by mail (with their Email preferences) and into their inbox
+                var mail = notifications.Proxy.SavePublisher(new PublisherDTO { Name = "Mail", Enabled = true, PlugIn = new PlugInDTO("Email", new List<PlugInPropertyDTO>
+                {
+                    new PlugInPropertyDTO("ServerAddress", "127.0.0.1"), new PlugInPropertyDTO("Port", _server.Mailbox.Port.ToString()),
+                    new PlugInPropertyDTO("SecureSocketsMode", "None"), new PlugInPropertyDTO("FromEmail", "ci@ci.test")
+                }) });
+                var inbox = notifications.Proxy.SavePublisher(new PublisherDTO { Name = "Inbox", Enabled = true, PlugIn = new PlugInDTO("Private Message", null) });
+                foreach (var id in new[] { mail.Id, inbox.Id })
+                    notifications.Proxy.CreateSubscription(new SubscriptionDTO { Name = "Mine", PublisherId = id, User = new EntityDTO { Name = "grace" }, NotificationTypes = new List<string> { "Build Success" } });
             }
 
             ConfigurationDTO configuration;
@@ -147,6 +164,44 @@ namespace Server.Tests
             Assert.Contains("validation for publisher **Team chat** was successful", posts[0]);
             Assert.StartsWith("Build [1.0.1]() of configuration [Notified]()", posts[1]);
             Assert.Contains("has a status of **Build Success**", posts[1]);
+
+            const string subject = "Build 1.0.1 of Notified:Main - Build Success";
+            for (var i = 0; i < 100 && _server.Mailbox.Mails.Count < 2; i++)
+                Thread.Sleep(100);
+            var mailed = _server.Mailbox.Mails.Single(m => m.Subject == subject);
+            Assert.Equal("grace@example.org", mailed.To.Mailboxes.Single().Address);
+            Assert.Contains("has a status of Build Success", mailed.TextBody);
+            var grace = Services.Call((IMembershipService m) => m.GetUserByUserName("grace"));
+            var messages = Services.Call((IPrivateMessageService p) => p.GetPrivateMessagesForUser(grace.Id, Paging.Default)).Items.ToList();
+            Assert.Equal(new[] { subject, "Continua CI Test Notification" }, messages.Select(m => m.Subject));
+            Assert.Contains("has a status of <b>Build Success</b>", messages[0].Message);
+        }
+
+        [Fact]
+        public void SavingAUserSendsUserUpdatedToItsSubscriberWhoseInboxKeepsAsManyAsTheirPreferencesSay()
+        {
+            var linus = Services.Call((IMembershipService m) => m.CreateUser(new UserDTO { UserName = "linus", FirstName = "Linus", LastName = "T", Email = "linus@ci.test", Password = "git", Enabled = true }));
+            using (var notifications = ServiceClientFactory<INotificationService>.CreateClient())
+            {
+                var inbox = notifications.Proxy.SavePublisher(new PublisherDTO { Name = "Linus's inbox", Enabled = true, PlugIn = new PlugInDTO("Private Message", null) });
+                notifications.Proxy.CreateSubscription(new SubscriptionDTO { Name = "Me", PublisherId = inbox.Id, User = new EntityDTO { Name = "linus" }, NotificationTypes = new List<string> { "User Updated" } });
+            }
+            Services.Call((IPrivateMessageService p) => p.SavePrivateMessagePreferencesForUser(linus.Id, 0, default(MessageExpiryUnitType), 1));
+
+            foreach (var lastName in new[] { "Torvalds", "Torvalds 2" })
+            {
+                linus.LastName = lastName;
+                Services.Call((IMembershipService m) => m.UpdateUser(linus, "admin"));
+                Thread.Sleep(100);
+            }
+            List<PrivateMessageDTO> messages = null;
+            for (var i = 0; i < 100 && (messages == null || !messages.Any(m => m.Message.Contains("Torvalds 2"))); i++)
+            {
+                Thread.Sleep(100);
+                messages = Services.Call((IPrivateMessageService p) => p.GetPrivateMessagesForUser(linus.Id, Paging.Default)).Items.ToList();
+            }
+            Assert.Equal("User linus has been updated", messages.Single().Subject);
+            Assert.Contains("Last Name: Torvalds 2", messages.Single().Message);
         }
     }
 }

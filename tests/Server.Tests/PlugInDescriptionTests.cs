@@ -48,11 +48,11 @@ namespace Server.Tests
     /// <summary>
     /// A user's notification preferences form as the web front end draws it from the console server's description.
     /// </summary>
-    public class PreferencePlugInDescriptionTests : IClassFixture<ServerWithMattermost>
+    public class PreferencePlugInDescriptionTests : IClassFixture<ServerWithNotificationPlugIns>
     {
-        private readonly ServerWithMattermost _server;
+        private readonly ServerWithNotificationPlugIns _server;
 
-        public PreferencePlugInDescriptionTests(ServerWithMattermost server)
+        public PreferencePlugInDescriptionTests(ServerWithNotificationPlugIns server)
         {
             _server = server;
         }
@@ -83,6 +83,14 @@ namespace Server.Tests
                 Assert.Equal(publisher.Id.ToString(), option.Id);
                 Assert.Equal("Team chat", option.DisplayName);
             }
+        }
+
+        [Fact]
+        public void TheEmailPreferencesHoldTheUsersAddressUntilTheySaveTheirOwn()
+        {
+            Call((IMembershipService m) => m.CreateUser(new UserDTO { UserName = "ada", FirstName = "Ada", Email = "ada@ci.test", Password = "x", Enabled = true }));
+            var email = Call((IMembershipService m) => m.GetUserNotificationPreferences("ada")).Single(p => p.Name == "Email");
+            Assert.Equal("ada@ci.test", email.Properties.Single(p => p.Name == "EmailAddress").Value);
         }
     }
 }

@@ -94,7 +94,8 @@ namespace Web.Tests
                 var publisher = new[]
                 {
                     "Id", Guid.Empty.ToString(), "Name", "Team Slack", "Enabled", "true", "Enabled", "false", "plugIn", "Slack",
-                    "plugIn_AccessToken", "xoxb-web", "plugIn_DefaultChannel", "#builds", "plugIn_UserName", "Continua CI"
+                    "plugIn_AccessToken", "xoxb-web", "plugIn_SubscriptionTypesEnabled", "UsersAndGroups", "plugIn_SubscriptionTypesEnabled", "Channels",
+                    "plugIn_DefaultChannel", "#builds", "plugIn_UserName", "Continua CI"
                 };
                 var saved = JObject.Parse(_web.Ajax(client, "/administration/notification/savepublisher", publisher));
                 Assert.Equal("Slack", (string)saved["PlugInName"]);
@@ -109,10 +110,61 @@ namespace Web.Tests
                 Assert.Contains("validation for publisher *Team Slack* was successful", (string)message["message"]["text"]);
                 Assert.Equal("Continua CI", (string)message["message"]["username"]);
 
+                // edited as its form draws it, the subscription types ticked: saved with the token's mask posted back, then
+                // tested with the token's field left locked (not posted)
+                var form = _web.Ajax(client, "/administration/notification/viewplugin", "name", "Slack", "id", (string)saved["Id"]);
+                Assert.Contains("value=\"UsersAndGroups\" checked=\"checked\"", form);
+                Assert.Contains("value=\"Channels\" checked=\"checked\"", form);
+                publisher[1] = (string)saved["Id"];
+                publisher[11] = "**********";
+                Assert.Equal("Team Slack", (string)JObject.Parse(_web.Ajax(client, "/administration/notification/savepublisher", publisher))["Name"]);
+                Assert.Equal("true", _web.Ajax(client, "/administration/notification/validate", publisher.Take(10).Concat(publisher.Skip(12)).ToArray()));
+                var received = JArray.Parse(services.GetStringAsync(_web.ServicesUrl + "/_received").Result).Last();
+                Assert.Equal("Bearer xoxb-web", (string)received["Headers"]["Authorization"]);
+
                 var subscribed = JObject.Parse(_web.Ajax(client, "/account/updatenotification", "Id", Guid.Empty.ToString(), "Name", "My builds",
                     "PublisherId", (string)saved["Id"], "Source.Id", Guid.Empty.ToString()));
                 Assert.Equal("Team Slack", (string)subscribed["PublisherName"]);
-                Assert.Contains("My builds", client.GetStringAsync(_web.BaseUrl + "/account/notifications").Result);
+                var notifications = client.GetStringAsync(_web.BaseUrl + "/account/notifications").Result;
+                Assert.Contains("My builds", notifications);
+                Assert.Contains("action=\"/account/updatenotification\"", notifications);
+
+                // a channel's subscription, its group left at "(none)"
+                var channel = JObject.Parse(_web.Ajax(client, "/administration/notification/updatesubscription", "Name", "Builds channel", "PublisherId", (string)saved["Id"],
+                    "Source.Id", Guid.Empty.ToString(), "NotificationTypes", "Build Success", "ChannelOrRoom", "#builds", "Group.Id", ""));
+                Assert.Equal("#builds", (string)channel["ChannelOrRoom"]);
+                Assert.Contains("Builds channel", client.GetStringAsync(_web.BaseUrl + "/administration/notification/subscriptions").Result);
+            }
+        }
+
+        [Fact]
+        public void APlugInsDefaultTemplateIsShownThenEditedWithHtmlAndReverted()
+        {
+            using (var client = _web.LoggedIn())
+            {
+                const string page = "/administration/notification/viewtemplates/Slack?notificationType=Build%20Success";
+                Assert.Contains("has a status of {{Name}}</textarea>", client.GetStringAsync(_web.BaseUrl + page).Result);
+
+                var saved = JObject.Parse(_web.Ajax(client, "/administration/notification/updatetemplate", "Id", Guid.Empty.ToString(), "NotificationType", "Build Success",
+                    "PlugInName", "Slack", "TemplateFormat", "Text", "TemplateContent", "<b>{{Version}}</b> is done"));
+                Assert.Contains("&lt;b&gt;{{Version}}&lt;/b&gt; is done</textarea>", client.GetStringAsync(_web.BaseUrl + page).Result);
+
+                var reverted = JObject.Parse(_web.Ajax(client, "/administration/notification/reverttemplate", "id", (string)saved["index"]));
+                Assert.EndsWith("has a status of {{Name}}", (string)reverted["content"]);
+                Assert.DoesNotContain("is done", client.GetStringAsync(_web.BaseUrl + page).Result);
+            }
+        }
+
+        [Fact]
+        public void TheSavedMessageCleanUpIsShownAgainOnThePrivateMessagesPage()
+        {
+            using (var client = _web.LoggedIn())
+            {
+                Assert.Equal("true", _web.Ajax(client, "/account/saveprivatemessagepreferences", "expiryCount", "3", "expiryType", "Weeks", "maximumCount", "50"));
+                var page = client.GetStringAsync(_web.BaseUrl + "/account/privatemessages").Result;
+                Assert.Contains("name=\"expiryCount\" value=\"3\"", page);
+                Assert.Contains("<option value=\"Weeks\" selected>", page);
+                Assert.Contains("name=\"maximumCount\" value=\"50\"", page);
             }
         }
     }

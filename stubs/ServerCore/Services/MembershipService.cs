@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using Continua.API.Notifications;
 using Continua.Common.Enums;
 using Continua.Common.Membership;
 using Continua.Common.Status;
@@ -15,6 +16,7 @@ using Continua.Plugins.DTO;
 using Continua.Shared;
 using Continua.Shared.Constants;
 using Continua.Shared.Data;
+using Continua.Shared.Messaging;
 
 namespace Continua.Server.Services
 {
@@ -46,8 +48,9 @@ namespace Continua.Server.Services
 		private readonly Table<AccessControlListEntryDTO> _acl;
 		private readonly Table<NotificationPreferences> _preferences;
 		private readonly ActivityLog _activity;
+		private readonly IMessageBroker _broker;
 
-		public MembershipService(IDatabaseFactory databaseFactory)
+		public MembershipService(IDatabaseFactory databaseFactory, IMessageBroker broker)
 		{
 			var store = databaseFactory.Store;
 			_users = new UserStore(store);
@@ -56,6 +59,7 @@ namespace Continua.Server.Services
 			_acl = store.Table<AccessControlListEntryDTO>();
 			_preferences = store.Table<NotificationPreferences>();
 			_activity = new ActivityLog(store);
+			_broker = broker;
 
 			AddBuiltInRole(WellKnownID.Role.SystemAdministrator, "System Administrator", AdministratorPermission);
 			AddBuiltInRole(WellKnownID.Role.User, "User", "Projects.View", "Configurations.View");
@@ -195,6 +199,7 @@ namespace Continua.Server.Services
 				administrators.Members.Add(ToEntity(record));
 			}
 			_activity.Add(ToEntity(record), $"User {record.UserName} was created.");
+			Notify(record, Notifications.ChangeType.Created);
 			return UserStore.ToDTO(record);
 		}
 
@@ -209,6 +214,7 @@ namespace Continua.Server.Services
 				}
 			}
 			_activity.Add(ToEntity(record), $"User {record.UserName} was changed by {modifiedBy ?? ServiceHelpers.CallerName ?? "the server"}.");
+			Notify(record, Notifications.ChangeType.Updated);
 			return UserStore.ToDTO(record);
 		}
 
@@ -239,6 +245,7 @@ namespace Continua.Server.Services
 				_acl.Remove(entry.Id);
 			}
 			_activity.Add(ToEntity(user), $"User {user.UserName} was deleted.");
+			Notify(user, Notifications.ChangeType.Deleted);
 			return UserStore.ToDTO(user);
 		}
 
@@ -328,7 +335,13 @@ namespace Continua.Server.Services
 		{
 			var user = ServiceHelpers.Require(_users.FindByName(userName), "user", userName);
 			var preferences = _preferences.Get(user.Id);
-			return preferences == null ? new List<PlugInDTO>() : preferences.PlugIns.Select(p => new PlugInDTO(p.Key, p.Value.ToArray())).ToList();
+			var plugIns = preferences == null ? new List<PlugInDTO>() : preferences.PlugIns.Select(p => new PlugInDTO(p.Key, p.Value.ToArray())).ToList();
+			// Until the user saves their Email preferences, these hold the user's own address.
+			if (!plugIns.Any(p => p.Name == "Email"))
+			{
+				plugIns.Add(new PlugInDTO("Email", new[] { new PlugInPropertyDTO("EmailAddress", user.Email) }));
+			}
+			return plugIns;
 		}
 
 		public void UpdateUserNotificationPreferences(Guid userId, Dictionary<string, List<PlugInPropertyDTO>> preferences)
@@ -365,6 +378,7 @@ namespace Continua.Server.Services
 			group.Id = Guid.NewGuid();
 			_groups.Save(group.Id, group);
 			_activity.Add(new EntityDTO(group.Id, group.Name, WellKnownID.EntityKind.Group), $"Group {group.Name} was created.");
+			Notify(group, Notifications.ChangeType.Created);
 			return group;
 		}
 
@@ -378,6 +392,7 @@ namespace Continua.Server.Services
 			GetGroupById(group.Id);
 			ValidateGroup(group);
 			_groups.Save(group.Id, group);
+			Notify(group, Notifications.ChangeType.Updated);
 			return group;
 		}
 
@@ -389,6 +404,7 @@ namespace Continua.Server.Services
 				throw new FaultException<InvalidContextFault>(new InvalidContextFault(), $"The group '{group.Name}' is built in and can't be deleted.");
 			}
 			_groups.Remove(id);
+			Notify(group, Notifications.ChangeType.Deleted);
 			return group;
 		}
 
@@ -447,6 +463,7 @@ namespace Continua.Server.Services
 			role.Id = Guid.NewGuid();
 			role.IsBuiltIn = false;
 			_roles.Save(role.Id, role);
+			Notify(role, Notifications.ChangeType.Created);
 			return role;
 		}
 
@@ -461,6 +478,7 @@ namespace Continua.Server.Services
 			ValidateRole(role);
 			role.IsBuiltIn = existing.IsBuiltIn;
 			_roles.Save(role.Id, role);
+			Notify(role, Notifications.ChangeType.Updated);
 		}
 
 		public RoleDTO DeleteRole(Guid id)
@@ -479,6 +497,7 @@ namespace Continua.Server.Services
 			{
 				RemoveMember(entry.Roles, id);
 			}
+			Notify(role, Notifications.ChangeType.Deleted);
 			return role;
 		}
 
@@ -667,6 +686,25 @@ namespace Continua.Server.Services
 			{
 				_groups.Save(id, new GroupDTO { Id = id, Name = name, Roles = new List<RoleDTO> { _roles.Get(roleId) } });
 			}
+		}
+
+		/// <summary>
+		/// Publishes the change the server made to the user, group or role (the events User, Group and Role Updated).
+		/// </summary>
+		private void Notify(User user, Notifications.ChangeType change)
+		{
+			_broker.Publish(new Notifications.UserNotificationModel(change) { DisplayName = user.UserName, UserName = user.UserName, FirstName = user.FirstName, LastName = user.LastName, Email = user.Email });
+		}
+
+		private void Notify(GroupDTO group, Notifications.ChangeType change)
+		{
+			var members = GetMembers(group).Select(u => u.UserName).ToList();
+			_broker.Publish(new Notifications.EntityNotificationModel(NotificationEventType.GroupUpdated, change) { DisplayName = group.Name, Description = group.Description, MemberCount = members.Count, MemberList = string.Join(", ", members) });
+		}
+
+		private void Notify(RoleDTO role, Notifications.ChangeType change)
+		{
+			_broker.Publish(new Notifications.EntityNotificationModel(NotificationEventType.RoleUpdated, change) { DisplayName = role.Name, Description = role.Description });
 		}
 
 		private static FaultException<LdapFault> NoDirectory()

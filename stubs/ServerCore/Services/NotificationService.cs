@@ -1,8 +1,10 @@
 // Stand-in for the server core: the notification service, answering from publishers, subscriptions and templates
-// kept in memory; the publisher plug-ins are the NotificationPlugIn types that the loaded extensions registered, made
-// and validated by the notification manager (stubs/ServerCore.Notifications).
+// kept in memory; the publisher plug-ins are the NotificationPlugIn types that the loaded extensions registered (and
+// the server's own Private Message), made and validated by the notification manager (stubs/ServerCore.Notifications).
+// It sends each event published to the message broker (a build's, a user's or group's change) to its subscribers.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using Continua.API;
@@ -19,25 +21,33 @@ using Continua.Shared;
 using Continua.Shared.Constants;
 using Continua.Shared.Data;
 using Continua.Shared.Logging;
+using Continua.Shared.Messaging;
 
 namespace Continua.Server.Services
 {
 	public class NotificationService : INotificationService
 	{
+		private const string ProtectedValueMask = "**********";
+
 		private readonly Table<PublisherDTO> _publishers;
 		private readonly Table<SubscriptionDTO> _subscriptions;
 		private readonly Table<NotificationTemplateDTO> _templates;
 		private readonly MembershipService _membership;
+		private readonly PrivateMessageService _privateMessages;
 		private readonly NotificationManager _manager;
+		private readonly ILogger _log;
 
-		public NotificationService(IDatabaseFactory databaseFactory, MembershipService membership, ILogger log)
+		public NotificationService(IDatabaseFactory databaseFactory, MembershipService membership, PrivateMessageService privateMessages, IMessageBroker broker, ILogger log)
 		{
 			var store = databaseFactory.Store;
 			_publishers = store.Table<PublisherDTO>();
 			_subscriptions = store.Table<SubscriptionDTO>();
 			_templates = store.Table<NotificationTemplateDTO>();
 			_membership = membership;
+			_privateMessages = privateMessages;
 			_manager = new NotificationManager(ExtensionRegistry.Current.PlugIns, new PlugInLog(log));
+			_log = log;
+			broker.Subscribe(Notify);
 		}
 
 		#region Publishers
@@ -113,6 +123,7 @@ namespace Continua.Server.Services
 		public bool Validate(PublisherDTO publisher)
 		{
 			ServiceHelpers.RequireText(publisher.Name, "The publisher name");
+			KeepProtectedValues(publisher);
 			var plugIn = CreatePlugIn(publisher.PlugIn);
 			IUser caller = null;
 			INotificationUserPreferencesPlugIn preferences = null;
@@ -130,6 +141,32 @@ namespace Continua.Server.Services
 			catch (Exception e)
 			{
 				throw ServiceHelpers.Invalid(e.Message);
+			}
+		}
+
+		/// <summary>
+		/// A saved publisher's protected value (a token, say) is drawn as its mask in a locked field: posted back as the
+		/// mask, or not at all, it keeps the value stored.
+		/// </summary>
+		private void KeepProtectedValues(PublisherDTO publisher)
+		{
+			var stored = _publishers.Get(publisher.Id);
+			var plugIn = FindPlugIn(publisher.PlugIn?.Name);
+			if (stored == null || plugIn == null || stored.PlugIn.Name != publisher.PlugIn.Name)
+			{
+				return;
+			}
+			foreach (var property in stored.PlugIn.Properties.Where(p => plugIn.GetProtectedPropertyValue(p.Name, out _)))
+			{
+				var posted = publisher.PlugIn.Properties.FirstOrDefault(p => string.Equals(p.Name, property.Name, StringComparison.OrdinalIgnoreCase));
+				if (posted == null)
+				{
+					publisher.PlugIn.Properties.Add(new PlugInPropertyDTO(property.Name, property.Value));
+				}
+				else if (posted.Value == ProtectedValueMask)
+				{
+					posted.Value = property.Value;
+				}
 			}
 		}
 
@@ -278,47 +315,100 @@ namespace Continua.Server.Services
 			return GetPlugIns().ToDictionary(p => p.GetPluginName(), p => p.GetTemplateFormats().ToList());
 		}
 
+		/// <summary>
+		/// The templates the user changed, and with the defaults every other template of each plug-in.
+		/// </summary>
 		public IEnumerable<NotificationTemplateDTO> GetNotificationTemplates(bool includeDefaults)
 		{
-			return _templates.Where(t => includeDefaults || !t.IsDefault);
+			return includeDefaults ? GetPlugIns().SelectMany(p => GetNotificationTypes().SelectMany(t => GetNotificationTemplatesByType(p.GetPluginName(), t))).ToList() : _templates.All();
 		}
 
+		/// <summary>
+		/// The plug-in's template of the event in each of its formats that has one: the one the user changed, or else
+		/// the default of the plug-in's template provider.
+		/// </summary>
 		public IEnumerable<NotificationTemplateDTO> GetNotificationTemplatesByType(string plugInName, string notificationType)
 		{
-			return _templates.Where(t => t.PlugInName == plugInName && t.NotificationType == notificationType);
+			return GetNotificationTemplateFormats(plugInName).Select(f => GetTemplate(null, notificationType, plugInName, f)).Where(t => t.TemplateContent != null).ToList();
 		}
 
+		/// <summary>
+		/// What a template of the event can use: the properties of the model the server raises it with, a nested
+		/// model's by their path (Project.Name).
+		/// </summary>
 		public IEnumerable<NotificationModelPropertyDTO> GetNotificationModelProperties(string notificationType)
 		{
-			return new List<NotificationModelPropertyDTO>();
+			var eventType = NotificationEventTypeExtensions.FromDescription(notificationType);
+			var modelType = eventType == NotificationEventType.UserUpdated ? typeof(UserNotificationModel)
+				: eventType == NotificationEventType.GroupUpdated || eventType == NotificationEventType.RoleUpdated ? typeof(EntityNotificationModel)
+				: eventType.ToString().StartsWith("Build", StringComparison.Ordinal) ? typeof(BuildNotificationModel) : null;
+			return modelType == null ? new List<NotificationModelPropertyDTO>() : ModelProperties(modelType, string.Empty).ToList();
 		}
 
+		private static IEnumerable<NotificationModelPropertyDTO> ModelProperties(Type modelType, string path)
+		{
+			foreach (var property in modelType.GetProperties())
+			{
+				var description = property.GetCustomAttribute<DescriptionAttribute>();
+				if (description == null)
+				{
+					continue;
+				}
+				var isList = property.PropertyType.IsGenericType;
+				var type = isList ? property.PropertyType.GetGenericArguments()[0] : property.PropertyType;
+				yield return new NotificationModelPropertyDTO { Name = path + property.Name, Type = (isList ? "List of " : string.Empty) + type.Name, Description = description.Description };
+				if (type.Namespace == modelType.Namespace && type.IsClass)
+				{
+					foreach (var nested in ModelProperties(type, path + property.Name + "."))
+					{
+						yield return nested;
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Saves the template the user changed in place of the plug-in's default or their earlier change.
+		/// </summary>
 		public NotificationTemplateDTO UpdateTemplate(NotificationTemplateDTO template)
 		{
 			ServiceHelpers.RequireText(template.NotificationType, "The notification type");
 			ServiceHelpers.RequireText(template.PlugInName, "The plug-in");
 			if (template.Id == Guid.Empty)
 			{
-				template.Id = Guid.NewGuid();
+				template.Id = _templates.Find(t => t.NotificationType == template.NotificationType && t.PlugInName == template.PlugInName && t.TemplateFormat == template.TemplateFormat)?.Id ?? Guid.NewGuid();
 			}
 			template.IsDefault = false;
 			_templates.Save(template.Id, template);
 			return template;
 		}
 
+		/// <summary>
+		/// Drops the user's change to the template; gives the default template now used in its place.
+		/// </summary>
 		public NotificationTemplateDTO RevertTemplate(Guid id)
 		{
-			return ServiceHelpers.Require(_templates.Remove(id), "template", id);
+			var template = ServiceHelpers.Require(_templates.Remove(id), "template", id);
+			return GetTemplate(null, template.NotificationType, template.PlugInName, template.TemplateFormat);
 		}
 
+		/// <summary>
+		/// The saved template of the id (an empty id is none), or the template of the event, plug-in and format: the
+		/// one the user changed, or else the default (its content null when the plug-in has none).
+		/// </summary>
 		public NotificationTemplateDTO GetTemplate(Guid? id, string notificationType, string plugInName, string templateFormat)
 		{
-			if (id.HasValue)
+			if (id.HasValue && id.Value != Guid.Empty)
 			{
 				return ServiceHelpers.Require(_templates.Get(id.Value), "template", id.Value);
 			}
-			return _templates.Find(t => t.NotificationType == notificationType && t.PlugInName == plugInName && t.TemplateFormat == templateFormat)
-				?? new NotificationTemplateDTO { NotificationType = notificationType, PlugInName = plugInName, TemplateFormat = templateFormat, IsDefault = true };
+			var changed = _templates.Find(t => t.NotificationType == notificationType && t.PlugInName == plugInName && t.TemplateFormat == templateFormat);
+			if (changed != null)
+			{
+				return changed;
+			}
+			_manager.GetDefaultTemplates(plugInName, NotificationEventTypeExtensions.FromDescription(notificationType)).TryGetValue(templateFormat ?? string.Empty, out var content);
+			return new NotificationTemplateDTO { NotificationType = notificationType, PlugInName = plugInName, TemplateFormat = templateFormat, TemplateContent = content, IsDefault = true };
 		}
 
 		#endregion
@@ -347,7 +437,12 @@ namespace Continua.Server.Services
 			{
 				throw ServiceHelpers.Invalid($"There is no publisher plug-in named '{plugInDTO?.Name}'.");
 			}
-			return _manager.CreatePublisher(plugInDTO.Name, ToDictionary(plugInDTO.Properties));
+			var plugIn = _manager.CreatePublisher(plugInDTO.Name, ToDictionary(plugInDTO.Properties));
+			if (plugIn is PrivateMessageNotificationPlugIn privateMessage)
+			{
+				privateMessage.Inboxes = _privateMessages;
+			}
+			return plugIn;
 		}
 
 		/// <summary>
@@ -390,6 +485,11 @@ namespace Continua.Server.Services
 				subscription.User.Id = user.Id;
 				subscription.User.Name = user.UserName;
 			}
+			if (subscription.Group != null && subscription.Group.Id == Guid.Empty)
+			{
+				// the form's group "(none)"
+				subscription.Group = null;
+			}
 			if (subscription.Group != null)
 			{
 				subscription.Group.Name = _membership.GetGroupById(subscription.Group.Id).Name;
@@ -413,6 +513,50 @@ namespace Continua.Server.Services
 			subscription.PublisherStatus = publisher == null ? PublisherStatus.Missing : publisher.Enabled ? PublisherStatus.Ok : PublisherStatus.Disabled;
 			subscription.ChannelFieldName = publisher == null ? null : GetChannelFieldNameByPublisherId(publisher.Id);
 			return subscription;
+		}
+
+		/// <summary>
+		/// Sends the event's message to each enabled subscription to it, through its enabled publisher: to the subscribed
+		/// user or to each member of the subscribed group, each with their preferences for the publisher's plug-in, or to
+		/// the subscription's channel or room. A template the user changed stands in for the plug-in's default.
+		/// </summary>
+		private void Notify(INotificationModel model)
+		{
+			foreach (var subscription in _subscriptions.Where(s => !s.Disabled && s.NotificationTypes != null && s.NotificationTypes.Contains(model.Name)))
+			{
+				var publisher = _publishers.Get(subscription.PublisherId);
+				if (publisher == null || !publisher.Enabled)
+				{
+					continue;
+				}
+				try
+				{
+					var plugIn = CreatePlugIn(publisher.PlugIn);
+					var messages = new List<NotificationMessage>();
+					if (subscription.User != null || subscription.Group != null)
+					{
+						var userIds = new HashSet<Guid>(subscription.User != null ? new[] { subscription.User.Id } : _membership.GetGroupMembers(subscription.Group.Id.ToString(), null).Members.Select(m => m.Id));
+						foreach (var user in _membership.GetUsers().Where(u => userIds.Contains(u.Id)))
+						{
+							messages.Add(_manager.CreateMessage(plugIn, publisher.Id, publisher.Name, model, new User { UserName = user.UserName, FullName = user.FullName, Email = user.Email }));
+						}
+					}
+					else
+					{
+						messages.Add(_manager.CreateMessage(plugIn, publisher.Id, publisher.Name, model, null, subscription.ChannelOrRoom));
+					}
+					foreach (var template in _templates.Where(t => t.PlugInName == plugIn.GetPluginName() && t.NotificationType == model.Name))
+					{
+						messages.ForEach(m => m.Templates[template.TemplateFormat] = template.TemplateContent);
+					}
+					_manager.Send(plugIn, publisher.Id, messages,
+						user => CreatePreferencesPlugIn(_membership.GetUserNotificationPlugInPreferences(_membership.GetUserByUserName(user.UserName).Id, plugIn.GetPluginName())));
+				}
+				catch (Exception e)
+				{
+					_log.Error("Notifications", "The subscription '{0}' could not be notified of '{1}': {2}", subscription.Name, model.Subject, e.Message);
+				}
+			}
 		}
 
 		private class PlugInLog : ISimpleLogger

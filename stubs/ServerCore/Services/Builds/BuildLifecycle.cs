@@ -1,7 +1,7 @@
 // Stand-in for the server core: the lifecycle of a queued build, run with no agent. The build moves through its
 // states, recording each in its log and status history; for each build event the configuration's event handlers run
-// through the event handler host (stubs/ServerCore.EventHandlers), and the subscribers to the build's notifications
-// are sent them through the notification plug-ins (stubs/ServerCore.Notifications). A finished build can have one of
+// through the event handler host (stubs/ServerCore.EventHandlers), and the event is published to the message broker,
+// through which the notification service sends it to its subscribers. A finished build can have one of
 // its stages run again, and the stages after it. A queued build waits while a queue condition of its configuration is
 // not met.
 using System;
@@ -20,11 +20,11 @@ using Continua.Common.Expressions;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.EventHandlers;
 using Continua.Modules.Builds.EventHandlers.Arguments;
-using Continua.Server.Extensions;
 using Continua.Server.Notifications;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared.Data;
 using Continua.Shared.Logging;
+using Continua.Shared.Messaging;
 using Continua.Stepping.Common;
 
 namespace Continua.Server.Services
@@ -33,21 +33,15 @@ namespace Continua.Server.Services
 	{
 		private readonly BuildServerData _data;
 		private readonly BuildEventHandlerHost _host;
-		private readonly Table<PublisherDTO> _publishers;
-		private readonly Table<SubscriptionDTO> _subscriptions;
-		private readonly MembershipService _membership;
-		private readonly NotificationManager _notifications;
+		private readonly IMessageBroker _broker;
 		private readonly ILogger _log;
 
-		public BuildLifecycle(DataStore store, MembershipService membership, ILogger log)
+		public BuildLifecycle(DataStore store, IMessageBroker broker, ILogger log)
 		{
 			_data = store.Builds;
 			_host = new BuildEventHandlerHost(_data);
 			_host.RaisingEvent += OnBuildEvent;
-			_publishers = store.Table<PublisherDTO>();
-			_subscriptions = store.Table<SubscriptionDTO>();
-			_membership = membership;
-			_notifications = new NotificationManager(ExtensionRegistry.Current.PlugIns, new NotificationLogger());
+			_broker = broker;
 			_log = log;
 		}
 
@@ -374,51 +368,19 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// Sends the event's message to each enabled subscription to it, through its publisher: to the subscribed user, to
-		/// each member of the subscribed group, or to the subscription's channel or room.
+		/// Publishes the build's event, which the notification service sends to the event's subscribers.
 		/// </summary>
 		private void Notify(Build build, NotificationEventType notificationType)
 		{
-			var name = notificationType.Description();
-			foreach (var subscription in _subscriptions.Where(s => !s.Disabled && s.NotificationTypes != null && s.NotificationTypes.Contains(name)))
+			_broker.Publish(new BuildNotificationModel(notificationType)
 			{
-				var publisher = _publishers.Get(subscription.PublisherId);
-				if (publisher == null || !publisher.Enabled)
-				{
-					continue;
-				}
-				try
-				{
-					var plugIn = _notifications.CreatePublisher(publisher.PlugIn.Name, NotificationService.ToDictionary(publisher.PlugIn.Properties));
-					var model = new BuildNotificationModel(notificationType)
-					{
-						Version = build.Version,
-						ConfigName = build.Configuration.Name,
-						Project = new ProjectModel { Name = build.Configuration.Project.Name },
-						StartedBy = build.StartedBy,
-						StartComment = build.StartComment,
-						ChangeSets = build.Changesets.Select(c => new ChangeSetModel { Comment = c.Changeset.Comment, Branch = c.Branch, RepositoryName = _data.GetRepository(c.RepositoryId)?.Name }).ToList()
-					};
-					var messages = new List<INotificationMessage>();
-					if (subscription.User != null || subscription.Group != null)
-					{
-						var userIds = subscription.User != null ? new[] { subscription.User.Id } : _membership.GetGroupById(subscription.Group.Id).Members.Select(m => m.Id);
-						foreach (var user in userIds.Select(_membership.GetUserById))
-						{
-							messages.Add(_notifications.CreateMessage(plugIn, publisher.Id, publisher.Name, model, new User { UserName = user.UserName, FullName = user.FullName, Email = user.Email }));
-						}
-					}
-					else
-					{
-						messages.Add(_notifications.CreateMessage(plugIn, publisher.Id, publisher.Name, model, null, subscription.ChannelOrRoom));
-					}
-					_notifications.Send(plugIn, publisher.Id, messages);
-				}
-				catch (Exception e)
-				{
-					_log.Error("Notifications", "The subscription '{0}' could not be notified of build {1}: {2}", subscription.Name, build.Id, e.Message);
-				}
-			}
+				Version = build.Version,
+				ConfigName = build.Configuration.Name,
+				Project = new ProjectModel { Name = build.Configuration.Project.Name },
+				StartedBy = build.StartedBy,
+				StartComment = build.StartComment,
+				ChangeSets = build.Changesets.Select(c => new ChangeSetModel { Comment = c.Changeset.Comment, Branch = c.Branch, RepositoryName = _data.GetRepository(c.RepositoryId)?.Name }).ToList()
+			});
 		}
 	}
 }

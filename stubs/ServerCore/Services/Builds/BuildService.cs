@@ -12,6 +12,7 @@ using Continua.Modules.Builds.Enums;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared.Data;
 using Continua.Shared.Logging;
+using Continua.Shared.Messaging;
 using Continua.Variables.Common.DataTransferObjects;
 
 namespace Continua.Server.Services
@@ -22,10 +23,10 @@ namespace Continua.Server.Services
 		private readonly BuildLifecycle _lifecycle;
 		private readonly RepositoryService _repositories;
 
-		public BuildService(IDatabaseFactory databaseFactory, MembershipService membership, ILogger log)
+		public BuildService(IDatabaseFactory databaseFactory, MembershipService membership, IMessageBroker broker, ILogger log)
 		{
 			_data = databaseFactory.Store.Builds;
-			_lifecycle = new BuildLifecycle(databaseFactory.Store, membership, log);
+			_lifecycle = new BuildLifecycle(databaseFactory.Store, broker, log);
 			_repositories = new RepositoryService(databaseFactory, membership);
 		}
 
