@@ -487,7 +487,7 @@ namespace Continua.Web {
 						ContinuaServerStatusDetails.Status = ServerStatus.ConfigurationPending;
 						if (filterContext.ActionDescriptor.ControllerDescriptor.ControllerName.ToLower() != "installation") {
 							Log.Debug("Authentication mode is mixed. redirecting to install page.");
-							filterContext.Result = RedirectToAction("index", "installation", new { returnUrl = string.Empty });
+							filterContext.Result = RedirectToAction("index", "installation", new { area = "", returnUrl = string.Empty });
 						}
 					} else if (CurrentAuthenticationMode == AuthenticationMode.Windows) {
 						// In Windows mode an unlinked SID falls back to the guest principal only
@@ -640,7 +640,7 @@ namespace Continua.Web {
 							// The "#HTML:" prefix is kept on the stored message; how it is
 							// rendered is left to the page that reads TempData.
 							TempData["message"] = "#HTML:" + errorMessage;
-							filterContext.Result = RedirectToAction("serviceerror", "Installation", new { returnUrl = string.Empty });
+							filterContext.Result = RedirectToAction("serviceerror", "Installation", new { area = "", returnUrl = string.Empty });
 							return;
 						case ServerStatus.ConfigurationPending:
 							// Determine if current userPrincipal is allowed to configure the Server
@@ -648,16 +648,16 @@ namespace Continua.Web {
 								case AuthenticationMode.Continua:
 								case AuthenticationMode.Mixed:
 									Log.Debug("Server status is configuration pending. redirecting to installation page.");
-									filterContext.Result = RedirectToAction("index", "installation", new { returnUrl = string.Empty });
+									filterContext.Result = RedirectToAction("index", "installation", new { area = "", returnUrl = string.Empty });
 									return;
 								case AuthenticationMode.Windows:
 									Log.Debug("Server status is configuration pending. redirecting to noLDAPAdministrators.");
-									filterContext.Result = RedirectToAction("noldapadministrators", "installation", new { returnUrl = string.Empty });
+									filterContext.Result = RedirectToAction("noldapadministrators", "installation", new { area = "", returnUrl = string.Empty });
 									return;
 							}
 
 							Log.Debug("Server status is configuration pending. redirecting to installation page.");
-							filterContext.Result = RedirectToAction("index", "installation", new { returnUrl = string.Empty });
+							filterContext.Result = RedirectToAction("index", "installation", new { area = "", returnUrl = string.Empty });
 							return;
 					}
 				} else {
@@ -668,7 +668,7 @@ namespace Continua.Web {
 						case ServerStatus.Error:
 							break;
 						case ServerStatus.ConfigurationPending:
-							filterContext.Result = RedirectToAction("index", "installation", new { returnUrl = string.Empty });
+							filterContext.Result = RedirectToAction("index", "installation", new { area = "", returnUrl = string.Empty });
 							break;
 					}
 				}

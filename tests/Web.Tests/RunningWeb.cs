@@ -131,12 +131,12 @@ namespace Web.Tests
         }
 
         /// <summary>
-        /// A client logged in as the administrator.
+        /// A client logged in as the user (the administrator when none is given).
         /// </summary>
-        public HttpClient LoggedIn()
+        public HttpClient LoggedIn(string userName = AdminUserName, string password = AdminPassword)
         {
             var client = NewClient();
-            var response = client.PostAsync(BaseUrl + "/account/login", Form("userName", AdminUserName, "password", AdminPassword, "returnURL", "/administration/about")).Result;
+            var response = client.PostAsync(BaseUrl + "/account/login", Form("userName", userName, "password", password, "returnURL", "/administration/about")).Result;
             Assert.EndsWith("/administration/about", response.RequestMessage.RequestUri.ToString());
             return client;
         }

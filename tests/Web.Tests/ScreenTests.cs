@@ -1,6 +1,10 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -113,6 +117,79 @@ namespace Web.Tests
                     "PublisherId", (string)saved["Id"], "Source.Id", Guid.Empty.ToString()));
                 Assert.Equal("Team Slack", (string)subscribed["PublisherName"]);
                 Assert.Contains("My builds", client.GetStringAsync(_web.BaseUrl + "/account/notifications").Result);
+            }
+        }
+    
+
+        [Fact]
+        public void AccessControlEntriesGrantTheirRolesAndARenamedGroupKeepsItsOwn()
+        {
+            using (var client = _web.LoggedIn())
+            {
+                var groups = client.GetStringAsync(_web.BaseUrl + "/administration/groups").Result;
+                var administrators = groups.Substring(groups.IndexOf("<td class=\"group-name\">Administrators</td>"));
+                var id = Regex.Match(administrators, "name=\"Id\" value=\"([^\"]+)\"").Groups[1].Value;
+                var admin = Regex.Match(administrators, "name=\"Members.Index\" value=\"([^\"]+)\" checked").Groups[1].Value;
+                _web.Ajax(client, "/administration/groups/edit", "Id", id, "Name", "Admins", "Description", "", "Members.Index", admin, "Members[" + admin + "].Id", admin);
+                Assert.Contains("<td class=\"group-name\">Admins</td>", client.GetStringAsync(_web.BaseUrl + "/administration/groups").Result);
+                Assert.EndsWith("/administration/users", client.GetAsync(_web.BaseUrl + "/administration/users").Result.RequestMessage.RequestUri.ToString());
+
+                foreach (var name in new[] { "bob", "carol" })
+                    _web.Ajax(client, "/administration/users/new", "UserName", name, "FirstName", name, "LastName", "Tester", "Email", name + "@ci.test",
+                        "Password", "pw-" + name, "confirmPassword", "pw-" + name, "Enabled", "true", "Enabled", "false");
+                var acl = client.GetStringAsync(_web.BaseUrl + "/administration/accesscontrollists").Result;
+                var bob = Regex.Match(acl, "<option value=\"([^\"]+)\">bob \\(user\\)").Groups[1].Value;
+                var role = Regex.Match(acl, "value=\"([^\"]+)\"  /> System Administrator").Groups[1].Value;
+                var action = Regex.Match(acl, "action=\"(/administration/accesscontrollists/new/[^\"]+)\"").Groups[1].Value;
+                _web.Ajax(client, action, "SecurityEntity.Id", bob, "Roles.Index", role, "Roles[" + role + "].Id", role);
+                Assert.Contains("<td class=\"acl-entity\">bob</td>", client.GetStringAsync(_web.BaseUrl + "/administration/accesscontrollists").Result);
+            }
+            using (var bob = _web.LoggedIn("bob", "pw-bob"))
+                Assert.EndsWith("/administration/users", bob.GetAsync(_web.BaseUrl + "/administration/users").Result.RequestMessage.RequestUri.ToString());
+            using (var carol = _web.LoggedIn("carol", "pw-carol"))
+            {
+                Assert.DoesNotContain("/administration/users", carol.GetAsync(_web.BaseUrl + "/administration/users").Result.RequestMessage.RequestUri.ToString());
+                var refused = JObject.Parse(_web.Ajax(carol, "/administration/projects/new", "Name", "Carols", "Slug", "", "Description", ""));
+                Assert.Equal("You do not have the permission Projects.Create.", (string)refused["ErrorMessage"]);
+            }
+        }
+
+        [Fact]
+        public void AProjectKeepsItsTypedSlugAndItsVariableIsListedAndOpened()
+        {
+            using (var client = _web.LoggedIn())
+            {
+                var project = JObject.Parse(_web.Ajax(client, "/administration/projects/new", "Name", "Alpha Web", "Slug", "alpha", "Description", ""));
+                Assert.Equal("alpha", (string)project["Slug"]);
+                var variable = JObject.Parse(_web.Ajax(client, "/alpha/administration/projects/addvariable", "Name", "Greeting", "Value", "hello", "Description", "Said first"));
+                var page = client.GetStringAsync(_web.BaseUrl + "/alpha/administration/projects/view").Result;
+                Assert.Contains("<td>Greeting</td>", page);
+                Assert.Contains("<td>Said first</td>", page);
+                Assert.Equal("hello", (string)JObject.Parse(_web.Ajax(client, (string)variable["GetUrl"]))["Value"]);
+            }
+        }
+
+        [Fact]
+        public void TheDiagnosticsReportDownloadsAsAZipAndEachActivityLinkOpensItsPage()
+        {
+            using (var client = _web.LoggedIn())
+            {
+                _web.Ajax(client, "/administration/events/generatediagnosticsreport");
+                var download = client.GetAsync(_web.BaseUrl + "/administration/events/downloadlatestdiagnosticsreport").Result;
+                Assert.Equal("application/zip", download.Content.Headers.ContentType.MediaType);
+                using (var zip = new ZipArchive(download.Content.ReadAsStreamAsync().Result))
+                using (var report = new StreamReader(zip.Entries.Single().Open()))
+                    Assert.StartsWith("Diagnostics report, ", report.ReadToEnd());
+
+                _web.Ajax(client, "/administration/groups/new", "Name", "Testers", "Description", "");
+                var stream = client.GetStringAsync(_web.BaseUrl + "/activities/summary").Result;
+                var links = Regex.Matches(stream.Substring(stream.IndexOf("activity-stream")), "<a href=\"([^\"]+)\">([^<]+)</a>").Cast<Match>().ToList();
+                Assert.Contains(links, l => l.Groups[2].Value == "Testers");
+                foreach (var link in links)
+                {
+                    var page = client.GetAsync(_web.BaseUrl + WebUtility.HtmlDecode(link.Groups[1].Value)).Result;
+                    Assert.Contains(">" + link.Groups[2].Value + "</td>", page.Content.ReadAsStringAsync().Result);
+                }
             }
         }
     }

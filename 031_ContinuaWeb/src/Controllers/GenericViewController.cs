@@ -47,9 +47,9 @@ namespace Continua.Web.Controllers
 		{
 			if (entityTypeId == 1010)
 			{
-				return WebModule.RedirectToAction(context, "ViewProjectById", "project", new
+				return WebModule.RedirectToAction(context, "view", "projects", new
 				{
-					ci = id
+					slug = id
 				});
 			}
 			if (entityTypeId != 1004)

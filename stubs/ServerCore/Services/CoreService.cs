@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
@@ -230,7 +232,7 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// Writes a text report of the server's settings and its recent events.
+		/// Writes a text report of the server's settings and its recent events, in a zip file as the web front end sends it.
 		/// </summary>
 		public ReportFileDetails GenerateDiagnosticsReport(Guid userId)
 		{
@@ -252,9 +254,17 @@ namespace Continua.Server.Services
 				Requested = now.ToLocalTime(),
 				RequestedBy = userId,
 				Created = now,
-				Status = ReportFileStatus.Exists,
-				Content = Encoding.UTF8.GetBytes(text.ToString())
+				Status = ReportFileStatus.Exists
 			};
+			using (var zip = new MemoryStream())
+			{
+				using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
+				using (var writer = new StreamWriter(archive.CreateEntry(report.FileName).Open()))
+				{
+					writer.Write(text);
+				}
+				report.Content = zip.ToArray();
+			}
 			_reports.Save(Guid.NewGuid(), report);
 			return report;
 		}

@@ -135,16 +135,19 @@ namespace Continua.Server.Services
 
 		#region Users
 
+		/// <summary>
+		/// An unknown name is a missing user (the web front end then logs its cookie's user off); an unknown SID is no
+		/// principal, for the web front end to look the user up in the directory.
+		/// </summary>
 		public UserPrincipalDTO GetUserPrincipalByUserName(string userName)
 		{
-			var user = _users.FindByName(userName);
-			return user == null ? UserPrincipalDTO.Empty : ToPrincipal(user);
+			return ToPrincipal(ServiceHelpers.Require(_users.FindByName(userName), "user", userName));
 		}
 
 		public UserPrincipalDTO GetUserPrincipalBySid(string sid)
 		{
 			var user = _users.FindBySid(sid);
-			return user == null ? UserPrincipalDTO.Empty : ToPrincipal(user);
+			return user == null ? null : ToPrincipal(user);
 		}
 
 		public UserPrincipalDTO GetGuestUserPrincipal()
@@ -373,9 +376,14 @@ namespace Continua.Server.Services
 			return ServiceHelpers.Require(_groups.Get(id), "group", id);
 		}
 
+		/// <summary>
+		/// The group form posts no roles and no directory group: the group keeps those it has when none are given.
+		/// </summary>
 		public GroupDTO UpdateGroup(GroupDTO group)
 		{
-			GetGroupById(group.Id);
+			var existing = GetGroupById(group.Id);
+			group.Roles = group.Roles == null || group.Roles.Count == 0 ? existing.Roles : group.Roles;
+			group.LdapGroupSid = group.LdapGroupSid ?? existing.LdapGroupSid;
 			ValidateGroup(group);
 			_groups.Save(group.Id, group);
 			return group;
@@ -389,6 +397,10 @@ namespace Continua.Server.Services
 				throw new FaultException<InvalidContextFault>(new InvalidContextFault(), $"The group '{group.Name}' is built in and can't be deleted.");
 			}
 			_groups.Remove(id);
+			foreach (var entry in _acl.Where(e => e.SecurityEntity != null && e.SecurityEntity.Id == id))
+			{
+				_acl.Remove(entry.Id);
+			}
 			return group;
 		}
 
@@ -563,14 +575,37 @@ namespace Continua.Server.Services
 			return _groups.All().Where(g => GetMembers(g).Any(u => u.Id == user.Id)).ToList();
 		}
 
-		private UserPrincipalDTO ToPrincipal(User user)
+		/// <summary>
+		/// The caller's permissions on the securable (a project, or the application for the server-wide ones); null for a
+		/// call that names no user, which is the server's own (its tools and tests on this machine). An unknown name is the guest.
+		/// </summary>
+		internal List<PermissionDTO> GetCallerPermissions(Guid securableId)
 		{
-			var roleIds = GetGroupsOf(user).SelectMany(g => g.Roles.Select(r => r.Id)).ToList();
+			var caller = ServiceHelpers.CallerName;
+			return caller == null ? null : GetPermissions(_users.FindByName(caller) ?? _users.Get(WellKnownID.User.Guest), securableId);
+		}
+
+		/// <summary>
+		/// The permissions of the roles of the user's groups and of the access control entries of the user and of their
+		/// groups on the application and on the securable.
+		/// </summary>
+		private List<PermissionDTO> GetPermissions(User user, Guid securableId)
+		{
+			var groups = GetGroupsOf(user);
+			var entityIds = groups.Select(g => g.Id).Concat(new[] { user.Id }).ToList();
+			var roleIds = groups.SelectMany(g => g.Roles.Select(r => r.Id))
+				.Concat(_acl.Where(e => (e.SecurableId == WellKnownID.Application.Securable || e.SecurableId == securableId) && entityIds.Contains(e.SecurityEntity.Id)).SelectMany(e => e.Roles.Select(r => r.Id)))
+				.ToList();
 			if (user.Id == WellKnownID.User.Guest)
 			{
 				roleIds.Add(WellKnownID.Role.Guest);
 			}
 			var permissionNames = roleIds.Distinct().Select(id => _roles.Get(id)).Where(r => r != null).SelectMany(r => r.Permissions).Distinct(StringComparer.OrdinalIgnoreCase);
+			return permissionNames.Select(name => _permissions.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? new PermissionDTO(name, name.Split('.')[0])).ToList();
+		}
+
+		private UserPrincipalDTO ToPrincipal(User user)
+		{
 			return new UserPrincipalDTO
 			{
 				User = new PrincipalUserDTO
@@ -584,7 +619,7 @@ namespace Continua.Server.Services
 					IsLdapUser = user.IsLdapUser,
 					UserProperties = user.UserProperties.Select(p => new UserPropertyDTO(p.PropertyName, p.PropertyValue)).ToList()
 				},
-				Permissions = permissionNames.Select(name => _permissions.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? new PermissionDTO(name, name.Split('.')[0])).ToList()
+				Permissions = GetPermissions(user, WellKnownID.Application.Securable)
 			};
 		}
 
@@ -644,12 +679,13 @@ namespace Continua.Server.Services
 			{
 				throw ServiceHelpers.Invalid("A user or group is required.");
 			}
-			var isUser = _users.Get(entry.SecurityEntity.Id) != null;
-			if (!isUser && _groups.Get(entry.SecurityEntity.Id) == null)
+			var user = _users.Get(entry.SecurityEntity.Id);
+			var group = _groups.Get(entry.SecurityEntity.Id);
+			if (user == null && group == null)
 			{
 				throw ServiceHelpers.Missing("user or group", entry.SecurityEntity.Id);
 			}
-			entry.SecurityEntity.TypeId = isUser ? WellKnownID.EntityKind.User : WellKnownID.EntityKind.Group;
+			entry.SecurityEntity = user != null ? ToEntity(user) : new EntityDTO(group.Id, group.Name, WellKnownID.EntityKind.Group);
 			entry.Roles = (entry.Roles ?? new List<EntityDTO>()).Select(r => new EntityDTO(r.Id, GetRoleById(r.Id).Name, WellKnownID.EntityKind.Role)).ToList();
 		}
 

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Continua.API;
 using Continua.API.Notifications;
 using Continua.API.PlugIns;
@@ -343,11 +344,19 @@ namespace Continua.Server.Services
 		/// </summary>
 		private NotificationPlugIn CreatePlugIn(PlugInDTO plugInDTO)
 		{
-			if (FindPlugIn(plugInDTO?.Name) == null)
+			var description = GetPublisherPlugInByName(plugInDTO?.Name);
+			if (description == null)
 			{
 				throw ServiceHelpers.Invalid($"There is no publisher plug-in named '{plugInDTO?.Name}'.");
 			}
-			return _manager.CreatePublisher(plugInDTO.Name, ToDictionary(plugInDTO.Properties));
+			// A value that its property's pattern refuses gets the message the form shows for it.
+			var values = ToDictionary(plugInDTO.Properties);
+			var refused = description.Properties.FirstOrDefault(p => !string.IsNullOrEmpty(p.CustomValidationRegex) && values.TryGetValue(p.PropertyName, out var value) && !string.IsNullOrEmpty(value) && !Regex.IsMatch(value, p.CustomValidationRegex));
+			if (refused != null)
+			{
+				throw ServiceHelpers.Invalid(refused.Name + refused.CustomValidationMessage);
+			}
+			return _manager.CreatePublisher(plugInDTO.Name, values);
 		}
 
 		/// <summary>

@@ -2,12 +2,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceModel;
 using Continua.Common.Services.DataTransferObjects;
+using Continua.Common.Services.Faults;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared;
+using Continua.Shared.Constants;
 using Continua.Shared.Data;
 
 namespace Continua.Server.Services
@@ -16,58 +19,51 @@ namespace Continua.Server.Services
 	{
 		private readonly BuildServerData _data;
 		private readonly VariablesService _variables;
+		private readonly MembershipService _membership;
 
-		public ProjectService(IDatabaseFactory databaseFactory, VariablesService variables)
+		public ProjectService(IDatabaseFactory databaseFactory, VariablesService variables, MembershipService membership)
 		{
 			_data = databaseFactory.Store.Builds;
 			_variables = variables;
+			_membership = membership;
 		}
 
 		public SecurableEntityDTO ResolveProjectEntity(string slug)
 		{
-			return _data.ProjectBySlug(slug).ToEntity();
+			return ToEntity(_data.ProjectBySlug(slug));
 		}
 
 		public ProjectDTO ResolveProject(string slug)
 		{
-			return _data.ProjectBySlug(slug).ToDTO();
+			return ToDTO(_data.ProjectBySlug(slug), true);
 		}
 
 		/// <summary>
-		/// This server keeps no permissions on projects: every user may do everything with any project there is.
+		/// Whether the caller has any of the permissions on some project, through their roles and access control entries.
 		/// </summary>
 		public bool DoesAnyProjectHaveAnyPermission(string[] permissions)
 		{
-			return GetProjectCount() > 0;
+			return Projects().Any(p => HasAny(p.Id, permissions));
 		}
 
 		public bool DoesAnyConfigurationHaveAnyPermission(string[] permissions)
 		{
-			lock (_data)
-			{
-				return _data.Projects.Any(p => p.Configurations.Any());
-			}
+			return Projects().Any(p => p.Configurations.Any() && HasAny(p.Id, permissions));
 		}
 
 		public bool DoesProjectHavePermissions(Guid projectId, string permission)
 		{
-			_data.Project(projectId);
-			return true;
+			return HasAny(_data.Project(projectId).Id, permission);
 		}
 
 		public ProjectDTO GetProjectById(Guid id)
 		{
-			return _data.Project(id).ToDTO();
+			return ToDTO(_data.Project(id), false);
 		}
 
 		public ProjectDTO GetProjectBySlug(string slug, bool includeVariables = false, NamedEntityDTO variableNamespace = null)
 		{
-			var project = _data.ProjectBySlug(slug).ToDTO();
-			if (includeVariables)
-			{
-				project.Variables = _variables.GetProjectVariables(project.Id);
-			}
-			return project;
+			return ToDTO(_data.ProjectBySlug(slug), includeVariables);
 		}
 
 		public int GetProjectCount()
@@ -80,7 +76,7 @@ namespace Continua.Server.Services
 
 		public PageableEnumeration<ProjectDTO> GetProjectsPaged(Paging paging, string permission = null)
 		{
-			return ServiceHelpers.Page(Projects().Select(p => p.ToDTO()), paging, p => p.Name);
+			return ServiceHelpers.Page(Projects().Where(p => permission == null || HasAny(p.Id, permission)).Select(p => ToDTO(p, false)), paging, p => p.Name);
 		}
 
 		public PageableEnumeration<EntityDTO> GetProjectsAsEntities(Paging paging, int maxConfigurations)
@@ -90,29 +86,33 @@ namespace Continua.Server.Services
 
 		public IEnumerable<SecurableEntityDTO> GetAllNotArchivedProjectsAsSecurableEntities()
 		{
-			return Projects().Select(p => p.ToEntity()).ToList();
+			return Projects().Select(ToEntity).ToList();
 		}
 
 		public IList<ProjectDTO> GetListOfProjectsWhereConfigurationsHavePermissions(string projectPermission, string configurationPermission)
 		{
-			return Projects().Where(p => p.Configurations.Any()).Select(p => p.ToDTO()).ToList();
+			return Projects().Where(p => p.Configurations.Any() && HasAny(p.Id, projectPermission, configurationPermission)).Select(p => ToDTO(p, false)).ToList();
 		}
 
 		public ProjectDTO AddProject(ProjectDTO project)
 		{
+			Require(WellKnownID.Application.Securable, "Projects.Create");
 			Validate(project);
 			var added = _data.AddProject(project.Name.Trim());
+			added.Slug = string.IsNullOrWhiteSpace(project.Slug) ? added.Slug : project.Slug.Trim();
 			Update(added, project);
-			return added.ToDTO();
+			return ToDTO(added, false);
 		}
 
 		public ProjectDTO UpdateProject(ProjectDTO project)
 		{
 			var existing = _data.Project(project.Id);
+			Require(existing.Id, "Projects.Edit");
 			Validate(project);
 			existing.Name = project.Name.Trim();
+			existing.Slug = string.IsNullOrWhiteSpace(project.Slug) ? existing.Slug : project.Slug.Trim();
 			Update(existing, project);
-			return existing.ToDTO();
+			return ToDTO(existing, false);
 		}
 
 		/// <summary>
@@ -126,6 +126,7 @@ namespace Continua.Server.Services
 		public ProjectDTO CloneProject(Guid projectId, string newProjectName, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions)
 		{
 			var source = _data.Project(projectId);
+			Require(WellKnownID.Application.Securable, "Projects.Create");
 			Validate(new ProjectDTO(newProjectName, null));
 			var clone = _data.AddProject(newProjectName.Trim());
 			Update(clone, source.ToDTO());
@@ -140,12 +141,13 @@ namespace Continua.Server.Services
 					configuration.CloneInto(clone, configuration.Name);
 				}
 			}
-			return clone.ToDTO();
+			return ToDTO(clone, false);
 		}
 
 		public void DeleteProject(Guid id)
 		{
 			var project = _data.Project(id);
+			Require(project.Id, "Projects.Delete");
 			lock (_data)
 			{
 				if (_data.Builds.Any(b => b.Configuration.Project == project && !b.State.IsFinished()))
@@ -172,6 +174,59 @@ namespace Continua.Server.Services
 			{
 				throw ServiceHelpers.Invalid($"A project named '{project.Name}' already exists.");
 			}
+			var slug = project.Slug?.Trim();
+			if (string.IsNullOrEmpty(slug))
+			{
+				return;
+			}
+			// The slug starts the project's addresses in the web front end, where one starting with "api" is not a project's.
+			if (!slug.All(c => char.IsLetterOrDigit(c) || c == '-' || c == '_') || slug.StartsWith("api", StringComparison.OrdinalIgnoreCase))
+			{
+				throw ServiceHelpers.Invalid($"The slug '{slug}' may only have letters, digits, '-' and '_', and may not start with 'api'.");
+			}
+			if (Projects().Any(p => p.Id != project.Id && string.Equals(p.Slug, slug, StringComparison.OrdinalIgnoreCase)))
+			{
+				throw ServiceHelpers.Invalid($"A project with the slug '{slug}' already exists.");
+			}
+		}
+
+		/// <summary>
+		/// The caller's permissions on the project (on the application for its securable); all for the server's own calls.
+		/// </summary>
+		private IEnumerable<PermissionDTO> PermissionsOn(Guid securableId)
+		{
+			return _membership.GetCallerPermissions(securableId) ?? (IEnumerable<PermissionDTO>)BuildsData.AllPermissions;
+		}
+
+		private bool HasAny(Guid securableId, params string[] permissions)
+		{
+			return PermissionsOn(securableId).Any(p => p.MatchesAny(permissions));
+		}
+
+		private void Require(Guid securableId, string permission)
+		{
+			if (!HasAny(securableId, permission))
+			{
+				throw new FaultException<SecurityFault>(new SecurityFault(new[] { permission }), $"You do not have the permission {permission}.");
+			}
+		}
+
+		private SecurableEntityDTO ToEntity(Project project)
+		{
+			var entity = project.ToEntity();
+			entity.Permissions = PermissionsOn(project.Id);
+			return entity;
+		}
+
+		private ProjectDTO ToDTO(Project project, bool includeVariables)
+		{
+			var dto = project.ToDTO();
+			dto.Permissions = PermissionsOn(project.Id);
+			if (includeVariables)
+			{
+				dto.Variables = _variables.GetProjectVariables(project.Id);
+			}
+			return dto;
 		}
 
 		private static void Update(Project project, ProjectDTO dto)

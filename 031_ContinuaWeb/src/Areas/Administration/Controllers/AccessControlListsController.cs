@@ -15,11 +15,11 @@ namespace Continua.Web.Areas.Administration.Controllers
     public class AccessControlListsController : ContinuaController
     {
         [HttpGet, Breadcrumb("Access Control")]
-        public ActionResult Index()
+        public ActionResult Index(Guid? id)
         {
             RequirePermission("Administration.Administrator");
 
-            var securableId = WellKnownID.Application.Securable;
+            var securableId = id ?? WellKnownID.Application.Securable;
             var entries = Enumerable.Empty<AccessControlListEntryDTO>();
             var roles = Enumerable.Empty<EntityDTO>();
             var entities = Enumerable.Empty<EntityDTO>();

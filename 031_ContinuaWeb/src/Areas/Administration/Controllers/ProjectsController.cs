@@ -98,7 +98,7 @@ namespace Continua.Web.Areas.Administration.Controllers
 			{
 				With<IProjectService>(r =>
 				{
-					project = r.GetProjectBySlug(slug);
+					project = r.GetProjectBySlug(slug, true);
 				}, transferMode: TransferMode.Buffered);
 			}
 			catch (Exception ex)
