@@ -400,14 +400,14 @@ namespace Continua.Web {
 					if (!HttpContext.Request.IsAjaxRequest()) {
 						if (service.Proxy.IsConfigured()) {
 							Log.Debug("Sending user to unauthorisedLDAPAccess. Authentication is not configured.");
-							filterContext.Result = RedirectToAction("unauthorisedldapaccess", "account", new { returnUrl = string.Empty, sid = userSid });
+							filterContext.Result = RedirectToAction("unauthorisedldapaccess", "account", new { area = "", returnUrl = string.Empty, sid = userSid });
 							return null;
 						}
 
 						if (userPrincipal?.User?.Enabled != true) {
 							var reason = userPrincipal?.User == null ? "Guest user is missing" : "Guest user is not enabled";
 							Log.Debug("Sending user to unauthorisedLDAPAccess. " + reason);
-							filterContext.Result = RedirectToAction("unauthorisedldapaccess", "account", new { returnUrl = string.Empty, sid = userSid });
+							filterContext.Result = RedirectToAction("unauthorisedldapaccess", "account", new { area = "", returnUrl = string.Empty, sid = userSid });
 							return null;
 						}
 					}
@@ -450,7 +450,7 @@ namespace Continua.Web {
 
 					if (ldapUser != null && ldapUser.IsMemberOfLinkedGroup) {
 						Log.Debug("User is LDAP admin and current mode is Mixed. Override the welcome redirect");
-						filterContext.Result = RedirectToAction("welcome", "account", new { returnUrl = string.Empty, sid = userSid });
+						filterContext.Result = RedirectToAction("welcome", "account", new { area = "", returnUrl = string.Empty, sid = userSid });
 						return null;
 					}
 				}
@@ -474,7 +474,7 @@ namespace Continua.Web {
 				if (ldapUser != null && ldapUser.IsMemberOfLinkedGroup) {
 					if (!HttpContext.Request.IsAjaxRequest()) {
 						Log.Debug($"User '{ldapUser.UserName}' found in associated LDAP group. Redirecting to welcome");
-						filterContext.Result = RedirectToAction("welcome", "account", new { returnUrl = string.Empty, sid = userSid });
+						filterContext.Result = RedirectToAction("welcome", "account", new { area = "", returnUrl = string.Empty, sid = userSid });
 						return null;
 					}
 				} else {
@@ -498,12 +498,12 @@ namespace Continua.Web {
 							if (!userPrincipal.User.Enabled) {
 								Log.Debug("Guest is disabled. Send user to unauthorisedLdapAccess page.");
 								ContinuaServerStatusDetails.Status = ServerStatus.ConfigurationPending;
-								filterContext.Result = RedirectToAction("unauthorisedldapaccess", "account", new { returnUrl = string.Empty, sid = userSid });
+								filterContext.Result = RedirectToAction("unauthorisedldapaccess", "account", new { area = "", returnUrl = string.Empty, sid = userSid });
 								return null;
 							}
 						} else {
 							Log.Debug($"Auth mode is LDAP. Continua is not configured and the current user is not an admin. Redirect user to LDAPNotConfigured.");
-							filterContext.Result = RedirectToAction("ldapnotconfigured", "account", new { returnUrl = string.Empty });
+							filterContext.Result = RedirectToAction("ldapnotconfigured", "account", new { area = "", returnUrl = string.Empty });
 							return null;
 						}
 					} else {
@@ -539,7 +539,7 @@ namespace Continua.Web {
 			if (HttpContext.Request.IsAjaxRequest()) return;
 
 			if (CurrentAuthenticationMode == AuthenticationMode.Windows) {
-				filterContext.Result = RedirectToAction("ldapAccountDisabled", "account", new { sid = userSid, returnUrl = string.Empty });
+				filterContext.Result = RedirectToAction("ldapAccountDisabled", "account", new { area = "", sid = userSid, returnUrl = string.Empty });
 			} else {
 				LogoffUser(filterContext, "Unable to login to Continua as your account has been disabled. Contact your administrator to re-enable your account.");
 			}
@@ -596,6 +596,7 @@ namespace Continua.Web {
 					{
 						{"action", "logoff"},
 						{"controller", "account"},
+						{"area", ""},
 						{"returnUrl", string.Empty}
 					}
 				);

@@ -84,7 +84,8 @@ namespace WebHost
 			Console.Error.WriteLine(@"Usage: WebHost.exe --root=DIR [--vpath=/] [--root=DIR --vpath=/sub ...] [--port=8080] [--windows-user=DOMAIN\name] [--no-input]");
 			Console.Error.WriteLine("  --root          an ASP.NET application folder (with its bin/); may be repeated");
 			Console.Error.WriteLine("  --vpath         the virtual path of the --root before it (default /)");
-			Console.Error.WriteLine("  --windows-user  the Windows login each request comes with (server variables LOGON_USER, REMOTE_USER)");
+			Console.Error.WriteLine("  --windows-user  the Windows login each request comes with (server variables LOGON_USER, REMOTE_USER; the");
+			Console.Error.WriteLine("                  signed-in identity of an application with Windows authentication)");
 			Console.Error.WriteLine("  --no-input      do not stop when standard input ends or Enter is pressed; only Ctrl-C stops");
 			return 2;
 		}

@@ -21,17 +21,27 @@ namespace Web.Tests
     /// AppConfigUpdater), then a copy of the web under the IIS stand-in, each a process on free ports of 127.0.0.1.
     /// The first administrator is made through the installation page, as on a fresh server.
     /// </summary>
-    public sealed class RunningWeb : IDisposable
+    public class RunningWeb : IDisposable
     {
         public const string AdminUserName = "admin";
         public const string AdminPassword = "s3cret";
-        public const string WindowsUser = @"CITEST\ada";
 
         private readonly List<Process> _processes = new List<Process>();
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "web-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly string _authenticationMode;
+        private readonly string _windowsUser;
 
-        public RunningWeb()
+        public RunningWeb() : this("Continua", null)
         {
+        }
+
+        /// <summary>
+        /// The server in the authentication mode, and the IIS stand-in signing each request in as the Windows user.
+        /// </summary>
+        protected RunningWeb(string authenticationMode, string windowsUser)
+        {
+            _authenticationMode = authenticationMode;
+            _windowsUser = windowsUser;
             try
             {
                 Start();
@@ -62,6 +72,7 @@ namespace Web.Tests
             var serverExe = Path.Combine(server, "Continua.Server.Service.exe");
             var basePort = FreePorts(25);
             SetAppSetting(serverExe + ".config", "Continua.Endpoints.Port", basePort.ToString());
+            SetAppSetting(serverExe + ".config", "Continua.Authentication.Mode", _authenticationMode);
             using (var updater = StartProcess(Path.Combine(Output("005_AppConfigUpdater"), "AppConfigUpdater.exe"), "\"" + serverExe + "\"", server, null))
             {
                 updater.StandardInput.Close();
@@ -99,7 +110,7 @@ namespace Web.Tests
             var webPort = FreePorts(1);
             BaseUrl = "http://127.0.0.1:" + webPort;
             var host = StartProcess(Path.Combine(Output("stubs/WebHost"), "WebHost.exe"), "--root=\"" + web + "\" --root=\"" + windowsAuthentication +
-                "\" --vpath=/windowsauthentication --windows-user=\"" + WindowsUser + "\" --port=" + webPort + " --no-input", null, null);
+                "\" --vpath=/windowsauthentication" + (_windowsUser == null ? "" : " --windows-user=\"" + _windowsUser + "\"") + " --port=" + webPort + " --no-input", null, null);
             host.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
             host.StandardError.BaseStream.CopyToAsync(Stream.Null);
             WaitForPort(webPort);
@@ -202,8 +213,27 @@ namespace Web.Tests
         }
     }
 
+    /// <summary>
+    /// The web in Mixed mode, each request signed in as the Windows login of the test directory's user alice (Debian's
+    /// slapd on 127.0.0.1, started by .ci/run with tests/CoreEntities.Tests/ldap/start-slapd.sh; port LDAP_TEST_PORT,
+    /// default 10389), whose domain is the directory's address.
+    /// </summary>
+    public sealed class RunningMixedWeb : RunningWeb
+    {
+        public const string AliceSid = "S-1-5-21-1004336348-1177238915-682003330-1105";
+
+        public RunningMixedWeb() : base("Mixed", "127.0.0.1:" + (Environment.GetEnvironmentVariable("LDAP_TEST_PORT") ?? "10389") + "\\alice")
+        {
+        }
+    }
+
     [CollectionDefinition("Web")]
     public class WebCollection : ICollectionFixture<RunningWeb>
+    {
+    }
+
+    [CollectionDefinition("MixedWeb")]
+    public class MixedWebCollection : ICollectionFixture<RunningMixedWeb>
     {
     }
 }

@@ -7,14 +7,14 @@ namespace Web.Tests
 {
     /// <summary>
     /// The Windows login side application (032) as the sub-application /windowsauthentication under the IIS stand-in,
-    /// which signs the request in as RunningWeb.WindowsUser.
+    /// which signs the request in as the Windows login of the directory's alice, with the server in Mixed mode.
     /// </summary>
-    [Collection("Web")]
+    [Collection("MixedWeb")]
     public class WindowsAuthenticationTests
     {
-        private readonly RunningWeb _web;
+        private readonly RunningMixedWeb _web;
 
-        public WindowsAuthenticationTests(RunningWeb web)
+        public WindowsAuthenticationTests(RunningMixedWeb web)
         {
             _web = web;
         }
@@ -25,7 +25,8 @@ namespace Web.Tests
             using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }))
             {
                 var details = client.GetStringAsync(_web.BaseUrl + "/windowsauthentication/test").Result;
-                Assert.Contains("Request.ServerVariables[\"LOGON_USER\"] is <b>CITEST\\ada</b>", details);
+                Assert.Contains("Request.ServerVariables[\"LOGON_USER\"] is <b>127.0.0.1:", details);
+                Assert.Contains("Context.Request.IsAuthenticated is <b>True</b>", details);
                 Assert.Contains("Request.ServerVariables[\"URL\"] is <b>/windowsauthentication/test</b>", details);
 
                 var response = client.GetAsync(_web.BaseUrl + "/windowsauthentication/?returnUrl=/administration/about").Result;
@@ -36,6 +37,26 @@ namespace Web.Tests
 
                 var elsewhere = client.GetAsync(_web.BaseUrl + "/windowsauthentication/?returnUrl=http://example.org/").Result;
                 Assert.Equal("/", elsewhere.Headers.Location.OriginalString);
+            }
+        }
+
+        [Fact]
+        public void AWindowsLoginWithAUserOfItsSidIsLoggedInAndOneWithoutIsRefused()
+        {
+            using (var client = _web.NewClient())
+            {
+                var refused = client.GetAsync(_web.BaseUrl + "/administration/about").Result;
+                Assert.EndsWith("/account/Login", refused.RequestMessage.RequestUri.ToString());
+                Assert.Contains("Continua does not contain a user linked to this Windows account.", refused.Content.ReadAsStringAsync().Result);
+            }
+            using (var admin = _web.LoggedIn())
+                _web.Ajax(admin, "/administration/users/new", "UserName", "alice", "FirstName", "Alice", "LastName", "Tester", "Email", "alice@continua.test",
+                    "Password", "", "confirmPassword", "", "Sid", RunningMixedWeb.AliceSid, "Enabled", "true", "Enabled", "false");
+            using (var client = _web.NewClient())
+            {
+                var dashboard = client.GetAsync(_web.BaseUrl + "/").Result;
+                Assert.EndsWith("/ci", dashboard.RequestMessage.RequestUri.ToString());
+                Assert.Contains("<a href=\"/account/preferences\">Alice Tester</a>", dashboard.Content.ReadAsStringAsync().Result);
             }
         }
     }

@@ -1,7 +1,9 @@
 // Stand-in for the server core: the membership service, answering from users, groups, roles and access control
-// lists kept in memory. Only the server's own accounts exist: there is no directory (LDAP) behind it.
+// lists kept in memory. Only the server's own accounts exist: there is no directory (LDAP) behind it; a directory
+// user is a user with the SID of their Windows account, which the web front end finds in the directory.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
 using Continua.Common.Enums;
@@ -21,6 +23,11 @@ namespace Continua.Server.Services
 	public class MembershipService : IMembershipService
 	{
 		public const string AdministratorPermission = "Administration.Administrator";
+
+		/// <summary>
+		/// The setting of the server's config file that names the authentication mode: Continua, Windows or Mixed.
+		/// </summary>
+		public const string AuthenticationModeSettingKey = "Continua.Authentication.Mode";
 
 		private static readonly PermissionDTO[] _permissions =
 		{
@@ -46,9 +53,11 @@ namespace Continua.Server.Services
 		private readonly Table<AccessControlListEntryDTO> _acl;
 		private readonly Table<NotificationPreferences> _preferences;
 		private readonly ActivityLog _activity;
+		private readonly AuthenticationMode _authenticationMode;
 
 		public MembershipService(IDatabaseFactory databaseFactory)
 		{
+			Enum.TryParse(ConfigurationManager.AppSettings[AuthenticationModeSettingKey], true, out _authenticationMode);
 			var store = databaseFactory.Store;
 			_users = new UserStore(store);
 			_groups = store.Table<GroupDTO>();
@@ -66,14 +75,23 @@ namespace Continua.Server.Services
 
 		#region Configuration and authentication
 
+		/// <summary>
+		/// In Windows mode only directory users log in, so the server needs an administrator among them.
+		/// </summary>
 		public AuthConfigurationState GetAuthenticationConfigurationState()
 		{
-			return HasAdminUsers() ? AuthConfigurationState.AdministratorsFound : AuthConfigurationState.MethodValid;
+			if (!HasAdminUsers())
+			{
+				return _authenticationMode == AuthenticationMode.Windows ? AuthConfigurationState.NoLdapAdmins : AuthConfigurationState.MethodValid;
+			}
+			return _authenticationMode == AuthenticationMode.Windows && !GetAdministrators().Any(u => u.Enabled && u.IsLdapUser)
+				? AuthConfigurationState.NoAdministratorsFoundWhenLIDAP
+				: AuthConfigurationState.AdministratorsFound;
 		}
 
 		public AuthenticationMode GetAuthMode()
 		{
-			return AuthenticationMode.Continua;
+			return _authenticationMode;
 		}
 
 		public void ThrowIfNotConfigured()
@@ -136,16 +154,19 @@ namespace Continua.Server.Services
 		#region Users
 
 		/// <summary>
-		/// An unknown name is a missing user (the web front end then logs its cookie's user off); an unknown SID is no
+		/// Before the server has an administrator no one is signed in (the web front end then shows the installation);
+		/// an unknown name is a missing user (the web front end then logs its cookie's user off); an unknown SID is no
 		/// principal, for the web front end to look the user up in the directory.
 		/// </summary>
 		public UserPrincipalDTO GetUserPrincipalByUserName(string userName)
 		{
+			ThrowIfNotConfigured();
 			return ToPrincipal(ServiceHelpers.Require(_users.FindByName(userName), "user", userName));
 		}
 
 		public UserPrincipalDTO GetUserPrincipalBySid(string sid)
 		{
+			ThrowIfNotConfigured();
 			var user = _users.FindBySid(sid);
 			return user == null ? null : ToPrincipal(user);
 		}
