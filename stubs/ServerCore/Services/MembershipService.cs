@@ -1,7 +1,9 @@
 // Stand-in for the server core: the membership service, answering from users, groups, roles and access control
-// lists kept in memory. Only the server's own accounts exist: there is no directory (LDAP) behind it.
+// lists kept in memory. Only the server's own accounts exist: there is no directory (LDAP) behind it; a directory
+// user is a user with the SID of their Windows account, which the web front end finds in the directory.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
 using Continua.API.Notifications;
@@ -23,6 +25,11 @@ namespace Continua.Server.Services
 	public class MembershipService : IMembershipService
 	{
 		public const string AdministratorPermission = "Administration.Administrator";
+
+		/// <summary>
+		/// The setting of the server's config file that names the authentication mode: Continua, Windows or Mixed.
+		/// </summary>
+		public const string AuthenticationModeSettingKey = "Continua.Authentication.Mode";
 
 		private static readonly PermissionDTO[] _permissions =
 		{
@@ -49,9 +56,11 @@ namespace Continua.Server.Services
 		private readonly Table<NotificationPreferences> _preferences;
 		private readonly ActivityLog _activity;
 		private readonly IMessageBroker _broker;
+		private readonly AuthenticationMode _authenticationMode;
 
 		public MembershipService(IDatabaseFactory databaseFactory, IMessageBroker broker)
 		{
+			Enum.TryParse(ConfigurationManager.AppSettings[AuthenticationModeSettingKey], true, out _authenticationMode);
 			var store = databaseFactory.Store;
 			_users = new UserStore(store);
 			_groups = store.Table<GroupDTO>();
@@ -70,14 +79,23 @@ namespace Continua.Server.Services
 
 		#region Configuration and authentication
 
+		/// <summary>
+		/// In Windows mode only directory users log in, so the server needs an administrator among them.
+		/// </summary>
 		public AuthConfigurationState GetAuthenticationConfigurationState()
 		{
-			return HasAdminUsers() ? AuthConfigurationState.AdministratorsFound : AuthConfigurationState.MethodValid;
+			if (!HasAdminUsers())
+			{
+				return _authenticationMode == AuthenticationMode.Windows ? AuthConfigurationState.NoLdapAdmins : AuthConfigurationState.MethodValid;
+			}
+			return _authenticationMode == AuthenticationMode.Windows && !GetAdministrators().Any(u => u.Enabled && u.IsLdapUser)
+				? AuthConfigurationState.NoAdministratorsFoundWhenLIDAP
+				: AuthConfigurationState.AdministratorsFound;
 		}
 
 		public AuthenticationMode GetAuthMode()
 		{
-			return AuthenticationMode.Continua;
+			return _authenticationMode;
 		}
 
 		public void ThrowIfNotConfigured()
@@ -139,16 +157,22 @@ namespace Continua.Server.Services
 
 		#region Users
 
+		/// <summary>
+		/// Before the server has an administrator no one is signed in (the web front end then shows the installation);
+		/// an unknown name is a missing user (the web front end then logs its cookie's user off); an unknown SID is no
+		/// principal, for the web front end to look the user up in the directory.
+		/// </summary>
 		public UserPrincipalDTO GetUserPrincipalByUserName(string userName)
 		{
-			var user = _users.FindByName(userName);
-			return user == null ? UserPrincipalDTO.Empty : ToPrincipal(user);
+			ThrowIfNotConfigured();
+			return ToPrincipal(ServiceHelpers.Require(_users.FindByName(userName), "user", userName));
 		}
 
 		public UserPrincipalDTO GetUserPrincipalBySid(string sid)
 		{
+			ThrowIfNotConfigured();
 			var user = _users.FindBySid(sid);
-			return user == null ? UserPrincipalDTO.Empty : ToPrincipal(user);
+			return user == null ? null : ToPrincipal(user);
 		}
 
 		public UserPrincipalDTO GetGuestUserPrincipal()
@@ -387,9 +411,14 @@ namespace Continua.Server.Services
 			return ServiceHelpers.Require(_groups.Get(id), "group", id);
 		}
 
+		/// <summary>
+		/// The group form posts no roles and no directory group: the group keeps those it has when none are given.
+		/// </summary>
 		public GroupDTO UpdateGroup(GroupDTO group)
 		{
-			GetGroupById(group.Id);
+			var existing = GetGroupById(group.Id);
+			group.Roles = group.Roles == null || group.Roles.Count == 0 ? existing.Roles : group.Roles;
+			group.LdapGroupSid = group.LdapGroupSid ?? existing.LdapGroupSid;
 			ValidateGroup(group);
 			_groups.Save(group.Id, group);
 			Notify(group, Notifications.ChangeType.Updated);
@@ -404,6 +433,10 @@ namespace Continua.Server.Services
 				throw new FaultException<InvalidContextFault>(new InvalidContextFault(), $"The group '{group.Name}' is built in and can't be deleted.");
 			}
 			_groups.Remove(id);
+			foreach (var entry in _acl.Where(e => e.SecurityEntity != null && e.SecurityEntity.Id == id))
+			{
+				_acl.Remove(entry.Id);
+			}
 			Notify(group, Notifications.ChangeType.Deleted);
 			return group;
 		}
@@ -582,14 +615,37 @@ namespace Continua.Server.Services
 			return _groups.All().Where(g => GetMembers(g).Any(u => u.Id == user.Id)).ToList();
 		}
 
-		private UserPrincipalDTO ToPrincipal(User user)
+		/// <summary>
+		/// The caller's permissions on the securable (a project, or the application for the server-wide ones); null for a
+		/// call that names no user, which is the server's own (its tools and tests on this machine). An unknown name is the guest.
+		/// </summary>
+		internal List<PermissionDTO> GetCallerPermissions(Guid securableId)
 		{
-			var roleIds = GetGroupsOf(user).SelectMany(g => g.Roles.Select(r => r.Id)).ToList();
+			var caller = ServiceHelpers.CallerName;
+			return caller == null ? null : GetPermissions(_users.FindByName(caller) ?? _users.Get(WellKnownID.User.Guest), securableId);
+		}
+
+		/// <summary>
+		/// The permissions of the roles of the user's groups and of the access control entries of the user and of their
+		/// groups on the application and on the securable.
+		/// </summary>
+		private List<PermissionDTO> GetPermissions(User user, Guid securableId)
+		{
+			var groups = GetGroupsOf(user);
+			var entityIds = groups.Select(g => g.Id).Concat(new[] { user.Id }).ToList();
+			var roleIds = groups.SelectMany(g => g.Roles.Select(r => r.Id))
+				.Concat(_acl.Where(e => (e.SecurableId == WellKnownID.Application.Securable || e.SecurableId == securableId) && entityIds.Contains(e.SecurityEntity.Id)).SelectMany(e => e.Roles.Select(r => r.Id)))
+				.ToList();
 			if (user.Id == WellKnownID.User.Guest)
 			{
 				roleIds.Add(WellKnownID.Role.Guest);
 			}
 			var permissionNames = roleIds.Distinct().Select(id => _roles.Get(id)).Where(r => r != null).SelectMany(r => r.Permissions).Distinct(StringComparer.OrdinalIgnoreCase);
+			return permissionNames.Select(name => _permissions.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? new PermissionDTO(name, name.Split('.')[0])).ToList();
+		}
+
+		private UserPrincipalDTO ToPrincipal(User user)
+		{
 			return new UserPrincipalDTO
 			{
 				User = new PrincipalUserDTO
@@ -603,7 +659,7 @@ namespace Continua.Server.Services
 					IsLdapUser = user.IsLdapUser,
 					UserProperties = user.UserProperties.Select(p => new UserPropertyDTO(p.PropertyName, p.PropertyValue)).ToList()
 				},
-				Permissions = permissionNames.Select(name => _permissions.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? new PermissionDTO(name, name.Split('.')[0])).ToList()
+				Permissions = GetPermissions(user, WellKnownID.Application.Securable)
 			};
 		}
 
@@ -663,12 +719,13 @@ namespace Continua.Server.Services
 			{
 				throw ServiceHelpers.Invalid("A user or group is required.");
 			}
-			var isUser = _users.Get(entry.SecurityEntity.Id) != null;
-			if (!isUser && _groups.Get(entry.SecurityEntity.Id) == null)
+			var user = _users.Get(entry.SecurityEntity.Id);
+			var group = _groups.Get(entry.SecurityEntity.Id);
+			if (user == null && group == null)
 			{
 				throw ServiceHelpers.Missing("user or group", entry.SecurityEntity.Id);
 			}
-			entry.SecurityEntity.TypeId = isUser ? WellKnownID.EntityKind.User : WellKnownID.EntityKind.Group;
+			entry.SecurityEntity = user != null ? ToEntity(user) : new EntityDTO(group.Id, group.Name, WellKnownID.EntityKind.Group);
 			entry.Roles = (entry.Roles ?? new List<EntityDTO>()).Select(r => new EntityDTO(r.Id, GetRoleById(r.Id).Name, WellKnownID.EntityKind.Role)).ToList();
 		}
 
