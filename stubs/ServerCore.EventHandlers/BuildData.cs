@@ -306,9 +306,10 @@ namespace Continua.ServerCore.EventHandlers
 		public bool IsSecure { get; set; }
 
 		/// <summary>
-		/// How the variable is described and prompted for, as it was saved (its name and value are the ones above).
+		/// How the variable is described (and a configuration's prompted for), as it was saved (its name and value are
+		/// the ones above).
 		/// </summary>
-		public ConfigurationVariableDTO Details { get; set; }
+		public VariableDTO Details { get; set; }
 
 		/// <summary>
 		/// The build that holds the variable's write lock, if any.

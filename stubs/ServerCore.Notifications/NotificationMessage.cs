@@ -1,6 +1,6 @@
 // Part of the server stand-in (stubs/ServerCore.Notifications): the users and messages the server hands the
-// notification plug-ins, and the models of the events (a build's, a user's or a group's change) that the templates
-// render.
+// notification plug-ins, and the models of the events (a build, a change the server made, an event log entry, a
+// cleanup) that the templates render.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -179,7 +179,7 @@ namespace Continua.Server.Notifications
 	}
 
 	/// <summary>
-	/// A group or role (the events Group Updated and Role Updated).
+	/// A group, role, project or configuration (the events Group, Role, Project and Configuration Updated).
 	/// </summary>
 	public class EntityNotificationModel : ChangeNotificationModel
 	{
@@ -188,13 +188,118 @@ namespace Continua.Server.Notifications
 		{
 		}
 
-		[Description("The group's or role's description.")]
+		[Description("The group's, role's, project's or configuration's description.")]
 		public string Description { get; set; }
+
+		[Description("The configuration's project.")]
+		public ProjectModel Project { get; set; }
 
 		[Description("The number of the group's members.")]
 		public int MemberCount { get; set; }
 
 		[Description("The names of the group's members, separated by commas.")]
 		public string MemberList { get; set; }
+	}
+
+	/// <summary>
+	/// An entry the server added to its event log (the event New Event Log Message).
+	/// </summary>
+	public class EventLogNotificationModel : INotificationModel
+	{
+		[Description("The event, New Event Log Message.")]
+		public string Name => NotificationType.Description();
+
+		[Description("The subject of the message.")]
+		public string Subject => $"{Name}: {Category}";
+
+		public NotificationEventType NotificationType => NotificationEventType.NewEventLogMessage;
+
+		public PrivateMessageType MessageType { get; set; } = PrivateMessageType.Error;
+
+		[Description("What reported the entry.")]
+		public string Category { get; set; }
+
+		[Description("The entry's message.")]
+		public string Detail { get; set; }
+	}
+
+	/// <summary>
+	/// A run of the cleanup policies (the events Cleanup Started and Cleanup Completed).
+	/// </summary>
+	public class CleanupNotificationModel : INotificationModel
+	{
+		public CleanupNotificationModel(NotificationEventType notificationType)
+		{
+			NotificationType = notificationType;
+		}
+
+		[Description("The event, such as Cleanup Completed.")]
+		public string Name => NotificationType.Description();
+
+		[Description("The subject of the message.")]
+		public string Subject => $"{Name} {ScopeDescription}";
+
+		public NotificationEventType NotificationType { get; }
+
+		public PrivateMessageType MessageType { get; set; }
+
+		[Description("What the cleanup ran on, such as of project 'alpha'.")]
+		public string ScopeDescription { get; set; }
+
+		[Description("Whether the cleanup was not started or did not finish.")]
+		public bool Aborted { get; set; }
+
+		[Description("When the cleanup started.")]
+		public DateTime Started { get; set; }
+
+		[Description("When the cleanup completed.")]
+		public DateTime Completed { get; set; }
+
+		[Description("How long the cleanup took.")]
+		public TimeSpan Duration => Completed - Started;
+
+		[Description("What the cleanup did.")]
+		public CleanupMetrics Metrics { get; set; } = new CleanupMetrics();
+	}
+
+	/// <summary>
+	/// The counts the cleanup templates show (an error count a template reads only when ErrorsOccurred is left out).
+	/// This server removes builds only, with their logs, artifacts, reports and unit tests, so the counts of what it
+	/// keeps nowhere stay 0.
+	/// </summary>
+	public class CleanupMetrics
+	{
+		public bool ErrorsOccurred { get; set; }
+
+		[Description("The number of builds the cleanup ran on.")]
+		public int BuildsToClean { get; set; }
+
+		[Description("The number of configurations the cleanup ran on.")]
+		public int ConfigurationsToClean { get; set; }
+
+		[Description("The number of configurations.")]
+		public int TotalNonArchivedConfigurations { get; set; }
+
+		[Description("The number of configurations that had no builds to clean up.")]
+		public int ConfigurationsWithoutBuilds { get; set; }
+
+		public int NonArchivedConfigurationsWithoutBuilds => ConfigurationsWithoutBuilds;
+
+		[Description("The number of builds removed.")]
+		public int BuildsCleaned { get; set; }
+
+		public int ArtifactsCleaned => BuildsCleaned;
+		public int ReportsCleaned => BuildsCleaned;
+		public int LogsCleaned => BuildsCleaned;
+		public int UnitTestsCleaned => BuildsCleaned;
+		public int TotalArchivedConfigurations { get; set; }
+		public int ConfigurationsNotScheduledToCleanup { get; set; }
+		public int ArchivedConfigurationsWithoutBuilds { get; set; }
+		public int OtherFilesCleaned { get; set; }
+		public int AgentWorkspacesCleaned { get; set; }
+		public int ConfigurationStatisticsCleaned { get; set; }
+		public int ArchivedRepositoriesCleaned { get; set; }
+		public int OrphanedChangesetsCleaned { get; set; }
+		public int OrphanedBuildFoldersCleaned { get; set; }
 	}
 }

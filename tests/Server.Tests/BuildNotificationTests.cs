@@ -203,5 +203,33 @@ namespace Server.Tests
             Assert.Equal("User linus has been updated", messages.Single().Subject);
             Assert.Contains("Last Name: Torvalds 2", messages.Single().Message);
         }
+
+        [Fact]
+        public void AProjectAConfigurationAnEventLogEntryAndACleanupAreSentToTheirSubscriber()
+        {
+            var ken = Services.Call((IMembershipService m) => m.CreateUser(new UserDTO { UserName = "ken", FirstName = "Ken", LastName = "Thompson", Email = "ken@ci.test", Password = "unix", Enabled = true }));
+            using (var notifications = ServiceClientFactory<INotificationService>.CreateClient())
+            {
+                var inbox = notifications.Proxy.SavePublisher(new PublisherDTO { Name = "Ken's inbox", Enabled = true, PlugIn = new PlugInDTO("Private Message", null) });
+                notifications.Proxy.CreateSubscription(new SubscriptionDTO { Name = "Server", PublisherId = inbox.Id, User = new EntityDTO { Name = "ken" },
+                    NotificationTypes = new List<string> { "Project Updated", "Configuration Updated", "New Event Log Message", "Cleanup Completed" } });
+            }
+
+            var project = Services.Call((IProjectService p) => p.AddProject(new ProjectDTO("Unix", null)));
+            Services.Call((IConfigurationService c) => c.AddConfigurationDetails(new ConfigurationDetailsDTO { Name = "Kernel", Enabled = true, Project = new SecurableEntityDTO(project.Id, project.Name, project.Slug) }));
+            Services.Call((ICoreService c) => { c.LogError("Web", "The page failed."); return true; });
+            Services.Call((IBuildExpirationPolicyService c) => { c.RunPolicy(null, project.Id); return true; });
+
+            List<PrivateMessageDTO> messages = null;
+            for (var i = 0; i < 100 && (messages == null || messages.Count < 4); i++)
+            {
+                Thread.Sleep(100);
+                messages = Services.Call((IPrivateMessageService p) => p.GetPrivateMessagesForUser(ken.Id, Paging.Default)).Items.ToList();
+            }
+            Assert.Equal(new[] { "Cleanup Completed of project 'Unix'", "Configuration Kernel has been created", "New Event Log Message: Web", "Project Unix has been created" },
+                messages.Select(m => m.Subject).OrderBy(x => x));
+            Assert.Contains("Configuration <b>Unix:Kernel</b>", messages.Single(m => m.Subject.StartsWith("Configuration")).Message);
+            Assert.Contains("The cleanup ran on 0 builds for 1 out of", messages.Single(m => m.Subject.StartsWith("Cleanup")).Message);
+        }
     }
 }

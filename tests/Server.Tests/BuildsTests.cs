@@ -14,6 +14,7 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Enums;
 using Continua.Plugins.DTO;
 using Continua.Shared.WCF.Client;
+using Continua.Variables.Common.DataTransferObjects;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Server.Tests.Services;
@@ -54,6 +55,7 @@ namespace Server.Tests
                 {
                     var project = AddProject("Widgets");
                     var configuration = AddConfiguration(project, "Main");
+                    Call<VariableDTO, IVariablesService>(x => x.AddVariable(new VariableDTO { Name = "Channel", Value = "beta" }, project.Id));
                     var repository = Call<RepositoryDTO, IRepositoryService>(x => x.AddRepository(new RepositoryDTO
                     {
                         Name = "widgets",
@@ -73,7 +75,7 @@ namespace Server.Tests
                                 new PlugInPropertyDTO("Resource", "/echo/hooks/$Configuration.Slug$"),
                                 new PlugInPropertyDTO("Method", "POST"),
                                 new PlugInPropertyDTO("DataFormat", "Json"),
-                                new PlugInPropertyDTO("RequestBody", "{ \"version\": \"$Build.Version$\" }"),
+                                new PlugInPropertyDTO("RequestBody", "{ \"version\": \"$Build.Version$\", \"channel\": \"%Channel%\" }"),
                                 new PlugInPropertyDTO("BuildStatus", "Any")
                             }.Concat(new[] { "RequestHeaders", "RequestQueryStringParameters", "RequestCookies", "RequestPostParameters", "RequestFiles", "XmlNamespaces" }.Select(p => new PlugInPropertyDTO(p, ""))).ToList())
                         });
@@ -101,6 +103,7 @@ namespace Server.Tests
                         var received = JArray.Parse(client.DownloadString("http://127.0.0.1:" + port + "/_received")).Single();
                         Assert.Equal("/echo/hooks/main", (string)received["Path"]);
                         Assert.Equal(build.Version, (string)JObject.Parse((string)received["Body"])["version"]);
+                        Assert.Equal("beta", (string)JObject.Parse((string)received["Body"])["channel"]);
                     }
                 }
                 finally

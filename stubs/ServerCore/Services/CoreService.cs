@@ -13,9 +13,11 @@ using Continua.Common;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
+using Continua.Server.Notifications;
 using Continua.Shared;
 using Continua.Shared.Data;
 using Continua.Shared.DiagnosticsReport;
+using Continua.Shared.Messaging;
 using Continua.Shared.PropertyCollectors.DTO;
 
 namespace Continua.Server.Services
@@ -31,8 +33,9 @@ namespace Continua.Server.Services
 		private readonly Table<EventDTO> _events;
 		private readonly Table<ReportFileDetails> _reports;
 		private readonly ActivityLog _activity;
+		private readonly IMessageBroker _broker;
 
-		public CoreService(IDatabaseFactory databaseFactory)
+		public CoreService(IDatabaseFactory databaseFactory, IMessageBroker broker)
 		{
 			var store = databaseFactory.Store;
 			_properties = store.Table<PropertyDTO>();
@@ -40,6 +43,7 @@ namespace Continua.Server.Services
 			_events = store.Table<EventDTO>();
 			_reports = store.Table<ReportFileDetails>();
 			_activity = new ActivityLog(store);
+			_broker = broker;
 		}
 
 		#region Server properties
@@ -157,6 +161,7 @@ namespace Continua.Server.Services
 		{
 			var entry = new EventDTO { Id = Guid.NewGuid(), Date = DateTime.UtcNow, Entity = new EntityDTO { Name = source }, Message = message, MessageType = "error" };
 			_events.Save(entry.Id, entry);
+			_broker.Publish(new EventLogNotificationModel { Category = source, Detail = message });
 		}
 
 		public IEnumerable<ActivityDTO> GetActivityStream(Guid? entityId)

@@ -1,7 +1,8 @@
 // Stand-in for the server core: the notification service, answering from publishers, subscriptions and templates
 // kept in memory; the publisher plug-ins are the NotificationPlugIn types that the loaded extensions registered (and
 // the server's own Private Message), made and validated by the notification manager (stubs/ServerCore.Notifications).
-// It sends each event published to the message broker (a build's, a user's or group's change) to its subscribers.
+// It sends each event published to the message broker (a build's, a change to a user, group, role, project or
+// configuration, an event log entry, a cleanup) to its subscribers.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -341,8 +342,10 @@ namespace Continua.Server.Services
 		{
 			var eventType = NotificationEventTypeExtensions.FromDescription(notificationType);
 			var modelType = eventType == NotificationEventType.UserUpdated ? typeof(UserNotificationModel)
-				: eventType == NotificationEventType.GroupUpdated || eventType == NotificationEventType.RoleUpdated ? typeof(EntityNotificationModel)
-				: eventType.ToString().StartsWith("Build", StringComparison.Ordinal) ? typeof(BuildNotificationModel) : null;
+				: eventType == NotificationEventType.NewEventLogMessage ? typeof(EventLogNotificationModel)
+				: eventType.ToString().StartsWith("Cleanup", StringComparison.Ordinal) ? typeof(CleanupNotificationModel)
+				: eventType.ToString().StartsWith("Build", StringComparison.Ordinal) ? typeof(BuildNotificationModel)
+				: eventType == NotificationEventType.NotDefined ? null : typeof(EntityNotificationModel);
 			return modelType == null ? new List<NotificationModelPropertyDTO>() : ModelProperties(modelType, string.Empty).ToList();
 		}
 

@@ -108,7 +108,8 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// A template for each event the server raises: a build's, and a user, group or role changed.
+		/// A template for each event the server raises: a build's, a user, group, role, project or configuration changed, an
+		/// event log entry and a cleanup.
 		/// </summary>
 		public bool GetDefaultTemplate(string templateFormat, NotificationEventType eventType, out string template)
 		{
@@ -127,6 +128,21 @@ namespace Continua.Server.Services
 					break;
 				case NotificationEventType.RoleUpdated:
 					template = "Role <b>{{DisplayName}}</b> has been {{ChangeType | downcase}}.{% if Description != null and Description != \"\" %}<br />Role Description: {{Description}}{% endif %}";
+					break;
+				case NotificationEventType.ProjectUpdated:
+					template = "Project <b>{{DisplayName}}</b> has been {{ChangeType | downcase}}.{% if Description != null and Description != \"\" %}<br />Project Description: {{Description}}{% endif %}";
+					break;
+				case NotificationEventType.ConfigurationUpdated:
+					template = "Configuration <b>{{Project.Name}}:{{DisplayName}}</b> has been {{ChangeType | downcase}}.{% if Description != null and Description != \"\" %}<br />Configuration Description: {{Description}}{% endif %}";
+					break;
+				case NotificationEventType.NewEventLogMessage:
+					template = "A new event has been added to the event log by {{Category}}: {{Detail}}";
+					break;
+				case NotificationEventType.CleanupStarted:
+					template = "Cleanup {{ScopeDescription}} started at {{Started | date: \"G\"}}.";
+					break;
+				case NotificationEventType.CleanupCompleted:
+					template = "Cleanup {{ScopeDescription}} completed at {{Completed | date: \"G\"}} after {{Duration}}.<br />The cleanup ran on {{Metrics.BuildsToClean}} builds for {{Metrics.ConfigurationsToClean}} out of {{Metrics.TotalNonArchivedConfigurations}} configurations.<br />{{Metrics.BuildsCleaned}} builds were removed.";
 					break;
 				default:
 					if (eventType.ToString().StartsWith("Build", StringComparison.Ordinal))

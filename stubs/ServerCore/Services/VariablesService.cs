@@ -1,5 +1,5 @@
-// Stand-in for the server core: the variables service, answering from the application and project variables kept in
-// memory and from the server process's environment.
+// Stand-in for the server core: the variables service, answering from the application and project variables that the
+// builds module keeps in memory for its builds, and from the server process's environment.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +8,7 @@ using Continua.Common.Expressions;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.ServerCore.EventHandlers;
 using Continua.Shared.Data;
 using Continua.Variables.Common.DataTransferObjects;
 
@@ -15,17 +16,16 @@ namespace Continua.Server.Services
 {
 	public class VariablesService : IVariablesService
 	{
-		private readonly Table<StoredVariable> _variables;
+		private readonly BuildServerData _data;
 
 		public VariablesService(IDatabaseFactory databaseFactory)
 		{
-			_variables = databaseFactory.Store.Table<StoredVariable>();
+			_data = databaseFactory.Store.Builds;
 		}
 
 		public IEnumerable<VariableDTO> GetApplicationVariables(NamedEntityDTO variableNamespace = null)
 		{
-			return _variables.Where(v => v.ProjectId == null && (variableNamespace == null || string.Equals(v.Variable.Namespace, variableNamespace.Name, StringComparison.OrdinalIgnoreCase)))
-				.Select(v => v.Variable).OrderBy(v => v.Name, StringComparer.OrdinalIgnoreCase).ToList();
+			return Describe(null).Where(v => variableNamespace == null || string.Equals(v.Namespace, variableNamespace.Name, StringComparison.OrdinalIgnoreCase)).ToList();
 		}
 
 		public IEnumerable<VariableDTO> GetEnvironmentVariables(NamedEntityDTO variableNamespace = null)
@@ -37,37 +37,44 @@ namespace Continua.Server.Services
 
 		public IEnumerable<VariableDTO> GetProjectVariables(Guid projectId)
 		{
-			return _variables.Where(v => v.ProjectId == projectId).Select(v => v.Variable).OrderBy(v => v.Name, StringComparer.OrdinalIgnoreCase).ToList();
+			return Describe(projectId);
 		}
 
 		public VariableDTO GetApplicationVariable(Guid id)
 		{
-			var stored = _variables.Get(id);
-			return ServiceHelpers.Require(stored != null && stored.ProjectId == null ? stored.Variable : null, "variable", id);
+			return Get(id, null).ToDTO<VariableDTO>();
 		}
 
 		public VariableDTO AddVariable(VariableDTO variable, Guid? projectId = null)
 		{
-			Validate(variable, projectId);
-			variable.Id = Guid.NewGuid();
-			variable.Persisted = true;
-			_variables.Save(variable.Id, new StoredVariable { ProjectId = projectId, Variable = variable });
-			return variable;
+			var variables = Variables(projectId);
+			Validate(variable, variables);
+			var added = new ServerVariable(variable.Name.Trim(), variable.Value, variable.MaskValue) { Details = variable };
+			lock (_data)
+			{
+				variables.Add(added);
+			}
+			return added.ToDTO<VariableDTO>();
 		}
 
 		public VariableDTO UpdateVariable(VariableDTO variable, Guid? projectId = null)
 		{
-			Get(variable.Id, projectId);
-			Validate(variable, projectId);
-			variable.Persisted = true;
-			_variables.Save(variable.Id, new StoredVariable { ProjectId = projectId, Variable = variable });
-			return variable;
+			var existing = Get(variable.Id, projectId);
+			Validate(variable, Variables(projectId));
+			existing.Name = variable.Name.Trim();
+			existing.Value = variable.Value;
+			existing.IsSecure = variable.MaskValue;
+			existing.Details = variable;
+			return existing.ToDTO<VariableDTO>();
 		}
 
 		public void DeleteVariable(Guid id, Guid? projectId = null)
 		{
-			Get(id, projectId);
-			_variables.Remove(id);
+			var existing = Get(id, projectId);
+			lock (_data)
+			{
+				Variables(projectId).Remove(existing);
+			}
 		}
 
 		/// <summary>
@@ -78,30 +85,44 @@ namespace Continua.Server.Services
 			return (VariableReferenceReplacementStatus.None, null);
 		}
 
-		private StoredVariable Get(Guid id, Guid? projectId)
+		/// <summary>
+		/// The application variables, or the project's: those the builds of its configurations see.
+		/// </summary>
+		private List<ServerVariable> Variables(Guid? projectId)
 		{
-			var stored = _variables.Get(id);
-			return ServiceHelpers.Require(stored != null && stored.ProjectId == projectId ? stored : null, "variable", id);
+			return projectId == null ? _data.ApplicationVariables : _data.Project(projectId.Value).Variables;
 		}
 
-		private void Validate(VariableDTO variable, Guid? projectId)
+		private List<VariableDTO> Describe(Guid? projectId)
+		{
+			lock (_data)
+			{
+				return Variables(projectId).Select(v => v.ToDTO<VariableDTO>()).OrderBy(v => v.Name, StringComparer.OrdinalIgnoreCase).ToList();
+			}
+		}
+
+		private ServerVariable Get(Guid id, Guid? projectId)
+		{
+			lock (_data)
+			{
+				return ServiceHelpers.Require(Variables(projectId).FirstOrDefault(v => v.Id == id), "variable", id);
+			}
+		}
+
+		private void Validate(VariableDTO variable, List<ServerVariable> variables)
 		{
 			ServiceHelpers.RequireText(variable.Name, "The variable name");
 			if (!variable.Name.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '.'))
 			{
 				throw ServiceHelpers.Invalid($"The variable name '{variable.Name}' may only have letters, digits, '_' and '.'.");
 			}
-			if (_variables.Find(v => v.ProjectId == projectId && v.Variable.Id != variable.Id && string.Equals(v.Variable.Name, variable.Name, StringComparison.OrdinalIgnoreCase)) != null)
+			lock (_data)
 			{
-				throw ServiceHelpers.Invalid($"A variable named '{variable.Name}' already exists.");
+				if (variables.Any(v => v.Id != variable.Id && string.Equals(v.Name, variable.Name.Trim(), StringComparison.OrdinalIgnoreCase)))
+				{
+					throw ServiceHelpers.Invalid($"A variable named '{variable.Name}' already exists.");
+				}
 			}
-		}
-
-		private class StoredVariable
-		{
-			public Guid? ProjectId { get; set; }
-
-			public VariableDTO Variable { get; set; }
 		}
 	}
 }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Continua.API.Notifications;
 using Continua.Common.Enums;
 using Continua.Common.Expressions.DataTransferObjects;
 using Continua.Common.Services.DataTransferObjects;
@@ -15,9 +16,11 @@ using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Agents;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Server.Notifications;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared;
 using Continua.Shared.Data;
+using Continua.Shared.Messaging;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Stepping.Common;
 
@@ -284,17 +287,19 @@ namespace Continua.Server.Services
 	/// The global cleanup policy and the policies projects and configurations set over it. Running a policy deletes
 	/// the finished, unpinned builds its enabled rules that clean up builds let go: beyond the newest MaximumBuilds
 	/// (when set), and those older than its expiry (a number of days, or of newest builds), always keeping the newest
-	/// MinimumBuilds.
+	/// MinimumBuilds. Each run raises the events Cleanup Started and Cleanup Completed.
 	/// </summary>
 	public partial class BuildExpirationPolicyService : IBuildExpirationPolicyService
 	{
 		private readonly BuildServerData _data;
 		private readonly Table<BuildCleanupPolicyDTO> _policies;
+		private readonly IMessageBroker _broker;
 
-		public BuildExpirationPolicyService(IDatabaseFactory databaseFactory)
+		public BuildExpirationPolicyService(IDatabaseFactory databaseFactory, IMessageBroker broker)
 		{
 			_data = databaseFactory.Store.Builds;
 			_policies = databaseFactory.Store.Table<BuildCleanupPolicyDTO>();
+			_broker = broker;
 		}
 
 		public BuildCleanupPolicyDTO GetGlobalPolicy()
@@ -356,11 +361,20 @@ namespace Continua.Server.Services
 		public void RunPolicy(Guid? configurationId = null, Guid? projectId = null)
 		{
 			List<Configuration> configurations;
+			var cleanup = new CleanupNotificationModel(NotificationEventType.CleanupStarted) { Started = DateTime.UtcNow };
 			lock (_data)
 			{
-				configurations = _data.Projects.SelectMany(p => p.Configurations)
-					.Where(c => (configurationId == null || c.Id == configurationId) && (projectId == null || c.Project.Id == projectId)).ToList();
+				var all = _data.Projects.SelectMany(p => p.Configurations).ToList();
+				configurations = all.Where(c => (configurationId == null || c.Id == configurationId) && (projectId == null || c.Project.Id == projectId)).ToList();
+				cleanup.ScopeDescription = configurationId != null ? $"of configuration '{configurations.FirstOrDefault()?.Project.Name}:{configurations.FirstOrDefault()?.Name}'"
+					: projectId != null ? $"of project '{_data.Projects.FirstOrDefault(p => p.Id == projectId)?.Name}'" : "of all configurations";
+				cleanup.Metrics.TotalNonArchivedConfigurations = all.Count;
+				cleanup.Metrics.ConfigurationsToClean = configurations.Count;
+				cleanup.Metrics.BuildsToClean = _data.Builds.Count(b => configurations.Contains(b.Configuration) && b.State.IsFinished());
+				cleanup.Metrics.ConfigurationsWithoutBuilds = configurations.Count(c => !_data.Builds.Any(b => b.Configuration == c && b.State.IsFinished()));
 			}
+			_broker.Publish(cleanup);
+			var completed = new CleanupNotificationModel(NotificationEventType.CleanupCompleted) { Started = cleanup.Started, ScopeDescription = cleanup.ScopeDescription, Metrics = cleanup.Metrics };
 			foreach (var configuration in configurations)
 			{
 				foreach (var rule in GetEffectivePolicyForConfiguration(configuration.Id).Rules.Where(r => r.Enabled && (r.CleanupOptions & (CleanupFlags.Builds | CleanupFlags.Stats)) != 0).ToList())
@@ -370,9 +384,12 @@ namespace Continua.Server.Services
 						var expired = _data.Builds.Where(b => b.Configuration == configuration && b.State.IsFinished()).OrderByDescending(b => b.Id)
 							.Where((b, i) => i >= rule.MinimumBuilds && b.Pinned == null && (rule.MaximumBuilds > 0 && i >= rule.MaximumBuilds || Expired(rule, b, i))).ToList();
 						expired.ForEach(b => _data.RemoveBuild(b));
+						completed.Metrics.BuildsCleaned += expired.Count;
 					}
 				}
 			}
+			completed.Completed = DateTime.UtcNow;
+			_broker.Publish(completed);
 		}
 
 		/// <summary>

@@ -175,9 +175,9 @@ namespace Continua.Server.Services
 		public IDictionary<string, IEnumerable<KeyValuePair<string, string>>> GetExpandedVariablePrompts(Guid configurationId)
 		{
 			var configuration = _data.Configuration(configurationId);
-			return configuration.Variables.ToList().Where(v => v.Details?.OptionListLabels != null)
-				.ToDictionary(v => v.Name, v => (IEnumerable<KeyValuePair<string, string>>)v.Details.OptionListLabels
-					.Select((label, i) => new KeyValuePair<string, string>(label, v.Details.OptionListValues != null && i < v.Details.OptionListValues.Length ? v.Details.OptionListValues[i] : null)).ToList());
+			return configuration.Variables.ToList().Select(v => v.ToDTO()).Where(v => v.OptionListLabels != null)
+				.ToDictionary(v => v.Name, v => (IEnumerable<KeyValuePair<string, string>>)v.OptionListLabels
+					.Select((label, i) => new KeyValuePair<string, string>(label, v.OptionListValues != null && i < v.OptionListValues.Length ? v.OptionListValues[i] : null)).ToList());
 		}
 
 		/// <summary>

@@ -205,7 +205,12 @@ namespace Continua.Server.Services
 
 		public static ConfigurationVariableDTO ToDTO(this ServerVariable variable)
 		{
-			var details = variable.Details ?? new ConfigurationVariableDTO();
+			return variable.ToDTO<ConfigurationVariableDTO>();
+		}
+
+		public static T ToDTO<T>(this ServerVariable variable) where T : VariableDTO, new()
+		{
+			var details = variable.Details as T ?? new T();
 			details.Id = variable.Id;
 			details.Name = variable.Name;
 			details.Value = variable.Value;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Continua.API.Notifications;
 using Continua.API.PlugIns;
 using Continua.Common.Expressions.DataTransferObjects;
 using Continua.Common.Services.DataTransferObjects;
@@ -18,6 +19,7 @@ using Continua.ServerCore.EventHandlers;
 using Continua.Shared;
 using Continua.Shared.Data;
 using Continua.Shared.Exceptions;
+using Continua.Shared.Messaging;
 using Continua.Stepping.Common;
 using Continua.Variables.Common.DataTransferObjects;
 
@@ -30,14 +32,16 @@ namespace Continua.Server.Services
 		private readonly VariablesService _variables;
 		private readonly MembershipService _membership;
 		private readonly Table<SharedResourceDTO> _sharedResources;
+		private readonly IMessageBroker _broker;
 
-		public ConfigurationService(IDatabaseFactory databaseFactory, VariablesService variables, MembershipService membership)
+		public ConfigurationService(IDatabaseFactory databaseFactory, VariablesService variables, MembershipService membership, IMessageBroker broker)
 		{
 			_data = databaseFactory.Store.Builds;
 			_eventHandlers = new BuildEventHandlerHost(_data);
 			_variables = variables;
 			_membership = membership;
 			_sharedResources = databaseFactory.Store.Table<SharedResourceDTO>();
+			_broker = broker;
 		}
 
 		#region Configurations
@@ -106,6 +110,7 @@ namespace Continua.Server.Services
 			}
 			configuration.Description = details.Description;
 			configuration.Enabled = details.Enabled;
+			Notify(configuration, ChangeType.Created);
 			return configuration.Name;
 		}
 
@@ -116,6 +121,7 @@ namespace Continua.Server.Services
 			configuration.Name = details.Name.Trim();
 			configuration.Description = details.Description;
 			configuration.Enabled = details.Enabled;
+			Notify(configuration, ChangeType.Updated);
 			return configuration.Name;
 		}
 
@@ -136,6 +142,7 @@ namespace Continua.Server.Services
 				_data.Builds.RemoveAll(b => b.Configuration == configuration);
 				configuration.Project.Configurations.Remove(configuration);
 			}
+			Notify(configuration, ChangeType.Deleted);
 		}
 
 		/// <summary>
@@ -160,7 +167,17 @@ namespace Continua.Server.Services
 			var source = _data.ConfigurationByName(_data.ProjectBySlug(projectSlug).Id, name);
 			var project = _data.Project(projectId);
 			Validate(project, Guid.Empty, newConfigurationName);
-			return source.CloneInto(project, newConfigurationName.Trim()).ToDTO(true, true);
+			var clone = source.CloneInto(project, newConfigurationName.Trim());
+			Notify(clone, ChangeType.Created);
+			return clone.ToDTO(true, true);
+		}
+
+		/// <summary>
+		/// Publishes the change the server made to the configuration (the event Configuration Updated).
+		/// </summary>
+		private void Notify(Configuration configuration, ChangeType change)
+		{
+			_broker.Publish(new EntityNotificationModel(NotificationEventType.ConfigurationUpdated, change) { DisplayName = configuration.Name, Description = configuration.Description, Project = new ProjectModel { Name = configuration.Project.Name } });
 		}
 
 		/// <summary>

@@ -3,15 +3,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using Continua.API.Notifications;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Server.Notifications;
 using Continua.ServerCore.EventHandlers;
 using Continua.Shared;
 using Continua.Shared.Constants;
 using Continua.Shared.Data;
+using Continua.Shared.Messaging;
 
 namespace Continua.Server.Services
 {
@@ -20,12 +23,14 @@ namespace Continua.Server.Services
 		private readonly BuildServerData _data;
 		private readonly VariablesService _variables;
 		private readonly MembershipService _membership;
+		private readonly IMessageBroker _broker;
 
-		public ProjectService(IDatabaseFactory databaseFactory, VariablesService variables, MembershipService membership)
+		public ProjectService(IDatabaseFactory databaseFactory, VariablesService variables, MembershipService membership, IMessageBroker broker)
 		{
 			_data = databaseFactory.Store.Builds;
 			_variables = variables;
 			_membership = membership;
+			_broker = broker;
 		}
 
 		public SecurableEntityDTO ResolveProjectEntity(string slug)
@@ -101,6 +106,7 @@ namespace Continua.Server.Services
 			var added = _data.AddProject(project.Name.Trim());
 			added.Slug = string.IsNullOrWhiteSpace(project.Slug) ? added.Slug : project.Slug.Trim();
 			Update(added, project);
+			Notify(added, ChangeType.Created);
 			return ToDTO(added, false);
 		}
 
@@ -112,6 +118,7 @@ namespace Continua.Server.Services
 			existing.Name = project.Name.Trim();
 			existing.Slug = string.IsNullOrWhiteSpace(project.Slug) ? existing.Slug : project.Slug.Trim();
 			Update(existing, project);
+			Notify(existing, ChangeType.Updated);
 			return ToDTO(existing, false);
 		}
 
@@ -141,6 +148,7 @@ namespace Continua.Server.Services
 					configuration.CloneInto(clone, configuration.Name);
 				}
 			}
+			Notify(clone, ChangeType.Created);
 			return ToDTO(clone, false);
 		}
 
@@ -157,6 +165,7 @@ namespace Continua.Server.Services
 				_data.Builds.RemoveAll(b => b.Configuration.Project == project);
 				_data.Projects.Remove(project);
 			}
+			Notify(project, ChangeType.Deleted);
 		}
 
 		private List<Project> Projects()
@@ -227,6 +236,14 @@ namespace Continua.Server.Services
 				dto.Variables = _variables.GetProjectVariables(project.Id);
 			}
 			return dto;
+		}
+
+		/// <summary>
+		/// Publishes the change the server made to the project (the event Project Updated).
+		/// </summary>
+		private void Notify(Project project, ChangeType change)
+		{
+			_broker.Publish(new EntityNotificationModel(NotificationEventType.ProjectUpdated, change) { DisplayName = project.Name, Description = project.Description });
 		}
 
 		private static void Update(Project project, ProjectDTO dto)
