@@ -68,7 +68,7 @@ namespace Web.Tests
             Copy(Output("029_ContinuaServerService"), server);
             Directory.CreateDirectory(Path.Combine(server, "Extensions"));
             foreach (var file in new[] { "Continua.Notifications.Slack.dll", "RestSharp.dll" })
-                File.Copy(Path.Combine(Output("007_ContinuaNotificationsSlack"), file), Path.Combine(server, "Extensions", file));
+                File.Copy(Path.Combine(Output("007_ContinuaNotificationsSlack"), file), Path.Combine(server, "Extensions", file), true);
             var serverExe = Path.Combine(server, "Continua.Server.Service.exe");
             var basePort = FreePorts(25);
             SetAppSetting(serverExe + ".config", "Continua.Endpoints.Port", basePort.ToString());

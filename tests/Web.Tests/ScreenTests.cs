@@ -195,12 +195,18 @@ namespace Web.Tests
                 var action = Regex.Match(acl, "action=\"(/administration/accesscontrollists/new/[^\"]+)\"").Groups[1].Value;
                 _web.Ajax(client, action, "SecurityEntity.Id", bob, "Roles.Index", role, "Roles[" + role + "].Id", role);
                 Assert.Contains("<td class=\"acl-entity\">bob</td>", client.GetStringAsync(_web.BaseUrl + "/administration/accesscontrollists").Result);
+                _web.Ajax(client, "/administration/projects/new", "Name", "Guarded", "Slug", "guarded", "Description", "");
+                _web.Ajax(client, "/guarded/ci/configwizard/start", "id", Guid.Empty.ToString(), "Name", "Main", "Description", "", "Enabled", "true", "Enabled", "false");
             }
             using (var bob = _web.LoggedIn("bob", "pw-bob"))
+            {
                 Assert.EndsWith("/administration/users", bob.GetAsync(_web.BaseUrl + "/administration/users").Result.RequestMessage.RequestUri.ToString());
+                Assert.EndsWith("/guarded/ci/configwizard/start/Main", bob.GetAsync(_web.BaseUrl + "/guarded/ci/configwizard/start/Main").Result.RequestMessage.RequestUri.ToString());
+            }
             using (var carol = _web.LoggedIn("carol", "pw-carol"))
             {
                 Assert.DoesNotContain("/administration/users", carol.GetAsync(_web.BaseUrl + "/administration/users").Result.RequestMessage.RequestUri.ToString());
+                Assert.DoesNotContain("/configwizard/", carol.GetAsync(_web.BaseUrl + "/guarded/ci/configwizard/start/Main").Result.RequestMessage.RequestUri.ToString());
                 var refused = JObject.Parse(_web.Ajax(carol, "/administration/projects/new", "Name", "Carols", "Slug", "", "Description", ""));
                 Assert.Equal("You do not have the permission Projects.Create.", (string)refused["ErrorMessage"]);
             }

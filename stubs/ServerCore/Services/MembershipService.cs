@@ -75,6 +75,7 @@ namespace Continua.Server.Services
 			AddBuiltInRole(WellKnownID.Role.Guest, "Guest", "Projects.View");
 			AddBuiltInGroup(WellKnownID.Group.SystemAdministrators, "Administrators", WellKnownID.Role.SystemAdministrator);
 			AddBuiltInGroup(WellKnownID.Group.RegisteredUsers, "Registered Users", WellKnownID.Role.User);
+			BuildsData.PermissionsOf = (projectId, configurationId) => (IEnumerable<PermissionDTO>)GetCallerPermissions(projectId, configurationId ?? projectId) ?? BuildsData.AllPermissions;
 		}
 
 		#region Configuration and authentication
@@ -616,25 +617,26 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// The caller's permissions on the securable (a project, or the application for the server-wide ones); null for a
-		/// call that names no user, which is the server's own (its tools and tests on this machine). An unknown name is the guest.
+		/// The caller's permissions on the securables (a project and one of its configurations, or the application for the
+		/// server-wide ones); null for a call that names no user, which is the server's own (its tools and tests on this
+		/// machine). An unknown name is the guest.
 		/// </summary>
-		internal List<PermissionDTO> GetCallerPermissions(Guid securableId)
+		internal List<PermissionDTO> GetCallerPermissions(params Guid[] securableIds)
 		{
 			var caller = ServiceHelpers.CallerName;
-			return caller == null ? null : GetPermissions(_users.FindByName(caller) ?? _users.Get(WellKnownID.User.Guest), securableId);
+			return caller == null ? null : GetPermissions(_users.FindByName(caller) ?? _users.Get(WellKnownID.User.Guest), securableIds);
 		}
 
 		/// <summary>
 		/// The permissions of the roles of the user's groups and of the access control entries of the user and of their
-		/// groups on the application and on the securable.
+		/// groups on the application and on the securables.
 		/// </summary>
-		private List<PermissionDTO> GetPermissions(User user, Guid securableId)
+		private List<PermissionDTO> GetPermissions(User user, params Guid[] securableIds)
 		{
 			var groups = GetGroupsOf(user);
 			var entityIds = groups.Select(g => g.Id).Concat(new[] { user.Id }).ToList();
 			var roleIds = groups.SelectMany(g => g.Roles.Select(r => r.Id))
-				.Concat(_acl.Where(e => (e.SecurableId == WellKnownID.Application.Securable || e.SecurableId == securableId) && entityIds.Contains(e.SecurityEntity.Id)).SelectMany(e => e.Roles.Select(r => r.Id)))
+				.Concat(_acl.Where(e => (e.SecurableId == WellKnownID.Application.Securable || securableIds.Contains(e.SecurableId)) && entityIds.Contains(e.SecurityEntity.Id)).SelectMany(e => e.Roles.Select(r => r.Id)))
 				.ToList();
 			if (user.Id == WellKnownID.User.Guest)
 			{

@@ -57,7 +57,7 @@ namespace Continua.Server.Services
 			var builds = BuildsOf(found);
 			var summary = new GlobalSummaryDTO
 			{
-				Configuration = new ConfigurationSummaryDTO { Id = found.Id, Name = found.Name, Project = project.ToEntity(), Permissions = BuildsData.AllPermissions }
+				Configuration = new ConfigurationSummaryDTO { Id = found.Id, Name = found.Name, Project = project.ToEntity(), Permissions = BuildsData.PermissionsOf(project.Id, found.Id) }
 			};
 			if ((fetchType & (SummaryFetchType.History | SummaryFetchType.Dashboard)) != 0)
 			{

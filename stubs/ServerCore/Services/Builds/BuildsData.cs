@@ -131,13 +131,19 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// This server keeps no project permissions: every caller may do everything, as its permission checks answer.
+		/// What the server's own calls (those that name no user) may do: everything.
 		/// </summary>
 		internal static readonly PermissionDTO[] AllPermissions = { new PermissionDTO("Administrator", "Administration", true) };
 
+		/// <summary>
+		/// The caller's permissions on a project and, when given, one of its configurations; the membership service
+		/// answers them from the roles and access control entries.
+		/// </summary>
+		internal static Func<Guid, Guid?, IEnumerable<PermissionDTO>> PermissionsOf = (projectId, configurationId) => AllPermissions;
+
 		public static SecurableEntityDTO ToEntity(this Project project)
 		{
-			return new SecurableEntityDTO(project.Id, project.Name, project.Slug) { Permissions = AllPermissions };
+			return new SecurableEntityDTO(project.Id, project.Name, project.Slug) { Permissions = PermissionsOf(project.Id, null) };
 		}
 
 		public static ProjectDTO ToDTO(this Project project)
@@ -150,7 +156,7 @@ namespace Continua.Server.Services
 				Version = project.NextBuildNumber,
 				DecrementBuildNumberOnDiscard = project.DecrementBuildNumberOnDiscard,
 				DailyBuildNumberResetNumber = project.DailyBuildNumberResetNumber,
-				Permissions = AllPermissions
+				Permissions = PermissionsOf(project.Id, null)
 			};
 		}
 
@@ -163,7 +169,7 @@ namespace Continua.Server.Services
 			{
 				Id = configuration.Id,
 				Enabled = configuration.Enabled,
-				Permissions = AllPermissions,
+				Permissions = PermissionsOf(configuration.Project.Id, configuration.Id),
 				Project = configuration.Project.ToEntity(),
 				VersionFormat = configuration.VersionFormat,
 				Version = string.IsNullOrEmpty(configuration.VersionFormat) ? configuration.Project.NextBuildNumber : configuration.NextBuildNumber,
@@ -268,7 +274,7 @@ namespace Continua.Server.Services
 				StatusMessage = build.StatusLines.LastOrDefault(),
 				Pinned = build.Pinned,
 				PinComment = build.PinComment,
-				Configuration = new ConfigurationSummaryDTO { Id = build.Configuration.Id, Name = build.Configuration.Name, Project = build.Configuration.Project.ToEntity(), Permissions = AllPermissions }
+				Configuration = new ConfigurationSummaryDTO { Id = build.Configuration.Id, Name = build.Configuration.Name, Project = build.Configuration.Project.ToEntity(), Permissions = PermissionsOf(build.Configuration.Project.Id, build.Configuration.Id) }
 			};
 			lock (build.Stages)
 			{
