@@ -3,6 +3,7 @@ namespace Continua.Server.Services
 	using Continua.Common.Services.Contracts;
 	using Continua.Common.Services.DataTransferObjects;
 	using Continua.Common.Status;
+	using Continua.Shared.Data;
 	using Continua.Shared.Logging;
 	using Continua.Status;
 
@@ -13,11 +14,13 @@ namespace Continua.Server.Services
 	public class ServerStatusService : IServerStatusService
 	{
 		private readonly IMembershipService _membership;
+		private readonly IDatabaseFactory _databaseFactory;
 		private readonly ILogger _log;
 
-		public ServerStatusService(IMembershipService membership, ILogger log)
+		public ServerStatusService(IMembershipService membership, IDatabaseFactory databaseFactory, ILogger log)
 		{
 			_membership = membership;
+			_databaseFactory = databaseFactory;
 			_log = log;
 		}
 
@@ -44,8 +47,12 @@ namespace Continua.Server.Services
 			ServerStatusDetails.Record(status, message);
 		}
 
+		/// <summary>
+		/// The notifications link to the web front end's pages at the address it registers.
+		/// </summary>
 		public void RegisterWebHostAndPort(string hostAndPort)
 		{
+			_databaseFactory.Store.Builds.WebUrl = hostAndPort;
 			_log.Information("Web", "Web front end registered at {0}.", hostAndPort);
 		}
 

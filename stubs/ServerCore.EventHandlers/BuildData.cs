@@ -34,6 +34,11 @@ namespace Continua.ServerCore.EventHandlers
 		public List<Build> Builds { get; } = new List<Build>();
 
 		/// <summary>
+		/// The address the web front end registered (http://host:port), where the links to its pages start; null until it has.
+		/// </summary>
+		public string WebUrl { get; set; }
+
+		/// <summary>
 		/// The state each build event handler keeps per build: (build id, handler id) to name and value.
 		/// </summary>
 		internal Dictionary<Tuple<int, Guid>, Dictionary<string, string>> BuildEventStates { get; } = new Dictionary<Tuple<int, Guid>, Dictionary<string, string>>();

@@ -194,6 +194,12 @@ namespace Continua.Server.Notifications
 		[Description("The configuration's project.")]
 		public ProjectModel Project { get; set; }
 
+		[Description("The address of the project's page.")]
+		public string ProjectUrl { get; set; }
+
+		[Description("The address of the configuration's page.")]
+		public string ConfigurationUrl { get; set; }
+
 		[Description("The number of the group's members.")]
 		public int MemberCount { get; set; }
 

@@ -142,6 +142,7 @@ namespace Server.Tests
                 configuration = configurations.Proxy.GetConfigurationByName(project.Id, name);
                 configurations.Proxy.UpdateStagesForConfig(configuration.Id, new[] { new StageDefinitionDTO { Name = "Build", Enabled = true } });
             }
+            Services.Call((IServerStatusService s) => { s.RegisterWebHostAndPort("http://localhost:8080"); return true; });
             using (var builds = ServiceClientFactory<IBuildService>.CreateClient())
             {
                 var build = builds.Proxy.Start(configuration.Id, BuildPriority.Normal, default(BuildChangesetAssociationOptions), false, false, false, null, null, null, "127.0.0.1");
@@ -162,7 +163,7 @@ namespace Server.Tests
             }
             Assert.Equal(2, posts.Count);
             Assert.Contains("validation for publisher **Team chat** was successful", posts[0]);
-            Assert.StartsWith("Build [1.0.1]() of configuration [Notified]()", posts[1]);
+            Assert.StartsWith("Build [1.0.1](http://localhost:8080/notified/ci/builds/view/1) of configuration [Notified](http://localhost:8080/notified/ci):[Main](http://localhost:8080/notified/ci/configurations/view/Main)", posts[1]);
             Assert.Contains("has a status of **Build Success**", posts[1]);
 
             const string subject = "Build 1.0.1 of Notified:Main - Build Success";

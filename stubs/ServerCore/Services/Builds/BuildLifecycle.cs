@@ -380,11 +380,15 @@ namespace Continua.Server.Services
 		/// </summary>
 		private void Notify(Build build, NotificationEventType notificationType)
 		{
+			var project = build.Configuration.Project;
 			_broker.Publish(new BuildNotificationModel(notificationType)
 			{
+				BuildUrl = _data.Link(project, "/builds/view/" + build.Id),
+				ProjectUrl = _data.Link(project),
+				ConfigurationUrl = _data.Link(project, "/configurations/view/" + Uri.EscapeDataString(build.Configuration.Name)),
 				Version = build.Version,
 				ConfigName = build.Configuration.Name,
-				Project = new ProjectModel { Name = build.Configuration.Project.Name },
+				Project = new ProjectModel { Name = project.Name },
 				StartedBy = build.StartedBy,
 				StartComment = build.StartComment,
 				ChangeSets = build.Changesets.Select(c => new ChangeSetModel { Comment = c.Changeset.Comment, Branch = c.Branch, RepositoryName = _data.GetRepository(c.RepositoryId)?.Name }).ToList()

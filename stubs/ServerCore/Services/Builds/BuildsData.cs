@@ -141,6 +141,15 @@ namespace Continua.Server.Services
 		/// </summary>
 		internal static Func<Guid, Guid?, IEnumerable<PermissionDTO>> PermissionsOf = (projectId, configurationId) => AllPermissions;
 
+		/// <summary>
+		/// The address of the project's CI page, or of the page under it, in the web front end; null until the web has
+		/// registered its address.
+		/// </summary>
+		public static string Link(this BuildServerData data, Project project, string page = "")
+		{
+			return data.WebUrl == null ? null : data.WebUrl + "/" + project.Slug + "/ci" + page;
+		}
+
 		public static SecurableEntityDTO ToEntity(this Project project)
 		{
 			return new SecurableEntityDTO(project.Id, project.Name, project.Slug) { Permissions = PermissionsOf(project.Id, null) };

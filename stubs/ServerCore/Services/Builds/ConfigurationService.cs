@@ -177,7 +177,8 @@ namespace Continua.Server.Services
 		/// </summary>
 		private void Notify(Configuration configuration, ChangeType change)
 		{
-			_broker.Publish(new EntityNotificationModel(NotificationEventType.ConfigurationUpdated, change) { DisplayName = configuration.Name, Description = configuration.Description, Project = new ProjectModel { Name = configuration.Project.Name } });
+			_broker.Publish(new EntityNotificationModel(NotificationEventType.ConfigurationUpdated, change) { DisplayName = configuration.Name, Description = configuration.Description, Project = new ProjectModel { Name = configuration.Project.Name },
+				ProjectUrl = _data.Link(configuration.Project), ConfigurationUrl = _data.Link(configuration.Project, "/configurations/view/" + Uri.EscapeDataString(configuration.Name)) });
 		}
 
 		/// <summary>

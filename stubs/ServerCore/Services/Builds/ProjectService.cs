@@ -243,7 +243,7 @@ namespace Continua.Server.Services
 		/// </summary>
 		private void Notify(Project project, ChangeType change)
 		{
-			_broker.Publish(new EntityNotificationModel(NotificationEventType.ProjectUpdated, change) { DisplayName = project.Name, Description = project.Description });
+			_broker.Publish(new EntityNotificationModel(NotificationEventType.ProjectUpdated, change) { DisplayName = project.Name, Description = project.Description, ProjectUrl = _data.Link(project) });
 		}
 
 		private static void Update(Project project, ProjectDTO dto)
