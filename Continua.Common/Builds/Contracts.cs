@@ -753,7 +753,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
 		BuildCleanupPolicyRuleDTO RemoveRuleOverrideById(Guid id);
 
 		[OperationContract]
-		(Guid id, bool created) CreateOrUpdatePolicyRule(BuildCleanupPolicyRuleDTO rule);
+		(Guid id, bool overridesProjectPolicyRule) CreateOrUpdatePolicyRule(BuildCleanupPolicyRuleDTO rule);
 
 		[OperationContract]
 		bool DeletePolicyRuleById(Guid id);

@@ -425,8 +425,13 @@ namespace Continua.Server.Services
 			return overridden;
 		}
 
-		public (Guid id, bool created) CreateOrUpdatePolicyRule(BuildCleanupPolicyRuleDTO rule)
+		/// <summary>
+		/// Saves the rule in its scope's policy; answers its id and whether the rule it overrides is a project's.
+		/// </summary>
+		public (Guid id, bool overridesProjectPolicyRule) CreateOrUpdatePolicyRule(BuildCleanupPolicyRuleDTO rule)
 		{
+			var overridden = rule.OverridesPolicyRuleId == null ? null : _policies.Find(p => p.Rules.Any(r => r.Id == rule.OverridesPolicyRuleId));
+			var overridesProjectPolicyRule = overridden?.ProjectId != null && overridden.ConfigurationId == null;
 			var policy = _policies.Find(p => p.ProjectId == rule.ProjectId && p.ConfigurationId == rule.ConfigurationId);
 			if (policy == null)
 			{
@@ -439,11 +444,11 @@ namespace Continua.Server.Services
 				if (rule.Id != Guid.Empty && index >= 0)
 				{
 					policy.Rules[index] = rule;
-					return (rule.Id, false);
+					return (rule.Id, overridesProjectPolicyRule);
 				}
 				rule.Id = Guid.NewGuid();
 				policy.Rules.Add(rule);
-				return (rule.Id, true);
+				return (rule.Id, overridesProjectPolicyRule);
 			}
 		}
 
