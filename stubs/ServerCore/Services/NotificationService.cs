@@ -380,7 +380,7 @@ namespace Continua.Server.Services
 			ServiceHelpers.RequireText(template.PlugInName, "The plug-in");
 			if (template.Id == Guid.Empty)
 			{
-				template.Id = _templates.Find(t => t.NotificationType == template.NotificationType && t.PlugInName == template.PlugInName && t.TemplateFormat == template.TemplateFormat)?.Id ?? Guid.NewGuid();
+				template.Id = FindChangedTemplate(template.NotificationType, template.PlugInName, template.TemplateFormat)?.Id ?? Guid.NewGuid();
 			}
 			template.IsDefault = false;
 			_templates.Save(template.Id, template);
@@ -406,13 +406,18 @@ namespace Continua.Server.Services
 			{
 				return ServiceHelpers.Require(_templates.Get(id.Value), "template", id.Value);
 			}
-			var changed = _templates.Find(t => t.NotificationType == notificationType && t.PlugInName == plugInName && t.TemplateFormat == templateFormat);
+			var changed = FindChangedTemplate(notificationType, plugInName, templateFormat);
 			if (changed != null)
 			{
 				return changed;
 			}
 			_manager.GetDefaultTemplates(plugInName, NotificationEventTypeExtensions.FromDescription(notificationType)).TryGetValue(templateFormat ?? string.Empty, out var content);
 			return new NotificationTemplateDTO { NotificationType = notificationType, PlugInName = plugInName, TemplateFormat = templateFormat, TemplateContent = content, IsDefault = true };
+		}
+
+		private NotificationTemplateDTO FindChangedTemplate(string notificationType, string plugInName, string templateFormat)
+		{
+			return _templates.Find(t => t.NotificationType == notificationType && t.PlugInName == plugInName && t.TemplateFormat == templateFormat);
 		}
 
 		#endregion
