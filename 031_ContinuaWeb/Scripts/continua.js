@@ -51,7 +51,8 @@ var continua = (function () {
     }
 
     // Forms marked data-ajax post their fields; an AjaxError or a validation error ({isValidationError, message}) is
-    // shown on the form, anything else reloads the page (or goes to data-redirect, or shows data-success).
+    // shown on the form, as is a test button's false, anything else reloads the page (or goes to data-redirect, or
+    // shows data-success).
     document.addEventListener("submit", function (e) {
         var form = e.target;
         if (!form.hasAttribute("data-ajax")) return;
@@ -62,7 +63,7 @@ var continua = (function () {
         post(button === form ? form.action : button.getAttribute("formaction"), serialize(form), function (result) {
             if (result && (result.IsError || result.isValidationError)) {
                 showResult(form, result.ErrorMessage || result.message || "An error occurred.", true);
-            } else if (result === false) {
+            } else if (result === false && button !== form) {
                 showResult(form, "The plug-in's settings are not valid.", true);
             } else if (button.hasAttribute("data-success")) {
                 showResult(form, button.getAttribute("data-success"), false);

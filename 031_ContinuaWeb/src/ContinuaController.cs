@@ -1172,6 +1172,9 @@ namespace Continua.Web {
 			// Read from the current HttpContext even when filterContext is given, so this needs a
 			// live ASP.NET request.
 			aspNetCookie.Secure = FormsAuthentication.RequireSSL || httpContext.Request.IsSecureConnection;
+			// IIS's output cache never keeps a response that sets a cookie; Mono's does, so the response that logs this
+			// user in is made invalid there and is never served to another visitor.
+			httpContext.Response.Cache.AddValidationCallback((HttpContext context, object data, ref HttpValidationStatus status) => status = HttpValidationStatus.Invalid, null);
 			if (filterContext == null)
 				httpContext.Response.Cookies.Set(aspNetCookie);
 			else

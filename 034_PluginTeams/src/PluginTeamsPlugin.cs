@@ -73,6 +73,7 @@ namespace PluginTeams
             panel.Logout += panel_LogoutClicked;
             panel.ColorChanged += panel_ColorChanged;
             panel.RateLimitSecondsChanged += panel_RateLimitSecondsChanged;
+            RestoreLogin();
             return true;
         }
 
@@ -97,6 +98,21 @@ namespace PluginTeams
             {
                 await tokenProvider.AcquireToken();
                 panel.Error = "";
+            }
+            catch (Exception ex)
+            {
+                panel.Error = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Takes up the sign-in that MSAL cached in an earlier session without asking the user.
+        /// </summary>
+        private async void RestoreLogin()
+        {
+            try
+            {
+                await tokenProvider.AcquireTokenSilentOnly(false);
             }
             catch (Exception ex)
             {

@@ -9,13 +9,18 @@ namespace Server.Tests
     /// <summary>
     /// The server started in a console (-c) for the tests of a class; Enter stops it.
     /// </summary>
-    public sealed class ConsoleServer : IDisposable
+    public class ConsoleServer : IDisposable
     {
-        private readonly ServerProgram _program = new ServerProgram();
+        private readonly ServerProgram _program;
         private readonly Process _process;
 
-        public ConsoleServer()
+        public ConsoleServer() : this("Continua")
         {
+        }
+
+        protected ConsoleServer(string authenticationMode)
+        {
+            _program = new ServerProgram(authenticationMode: authenticationMode);
             _process = _program.Start("-c");
             var started = Task.Run(() =>
             {
@@ -43,6 +48,16 @@ namespace Server.Tests
                 _process.Kill();
             _process.Dispose();
             _program.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The console server in Windows mode, where only directory users log in.
+    /// </summary>
+    public sealed class WindowsConsoleServer : ConsoleServer
+    {
+        public WindowsConsoleServer() : base("Windows")
+        {
         }
     }
 

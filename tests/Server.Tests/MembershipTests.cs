@@ -4,6 +4,7 @@ using Continua.Common.Membership;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
+using Continua.Common.Status;
 using Continua.Shared.WCF.Client;
 using Xunit;
 
@@ -52,6 +53,28 @@ namespace Server.Tests
             {
                 var fault = Assert.Throws<FaultException<ValidationFault>>(() => client.Proxy.CreateUser(new UserDTO { FirstName = "No", Email = "no@example.org", Password = "x" }));
                 Assert.Equal("The UserName field is required.", fault.Message);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The membership service of a server in Windows mode, called as the web's installation and user pages call it.
+    /// </summary>
+    public class WindowsMembershipTests : IClassFixture<WindowsConsoleServer>
+    {
+        [Fact]
+        public void TheAdministratorIsADirectoryUserWhoStaysOneWhenSavedWithoutTheSid()
+        {
+            const string sid = "S-1-5-21-1004336348-1177238915-682003330-1105";
+            using (var client = ServiceClientFactory<IMembershipService>.CreateClient())
+            {
+                var fault = Assert.Throws<FaultException<ValidationFault>>(() => client.Proxy.CreateUser(new UserDTO { UserName = "alice", FirstName = "Alice", Email = "alice@example.org", Enabled = true }));
+                Assert.Equal("The Windows account SID is required.", fault.Message);
+
+                var alice = client.Proxy.CreateUser(new UserDTO { UserName = "alice", FirstName = "Alice", Email = "alice@example.org", Sid = sid, Enabled = true });
+                client.Proxy.UpdateUser(new UserDTO { Id = alice.Id, UserName = "alice", FirstName = "Alice", LastName = "Tester", Email = "alice@example.org", Enabled = true });
+                Assert.Equal(AuthConfigurationState.AdministratorsFound, client.Proxy.GetAuthenticationConfigurationState());
+                Assert.Equal("Alice Tester", client.Proxy.GetUserPrincipalBySid(sid).User.FullName);
             }
         }
     }

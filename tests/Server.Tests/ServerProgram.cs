@@ -14,7 +14,7 @@ namespace Server.Tests
     {
         public const string PostgreSqlConnectionString = "Host=127.0.0.1;Port=5432;Database=continua;Username=continua;Password=continua";
 
-        public ServerProgram(bool withKeys = true, string connectionString = PostgreSqlConnectionString)
+        public ServerProgram(bool withKeys = true, string connectionString = PostgreSqlConnectionString, string authenticationMode = "Continua")
         {
             Folder = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
@@ -29,6 +29,7 @@ namespace Server.Tests
                 config.AppSettings.Settings[key].Value = string.Empty;
             config.AppSettings.Settings[ServiceEndpoints.PortSettingKey].Value = ServiceEndpoints.Port.ToString();
             config.ConnectionStrings.ConnectionStrings["Continua"].ConnectionString = connectionString;
+            config.AppSettings.Settings["Continua.Authentication.Mode"].Value = authenticationMode;
             config.Save();
 
             if (withKeys)

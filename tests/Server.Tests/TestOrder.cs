@@ -22,7 +22,8 @@ namespace Server.Tests
         private static bool StartsConsoleServer(ITestCollection collection)
         {
             var type = typeof(ConsoleServer).Assembly.GetType(collection.DisplayName.Replace("Test collection for ", string.Empty));
-            return type != null && (typeof(IClassFixture<ConsoleServer>).IsAssignableFrom(type) || typeof(IClassFixture<ServerWithNotificationPlugIns>).IsAssignableFrom(type));
+            return type != null && (typeof(IClassFixture<ConsoleServer>).IsAssignableFrom(type) || typeof(IClassFixture<ServerWithNotificationPlugIns>).IsAssignableFrom(type)
+                || typeof(IClassFixture<WindowsConsoleServer>).IsAssignableFrom(type));
         }
     }
 }

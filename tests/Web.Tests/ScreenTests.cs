@@ -153,7 +153,8 @@ namespace Web.Tests
                     "PlugInName", "Slack", "TemplateFormat", "Text", "TemplateContent", "<b>{{Version}}</b> is done"));
                 Assert.Contains("&lt;b&gt;{{Version}}&lt;/b&gt; is done</textarea>", client.GetStringAsync(_web.BaseUrl + page).Result);
 
-                var reverted = JObject.Parse(_web.Ajax(client, "/administration/notification/reverttemplate", "id", (string)saved["index"]));
+                var reverted = JObject.Parse(_web.Ajax(client, "/administration/notification/reverttemplate", "Id", (string)saved["index"], "NotificationType", "Build Success",
+                    "PlugInName", "Slack", "TemplateFormat", "Text", "TemplateContent", "<b>{{Version}}</b> is done"));
                 Assert.EndsWith("has a status of {{Name}}", (string)reverted["content"]);
                 Assert.DoesNotContain("is done", client.GetStringAsync(_web.BaseUrl + page).Result);
             }
@@ -198,10 +199,14 @@ namespace Web.Tests
                 _web.Ajax(client, "/administration/projects/new", "Name", "Guarded", "Slug", "guarded", "Description", "");
                 _web.Ajax(client, "/guarded/ci/configwizard/start", "id", Guid.Empty.ToString(), "Name", "Main", "Description", "", "Enabled", "true", "Enabled", "false");
             }
+            string main;
             using (var bob = _web.LoggedIn("bob", "pw-bob"))
             {
                 Assert.EndsWith("/administration/users", bob.GetAsync(_web.BaseUrl + "/administration/users").Result.RequestMessage.RequestUri.ToString());
-                Assert.EndsWith("/guarded/ci/configwizard/start/Main", bob.GetAsync(_web.BaseUrl + "/guarded/ci/configwizard/start/Main").Result.RequestMessage.RequestUri.ToString());
+                var wizard = bob.GetAsync(_web.BaseUrl + "/guarded/ci/configwizard/start/Main").Result;
+                Assert.EndsWith("/guarded/ci/configwizard/start/Main", wizard.RequestMessage.RequestUri.ToString());
+                main = Regex.Match(wizard.Content.ReadAsStringAsync().Result, "name=\"id\" value=\"([^\"]+)\"").Groups[1].Value;
+                Assert.Equal("Bobs", (string)JObject.Parse(_web.Ajax(bob, "/guarded/administration/projects/addvariable", "Name", "Bobs", "Value", "b", "Description", ""))["Name"]);
             }
             using (var carol = _web.LoggedIn("carol", "pw-carol"))
             {
@@ -209,6 +214,13 @@ namespace Web.Tests
                 Assert.DoesNotContain("/configwizard/", carol.GetAsync(_web.BaseUrl + "/guarded/ci/configwizard/start/Main").Result.RequestMessage.RequestUri.ToString());
                 var refused = JObject.Parse(_web.Ajax(carol, "/administration/projects/new", "Name", "Carols", "Slug", "", "Description", ""));
                 Assert.Equal("You do not have the permission Projects.Create.", (string)refused["ErrorMessage"]);
+                // nor may she change the project through its pages' own posts
+                refused = JObject.Parse(_web.Ajax(carol, "/guarded/administration/projects/addvariable", "Name", "Carols", "Value", "c", "Description", ""));
+                Assert.Equal("You do not have the permission Projects.Edit.", (string)refused["ErrorMessage"]);
+                refused = JObject.Parse(_web.Ajax(carol, "/guarded/ci/configwizard/start", "id", Guid.Empty.ToString(), "Name", "Carols", "Description", "", "Enabled", "true", "Enabled", "false"));
+                Assert.Equal("You do not have the permission Configurations.Create.", (string)refused["ErrorMessage"]);
+                refused = JObject.Parse(_web.Ajax(carol, "/guarded/ci/configwizard/start", "id", main, "Name", "Main", "Description", "Carol's", "Enabled", "true", "Enabled", "false"));
+                Assert.Equal("You do not have the permission Configurations.Edit.", (string)refused["ErrorMessage"]);
             }
         }
 
@@ -219,6 +231,8 @@ namespace Web.Tests
             {
                 var project = JObject.Parse(_web.Ajax(client, "/administration/projects/new", "Name", "Alpha Web", "Slug", "alpha", "Description", ""));
                 Assert.Equal("alpha", (string)project["Slug"]);
+                // the event log links a project by its id
+                Assert.EndsWith("/alpha/ci", client.GetAsync(_web.BaseUrl + "/view/1010/" + (string)project["Id"]).Result.RequestMessage.RequestUri.ToString());
                 var variable = JObject.Parse(_web.Ajax(client, "/alpha/administration/projects/addvariable", "Name", "Greeting", "Value", "hello", "Description", "Said first"));
                 var page = client.GetStringAsync(_web.BaseUrl + "/alpha/administration/projects/view").Result;
                 Assert.Contains("<td>Greeting</td>", page);

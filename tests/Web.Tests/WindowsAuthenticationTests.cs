@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Web.Tests
@@ -41,7 +42,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void AWindowsLoginWithAUserOfItsSidIsLoggedInAndOneWithoutIsRefused()
+        public void AWindowsLoginWithAUserOfItsSidIsLoggedInAndOneWithoutIsRefusedAndNoOtherVisitorIsLoggedInAsThem()
         {
             using (var client = _web.NewClient())
             {
@@ -49,15 +50,30 @@ namespace Web.Tests
                 Assert.EndsWith("/account/Login", refused.RequestMessage.RequestUri.ToString());
                 Assert.Contains("Continua does not contain a user linked to this Windows account.", refused.Content.ReadAsStringAsync().Result);
             }
+            string alice;
             using (var admin = _web.LoggedIn())
-                _web.Ajax(admin, "/administration/users/new", "UserName", "alice", "FirstName", "Alice", "LastName", "Tester", "Email", "alice@continua.test",
-                    "Password", "", "confirmPassword", "", "Sid", RunningMixedWeb.AliceSid, "Enabled", "true", "Enabled", "false");
+                alice = (string)JObject.Parse(_web.Ajax(admin, "/administration/users/new", "UserName", "alice", "FirstName", "Alice", "LastName", "Tester", "Email", "alice@continua.test",
+                    "Password", "", "confirmPassword", "", "Sid", RunningMixedWeb.AliceSid, "Enabled", "true", "Enabled", "false"))["Id"];
             using (var client = _web.NewClient())
             {
                 var dashboard = client.GetAsync(_web.BaseUrl + "/").Result;
                 Assert.EndsWith("/ci", dashboard.RequestMessage.RequestUri.ToString());
                 Assert.Contains("<a href=\"/account/preferences\">Alice Tester</a>", dashboard.Content.ReadAsStringAsync().Result);
             }
+            // About is kept in the output cache, but not the response that logs her in there
+            using (var client = _web.NewClient())
+                Assert.Contains("Alice Tester", client.GetStringAsync(_web.BaseUrl + "/administration/about?from=windows").Result);
+            using (var stranger = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }))
+                Assert.DoesNotContain("Alice Tester", stranger.GetAsync(_web.BaseUrl + "/administration/about?from=windows").Result.Content.ReadAsStringAsync().Result);
+            using (var admin = _web.LoggedIn())
+            {
+                Assert.Contains("Ada Admin", admin.GetStringAsync(_web.BaseUrl + "/administration/about?from=windows").Result);
+                // saved from the user list, whose form has no SID, she stays a directory user
+                _web.Ajax(admin, "/administration/users/edit", "Id", alice, "UserName", "alice", "FirstName", "Alice", "LastName", "Renamed", "Email", "alice@continua.test",
+                    "Password", "", "Enabled", "true", "Enabled", "false");
+            }
+            using (var client = _web.NewClient())
+                Assert.Contains("Alice Renamed", client.GetStringAsync(_web.BaseUrl + "/").Result);
         }
     }
 }

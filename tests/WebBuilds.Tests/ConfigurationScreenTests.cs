@@ -110,6 +110,22 @@ namespace WebBuilds.Tests
         }
 
         [Fact]
+        public void AConfigurationOverridesTheInheritedCleanupPolicyWithOneOfItsOwnAndTheServersStays()
+        {
+            using (var client = _ci.LoggedIn())
+            {
+                var slug = _ci.CreateProject(client, "Tidied");
+                _ci.CreateConfiguration(client, slug, "Main");
+                var server = RunningCI.FormOf(_ci.Page(client, "/administration/ci/cleanup"), "cleanup-policy");
+                var page = "/" + slug + "/ci/configwizard/cleanup/Main";
+                var policy = RunningCI.FormOf(_ci.Page(client, page), "cleanup-policy");
+                Assert.Contains("\"Success\":true", _ci.Ajax(client, Action(policy), Filled(policy, "policy.Override", "true")));
+                Assert.Contains("The policy in force is set for this configuration.", _ci.Page(client, page));
+                Assert.Equal(server, RunningCI.FormOf(_ci.Page(client, "/administration/ci/cleanup"), "cleanup-policy"));
+            }
+        }
+
+        [Fact]
         public void AnInvalidWorkspaceRuleComesBackWithItsMessageFromTheStagesPage()
         {
             using (var client = _ci.LoggedIn())

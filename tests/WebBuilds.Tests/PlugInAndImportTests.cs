@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -148,6 +149,7 @@ namespace WebBuilds.Tests
             {
                 var slug = _ci.CreateProject(client, "Shipped");
                 _ci.CreateConfiguration(client, slug, "Main");
+                _ci.SaveStage(client, slug, "Main");
                 var condition = RunningCI.FormOf(_ci.Page(client, "/shipped/ci/configwizard/conditions/Main"), "new-condition");
                 _ci.Ajax(client, Action(condition), Filled(condition, new Dictionary<string, string> { ["condition.Expressions[0].Left"] = "$Build.Comment$", ["condition.Expressions[0].Operator"] = "Contains", ["condition.Expressions[0].Right"] = "release" })
                     .Where(f => !f.Key.StartsWith("condition.SharedResourceLocks")));
@@ -169,6 +171,11 @@ namespace WebBuilds.Tests
                     Assert.EndsWith(".json", download.Content.Headers.ContentDisposition.FileNameStar);
                     file = download.Content.ReadAsByteArrayAsync().Result;
                 }
+                // exported as a configuration with a version format of its own would be, numbered on from 5
+                var document = JObject.Parse(Encoding.UTF8.GetString(file));
+                document["Configurations"][0]["VersionFormat"] = "4.0.$Build.Number$";
+                document["Configurations"][0]["Version"] = 5;
+                file = Encoding.UTF8.GetBytes(document.ToString());
 
                 // The file is uploaded from the import page, then a new project is chosen and each step posted until the import.
                 var upload = RunningCI.FormOf(_ci.Page(client, ImportExport + "import"), "import-file");
@@ -182,6 +189,7 @@ namespace WebBuilds.Tests
                 Assert.Contains("<a href=\"/unshipped/ci/configurations/view/Main\">Main</a>", _ci.Page(client, "/ci"));
                 Assert.Contains("<div class=\"condition-expression\">$Build.Comment$ Contains release</div>", _ci.Page(client, "/unshipped/ci/configwizard/conditions/Main"));
                 Assert.Contains("<td>Coverage</td>", _ci.Page(client, "/unshipped/ci/configwizard/reports/Main"));
+                Assert.Contains("<h1>Main #5 (4.0.5)</h1>", _ci.QueueAndWait(client, "unshipped", "Main", "release", out _));
             }
         }
     }

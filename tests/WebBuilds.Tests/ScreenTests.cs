@@ -38,6 +38,10 @@ namespace WebBuilds.Tests
                 Assert.Contains("<a href=\"/listed/ci/configurations/view/Nightly\">Nightly</a>", project);
                 Assert.Contains("<h1>Nightly</h1>", _ci.Page(client, "/listed/ci/configurations/view/Nightly"));
                 Assert.Contains("<li>Builds: Builds.CheckRepositories, Builds.SkipConditions</li>", _ci.Page(client, "/listed/ci/projectwizard/security"));
+                // the configuration wizard's Security step links to the configuration's own access control list
+                var id = Regex.Match(_ci.Page(client, "/listed/ci/configwizard/start/Nightly"), "name=\"id\" value=\"([^\"]+)\"").Groups[1].Value;
+                var acl = Regex.Match(_ci.Page(client, "/listed/ci/configwizard/security/Nightly"), "<a href=\"([^\"]+)\">Access control lists</a>").Groups[1].Value;
+                Assert.Contains("action=\"/administration/accesscontrollists/new/" + id + "\"", _ci.Page(client, acl));
 
                 // CCTray's link to the configuration is on the web's own address.
                 var webUrl = Regex.Match(_ci.Page(client, "/ci/cctray"), "<Project name=\"Listed :: Nightly\"[^>]* webUrl=\"([^\"]+)\"").Groups[1].Value;
@@ -100,6 +104,7 @@ namespace WebBuilds.Tests
                 var page = "/queued/ci/builds/view/" + id;
                 Assert.Contains("<h1>Release #1 (1.0.1)</h1>", html);
                 Assert.Contains("<span class=\"build-state\">Successful</span> (Finished)", html);
+                Assert.Contains(", by Ada Admin ", html);
                 Assert.Contains(": from the test", html);
                 Assert.Contains("<td>Build</td>\n                    <td class=\"stage-state\">Successful</td>", html);
                 Assert.Contains("Download the log", _ci.Page(client, "/queued/ci/builds/log/" + id));

@@ -1,4 +1,5 @@
 using Continua.API.PlugIns;
+using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Shared.Extensions;
 using System;
 using System.Web.Mvc;
@@ -47,6 +48,11 @@ namespace Continua.Web.Controllers
 		{
 			if (entityTypeId == 1010)
 			{
+				// The event log names a project by its id, the project's pages by its slug.
+				if (Guid.TryParse(id, out var projectId))
+				{
+					With<IProjectService>(x => id = x.GetProjectById(projectId).Slug);
+				}
 				return WebModule.RedirectToAction(context, "view", "projects", new
 				{
 					slug = id

@@ -391,7 +391,7 @@ namespace Continua.Web.Controllers
             return Json(new { index = templateDTO.Id, type = templateDTO.NotificationType, format = templateDTO.TemplateFormat.ToString() });
         }
 
-        [HttpPost]
+        [HttpPost, ValidateInput(false)]
         public ActionResult RevertTemplate(Guid? id)
         {
             NotificationTemplateDTO template;

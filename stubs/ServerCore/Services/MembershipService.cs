@@ -76,6 +76,7 @@ namespace Continua.Server.Services
 			AddBuiltInGroup(WellKnownID.Group.SystemAdministrators, "Administrators", WellKnownID.Role.SystemAdministrator);
 			AddBuiltInGroup(WellKnownID.Group.RegisteredUsers, "Registered Users", WellKnownID.Role.User);
 			BuildsData.PermissionsOf = (projectId, configurationId) => (IEnumerable<PermissionDTO>)GetCallerPermissions(projectId, configurationId ?? projectId) ?? BuildsData.AllPermissions;
+			BuildsData.UserOf = userName => UserStore.ToDTO(_users.FindByName(userName) ?? new User { UserName = userName });
 		}
 
 		#region Configuration and authentication
@@ -217,6 +218,11 @@ namespace Continua.Server.Services
 		public UserDTO CreateUser(UserDTO user)
 		{
 			var firstAdministrator = !HasAdminUsers();
+			if (_authenticationMode == AuthenticationMode.Windows && string.IsNullOrEmpty(user.Password))
+			{
+				// the forms of Windows mode ask for the SID of a directory user, who needs no password
+				ServiceHelpers.RequireText(user.Sid, "The Windows account SID");
+			}
 			var record = _users.Save(user, true);
 			if (firstAdministrator)
 			{

@@ -47,7 +47,8 @@ namespace Continua.Server.Services
 		}
 
 		/// <summary>
-		/// Checks the user against the entity's rules and stores it; a password given is kept as its hash.
+		/// Checks the user against the entity's rules and stores it; a password given is kept as its hash, a SID not given
+		/// (the user form has none) stays as it was.
 		/// </summary>
 		public User Save(UserDTO user, bool isNew)
 		{
@@ -66,7 +67,7 @@ namespace Continua.Server.Services
 			{
 				throw ServiceHelpers.Invalid($"The user '{entity.UserName}' can't be changed.");
 			}
-			var changed = new User(user.UserName?.Trim(), user.FirstName, user.LastName, user.Email, user.Enabled) { LdapSid = user.Sid };
+			var changed = new User(user.UserName?.Trim(), user.FirstName, user.LastName, user.Email, user.Enabled) { LdapSid = user.Sid ?? entity.LdapSid };
 			var results = new List<ValidationResult>();
 			if (!Validator.TryValidateObject(changed, new ValidationContext(changed), results, true))
 			{

@@ -47,6 +47,7 @@ namespace Continua.Server.Services
 
 		public VariableDTO AddVariable(VariableDTO variable, Guid? projectId = null)
 		{
+			RequireEdit(projectId);
 			var variables = Variables(projectId);
 			Validate(variable, variables);
 			var added = new ServerVariable(variable.Name.Trim(), variable.Value, variable.MaskValue) { Details = variable };
@@ -59,6 +60,7 @@ namespace Continua.Server.Services
 
 		public VariableDTO UpdateVariable(VariableDTO variable, Guid? projectId = null)
 		{
+			RequireEdit(projectId);
 			var existing = Get(variable.Id, projectId);
 			Validate(variable, Variables(projectId));
 			existing.Name = variable.Name.Trim();
@@ -70,6 +72,7 @@ namespace Continua.Server.Services
 
 		public void DeleteVariable(Guid id, Guid? projectId = null)
 		{
+			RequireEdit(projectId);
 			var existing = Get(id, projectId);
 			lock (_data)
 			{
@@ -91,6 +94,17 @@ namespace Continua.Server.Services
 		private List<ServerVariable> Variables(Guid? projectId)
 		{
 			return projectId == null ? _data.ApplicationVariables : _data.Project(projectId.Value).Variables;
+		}
+
+		/// <summary>
+		/// A project's variables are changed by those who may edit the project.
+		/// </summary>
+		private static void RequireEdit(Guid? projectId)
+		{
+			if (projectId != null)
+			{
+				BuildsData.RequirePermission(projectId.Value, null, "Projects.Edit");
+			}
 		}
 
 		private List<VariableDTO> Describe(Guid? projectId)

@@ -3,9 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceModel;
 using System.Security.Cryptography;
 using System.Text;
 using Continua.Common.Services.DataTransferObjects;
+using Continua.Common.Services.Faults;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Plugins.DTO;
@@ -140,6 +142,23 @@ namespace Continua.Server.Services
 		/// answers them from the roles and access control entries.
 		/// </summary>
 		internal static Func<Guid, Guid?, IEnumerable<PermissionDTO>> PermissionsOf = (projectId, configurationId) => AllPermissions;
+
+		/// <summary>
+		/// The user of the name with their names, as the membership service keeps them.
+		/// </summary>
+		internal static Func<string, UserDTO> UserOf = userName => new UserDTO { UserName = userName };
+
+		/// <summary>
+		/// Refuses the call when the caller lacks the permission on the project (or the application's securable) and,
+		/// when given, the configuration.
+		/// </summary>
+		internal static void RequirePermission(Guid projectId, Guid? configurationId, string permission)
+		{
+			if (!PermissionsOf(projectId, configurationId).Any(p => p.MatchesAny(new[] { permission })))
+			{
+				throw new FaultException<SecurityFault>(new SecurityFault(new[] { permission }), $"You do not have the permission {permission}.");
+			}
+		}
 
 		/// <summary>
 		/// The address of the project's CI page, or of the page under it, in the web front end; null until the web has
@@ -278,7 +297,7 @@ namespace Continua.Server.Services
 				Started = build.Started,
 				Finished = build.Finished,
 				StartComment = build.StartComment,
-				StartedBy = build.StartedBy == null ? null : new UserDTO { UserName = build.StartedBy },
+				StartedBy = build.StartedBy == null ? null : UserOf(build.StartedBy),
 				StartedFromIPAddress = build.StartedFromIPAddress,
 				StatusMessage = build.StatusLines.LastOrDefault(),
 				Pinned = build.Pinned,

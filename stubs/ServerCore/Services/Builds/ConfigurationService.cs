@@ -102,6 +102,7 @@ namespace Continua.Server.Services
 		{
 			ServiceHelpers.Require(details.Project, "project", "(none)");
 			var project = _data.Project(details.Project.Id);
+			BuildsData.RequirePermission(project.Id, null, "Configurations.Create");
 			Validate(project, details.Id, details.Name);
 			Configuration configuration;
 			lock (project.Configurations)
@@ -117,6 +118,7 @@ namespace Continua.Server.Services
 		public string SaveConfigurationDetails(ConfigurationDetailsDTO details)
 		{
 			var configuration = _data.Configuration(details.Id);
+			BuildsData.RequirePermission(configuration.Project.Id, configuration.Id, "Configurations.Edit");
 			Validate(configuration.Project, details.Id, details.Name);
 			configuration.Name = details.Name.Trim();
 			configuration.Description = details.Description;

@@ -348,6 +348,7 @@ namespace Continua.Server.Services
 			var name = _configurations.AddConfigurationDetails(new ConfigurationDetailsDTO { Name = configuration.Name, Description = configuration.Description, Enabled = configuration.Enabled, Project = project.ToEntity() });
 			var imported = _data.ConfigurationByName(project.Id, name);
 			imported.VersionFormat = configuration.VersionFormat;
+			imported.NextBuildNumber = configuration.Version;
 			_configurations.UpdateStagesForConfig(imported.Id, configuration.Stages.Select(s => new StageDefinitionDTO { Name = s.Name, Order = s.Order, Enabled = s.Enabled, Actions = s.Actions }).ToArray());
 			_configurations.AssignRepositoriesToConfig(imported.Id, configuration.Repositories.Select(r => ServiceHelpers.Require(FindRepository(r.Name), "repository", r.Name)).Select(r => new EntityDTO(r.Id, r.Name)).ToList());
 			foreach (var variable in configuration.Variables)

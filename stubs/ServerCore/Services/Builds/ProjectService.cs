@@ -2,10 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 using Continua.API.Notifications;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Common.Services.Faults;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -214,10 +212,7 @@ namespace Continua.Server.Services
 
 		private void Require(Guid securableId, string permission)
 		{
-			if (!HasAny(securableId, permission))
-			{
-				throw new FaultException<SecurityFault>(new SecurityFault(new[] { permission }), $"You do not have the permission {permission}.");
-			}
+			BuildsData.RequirePermission(securableId, null, permission);
 		}
 
 		private SecurableEntityDTO ToEntity(Project project)
