@@ -115,7 +115,7 @@ namespace BusyLight.Tests
 
                     service.Refuse(token);
                     Assert.Equal(Colors.Black, Next(lights));
-                    Assert.NotEqual("", panel.Error);
+                    Assert.Equal("Microsoft refused the sign-in. Please log in again.", panel.Error);
                     Assert.Equal("", provider.GetAuthorizationTokenAsync());
                 }
                 finally

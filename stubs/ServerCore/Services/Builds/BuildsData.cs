@@ -3,8 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 using System.Security.Cryptography;
+using System.ServiceModel;
 using System.Text;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
