@@ -62,7 +62,7 @@ namespace Continua.Server.Services
 		{
 			Enum.TryParse(ConfigurationManager.AppSettings[AuthenticationModeSettingKey], true, out _authenticationMode);
 			var store = databaseFactory.Store;
-			_users = new UserStore(store);
+			_users = new UserStore(store, _authenticationMode);
 			_groups = store.Table<GroupDTO>();
 			_roles = store.Table<RoleDTO>();
 			_acl = store.Table<AccessControlListEntryDTO>();
@@ -218,11 +218,6 @@ namespace Continua.Server.Services
 		public UserDTO CreateUser(UserDTO user)
 		{
 			var firstAdministrator = !HasAdminUsers();
-			if (_authenticationMode == AuthenticationMode.Windows && string.IsNullOrEmpty(user.Password))
-			{
-				// the forms of Windows mode ask for the SID of a directory user, who needs no password
-				ServiceHelpers.RequireText(user.Sid, "The Windows account SID");
-			}
 			var record = _users.Save(user, true);
 			if (firstAdministrator)
 			{

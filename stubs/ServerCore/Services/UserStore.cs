@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Net;
+using Continua.Common.Enums;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Core.Entities;
 using Continua.Shared.Constants;
@@ -15,10 +16,12 @@ namespace Continua.Server.Services
 	internal class UserStore
 	{
 		private readonly Table<User> _users;
+		private readonly AuthenticationMode _authenticationMode;
 
-		public UserStore(DataStore store)
+		public UserStore(DataStore store, AuthenticationMode authenticationMode)
 		{
 			_users = store.Table<User>();
+			_authenticationMode = authenticationMode;
 			if (_users.Get(WellKnownID.User.Guest) == null)
 			{
 				var guest = new User("guest", "Guest", string.Empty, string.Empty, false, SystemDefinedEntities.GetDefaultPermissionsForEntity(WellKnownID.User.Guest)) { Id = WellKnownID.User.Guest };
@@ -59,7 +62,8 @@ namespace Continua.Server.Services
 			}
 			if (isNew && string.IsNullOrEmpty(user.Sid))
 			{
-				ServiceHelpers.RequireText(user.Password, "The password");
+				// the forms of Windows mode ask for the SID of a directory user, who needs no password
+				ServiceHelpers.RequireText(user.Password, _authenticationMode == AuthenticationMode.Windows ? "The Windows account SID" : "The password");
 			}
 
 			var entity = isNew ? new User { Id = Guid.NewGuid() } : ServiceHelpers.Require(Get(user.Id), "user", user.Id);
