@@ -110,7 +110,7 @@ namespace Continua.BuildLogMigrator
                         // 1MB.
                         var elapsedMessage = $"Time taken to migrate {file} ({fileSize / 1024}KB|{fileSize / 1024 / 1024}MB) with {messageCount} messages was {taskWatch.ElapsedMilliseconds}ms";
                         Console.WriteLine(elapsedMessage);
-                        logger.Information("Migration", elapsedMessage);
+                        logger.Information("Migration", "{0}", elapsedMessage);
 
                         // restart stopwatch so that we can profile each build log migration individually
                         taskWatch.Restart();
