@@ -177,10 +177,9 @@ namespace ImportJenkins
 					var current = repoIterator.Current;
 					var properties = new List<PlugInPropertyDTO>();
 
-					// SelectSingleNode returns null when "name" is absent, so reading .Value then
-					// throws and that remote is skipped. Only a name that is present but empty
-					// falls back to "Git-{configuration}".
-					var repoName = current.SelectSingleNode("name").Value;
+					// SelectSingleNode returns null when "name" is absent; a missing or empty
+					// name falls back to "Git-{configuration}".
+					var repoName = current.SelectSingleNode("name")?.Value;
 					if (string.IsNullOrEmpty(repoName)) repoName = $"Git-{configuration.Name}";
 
 					// Make sure repository names aren't duplicated
