@@ -110,9 +110,9 @@ namespace ImportJenkins
 
 			if (!string.IsNullOrEmpty(triggerNode.SelectSingleNode("spec").Value))
 			{
-				// If repositories is null this throws, and repository import returns null when it
-				// fails.
-				foreach (RepositoryDTO repo in repositories)
+				// Repository import returns null when it fails, so a null list yields no
+				// repository triggers.
+				foreach (RepositoryDTO repo in repositories ?? new List<RepositoryDTO>())
 				{
 					try
 					{
