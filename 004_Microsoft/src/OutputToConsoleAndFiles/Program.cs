@@ -82,7 +82,8 @@ namespace OutputToConsoleAndFiles
                 foreach (KeyValuePair<string, TextWriter> output in outputs)
                 {
                     failedAction = $" closing '{output.Key}'";
-                    output.Value.Close();
+                    if (output.Value != Console.Out)
+                        output.Value.Close();
                 }
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console.WriteLine();
