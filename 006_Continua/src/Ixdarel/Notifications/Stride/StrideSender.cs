@@ -561,9 +561,9 @@ namespace Continua.Notifications.Stride
 			}
 
 			// A conversation given as a GUID is used directly, which skips the name lookup. For
-			// user messages, the conversation is still resolved here even though the user URL does
-			// not use it.
-			if (!Guid.TryParse(conversation, out Guid conversationId))
+			// user messages, a supplied conversation is still resolved here even though the user URL
+			// does not use it.
+			if (!Guid.TryParse(conversation, out Guid conversationId) && !string.IsNullOrWhiteSpace(conversation))
 			{
 				// get conversation id
 				StrideResponse conversationResponse = GetConversationId(accessToken, conversation, out Guid? conversationIdValue);
@@ -613,12 +613,12 @@ namespace Continua.Notifications.Stride
 			{
 				case StrideMessageFormat.Text:
 					request.AddHeader("Content-Type", "text/plain");
-					request.AddJsonBody(message);
+					request.AddParameter("text/plain", message, ParameterType.RequestBody);
 					break;
 
 				case StrideMessageFormat.Markdown:
 					request.AddHeader("Content-Type", "text/markdown");
-					request.AddJsonBody(message);
+					request.AddParameter("text/markdown", message, ParameterType.RequestBody);
 					break;
 
 				// Every format other than Text and Markdown is sent as an ADF JSON document. The
@@ -729,7 +729,16 @@ namespace Continua.Notifications.Stride
 					else
 					{
 						if (string.IsNullOrWhiteSpace(response.Content) == false)
-							jResult = JObject.Parse(response.Content);
+						{
+							try
+							{
+								jResult = JObject.Parse(response.Content);
+							}
+							catch (JsonReaderException)
+							{
+								jResult = null;
+							}
+						}
 
 						JToken descriptionJToken = null;
 
