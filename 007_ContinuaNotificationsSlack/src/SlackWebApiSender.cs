@@ -102,7 +102,18 @@ namespace Continua.Notifications.Slack
             var response = _client.Execute(request);
 
             // get the object containing both root level properties on the response.
-            var jsonResponse = string.IsNullOrWhiteSpace(response.Content) ? null : JObject.Parse(response.Content);
+            JObject jsonResponse;
+            try
+            {
+                jsonResponse = string.IsNullOrWhiteSpace(response.Content) ? null : JObject.Parse(response.Content);
+            }
+            catch (JsonReaderException ex)
+            {
+                var parseError = string.Format(
+                    "An error occurred while sending a Slack message to channel {0}. The response status code was {1}. The response from the Slack service server could not be read as JSON. Details: {2}",
+                    channel, response.StatusCode, ex.Message);
+                return new SlackResponse(false, parseError);
+            }
 
             // An empty body, for example after a transport failure, gives no JSON to inspect. The
             // transport error text is appended when there is one.
