@@ -849,7 +849,7 @@ namespace Continua.Notifications.Mattermost
 							"\r\n				\"short\": true" +
 							"\r\n			}" +
 
-							"{% if Aborted && ErrorMessage %}, {" +
+							"{% if Aborted and ErrorMessage %}, {" +
 							"\r\n				\"title\": \"Error Message\"," +
 							"\r\n				\"value\": \"{{ErrorMessage}}\"," +
 							"\r\n			}" +
