@@ -305,15 +305,15 @@ namespace Continua.Notifications.Mattermost
             if (response.StatusCode == (HttpStatusCode)429 || (response.StatusDescription != null && response.StatusDescription.IndexOf("exceeded the rate limit", StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 failResult.Retry = true;
-                // PublisherPauseUntilTime is only set when the fallback delay is used; a future
-                // reset time from the headers is put in the message but not in the pause field.
+                // PublisherPauseUntilTime is set to a future reset time from the headers, or to
+                // the fallback delay when no usable reset time exists.
                 if (!resetTimeAfter.HasValue || resetTimeAfter < DateTime.UtcNow)
                 {
                     // Example: with no usable reset header, a 429 at 12:00:00 UTC pauses until
                     // 12:00:10.
                     resetTimeAfter = DateTime.UtcNow.AddSeconds(_delayInSecondsAfterTooManyRequests);
-                    failResult.PublisherPauseUntilTime = resetTimeAfter;
                 }
+                failResult.PublisherPauseUntilTime = resetTimeAfter;
 
                 failResult.ErrorMessage = string.Format("The rate limit has been exceeded. The response status code was {0}. Waiting until {1} before retrying", response.StatusCode, resetTimeAfter.Value.ToLocalTime().ToString("G"));
                 return failResult;
@@ -344,10 +344,19 @@ namespace Continua.Notifications.Mattermost
             }
             else
             {
-                // Whitespace-only content is left unparsed; non-JSON content would throw from
-                // JObject.Parse here.
+                // Whitespace-only content is left unparsed; content that is not a JSON object is
+                // reported as raw content.
                 if (!string.IsNullOrWhiteSpace(response.Content))
-                    errorMessageObj = JObject.Parse(response.Content);
+                {
+                    try
+                    {
+                        errorMessageObj = JObject.Parse(response.Content);
+                    }
+                    catch (JsonReaderException)
+                    {
+                        errorMessageObj = null;
+                    }
+                }
 
                 JToken errorMessageToken = null;
                 if (errorMessageObj != null)
