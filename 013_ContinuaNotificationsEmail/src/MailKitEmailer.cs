@@ -287,7 +287,7 @@ namespace Continua.Notifications.Email
                 {
                     var message1 = "Failed to deliver email message to " + toAddress + " " + (newConnectionUsed ? "using new" : "reusing open") + " connection\n" + ex.Message + "." + inner + " " + reply;
 
-                    return new EmailerResult(false, message1, SmtpErrorSeverity.Permanent);
+                    return new EmailerResult(false, message1, SmtpErrorSeverity.Tranisent);
                 }
             }
             finally
