@@ -182,17 +182,15 @@ namespace PluginJabber
 
             try
             { 
-                MemoryMappedFile mmf;
-                MemoryMappedViewAccessor accessor;
                 // 20 bytes hold up to 10 UTF-16 characters, enough for "incall" or "incoming" plus
                 // a terminator.
                 byte[] mmfValStrBytes = new byte[20];
 
-                mmf = MemoryMappedFile.OpenExisting("JabberAlvonixState", MemoryMappedFileRights.Read);
-                accessor = mmf.CreateViewAccessor(0, 20, MemoryMappedFileAccess.Read);
-
-
-                accessor.ReadArray(0, mmfValStrBytes, 0, 20);
+                using (var mmf = MemoryMappedFile.OpenExisting("JabberAlvonixState", MemoryMappedFileRights.Read))
+                using (var accessor = mmf.CreateViewAccessor(0, 20, MemoryMappedFileAccess.Read))
+                {
+                    accessor.ReadArray(0, mmfValStrBytes, 0, 20);
+                }
                 var mmfval = System.Text.Encoding.Unicode.GetString(mmfValStrBytes);
                 // The text is cut at the first null character so padding in the shared region does
                 // not stop the comparison from matching.
