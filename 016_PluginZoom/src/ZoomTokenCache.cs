@@ -298,9 +298,18 @@ public class ZoomTokenCache
         // CachedToken makes a file missing any field fail to load.
         if (!File.Exists(Path.Combine(ApplicationDataPath, CacheFileName))) return;
 
-        _token =
-            JsonConvert.DeserializeObject<CachedToken>(
-                EncryptionUtils.ReadFromDisk(fileName: CacheFileName, filePath: ApplicationDataPath));
+        try
+        {
+            _token =
+                JsonConvert.DeserializeObject<CachedToken>(
+                    EncryptionUtils.ReadFromDisk(fileName: CacheFileName, filePath: ApplicationDataPath));
+        }
+        catch (Exception)
+        {
+            // An unreadable cache file leaves the token null, so the user logs in again and the
+            // file is written anew.
+            _token = null;
+        }
     }
 }
 
