@@ -45,9 +45,8 @@ namespace ImportFBS
 
                 foreach (var arg in args)
                 {
-                    // Splitting on '=' means a value that itself contains '=' gives more than two
-                    // parts, and the whole argument is then silently ignored.
-                    var keyValuePair = arg.Split('=');
+                    // Splitting on the first '=' only, so a value may itself contain '='.
+                    var keyValuePair = arg.Split(new[] { '=' }, 2);
                     if (keyValuePair.Length == 2)
                     {
                         // Only the key is compared case-insensitively; the value is kept exactly
