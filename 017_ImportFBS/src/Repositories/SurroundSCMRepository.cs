@@ -70,7 +70,7 @@ namespace ImportFBS.Repositories
             // duplicates are ignored.
             return repos.FirstOrDefault(x =>
             {
-                var repoPath = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "SourcePath");
+                var repoPath = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Repository");
                 // Comparison ignores case; an existing repository that lacks the property never
                 // matches, even when ours is "".
                 if (repoPath == null || repoPath.Value.ToLower() != repository.ToLower()) return false;
