@@ -283,7 +283,7 @@ namespace Continua.Notifications.Hipchat
 	""Card"":
 	{
 		""style"": ""application"",
-		""id"": ""{{UniqueId}}""
+		""id"": ""{{UniqueId}}"",
 		""format"": ""medium"",
 		""title"": ""{{Name}} Notification"",
 		""description"": 
@@ -302,7 +302,7 @@ namespace Continua.Notifications.Hipchat
 			{
 				""label"": ""{{DisplayName}}""
 			}
-		}
+		},
 		{% if Description != null and Description != """" %}
 		{
 			""label"": ""Description"",
@@ -369,7 +369,7 @@ namespace Continua.Notifications.Hipchat
 	""BackgroundColour"": ""Gray"",
 	""Card"": {
 		""style"": ""application"",
-		""id"": ""{{UniqueId}}""
+		""id"": ""{{UniqueId}}"",
 		""format"": ""medium"",
 		""title"": ""{{Name}} Notification"",
 		""description"": 
@@ -513,7 +513,7 @@ namespace Continua.Notifications.Hipchat
 	""BackgroundColour"": ""Gray"",
 	""Card"": {
 		""style"": ""application"",
-		""id"": ""{{UniqueId}}""
+		""id"": ""{{UniqueId}}"",
 		""format"": ""medium"",
 		""title"": ""{{Name}} Notification"",
 		""description"": 
@@ -623,7 +623,7 @@ namespace Continua.Notifications.Hipchat
 		""title"": ""{{Name}} Notification"", 
 		""description"": 
 		{ 
-			""value"":  ""Cleanup {{ScopeDescription}} {% if Aborted %}was not {% endif %}started at <b>{{Started | date: \\""G\\""}}</b>{% if Aborted %} because another cleanup process is current running{% endif %}.""
+			""value"":  ""Cleanup {{ScopeDescription}} {% if Aborted %}was not {% endif %}started at <b>{{Started | date: \\""G\\""}}</b>{% if Aborted %} because another cleanup process is current running{% endif %}."",
 			""format"": ""html""
 		},
 		""icon"": {
@@ -760,7 +760,7 @@ Statistics were cleaned up for {{Metrics.ConfigurationStatisticsCleaned}} config
 {{Metrics.OrphanedChangesetsCleaned}} orphaned changesets  were cleaned up.<br />
 {{Metrics.OrphanedBuildFoldersCleaned}} orphaned build folders were cleaned up.{% if Metrics.PrivateMessagesForArchivedUsersCleanupCompleted %}<br />
 Private message cleanup was successful.{% endif %}{% if Metrics.OrphanedVariableNamespaceCleanupCompleted %}<br />
-Orphaned variable cleanup was successful.{% endif %}""
+Orphaned variable cleanup was successful.{% endif %}"",
 			""format"": ""html""
 		},
 		""icon"": {
