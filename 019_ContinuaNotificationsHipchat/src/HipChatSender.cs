@@ -118,7 +118,7 @@ namespace Continua.Notifications.Hipchat
                 try
                 {
                     cardJson = GetCardJson(cardJson, out c);
-                    d = JsonConvert.DeserializeObject<ExpandoObject>(cardJson);
+                    d = cardJson == null ? null : JsonConvert.DeserializeObject<ExpandoObject>(cardJson);
                 }
                 catch (Exception e)
                 {
@@ -227,7 +227,14 @@ namespace Continua.Notifications.Hipchat
             {
                 if (!String.IsNullOrWhiteSpace(response.Content))
                 {
-                    obj = JObject.Parse(response.Content);
+                    try
+                    {
+                        obj = JObject.Parse(response.Content);
+                    }
+                    catch (JsonReaderException)
+                    {
+                        obj = null;
+                    }
                 }
 
                 var jError = obj?["error"];
