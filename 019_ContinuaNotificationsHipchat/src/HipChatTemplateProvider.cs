@@ -103,7 +103,7 @@ Email: {{Email}}";
                     // zero or its own flag set. The summary counts after that block are always
                     // printed.
                     return
-@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at {{Completed | date: ""G""}} after {{Duration}}. {% if Aborted && ErrorMessage %}
+@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at {{Completed | date: ""G""}} after {{Duration}}. {% if Aborted and ErrorMessage %}
 Error message: {{ErrorMessage}}{% endif %}{% if Metrics.ErrorsOccurred %}
 Errors occurred:{% if Metrics.BuildCleanupErrors > 0 %}
 {{Metrics.BuildCleanupErrors}} errors while cleaning up database.{% endif %}{% if Metrics.UnitTestCleanupErrors > 0 %}
