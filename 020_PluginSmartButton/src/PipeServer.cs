@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Security.AccessControl;
@@ -56,15 +57,23 @@ namespace PluginSmartButton
         {
             for (;;)
             {
-                await _serverStream.WaitForConnectionAsync();
-                Connected?.Invoke(this, EventArgs.Empty);
+                try
+                {
+                    await _serverStream.WaitForConnectionAsync();
+                    Connected?.Invoke(this, EventArgs.Empty);
 
-                await ReceiveData();
+                    await ReceiveData();
 
-                // Disconnect frees the single instance so the next WaitForConnectionAsync can
-                // accept a new client.
-                _serverStream.Disconnect();
-                Disconnected?.Invoke(this, EventArgs.Empty);
+                    // Disconnect frees the single instance so the next WaitForConnectionAsync can
+                    // accept a new client.
+                    _serverStream.Disconnect();
+                    Disconnected?.Invoke(this, EventArgs.Empty);
+                }
+                catch (Exception ex)
+                {
+                    Trace.TraceError("Pipe server error: " + ex);
+                    try { _serverStream.Disconnect(); } catch (InvalidOperationException) { }
+                }
             }
         }
 
