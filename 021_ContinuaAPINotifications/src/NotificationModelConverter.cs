@@ -157,7 +157,9 @@ namespace Continua.API.Notifications
                         }
                         else if (realPropertyType.IsEnum)
                         {
-                            result[property.Name] = value.ToString();
+                            result[property.Name] = iterable
+                                ? (object)((IEnumerable)value).Cast<object>().Select(e => e == null ? null : e.ToString()).ToList()
+                                : value.ToString();
                         }
                         else if (propertyType == typeof(DateTime))
                         {
@@ -194,9 +196,10 @@ namespace Continua.API.Notifications
                                         // non-string key, are dropped.
                                         if (!string.IsNullOrWhiteSpace(item.Key as string))
                                         {
-                                            // A null dictionary value throws here.
-                                            string stringValue = item.Value.ToString();
-                                            dictionaryResult[item.Key] = encodeValues == null ? stringValue : encodeValues(stringValue);
+                                            // A null dictionary value is stored as null.
+                                            object rawValue = item.Value;
+                                            string stringValue = rawValue == null ? null : rawValue.ToString();
+                                            dictionaryResult[item.Key] = encodeValues == null || stringValue == null ? stringValue : encodeValues(stringValue);
                                         }
                                     }
 
