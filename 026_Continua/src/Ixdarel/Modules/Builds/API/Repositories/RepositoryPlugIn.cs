@@ -251,8 +251,8 @@ namespace Continua.Modules.Builds.API.Repositories
                         continue;
                     }
 
-                    // if it is identifying, resetting is required or no permissions are required, it is a special property
-                    if (actualPlugInAttribute.IsIdentifying || actualPlugInAttribute.IsIdentifyingUrl || actualPlugInAttribute.RequiresReset || string.IsNullOrWhiteSpace(actualPlugInAttribute.PermissionsRequired))
+                    // if it is identifying, resetting is required or permissions are required, it is a special property
+                    if (actualPlugInAttribute.IsIdentifying || actualPlugInAttribute.IsIdentifyingUrl || actualPlugInAttribute.RequiresReset || !string.IsNullOrWhiteSpace(actualPlugInAttribute.PermissionsRequired))
                     {
                         var srp = new SpecialPlugInProperty
                         {
