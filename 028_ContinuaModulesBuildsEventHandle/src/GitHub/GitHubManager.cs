@@ -414,7 +414,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
         /// <summary>
         /// Uploads the files in order and stops at the first one that returns false. Only a failed
         /// upload with warnOnlyForUploadErrors=false returns false, so in that case the result is
-        /// Warning, not Failed. With warnOnlyForUploadErrors=true every file is attempted and the
+        /// Failed. With warnOnlyForUploadErrors=true every file is attempted and the
         /// result is Success. There is no catch, so exceptions from enumerating artifactFiles reach
         /// the caller after the group is closed.
         /// </summary>
@@ -474,7 +474,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                     if (!UploadReleaseAsset(file, warnOnlyForUploadErrors))
                     {
                         SendLogMessage(new Message(MessageStatusType.Warning, "The artifact file '" + file + "' was not uploaded", true));
-                        return Result.Warning;
+                        return Result.Failure;
                     }
                 }
 
