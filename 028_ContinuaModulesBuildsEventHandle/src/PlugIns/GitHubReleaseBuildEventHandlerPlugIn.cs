@@ -475,13 +475,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     // Release name and description are only expanded for create and edit; a delete
                     // leaves both empty.
                     releaseName = buildMgr.ExpandQueryExpressionForBuild(buildId, ReleaseName, true);
-                    releaseName = releaseName.Trim();
+                    releaseName = releaseName?.Trim() ?? string.Empty;
                     // Description lines are joined with '\n'; a null Description becomes an empty
                     // string rather than failing.
                     description = string.Join("\n", Description ?? new string[0]);
                     description = buildMgr.ExpandQueryExpressionForBuild(buildId, description, true) ?? string.Empty;
-                    // Max description length is 140 characters
-                    description = description.SafeSubstring(0, 140);
+                    // Max description length is 10240 characters, matching the Description field
+                    description = description.SafeSubstring(0, 10240);
                 }
 
                 var result = Result.Success;
