@@ -430,13 +430,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 			var releaseNumberToDeploy = ReleaseToDeploy == ReleaseToDeployOptions.HighestReleaseVersionForProject ? "latest release version" :
 			ReleaseToDeploy == ReleaseToDeployOptions.ReleaseCreatedByThisEventHandler ? "release created" : (string.IsNullOrWhiteSpace(DeployReleaseVersionNumber) ? "latest release version" : ("release version " + DeployReleaseVersionNumber));
 			var environmentsToDeployTo = string.Empty; ;
-	        // Assumes DeployTo and PromoteTo are non-null. The text shows quoted, comma-joined
+	        // A missing DeployTo or PromoteTo gives empty text. The text shows quoted, comma-joined
 	        // names when there are several, and a single name otherwise.
-	        if (DeployTo.Any())
+	        if (DeployTo != null && DeployTo.Any())
 				environmentsToDeployTo = DeployTo.Count() > 1 ? "environments '" + string.Join("' , '", DeployTo) + "'" : "environment '" + DeployTo[0] + "'";
             var promoteFromEnvironment = PromoteFrom;
             var environmentsToPromoteTo = string.Empty;
-            if (PromoteTo.Any())
+            if (PromoteTo != null && PromoteTo.Any())
                 environmentsToPromoteTo = PromoteTo.Count() > 1 ? "environments '" + string.Join("' , '", PromoteTo) + "'" : "environment '" + PromoteTo[0] + "'";
             return !string.IsNullOrEmpty(result) ? string.Format(result, releaseVersionNumber, releaseNumberToDeploy, environmentsToDeployTo, promoteFromEnvironment, environmentsToPromoteTo) : "No actions selected";
         }
@@ -1255,11 +1255,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 }
             }
 
-            // When waiting, the outcome of the wait becomes the returned result. When not waiting,
-            // Error is returned if any environment failed to start.
+            // When waiting, the outcome of the wait becomes the returned result unless an
+            // environment failed to start. Error is returned if any environment failed to start.
             if (WaitForDeployReleaseResult)
             {
-                result = WaitForDeploymentToComplete(context, octopusDeployManager, deploymentTaskIds, LogDeployReleaseBuildMessages);
+                var waitResult = WaitForDeploymentToComplete(context, octopusDeployManager, deploymentTaskIds, LogDeployReleaseBuildMessages);
+                if (result == Result.Success)
+                    result = waitResult;
             }
 
             return result;
@@ -1506,10 +1508,12 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 				}
 			}
 
-			// When waiting, the wait result replaces the result from starting the tasks.
+			// When waiting, the wait result replaces a successful result from starting the tasks.
 			if (WaitForPromoteReleaseResult)
 			{
-				result = WaitForDeploymentToComplete(context, octopusDeployManager, deploymentTaskIds, LogPromoteReleaseBuildMessages);
+				var waitResult = WaitForDeploymentToComplete(context, octopusDeployManager, deploymentTaskIds, LogPromoteReleaseBuildMessages);
+				if (result == Result.Success)
+					result = waitResult;
 			}
 
 			return result;
