@@ -240,9 +240,9 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
             am.ValidateTagName(tagName, RepositoryId);
 
-            // string.Join throws when TagComment is null, so a handler saved without a comment
-            // array fails here.
-            var comment = string.Join(Environment.NewLine, TagComment);
+            // A handler saved without a comment array has a null TagComment, which is joined as an
+            // empty comment.
+            var comment = string.Join(Environment.NewLine, TagComment ?? new string[0]);
 
             var tagComment = bm.ExpandQueryExpressionForBuild(buildId, comment, true);
 
