@@ -58,6 +58,8 @@ namespace Continua.Web.Areas.Administration.Controllers
         [HttpPost]
         public ActionResult New(Guid? id, AccessControlListEntryDTO entry)
         {
+            RequirePermission("Administration.Administrator");
+
             var securableId = id ?? WellKnownID.Application.Securable;
             try
             {
@@ -89,6 +91,8 @@ namespace Continua.Web.Areas.Administration.Controllers
         [HttpPost]
         public ActionResult Edit(AccessControlListEntryDTO aclEntry, Guid securableEntityId)
         {
+            RequirePermission("Administration.Administrator");
+
             try
             {
                 With<IMembershipService>(x => aclEntry = x.UpdateAclEntry(securableEntityId, aclEntry));
@@ -104,6 +108,8 @@ namespace Continua.Web.Areas.Administration.Controllers
         [HttpPost]
         public ActionResult Delete(Guid id, Guid securableEntityId)
         {
+            RequirePermission("Administration.Administrator");
+
             AccessControlListEntryDTO entry = null;
             try
             {
