@@ -174,6 +174,8 @@ namespace Continua.Web.Areas.Administration.Controllers
         {
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 this.With<ICoreService>(x => x.ResolveEvent(id));
 
                 return Json(true);
@@ -189,6 +191,8 @@ namespace Continua.Web.Areas.Administration.Controllers
         {
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 this.With<ICoreService>(x => x.ClearEventLog(exceptLastCount));
 
                 return Json(true);
@@ -205,6 +209,8 @@ namespace Continua.Web.Areas.Administration.Controllers
             EventDTO eventToExport;
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 eventToExport = new EventDTO();
                 this.With<ICoreService>(x => eventToExport = x.GetEventById(id));
                 var eventModel = new ExportEventModel
