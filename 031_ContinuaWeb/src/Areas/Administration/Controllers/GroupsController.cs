@@ -90,6 +90,8 @@ namespace Continua.Web.Areas.Administration.Controllers
 		{
 			try
 			{
+				RequirePermission("Administration.Administrator");
+
 				With<IMembershipService>(s =>
 				{
 					group = s.CreateGroup(group);
@@ -138,6 +140,8 @@ namespace Continua.Web.Areas.Administration.Controllers
 		{
 			try
 			{
+				RequirePermission("Administration.Administrator");
+
 				With<IMembershipService>(s =>
 				{
 					group = s.UpdateGroup(group);
@@ -189,6 +193,8 @@ namespace Continua.Web.Areas.Administration.Controllers
         {
             try
 			{
+				RequirePermission("Administration.Administrator");
+
 				With<IMembershipService>(s =>
 				{
 					group = s.DeleteGroup(group.Id, deleteSubscriptions);
