@@ -134,9 +134,12 @@ namespace Continua.Web.Builds.Controllers
                 // A build or variable list that comes back null skips filtering, and totalRows
                 // below then reports 0.
                 var variables = build?.Variables?.AsEnumerable();
+                var totalRows = 0;
                 if (variables != null)
                 {
-                    build.Variables = GetFilteredAndSortedVariables(variables, sort, filter);
+                    var filteredVariables = GetFilteredAndSortedVariables(variables, sort, filter);
+                    totalRows = filteredVariables.Count;
+                    build.Variables = filteredVariables.Skip((page - 1) * pageSize).Take(pageSize).ToList();
                 }
 
                 BuildSectionModel model = new BuildSectionModel(TimeZoneOffsetInfo, build);
@@ -145,7 +148,7 @@ namespace Continua.Web.Builds.Controllers
 
                 // totalRows is the count after filtering, so the client pages over the filtered
                 // set rather than every variable on the build.
-                return Json(new { result = html, totalRows = build?.Variables?.Count ?? 0 });
+                return Json(new { result = html, totalRows = totalRows });
             }
             catch (Exception ex)
             {
