@@ -725,7 +725,7 @@ namespace Continua.Web.Builds.Controllers
 
                 var naturalComparer = new NaturalComparer();
 
-                var configVars = configuration.Variables.OrderBy(x => x.DisplayOrder).ThenBy(x => x.Name, naturalComparer).Select(v => v).Where(v => v != null);
+                var configVars = configuration.Variables.Where(v => v != null).OrderBy(x => x.DisplayOrder).ThenBy(x => x.Name, naturalComparer).Select(v => v);
 
                 maxDisplayOrder= configVars.Count() < 1 ? 0 : configVars.Max(v => v.DisplayOrder);
 
