@@ -332,7 +332,7 @@ namespace Continua.Web.Builds.Controllers
             ViewBag.Roles = roles;
             ViewBag.PermissionSets = permissionSets;
             ViewBag.ACLS = entries;
-            ViewBag.SecurableEntityId = project.Id;
+            ViewBag.SecurableEntityId = project != null ? project.Id : Guid.Empty;
 
             var serializer = new JsonSerializer();
             var sb = new StringBuilder();
@@ -594,7 +594,7 @@ namespace Continua.Web.Builds.Controllers
                     model.CurrentProject = project;
                     model.OtherProjects = projects.Where(p => p.Id != project.Id && HasPermission(p, "Configurations.Create")).OrderBy(x => x.Name, comparer).ToList();
                     model.HasGlobalEditPerms = HasPermission("Administration.ManageCIServer");
-                    model.HasProjectEditPerms = HasPermission(project, "Project.Edit");
+                    model.HasProjectEditPerms = HasPermission(project, "Projects.Edit");
                     return Json(model);
                 }
                 else
