@@ -289,9 +289,9 @@ namespace Continua.Web.Builds.Controllers
 			{
 				With<IRepositoryService>( x => { x.PollRepository( ciRepositoryId ); } );
 			}
-			catch( Exception ex )
+			catch( Exception )
 			{
-				return Json( new { success = false, error = ex.ToString() } );
+				return Json( new { success = false, error = "An error occurred while polling the repository." } );
 			}
 
 			return Json( new { success = true } );
