@@ -122,8 +122,8 @@ namespace Continua.Web.Builds.Controllers {
             try
             {
                 RequirePermission("Administration.ManageCIAgents");
-                // The unauthorised list asks for both Online and NotAuthorised statuses.
-                var flags = new[] { AgentStatus.Online, AgentStatus.NotAuthorised };
+                // The unauthorised list asks for the NotAuthorised status only.
+                var flags = new[] { AgentStatus.NotAuthorised };
                 With<IAgentRegistrationService>(x =>
                 { agents = x.GetRegisteredAgentsWithStatus(flags); });
             }
@@ -572,7 +572,7 @@ namespace Continua.Web.Builds.Controllers {
                 agentConditions = agentConditionsModel.Conditions;
                 With<IAgentRegistrationService>(x =>
                 { agentConditions = x.UpdateAgentConditions(agentId, agentConditions, agentConditionsModel.ConditionsEnabled); });
-                var conditionEditResult = new { agentId = agentId, success = agentConditions.Select(x => new { left = x.Left, right = Enum.GetName(typeof(Operator), x.Operator).DeCamelCase(), op = x.Right }).ToArray(), enabled=agentConditionsModel.ConditionsEnabled };
+                var conditionEditResult = new { agentId = agentId, success = agentConditions.Select(x => new { left = x.Left, right = x.Right, op = Enum.GetName(typeof(Operator), x.Operator).DeCamelCase() }).ToArray(), enabled=agentConditionsModel.ConditionsEnabled };
                 return Json(conditionEditResult);
             } catch (Exception ex) {
                 return Json(HandleAjaxException(ex));
