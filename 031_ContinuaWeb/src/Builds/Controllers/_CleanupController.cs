@@ -187,9 +187,9 @@ namespace Continua.Web.Builds.Controllers
 
                 var model = new CleanupPolicyRuleModel(policyRule, configurationId, projectId);
 
-                model.DeleteRuleUrl = Url.Action("DeleteRule", "_cleanup", new { id = model.Id, target = "ci" });
-                model.EditRuleUrl = Url.Action("EditRule", "_cleanup", new { id = model.Id, target = "ci" });
-                model.RemoveRuleOverrideUrl = Url.Action("RemoveRuleOverride", "_cleanup", new { id = model.Id, target = "ci" });
+                model.DeleteRuleUrl = Url.Action("DeleteRule", "_cleanup", new { id = model.Id, configurationId, projectId, target = "ci" });
+                model.EditRuleUrl = Url.Action("EditRule", "_cleanup", new { id = model.Id, configurationId, projectId, target = "ci" });
+                model.RemoveRuleOverrideUrl = Url.Action("RemoveRuleOverride", "_cleanup", new { id = model.Id, configurationId, projectId, target = "ci" });
 
                 model.InheritedScopeUrl = string.Empty;
                 if (model.Inherited)
