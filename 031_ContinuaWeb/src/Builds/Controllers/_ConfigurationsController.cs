@@ -98,7 +98,7 @@ namespace Continua.Web.Builds.Controllers
         // so that the pager works correctly as you go through the pages. too long and the
         // branch order has a chance to change while age pages change, resulting in missed
         // or duplicated branches.
-        var cacheKey = $"configBranchSearchResults-Repo:{repositoryId}";
+        var cacheKey = $"configBranchSearchResults-Config:{configurationId}-Repo:{repositoryId}";
         var allBranches = MemoryCache.Default.Get(cacheKey) as List<ConfigurationRepositoryBranchDTO>;
         if (allBranches == null) // cache miss
         {
