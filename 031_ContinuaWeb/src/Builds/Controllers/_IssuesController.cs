@@ -55,6 +55,8 @@ namespace Continua.Web.Builds.Controllers
         [ValidateInput(false)]
         public ActionResult New(IssueConnectorDTO iConnectorDTO)
         {
+            RequirePermission("Administration.ManageCIServer");
+
             IssueConnectorDTO issue = null;
             try
             {
@@ -90,6 +92,8 @@ namespace Continua.Web.Builds.Controllers
         [ValidateInput(false)]
         public ActionResult Edit(IssueConnectorDTO iConnectorDTO)
         {
+            RequirePermission("Administration.ManageCIServer");
+
             IssueConnectorDTO issue = null;
             try
             {
@@ -106,6 +110,8 @@ namespace Continua.Web.Builds.Controllers
         [HttpPost]
         public ActionResult Delete(Guid id)
         {
+            RequirePermission("Administration.ManageCIServer");
+
             try
             {
                 With<IIssueService>(x => x.DeleteIssueConnector(id), transferMode: TransferMode.Buffered);                
