@@ -133,11 +133,11 @@ namespace Continua.Web.Builds.Controllers
                 ? "you in a separate browser session"
                 : details.LastUpdatedBy;
 
-            // The user name is inserted into the HTML without encoding; the title shows the exact
+            // The user name is HTML-encoded before it is inserted into the HTML; the title shows the exact
             // client time and the text shows the humanized time.
             var message = string.Format(
                 "The workflow for this configuration was updated by <span id=\"updatedByText\">{0}</span> <span title=\"{1}\">{2}</span>.",
-                updatedBy,
+                global::System.Web.HttpUtility.HtmlEncode(updatedBy),
                 Continua.Web.Helpers.ToClientTime(details.LastUpdated, TimeZoneOffsetInfo),
                 Continua.Web.Helpers.ToHumanizedSummary(details.LastUpdated, TimeZoneOffsetInfo, true));
 
