@@ -117,6 +117,7 @@ namespace Continua.Web.Builds
             switch (build.State)
             {
                 case BuildState.Error:
+                case BuildState.Failed:
                     return "notificationError";
                 case BuildState.CaptureFailed:
                 case BuildState.VerificationFailed:
@@ -228,7 +229,7 @@ namespace Continua.Web.Builds
                     result += "<span class='statusMessage'>" + firstLineStatusMessageInSpecifiedTimeZone + "</span>" +
                         "<br/><span class='statusMessage'>Current action : </span><img src='/content/images/action_icons/" + actionIconName + "' />&nbsp;" +
                         "<span>" +
-                        build.RunningActionName + "</span>";
+                        HttpUtility.HtmlEncode(build.RunningActionName) + "</span>";
                     GenerateExtraLines(ref extraLines, ref result, statusMessageInSpecifiedTimeZone);
 
                     if (string.IsNullOrEmpty(build.RunningActionMessage))
