@@ -258,12 +258,13 @@ namespace Continua.Web.Controllers
 
                     if (DoLogIn(authenticationResponse, remember == true))
                     {
+                        returnURL = HttpUtility.UrlDecode(returnURL);
                         if (!Url.IsLocalUrl(returnURL) || returnURL.Length <= 1 || !returnURL.StartsWith("/") || returnURL.StartsWith("//") || returnURL.StartsWith("/\\") || returnURL.ToLower().StartsWith("/account/login") || returnURL.ToLower().StartsWith("/windowsauthentication"))
                         {
                             returnURL = "/";
                         }
 
-                        return Redirect(HttpUtility.UrlDecode(returnURL));
+                        return Redirect(returnURL);
                     }
                 }
             }
@@ -320,12 +321,13 @@ namespace Continua.Web.Controllers
             {
                 if (DoLogIn(authenticationResponse, false))
                 {
+                    returnURL = HttpUtility.UrlDecode(returnURL);
                     if (!Url.IsLocalUrl(returnURL) || returnURL.Length <= 1 || !returnURL.StartsWith("/") || returnURL.StartsWith("//") || returnURL.StartsWith("/\\") || returnURL.StartsWith("/account/login", StringComparison.OrdinalIgnoreCase))
                     {
                         returnURL = "/";
                     }
 
-                    return Redirect(HttpUtility.UrlDecode(returnURL));
+                    return Redirect(returnURL);
                 }
             }
 
