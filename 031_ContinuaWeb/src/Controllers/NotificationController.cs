@@ -85,6 +85,8 @@ namespace Continua.Web.Controllers
         {
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 With<INotificationService>(x =>
                 {
                     x.DeletePublisher(id);
@@ -188,7 +190,7 @@ namespace Continua.Web.Controllers
         {
             RequirePermission("Administration.Administrator");
 
-            PageableEnumeration<SubscriptionDTO> subscriptions = null;
+            PageableEnumeration<SubscriptionDTO> subscriptions = PageableEnumeration<SubscriptionDTO>.Empty;
             List<NotificationSourceDTO> sources = new List<NotificationSourceDTO>();
             List<NotificationTypeDTO> notificationTypes = new List<NotificationTypeDTO>();
             List<PublisherLiteDTO> publishers = new List<PublisherLiteDTO>();
@@ -378,6 +380,8 @@ namespace Continua.Web.Controllers
             NotificationTemplateDTO templateDTO = new NotificationTemplateDTO();
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 With<INotificationService>(x =>
                 {
                     templateDTO = x.UpdateTemplate(template);
@@ -397,6 +401,8 @@ namespace Continua.Web.Controllers
             NotificationTemplateDTO template;
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 if (id != null)
                 {
                     template = null;
@@ -422,6 +428,7 @@ namespace Continua.Web.Controllers
             NotificationTemplateDTO template;
             try
             {
+                RequirePermission("Administration.Administrator");
 
                 template = null;
 
@@ -477,6 +484,8 @@ namespace Continua.Web.Controllers
             bool result = false;
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 With<INotificationService>(x =>
                 {
                     result = x.DisableSubscription(id, disabled);
@@ -495,6 +504,8 @@ namespace Continua.Web.Controllers
         {
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 With<INotificationService>(x =>
                 {
                     x.DeleteSubscription(id);
@@ -622,6 +633,8 @@ namespace Continua.Web.Controllers
             bool result = false;
             try
             {
+                RequirePermission("Administration.Administrator");
+
                 With<INotificationService>(x =>
                 {
                     result = x.EnablePublisher(id, enabled);
