@@ -417,7 +417,7 @@ namespace Continua.Web.PlugIn
 				}
 			}
 			
-			bool hasRights = IsNullOrWhiteSpace(property.PermissionsRequired) || _permissions.Any(p => p.IsAdmin) || _permissions.Any(x => x.Matches(property.PermissionsRequired));
+			bool hasRights = IsNullOrWhiteSpace(property.PermissionsRequired) || (_permissions != null && (_permissions.Any(p => p.IsAdmin) || _permissions.Any(x => x.Matches(property.PermissionsRequired))));
 
 			PropertyRenderer renderer = new PropertyRenderer(_timeZoneOffsetInfo);
 			renderer.Render(buffer, Style, property, elementName, value, property.Default, IgnoreProtection, hasRights, _scripts, rendererId);
