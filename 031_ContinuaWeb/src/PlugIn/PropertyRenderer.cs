@@ -151,8 +151,8 @@ namespace Continua.Web.PlugIn
             }
             else
             {
-                var valueOption = property.ValueOptions.FirstOrDefault();
-                var id = HttpUtility.HtmlAttributeEncode(valueOption.Id ?? string.Empty);
+                var valueOption = property.ValueOptions.FirstOrDefault(x => !string.IsNullOrEmpty(x.Id));
+                var id = HttpUtility.HtmlAttributeEncode(valueOption?.Id ?? string.Empty);
                 value = !string.IsNullOrEmpty(id) ? details.FirstOrDefault(kvp => kvp.Key == id).Value ?? string.Empty : string.Empty;
             }
             return value;
@@ -891,7 +891,7 @@ namespace Continua.Web.PlugIn
                     {
                         foreach (var valueOption in property.ValueOptions)
                         {
-                            var id = HttpUtility.HtmlAttributeEncode(valueOption.Id ?? string.Empty);
+                            var id = valueOption.Id ?? string.Empty;
                             details.Add(new KeyValuePair<string, string>(id, value));
                         }
                     }
@@ -934,11 +934,11 @@ namespace Continua.Web.PlugIn
             nameValuePairSelection.Append("<div class=\"nameValuePairSelectionRow form-group\">");
 
             nameValuePairSelection.Append("<div class=\"left-column\">");
-            nameValuePairSelection.AppendFormat("<input type=\"text\" name=\"{0}Key\" class=\"nameValuePairSelector continua-form-control\" value=\"{1}\" />", elementName, currentKey);
+            nameValuePairSelection.AppendFormat("<input type=\"text\" name=\"{0}Key\" class=\"nameValuePairSelector continua-form-control\" value=\"{1}\" />", elementName, HttpUtility.HtmlAttributeEncode(currentKey ?? string.Empty));
             nameValuePairSelection.Append("</div>");
 
             nameValuePairSelection.Append("<div class=\"centre-column\">");
-            var value = elementName + "Value_" + currentKey;
+            var value = elementName + "Value_" + HttpUtility.HtmlAttributeEncode(currentKey ?? string.Empty);
             nameValuePairSelection.Append(RenderTextBox(property, value, currentValue, string.Empty, valueInputClass, ignoreProtection, authorised));
             nameValuePairSelection.Append("</div>");
 
