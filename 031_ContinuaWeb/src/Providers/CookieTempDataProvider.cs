@@ -99,6 +99,7 @@ namespace Continua.Web.Providers
 
             if (hasTempData)
             {
+                cookie.Values.Clear();
                 foreach (var pair in values)
                 {
                     var binaryFormatter = new BinaryFormatter();
