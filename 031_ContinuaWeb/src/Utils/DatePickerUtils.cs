@@ -179,7 +179,7 @@ namespace Continua.Web.Utils
             // local date.
             if (!DateTime.TryParseExact(value,
                     "yyyy-MM-dd",
-                    System.Globalization.CultureInfo.CurrentUICulture,
+                    System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.AssumeLocal, out DateTime dateTimeValue))
             {
                 dateTimeValue = DateTime.Now;
