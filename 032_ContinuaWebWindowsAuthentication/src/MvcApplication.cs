@@ -7,7 +7,7 @@ namespace Continua.Web.WindowsAuthentication
 	{
 		protected void Application_Start()
 		{
-			PostAuthenticateRequest += Application_PostAuthenticateRequest;
+			// Application_PostAuthenticateRequest is wired up by its naming convention.
 		}
 
 		protected void Application_PostAuthenticateRequest(object sender, EventArgs e)
@@ -64,7 +64,7 @@ namespace Continua.Web.WindowsAuthentication
 				Context.Response.Write("<li><b><u>Server Variables</u></b></li>");
 				foreach (string h in Request.ServerVariables.Keys)
 				{
-					Context.Response.Write("<li>Request.ServerVariables[\"" + h + "\"] is <b>" + Request.ServerVariables[h] + "</b></li>");
+					Context.Response.Write("<li>Request.ServerVariables[\"" + HttpUtility.HtmlEncode(h) + "\"] is <b>" + HttpUtility.HtmlEncode(Request.ServerVariables[h]) + "</b></li>");
 				}
 			}
 			Context.Response.Write("</ul></body></html>");
