@@ -57,9 +57,17 @@ namespace PluginSmartButton
             while (true)
             {
                 await _serverStream.WaitForConnectionAsync();
-                Connected?.Invoke(this, EventArgs.Empty);
+                try
+                {
+                    Connected?.Invoke(this, EventArgs.Empty);
 
-                await ReceiveData();
+                    await ReceiveData();
+                }
+                catch (Exception)
+                {
+                    // A failing subscriber or a broken pipe ends this client only; the
+                    // server keeps waiting for the next one.
+                }
 
                 // The pipe has to be disconnected before it can wait for the next client,
                 // otherwise that wait fails.
