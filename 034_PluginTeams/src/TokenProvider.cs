@@ -150,6 +150,7 @@ namespace PluginTeams
 			}
 			catch (Exception)
 			{
+				StartTimer();
 			}
 			
 			if (authResult == null)
@@ -203,7 +204,7 @@ namespace PluginTeams
 
 		/// <summary>
 		/// Each tick renews at most once; a successful renewal arms the timer again for another 30
-		/// minutes, a failed one leaves it stopped.
+		/// minutes, a sign-out leaves it stopped, and a service or network error arms it again for another try.
 		/// </summary>
 		private void RefreshTimerTick()
 		{
