@@ -130,7 +130,7 @@ namespace Continua.BuildLogMigrator
                 {
                     // The partly written output is deleted so that a failed migration leaves no
                     // half-filled database behind.
-                    _logger.Error("Migration", "An error occurred while " + step + ": " + ex.ToDetailedString() + ". Deleting output database file.");
+                    _logger.Error("Migration", "An error occurred while {0}: {1}. Deleting output database file.", step, ex.ToDetailedString());
                     File.Delete(outputPath);
                     throw;
                 }

@@ -37,7 +37,7 @@ namespace Continua.BuildLogMigrator
                 while (i < _args.Length)
                 {
                     var key = _args[i++];
-                    logger.Debug("Command line parser", $"Arg: '{key}'");
+                    logger.Debug("Command line parser", "Arg: '{0}'", key);
 
                     if (!string.IsNullOrWhiteSpace(key))
                     {

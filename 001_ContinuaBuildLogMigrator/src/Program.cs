@@ -21,7 +21,7 @@ namespace Continua.BuildLogMigrator
                 {
                     logger.SetUp("Build Log Migrator");
                     logger.Level = Level.Debug;
-                    logger.Debug("Startup", $"Start. Arguments='{string.Join("|", args)}'");
+                    logger.Debug("Startup", "Start. Arguments='{0}'", string.Join("|", args));
 
                     Console.OutputEncoding = Encoding.UTF8;
 
@@ -41,7 +41,7 @@ namespace Continua.BuildLogMigrator
                         return;
                     }
 
-                    logger.Information("Migration", $"Getting log file of list of log files at \"{arguments.Path}\"{(arguments.Recursive ? " recursively" : string.Empty)}.");
+                    logger.Information("Migration", "Getting log file of list of log files at \"{0}\"{1}.", arguments.Path, arguments.Recursive ? " recursively" : string.Empty);
 
                     var totalWatch = Stopwatch.StartNew();
                     var taskWatch = Stopwatch.StartNew();
@@ -91,7 +91,7 @@ namespace Continua.BuildLogMigrator
                                 {
                                     var deleteMessage = "Could not delete legacy log file '" + file + "': " + ex.Message;
                                     Console.WriteLine(deleteMessage);
-                                    logger.Information("Migration", deleteMessage);
+                                    logger.Information("Migration", "{0}", deleteMessage);
                                 }
                                 else
                                 {
@@ -154,7 +154,7 @@ namespace Continua.BuildLogMigrator
                 {
                     var message = "An error occurred while running migration: " + ex.ToDetailedString();
 
-                    logger.Error("Migration", message);
+                    logger.Error("Migration", "{0}", message);
 
                     Console.WriteLine(message);
 
