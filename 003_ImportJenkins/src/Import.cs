@@ -28,9 +28,9 @@ namespace ImportJenkins
                 //Get parameters
                 foreach (var arg in args)
                 {
-                    // Only arguments of the exact form "/name=value" are read. A value that itself
-                    // contains '=' splits into more than two parts, and the argument is ignored.
-                    var propertyStrings = arg.Split(new char[] { '=' });
+                    // Only arguments of the form "/name=value" are read. Only the first '=' splits,
+                    // so a value may itself contain '='.
+                    var propertyStrings = arg.Split(new char[] { '=' }, 2);
                     if (propertyStrings.Length == 2)
                     {
                         // Only the name is lower-cased. Switch names match in any case, but values
