@@ -647,7 +647,7 @@ namespace Continua.Notifications.Hipchat
 			/// The counts that follow are always printed, including zeros.
 			/// </summary>
 			internal const string Text =
-@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at {{Completed | date: ""G""}} after {{Duration}}. {% if Aborted && ErrorMessage %}
+@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at {{Completed | date: ""G""}} after {{Duration}}. {% if Aborted and ErrorMessage %}
 Error message: {{ErrorMessage}}{% endif %}{% if Metrics.ErrorsOccurred %}
 Errors occurred:{% if Metrics.BuildCleanupErrors > 0 %}
 {{Metrics.BuildCleanupErrors}} errors while cleaning up database.{% endif %}{% if Metrics.UnitTestCleanupErrors > 0 %}
@@ -685,7 +685,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 			/// Aborted and Metrics.ErrorsOccurred.
 			/// </summary>
 			internal const string Html =
-@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: ""G""}}</b> after <b>{{Duration}}</b>. {% if Aborted && ErrorMessage %}<br />
+@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: ""G""}}</b> after <b>{{Duration}}</b>. {% if Aborted and ErrorMessage %}<br />
 Error message: {{ErrorMessage}}{% endif %}{% if Metrics.ErrorsOccurred %}<br />
 Errors occurred:{% if Metrics.BuildCleanupErrors > 0 %}<br />
 {{Metrics.BuildCleanupErrors}} errors while cleaning up database{% endif %}{% if Metrics.UnitTestCleanupErrors > 0 %}<br />
@@ -731,7 +731,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 		""title"": ""{{Name}} Notification"", 
 		""description"": 
 		{ 
-			""value"":  ""Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: \\""G\\""}}</b> after <b>{{Duration}}</b>. {% if Aborted && ErrorMessage %}<br />
+			""value"":  ""Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: \\""G\\""}}</b> after <b>{{Duration}}</b>. {% if Aborted and ErrorMessage %}<br />
 Error message: {{ErrorMessage}}{% endif %}{% if Metrics.ErrorsOccurred %}<br />
 Errors occurred:{% if Metrics.BuildCleanupErrors > 0 %}<br />
 {{Metrics.BuildCleanupErrors}} errors while cleaning up database{% endif %}{% if Metrics.UnitTestCleanupErrors > 0 %}<br />

@@ -353,7 +353,7 @@ Orphaned variable cleanup was successful.{% endif %}";
                     // a line is added or removed, its condition must stay inside the same {% if %}
                     // block as in the text version so that both formats report the same facts.
                     return
-@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: ""G""}}</b> after <b>{{Duration}}</b>. {% if Aborted && ErrorMessage %}<br />
+@"Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: ""G""}}</b> after <b>{{Duration}}</b>. {% if Aborted and ErrorMessage %}<br />
 Error message: {{ErrorMessage}}{% endif %}{% if Metrics.ErrorsOccurred %}<br />
 Errors occurred:{% if Metrics.BuildCleanupErrors > 0 %}<br />
 {{Metrics.BuildCleanupErrors}} errors while cleaning up database{% endif %}{% if Metrics.UnitTestCleanupErrors > 0 %}<br />
@@ -1148,7 +1148,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 		""title"": ""{{Name}} Notification"", 
 		""description"": 
 		{ 
-			""value"":  ""Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: \\""G\\""}}</b> after <b>{{Duration}}</b>. {% if Aborted && ErrorMessage %}<br />
+			""value"":  ""Cleanup {{ScopeDescription}} {% if Aborted %}aborted due to an unhandled error{% else %}completed{% if Metrics.ErrorsOccurred %} with errors{% else %} successfully{% endif %}{% endif %} at <b>{{Completed | date: \\""G\\""}}</b> after <b>{{Duration}}</b>. {% if Aborted and ErrorMessage %}<br />
 Error message: {{ErrorMessage}}{% endif %}{% if Metrics.ErrorsOccurred %}<br />
 Errors occurred:{% if Metrics.BuildCleanupErrors > 0 %}<br />
 {{Metrics.BuildCleanupErrors}} errors while cleaning up database{% endif %}{% if Metrics.UnitTestCleanupErrors > 0 %}<br />

@@ -375,7 +375,7 @@ Orphaned variable cleanup was successful.{% endif %}";
 				""title"": ""Duration"",
 				""value"": ""{{Duration | date: \\""G\\""}}"",
 				""short"": true
-			}{% if Aborted && ErrorMessage %}, {
+			}{% if Aborted and ErrorMessage %}, {
 				""title"": ""Error Message"",
 				""value"": ""{{ErrorMessage}}"",
 			}{% endif %}{% if Metrics.ErrorsOccurred %}, {
