@@ -309,9 +309,9 @@ namespace Continua.Web.Builds.Controllers
 					ViewBag.Message = String.Format( "Repository '{0}' with id '{1}' was polled", repoName, ciRepositoryId );
 				} );
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				ViewBag.Message = String.Format( "An error occurred while polling repository with id '{0}': {1}", ciRepositoryId, ex );
+				ViewBag.Message = String.Format( "An error occurred while polling repository with id '{0}'.", ciRepositoryId );
 			}
 
 			return View();
