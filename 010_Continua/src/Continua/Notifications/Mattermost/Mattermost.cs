@@ -388,11 +388,11 @@ namespace Continua.Notifications.Mattermost
 
                 if (!response.Result)
                 {
-                    if (response.RateLimitReached)
+                    if (response.Retry)
                     {
-                        // The retry delay is converted from seconds to milliseconds; for example,
-                        // a 3-second retry becomes 3000 ms.
-                        notificationMessageResult.PublisherRetryDelayInMilliseconds = response.RateLimitRetryAfterInSeconds * 1000;
+                        // The retry waits until the pause time the sender took from the response.
+                        if (response.PublisherPauseUntilTime.HasValue)
+                            notificationMessageResult.PublisherRetryDelayInMilliseconds = (int)(response.PublisherPauseUntilTime.Value - DateTime.UtcNow).TotalMilliseconds;
                         notificationMessageResult.Retry = true;
                     }
                     context.Log.Debug("Mattermost Notification Sender", $"Returning error message after an error response while sending Mattermost message '{messageText}' to '{channelOrUser}': {response.ErrorMessage}");
