@@ -22,7 +22,8 @@ namespace BuildLogMigrator.Tests
         [Fact]
         public void MigratesEveryLegacyLogUnderTheFolderAndDeletesIt()
         {
-            var root = NewFolder();
+            // A brace in the folder's name is logged as it is, not read as a format item.
+            var root = Path.Combine(NewFolder(), "logs {ci}");
             var first = Path.Combine(root, "1");
             var second = Path.Combine(root, "project", "2");
             var legacyRows = new[] { first, second }.Select((folder, seed) =>

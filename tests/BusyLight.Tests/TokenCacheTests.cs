@@ -110,6 +110,16 @@ namespace BusyLight.Tests
         }
 
         [Fact]
+        public void AnUnreadableCacheFileReadsAsLoggedOut()
+        {
+            var folder = TestHome.ApplicationData("Ralvinix\\Alvonix");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "ZoomAuthCache"), "not a token");
+
+            Assert.Null(new ZoomTokenCache().GetAccessToken());
+        }
+
+        [Fact]
         public void ARefusedRefreshDropsTheToken()
         {
             using (var service = new ZoomOAuthService())

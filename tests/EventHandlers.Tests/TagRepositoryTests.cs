@@ -27,7 +27,8 @@ namespace Continua.EventHandlers.Tests
         {
             using (var server = new TestServer())
             {
-                AddTag(server);
+                // The comment is optional.
+                AddTag(server).TagComment = null;
                 var build = server.NewBuild();
 
                 server.Host.RunBuild(build);

@@ -62,6 +62,13 @@ namespace Importers.Tests
             WriteFile("jobs/beta/config.xml", @"<?xml version='1.0' encoding='UTF-8'?>
 <project>
   <description>The beta job</description>
+  <scm class='hudson.plugins.git.GitSCM'>
+    <userRemoteConfigs>
+      <hudson.plugins.git.UserRemoteConfig>
+        <url>http://127.0.0.1/git/beta.git</url>
+      </hudson.plugins.git.UserRemoteConfig>
+    </userRemoteConfigs>
+  </scm>
   <disabled>true</disabled>
 </project>");
 
@@ -79,6 +86,8 @@ namespace Importers.Tests
                 Assert.Single(alpha.Triggers);
                 Assert.NotEmpty(alpha.Stages);
                 Assert.False(configurations.Single(x => x.Name == "beta").Enabled);
+                // A remote without a name takes the configuration's.
+                Assert.Single(client.Proxy.GetConfigurationById(configurations.Single(x => x.Name == "beta").Id).Repositories, x => x.Name == "Git-beta");
             }
             var report = LastImport("JenkinsImportReport.html", "Begin Jenkins Import");
             Assert.Contains("<h1>alpha - Project Created</h1>", report);

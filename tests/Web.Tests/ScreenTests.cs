@@ -177,6 +177,7 @@ namespace Web.Tests
         [Fact]
         public void AccessControlEntriesGrantTheirRolesAndARenamedGroupKeepsItsOwn()
         {
+            string carolEntity, role, action;
             using (var client = _web.LoggedIn())
             {
                 var groups = client.GetStringAsync(_web.BaseUrl + "/administration/groups").Result;
@@ -192,8 +193,9 @@ namespace Web.Tests
                         "Password", "pw-" + name, "confirmPassword", "pw-" + name, "Enabled", "true", "Enabled", "false");
                 var acl = client.GetStringAsync(_web.BaseUrl + "/administration/accesscontrollists").Result;
                 var bob = Regex.Match(acl, "<option value=\"([^\"]+)\">bob \\(user\\)").Groups[1].Value;
-                var role = Regex.Match(acl, "value=\"([^\"]+)\"  /> System Administrator").Groups[1].Value;
-                var action = Regex.Match(acl, "action=\"(/administration/accesscontrollists/new/[^\"]+)\"").Groups[1].Value;
+                carolEntity = Regex.Match(acl, "<option value=\"([^\"]+)\">carol \\(user\\)").Groups[1].Value;
+                role = Regex.Match(acl, "value=\"([^\"]+)\"  /> System Administrator").Groups[1].Value;
+                action = Regex.Match(acl, "action=\"(/administration/accesscontrollists/new/[^\"]+)\"").Groups[1].Value;
                 _web.Ajax(client, action, "SecurityEntity.Id", bob, "Roles.Index", role, "Roles[" + role + "].Id", role);
                 Assert.Contains("<td class=\"acl-entity\">bob</td>", client.GetStringAsync(_web.BaseUrl + "/administration/accesscontrollists").Result);
                 _web.Ajax(client, "/administration/projects/new", "Name", "Guarded", "Slug", "guarded", "Description", "");
@@ -221,7 +223,11 @@ namespace Web.Tests
                 Assert.Equal("You do not have the permission Configurations.Create.", (string)refused["ErrorMessage"]);
                 refused = JObject.Parse(_web.Ajax(carol, "/guarded/ci/configwizard/start", "id", main, "Name", "Main", "Description", "Carol's", "Enabled", "true", "Enabled", "false"));
                 Assert.Equal("You do not have the permission Configurations.Edit.", (string)refused["ErrorMessage"]);
+                // nor grant herself a role
+                _web.Ajax(carol, action, "SecurityEntity.Id", carolEntity, "Roles.Index", role, "Roles[" + role + "].Id", role);
             }
+            using (var client = _web.LoggedIn())
+                Assert.DoesNotContain("<td class=\"acl-entity\">carol</td>", client.GetStringAsync(_web.BaseUrl + "/administration/accesscontrollists").Result);
         }
 
         [Fact]
