@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Continua.API.PlugIns;
@@ -72,9 +71,6 @@ namespace Continua.Notifications.Slack
                 // Malformed attachments JSON returns a failure before any request is sent.
                 try
                 {
-                    //expand the json string into dynamic objects for use in the request
-                    var converter = new ExpandoObjectConverter();
-
                     //deserialise the list of attachment objects (dynamic expando)
                     dynAttachments = JsonConvert.DeserializeObject<List<ExpandoObject>>(attachmentsJson);
                 }

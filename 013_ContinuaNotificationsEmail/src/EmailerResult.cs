@@ -24,7 +24,7 @@ namespace Continua.Notifications.Email
             StatusCode = statusCode;
             // An explicit severity always wins. Severity is derived only when the caller leaves
             // FromStatusCode and supplies a code; with no code, FromStatusCode itself is stored.
-            Severity = severity == SmtpErrorSeverity.FromStatusCode && statusCode.HasValue ? StatusCodeToServerity(statusCode.Value) : severity;
+            Severity = severity == SmtpErrorSeverity.FromStatusCode && statusCode.HasValue ? StatusCodeToSeverity(statusCode.Value) : severity;
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Continua.Notifications.Email
         /// Maps reply code ranges to severities: for example, 250 is OK, 354 is Intermediate, 421
         /// is Tranisent and 550 is Permanent.
         /// </summary>
-        private SmtpErrorSeverity StatusCodeToServerity(SmtpStatusCode statusCode)
+        private SmtpErrorSeverity StatusCodeToSeverity(SmtpStatusCode statusCode)
         {
             int code = (int)statusCode;
             // Codes below 200 also fall into OK here.

@@ -176,11 +176,11 @@ namespace Continua.Notifications.Email
 
                     var inner = ex.InnerException == null ? string.Empty : " Inner exception is: " + ex.InnerException.Message + ".";
                     
-                    var message1 = "Failure " + action + " \n" + ex.Message + "." + inner + " " + reply;
+                    var errorMessage = "Failure " + action + " \n" + ex.Message + "." + inner + " " + reply;
 
                     // Other connect failures, such as timeouts or socket errors, are reported as
                     // transient so they may be retried.
-                    return new EmailerResult(false, message1, SmtpErrorSeverity.Tranisent); 
+                    return new EmailerResult(false, errorMessage, SmtpErrorSeverity.Tranisent); 
                 }
             }
 
@@ -224,9 +224,9 @@ namespace Continua.Notifications.Email
 
                         var inner = ex.InnerException == null ? string.Empty : " Inner exception is: " + ex.InnerException.Message + ".";
 
-                        var message1 = $"Failure {action} \n{ex.Message}.{inner} Reply from SMTP service was '{_sb}'";
+                        var errorMessage = $"Failure {action} \n{ex.Message}.{inner} Reply from SMTP service was '{_sb}'";
 
-                        return new EmailerResult(false, message1, SmtpErrorSeverity.Permanent);
+                        return new EmailerResult(false, errorMessage, SmtpErrorSeverity.Permanent);
                     }
 
                     // Marks that this send logged in on the client, which the failure text reports
@@ -279,15 +279,15 @@ namespace Continua.Notifications.Email
                 }
                 else if (ex is SmtpProtocolException)
                 {
-                    var message1 = "Protocol error when " + action + "\n" + ex.Message + "." + inner + " " + reply;
+                    var errorMessage = "Protocol error when " + action + "\n" + ex.Message + "." + inner + " " + reply;
 
-                    return new EmailerResult(false, message1, SmtpErrorSeverity.Permanent);
+                    return new EmailerResult(false, errorMessage, SmtpErrorSeverity.Permanent);
                 }
                 else
                 {
-                    var message1 = "Failed to deliver email message to " + toAddress + " " + (newConnectionUsed ? "using new" : "reusing open") + " connection\n" + ex.Message + "." + inner + " " + reply;
+                    var errorMessage = "Failed to deliver email message to " + toAddress + " " + (newConnectionUsed ? "using new" : "reusing open") + " connection\n" + ex.Message + "." + inner + " " + reply;
 
-                    return new EmailerResult(false, message1, SmtpErrorSeverity.Tranisent);
+                    return new EmailerResult(false, errorMessage, SmtpErrorSeverity.Tranisent);
                 }
             }
             finally

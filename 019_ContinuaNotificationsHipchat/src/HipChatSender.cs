@@ -49,39 +49,39 @@ namespace Continua.Notifications.Hipchat
                 return null;
             }
 
-            var j = JToken.Parse(json);
-            if (j == null)
+            var wrapper = JToken.Parse(json);
+            if (wrapper == null)
             {
                 return null;
             }
 
-            var jc = j["BackgroundColour"];
+            var colourToken = wrapper["BackgroundColour"];
             // Enum.TryParse is case-sensitive, so the name must match a HipChatNotificationColour
             // member exactly.
-            if (jc != null && Enum.TryParse(jc.Value<string>(), out HipChatNotificationColour c))
+            if (colourToken != null && Enum.TryParse(colourToken.Value<string>(), out HipChatNotificationColour c))
             {
                 colour = c;
             }
 
-            var jt = j["Card"];
-            if (jt == null)
+            var cardToken = wrapper["Card"];
+            if (cardToken == null)
             {
                 return null;
             }
 
-            var c2 = jt.ToString();
-            if (c2 == null)
+            var cardJson = cardToken.ToString();
+            if (cardJson == null)
             {
                 return null;
             }
 
-            c2 = c2.Trim();
-            if (!c2.StartsWith("{") || !c2.EndsWith("}"))
+            cardJson = cardJson.Trim();
+            if (!cardJson.StartsWith("{") || !cardJson.EndsWith("}"))
             {
                 return null;
             }
 
-            return c2;
+            return cardJson;
         }
 
         public HipChatResponse SendMessage (string message, HipChatSendToType sendTo, HipChatNotificationColour backgroundColour, string cardJson = null, string room = null, string user = null, bool? htmlMessageFormat = null)
@@ -109,16 +109,16 @@ namespace Continua.Notifications.Hipchat
             var messageFormat = htmlMessageFormat.Value ? "html" : "text";
             _log.Debug("HipChat Notification Sender", "Sending HipChat message '" + message + "' to " + targetDisplay + " in format '" + messageFormat + "'");
 
-            dynamic d = null;
-            HipChatNotificationColour? c = null;
+            dynamic cardObject = null;
+            HipChatNotificationColour? cardColour = null;
             // A card is attached only when sending cards was enabled in CreateClient and the
             // caller supplied card JSON.
             if (_sendCard.HasValue && _sendCard.Value && !String.IsNullOrWhiteSpace(cardJson))
             {
                 try
                 {
-                    cardJson = GetCardJson(cardJson, out c);
-                    d = cardJson == null ? null : JsonConvert.DeserializeObject<ExpandoObject>(cardJson);
+                    cardJson = GetCardJson(cardJson, out cardColour);
+                    cardObject = cardJson == null ? null : JsonConvert.DeserializeObject<ExpandoObject>(cardJson);
                 }
                 catch (Exception e)
                 {
@@ -150,8 +150,8 @@ namespace Continua.Notifications.Hipchat
                     message,
                     message_format = messageFormat,
                     notify = _notify,
-                    color = (c ?? backgroundColour).ToString().ToLower(),
-                    card = d
+                    color = (cardColour ?? backgroundColour).ToString().ToLower(),
+                    card = cardObject
                 });
             }
 
@@ -159,10 +159,10 @@ namespace Continua.Notifications.Hipchat
 
             // Both the rate limit and flood control headers are read on every response, successful
             // or not, so callers can pause before they hit either limit.
-            var resetTimeInUtc1 = GetResetTimeFromHeaders(response, "X-Ratelimit-");
-            var resetTimeInUtc2 = GetResetTimeFromHeaders(response, "X-FloodControl-");
+            var rateLimitResetUtc = GetResetTimeFromHeaders(response, "X-Ratelimit-");
+            var floodControlResetUtc = GetResetTimeFromHeaders(response, "X-FloodControl-");
 
-            var result = new HipChatResponse(true, null, resetTimeInUtc1, resetTimeInUtc2);
+            var result = new HipChatResponse(true, null, rateLimitResetUtc, floodControlResetUtc);
             if (response.StatusCode == HttpStatusCode.OK ||
                 response.StatusCode == HttpStatusCode.NoContent ||
                 response.StatusCode == HttpStatusCode.Created ||
@@ -190,13 +190,13 @@ namespace Continua.Notifications.Hipchat
                 // Falls back to a fixed 10 second pause only when the headers gave no reset time
                 // or it has already passed. PublisherPauseUntilTime is set only in that case.
                 // Otherwise the header time passed to the constructor is used.
-                if (resetTimeInUtc1 == null || resetTimeInUtc1 < DateTime.UtcNow)
+                if (rateLimitResetUtc == null || rateLimitResetUtc < DateTime.UtcNow)
                 {
-                    resetTimeInUtc1 = DateTime.UtcNow.AddSeconds(_delayInSecondsAfterTooManyRequests);
-                    result.PublisherPauseUntilTime = resetTimeInUtc1;
+                    rateLimitResetUtc = DateTime.UtcNow.AddSeconds(_delayInSecondsAfterTooManyRequests);
+                    result.PublisherPauseUntilTime = rateLimitResetUtc;
                 }
 
-                result.ErrorMessage = string.Format("The rate limit has been exceeded. The response status code was {0}. Waiting until {1} before retrying", response.StatusCode, resetTimeInUtc1.Value.ToLocalTime().ToString("G"));
+                result.ErrorMessage = string.Format("The rate limit has been exceeded. The response status code was {0}. Waiting until {1} before retrying", response.StatusCode, rateLimitResetUtc.Value.ToLocalTime().ToString("G"));
                 return result;
             }
 
@@ -208,13 +208,13 @@ namespace Continua.Notifications.Hipchat
             {
                 result.Retry = true;
                 // Uses the same fallback as the rate limit branch, but with a 30 second pause.
-                if (resetTimeInUtc1 == null || resetTimeInUtc1 < DateTime.UtcNow)
+                if (rateLimitResetUtc == null || rateLimitResetUtc < DateTime.UtcNow)
                 {
-                    resetTimeInUtc1 = DateTime.UtcNow.AddSeconds(_delayInSecondsAfterServiceFailure);
-                    result.PublisherPauseUntilTime = resetTimeInUtc1;
+                    rateLimitResetUtc = DateTime.UtcNow.AddSeconds(_delayInSecondsAfterServiceFailure);
+                    result.PublisherPauseUntilTime = rateLimitResetUtc;
                 }
 
-                additionalMessage = " Waiting until " + resetTimeInUtc1.Value.ToLocalTime().ToString("G") + " before retrying";
+                additionalMessage = " Waiting until " + rateLimitResetUtc.Value.ToLocalTime().ToString("G") + " before retrying";
             }
 
             JObject obj = null;
@@ -334,13 +334,13 @@ namespace Continua.Notifications.Hipchat
         /// </summary>
         private static DateTime? UnixTimeToDateTime (string text)
         {
-            var UnixTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            if (!double.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var d))
+            var unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            if (!double.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var seconds))
             {
                 return null;
             }
 
-            return UnixTime.AddSeconds(d);
+            return unixEpoch.AddSeconds(seconds);
         }
     }
 }

@@ -25,23 +25,23 @@ namespace Continua.Notifications.Xmpp
 
         public XmppNotificationSender(NotificationPlugIn plugIn)
         {
-            var plif = plugIn as XmppNotificationPlugIn;
+            var xmppPlugIn = plugIn as XmppNotificationPlugIn;
             // Any other plug-in type leaves every field at its default. CreateClient then returns
             // false because the id is empty.
-            if (plif == null)
+            if (xmppPlugIn == null)
                 return;
 
-            _xmppId = plif.XmppId;
-            _server = plif.Server;
-            _password = plif.Password;
-            _port = plif.Port;
-            _networkHost = plif.NetworkHost;
-            _allowUntrustedCertificates = plif.AllowUntrustedCertificates;
-            _encryptionMode = plif.EncryptionMode;
-            _autoStartCompression = plif.AutoStartCompression;
-            _allowUntrustedCertificates = plif.AllowUntrustedCertificates;
-            _plainTextAuth = plif.PlaintextAuth;
-            _resourceName = plif.ResourceName;
+            _xmppId = xmppPlugIn.XmppId;
+            _server = xmppPlugIn.Server;
+            _password = xmppPlugIn.Password;
+            _port = xmppPlugIn.Port;
+            _networkHost = xmppPlugIn.NetworkHost;
+            _allowUntrustedCertificates = xmppPlugIn.AllowUntrustedCertificates;
+            _encryptionMode = xmppPlugIn.EncryptionMode;
+            _autoStartCompression = xmppPlugIn.AutoStartCompression;
+            _allowUntrustedCertificates = xmppPlugIn.AllowUntrustedCertificates;
+            _plainTextAuth = xmppPlugIn.PlaintextAuth;
+            _resourceName = xmppPlugIn.ResourceName;
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ using System.Text;
 using Continua.API.PlugIns;
 
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
 using RestSharp;
@@ -453,7 +452,6 @@ namespace Continua.Notifications.Stride
 
 			try
 			{
-				ExpandoObjectConverter converter = new ExpandoObjectConverter();
 				jsonBody = JsonConvert.DeserializeObject<ExpandoObject>(json);
 			}
 			catch (Exception ex)
@@ -634,7 +632,6 @@ namespace Continua.Notifications.Stride
 						if (adfJson == null)
 							return new StrideResponse(false, HttpStatusCode.BadRequest, $"Invalid ADF json template when sending an Stride notification to {logText}. Message: {message}");
 
-						ExpandoObjectConverter converter = new ExpandoObjectConverter();
 						jsonBody = JsonConvert.DeserializeObject<ExpandoObject>(adfJson);
 					}
 					catch (Exception ex)

@@ -178,7 +178,7 @@ namespace Continua.Notifications.Mattermost
                 // A channel from the validating user's preferences takes priority over the
                 // publisher's default channel.
                 var channelOrUser = channel ?? defaultChannel;
-                var response = ((IMattermostSender)mattermostSender).SendMessage(message, attachmentsJson, channelOrUser);
+                var response = mattermostSender.SendMessage(message, attachmentsJson, channelOrUser);
                 if (!response.Result)
                 {
                     throw new ValidationException($"Failed to send a test Mattermost message. Please check your Mattermost settings. Details: {response.ErrorMessage}");

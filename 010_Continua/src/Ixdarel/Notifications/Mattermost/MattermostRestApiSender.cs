@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Continua.API.PlugIns;
@@ -204,7 +203,6 @@ namespace Continua.Notifications.Mattermost
                 try
                 {
                     _log.Debug("Mattermost REST API Sender", "Deserialising attachments json before sending Mattermost message '" + message + "' to '" + channel + "'");
-                    new ExpandoObjectConverter();
                     // Attachments must be a JSON array of objects; invalid JSON returns a
                     // non-retryable failure without sending.
                     attachments = JsonConvert.DeserializeObject<System.Collections.Generic.List<ExpandoObject>>(attachmentsJson);
@@ -260,8 +258,7 @@ namespace Continua.Notifications.Mattermost
             // now plus 5 minutes; a null reset time compares false here and stays null.
             if (resetTime < DateTime.UtcNow.AddMinutes(-60))
             {
-                var correctedUtcNow = DateTime.UtcNow;
-                resetTime = correctedUtcNow.AddMinutes(5);
+                resetTime = DateTime.UtcNow.AddMinutes(5);
             }
 
             return resetTime;

@@ -117,9 +117,9 @@ namespace Continua.Notifications.Teams
             {
                 // The publisher name is joined into both messages as it is. Quotes or Markdown in
                 // the name end up in the posted text and the card JSON.
-                string MessageFormatText =
+                string textMessage =
     @"If you can read this, validation for publisher '" + publisherName + @"' was successful";
-                string MessageFormatMessageCard =
+                string cardMessage =
     @"{
 	""@type"": ""MessageCard"",
 	""@context"": ""http://schema.org/extensions"",
@@ -151,13 +151,13 @@ namespace Continua.Notifications.Teams
                 switch (format)
                 {
                     case TeamsMessageFormat.Text:
-                        message = MessageFormatText;
+                        message = textMessage;
                         break;
                     // Any value other than Text, including undefined enum values, falls through to
                     // the message card.
                     default:
                     case TeamsMessageFormat.MessageCard:
-                        message = MessageFormatMessageCard;
+                        message = cardMessage;
                         break;
                 }
                 var response = sender.SendMessage(message);

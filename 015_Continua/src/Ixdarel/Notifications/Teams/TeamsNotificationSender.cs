@@ -18,12 +18,12 @@ namespace Continua.Notifications.Teams
 
 		public TeamsNotificationSender(NotificationPlugIn plugIn, Guid publisherId)
 		{
-			var TeamsPlugIn = plugIn as TeamsNotificationPlugIn;
+			var teamsPlugIn = plugIn as TeamsNotificationPlugIn;
 			// A plug-in of another type leaves every field at its default, so CreateClient then
 			// returns false.
-			if (TeamsPlugIn == null) return;
-			_webhookUrl = TeamsPlugIn.WebhookUrl.Decrypt();
-			_defaultMessageFormat = TeamsPlugIn.MessageFormat;
+			if (teamsPlugIn == null) return;
+			_webhookUrl = teamsPlugIn.WebhookUrl.Decrypt();
+			_defaultMessageFormat = teamsPlugIn.MessageFormat;
 			_publisherId = publisherId;
 		}
 

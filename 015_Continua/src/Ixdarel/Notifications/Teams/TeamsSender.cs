@@ -178,11 +178,11 @@ namespace Continua.Notifications.Teams
 
 		private static DateTime? GetResetTimeFromHeaders(IRestResponse response, string headerPrefix)
 		{
-			var remainingParamerter = response.Headers
+			var remainingParameter = response.Headers
 												.FirstOrDefault(h => h.Name.Equals(headerPrefix + "Remaining", StringComparison.OrdinalIgnoreCase));
 
 			int remaining;
-			if (remainingParamerter == null || !int.TryParse((string)remainingParamerter.Value, out remaining))
+			if (remainingParameter == null || !int.TryParse((string)remainingParameter.Value, out remaining))
 			{
 				remaining = int.MaxValue;   //If can't parse number remaining, set it very high
 			}
