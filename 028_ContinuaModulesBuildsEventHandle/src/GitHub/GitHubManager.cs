@@ -111,7 +111,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
                 // Every operation except create has to address an existing release, so its id is
                 // looked up by tag first. Null (not found or error) and empty are both treated as
                 // missing below.
-                _releaseId = GetReleaseIdbyTagName(tagName, warnOnlyForMissingReleaseErrors);
+                _releaseId = GetReleaseIdByTagName(tagName, warnOnlyForMissingReleaseErrors);
 
                 if (string.IsNullOrWhiteSpace(_releaseId))
                 {
@@ -764,7 +764,7 @@ namespace Continua.Modules.Builds.EventHandlers.GitHub
         /// fails, the body has no id, or anything throws. A 404 is logged as a warning or an error
         /// depending on the flag. Other failures are always logged as errors.
         /// </summary>
-        private string GetReleaseIdbyTagName(string tagName, bool warnOnlyForDeleteErrors)
+        private string GetReleaseIdByTagName(string tagName, bool warnOnlyForDeleteErrors)
         {
             // tagName is placed into the path unescaped.
             string resource = "/repos/" + _owner + "/" + _repositoryName + "/releases/tags/" + tagName;

@@ -1100,8 +1100,7 @@ namespace Continua.Modules.Builds.EventHandlers.OctopusDeploy
             {
                 foreach (var childLog in activityLogs)
                 {
-                    var t = GetLogMessages(childLog, depth);
-                    logMessages.AddRange(t);
+                    logMessages.AddRange(GetLogMessages(childLog, depth));
                 }
             }
 

@@ -222,7 +222,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             else
             {
                 if (LogBuildMessages)
-                    context.SendLogMessage(new Message(MessageStatusType.Failure, "The current build event '{0}' is not supported by the Update GitHub Status handler", ((IEnumeration)buildEventType).DisplayName));
+                    context.SendLogMessage(new Message(MessageStatusType.Failure, "The current build event '{0}' is not supported by the Update GitHub Status handler", buildEventType.DisplayName));
                 return Result.Failure;
             }
 
@@ -239,7 +239,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                             prevStatus,
                             prevEventName,
                             StringEnum.GetStringValue(status),
-                            ((IEnumeration)buildEventType).Name));
+                            buildEventType.Name));
                 return Result.Success;
             }
 
@@ -251,7 +251,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                         new Message(
                             MessageStatusType.Warning,
                             "Skipping posting a status of '{0}' in the '{1}' event as status was not previously set to Pending", StringEnum.GetStringValue(status),
-                            ((IEnumeration)buildEventType).Name));
+                            buildEventType.Name));
                 }
                 return Result.Success;
             }
@@ -265,7 +265,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 // name to say which event set the status.
                 if (status != GitHubStatus.Pending)
                 {
-                    statePairs.Add("completionEvent", ((IEnumeration)buildEventType).Name);
+                    statePairs.Add("completionEvent", buildEventType.Name);
                 }
                 context.SetBuildEventState(statePairs);
                 return Result.Success;

@@ -418,7 +418,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 MaskedString expandedContentType = buildManager.ExpandQueryExpressionForBuildWithMask(buildId, this.FileContentType);
                 // Lines of the multi-line body are joined with "\n". A null RequestBody reaches
                 // string.Join here; unlike RequestFiles, it has no null guard.
-                string unExandedBody = string.Join("\n", this.RequestBody);
+                string unexpandedBody = string.Join("\n", this.RequestBody);
                 Func<string, string> postExpandFunc = null;
 
                 if (EscapeBodyExpressions && DataFormat == DataFormat.Json)
@@ -433,7 +433,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     };
                 }
 
-                MaskedString body = buildManager.ExpandQueryExpressionForBuildWithMask(buildId, unExandedBody, null, true, postExpandFunc);
+                MaskedString body = buildManager.ExpandQueryExpressionForBuildWithMask(buildId, unexpandedBody, null, true, postExpandFunc);
                 // Expansion may leave "\r\n" or a lone "\r" in the body, so both the real and the
                 // masked value are normalised to "\n". Doing both keeps the masked copy used for
                 // logging line-aligned with the value that is actually sent.

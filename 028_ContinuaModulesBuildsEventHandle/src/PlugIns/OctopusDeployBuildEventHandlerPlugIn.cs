@@ -759,34 +759,34 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             context.StoreItemInBuildEventHandlerCache(auditLogTaskDetails);
 
             // Set Project Variables (if any)
-            var result2 = SetProjectVariables(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails, logBuildMessages);
+            var actionResult = SetProjectVariables(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails, logBuildMessages);
             // Variables are set before create, deploy and promote. A failure here means no action
             // runs.
-            if (result2 != Result.Success) return result2;
+            if (actionResult != Result.Success) return actionResult;
 
             // Actions always run in the order create, deploy, promote, whatever their order in
             // Actions. Deploy with ReleaseCreated relies on the create step having saved its state
             // first.
             if (shouldCreate)
             {
-                result2 = CreateRelease(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails);
-                if (result2 != Result.Success) return result2;
+                actionResult = CreateRelease(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails);
+                if (actionResult != Result.Success) return actionResult;
             }
 
             if (shouldDeploy)
             {
-                result2 = DeployRelease(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails);
-                if (result2 != Result.Success) return result2;
+                actionResult = DeployRelease(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails);
+                if (actionResult != Result.Success) return actionResult;
             }
 			if (shouldPromote)
 			{
-				result2 = PromoteRelease(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails);
-				if (result2 != Result.Success) return result2;
+				actionResult = PromoteRelease(context, buildId, buildManager, octopusDeployManager, auditLogTaskDetails);
+				if (actionResult != Result.Success) return actionResult;
 			}
 
 			// Every branch above returns on failure, so reaching this point means all actions that
 			// ran succeeded.
-			return result2;
+			return actionResult;
         }
         
         /// <summary>
@@ -1008,10 +1008,10 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             var releaseNotes = ReleaseNotes == null ? string.Empty : string.Join("\n", ReleaseNotes);
 
             // Expand release notes if any
-            var releaseNotes2 = buildManager.ExpandQueryExpressionForBuild(buildId, releaseNotes, true);
+            var expandedReleaseNotes = buildManager.ExpandQueryExpressionForBuild(buildId, releaseNotes, true);
 
             // Create the release
-            var release = octopusDeployManager.CreateRelease(projectDetails.Id, channelId, releaseVersionNumber, packageVersions, releaseNotes2);
+            var release = octopusDeployManager.CreateRelease(projectDetails.Id, channelId, releaseVersionNumber, packageVersions, expandedReleaseNotes);
             if (release == null)
             {
                 var messageText = octopusDeployManager.Messages.Count == 0
@@ -1026,10 +1026,10 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             // Save release id
             var state = new Dictionary<string, string> { { "deployedReleaseId", release } };
 
-            var messageText2 = "A new Octopus Deploy release has been created for release version '" + releaseVersionNumber + "'";
-            Log.Write.Debug("Octopus Deploy", "{0}", messageText2);
+            var releaseCreatedMessage = "A new Octopus Deploy release has been created for release version '" + releaseVersionNumber + "'";
+            Log.Write.Debug("Octopus Deploy", "{0}", releaseCreatedMessage);
             if (LogCreateReleaseBuildMessages)
-                context.SendLogMessage(new Message(MessageStatusType.Information, messageText2, true));
+                context.SendLogMessage(new Message(MessageStatusType.Information, releaseCreatedMessage, true));
 
             // The state is stored only after a successful creation, so a failed attempt leaves no
             // id behind.

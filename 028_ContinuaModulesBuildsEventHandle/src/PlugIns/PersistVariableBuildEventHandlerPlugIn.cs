@@ -368,14 +368,14 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 {
                     var delay = LockRetryDelay * 1000;
 
-                    string s = $"{errorMessage} Will retry every {LockRetryDelay} seconds until {expireDateTime.ToLongTimeString()} on {expireDateTime.ToShortDateString()} (server time)";
+                    string lockRetryMessage = $"{errorMessage} Will retry every {LockRetryDelay} seconds until {expireDateTime.ToLongTimeString()} on {expireDateTime.ToShortDateString()} (server time)";
                     // Each distinct lock message is logged once. Repeats are reported only when
                     // the elapsed whole seconds are a multiple of ten delays, e.g. every 30 s with
                     // a 3 s delay; a sleep can skip past those exact seconds.
-                    if (s != logMessage)
+                    if (lockRetryMessage != logMessage)
                     {
-                        ctx.SendLogMessage(new Message(MessageStatusType.Warning, s, retryRelevant: true));
-                        logMessage = s;
+                        ctx.SendLogMessage(new Message(MessageStatusType.Warning, lockRetryMessage, retryRelevant: true));
+                        logMessage = lockRetryMessage;
                     }
                     else
                     {

@@ -183,9 +183,9 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 throw new ValidationException("Tag Name is required");
             }
 
-            var am = ctx.RepositoryManager;
+            var repositoryManager = ctx.RepositoryManager;
 
-            if (!am.IsRepositoryTagAware(RepositoryId))
+            if (!repositoryManager.IsRepositoryTagAware(RepositoryId))
             {
                 throw new ValidationException("Repository was not found or does not allow tagging");
             }
@@ -200,7 +200,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             }
             else
             {
-                am.ValidateTagName(TagName, RepositoryId);
+                repositoryManager.ValidateTagName(TagName, RepositoryId);
             }
         }
 
@@ -208,8 +208,8 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         {
             // Repository state is checked again here because it may have changed since Validate
             // ran.
-            var am = ctx.RepositoryManager;
-            var repository = am.GetRepositoryById(RepositoryId);
+            var repositoryManager = ctx.RepositoryManager;
+            var repository = repositoryManager.GetRepositoryById(RepositoryId);
 
             if (repository == null)
             {
@@ -221,7 +221,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 throw new ResourceNotFoundException($"Repository with id {RepositoryId} is disabled");
             }
 
-            if (!am.IsRepositoryTagAware(RepositoryId))
+            if (!repositoryManager.IsRepositoryTagAware(RepositoryId))
             {
                 throw new ResourceNotFoundException("Repository does not allow tagging", "RepositoryId", RepositoryId);
             }
@@ -238,7 +238,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 throw new ValidationException("The expanded tag name is empty");
             }
 
-            am.ValidateTagName(tagName, RepositoryId);
+            repositoryManager.ValidateTagName(tagName, RepositoryId);
 
             // A handler saved without a comment array has a null TagComment, which is joined as an
             // empty comment.
@@ -260,13 +260,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             {
                 // DeleteTag and CreateTag report failure through the ref result rather than by
                 // throwing; IgnoreMissingTagError is passed through for the delete case.
-                changeset = am.DeleteTag(RepositoryId, buildId, tagName, tagComment, LogBuildMessages, IgnoreMissingTagError, ref result);
+                changeset = repositoryManager.DeleteTag(RepositoryId, buildId, tagName, tagComment, LogBuildMessages, IgnoreMissingTagError, ref result);
             }
             else
             {
                 var moveExistingTag = Action == TaggingActionType.MoveExistingTag;
 
-                changeset = am.CreateTag(RepositoryId, buildId, tagName, tagComment, moveExistingTag, ChangesetToTag, AllowTaggingExistingTagChangeset, LogBuildMessages, ref result);
+                changeset = repositoryManager.CreateTag(RepositoryId, buildId, tagName, tagComment, moveExistingTag, ChangesetToTag, AllowTaggingExistingTagChangeset, LogBuildMessages, ref result);
             }
 
             if (ctx.IsStopRequested)
@@ -292,25 +292,25 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 {
                     // The changeset returned by the tag call is recorded with the repository; a
                     // failure here follows the same FailBuildOnError rule as a failed tag.
-                    am.AddChangesets(RepositoryId, new List<IChangeset> { changeset }, null);
+                    repositoryManager.AddChangesets(RepositoryId, new List<IChangeset> { changeset }, null);
                 }
                 catch (Exception ex)
                 {
-                    var e = $"An error occurred while adding changesets to the repository '{repository.Name}'";
+                    var errorMessage = $"An error occurred while adding changesets to the repository '{repository.Name}'";
 
                     if (LogBuildMessages)
                     {
-                        ctx.SendLogMessage(new Message(MessageStatusType.Error, "{0}. Message: {1}", e, ex.Message));
+                        ctx.SendLogMessage(new Message(MessageStatusType.Error, "{0}. Message: {1}", errorMessage, ex.Message));
                     }
 
-                    Log.Write.Error("Tag Repository", "{0}. Message: {1}", e, ex.Message);
+                    Log.Write.Error("Tag Repository", "{0}. Message: {1}", errorMessage, ex.Message);
 
                     return FailBuildOnError ? Result.Failure : Result.Completed;
                 }
             }
 
             // Forces a poll so the repository picks up the tag change; reached only on success.
-            am.ForcePoll(RepositoryId);
+            repositoryManager.ForcePoll(RepositoryId);
 
             return result;
         }

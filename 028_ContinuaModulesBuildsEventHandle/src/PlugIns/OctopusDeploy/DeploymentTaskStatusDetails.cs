@@ -74,18 +74,18 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns.OctopusDeploy
                     // tasks failed: a, b."
                     var failures = FailedTasks.Count > 0 ? $" The following child task{(FailedTasks.Count > 1 ? "s" : "")} failed: {tasksFailed}. " : $"";
                     var warnings = string.Join(", ", TasksWithWarnings);
-                    var wanrningsFemark = TasksWithWarnings.Count > 0 ? $" The following child task{(TasksWithWarnings.Count > 1 ? "s" : "")} had warnings: {warnings}." : $"";
+                    var warningsRemark = TasksWithWarnings.Count > 0 ? $" The following child task{(TasksWithWarnings.Count > 1 ? "s" : "")} had warnings: {warnings}." : $"";
                     // Failed, Cancelled and TimedOut share one message and differ only in this
                     // verb phrase.
                     var wasFailedState = State == TaskState.Failed ? "failed" : State == TaskState.Cancelled ? "been cancelled" : "timed out";
-                    statusMessage = $"OctopusDeploy task '{Name}' which was started {StartTime} has {wasFailedState}!{failures}{wanrningsFemark}.";
+                    statusMessage = $"OctopusDeploy task '{Name}' which was started {StartTime} has {wasFailedState}!{failures}{warningsRemark}.";
                     break;
                 // Every state not listed above, including any added later, is reported as
                 // successful.
                 default:
-                    var warnings1 = string.Join(", ", TasksWithWarnings);
-                    var wanrningsFemark1 = TasksWithWarnings.Count > 0 ? $" The following child task{(TasksWithWarnings.Count > 1 ? "s" : "")} had warnings: {warnings1}." : $"";
-                    statusMessage = $"OctopusDeploy task '{Name}' which was started {StartTime} was successful.{wanrningsFemark1}. ";
+                    var successWarnings = string.Join(", ", TasksWithWarnings);
+                    var successWarningsRemark = TasksWithWarnings.Count > 0 ? $" The following child task{(TasksWithWarnings.Count > 1 ? "s" : "")} had warnings: {successWarnings}." : $"";
+                    statusMessage = $"OctopusDeploy task '{Name}' which was started {StartTime} was successful.{successWarningsRemark}. ";
                     break;
             }
 
