@@ -80,8 +80,7 @@ namespace Continua.Web {
 		}
 
 		protected override ITempDataProvider CreateTempDataProvider() {
-			var provider = new CookieTempDataProvider();
-			return provider;
+			return new CookieTempDataProvider();
 		}
 
 		protected override void Initialize(RequestContext requestContext) {
@@ -180,7 +179,7 @@ namespace Continua.Web {
 				} else {
 					RenewOldAuthCookie(filterContext, identityName);
 				}
-			} catch (CryptographicException ex) {
+			} catch (CryptographicException) {
 				Log.Debug("Cryptographic exception thrown. Signing out user.");
 				FormsAuthentication.SignOut();
 				cacheRepo.Clear();
@@ -805,15 +804,13 @@ namespace Continua.Web {
 
 		private void PopulateBreadCrumbWithActions(Queue<BreadcrumbNode> result, ActionDescriptor actionDescriptor, bool generateLink) {
 			//get attributes on the action - we're looking for a BreadcrumbAttribute
-			var breadCrumbAttribute = ((object[])actionDescriptor.GetCustomAttributes(typeof(BreadcrumbAttribute), false)).Cast<BreadcrumbAttribute>().FirstOrDefault();
+			var breadCrumbAttribute = actionDescriptor.GetCustomAttributes(typeof(BreadcrumbAttribute), false).Cast<BreadcrumbAttribute>().FirstOrDefault();
 			if (breadCrumbAttribute == null) {
 				return;
 			}
 
 			var parentAction = breadCrumbAttribute.ParentAction;
-			// Despite its name, this is true when the attribute has no text, so such an action
-			// adds no node of its own and its parent is linked.
-			var breadCrumbDefined = string.IsNullOrEmpty(breadCrumbAttribute.Text);
+			var breadcrumbTextMissing = string.IsNullOrEmpty(breadCrumbAttribute.Text);
 
 			if (!string.IsNullOrEmpty(parentAction)) {
 				if (parentAction == "*Administration") {
@@ -823,12 +820,12 @@ namespace Continua.Web {
 					// outermost parent inward; a parent chain that loops never ends.
 					var parentActionDescriptor = actionDescriptor.ControllerDescriptor.FindAction(ControllerContext, parentAction);
 					if (parentActionDescriptor != null) {
-						PopulateBreadCrumbWithActions(result, parentActionDescriptor, !breadCrumbDefined);
+						PopulateBreadCrumbWithActions(result, parentActionDescriptor, !breadcrumbTextMissing);
 					}
 				}
 			}
 
-			if (breadCrumbDefined) return;
+			if (breadcrumbTextMissing) return;
 
 			// For each action.... Get data attribute if exists
 			var actionData = _breadcrumbData?.FirstOrDefault(x => x.ActionName.Equals(actionDescriptor.ActionName, StringComparison.OrdinalIgnoreCase));
@@ -983,7 +980,7 @@ namespace Continua.Web {
 				} else {
 					Log.Debug("Writing unexpected error to event log");
 					//Write unexpected exception to EventLog
-					WriteToUnexpectedErrorToEventLog(exception);
+					WriteUnexpectedErrorToEventLog(exception);
 				}
 			}
 		}
@@ -1013,7 +1010,7 @@ namespace Continua.Web {
 			} else {
 				error.ErrorMessage = string.Format(Resources.Flash_UnexpectedServerFault, Url.RouteUrl("Administration_default", new { controller = "events", action = "index" }));
 				//Write unexpected exception to EventLog
-				WriteToUnexpectedErrorToEventLog(exception);
+				WriteUnexpectedErrorToEventLog(exception);
 			}
 
 			return error;
@@ -1031,7 +1028,7 @@ namespace Continua.Web {
 			return request.ServerVariables["REMOTE_ADDR"];
 		}
 
-		private string GetReferingPage(HttpRequestBase request) {
+		private string GetReferringPage(HttpRequestBase request) {
 			var referer = request.Headers["Referer"];
 
 			if (string.IsNullOrEmpty(referer))
@@ -1040,7 +1037,7 @@ namespace Continua.Web {
 			return referer;
 		}
 
-		private void WriteToUnexpectedErrorToEventLog(Exception exception) {
+		private void WriteUnexpectedErrorToEventLog(Exception exception) {
 			// Retrieve the relative URL of the current request.
 			var request = HttpContext?.Request;
 			var relativeUrl = request?.Path;
@@ -1052,7 +1049,7 @@ namespace Continua.Web {
 
 			var exceptionMessage = $"An unexpected error occurred when handling a {httpMethod} request for the relative url {relativeUrl} : {exception.ToDetailedString()}.";
 			var ip = GetIPAddress(request);
-			var referer = GetReferingPage(request);
+			var referer = GetReferringPage(request);
 
 			exceptionMessage += "\nThe request was from the IP address " + ip + ".";
 			exceptionMessage += "\nThe referring page is: " + referer + ".";
@@ -1220,11 +1217,11 @@ namespace Continua.Web {
 
 		private string FormatPermissionString(bool requiresAllPassedInPermissions, string[] permissions) {
 
-			var not = requiresAllPassedInPermissions ? string.Empty : " any of the";
+			var anyOf = requiresAllPassedInPermissions ? string.Empty : " any of the";
 			var principal = HttpContext.User as ContinuaPrincipal;
 			var userName = principal?.Identity == null ? "The logged-in user is null" : "The logged-in user is: " + principal.Identity.Name;
 			var permissionList = "<ul class=\"flashPermissions\"><li>" + string.Join("</li><li>", permissions) + "</li></ul>";
-			return "<b>Invalid Permission</b><br /><br />You have been redirected to the homepage as you do not have" + not + " the following permissions:" + permissionList + userName + "<br />If you should have permission, please contact your administrator.";
+			return "<b>Invalid Permission</b><br /><br />You have been redirected to the homepage as you do not have" + anyOf + " the following permissions:" + permissionList + userName + "<br />If you should have permission, please contact your administrator.";
 		}
 
 		protected internal void RequireAllPermissions(params string[] permissions) {

@@ -17,14 +17,14 @@ namespace Continua.Web
 
         private static IDictionary<string, string> GetRequestCache(HttpContextBase httpContext)
         {
-            var d = httpContext.Items[s_key] as IDictionary<string, string>;
-            if (d == null)
+            var requestCache = httpContext.Items[s_key] as IDictionary<string, string>;
+            if (requestCache == null)
             {
-                d = new Dictionary<string, string>();
-                httpContext.Items[s_key] = d;
+                requestCache = new Dictionary<string, string>();
+                httpContext.Items[s_key] = requestCache;
             }
 
-            return d;
+            return requestCache;
         }
 
         public string GetViewLocation(HttpContextBase httpContext, string key)

@@ -32,23 +32,23 @@ namespace Continua.Web.Builds
         {
             var sb = new StringBuilder();
             var group = repository.Configurations.GroupBy(x => x.Project).OrderBy(x => x.Key);
-            var h = true;
+            var isFirstProject = true;
             foreach (var project in group)
             {
-                if (!h)
+                if (!isFirstProject)
                 {
                     sb.Append(" - ");
                 }
-                h = false;
+                isFirstProject = false;
                 sb.AppendFormat("<a href=\"{0}\">{1}</a>: ", url.Action("index", "projects", new { slug = project.Key.Slug }), HttpUtility.HtmlEncode(project.Key.Name));
-                var g = true;
+                var isFirstConfiguration = true;
                 foreach (var config in project)
                 {
-                    if (!g)
+                    if (!isFirstConfiguration)
                     {
                         sb.Append(", ");
                     }
-                    g = false;
+                    isFirstConfiguration = false;
                     sb.AppendFormat("<a href=\"{0}\">{1}</a>", url.Action("view", "configurations", new { slug = project.Key.Slug, id = config.Name }), HttpUtility.HtmlEncode(config.Name));
                 }
             }
@@ -61,23 +61,23 @@ namespace Continua.Web.Builds
             if (sharedResource.Configurations != null)
             {
                 var group = sharedResource.Configurations.GroupBy(x => x.Project).OrderBy(x => x.Key);
-                var h = true;
+                var isFirstProject = true;
                 foreach (var project in group)
                 {
-                    if (!h)
+                    if (!isFirstProject)
                     {
                         sb.Append(" - ");
                     }
-                    h = false;
+                    isFirstProject = false;
                     sb.AppendFormat("<a href=\"{0}\">{1}</a>: ", url.Action("index", "projects", new { slug = project.Key.Slug }), HttpUtility.HtmlEncode(project.Key.Name));
-                    var g = true;
+                    var isFirstConfiguration = true;
                     foreach (var config in project)
                     {
-                        if (!g)
+                        if (!isFirstConfiguration)
                         {
                             sb.Append(", ");
                         }
-                        g = false;
+                        isFirstConfiguration = false;
                         sb.AppendFormat("<a href=\"{0}\">{1}</a>", url.Action("view", "configurations", new { slug = project.Key.Slug, id = config.Name }), HttpUtility.HtmlEncode(config.Name));
                     }
                 }
@@ -287,20 +287,20 @@ namespace Continua.Web.Builds
             if (i >= 1 && i < array.Length)
             {
                 var endDateTime = array[i - 1].Date;
-                var elaspedTime = endDateTime - status.Date;
-                return elaspedTime;
+                var elapsedTime = endDateTime - status.Date;
+                return elapsedTime;
             }
             var endTime = buildFinished ?? DateTime.UtcNow;
             if (status.State == BuildState.PromotionPending && buildFinished.HasValue && status.Date > buildFinished.Value)
             {
                 endTime = DateTime.UtcNow;
             }
-            var d = endTime - status.Date;
-            if (d.Ticks < 0)
+            var duration = endTime - status.Date;
+            if (duration.Ticks < 0)
             {
-                d = new TimeSpan(0);
+                duration = new TimeSpan(0);
             }
-            return d;
+            return duration;
         }
 
         public static HtmlString ConfigTooltip(ConfigurationSummaryDTO config, UrlHelper url)
@@ -315,8 +315,8 @@ namespace Continua.Web.Builds
         public static string RenderVariablePrompt(TimeZoneOffsetInfo timeZoneOffsetInfo, IEnumerable<ConfigurationVariableDTO> variables, bool forPromotion = false)
         {
             var sb = new StringBuilder();
-            var pv = variables.Where(v => (v.PromptType != null) && v.VariableElementType != VariableElementType.Added).OrderBy(v => v.DisplayOrder).ThenBy(v => v.Name, new NaturalComparer());
-            foreach (var variable in pv)
+            var promptVariables = variables.Where(v => (v.PromptType != null) && v.VariableElementType != VariableElementType.Added).OrderBy(v => v.DisplayOrder).ThenBy(v => v.Name, new NaturalComparer());
+            foreach (var variable in promptVariables)
             {
                 var prop = ConvertVariablePromptToPluginProperty(variable);
                 var isEnabled = !variable.ReadOnly;

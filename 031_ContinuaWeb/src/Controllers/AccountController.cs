@@ -237,11 +237,11 @@ namespace Continua.Web.Controllers
                         // we've got the username from the response to ensure we're seting the LDAP properties from the correct account (regardless of case or spacing)
                         userName = authenticationResponse.MatchedUserName.Trim();
 
-                        bool synOk = false;
+                        bool syncOk = false;
 
-                        With<IMembershipService>(x => synOk = x.AuthenticateWithLDAP(userName, password));
+                        With<IMembershipService>(x => syncOk = x.AuthenticateWithLDAP(userName, password));
 
-                        if (synOk)
+                        if (syncOk)
                         {
                             // if the LDAP synchronisation succeeded, we set the response to Successful so that the
                             // method can continue on.
@@ -493,10 +493,10 @@ namespace Continua.Web.Controllers
                 {
                     SetAuthCookie(user.UserName, true);
                 }
-                var noExistingProjects = 0;
-                With<IProjectService>(x => noExistingProjects = x.GetProjectCount());
+                var existingProjectCount = 0;
+                With<IProjectService>(x => existingProjectCount = x.GetProjectCount());
 
-                if (principal != null && noExistingProjects == 0)
+                if (principal != null && existingProjectCount == 0)
                     if (principal.Permissions.Any(p => p.IsAdmin || p.Matches("Projects.Create")))
                         return RedirectToRoute("ProjectWizard_Default", new { controller = "projectwizard", action = "firstinstall" });
 
@@ -1263,8 +1263,6 @@ namespace Continua.Web.Controllers
         [HttpPost, Authorize]
         public ActionResult MarkPrivateMessageAsRead(Guid id)
         {
-            var pm = new PrivateMessageDTO();
-
             try
             {
                 var userId = Helpers.GetUserId(User.Identity);
@@ -1283,8 +1281,6 @@ namespace Continua.Web.Controllers
         [HttpPost, Authorize]
         public ActionResult MarkPrivateMessagesAsRead(Guid[] ids)
         {
-            var pm = new PrivateMessageDTO();
-
             try
             {
                 var userId = Helpers.GetUserId(User.Identity);

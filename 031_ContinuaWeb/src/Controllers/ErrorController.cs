@@ -111,7 +111,7 @@ namespace Continua.Web.Controllers
 			// An explicit status code takes precedence over the one carried by an HttpException.
 			if (statusCode == null && httpEx != null)
 			{
-				statusCode = new int?(httpEx.GetHttpCode());
+				statusCode = httpEx.GetHttpCode();
 			}
 			RouteData route = new RouteData();
 			route.Values.Add("controller", "Error");

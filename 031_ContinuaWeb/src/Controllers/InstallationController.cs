@@ -31,7 +31,6 @@ namespace Continua.Web.Controllers
 
         protected override void OnActionExecuting(ActionExecutingContext filterContext)
         {
-            var isAjaxRequest = IsAjaxRequest;
         }
 
         [AcceptVerbs(HttpVerbs.Get)]

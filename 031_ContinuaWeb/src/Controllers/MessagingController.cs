@@ -104,10 +104,10 @@ namespace Continua.Web.Controllers
 				}
 
 				var timer = Stopwatch.StartNew();
-				var gb = default(object);
+				var bannerData = default(object);
 				if (globalBanner != null)
 				{
-					gb = new
+					bannerData = new
 					{
 						hash = globalBanner.Hash,
 						isEnabled = globalBanner.IsEnabled,
@@ -121,7 +121,7 @@ namespace Continua.Web.Controllers
 				var data = new
 				{
 					showMessage,
-					data = gb
+					data = bannerData
 				};
 
 				var retVal = Json(data);

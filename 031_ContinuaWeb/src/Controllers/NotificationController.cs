@@ -2,7 +2,6 @@ using Continua.API;
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using System.Diagnostics;
 using System.Linq;
 using System.Web.Mvc;
 using Continua.Shared;
@@ -136,8 +135,6 @@ namespace Continua.Web.Controllers
         [HttpPost]
         public ActionResult PublisherMetrics(IDictionary<string, int> publisherIdHashCodes)
         {
-            Stopwatch.StartNew();
-
             RequirePermission("Administration.Administrator");
 
             IDictionary<string, object> metrics = null;
@@ -153,7 +150,6 @@ namespace Continua.Web.Controllers
                 }
 
                 IDictionary<Guid, PublisherMetrics> publisherGuidMetrics = null;
-                Stopwatch.StartNew();
                 With<INotificationService>(x =>
                 {
                     publisherGuidMetrics = x.GetUpdatedPublisherMetrics(publisherGuidHashCodes);

@@ -594,39 +594,39 @@ namespace Continua.Web.PlugIn
             var size = (property.Size == 0) ? 4 : property.Size;
             var element = new StringBuilder(string.Empty);
            
-            var controlIconType = 0;
+            var numberOfIcons = 0;
 
             if (property.Expandable)
             {
-                controlIconType++;
+                numberOfIcons++;
                 element.Append(RenderExpandableHelp(property.Patternable, "Each pattern should begin on a new line."));
 
             }
             var hover = GetHoverInformation(property, authorised);
             if (!string.IsNullOrEmpty(hover))
             {
-                controlIconType++;
+                numberOfIcons++;
                 element.Append(RenderNonExpandableHelp(hover));
             }
             var maxLength = property.MaxLength > 0 ? string.Format("maxlength=\"{0}\" ", property.MaxLength) : string.Empty;
             bool overridePrettyValidation = property.IsIdentifying || property.IsIdentifyingUrl || property.RequiresReset;
 
-            string isAuthorised = string.Empty;
+            string disabledAttribute = string.Empty;
             if (!authorised) //Self-closing tag for legacy & requirement
             {
-                isAuthorised = "disabled=\"disabled\" ";
+                disabledAttribute = "disabled=\"disabled\" ";
             }
 
             var placeholder = HttpUtility.HtmlAttributeEncode(property.PlaceHolderText ?? string.Empty);
             element.AppendFormat("<textarea name=\"{0}\" id=\"{0}\" class=\"continua-form-control continua-input-small {1}{2}\" cols=\"4\" rows=\"{4}\" placeholder=\"{3}\" {5}{6}{7}>",
             elementName,
             property.Expandable ? "autocomplete " : string.Empty,
-            GetValidationClasses(property.Validation, property.IsRequired, overridePrettyValidation, controlIconType),
+            GetValidationClasses(property.Validation, property.IsRequired, overridePrettyValidation, numberOfIcons),
             placeholder,
             size,
             InputDisplaysInline(property),
             maxLength,
-            isAuthorised);
+            disabledAttribute);
 
 
             if (value == null)
@@ -681,11 +681,11 @@ namespace Continua.Web.PlugIn
             var timeValue = timeSpan.Item1;
             var timeUnit = timeSpan.Item2;
 
-            var isAuthorised = authorised ? string.Empty : "disabled=\"disabled\" ";
-            element.AppendFormat("value=\"{0}\" {1}/>", timeValue, isAuthorised);
+            var disabledAttribute = authorised ? string.Empty : "disabled=\"disabled\" ";
+            element.AppendFormat("value=\"{0}\" {1}/>", timeValue, disabledAttribute);
             element.AppendFormat(
                 "<select name=\"{0}\" class=\"continua-form-control continua-input-auto-width inline continua-timespan-unit\" {1}>",
-                elementName, isAuthorised);
+                elementName, disabledAttribute);
 
             foreach (var unit in units)
             {
@@ -728,13 +728,13 @@ namespace Continua.Web.PlugIn
             if (bool.TryParse(value, out var boolValue) && boolValue)
                 element.Append("checked=\"checked\" ");
 
-            string isAuthorised = string.Empty;
+            string disabledAttribute = string.Empty;
             if (!authorised || display) //Self-closing tag for legacy & requirement
             {
-                isAuthorised = "disabled=\"disabled\" style=\"display: inline;\" ";
+                disabledAttribute = "disabled=\"disabled\" style=\"display: inline;\" ";
             }
 
-            element.Append(isAuthorised + "/>");
+            element.Append(disabledAttribute + "/>");
             element.Append(HtmlEncodeWithLineBreaks(property.Name));
             if (display)
                 element.Append(RenderProtectedLinkValidation(property.Protected));

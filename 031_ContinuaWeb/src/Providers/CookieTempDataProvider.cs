@@ -149,8 +149,7 @@ namespace Continua.Web.Providers
                 return null;
             }
 
-            var protectedBytes = MachineKey.Protect(data, _tempDataProtectionPurpose);
-            return protectedBytes;
+            return MachineKey.Protect(data, _tempDataProtectionPurpose);
         }
 
         private byte[] Unprotect(byte[] bytes)
@@ -162,8 +161,7 @@ namespace Continua.Web.Providers
 
             try
             {
-                var unprotectedBytes = MachineKey.Unprotect(bytes, _tempDataProtectionPurpose);
-                return unprotectedBytes;
+                return MachineKey.Unprotect(bytes, _tempDataProtectionPurpose);
             }
             catch (System.Security.Cryptography.CryptographicException)
             {

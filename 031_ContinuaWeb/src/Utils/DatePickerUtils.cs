@@ -35,7 +35,7 @@ namespace Continua.Web.Utils
         {
             // True when the format has no 24-hour 'H', meaning it uses a 12-hour clock and needs
             // an AM/PM marker.
-            var usesTwoDigits = dateFormat.IndexOf("H") == -1;
+            var uses12HourClock = dateFormat.IndexOf("H") == -1;
 
             // HH -> H, H -> h
             dateFormat = dateFormat.Replace("HH", "X");
@@ -50,7 +50,7 @@ namespace Continua.Web.Utils
             dateFormat = dateFormat.Replace("tt", "a");
             // Runs after "tt", so a single 't' also becomes one 'a' rather than two.
             dateFormat = dateFormat.Replace("t", "a");
-            if (usesTwoDigits && dateFormat.IndexOf('a') == -1)
+            if (uses12HourClock && dateFormat.IndexOf('a') == -1)
             {
                 dateFormat += " a";
             }

@@ -42,7 +42,7 @@ namespace Continua.Web.Builds.Controllers
 		[HttpGet, ActionName("view"), Breadcrumb("{0}", "configuration")]
 		public ActionResult ViewBuild(string slug, int id)
 		{
-			var m = new BuildSectionModel(TimeZoneOffsetInfo);
+			var model = new BuildSectionModel(TimeZoneOffsetInfo);
 			try
 			{
 				BuildDTO build = null;
@@ -77,58 +77,58 @@ namespace Continua.Web.Builds.Controllers
 								new BreadcrumbData("configuration", new { slug, id = configuration.Name }, configuration.Name));
 						}
 					}
-					return View(m);
+					return View(model);
 				}
 
-				m = new BuildSectionModel(TimeZoneOffsetInfo, build);
-				m.ShowStageWarnings = ShowStageWarnings;
-				m.Comments = GenerateComments(build);
+				model = new BuildSectionModel(TimeZoneOffsetInfo, build);
+				model.ShowStageWarnings = ShowStageWarnings;
+				model.Comments = GenerateComments(build);
 
 				if (IsPJAXRequest)
-					return PartialView("Partial/_TabDetails", m);
+					return PartialView("Partial/_TabDetails", model);
 
 				SetCurrentConfiguration(build);
-				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, model.Build.Version),
+					new BreadcrumbData("configuration", new { slug, id = model.Build.Configuration.Name }, model.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
 				HandleException(e);
 			}
 
-			return View(m);
+			return View(model);
 		}
 
 		[HttpGet, Breadcrumb("Metrics", "view")]
 		public ActionResult Metrics(string slug, int id)
 		{
-			var m = new BuildSectionModel(TimeZoneOffsetInfo);
+			var model = new BuildSectionModel(TimeZoneOffsetInfo);
 			try
 			{
 				BuildDTO build = null;
 				var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.Summary };
 				With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions); });
-				m = new BuildSectionModel(TimeZoneOffsetInfo, build);
-				m.ShowStageWarnings = ShowStageWarnings;
+				model = new BuildSectionModel(TimeZoneOffsetInfo, build);
+				model.ShowStageWarnings = ShowStageWarnings;
 				if (IsPJAXRequest)
-					return PartialView("Partial/_TabMetrics", m);
+					return PartialView("Partial/_TabMetrics", model);
 
 				SetCurrentConfiguration(build);
-				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, model.Build.Version),
+					new BreadcrumbData("configuration", new { slug, id = model.Build.Configuration.Name }, model.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
 				HandleException(e);
 			}
 
-			return View(m);
+			return View(model);
 		}
 
 		[HttpGet, Breadcrumb("", "view")]
 		public ActionResult UnitTests(string slug, int id, UnitTestType? testType)
 		{
-			var m = new BuildSectionModel(TimeZoneOffsetInfo);
+			var model = new BuildSectionModel(TimeZoneOffsetInfo);
 			ViewBag.TotalCount = 0; // set a default
 
 			try
@@ -148,16 +148,16 @@ namespace Continua.Web.Builds.Controllers
 				BuildDTO build = null;
 				With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions); });
 
-				m = new BuildSectionModel(TimeZoneOffsetInfo, build);
-				m.ShowStageWarnings = ShowStageWarnings;
+				model = new BuildSectionModel(TimeZoneOffsetInfo, build);
+				model.ShowStageWarnings = ShowStageWarnings;
 				ViewBag.TotalCount = build.UnitTests.TotalCount;
 
 				if (IsPJAXRequest)
-					return PartialView("Partial/_TabUnitTests", m);
+					return PartialView("Partial/_TabUnitTests", model);
 
 				SetCurrentConfiguration(build);
-				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, model.Build.Version),
+					new BreadcrumbData("configuration", new { slug, id = model.Build.Configuration.Name }, model.Build.Configuration.Name));
 
 			}
 			catch (Exception e)
@@ -165,13 +165,13 @@ namespace Continua.Web.Builds.Controllers
 				HandleException(e);
 			}
 
-			return View(m);
+			return View(model);
 		}
 
 		[HttpGet, Breadcrumb("", "view")]
 		public ActionResult Artifacts(string slug, int id)
 		{
-			var m = new BuildSectionModel(TimeZoneOffsetInfo);
+			var model = new BuildSectionModel(TimeZoneOffsetInfo);
 			try
 			{
 				BuildDTO build = new BuildDTO();
@@ -182,75 +182,75 @@ namespace Continua.Web.Builds.Controllers
 
 				With<IArtifactService>(x => { artifacts = x.GetArtifactsForBuild(build.Id, Paging.Default); });
 
-				m = new BuildSectionModel(TimeZoneOffsetInfo, build, artifacts);
-				m.ShowStageWarnings = ShowStageWarnings;
+				model = new BuildSectionModel(TimeZoneOffsetInfo, build, artifacts);
+				model.ShowStageWarnings = ShowStageWarnings;
 				if (IsPJAXRequest)
-					return PartialView("Partial/_TabArtifacts", m);
+					return PartialView("Partial/_TabArtifacts", model);
 
 				SetCurrentConfiguration(build);
-				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, model.Build.Version),
+					new BreadcrumbData("configuration", new { slug, id = model.Build.Configuration.Name }, model.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
 				HandleException(e);
 			}
 
-			return View(m);
+			return View(model);
 		}
 
 		[HttpGet, Breadcrumb("", "view")]
 		public ActionResult Changes(string slug, int id)
 		{
-			var m = new BuildSectionModel(TimeZoneOffsetInfo);
+			var model = new BuildSectionModel(TimeZoneOffsetInfo);
 			try
 			{
 				BuildDTO build = new BuildDTO();// get default build in case the call below fails.
 				var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.None };
 				With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions, Paging.Default); });
 
-				m = new BuildSectionModel(TimeZoneOffsetInfo, build);
-				m.ShowStageWarnings = ShowStageWarnings;
+				model = new BuildSectionModel(TimeZoneOffsetInfo, build);
+				model.ShowStageWarnings = ShowStageWarnings;
 				if (IsPJAXRequest)
-					return PartialView("Partial/_TabChanges", m);
+					return PartialView("Partial/_TabChanges", model);
 
 				SetCurrentConfiguration(build);
-				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, model.Build.Version),
+					new BreadcrumbData("configuration", new { slug, id = model.Build.Configuration.Name }, model.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
 				HandleException(e);
 			}
 
-			return View(m);
+			return View(model);
 		}
 
 		[HttpGet, Breadcrumb("", "view")]
 		public ActionResult Reports(string slug, int id)
 		{
-			var m = new BuildSectionModel(TimeZoneOffsetInfo);
+			var model = new BuildSectionModel(TimeZoneOffsetInfo);
 			try
 			{
 				BuildDTO build = new BuildDTO(); // get default build in case the call below fails.
 				var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.Reports };
 				With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions); });
 
-				m = new BuildSectionModel(TimeZoneOffsetInfo, build);
-				m.ShowStageWarnings = ShowStageWarnings;
+				model = new BuildSectionModel(TimeZoneOffsetInfo, build);
+				model.ShowStageWarnings = ShowStageWarnings;
 				if (IsPJAXRequest)
-					return PartialView("Partial/_TabReports", m);
+					return PartialView("Partial/_TabReports", model);
 
 				SetCurrentConfiguration(build);
-				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, model.Build.Version),
+					new BreadcrumbData("configuration", new { slug, id = model.Build.Configuration.Name }, model.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
 				HandleException(e);
 			}
 
-			return View(m);
+			return View(model);
 		}
 
 		[HttpGet]
@@ -384,7 +384,7 @@ namespace Continua.Web.Builds.Controllers
 		[HttpGet, Breadcrumb("", "view")]
 		public ActionResult Issues(string slug, int id)
 		{
-			var m = new BuildSectionModel(TimeZoneOffsetInfo);
+			var model = new BuildSectionModel(TimeZoneOffsetInfo);
 			try
 			{
 				BuildDTO build = new BuildDTO();
@@ -395,21 +395,21 @@ namespace Continua.Web.Builds.Controllers
 
                 With<IBuildService>(x => { issues = x.GetIssuesForBuild(id); });
 
-				m = new BuildSectionModel(TimeZoneOffsetInfo, build, issues);
-				m.ShowStageWarnings = ShowStageWarnings;
+				model = new BuildSectionModel(TimeZoneOffsetInfo, build, issues);
+				model.ShowStageWarnings = ShowStageWarnings;
 				if (IsPJAXRequest)
-					return PartialView("Partial/_TabIssues", m);
+					return PartialView("Partial/_TabIssues", model);
 
 				SetCurrentConfiguration(build);
-				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, m.Build.Version),
-					new BreadcrumbData("configuration", new { slug, id = m.Build.Configuration.Name }, m.Build.Configuration.Name));
+				SetBreadcrumbData(new BreadcrumbData("view", new { slug, id }, model.Build.Version),
+					new BreadcrumbData("configuration", new { slug, id = model.Build.Configuration.Name }, model.Build.Configuration.Name));
 			}
 			catch (Exception e)
 			{
 				HandleException(e);
 			}
 
-			return View(m);
+			return View(model);
 		}
 
 		

@@ -558,8 +558,8 @@ namespace Continua.Web.Builds.Controllers
 
                 With<IConfigurationService>(x => { triggerDTO = x.SaveTrigger(CurrentProjectId, id, triggerDTO); });
 
-                DateTime? lastExecutionUtc = triggerDTO.LastExecuted.ToClientTime(TimeZoneOffsetInfo);
-                DateTime? lastModifiedUtc = triggerDTO.LastModified.ToClientTime(TimeZoneOffsetInfo);
+                DateTime? lastExecutedClientTime = triggerDTO.LastExecuted.ToClientTime(TimeZoneOffsetInfo);
+                DateTime? lastModifiedClientTime = triggerDTO.LastModified.ToClientTime(TimeZoneOffsetInfo);
 
                 return Json(new
                 {
@@ -570,8 +570,8 @@ namespace Continua.Web.Builds.Controllers
                     Enabled = triggerDTO.Enabled,
                     LastExecuted = triggerDTO.LastExecuted.ToHumanizedSummary(TimeZoneOffsetInfo, true),
                     LastModified = triggerDTO.LastModified.ToHumanizedSummary(TimeZoneOffsetInfo, true),
-                    TimeLastRan = lastExecutionUtc.HasValue ? lastExecutionUtc.Value.ToShortDateString() + " " + lastExecutionUtc.Value.ToShortTimeString() : "Never",
-                    TimeLastChanged = lastModifiedUtc.HasValue ? lastModifiedUtc.Value.ToShortDateString() + " " + lastModifiedUtc.Value.ToShortTimeString() : "Never"
+                    TimeLastRan = lastExecutedClientTime.HasValue ? lastExecutedClientTime.Value.ToShortDateString() + " " + lastExecutedClientTime.Value.ToShortTimeString() : "Never",
+                    TimeLastChanged = lastModifiedClientTime.HasValue ? lastModifiedClientTime.Value.ToShortDateString() + " " + lastModifiedClientTime.Value.ToShortTimeString() : "Never"
                 });
             }
             catch (Exception e)
@@ -1006,7 +1006,7 @@ namespace Continua.Web.Builds.Controllers
                     bool maskSensitiveValues = configVar?.MaskValue ?? false;
                     bool required = configVar?.Required ?? false;
                     bool readOnlyOnPromotion = configVar?.ReadOnlyOnPromotion ?? false;
-                    bool readOnly = (variable as ConfigurationVariableDTO)?.ReadOnly ?? false;
+                    bool readOnly = configVar?.ReadOnly ?? false;
 
                     models.Add(ConvertVariableDTOToModel(variable, configurationId, maskSensitiveValues, maxDisplayOrder, required,  readOnly, readOnlyOnPromotion));
                 }

@@ -36,8 +36,8 @@ namespace Continua.Web.Builds.Controllers
         /// </summary>
         private string FormatPJAXErrorMessage(Exception ex)
         {
-            var ae = HandleAjaxException(ex, false, true, true);
-            return "<div class=\"error\">" + ae.ErrorMessage + "</div>";
+            var ajaxError = HandleAjaxException(ex, false, true, true);
+            return "<div class=\"error\">" + ajaxError.ErrorMessage + "</div>";
         }
 
         [HttpGet]
@@ -683,10 +683,10 @@ namespace Continua.Web.Builds.Controllers
                 this.With<IBuildService>(x =>
                 {
                     var variables = x.ExpandVariablesForBuildStart(configuration.Id, true).ToDictionary(v => v.Name, v => v.Value);
-                    string idAddress = Helpers.GetClientIpAddress();
+                    string ipAddress = Helpers.GetClientIpAddress();
                     // The GET form queues with the configuration's defaults and no changeset
                     // selections. It passes an empty dictionary where the POST form passes null.
-                    build = x.Start(configuration.Id, BuildPriority.None, configuration.DefaultChangesetAssociation, configuration.DefaultForceRepositoryCheck, configuration.DefaultAccumulateChanges, false, null, variables, new Dictionary<Guid, ChangesetIdentifier>(), idAddress);
+                    build = x.Start(configuration.Id, BuildPriority.None, configuration.DefaultChangesetAssociation, configuration.DefaultForceRepositoryCheck, configuration.DefaultAccumulateChanges, false, null, variables, new Dictionary<Guid, ChangesetIdentifier>(), ipAddress);
                 });
             }
             catch (FaultException<ExpressionFault> ex)
@@ -726,8 +726,8 @@ namespace Continua.Web.Builds.Controllers
                 this.With<IBuildService>(x =>
                 {
                     var variables = x.ExpandVariablesForBuildStart(configuration.Id, true).ToDictionary(v => v.Name, v => v.Value);
-                    string idAddress = Helpers.GetClientIpAddress();
-                    build = x.Start(configuration.Id, BuildPriority.None, configuration.DefaultChangesetAssociation, configuration.DefaultForceRepositoryCheck, configuration.DefaultAccumulateChanges, false, null, variables, null, idAddress);
+                    string ipAddress = Helpers.GetClientIpAddress();
+                    build = x.Start(configuration.Id, BuildPriority.None, configuration.DefaultChangesetAssociation, configuration.DefaultForceRepositoryCheck, configuration.DefaultAccumulateChanges, false, null, variables, null, ipAddress);
                 });
             }
             catch (FaultException<ExpressionFault> ex)
@@ -1074,10 +1074,10 @@ namespace Continua.Web.Builds.Controllers
             {
                 if (model == null)
                 {
-                    var ae = new AjaxError();
-                    ae.ErrorMessage = "Data was missing from the queue build request for configuration '" + id + "'";
+                    var ajaxError = new AjaxError();
+                    ajaxError.ErrorMessage = "Data was missing from the queue build request for configuration '" + id + "'";
 
-                    return Json(ae);
+                    return Json(ajaxError);
                 }
 
                 BuildDTO build = new BuildDTO();
@@ -1089,10 +1089,10 @@ namespace Continua.Web.Builds.Controllers
                 }
                 catch (FaultException<ExpressionFault> ex)
                 {
-                    var ae = new AjaxError();
-                    ae.ErrorMessage = "An error occurred while loading configuration '" + id + "'.\nDetails" + ex.Message;
+                    var ajaxError = new AjaxError();
+                    ajaxError.ErrorMessage = "An error occurred while loading configuration '" + id + "'.\nDetails" + ex.Message;
 
-                    return Json(ae);
+                    return Json(ajaxError);
                 }
 
                 Dictionary<string, string> variables = null;
@@ -1181,14 +1181,14 @@ namespace Continua.Web.Builds.Controllers
                 //continue with the start build logic
                 try
                 {
-                    string idAddress = Helpers.GetClientIpAddress();
-                    this.With<IBuildService>(service => build = service.Start(configuration.Id, model.Priority, model.ChangesetAssociation, model.ForceRepositoryCheck, model.DefaultAccumulateChanges, skipQueueConditions, model.Comment, variables, changesetIdentifiers, idAddress));
+                    string ipAddress = Helpers.GetClientIpAddress();
+                    this.With<IBuildService>(service => build = service.Start(configuration.Id, model.Priority, model.ChangesetAssociation, model.ForceRepositoryCheck, model.DefaultAccumulateChanges, skipQueueConditions, model.Comment, variables, changesetIdentifiers, ipAddress));
                 }
                 catch (FaultException<ExpressionFault> ex)
                 {
-                    var ae = new AjaxError();
-                    ae.ErrorMessage = "Could not queue build of configuration as not all conditions were met.\n" + ex.Message;
-                    return Json(ae);
+                    var ajaxError = new AjaxError();
+                    ajaxError.ErrorMessage = "Could not queue build of configuration as not all conditions were met.\n" + ex.Message;
+                    return Json(ajaxError);
                 }
 
                 return Json(build);

@@ -243,8 +243,8 @@ namespace Continua.Web.Builds.Controllers
                 }
             );
 
-            IList<PermissionDTO> plugInSubjectSets = GetPermissions();
-            var renderer = new PlugInPropertyRenderer(TimeZoneOffsetInfo, model.PlugInDescription, model.PlugIn, plugInSubjectSets, false);
+            IList<PermissionDTO> permissions = GetPermissions();
+            var renderer = new PlugInPropertyRenderer(TimeZoneOffsetInfo, model.PlugInDescription, model.PlugIn, permissions, false);
             renderer.Style = RenderStyle.Table;
             renderer.RenderTabsView = true;
             renderer.IgnoreProtection = ignoreProtection;
@@ -644,12 +644,12 @@ namespace Continua.Web.Builds.Controllers
                 {
                     IEnumerable<RepositoryDTO> repos = null;
 
-                    var fetchType = new RepositoryFetchOptions();
-                    fetchType.Type = RepositoryFetchOptions.FetchType.Project;
-                    fetchType.ProjectId = id.Value;
+                    var fetchOptions = new RepositoryFetchOptions();
+                    fetchOptions.Type = RepositoryFetchOptions.FetchType.Project;
+                    fetchOptions.ProjectId = id.Value;
 
                     //Get repositories associated with project
-                    With<IRepositoryService>(x => repos = x.GetRepositories(fetchType, false));
+                    With<IRepositoryService>(x => repos = x.GetRepositories(fetchOptions, false));
 
                     IComparer<string> comparer = new NaturalComparer();
 

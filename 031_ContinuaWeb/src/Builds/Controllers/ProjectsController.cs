@@ -124,41 +124,41 @@ namespace Continua.Web.Builds.Controllers
             if (IsAjaxRequest)
                 return;
 
-            var ql = new List<string>();
+            var quickLinks = new List<string>();
 
-            var cp = CurrentProject();
+            var currentProject = CurrentProject();
 
             // The project-specific links need a slug and a permission on the current project.
             // "Create Project" only needs the global "Projects.Create" permission.
-            if (!string.IsNullOrEmpty(Slug) && HasPermission(cp, "Configurations.Create"))
+            if (!string.IsNullOrEmpty(Slug) && HasPermission(currentProject, "Configurations.Create"))
             {
                 var href = Url.Action("start", "configwizard", new { slug = Slug });
                 var option = Helpers.GenerateQuickLink("Create Configuration", href, "");
-                ql.Add(option);
+                quickLinks.Add(option);
             }
 
             if (HasPermission("Projects.Create"))
             {
-                if (!string.IsNullOrEmpty(Slug) && HasPermission(cp, "Projects.Administrator"))
+                if (!string.IsNullOrEmpty(Slug) && HasPermission(currentProject, "Projects.Administrator"))
                 {
                     var href = Url.RouteUrl("CI", new { action = "cloneproject", controller = "projectwizard", slug = Slug });
                     var option = Helpers.GenerateQuickLink("Clone Project", href, "cloneProject");
-                    ql.Add(option);
+                    quickLinks.Add(option);
                 }
 
                 var href2 = Url.RouteUrl("ProjectWizard_Create");
                 var option2 = Helpers.GenerateQuickLink("Create Project", href2, "");
-                ql.Add(option2);
+                quickLinks.Add(option2);
             }
 
-            if (!string.IsNullOrEmpty(Slug) && HasPermission(cp, "Projects.Edit"))
+            if (!string.IsNullOrEmpty(Slug) && HasPermission(currentProject, "Projects.Edit"))
             {
                 var href = Url.Action("start", "projectwizard", new { slug = Slug });
                 var option = Helpers.GenerateQuickLink("Edit Project", href, "");
-                ql.Add(option);
+                quickLinks.Add(option);
             }
 
-            ViewData["quicklinks"] = ql;
+            ViewData["quicklinks"] = quickLinks;
         }
 
         /// <summary>
@@ -192,29 +192,29 @@ namespace Continua.Web.Builds.Controllers
             }
 
             var cookie = Request.Cookies["default-config-view"];
-            var v = _viewType.ToString();
+            var viewName = _viewType.ToString();
 
             // Update the cookie if it is not in sync with the current view
             if (cookie == null)
             {
-                var newCookie = new HttpCookie("default-config-view", v) { Path = "/", HttpOnly = false };
+                var newCookie = new HttpCookie("default-config-view", viewName) { Path = "/", HttpOnly = false };
                 Response.Cookies.Add(newCookie);
             }
-            else if (cookie.Value != v)
+            else if (cookie.Value != viewName)
             {
-                cookie.Value = v;
+                cookie.Value = viewName;
                 Response.Cookies.Set(cookie);
             }
 
             // Update the user property if it is not in sync with the current view
-            if(userProperty == null || v != userProperty.PropertyValue)
+            if(userProperty == null || viewName != userProperty.PropertyValue)
             {
                 if(userProperty != null)
                 {
-                    userProperty.PropertyValue = v;
+                    userProperty.PropertyValue = viewName;
                 }
 
-                With<IMembershipService>(x => x.UpdateUserProperty("DefaultView", v));
+                With<IMembershipService>(x => x.UpdateUserProperty("DefaultView", viewName));
             }
         }
 
@@ -976,7 +976,7 @@ namespace Continua.Web.Builds.Controllers
 
                     // Unlike the tile and detail views, a promotable finished build does not allow
                     // stopping here. Stopping requires the last build to be unfinished.
-                    bool hideStopButtons = configuration.CanStop && configuration.Enabled && configuration.LastBuild != null && configuration.LastBuild.SummaryState != BuildSummaryState.Finished;
+                    bool canStop = configuration.CanStop && configuration.Enabled && configuration.LastBuild != null && configuration.LastBuild.SummaryState != BuildSummaryState.Finished;
                     var configModel = new
                             {
                                 Id = ShortGuid.Encode(configuration.Id), 
@@ -984,7 +984,7 @@ namespace Continua.Web.Builds.Controllers
                                 Build = l,
                                 CanStart = configuration.CanStart && configuration.Enabled,
                                 CanEdit = configuration.CanEdit,
-                                CanStop = hideStopButtons,
+                                CanStop = canStop,
                                 ActiveBuilds = activeBuildsData,
                                 ActiveBuildCount = configuration.RunningBuildsCount,
                                 PendingBuildCount = configuration.QueuedBuildsCount + configuration.InitialisingBuildsCount,
@@ -1221,11 +1221,11 @@ namespace Continua.Web.Builds.Controllers
                     if (buildVm.Started.HasValue)
                         startedAt = DateTime.SpecifyKind(buildVm.Started.Value, DateTimeKind.Utc).ToString("o", CultureInfo.InvariantCulture);
 
-                    string finishedAt = null;
+                    string createdAt = null;
                     // The Created field is filled from the build's creation time, as UTC ISO 8601
                     // text.
                     if (buildVm.Created.HasValue)
-                        finishedAt = DateTime.SpecifyKind(buildVm.Created.Value, DateTimeKind.Utc).ToString("o", CultureInfo.InvariantCulture);
+                        createdAt = DateTime.SpecifyKind(buildVm.Created.Value, DateTimeKind.Utc).ToString("o", CultureInfo.InvariantCulture);
 
                     var build = new
                         {
@@ -1238,7 +1238,7 @@ namespace Continua.Web.Builds.Controllers
                             buildVm.CanSkipConditions,
                             buildVm.ChangesetCount,
                             buildVm.ConfigId,
-                            Created = finishedAt,
+                            Created = createdAt,
                             buildVm.Elapsed,
                             buildVm.Enabled,
                             buildVm.Id,

@@ -260,34 +260,33 @@ namespace Continua.Web.Builds.Controllers {
                 {
                     id = routeId;
                 }
-                var propertyOp = property;
                 With<IAgentRegistrationService>(x =>
-                { propertyOp = x.SetAgentProperty(id, propertyOp); });
+                { property = x.SetAgentProperty(id, property); });
                 // A property counts as overridden only when it is writable, came from the
                 // collector rather than the user, and its value differs from the collected or
                 // default value. The label, link text and tooltip below all depend on this one
                 // flag.
-                var overridden = !propertyOp.ReadOnly && !propertyOp.IsUserCreated && propertyOp.Value != propertyOp.DefaultOrCollectedValue;
+                var overridden = !property.ReadOnly && !property.IsUserCreated && property.Value != property.DefaultOrCollectedValue;
                 // The tooltip reads like "(default:x64)" only for an overridden property with a
                 // non-null default. In every other case it is an empty string.
-                var collectorDefaultOrCollectedValue = overridden && propertyOp.DefaultOrCollectedValue != null
-                    ? String.Format("(default:{0})", propertyOp.DefaultOrCollectedValue)
+                var collectorDefaultOrCollectedValue = overridden && property.DefaultOrCollectedValue != null
+                    ? String.Format("(default:{0})", property.DefaultOrCollectedValue)
                     : String.Empty;
                 return Json(new
                     {
-                        id = propertyOp.Id,
-                        key = propertyOp.Key,
-                        namespace_ = propertyOp.Namespace,
-                        name = propertyOp.PropertyName,
-                        value = propertyOp.Value,
-                        defaultOrCollectedValue = propertyOp.DefaultOrCollectedValue,
-                        isUserCreated = propertyOp.IsUserCreated,
-                        canUnset = !propertyOp.ReadOnly,
-                        type = propertyOp.ReadOnly ? "Read Only" : propertyOp.IsUserCreated ? "User" : overridden ? "Overridden" : "Default",
-                        unsetHref = Url.Action("property", "_agents", new { id, propertyId = propertyOp.Id }),
-                        deleteHref = Url.Action("deleteproperty", "_agents", new { id, propertyId = propertyOp.Id }),
-                        unsetLinkText = propertyOp.IsUserCreated ? "[Delete]" : overridden ? "[Revert]" : String.Empty,
-                        unsetLinkClass = propertyOp.IsUserCreated ? "delete" : overridden ? "revert" : String.Empty,
+                        id = property.Id,
+                        key = property.Key,
+                        namespace_ = property.Namespace,
+                        name = property.PropertyName,
+                        value = property.Value,
+                        defaultOrCollectedValue = property.DefaultOrCollectedValue,
+                        isUserCreated = property.IsUserCreated,
+                        canUnset = !property.ReadOnly,
+                        type = property.ReadOnly ? "Read Only" : property.IsUserCreated ? "User" : overridden ? "Overridden" : "Default",
+                        unsetHref = Url.Action("property", "_agents", new { id, propertyId = property.Id }),
+                        deleteHref = Url.Action("deleteproperty", "_agents", new { id, propertyId = property.Id }),
+                        unsetLinkText = property.IsUserCreated ? "[Delete]" : overridden ? "[Revert]" : String.Empty,
+                        unsetLinkClass = property.IsUserCreated ? "delete" : overridden ? "revert" : String.Empty,
                         unsetLinkTitle = collectorDefaultOrCollectedValue
                     }, JsonRequestBehavior.AllowGet);
             }

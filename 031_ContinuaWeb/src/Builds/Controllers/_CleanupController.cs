@@ -61,7 +61,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                RequireEditPermisionsForScope(configurationId, projectId);
+                RequireEditPermissionsForScope(configurationId, projectId);
 
                 BuildCleanupPolicyRuleDTO policyRule = null;
 
@@ -83,7 +83,7 @@ namespace Continua.Web.Builds.Controllers
                 // the minimum number of builds can't be greater than the maximum
                 if (policyRule.MinimumBuilds > policyRule.MaximumBuilds) { return Json(new AjaxError("The maximum number of builds to retain must be greater than the minimum")); }
 
-                RequireEditPermisionsForScope(configurationId, projectId);
+                RequireEditPermissionsForScope(configurationId, projectId);
 
                 var policyId = Guid.Empty;
                 var overridesProjectPolicyRule = false;
@@ -135,21 +135,21 @@ namespace Continua.Web.Builds.Controllers
             catch (Exception e) { return Json(HandleAjaxException(e)); }
         }
 
-        private void RequireEditPermisionsForScope(Guid? configurationId, Guid? projectId)
+        private void RequireEditPermissionsForScope(Guid? configurationId, Guid? projectId)
         {
             if (!configurationId.IsNullOrEmpty())
             {
                 ConfigurationDTO configuration = null;
 
                 With<IConfigurationService>(x => { configuration = x.GetConfigurationById(configurationId.Value); });
-                RequirePermission((ISecurableDTO)configuration, "Configurations.Edit");
+                RequirePermission(configuration, "Configurations.Edit");
             }
             else if (!projectId.IsNullOrEmpty())
             {
                 ProjectDTO project = null;
 
                 With<IProjectService>(x => { project = x.GetProjectById(projectId.Value); });
-                RequirePermission((ISecurableDTO)project, "Projects.Edit");
+                RequirePermission(project, "Projects.Edit");
             }
             else { RequirePermission("Administration.ManageCIServer"); }
         }
@@ -159,7 +159,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                RequireEditPermisionsForScope(configurationId, projectId);
+                RequireEditPermissionsForScope(configurationId, projectId);
 
                 bool deleted = false;
 
@@ -177,7 +177,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                RequireEditPermisionsForScope(configurationId, projectId);
+                RequireEditPermissionsForScope(configurationId, projectId);
 
                 BuildCleanupPolicyRuleDTO policyRule = null;
 

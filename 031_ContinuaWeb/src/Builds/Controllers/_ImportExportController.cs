@@ -544,7 +544,7 @@ namespace Continua.Web.Builds.Controllers
         {
             With<IImportExportService>(x =>
             {
-                ImportSelectionDTO oldSelections = x.GetUserImportSelections((Guid)userId);
+                ImportSelectionDTO oldSelections = x.GetUserImportSelections(userId);
                 // Captured before selections is replaced, so this holds the posted project
                 // details, not the stored ones.
                 var oldProjectDetails = selections.ProjectDetails;

@@ -19,17 +19,17 @@ namespace Continua.Web.Builds.Controllers
         {
             RequirePermission("Administration.ManageCIServer");
 
-            var iCons = PageableEnumeration<IssueConnectorDTO>.Empty;
+            var issueConnectors = PageableEnumeration<IssueConnectorDTO>.Empty;
             try
             {
-                With<IIssueService>(x => iCons = x.GetIssueConnectorsPaged(Paging.Default), transferMode: TransferMode.Buffered);
+                With<IIssueService>(x => issueConnectors = x.GetIssueConnectorsPaged(Paging.Default), transferMode: TransferMode.Buffered);
             }
             catch (Exception e)
             {
                 HandleException(e);
             }
 
-            return View(iCons);
+            return View(issueConnectors);
         }
 
         [HttpPost]
@@ -38,17 +38,17 @@ namespace Continua.Web.Builds.Controllers
             RequirePermission("Administration.ManageCIServer");
 
             Paging paging = new Paging(page, pageSize, sort, filter);
-            var iCons = PageableEnumeration<IssueConnectorDTO>.Empty;
+            var issueConnectors = PageableEnumeration<IssueConnectorDTO>.Empty;
             try
             {
-                With<IIssueService>(x => iCons = x.GetIssueConnectorsPaged(paging), transferMode: TransferMode.Buffered);
+                With<IIssueService>(x => issueConnectors = x.GetIssueConnectorsPaged(paging), transferMode: TransferMode.Buffered);
             }
             catch (Exception e)
             {
                 return Json(HandleAjaxException(e, false, true, true));
             }
 
-            return Json(new { items = iCons, totalCount = iCons.TotalCount });
+            return Json(new { items = issueConnectors, totalCount = issueConnectors.TotalCount });
         }
 
         [HttpPost]
@@ -161,10 +161,10 @@ namespace Continua.Web.Builds.Controllers
                     var groups = IssueRegex.GetGroups(regex);
                     foreach (var group in groups)
                     {
-                        var formatedGroup = String.Format("{{{0}}}", group);
-                        if (serverUrl.IndexOf(formatedGroup) < 0)
+                        var formattedGroup = String.Format("{{{0}}}", group);
+                        if (serverUrl.IndexOf(formattedGroup) < 0)
                         {
-                            message = String.Format("The Issue Server URL does not contain the string <b>{0}</b>. <br/> Add <b>{0}</b> to the Issue Server URL or remove <b>{1}</b> from the commit message regex", formatedGroup, Server.HtmlEncode(string.Format("<{0}>", group)));
+                            message = String.Format("The Issue Server URL does not contain the string <b>{0}</b>. <br/> Add <b>{0}</b> to the Issue Server URL or remove <b>{1}</b> from the commit message regex", formattedGroup, Server.HtmlEncode(string.Format("<{0}>", group)));
                             isMatch = false;
                             break;
                         }

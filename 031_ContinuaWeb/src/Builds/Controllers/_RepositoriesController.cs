@@ -361,14 +361,14 @@ namespace Continua.Web.Builds.Controllers
                     }
                 });
                 var permissions = GetPermissions();
-                var rc = new Continua.Web.PlugIn.PlugInPropertyRenderer(TimeZoneOffsetInfo, model.PlugInDescription, model.PlugIn, permissions, false)
+                var renderer = new Continua.Web.PlugIn.PlugInPropertyRenderer(TimeZoneOffsetInfo, model.PlugInDescription, model.PlugIn, permissions, false)
                 {
                     Style = Continua.Web.PlugIn.RenderStyle.Table,
                     RenderTabsView = true,
                     IgnoreProtection = ignoreProtection
                 };
 
-                return View(rc);
+                return View(renderer);
             }
             catch (Exception e)
             {
@@ -609,8 +609,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                AjaxError ae = HandleAjaxException(ex, false);
-                return Json(ae);
+                return Json(HandleAjaxException(ex, false));
             }
             return Json(mapping);
         }

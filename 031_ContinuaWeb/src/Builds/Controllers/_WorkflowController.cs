@@ -137,7 +137,7 @@ namespace Continua.Web.Builds.Controllers
             // client time and the text shows the humanized time.
             var message = string.Format(
                 "The workflow for this configuration was updated by <span id=\"updatedByText\">{0}</span> <span title=\"{1}\">{2}</span>.",
-                global::System.Web.HttpUtility.HtmlEncode(updatedBy),
+                System.Web.HttpUtility.HtmlEncode(updatedBy),
                 Continua.Web.Helpers.ToClientTime(details.LastUpdated, TimeZoneOffsetInfo),
                 Continua.Web.Helpers.ToHumanizedSummary(details.LastUpdated, TimeZoneOffsetInfo, true));
 
@@ -277,7 +277,7 @@ namespace Continua.Web.Builds.Controllers
 
             var permissions = GetPermissions();
 
-            var r = new PlugInPropertyRenderer(TimeZoneOffsetInfo, model.PlugInDescription, model.PlugIn, permissions, false)
+            var renderer = new PlugInPropertyRenderer(TimeZoneOffsetInfo, model.PlugInDescription, model.PlugIn, permissions, false)
             {
                 Style = RenderStyle.Table,
                 RenderName = true,
@@ -286,7 +286,7 @@ namespace Continua.Web.Builds.Controllers
                 RenderComments = true
             };
 
-            return View(r);
+            return View(renderer);
         }
 
         private CacheItemPolicy ActionDescriptionsCIP()

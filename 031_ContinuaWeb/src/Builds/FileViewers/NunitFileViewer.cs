@@ -34,8 +34,7 @@ namespace Continua.Web.Builds.FileViewers
             xslt.Transform(myXPathDoc, null, contents);
 
             byte[] transformedText = contents.ToArray();
-            string strResult = new UTF8Encoding().GetString(transformedText);
-            return strResult;
+            return new UTF8Encoding().GetString(transformedText);
         }
     }
 }

@@ -34,8 +34,7 @@ namespace Continua.Web.Builds.FileViewers
             xslt.Transform(myXPathDoc, null, contents);
 
             var transformedText = contents.ToArray();
-            var strResult = new UTF8Encoding().GetString(transformedText);
-            return strResult;
+            return new UTF8Encoding().GetString(transformedText);
         }
     }
 }

@@ -121,11 +121,11 @@ namespace Continua.Web.Builds.Models
 
 			// With no flags set the list is empty, and the sentence is built from whatever the
 			// helper returns for an empty list.
-			var tmp = description.ToCommaDelimitedEnglishSentance(false);
+			var cleanedItems = description.ToCommaDelimitedEnglishSentance(false);
 
 			// Example: 30 Days, minimum 5, maximum 100 gives "...older than 30 days, skipping a
 			// minimum of 5 latest builds, and over a maximum of 100 latest builds."
-			return $"Remove {tmp} for builds older than {ExpiryCount} {ExpiryTypeName.ToLower()}, skipping a minimum of {MinimumBuilds} latest builds, and over a maximum of {MaximumBuilds} latest builds.";
+			return $"Remove {cleanedItems} for builds older than {ExpiryCount} {ExpiryTypeName.ToLower()}, skipping a minimum of {MinimumBuilds} latest builds, and over a maximum of {MaximumBuilds} latest builds.";
 		}
 
 		public Guid Id { get; }

@@ -269,14 +269,14 @@ namespace Continua.Web.Areas.Administration.Controllers
 			{
 				RequirePermission("Administration.Administrator");
 
-				string ladpGroupName = String.Empty;
+				string ldapGroupName = String.Empty;
 				With<IMembershipService>(s =>
 				{
-					ladpGroupName = s.GetLdapGroupName(ldapGroupSid);
+					ldapGroupName = s.GetLdapGroupName(ldapGroupSid);
 
 				}, transferMode: TransferMode.Buffered);
 
-				return Json(ladpGroupName);
+				return Json(ldapGroupName);
 			}
 			catch (Exception ex)
 			{

@@ -194,12 +194,12 @@ namespace Continua.Web.Areas.Administration.Controllers
                 {
                     return Json(string.Empty);
                 }
-                var ladpUserName = string.Empty;
+                var ldapUserName = string.Empty;
                 With<IMembershipService>(s =>
                 {
-                    ladpUserName = s.GetLdapUserDisplayNameAndUserName(ldapUserSid);
+                    ldapUserName = s.GetLdapUserDisplayNameAndUserName(ldapUserSid);
                 });
-                return Json(ladpUserName);
+                return Json(ldapUserName);
 
             }
             catch (Exception ex)
