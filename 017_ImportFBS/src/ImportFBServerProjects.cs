@@ -186,11 +186,11 @@ namespace ImportFBS
 
 				var fb = CreateFinalBuilderAction(config);
 
-				var description = ActionSerializer.Serialize(fb);
+				var serializedActions = ActionSerializer.Serialize(fb);
 				
-				var csq = _configHelper.CreateStage(config, description);
+				var stage = _configHelper.CreateStage(config, serializedActions);
 
-				if (csq != null)
+				if (stage != null)
 				{
 					HtmlWriter.WriteLine(
 						@"
@@ -400,7 +400,7 @@ namespace ImportFBS
 			
 			// New repositories start out scoped to the configuration that first needs them. A
 			// later match from another configuration widens the scope through the code above.
-			repoDto.Configuration = new EntityDTO(config.Id, config.Name, 2001);
+			repoDto.Configuration = new EntityDTO(config.Id, config.Name, EntityTypes.Configuration);
 
 			repoDto.Project = config.Project;
 			
@@ -644,14 +644,14 @@ namespace ImportFBS
 				var varName = nameNode.Value;
 				// Variable names are reduced to letters, digits and dashes and cut to at most 128
 				// characters. Any change is logged.
-				var s = ((Continua.Import.Common.EnsureValidAlphanumericPlusDash(varName)).SafeSubstring(0, 128));
+				var validName = ((Continua.Import.Common.EnsureValidAlphanumericPlusDash(varName)).SafeSubstring(0, 128));
 
-				if (s != varName)
+				if (validName != varName)
 				{
-					Log.WriteLine("Variable with name '{0}' was renamed to '{1}' to fit required name format.", varName, s);
+					Log.WriteLine("Variable with name '{0}' was renamed to '{1}' to fit required name format.", varName, validName);
 				}
 
-				variable.Name = s;
+				variable.Name = validName;
 
 				var valueNode = xml.SelectSingleNode("Value");
 				// A missing Value element leaves the variable value null, not empty.

@@ -293,7 +293,7 @@ namespace Continua.Server.Service
 		/// </summary>
 		private static List<(string indexName, bool isConstraint)> GetDependantIndexes(string connectionString, string tableName, string columnName)
 		{
-			List<(string indexName, bool isConstrain)> indexes = new List<(string indexName, bool isConstrain)>();
+			List<(string indexName, bool isConstraint)> indexes = new List<(string indexName, bool isConstraint)>();
 
 			string sql =
 				@"SELECT i.Name, i.is_primary_key
@@ -317,7 +317,7 @@ namespace Continua.Server.Service
 							{
 								string indexName = reader.GetString(0);
 								bool isConstraint = reader.GetBoolean(1);
-								indexes.Add((indexName: indexName, isConstrain: isConstraint));
+								indexes.Add((indexName: indexName, isConstraint: isConstraint));
 							}
 						}
 

@@ -63,21 +63,21 @@ namespace OutputToConsoleAndFiles
                 failedAction = " added console to list of outputs";
                 outputs.Add("console", Console.Out);
 
-                int numBytesRead;
+                int numCharsRead;
                 do
                 {
                     failedAction = " reading block from input";
                     // ReadBlock returns fewer than buffer.Length characters only at end of input,
                     // so a short block ends the loop. Input that is an exact multiple of 1024
                     // characters takes one more read that returns 0 and writes nothing.
-                    numBytesRead = Console.In.ReadBlock(buffer, 0, buffer.Length);
+                    numCharsRead = Console.In.ReadBlock(buffer, 0, buffer.Length);
                     foreach (KeyValuePair<string, TextWriter> output in outputs)
                     {
                         failedAction = $" writing to '{output.Key}'";
-                        output.Value.Write(buffer, 0, numBytesRead);
+                        output.Value.Write(buffer, 0, numCharsRead);
                     }
                 }
-                while (numBytesRead == buffer.Length);
+                while (numCharsRead == buffer.Length);
 
                 foreach (KeyValuePair<string, TextWriter> output in outputs)
                 {

@@ -61,14 +61,14 @@ namespace ImportFBS.Repositories
             // Both the path and the recursion flag must match; a path alone is not enough.
             return repos.FirstOrDefault(x =>
             {
-                var namePlugIn = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DirectoryPath");
-                if (namePlugIn == null || namePlugIn.Value.ToLower() != path.ToLower())
+                var repoPathPlugIn = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DirectoryPath");
+                if (repoPathPlugIn == null || repoPathPlugIn.Value.ToLower() != path.ToLower())
                 {
                     return false;
                 }
 
-                var domainPlugIn = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Recursive");
-                if (domainPlugIn == null || domainPlugIn.Value.ToLower() != recursive.ToLower())
+                var repoRecursivePlugIn = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Recursive");
+                if (repoRecursivePlugIn == null || repoRecursivePlugIn.Value.ToLower() != recursive.ToLower())
                 {
                     return false;
                 }

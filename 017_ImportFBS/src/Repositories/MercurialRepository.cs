@@ -74,8 +74,8 @@ namespace ImportFBS.Repositories
             {
                 var sourceProp = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "SourcePath");
                 if (sourceProp == null || sourceProp.Value.ToLower() != sourcePath.ToLower()) return false;
-                var reopTypeProp = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "BranchMonitorType");
-                if (reopTypeProp == null || reopTypeProp.Value.ToLower() != branchType.ToLower()) return false;
+                var repoBranchTypeProp = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "BranchMonitorType");
+                if (repoBranchTypeProp == null || repoBranchTypeProp.Value.ToLower() != branchType.ToLower()) return false;
                 var defaultBranchCheck = x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch");
                 if (defaultBranchCheck == null || defaultBranchCheck.Value.ToLower() != defaultBranch.ToLower()) return false;
                 return true;

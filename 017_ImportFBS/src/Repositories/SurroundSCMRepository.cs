@@ -59,12 +59,12 @@ namespace ImportFBS.Repositories
         public override RepositoryDTO GetMatch(IEnumerable<RepositoryDTO> repos)
         {
             if (repos == null) return null;
-            var repoDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "Repository");
+            var repositoryProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "Repository");
             // A property missing on this side becomes "", which only matches an existing
             // repository whose value is also empty.
-            var repository = repoDTOh == null ? "" : repoDTOh.Value;
-            var branchDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "Branch");
-            var branch = branchDTOh == null ? "" : branchDTOh.Value;
+            var repository = repositoryProp == null ? "" : repositoryProp.Value;
+            var branchProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "Branch");
+            var branch = branchProp == null ? "" : branchProp.Value;
 
             // Returns the first match in enumeration order, or null when none match; later
             // duplicates are ignored.

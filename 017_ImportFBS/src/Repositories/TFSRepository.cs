@@ -46,12 +46,12 @@ namespace ImportFBS.Repositories
         public override RepositoryDTO GetMatch(IEnumerable<RepositoryDTO> repos)
         {
             if (repos == null) return null;
-            var serverDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "Server");
-            var server = serverDTOh == null ? "" : serverDTOh.Value;
-            var repoPathDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "RepoPath");
+            var serverProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "Server");
+            var server = serverProp == null ? "" : serverProp.Value;
+            var repoPathProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "RepoPath");
             // A missing own property becomes "", so only existing repositories with an empty value
             // for it can match.
-            var path = repoPathDTOh == null ? "" : repoPathDTOh.Value;
+            var path = repoPathProp == null ? "" : repoPathProp.Value;
 
             // Returns the first existing repository whose Server and RepoPath both equal ours
             // ignoring case, or null when none does.

@@ -50,16 +50,16 @@ namespace ImportFBS.Repositories
         public override RepositoryDTO GetMatch(IEnumerable<RepositoryDTO> repos)
         {
             if (repos == null) return null;
-            var hostDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "Host");
+            var hostProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "Host");
             // Each own value missing from PlugIn becomes "", which matches only an existing
             // repository holding an empty value there.
-            var host = hostDTOh == null ? "" : hostDTOh.Value;
-            var repoDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "Repository");
-            var repository = repoDTOh == null ? "" : repoDTOh.Value;
-            var repoPathDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "RepoPath");
-            var repoPath = repoPathDTOh == null ? "" : repoPathDTOh.Value;
-            var sslDTOh = PlugIn.Properties.FirstOrDefault(x => x.Name == "EnableSSL");
-            var enableSSL = sslDTOh == null ? "" : sslDTOh.Value;
+            var host = hostProp == null ? "" : hostProp.Value;
+            var repositoryProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "Repository");
+            var repository = repositoryProp == null ? "" : repositoryProp.Value;
+            var repoPathProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "RepoPath");
+            var repoPath = repoPathProp == null ? "" : repoPathProp.Value;
+            var enableSslProp = PlugIn.Properties.FirstOrDefault(x => x.Name == "EnableSSL");
+            var enableSSL = enableSslProp == null ? "" : enableSslProp.Value;
             // All four values must match ignoring case, so "True" equals "true", but "1" does not
             // equal "true" because the flag is compared as text.
             return repos.FirstOrDefault(x =>

@@ -129,8 +129,7 @@ namespace ImportFBS.Triggers
 		{
 			if (fBSProperties != null && fBSProperties.ContainsKey("IntervalSchedule") && fBSProperties.ContainsKey("IntervalScheduleValue"))
 			{
-				var value = "";
-				value = fBSProperties["IntervalScheduleValue"];
+				var value = fBSProperties["IntervalScheduleValue"];
 				switch (fBSProperties["IntervalSchedule"])
 				{
 					case "0":
