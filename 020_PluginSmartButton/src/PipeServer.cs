@@ -26,21 +26,21 @@ namespace PluginSmartButton
             var pipeSecurity = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
 
             // Anyone can connect to the pipe.
-            var luxaforClientSID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            var everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
             // Administrators should have full control over the pipe
-            var administratorsSID = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            var administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
 
             // System operators should have full control over the pipe.
-            var usersSID = new SecurityIdentifier(WellKnownSidType.BuiltinSystemOperatorsSid, null);
+            var systemOperatorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinSystemOperatorsSid, null);
 
             // The user the app is running under.
-            var developmentSID = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+            var currentUserName = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
 
-            pipeSecurity?.AddAccessRule(new PipeAccessRule(luxaforClientSID, PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            pipeSecurity?.AddAccessRule(new PipeAccessRule(administratorsSID, PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSecurity?.AddAccessRule(new PipeAccessRule(developmentSID, PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSecurity?.AddAccessRule(new PipeAccessRule(usersSID, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(everyoneSid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(administratorsSid, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(currentUserName, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity?.AddAccessRule(new PipeAccessRule(systemOperatorsSid, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             // Only one server instance is allowed, so a second client cannot connect while one is
             // connected. Commands are newline-terminated text lines read through the StreamReader.

@@ -30,16 +30,16 @@ namespace PluginSmartButton
         public PipeServer()
         {
             PipeSecurity pipeSecurity = new PipeSecurity();
-            SecurityIdentifier securityIdentifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            SecurityIdentifier securityIdentifier2 = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-            SecurityIdentifier securityIdentifier3 = new SecurityIdentifier(WellKnownSidType.BuiltinSystemOperatorsSid, null);
+            SecurityIdentifier everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            SecurityIdentifier administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            SecurityIdentifier systemOperatorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinSystemOperatorsSid, null);
             string user = WindowsIdentity.GetCurrent().Name;
             // Everyone gets read/write, so any local process can connect. Only administrators,
             // system operators and the current user get full control.
-            pipeSecurity.AddAccessRule(new PipeAccessRule(securityIdentifier, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
-            pipeSecurity.AddAccessRule(new PipeAccessRule(securityIdentifier2, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(everyoneSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(administratorsSid, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             pipeSecurity.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-            pipeSecurity.AddAccessRule(new PipeAccessRule(securityIdentifier3, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(systemOperatorsSid, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
 
             // Allowing just one server instance means only one client can be connected at a time.
             // Buffer sizes of 0 let the system choose. Asynchronous is what lets

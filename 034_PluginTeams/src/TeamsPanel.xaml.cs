@@ -305,8 +305,8 @@ namespace PluginTeams
                 // Suggested interval is ceil(apps / 50 * 1.1), never below 1. For example, 100
                 // apps gives 2 * 1.1 = 2.2, rounded up to 3; 1 or 0 apps gives 1. Input that does
                 // not convert to int is swallowed, and the previous SecondsPerApp is kept.
-                double minutes = Math.Max(Math.Ceiling((Convert.ToInt32(OpenApps) / 50.0) * 1.1), 1);
-                SecondsPerApp = (int)minutes;
+                double seconds = Math.Max(Math.Ceiling((Convert.ToInt32(OpenApps) / 50.0) * 1.1), 1);
+                SecondsPerApp = (int)seconds;
                 OnPropertyChanged("SecondsPerApp");
             }
             catch { }

@@ -120,7 +120,7 @@ namespace PluginWebhook
                             cachedSerial = userId.Value;
                             // The id is also kept in a static field so that Start can reuse it
                             // instead of registering again.
-                            lastGeneratedId = cachedSerial.ToString();
+                            lastGeneratedId = cachedSerial;
                             SaveSettings();
                         }
                         else if (error != null && error.Value == true)

@@ -174,8 +174,7 @@ namespace PluginWebhook
             var qrCodeData = qrGenerator.CreateQrCode(codeInformation, QRCodeGenerator.ECCLevel.Q);
             var xamlQr = new XamlQRCode(qrCodeData);
             // Ten units per module; the XAML Image scales the drawing to 160 by 160.
-            var test = xamlQr.GetGraphic(10);
-            QrSource = test;
+            QrSource = xamlQr.GetGraphic(10);
             // The Image binds to QrSource, which has no dependency property, so this notification
             // is what redraws it.
             NotifyPropertyChanged("QrSource");

@@ -51,7 +51,7 @@ namespace PluginZapier
             //if we don't have a cached id generate one and store it
             if (lastGeneratedId == "")
             {
-                var task = GenerateNewId();
+                _ = GenerateNewId();
             }
             else
             {
@@ -126,11 +126,11 @@ namespace PluginZapier
                         cachedSerial = generatedCachedSerial;
                         // Caching the id here lets Start reuse it on later runs instead of asking
                         // the service again.
-                        lastGeneratedId = cachedSerial.ToString();
+                        lastGeneratedId = cachedSerial;
                         SaveSettings();
                     };
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
@@ -353,7 +353,7 @@ namespace PluginZapier
                         SaveSettings();
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
@@ -423,7 +423,7 @@ namespace PluginZapier
                         statusResponse.deviceInZapier = null;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }

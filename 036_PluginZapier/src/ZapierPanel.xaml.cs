@@ -52,7 +52,7 @@ namespace PluginZapier
             // Every tick sets the poll period back to 4 seconds, so the 1-second interval from
             // Resume applies only to the first reading. It is set before the event is raised, so a
             // handler that pauses or resumes still has the last say.
-            dispatcherTimer.Interval = new TimeSpan(0, 0, (int)4);
+            dispatcherTimer.Interval = new TimeSpan(0, 0, 4);
             if (SerialMonitoringTick != null)
                 SerialMonitoringTick(this, EventArgs.Empty);
         }

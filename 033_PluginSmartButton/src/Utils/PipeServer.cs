@@ -61,9 +61,7 @@ public class PipeServer
         var pipeServer = CreateServer(name);
         if (pipeServer == null) return null;
 
-        var server = new PipeServer(pipeServer, onDataReceived);
-
-        return server;
+        return new PipeServer(pipeServer, onDataReceived);
     }
 
     public void Close() =>
