@@ -111,7 +111,7 @@ namespace WebHost
 		{
 			try
 			{
-				var unused = context.Request.RemoteEndPoint;
+				_ = context.Request.RemoteEndPoint;
 			}
 			catch (NullReferenceException)
 			{

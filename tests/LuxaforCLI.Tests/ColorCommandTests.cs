@@ -14,7 +14,7 @@ namespace LuxaforCLI.Tests
         {
             var cli = new LuxaforCLI();
 
-            var exitCode = cli.Run(out var output, "color", "red");
+            var exitCode = cli.Run(out _, "color", "red");
 
             Assert.Equal(0, exitCode);
             Assert.Equal(new[] { "RequestSerialNumber", "SetColor All 128,0,0" }, cli.LightCommands);

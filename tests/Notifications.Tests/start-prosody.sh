@@ -47,7 +47,7 @@ for user in ci-bot bob; do
 	prosodyctl --config "$DIR/prosody.cfg.lua" register "$user" ci.test secret
 done
 prosody -D --config "$DIR/prosody.cfg.lua"
-for attempt in $(seq 50); do
+for _ in $(seq 50); do
 	(echo > /dev/tcp/127.0.0.1/5322) 2>/dev/null && exit 0
 	sleep 0.2
 done

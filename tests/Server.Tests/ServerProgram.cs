@@ -34,8 +34,7 @@ namespace Server.Tests
 
             if (withKeys)
             {
-                string output;
-                Run("AppConfigUpdater.exe", out output, Exe);
+                Run("AppConfigUpdater.exe", out _, Exe);
             }
         }
 

@@ -287,7 +287,7 @@ namespace HttpServices
                     return;
                 }
                 var stored = new JArray(items.Select(i => Add(x.Segments[1] + "/" + x.Segments[2], i)).ToArray());
-                x.Reply(201, body is JArray ? (JToken)stored : stored[0]);
+                x.Reply(201, body is JArray ? stored : stored[0]);
             }
             else if (route == "_store" && x.Method == "DELETE")
             {
