@@ -9,13 +9,13 @@ using System.Xml;
 namespace Importers.Tests
 {
     /// <summary>
-    /// Starts an importer the way the README does (mono 003_ImportJenkins/bin/Debug/ImportJenkins.exe ...)
+    /// Starts an importer the way the README does (mono ImportJenkins/bin/Debug/ImportJenkins.exe ...)
     /// and gives back the lines it printed.
     /// </summary>
     internal static class Programs
     {
-        public const string Jenkins = "003_ImportJenkins/bin/Debug/ImportJenkins.exe";
-        public const string FBS = "017_ImportFBS/bin/Debug/ImportFBS.exe";
+        public const string Jenkins = "ImportJenkins/bin/Debug/ImportJenkins.exe";
+        public const string FBS = "ImportFBS/bin/Debug/ImportFBS.exe";
 
         public static string[] Run(string program, params string[] args)
         {

@@ -25,11 +25,11 @@ namespace Importers.Tests
         public RunningServer()
         {
             Directory.CreateDirectory(_folder);
-            foreach (var file in Directory.GetFiles(Programs.Output("029_ContinuaServerService")))
+            foreach (var file in Directory.GetFiles(Programs.Output("Continua.Server.Service")))
                 File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
             var exe = Path.Combine(_folder, "Continua.Server.Service.exe");
             Programs.SetPort(exe + ".config", ServiceEndpoints.Port);
-            Programs.Start(Path.Combine(Programs.Output("005_AppConfigUpdater"), "AppConfigUpdater.exe"), new[] { exe });
+            Programs.Start(Path.Combine(Programs.Output("AppConfigUpdater"), "AppConfigUpdater.exe"), new[] { exe });
 
             _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -c")
             {

@@ -65,15 +65,15 @@ namespace Web.Tests
             WaitForPort(servicesPort);
 
             var server = Path.Combine(_folder, "server");
-            Copy(Output("029_ContinuaServerService"), server);
+            Copy(Output("Continua.Server.Service"), server);
             Directory.CreateDirectory(Path.Combine(server, "Extensions"));
             foreach (var file in new[] { "Continua.Notifications.Slack.dll", "RestSharp.dll" })
-                File.Copy(Path.Combine(Output("007_ContinuaNotificationsSlack"), file), Path.Combine(server, "Extensions", file), true);
+                File.Copy(Path.Combine(Output("Continua.Notifications.Slack"), file), Path.Combine(server, "Extensions", file), true);
             var serverExe = Path.Combine(server, "Continua.Server.Service.exe");
             var basePort = FreePorts(25);
             SetAppSetting(serverExe + ".config", "Continua.Endpoints.Port", basePort.ToString());
             SetAppSetting(serverExe + ".config", "Continua.Authentication.Mode", _authenticationMode);
-            using (var updater = StartProcess(Path.Combine(Output("005_AppConfigUpdater"), "AppConfigUpdater.exe"), "\"" + serverExe + "\"", server, null))
+            using (var updater = StartProcess(Path.Combine(Output("AppConfigUpdater"), "AppConfigUpdater.exe"), "\"" + serverExe + "\"", server, null))
             {
                 updater.StandardInput.Close();
                 updater.WaitForExit();
@@ -95,14 +95,14 @@ namespace Web.Tests
             serverProcess.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
 
             var web = Path.Combine(_folder, "web");
-            var source = Path.Combine(Repository, "031_ContinuaWeb");
+            var source = Path.Combine(Repository, "Continua.Web");
             foreach (var folder in new[] { "bin", "Views", "Areas", "Content", "Scripts", "Errors" })
                 Copy(Path.Combine(source, folder), Path.Combine(web, folder));
             File.Copy(Path.Combine(source, "Global.asax"), Path.Combine(web, "Global.asax"));
             File.Copy(Path.Combine(source, "Web.config"), Path.Combine(web, "Web.config"));
             SetAppSetting(Path.Combine(web, "Web.config"), "Continua.Endpoints.Port", basePort.ToString());
             var windowsAuthentication = Path.Combine(_folder, "windowsauthentication");
-            var windowsSource = Path.Combine(Repository, "032_ContinuaWebWindowsAuthentication");
+            var windowsSource = Path.Combine(Repository, "Continua.Web.WindowsAuthentication");
             Copy(Path.Combine(windowsSource, "bin"), Path.Combine(windowsAuthentication, "bin"));
             File.Copy(Path.Combine(windowsSource, "Global.asax"), Path.Combine(windowsAuthentication, "Global.asax"));
             File.Copy(Path.Combine(windowsSource, "Web.config"), Path.Combine(windowsAuthentication, "Web.config"));

@@ -56,11 +56,11 @@ namespace WebBuilds.Tests
             WaitForPort(servicesPort);
 
             var server = Path.Combine(_folder, "server");
-            Copy(Output("029_ContinuaServerService"), server);
+            Copy(Output("Continua.Server.Service"), server);
             var serverExe = Path.Combine(server, "Continua.Server.Service.exe");
             var basePort = FreePorts(25);
             SetAppSetting(serverExe + ".config", "Continua.Endpoints.Port", basePort.ToString());
-            using (var updater = StartProcess(Path.Combine(Output("005_AppConfigUpdater"), "AppConfigUpdater.exe"), "\"" + serverExe + "\"", server))
+            using (var updater = StartProcess(Path.Combine(Output("AppConfigUpdater"), "AppConfigUpdater.exe"), "\"" + serverExe + "\"", server))
             {
                 updater.StandardInput.Close();
                 updater.WaitForExit();
@@ -83,7 +83,7 @@ namespace WebBuilds.Tests
             serverProcess.StandardError.BaseStream.CopyToAsync(Stream.Null);
 
             var web = Path.Combine(_folder, "web");
-            var source = Path.Combine(Repository, "031_ContinuaWeb");
+            var source = Path.Combine(Repository, "Continua.Web");
             foreach (var folder in new[] { "bin", "Views", "Areas", "Content", "Scripts", "Errors" })
                 Copy(Path.Combine(source, folder), Path.Combine(web, folder));
             File.Copy(Path.Combine(source, "Global.asax"), Path.Combine(web, "Global.asax"));
