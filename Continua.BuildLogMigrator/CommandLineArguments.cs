@@ -51,7 +51,7 @@ namespace Continua.BuildLogMigrator
                             // treated the same.
                             var argNameStart = key.StartsWith("--") ? 2 : 1;
                             var name = key.Substring(argNameStart).ToLower();
-                            logger.Debug("Command line parser", $"name = '{name}'");
+                            logger.Debug("Command line parser", "name = '{0}'", name);
 
                             if (name.Equals("recursive", StringComparison.OrdinalIgnoreCase) ||
                                 name.Equals("r", StringComparison.OrdinalIgnoreCase))
@@ -67,7 +67,7 @@ namespace Continua.BuildLogMigrator
                             }
 
                             var value = _args[i++];
-                            logger.Debug("Command line parser", $"value = '{value}'");
+                            logger.Debug("Command line parser", "value = '{0}'", value);
                             if (name.Equals("logfile", StringComparison.OrdinalIgnoreCase) ||
                                 name.Equals("lf", StringComparison.OrdinalIgnoreCase))
                             {

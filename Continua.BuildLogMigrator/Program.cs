@@ -32,7 +32,7 @@ namespace Continua.BuildLogMigrator
                     // recorded in it.
                     if (!string.IsNullOrWhiteSpace(arguments.LogFile))
                     {
-                        logger.Debug("Startup", $"Opening log file at \"{arguments.LogFile}\"");
+                        logger.Debug("Startup", "Opening log file at \"{0}\"", arguments.LogFile);
                         logger.Open(arguments.LogFile, "Migrating Log File");
                     }
 
