@@ -14,8 +14,8 @@ namespace Continua.Notifications.Stride
 
             /// <summary>
             /// Rich card form of the build status message. Every "{{...}}" placeholder sits inside
-            /// a JSON string, so a rendered value that contains a double quote or a backslash
-            /// changes the JSON the receiver parses.
+            /// a JSON string, so the sender renders it with each value JSON-escaped: a double quote
+            /// or a backslash in a value stays inside its string.
             /// </summary>
             internal const string ADFCard = "{\r\n  \"version\": 1,\r\n  \"type\": \"doc\",\r\n  \"content\": [\r\n  {\r\n\t  \"type\": \"applicationCard\",\r\n\t  \"attrs\": {\r\n\t\t\"text\": \"Build '{{Version}}' of configuration '{{Project.Name}}:{{ConfigName}}' which was started by {{StartedBy}} has a status of {{Name}}\",\r\n\t\t\"title\": {\r\n\t\t  \"text\": \"{{Name}} Notification\",\r\n\t\t  \"user\": {\r\n\t\t\t\"icon\": {\r\n\t\t\t  \"url\": \"https://cdn.vendor.example/i/ci-c-3232.png\",\r\n\t\t\t  \"label\": \"Continua CI\"\r\n\t\t\t}\r\n\t\t }\r\n\t\t},\r\n\t\t\"link\": {\r\n\t\t  \"url\": \"{{BuildUrl}}\"\r\n\t\t},\r\n\t\t\"description\": {\r\n\t\t\t\"text\": \"Configuration '{{ConfigName | truncate: 30}}' of project '{{Project.Name | truncate: 30}}'\"\r\n\t\t},\r\n\t\t\"details\": [\r\n\t\t  {\r\n\t\t\t\"title\": \"Version\",\r\n\t\t\t\"text\": \"{{Version}}\"\r\n\t\t  },\r\n\t\t  {\r\n\t\t\t\"title\": \"Started by\",\r\n\t\t\t\"icon\": {\r\n\t\t\t  \"url\": \"https://cdn.vendor.example/i/user.png\",\r\n\t\t\t  \"label\": \"User\"\r\n\t\t\t},\r\n\t\t\t\"text\": \"{{StartedBy}}\"\r\n\t\t  },\r\n\t\t  {\r\n\t\t\t\"lozenge\": {\r\n\t\t\t  \"text\": \"{{Name}}\",\r\n\t\t\t  \"appearance\": \"###lozengeappearance###\"\r\n\t\t\t}\r\n\t\t  }\r\n\t\t],\r\n\t\t\"context\": {\r\n\t\t  \"text\": \"Notification\",\r\n\t\t  \"icon\": {\r\n\t\t\t\"url\": \"https://cdn.vendor.example/i/ci-c-3232.png\",\r\n\t\t\t\"label\": \"Continua CI\"\r\n\t\t  }\r\n\t\t}\r\n\t  }\r\n\r\n\t}\r\n  ]\r\n}";
 
