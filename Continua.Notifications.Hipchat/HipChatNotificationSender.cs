@@ -144,8 +144,8 @@ namespace Continua.Notifications.Hipchat
         sendText += $" when sending HipChat message to '{message.User?.UserName ?? "Unknown user"}'" ;
       }
 
-      // Reads message.Model without a null check, unlike the guards around it.
-      var backGroundColour = HipChatTemplateProvider.GetBackgroundColour(message.Model.NotificationType);
+      // A message without a model gets the colour of the non-build events.
+      var backGroundColour = message.Model == null ? HipChatNotificationColour.Yellow : HipChatTemplateProvider.GetBackgroundColour(message.Model.NotificationType);
 
       // Cards go only to rooms; user messages always use text or HTML.
       if (_sendCard && message.Model != null && sendToType == HipChatSendToType.Room)

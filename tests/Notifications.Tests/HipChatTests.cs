@@ -50,6 +50,11 @@ namespace Notifications.Tests
             Assert.Equal("Continua CI", (string)notification["from"]);
             Assert.Contains("has a status of Build Failed", (string)notification["message"]);
             Assert.Equal("http://ci.test/builds/42", (string)notification["card"]["url"]);
+
+            // A message with no model is sent as its plain text, in the colour of the non-build events.
+            var plain = new Continua.Server.Notifications.NotificationMessage(_publisherId, "Builds") { PlainBody = "Builds are paused", ChannelOrRoom = "Builds" };
+            Assert.True(_host.Manager.Send(publisher, _publisherId, new[] { plain })[0].Success);
+            Assert.Equal("yellow", (string)_host.Services.Items("hipchat/notifications")[2]["color"]);
         }
 
         [Fact]
