@@ -566,9 +566,9 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             apiClient.BaseUrl = apiBaseUri;
             var apiRequest = new RestRequest();
 
-            // A non-empty username selects basic authentication. Otherwise the token is sent in
-            // the Authorization header.
-            if (!string.IsNullOrEmpty(username))
+            // A username with a password selects basic authentication. Otherwise the token is
+            // sent in the Authorization header.
+            if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
                 apiClient.Authenticator = new HttpBasicAuthenticator(username, password);
             else
                 apiRequest.AddHeader("Authorization", $"token {accesstoken}");
@@ -615,8 +615,8 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             var apiRequest = new RestRequest();
 
             // The same authentication choice as in GetPullRequestCommit: basic authentication when
-            // a username exists, otherwise the token header.
-            if (!string.IsNullOrEmpty(username))
+            // a username and password exist, otherwise the token header.
+            if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
                 apiClient.Authenticator = new HttpBasicAuthenticator(username, password);
             else
                 apiRequest.AddHeader("Authorization", $"token {accesstoken}");

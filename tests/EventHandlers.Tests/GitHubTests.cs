@@ -29,7 +29,8 @@ namespace Continua.EventHandlers.Tests
         {
             using (var server = new TestServer())
             {
-                AddStatus(server);
+                // A username without a password leaves the access token in use.
+                AddStatus(server).UserName = "ci-bot";
                 var build = server.NewBuild();
 
                 server.Host.RunBuild(build);
