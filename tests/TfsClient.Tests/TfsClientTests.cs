@@ -54,6 +54,11 @@ namespace TfsClient.Tests
                 changes[0].Element("files").Elements("file").Select(f => (string)f.Attribute("action") + " " + f.Value));
             Assert.Equal(new[] { "Delete $/Proj/docs", "Add $/Proj/src/c.cs" },
                 changes[1].Element("files").Elements("file").Select(f => (string)f.Attribute("action") + " " + f.Value));
+
+            // A change outside the relative folder under the branch is no new change of that folder.
+            tfs.Changeset("Proj", 4, "dave", "2024-05-04T09:00:00Z", "Fourth", ("Edit", "$/Proj/readme.txt", "hi"));
+            Assert.Equal(0, tfs.Run(out output, "-repositorypath", "$/Proj", "-relativefolderunderbranch", "src", "-action", "check", "-revision", "3", "-loglevel", "Normal"));
+            Assert.Empty(XDocument.Parse(output).Root.Elements("change"));
         }
 
         [Fact]

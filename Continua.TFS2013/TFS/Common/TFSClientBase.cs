@@ -361,9 +361,9 @@ namespace Continua.TFS.Common
                 VersionSpec versionStart = comparisonChangesetId == -1 ? null : new ChangesetVersionSpec(comparisonChangesetId);
                 int maxChangeCount = isGettingLatestChangesets ? 1 : int.MaxValue;
                 string descriptor = isGettingLatestChangesets ? "the latest changeset" : "all changesets";
-                // The relative folder under the branch is appended only in the "latest" case; in
-                // the "all changesets" case the query runs on the bare branch path.
-                queryPath = isGettingLatestChangesets && !String.IsNullOrWhiteSpace(relativeFolderUnderBranch) ? queryPath.TrimEnd('/') + "/" + relativeFolderUnderBranch.Trim().TrimStart('/') : queryPath;
+                // The relative folder under the branch is appended in both cases, so only changes
+                // inside it are found.
+                queryPath = !String.IsNullOrWhiteSpace(relativeFolderUnderBranch) ? queryPath.TrimEnd('/') + "/" + relativeFolderUnderBranch.Trim().TrimStart('/') : queryPath;
 
                 LogDebugMessage("Querying TFS history for {0} on branch path '{1}'", descriptor, queryPath);
 
