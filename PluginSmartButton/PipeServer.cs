@@ -53,6 +53,14 @@ namespace PluginSmartButton
             _ = Task.Run(async () => await RunServer());
         }
 
+        /// <summary>
+        /// Stops the server. The pipe is closed, which frees its name for the next server.
+        /// </summary>
+        public void Close()
+        {
+            _serverStream.Dispose();
+        }
+
         private async Task RunServer()
         {
             for (;;)
@@ -68,6 +76,11 @@ namespace PluginSmartButton
                     // accept a new client.
                     _serverStream.Disconnect();
                     Disconnected?.Invoke(this, EventArgs.Empty);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Close disposed the pipe, so the server stops.
+                    return;
                 }
                 catch (Exception ex)
                 {

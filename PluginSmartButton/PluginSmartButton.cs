@@ -38,13 +38,13 @@ namespace PluginSmartButton
         {
             _panel = null;
 
-            // This only unsubscribes this plugin, and the server object itself is not stopped
-            // here.
+            // The server is stopped as well, so a later Load can open the pipe again.
             if (_pipeServer != null) 
             {
                 _pipeServer.ColorSet -= OnColorSet;
                 _pipeServer.Connected -= OnPipeServerConnected;
                 _pipeServer.Disconnected -= OnPipeServerDisconnected;
+                _pipeServer.Close();
                 _pipeServer = null;
             }
         }

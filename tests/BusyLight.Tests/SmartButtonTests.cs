@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Windows.Media;
 using PluginSmartButton;
+using QuaveBex.PluginContracts;
 using Xunit;
 
 namespace BusyLight.Tests
@@ -22,8 +23,7 @@ namespace BusyLight.Tests
         }
 
         /// <summary>
-        /// The pipe allows one server per machine and the plug-in never stops it, so one test
-        /// covers the whole exchange.
+        /// The pipe allows one server per machine, so each test closes its server.
         /// </summary>
         [Fact]
         public void ColorLinesFromTheButtonAppBecomeColoursAndOtherLinesAreIgnored()
@@ -42,6 +42,30 @@ namespace BusyLight.Tests
             for (var i = 0; i < seen.Length; i++)
                 Assert.True(events.TryTake(out seen[i], TimeSpan.FromSeconds(10)), "missing event after " + string.Join(", ", seen));
             Assert.Equal(new[] { "connected", "1 2 3", "9 8 7", "disconnected", "connected", "0 0 255" }, seen);
+            server.Close();
+        }
+
+        [Fact]
+        public void APlugInUnloadedAndLoadedAgainListensOnThePipeAgain()
+        {
+            var plugin = new PluginSmartButton.PluginSmartButton();
+            Assert.True(plugin.Load(new PluginSettings()));
+            plugin.Unload();
+            Assert.True(plugin.Load(new PluginSettings()));
+            try
+            {
+                var panel = (SmartButtonPanel)plugin.Gui();
+                var states = new BlockingCollection<bool>();
+                panel.PropertyChanged += (sender, e) => states.Add(panel.Connected);
+
+                Send("COLOR 0 128 0");
+
+                Assert.True(states.TryTake(out var connected, TimeSpan.FromSeconds(10)) && connected);
+            }
+            finally
+            {
+                plugin.Unload();
+            }
         }
     }
 }
