@@ -15,9 +15,13 @@ public class PipeServer
     public event EventHandler? Disconnected;
 
     private Option<CancellationTokenSource> _cancellationTokenSource = new CancellationTokenSource();
+    private readonly NamedPipeServerStream _pipeServer;
 
-    private PipeServer(NamedPipeServerStream pipeServer, Action<string> onDataReceived) =>
+    private PipeServer(NamedPipeServerStream pipeServer, Action<string> onDataReceived)
+    {
+        _pipeServer = pipeServer;
         Task.Run(() => RunServer(pipeServer, onDataReceived));
+    }
 
     private static NamedPipeServerStream? CreateServer(string name)
     {
@@ -71,6 +75,10 @@ public class PipeServer
             x.Dispose();
 
             _cancellationTokenSource = Option<CancellationTokenSource>.None;
+
+            // Closed at once, not at the loop's next wake-up, so a Start right after a Pause can
+            // create the single pipe instance again.
+            _pipeServer.Close();
         });
 
     private async Task RunServer(NamedPipeServerStream pipeServer, Action<string> onDataReceived)
