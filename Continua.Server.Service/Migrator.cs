@@ -87,10 +87,18 @@ namespace Continua.Server.Service
 				if (!correctCollation)
 				{
 					// ALTER DATABASE ... COLLATE needs exclusive access, so other sessions are
-					// rolled back and disconnected first. If this step fails, the outer catch only
-					// records a warning.
+					// rolled back and disconnected first. If the collation change fails, the database
+					// is still returned to multi-user mode before the outer catch records a warning.
 					RunSql(connectionString, $"ALTER DATABASE {QuoteName(databaseName)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE");
-					RunSql(connectionString, $"ALTER DATABASE {QuoteName(databaseName)} COLLATE {SqlCollation.SQL_Latin1_General_CP1_CI_AS}");
+					Exception collationFailure = null;
+					try
+					{
+						RunSql(connectionString, $"ALTER DATABASE {QuoteName(databaseName)} COLLATE {SqlCollation.SQL_Latin1_General_CP1_CI_AS}");
+					}
+					catch (Exception e)
+					{
+						collationFailure = e;
+					}
 					try
 					{
 						// Gets 10 attempts instead of the default 3, about 4.5 seconds of retry in
@@ -105,6 +113,9 @@ namespace Continua.Server.Service
 						Log.Write.Error("Database", warnMsg);
 						return;
 					}
+
+					if (collationFailure != null)
+						throw collationFailure;
 				}
 
 				// Check if version table has upgrade version
