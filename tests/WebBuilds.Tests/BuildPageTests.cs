@@ -52,6 +52,10 @@ namespace WebBuilds.Tests
                     Thread.Sleep(500);
                 Assert.Contains("<span class=\"build-state\">Successful</span> (Finished)", html);
                 Assert.Equal(2, Regex.Matches(_ci.Page(client, "/" + slug + "/ci/builds/timeline/" + id), ": Successful</li>").Count);
+
+                // A build pinned without a comment still gives its pin details.
+                _ci.Ajax(client, "/" + slug + "/ci/builds/pinbuild/" + id);
+                Assert.Contains("\"PinnedBy\":\"System\"", _ci.Ajax(client, "/" + slug + "/ci/configurations/getpinnedbuilddetails/" + id));
             }
         }
     }

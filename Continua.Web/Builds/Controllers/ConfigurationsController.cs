@@ -1274,7 +1274,7 @@ namespace Continua.Web.Builds.Controllers
                 PinnedBy = (build.PinUser == null ? "System" : build.PinUser.Name),
                 PinnedDate = build.Pinned.ToClientTime(TimeZoneOffsetInfo).ToString(),
                 Comment = build.PinComment,
-                CommentFormatted = HttpUtility.HtmlEncode(build.PinComment).Replace("\n", "<br />")
+                CommentFormatted = HttpUtility.HtmlEncode(build.PinComment)?.Replace("\n", "<br />")
             };
 
             return Json(retValue);
