@@ -449,7 +449,7 @@ namespace Continua.Web {
 
 					if (ldapUser != null && ldapUser.IsMemberOfLinkedGroup) {
 						Log.Debug("User is LDAP admin and current mode is Mixed. Override the welcome redirect");
-						filterContext.Result = RedirectToAction("welcome", "account", new { area = "", returnUrl = string.Empty, sid = userSid });
+						filterContext.Result = RedirectToAction("welcome", "account", new { area = "", returnUrl = string.Empty, id = userSid });
 						return null;
 					}
 				}
@@ -473,7 +473,7 @@ namespace Continua.Web {
 				if (ldapUser != null && ldapUser.IsMemberOfLinkedGroup) {
 					if (!HttpContext.Request.IsAjaxRequest()) {
 						Log.Debug($"User '{ldapUser.UserName}' found in associated LDAP group. Redirecting to welcome");
-						filterContext.Result = RedirectToAction("welcome", "account", new { area = "", returnUrl = string.Empty, sid = userSid });
+						filterContext.Result = RedirectToAction("welcome", "account", new { area = "", returnUrl = string.Empty, id = userSid });
 						return null;
 					}
 				} else {
