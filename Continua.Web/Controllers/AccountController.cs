@@ -473,6 +473,14 @@ namespace Continua.Web.Controllers
                     return View(model);
                 }
 
+                // As on the welcome page, only an account of a linked LDAP group is registered.
+                UserDTO ldapUser = null;
+                With<IMembershipService>(x => ldapUser = x.GetLdapUser(model.LdapSid, true));
+                if (ldapUser == null || !ldapUser.IsMemberOfLinkedGroup)
+                {
+                    return new RedirectToRouteResult(new RouteValueDictionary { { "action", "unauthorised" }, { "controller", "account" }, { "from", "welcome" }, { "id", model.LdapSid } });
+                }
+
                 UserDTO user = new UserDTO();
 
                 user.FirstName = model.FirstName;
