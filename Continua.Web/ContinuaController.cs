@@ -1095,10 +1095,10 @@ namespace Continua.Web {
 			var ticket = FormsAuthentication.Decrypt(encryptedTicket);
 			// A ticket that fails to decrypt to null is treated as expired.
 			var isExpired = ticket?.Expired ?? true;
-			// An expired ticket on an AJAX request is still accepted and renewed in place, so a
-			// burst of parallel AJAX calls keeps the user signed in instead of each one bouncing
-			// to a logon page.
-			if (isExpired && request.IsAjaxRequest()) {
+			// A ticket that expired within the last timeout on an AJAX request is still accepted
+			// and renewed in place, so a burst of parallel AJAX calls keeps the user signed in
+			// instead of each one bouncing to a logon page.
+			if (isExpired && request.IsAjaxRequest() && ticket?.Expiration.AddMinutes(FormsAuthentication.Timeout.TotalMinutes) >= DateTime.Now) {
 				// Due to a sliding expiration being set in the web.config, the ticket can expire every 30 minutes.  This is encountered with longer screen reading operations
 				// with updates (modifying more and more widgets on the screen at once) that result in sending many ajax calls.  At any time, as soon as a cookie is expired an
 				// ajax call is made, then it can return a response with cookies to set.  If more requests happen during the time that a cookie is set, they will all respond
