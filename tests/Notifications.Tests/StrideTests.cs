@@ -56,6 +56,12 @@ namespace Notifications.Tests
             Assert.Equal("error", (string)panel["body"]["content"][0]["attrs"]["panelType"]);
             Assert.Contains("http://ci.test/builds/42", panel["body"].ToString());
             Assert.Contains("has a status of Build Failed", panel["body"].ToString());
+
+            // A double quote or a backslash in a value stays inside its JSON string.
+            var model = NotificationHost.Build(NotificationEventType.BuildFailed);
+            model.StartedBy = "alice \"ace\" \\";
+            Assert.True(_host.Manager.Send(publisher, _publisherId, new[] { _host.Manager.CreateMessage(publisher, _publisherId, "Builds", model) })[0].Success);
+            Assert.Equal(" started by alice \"ace\" \\ has a status of Build Failed", (string)Messages[2]["body"]["content"][0]["content"][0]["content"].Last["text"]);
         }
 
         [Fact]
